@@ -1,0 +1,7 @@
+namespace Solrivio.Sim
+{
+    public static partial class NuketownLayout
+    {
+        public const float NavAgentRadius = 0.4f;
+    }
+}

@@ -1,0 +1,16 @@
+namespace Solrivio.Sim.Net
+{
+    public struct Refused
+    {
+        public string Reason;
+
+        public void Write(NetWriter w)
+        {
+            w.WriteByte((byte)PacketKind.Refused);
+            w.WriteString(Reason);
+        }
+
+        public static Refused Read(NetReader r)
+            => new Refused { Reason = r.ReadString() };
+    }
+}
