@@ -1,7 +1,7 @@
 namespace Solrivio.Sim
 {
     /// Per-weapon attachment masks. Bits: 1 optic, 2 suppressor, 4 grip, 8
-    /// mag. A player loadout slot is a 64-bit table of four-bit masks, one
+    /// laser. A player loadout slot is a 64-bit table of four-bit masks, one
     /// nibble per weapon index, packed by `Pack` and read back by `Nibble`.
     /// A mask of zero is every attachment off. Some weapons allow none.
     public static class AttachmentDefs
@@ -40,20 +40,20 @@ namespace Solrivio.Sim
         {
             switch (id)
             {
-                // Optic plus high-capacity magazine.
+                // Optic; no gun loads with its laser on.
                 case WeaponId.Ar15:
                 case WeaponId.Mp5:
                 case WeaponId.Mac10:
                 case WeaponId.Mp9:
-                    return 0x09;
-                // High-capacity magazine.
+                    return 0x01;
+                // Bare.
                 case WeaponId.Ak47:
                 case WeaponId.Glock:
                 case WeaponId.Usp:
                 case WeaponId.DesertEagle:
                 case WeaponId.Awp:
                 case WeaponId.Shotgun:
-                    return 0x08;
+                    return 0x00;
                 default:
                     return 0x00;
             }

@@ -146,7 +146,7 @@ public static class ProjectileSim
     private static bool TryThrow(Sim sim, CombatantState s, ProjectileKind kind, int fuseTicks, bool predicted)
     {
         var cfg = sim.Config;
-        if (s.Phase != WeaponPhase.Idle && s.Phase != WeaponPhase.Reloading) return false;
+        if (s.Phase != WeaponPhase.Ready && s.Phase != WeaponPhase.Reloading) return false;
         if (kind == ProjectileKind.Frag ? s.Lethals <= 0 : s.Tacticals <= 0) return false;
 
         WeaponSim.CancelReload(s);

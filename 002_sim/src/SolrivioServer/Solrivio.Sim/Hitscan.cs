@@ -80,7 +80,7 @@ public static class Hitscan
         Vector3 up = System.MathF.Abs(c.Y) > 0.99f ? new Vector3(0f, 0f, 1f) : new Vector3(0f, 1f, 0f);
         Vector3 t1 = Vector3.Normalize(Vector3.Cross(up, c));
         Vector3 t2 = Vector3.Cross(c, t1);
-        float tan = System.MathF.Tan(halfAngleDeg * SimMath.DegToRad);
+        float tan = System.MathF.Tan(halfAngleDeg * SimMath.Deg2Rad);
         return Vector3.Normalize(c + (t1 * (u * tan)) + (t2 * (v * tan)));
     }
 
@@ -197,7 +197,7 @@ public static class Hitscan
         int rewindTick = sim.RewindTickFor(attacker.ViewLag);         // attacker is never rewound
         Vector3 eye = attacker.EyePosition(cfg);
         Vector3 forward = SimMath.Flat(SimMath.DirectionFromAngles(attacker.Yaw, 0f));
-        float cosHalf = MathF.Cos(weapon.MeleeAngle * 0.5f * SimMath.DegToRad);
+        float cosHalf = MathF.Cos(weapon.MeleeAngle * 0.5f * SimMath.Deg2Rad);
 
         CombatantState victim = null;
         Vector3 victimFeet = Vector3.Zero;

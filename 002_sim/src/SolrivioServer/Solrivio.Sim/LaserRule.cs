@@ -28,7 +28,6 @@ public static class LaserRule
         if (!s.LaserOn) return false;
         if (s.Sprinting) return false;
         if (s.AdsBlend >= AdsCutoff) return false;     // aiming down sights hides the laser
-        if (s.Phase != CombatantPhase.Alive) return false;
         if (w.Mode == FireMode.Melee) return false;
         if ((KitFor(cfg, s, w) & LaserBit) == 0) return false;
         return true;

@@ -20,7 +20,7 @@ namespace Solrivio.Sim.Net
         public int LastSizeBytes;
 
         public static bool Carried(SimEventKind kind)
-            => kind == SimEventKind.Shot || kind == SimEventKind.Hit || kind == SimEventKind.Death
+            => kind == SimEventKind.ShotFired || kind == SimEventKind.Hit || kind == SimEventKind.Death
             || kind == SimEventKind.GrenadeExploded || kind == SimEventKind.Flashed
             || kind == SimEventKind.TagCollected || kind == SimEventKind.StreakCalled
             || kind == SimEventKind.StrikeImpact || Cosmetic(kind);

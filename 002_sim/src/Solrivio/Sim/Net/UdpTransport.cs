@@ -75,7 +75,7 @@ namespace Solrivio.Sim.Net
         }
         public static int StoredKit(GameConfig cfg, int weaponIndex, int mask)
         {
-            int kind = AttachmentDefs.IdAt(cfg, weaponIndex);
+            WeaponId kind = AttachmentDefs.IdAt(cfg, weaponIndex);
             int clamped = mask & 0x0F;
             return clamped == AttachmentDefs.DefaultMask(kind) ? -1 : clamped;
         }

@@ -68,7 +68,7 @@ public struct CombatantBlock
     }
     public static byte PhaseTicks2Of(CombatantState s, float now, float tickDt)
     {
-        if (s.Phase == WeaponPhase.Idle || tickDt <= 0f) return 0;
+        if (s.Phase == WeaponPhase.Ready || tickDt <= 0f) return 0;
         float remaining = s.PhaseEndTime - now;
         if (remaining <= 0f) return 0;
         // Ceiling with a small dead band, so float noise just above a whole tick

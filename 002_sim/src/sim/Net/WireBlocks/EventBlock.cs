@@ -124,9 +124,9 @@ public struct EventBlock
         Kind = (SimEventKind)Kind,
         Actor = Actor == 255 ? -1 : Actor, Target = Target == 255 ? -1 : Target,
         Part = (BodyPart)Part,
-        // A PickupAttempted event uses Damage for the reserve count
+        // A WeaponPickedUp event uses Damage for the reserve count
         // (see PickedUpReserve), so it unpacks as no damage.
-        Damage = Kind == (byte)SimEventKind.PickupAttempted ? 0f : Damage,
+        Damage = Kind == (byte)SimEventKind.WeaponPickedUp ? 0f : Damage,
         Killed = (Flags & FlagKilled) != 0, Headshot = (Flags & FlagHeadshot) != 0,
         HitWorld = (Flags & FlagHitWorld) != 0, Protected = (Flags & FlagProtected) != 0,
         Suppressed = (Flags & FlagSuppressed) != 0,
@@ -139,10 +139,10 @@ public struct EventBlock
         Weapon = Weapon == 255 ? -1 : Weapon,
     };
 
-    /// <summary>For a `PickupAttempted` event with no `Strength`, the reserve
+    /// <summary>For a `WeaponPickedUp` event with no `Strength`, the reserve
     /// rounds picked up (carried as count + 1 in `Damage`); -1 otherwise.</summary>
     public int PickedUpReserve =>
-        Kind == (byte)SimEventKind.PickupAttempted && Strength == 0 && Damage != 0 ? Damage - 1 : -1;
+        Kind == (byte)SimEventKind.WeaponPickedUp && Strength == 0 && Damage != 0 ? Damage - 1 : -1;
     static byte BounceSpeed(float metresPerSecond)
     {
         int q = (int)Math.Round(metresPerSecond * BounceSpeedScale);
