@@ -131,7 +131,7 @@ namespace Solrivio.Sim.Net
 
         public void Write(NetWriter w)
         {
-            w.WriteByte((byte)PacketKind.LobbyState);
+            w.WriteByte((byte)MessageKind.LobbyState);
             w.WriteByte(Epoch);
             w.WriteByte(YourId);
             w.WriteString(Map ?? "");
@@ -189,7 +189,7 @@ namespace Solrivio.Sim.Net
 
         public void Write(NetWriter w)
         {
-            w.WriteByte((byte)PacketKind.Ready);
+            w.WriteByte((byte)MessageKind.Ready);
             w.WriteByte((byte)((IsReady ? FlagReady : 0) | (HasAttachTable ? FlagAttachTable : 0)));
             w.WriteByte(ClassIndex);
             KitWire.WriteTable(w, HasAttachTable ? AttachTable : 0UL);

@@ -6,7 +6,7 @@ namespace Solrivio.Sim.Net
 
         public void Write(NetWriter w)
         {
-            w.WriteByte((byte)PacketKind.Refused);
+            w.WriteByte((byte)MessageKind.Refused);
             w.WriteString(Reason);
         }
 

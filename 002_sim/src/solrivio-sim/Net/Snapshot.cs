@@ -77,7 +77,7 @@ namespace Solrivio.Sim.Net
 
         public void Write(NetWriter w)
         {
-            w.WriteByte((byte)PacketKind.Snapshot); w.WriteByte(Epoch); w.WriteInt32(Tick); w.WriteFloat(Time);
+            w.WriteByte((byte)MessageKind.Snapshot); w.WriteByte(Epoch); w.WriteInt32(Tick); w.WriteFloat(Time);
             w.WriteInt32(AckInputTick); w.WriteByte(InputBufferDepth); w.WriteByte(MatchFlags);
             w.WriteByte(Mode); w.WriteFloat(MatchElapsed); w.WriteSByte(WinnerId); w.WriteSByte(WinnerTeam);
             w.WriteUInt16(TeamKills0); w.WriteUInt16(TeamKills1);

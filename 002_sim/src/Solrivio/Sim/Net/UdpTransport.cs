@@ -33,7 +33,7 @@ namespace Solrivio.Sim.Net
         public const int NameOffset = 5;
         public void Write(NetWriter w)
         {
-            w.WriteByte((byte)NetMsg.Join);
+            w.WriteByte((byte)MessageKind.Join);
             w.WriteByte(ProtocolVersion);
             w.WriteByte(ClassIndex);
             w.WriteSByte(Team);
@@ -110,7 +110,7 @@ namespace Solrivio.Sim.Net
         }
         public void Write(NetWriter w)
         {
-            w.WriteByte((byte)NetMsg.Welcome);
+            w.WriteByte((byte)MessageKind.Welcome);
             w.WriteByte(AssignedId);
             w.WriteByte(Epoch);
             w.WriteString(Map);
@@ -271,7 +271,7 @@ namespace Solrivio.Sim.Net
             int count = Count;
             if (count < 0) count = 0;
             if (count > 3) count = 3;
-            w.WriteByte((byte)NetMsg.ClientInput);
+            w.WriteByte((byte)MessageKind.ClientInput);
             w.WriteByte(Epoch);
             w.WriteInt32(LastSnapshotTick);
             w.WriteByte(RttMs4);
