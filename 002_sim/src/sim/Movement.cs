@@ -86,7 +86,7 @@ namespace Solrivio.Sim
                 v = new Vector3(flat.X, v.Y, flat.Z);
 
                 // ---- jump and gravity ----
-                if (s.Grounded && cmd.WasPressed(Buttons.Jump) && world.HasHeadroom(s.Position, cfg.Radius, s.Height(cfg) + 0.1f))
+                if (s.Grounded && cmd.WasPressed(Buttons.Jump))
                 {
                     v.Y = JumpVelocity(cfg);
                     s.Grounded = false;
@@ -116,7 +116,11 @@ namespace Solrivio.Sim
             if (!grounded && wasGrounded && v.Y <= 0f && !ladder
                 && world.SnapToGround(ref feet, cfg.Radius, height, cfg.StepOffset))
                 grounded = true;
-            if (grounded && v.Y < 0f) v.Y = 0f;
+            if (grounded)
+            {
+                world.SnapToGround(ref feet, cfg.Radius, height, cfg.StepOffset);    // rest on the surface, not above it
+                if (v.Y < 0f) v.Y = 0f;
+            }
             if (res.PushedUp && v.Y < 0f) v.Y = 0f;
 
             s.Position = feet;
