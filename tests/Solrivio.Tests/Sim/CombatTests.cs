@@ -110,5 +110,37 @@ namespace Solrivio.Tests
             Assert.Equal(cfg.MaxHealth, mate.Health);
             Assert.Equal(cfg.MaxHealth - 50f, foe.Health);
         }
+
+        [Fact]
+        public void ADeadBodysGunIsLeftForAmmoOrASwap()
+        {
+            var r = new SimRunner();
+            var a = r.Add("a", new Vector3(-16f, 0f, -4f), 0f, classIndex: ClassDefs.Assault);   // AK
+            var b = r.Add("b", new Vector3(-16f, 0f, 4f), 180f, classIndex: ClassDefs.Assault);
+            var c = r.Add("c", new Vector3(16f, 0f, -4f), 0f, classIndex: ClassDefs.Rush);      // MP5
+            a.Weapons[0].Reserve = 0;
+            r.Sim.KillForTest(b.Id, a.Id);
+            r.Run(1);
+            int drop = System.Array.FindIndex(r.Sim.Drops, d => d.Active && d.OwnerId == b.Id);
+            Assert.True(drop >= 0);
+            Assert.Equal(a.Loadout[0], r.Sim.Drops[drop].WeaponIndex);
+
+            r.Sim.PlaceAt(a.Id, r.Sim.Drops[drop].Position, 0f);            // same gun: its ammo is taken
+            r.Run(1);
+            Assert.True(a.Weapons[0].Reserve > 0);
+            Assert.Equal(1, r.Count(SimEventKind.WeaponPickedUp));
+
+            r.Sim.PlaceAt(a.Id, new Vector3(-16f, 0f, -4f), 0f);
+            int mp5 = c.Loadout[0];
+            r.Sim.KillForTest(c.Id, a.Id);
+            r.Run(1);
+            var pile = System.Array.Find(r.Sim.Drops, d => d.Active && d.OwnerId == c.Id);
+            r.Sim.PlaceAt(a.Id, pile.Position, 0f);
+            r.Run(1);
+            Assert.NotEqual(mp5, a.Loadout[0]);                               // walking over it swaps nothing
+            r.Run(1, s => new InputCommand { Yaw = s.Yaw, Pressed = Buttons.Interact });
+            Assert.Equal(mp5, a.Loadout[0]);
+            Assert.True(System.Array.Exists(r.Sim.Drops, d => d.Active && d.OwnerId == a.Id));   // the AK lies there
+        }
     }
 }
