@@ -142,5 +142,26 @@ namespace Solrivio.Tests
             Assert.Equal(mp5, a.Loadout[0]);
             Assert.True(System.Array.Exists(r.Sim.Drops, d => d.Active && d.OwnerId == a.Id));   // the AK lies there
         }
+
+        [Fact]
+        public void ShotsAreJudgedWhereTheTargetStoodOnTheShootersScreen()
+        {
+            int HitsWithLag(byte viewLag)
+            {
+                var r = new SimRunner();
+                var a = r.Add("a", new Vector3(-16f, 0f, -4f), 0f);
+                var b = r.Add("b", new Vector3(-16f, 0f, 6f), 180f);
+                a.Pitch = -2f;
+                r.Run(r.Seconds(0.5f));
+                r.Sim.PlaceAt(b.Id, new Vector3(-13f, 0f, 6f), 180f);       // b has moved 3 m aside
+                r.Log.Clear();
+                r.Run(8, s => s == a
+                    ? new InputCommand { Yaw = s.Yaw, Pitch = s.Pitch, Held = Buttons.Fire, ViewLag = viewLag }
+                    : Look(s));
+                return r.Log.FindAll(e => e.Kind == SimEventKind.Hit && e.Target == b.Id).Count;
+            }
+            Assert.True(HitsWithLag(24) > 0);
+            Assert.Equal(0, HitsWithLag(0));
+        }
     }
 }
