@@ -128,5 +128,27 @@ namespace Solrivio.Tests
             Assert.Equal(Play(7), Play(7));
             Assert.NotEqual(Play(7), Play(8));
         }
+
+        [Fact]
+        public void ARestoredSnapshotReplaysTheSameTicks()
+        {
+            var r = new SimRunner();
+            var a = r.Add("a", new Vector3(-16f, 0f, -4f), 0f);
+            var b = r.Add("b", new Vector3(-16f, 0f, 6f), 180f);
+            InputCommand Cmd(CombatantState s) => new InputCommand
+            {
+                Yaw = s.Yaw + 0.3f, Pitch = -1f, MoveX = s == b ? 1f : 0f, Held = Buttons.Fire,
+                Pressed = r.Sim.Tick % 40 == 0 ? Buttons.Fire | Buttons.Lethal : Buttons.None,
+            };
+            r.Run(32, Cmd);
+            var snap = r.Sim.NewSnapshot();
+            r.Sim.Capture(snap);
+            string State() => $"{r.Sim.Tick} {a.Position} {b.Position} {b.Health} {a.CurrentWeapon.Rounds} {a.Rng.State} {a.Lethals}";
+            r.Run(200, Cmd);
+            string first = State();
+            r.Sim.Restore(snap);
+            r.Run(200, Cmd);
+            Assert.Equal(first, State());
+        }
     }
 }
