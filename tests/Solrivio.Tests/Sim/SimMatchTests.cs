@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Solrivio.Tests
 {
-    public class MatchTests
+    public class SimMatchTests
     {
         static InputCommand Look(CombatantState s, Buttons held = Buttons.None, float moveZ = 0f)
             => new InputCommand { Yaw = s.Yaw, Pitch = s.Pitch, Held = held, MoveZ = moveZ };

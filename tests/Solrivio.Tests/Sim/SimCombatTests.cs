@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Solrivio.Tests
 {
-    public class CombatTests
+    public class SimCombatTests
     {
         static InputCommand Look(CombatantState s, Buttons held = Buttons.None, Buttons pressed = Buttons.None, byte slot = 0)
             => new InputCommand { Yaw = s.Yaw, Pitch = s.Pitch, Held = held, Pressed = pressed, WeaponSlot = slot };
