@@ -51,6 +51,21 @@ namespace Solrivio.Tests
         }
 
         [Fact]
+        public void ARespawnPicksASpawnFarFromAndHiddenFromTheEnemy()
+        {
+            var cfg = new GameConfig { SpawnReuseCooldown = 1f };
+            var r = new SimRunner(cfg);
+            var a = r.Add("a", new Vector3(16f, 0f, -16f), -45f);       // the nearest spawns in reach are in its view
+            var b = r.Add("b", new Vector3(16f, 0f, -12f), 180f);
+            r.Sim.KillForTest(b.Id, a.Id);
+            r.Run(r.Seconds(cfg.RespawnDelay) + 2);
+
+            Assert.True(b.Alive);
+            Assert.True(Vector3.Distance(a.Position, b.Position) >= cfg.SpawnDistanceCap);
+            Assert.False(r.Sim.HasLineOfSight(a.EyePosition(cfg), b.EyePosition(cfg)));
+        }
+
+        [Fact]
         public void FreeForAllEndsAtTheKillLimitAndStopsRespawns()
         {
             var cfg = new GameConfig { KillLimit = 2 };
