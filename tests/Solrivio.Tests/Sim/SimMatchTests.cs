@@ -28,6 +28,17 @@ namespace Solrivio.Tests
         }
 
         [Fact]
+        public void ALadderClimbsOntoTheRustTower()
+        {
+            var r = new SimRunner(map: RustLayout.Build());
+            var a = r.Add("a", new Vector3(0f, 0f, -3f), 0f);          // at the ladder foot, facing the tower
+            r.Run(r.Seconds(4f), s => Look(s, moveZ: 1f));
+            Assert.InRange(a.Position.Y, RustLayout.TowerTop - 0.01f, RustLayout.TowerTop + 0.01f);
+            Assert.True(a.Grounded);
+            Assert.False(a.OnLadder);
+        }
+
+        [Fact]
         public void GunfireKillsAndTheVictimRespawnsAfterTheDelay()
         {
             var r = new SimRunner();
