@@ -10,11 +10,13 @@ namespace Solrivio.Sim.Net
     {
         // Commands the host should hold beyond its own tick.
         const int WantedDepth = 2;
-        // Past this many ticks off the wanted lead the clock resyncs instead of steering.
-        const int ResyncTicks = 32;
-        // Rate lean per command of depth missing or extra, and its bound either way.
-        const float LeanPerTick = 0.01f;
-        const float MaxLean = 0.05f;
+        // Past this many ticks short of the wanted lead the clock jumps instead of steering, and
+        // past this many ticks over it the clock holds back.
+        const int ResyncTicks = 4;
+        const int HoldBackTicks = 16;
+        // Rate lean per tick of lead short or over, and its bound either way.
+        const float LeanPerTick = 0.02f;
+        const float MaxLean = 0.1f;
         // Remote bodies are drawn this many ticks behind the newest snapshot (Remotes.Apply in
         // NetClientCore), which is how far the host rewinds for what the player saw.
         const int RemoteDelayTicks = 3;
@@ -28,6 +30,8 @@ namespace Solrivio.Sim.Net
         float _bank;
         float _rate = 1f;
         int _newestTick = int.MinValue;
+        // The first command tick sent after the last resync; acks older than it do not steer.
+        int _settledFrom = int.MinValue;
         readonly int[] _sentTick = NewSentRing();
         readonly float[] _sentAt = new float[SentRing];
 
@@ -54,6 +58,7 @@ namespace Solrivio.Sim.Net
             RttMilliseconds = rttSeedMs > 0f ? rttSeedMs : 0f;
             for (int i = 0; i < SentRing; i++) _sentTick[i] = int.MinValue;
             _newestTick = serverTick;
+            _settledFrom = int.MinValue;
             TargetTick = serverTick + LeadTicks();
         }
 
@@ -112,42 +117,50 @@ namespace Solrivio.Sim.Net
             return (byte)(lag < 0 ? 0 : lag > 255 ? 255 : lag);
         }
 
-        // The host's tick, the newest command it holds from us and how many of ours wait past its tick.
+        // The host's tick, the newest command it holds from us and how many of ours wait past its
+        // tick. The shortfall is how many ticks more lead the host wants: the buffer missing, or,
+        // when the newest command is already behind the host, that gap and the whole buffer.
         public void OnSnapshot(int tick, int ackInputTick, byte inputBufferDepth)
         {
             if (tick > _newestTick) _newestTick = tick;
-            if (ackInputTick >= 0)
-            {
-                int i = Slot(ackInputTick);
-                if (_sentTick[i] == ackInputTick)
-                {
-                    float sample = (_wall - _sentAt[i]) * 1000f;
-                    _sentTick[i] = int.MinValue;
-                    RttMilliseconds = RttMilliseconds > 0f
-                        ? RttMilliseconds + (sample - RttMilliseconds) * RttSmoothing
-                        : sample;
-                }
-            }
-            int lead = TargetTick - _newestTick;
-            int wanted = LeadTicks();
-            if (lead > wanted + ResyncTicks)
-            {
-                // Far ahead: hold the ticks back until the host has caught up.
-                _bank = -(lead - wanted) * _dt;
-                _rate = 1f;
-                Resyncs++;
+            if (ackInputTick < 0)
                 return;
+            int i = Slot(ackInputTick);
+            if (_sentTick[i] == ackInputTick)
+            {
+                float sample = (_wall - _sentAt[i]) * 1000f;
+                _sentTick[i] = int.MinValue;
+                RttMilliseconds = RttMilliseconds > 0f
+                    ? RttMilliseconds + (sample - RttMilliseconds) * RttSmoothing
+                    : sample;
             }
-            if (lead < wanted - ResyncTicks)
+            // What the host says now was sent before the last resync took effect.
+            if (ackInputTick < _settledFrom)
+                return;
+            int shortfall = ackInputTick >= tick ? WantedDepth - inputBufferDepth : WantedDepth + tick - ackInputTick;
+            if (shortfall > ResyncTicks)
             {
                 // Far behind: jump; the client core predicts the ticks skipped.
-                TargetTick = _newestTick + wanted;
-                _rate = 1f;
-                Resyncs++;
+                TargetTick += shortfall;
+                Resync();
                 return;
             }
-            float lean = (WantedDepth - inputBufferDepth) * LeanPerTick;
+            if (shortfall < -HoldBackTicks)
+            {
+                // Far ahead: hold the ticks back until the host has caught up.
+                _bank = shortfall * _dt;
+                Resync();
+                return;
+            }
+            float lean = shortfall * LeanPerTick;
             _rate = 1f + (lean < -MaxLean ? -MaxLean : lean > MaxLean ? MaxLean : lean);
+        }
+
+        void Resync()
+        {
+            _rate = 1f;
+            _settledFrom = TargetTick + 1;
+            Resyncs++;
         }
 
         static int Slot(int tick)
