@@ -275,7 +275,7 @@ namespace Solrivio.Game.Net
                 // The channel is disposed and recreated on every Connect, so '_joinRequestSent'
                 // is fresh per attempt and the host's handshake timeout stays the guard against
                 // a client that connects and never says hello.
-                if (data[0] == (byte)NetKind.Hello)
+                if (data[0] == (byte)MessageKind.Join)
                 {
                     if (_joinRequestSent)
                         return;
@@ -659,7 +659,7 @@ namespace Solrivio.Game.Net
         // Decided from the packet's first byte, before the payload is read.
         static bool IsUnreliableKind(byte kind)
         {
-            return kind == (byte)NetKind.Input || kind == (byte)NetKind.Snapshot;
+            return kind == (byte)MessageKind.ClientInput || kind == (byte)MessageKind.Snapshot;
         }
 
         bool Enqueue(int peer, byte[] buffer, int slot, int length, bool shared)
