@@ -48,6 +48,26 @@ namespace Solrivio.Tests
         }
 
         [Fact]
+        public void ACalledMortarShellsTheGroundInView()
+        {
+            var cfg = new GameConfig { UavKills = 9, MortarKills = 1 };
+            var r = new SimRunner(cfg);
+            var a = r.Add("a", new Vector3(-16f, 0f, -10f), 0f);
+            var b = r.Add("b", new Vector3(-16f, 0f, -4f), 180f);
+            var c = r.Add("c", new Vector3(16f, 0f, 10f), 180f);
+            r.Sim.KillForTest(c.Id, a.Id);
+            r.Run(1);
+            a.Pitch = -15f;                                               // the ground at b's feet
+            r.Run(1, s => s == a ? Look(s, slot: Killstreaks.CallSlotMortar) : Look(s));
+            Assert.Equal(1, r.Count(SimEventKind.StreakCalled));
+            r.Run(r.Seconds(cfg.MortarWarnSeconds + 3f * cfg.MortarShellGapSeconds));
+
+            Assert.Equal(StrikeSim.ImpactCount(cfg, StrikeKind.Mortar), r.Count(SimEventKind.StrikeImpact));
+            Assert.False(b.Alive);
+            Assert.Equal(2, a.Kills);
+        }
+
+        [Fact]
         public void AReloadFollowsItsTimelineAndTopsTheMagazineUp()
         {
             var r = new SimRunner();
