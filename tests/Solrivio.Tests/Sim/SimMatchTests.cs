@@ -28,6 +28,17 @@ namespace Solrivio.Tests
         }
 
         [Fact]
+        public void ALadderClimbsOntoTheRustTower()
+        {
+            var r = new SimRunner(map: RustLayout.Build());
+            var a = r.Add("a", new Vector3(0f, 0f, -3f), 0f);          // at the ladder foot, facing the tower
+            r.Run(r.Seconds(4f), s => Look(s, moveZ: 1f));
+            Assert.InRange(a.Position.Y, RustLayout.TowerTop - 0.01f, RustLayout.TowerTop + 0.01f);
+            Assert.True(a.Grounded);
+            Assert.False(a.OnLadder);
+        }
+
+        [Fact]
         public void GunfireKillsAndTheVictimRespawnsAfterTheDelay()
         {
             var r = new SimRunner();
@@ -48,6 +59,21 @@ namespace Solrivio.Tests
             Assert.True(b.Alive);
             Assert.Equal(r.Sim.Config.MaxHealth, b.Health);
             Assert.Equal(1, r.Count(SimEventKind.Respawn));
+        }
+
+        [Fact]
+        public void ARespawnPicksASpawnFarFromAndHiddenFromTheEnemy()
+        {
+            var cfg = new GameConfig { SpawnReuseCooldown = 1f };
+            var r = new SimRunner(cfg);
+            var a = r.Add("a", new Vector3(16f, 0f, -16f), -45f);       // the nearest spawns in reach are in its view
+            var b = r.Add("b", new Vector3(16f, 0f, -12f), 180f);
+            r.Sim.KillForTest(b.Id, a.Id);
+            r.Run(r.Seconds(cfg.RespawnDelay) + 2);
+
+            Assert.True(b.Alive);
+            Assert.True(Vector3.Distance(a.Position, b.Position) >= cfg.SpawnDistanceCap);
+            Assert.False(r.Sim.HasLineOfSight(a.EyePosition(cfg), b.EyePosition(cfg)));
         }
 
         [Fact]
