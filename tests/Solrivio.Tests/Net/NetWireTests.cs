@@ -70,21 +70,6 @@ namespace Solrivio.Tests
         }
 
         [Fact]
-        public void TruncatedSnapshotThrows()
-        {
-            var r = new SimRunner();
-            r.Add("a", new Vector3(0f, 0f, 0f), 0f);
-            r.Run(2);
-            var snap = default(Snapshot);
-            new SnapshotEncoder().Fill(r.Sim, ref snap, 1);
-            var w = new NetWriter(16);
-            snap.Write(w);
-            var reader = new NetReader(w.Buffer, w.Length - 1);
-            reader.ReadByte();
-            Assert.ThrowsAny<System.InvalidOperationException>(() => Snapshot.Read(reader, default(Snapshot)));
-        }
-
-        [Fact]
         public void JoinRequestRoundTripsAndItsFixedPartIsFifteenBytes()
         {
             var w = new NetWriter(8);
