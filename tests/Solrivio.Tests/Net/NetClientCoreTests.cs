@@ -172,5 +172,34 @@ namespace Solrivio.Tests
             Assert.Equal(1, _core.DroppedEpochPackets);
             Assert.Equal(2, _core.MalformedPackets);
         }
+
+        [Fact]
+        public void TheLobbyArrivesWithTheReadersSeatAndWhoIsReady()
+        {
+            var lobby = new LobbyState
+            {
+                Epoch = 1, Map = "Rust", YourId = 4, Rules = LobbyRules.From(new GameConfig(), LobbyRules.DifficultyHard),
+                Entries = new[]
+                {
+                    new LobbyEntry { Id = 0, Name = "host", IsHost = true },
+                    new LobbyEntry { Id = 3, Name = "bot", IsBot = true },
+                    new LobbyEntry { Id = 4, Name = "me", Team = 1 },
+                },
+            };
+            var w = new NetWriter(64);
+            lobby.Write(w);
+            _link.Deliver(w);
+            Assert.Equal(2, _core.LobbySeatIndex);
+            Assert.False(NetClientCore.EveryoneReady(in _core.LastLobby));
+            Assert.Equal(new GameConfig().KillLimit, _core.LastLobby.Rules.KillLimit);
+            Assert.Equal("me", _core.LastLobby.Entries[2].Name);
+
+            lobby.Entries[2].Ready = true;
+            w.Reset();
+            lobby.Write(w);
+            _link.Deliver(w);
+            Assert.True(NetClientCore.EveryoneReady(in _core.LastLobby));
+            Assert.Equal(2, _core.LobbyChanges);
+        }
     }
 }
