@@ -19,9 +19,9 @@ namespace Solrivio.Sim
         public int NextDropId;
         public readonly DroppedWeapon[] Drops = new DroppedWeapon[20];
         public int NextTagId;
-        public readonly KillTag[] Tags = new KillTag[12];
+        public readonly KillTag[] Tags = new KillTag[KillTags.Capacity];
         public int NextStrikeId;
-        public readonly Strike[] Strikes = new Strike[2];
+        public readonly Strike[] Strikes = new Strike[Killstreaks.Capacity];
 
         public int CombatantCount;
         public readonly CombatantState[] Combatants;
