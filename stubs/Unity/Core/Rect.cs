@@ -1,0 +1,152 @@
+// Stand-in for Unity: UnityEngine.Rect and Bounds, computed for real.
+using System;
+
+namespace UnityEngine
+{
+    [Serializable]
+    public partial struct Rect : IEquatable<Rect>
+    {
+        float m_XMin;
+        float m_YMin;
+        float m_Width;
+        float m_Height;
+
+        public Rect(float x, float y, float width, float height)
+        {
+            m_XMin = x; m_YMin = y; m_Width = width; m_Height = height;
+        }
+        public Rect(Vector2 position, Vector2 size)
+        {
+            m_XMin = position.x; m_YMin = position.y; m_Width = size.x; m_Height = size.y;
+        }
+
+        public static Rect zero { get { return new Rect(0f, 0f, 0f, 0f); } }
+        public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax)
+        {
+            return new Rect(xmin, ymin, xmax - xmin, ymax - ymin);
+        }
+
+        public float x { get { return m_XMin; } set { m_XMin = value; } }
+        public float y { get { return m_YMin; } set { m_YMin = value; } }
+        public float width { get { return m_Width; } set { m_Width = value; } }
+        public float height { get { return m_Height; } set { m_Height = value; } }
+        public Vector2 position
+        {
+            get { return new Vector2(m_XMin, m_YMin); }
+            set { m_XMin = value.x; m_YMin = value.y; }
+        }
+        public Vector2 size
+        {
+            get { return new Vector2(m_Width, m_Height); }
+            set { m_Width = value.x; m_Height = value.y; }
+        }
+        public Vector2 center
+        {
+            get { return new Vector2(m_XMin + m_Width / 2f, m_YMin + m_Height / 2f); }
+            set { m_XMin = value.x - m_Width / 2f; m_YMin = value.y - m_Height / 2f; }
+        }
+        public Vector2 min
+        {
+            get { return new Vector2(xMin, yMin); }
+            set { xMin = value.x; yMin = value.y; }
+        }
+        public Vector2 max
+        {
+            get { return new Vector2(xMax, yMax); }
+            set { xMax = value.x; yMax = value.y; }
+        }
+        public float xMin
+        {
+            get { return m_XMin; }
+            set { float old = xMax; m_XMin = value; m_Width = old - m_XMin; }
+        }
+        public float yMin
+        {
+            get { return m_YMin; }
+            set { float old = yMax; m_YMin = value; m_Height = old - m_YMin; }
+        }
+        public float xMax
+        {
+            get { return m_Width + m_XMin; }
+            set { m_Width = value - m_XMin; }
+        }
+        public float yMax
+        {
+            get { return m_Height + m_YMin; }
+            set { m_Height = value - m_YMin; }
+        }
+
+        public bool Contains(Vector2 point)
+        {
+            return point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
+        }
+        public bool Contains(Vector3 point) { return Contains(new Vector2(point.x, point.y)); }
+        public bool Overlaps(Rect other)
+        {
+            return other.xMax > xMin && other.xMin < xMax && other.yMax > yMin && other.yMin < yMax;
+        }
+
+        public static bool operator ==(Rect a, Rect b) { return a.Equals(b); }
+        public static bool operator !=(Rect a, Rect b) { return !a.Equals(b); }
+        public override bool Equals(object other) { return other is Rect r && Equals(r); }
+        public bool Equals(Rect other)
+        {
+            return m_XMin == other.m_XMin && m_YMin == other.m_YMin && m_Width == other.m_Width && m_Height == other.m_Height;
+        }
+        public override int GetHashCode() { return HashCode.Combine(m_XMin, m_YMin, m_Width, m_Height); }
+        public override string ToString()
+        {
+            var c = System.Globalization.CultureInfo.InvariantCulture;
+            return "(x:" + x.ToString("F2", c) + ", y:" + y.ToString("F2", c) + ", width:" + width.ToString("F2", c) + ", height:" + height.ToString("F2", c) + ")";
+        }
+    }
+
+    [Serializable]
+    public partial struct Bounds : IEquatable<Bounds>
+    {
+        Vector3 m_Center;
+        Vector3 m_Extents;
+
+        public Bounds(Vector3 center, Vector3 size)
+        {
+            m_Center = center;
+            m_Extents = size * 0.5f;
+        }
+
+        public Vector3 center { get { return m_Center; } set { m_Center = value; } }
+        public Vector3 size { get { return m_Extents * 2f; } set { m_Extents = value * 0.5f; } }
+        public Vector3 extents { get { return m_Extents; } set { m_Extents = value; } }
+        public Vector3 min { get { return m_Center - m_Extents; } set { SetMinMax(value, max); } }
+        public Vector3 max { get { return m_Center + m_Extents; } set { SetMinMax(min, value); } }
+
+        public void SetMinMax(Vector3 min, Vector3 max)
+        {
+            m_Extents = (max - min) * 0.5f;
+            m_Center = min + m_Extents;
+        }
+        public void Encapsulate(Vector3 point) { SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point)); }
+        public void Encapsulate(Bounds bounds)
+        {
+            Encapsulate(bounds.center - bounds.extents);
+            Encapsulate(bounds.center + bounds.extents);
+        }
+        public void Expand(float amount) { m_Extents += new Vector3(amount, amount, amount) * 0.5f; }
+        public bool Contains(Vector3 point)
+        {
+            Vector3 lo = min, hi = max;
+            return point.x >= lo.x && point.x <= hi.x && point.y >= lo.y && point.y <= hi.y && point.z >= lo.z && point.z <= hi.z;
+        }
+        public bool Intersects(Bounds bounds)
+        {
+            Vector3 a0 = min, a1 = max, b0 = bounds.min, b1 = bounds.max;
+            return a0.x <= b1.x && a1.x >= b0.x && a0.y <= b1.y && a1.y >= b0.y && a0.z <= b1.z && a1.z >= b0.z;
+        }
+
+        public static bool operator ==(Bounds a, Bounds b) { return a.center == b.center && a.extents == b.extents; }
+        public static bool operator !=(Bounds a, Bounds b) { return !(a == b); }
+        public override bool Equals(object other) { return other is Bounds b && Equals(b); }
+        public bool Equals(Bounds other) { return m_Center.Equals(other.m_Center) && m_Extents.Equals(other.m_Extents); }
+        public override int GetHashCode() { return m_Center.GetHashCode() ^ (m_Extents.GetHashCode() << 2); }
+        public override string ToString() { return "Center: " + m_Center + ", Extents: " + m_Extents; }
+    }
+}
