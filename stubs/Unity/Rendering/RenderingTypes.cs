@@ -23,11 +23,6 @@ namespace UnityEngine.Rendering
 
     public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
 
-    public enum GraphicsDeviceType
-    {
-        Direct3D11 = 2, Null = 4, OpenGLES3 = 11, Metal = 16, OpenGLCore = 17, Direct3D12 = 18, Vulkan = 21, WebGPU = 25,
-    }
-
     public abstract class RenderPipelineAsset : ScriptableObject
     {
     }

@@ -1,6 +1,6 @@
-// Stand-in for Unity's render and quality settings, the graphics side of SystemInfo, frame timing
-// and shader variant collections: values are kept; there is no graphics device (Null), so no GPU
-// timing is ever reported and nothing is compiled.
+// Stand-in for Unity's render and quality settings, frame timing and shader variant collections:
+// values are kept; there is no graphics device, so no GPU timing is ever reported and nothing is
+// compiled.
 using System;
 using UnityEngine.Rendering;
 
@@ -27,20 +27,6 @@ namespace UnityEngine
     {
         public static int vSyncCount { get; set; } = 1;
         public static int globalTextureMipmapLimit { get; set; }
-    }
-
-    public static class SystemInfo
-    {
-        public static GraphicsDeviceType graphicsDeviceType => GraphicsDeviceType.Null;
-        public static string graphicsDeviceName => "Null Device";
-        public static int graphicsMemorySize => 0;
-        public static DeviceType deviceType => DeviceType.Desktop;
-        public static BatteryStatus batteryStatus => BatteryStatus.Unknown;
-        public static float batteryLevel => -1f;
-        public static int processorCount => Environment.ProcessorCount;
-
-        /// <summary>Megabytes of memory this machine has.</summary>
-        public static int systemMemorySize => (int)(GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / (1024L * 1024L));
     }
 
     public struct FrameTiming
