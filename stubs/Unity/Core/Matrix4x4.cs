@@ -145,6 +145,18 @@ namespace UnityEngine
             }
         }
 
+        public Matrix4x4 transpose
+        {
+            get
+            {
+                var r = new Matrix4x4();
+                for (int row = 0; row < 4; row++)
+                    for (int col = 0; col < 4; col++)
+                        r[row, col] = this[col, row];
+                return r;
+            }
+        }
+
         public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
         {
             var r = new Matrix4x4();
