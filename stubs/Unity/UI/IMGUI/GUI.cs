@@ -1,0 +1,203 @@
+// Stand-in for Unity's immediate-mode GUI (UnityEngine): styles and skins keep their settings;
+// the GUI calls draw nothing and return the control's value unchanged (a button is not pressed,
+// a slider keeps its value, a window keeps its rect).
+using System;
+
+namespace UnityEngine
+{
+    public enum TextAnchor
+    {
+        UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight,
+    }
+
+    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+
+    public enum TextClipping { Overflow, Clip }
+
+    public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8 }
+
+    public class Event
+    {
+        // Set only while the GUI handles an event; there is none headless.
+        public static Event current { get; set; }
+        public EventType type { get; set; }
+    }
+
+    public class Font : Object
+    {
+        public Font() { }
+        public Font(string name) { this.name = name; }
+        public Material material { get; set; }
+    }
+
+    public class RectOffset
+    {
+        public RectOffset() { }
+
+        public RectOffset(int left, int right, int top, int bottom)
+        {
+            this.left = left;
+            this.right = right;
+            this.top = top;
+            this.bottom = bottom;
+        }
+
+        public int left { get; set; }
+        public int right { get; set; }
+        public int top { get; set; }
+        public int bottom { get; set; }
+        public int horizontal => left + right;
+        public int vertical => top + bottom;
+    }
+
+    public class GUIStyleState
+    {
+        public Texture2D background { get; set; }
+        public Color textColor { get; set; } = Color.black;
+    }
+
+    public class GUIStyle
+    {
+        public GUIStyle() { }
+
+        public GUIStyle(GUIStyle other)
+        {
+            if (other == null) return;
+            name = other.name;
+            font = other.font;
+            fontSize = other.fontSize;
+            fontStyle = other.fontStyle;
+            alignment = other.alignment;
+            wordWrap = other.wordWrap;
+            richText = other.richText;
+            clipping = other.clipping;
+            fixedWidth = other.fixedWidth;
+            fixedHeight = other.fixedHeight;
+            stretchWidth = other.stretchWidth;
+            stretchHeight = other.stretchHeight;
+            normal = Copy(other.normal);
+            hover = Copy(other.hover);
+            active = Copy(other.active);
+            focused = Copy(other.focused);
+            onNormal = Copy(other.onNormal);
+            onHover = Copy(other.onHover);
+            onActive = Copy(other.onActive);
+            onFocused = Copy(other.onFocused);
+            margin = Copy(other.margin);
+            padding = Copy(other.padding);
+            border = Copy(other.border);
+            overflow = Copy(other.overflow);
+        }
+
+        private static GUIStyleState Copy(GUIStyleState s) => new GUIStyleState { background = s.background, textColor = s.textColor };
+        private static RectOffset Copy(RectOffset o) => new RectOffset(o.left, o.right, o.top, o.bottom);
+
+        public string name { get; set; } = "";
+        public Font font { get; set; }
+        public int fontSize { get; set; }
+        public FontStyle fontStyle { get; set; }
+        public TextAnchor alignment { get; set; }
+        public bool wordWrap { get; set; }
+        public bool richText { get; set; } = true;
+        public TextClipping clipping { get; set; }
+        public float fixedWidth { get; set; }
+        public float fixedHeight { get; set; }
+        public bool stretchWidth { get; set; } = true;
+        public bool stretchHeight { get; set; }
+        public GUIStyleState normal { get; set; } = new GUIStyleState();
+        public GUIStyleState hover { get; set; } = new GUIStyleState();
+        public GUIStyleState active { get; set; } = new GUIStyleState();
+        public GUIStyleState focused { get; set; } = new GUIStyleState();
+        public GUIStyleState onNormal { get; set; } = new GUIStyleState();
+        public GUIStyleState onHover { get; set; } = new GUIStyleState();
+        public GUIStyleState onActive { get; set; } = new GUIStyleState();
+        public GUIStyleState onFocused { get; set; } = new GUIStyleState();
+        public RectOffset margin { get; set; } = new RectOffset();
+        public RectOffset padding { get; set; } = new RectOffset();
+        public RectOffset border { get; set; } = new RectOffset();
+        public RectOffset overflow { get; set; } = new RectOffset();
+    }
+
+    public sealed class GUISkin : ScriptableObject
+    {
+        public Font font { get; set; }
+        public GUIStyle box { get; set; } = new GUIStyle { name = "box" };
+        public GUIStyle label { get; set; } = new GUIStyle { name = "label", wordWrap = true };
+        public GUIStyle textField { get; set; } = new GUIStyle { name = "textfield" };
+        public GUIStyle textArea { get; set; } = new GUIStyle { name = "textarea" };
+        public GUIStyle button { get; set; } = new GUIStyle { name = "button", alignment = TextAnchor.MiddleCenter };
+        public GUIStyle toggle { get; set; } = new GUIStyle { name = "toggle" };
+        public GUIStyle window { get; set; } = new GUIStyle { name = "window" };
+        public GUIStyle horizontalSlider { get; set; } = new GUIStyle { name = "horizontalslider" };
+        public GUIStyle horizontalSliderThumb { get; set; } = new GUIStyle { name = "horizontalsliderthumb" };
+        public GUIStyle verticalSlider { get; set; } = new GUIStyle { name = "verticalslider" };
+        public GUIStyle verticalSliderThumb { get; set; } = new GUIStyle { name = "verticalsliderthumb" };
+        public GUIStyle horizontalScrollbar { get; set; } = new GUIStyle { name = "horizontalscrollbar" };
+        public GUIStyle horizontalScrollbarThumb { get; set; } = new GUIStyle { name = "horizontalscrollbarthumb" };
+        public GUIStyle horizontalScrollbarLeftButton { get; set; } = new GUIStyle { name = "horizontalscrollbarleftbutton" };
+        public GUIStyle horizontalScrollbarRightButton { get; set; } = new GUIStyle { name = "horizontalscrollbarrightbutton" };
+        public GUIStyle verticalScrollbar { get; set; } = new GUIStyle { name = "verticalscrollbar" };
+        public GUIStyle verticalScrollbarThumb { get; set; } = new GUIStyle { name = "verticalscrollbarthumb" };
+        public GUIStyle verticalScrollbarUpButton { get; set; } = new GUIStyle { name = "verticalscrollbarupbutton" };
+        public GUIStyle verticalScrollbarDownButton { get; set; } = new GUIStyle { name = "verticalscrollbardownbutton" };
+        public GUIStyle scrollView { get; set; } = new GUIStyle { name = "scrollview" };
+        public GUIStyle[] customStyles { get; set; } = new GUIStyle[0];
+    }
+
+    public sealed class GUILayoutOption
+    {
+        internal GUILayoutOption(string kind, float value) { Kind = kind; Value = value; }
+        internal string Kind { get; }
+        internal float Value { get; }
+    }
+
+    public static class GUI
+    {
+        public delegate void WindowFunction(int id);
+
+        private static GUISkin s_skin;
+        private static GUISkin s_default;
+
+        public static GUISkin skin
+        {
+            get { return s_skin ?? (s_default ?? (s_default = ScriptableObject.CreateInstance<GUISkin>())); }
+            set { s_skin = value; }
+        }
+
+        public static Color color { get; set; } = Color.white;
+        public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
+
+        public static void Label(Rect position, string text) { }
+        public static void Label(Rect position, string text, GUIStyle style) { }
+        public static void DrawTexture(Rect position, Texture image) { }
+        public static void DragWindow(Rect position) { }
+    }
+
+    public static class GUIUtility
+    {
+        // Rotates the GUI's matrix about a point, in screen space, onto its present value.
+        public static void RotateAroundPivot(float angle, Vector2 pivotPoint)
+        {
+            Matrix4x4 rotate = Matrix4x4.TRS(new Vector3(pivotPoint.x, pivotPoint.y, 0f), Quaternion.Euler(0f, 0f, angle), Vector3.one)
+                * Matrix4x4.TRS(new Vector3(-pivotPoint.x, -pivotPoint.y, 0f), Quaternion.identity, Vector3.one);
+            GUI.matrix = rotate * GUI.matrix;
+        }
+    }
+
+    public static class GUILayout
+    {
+        public static GUILayoutOption Width(float width) { return new GUILayoutOption("width", width); }
+        public static void Label(string text, params GUILayoutOption[] options) { }
+        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) { }
+        public static bool Button(string text, params GUILayoutOption[] options) { return false; }
+        public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) { return false; }
+        public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options) { return value; }
+        public static void Space(float pixels) { }
+        public static void FlexibleSpace() { }
+        public static void BeginHorizontal(params GUILayoutOption[] options) { }
+        public static void EndHorizontal() { }
+        public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) { return scrollPosition; }
+        public static void EndScrollView() { }
+        public static Rect Window(int id, Rect screenRect, GUI.WindowFunction func, string text, params GUILayoutOption[] options) { return screenRect; }
+    }
+}
