@@ -58,6 +58,32 @@ namespace UnityEngine.InputSystem.Controls
         public override Vector2 ReadValue() { return value; }
     }
 
+    public class StickControl : Vector2Control
+    {
+    }
+
+    // The pad's four buttons; its value is the direction they make.
+    public class DpadControl : Vector2Control
+    {
+        public ButtonControl up { get; } = new ButtonControl();
+        public ButtonControl down { get; } = new ButtonControl();
+        public ButtonControl left { get; } = new ButtonControl();
+        public ButtonControl right { get; } = new ButtonControl();
+
+        public override Vector2 ReadValue()
+        {
+            return new Vector2((right.isPressed ? 1f : 0f) - (left.isPressed ? 1f : 0f), (up.isPressed ? 1f : 0f) - (down.isPressed ? 1f : 0f));
+        }
+
+        internal override void BeginFrame()
+        {
+            up.BeginFrame();
+            down.BeginFrame();
+            left.BeginFrame();
+            right.BeginFrame();
+        }
+    }
+
     public class TouchControl : InputControl<Vector2>
     {
         public ButtonControl press { get; } = new ButtonControl();

@@ -104,6 +104,11 @@ namespace UnityEngine.InputSystem
         public KeyControl leftAltKey => this[Key.LeftAlt];
         public KeyControl rightAltKey => this[Key.RightAlt];
         public KeyControl upArrowKey => this[Key.UpArrow];
+        public KeyControl homeKey => this[Key.Home];
+        public KeyControl endKey => this[Key.End];
+        public KeyControl pageUpKey => this[Key.PageUp];
+        public KeyControl pageDownKey => this[Key.PageDown];
+        public KeyControl f11Key => this[Key.F11];
         public KeyControl downArrowKey => this[Key.DownArrow];
         public KeyControl digit1Key => this[Key.Digit1];
         public KeyControl digit2Key => this[Key.Digit2];
@@ -227,6 +232,11 @@ namespace UnityEngine.InputSystem
         public ButtonControl buttonEast { get; }
         public ButtonControl buttonWest { get; }
         public ButtonControl buttonNorth { get; }
+        public ButtonControl leftShoulder { get; }
+        public ButtonControl rightShoulder { get; }
+        public StickControl leftStick { get; }
+        public StickControl rightStick { get; }
+        public DpadControl dpad { get; }
 
         public Gamepad()
         {
@@ -234,6 +244,11 @@ namespace UnityEngine.InputSystem
             buttonEast = Control<ButtonControl>("buttonEast");
             buttonWest = Control<ButtonControl>("buttonWest");
             buttonNorth = Control<ButtonControl>("buttonNorth");
+            leftShoulder = Control<ButtonControl>("leftShoulder");
+            rightShoulder = Control<ButtonControl>("rightShoulder");
+            leftStick = Control<StickControl>("leftStick");
+            rightStick = Control<StickControl>("rightStick");
+            dpad = Control<DpadControl>("dpad");
         }
 
         internal override void MakeCurrent() { s_gamepad = this; }

@@ -1,7 +1,7 @@
 // Stand-in for Unity's Input System (com.unity.inputsystem): the device list, queued state
 // events and the per-frame update. A desktop player starts with a keyboard and a mouse; other
-// devices come through AddDevice. InputSystem.Update is the frame's input step: the player
-// loop calls it once a frame before the scripts' Update.
+// devices come through AddDevice. InputSystem.Update is the frame's input step: it runs at the
+// start of each frame of the player loop, before the scripts' Update.
 using System;
 using System.Collections.Generic;
 using UnityEngine.InputSystem.LowLevel;
@@ -20,6 +20,7 @@ namespace UnityEngine.InputSystem
         {
             if (s_defaults) return;
             s_defaults = true;
+            PlayerLoopHost.EarlyUpdate += Update;
             AddDevice(new Keyboard());
             AddDevice(new Mouse());
         }

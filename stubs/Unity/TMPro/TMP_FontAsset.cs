@@ -26,6 +26,7 @@ namespace TMPro
     {
         public FaceInfo faceInfo { get; set; }
         public Material material { get; set; }
+        public float boldSpacing { get; set; } = 7f;
         public Font sourceFontFile { get; set; }
         public List<TMP_FontAsset> fallbackFontAssetTable { get; set; } = new List<TMP_FontAsset>();
 

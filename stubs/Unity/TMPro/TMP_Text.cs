@@ -37,6 +37,7 @@ namespace TMPro
 
         private TMP_TextInfo _info = new TMP_TextInfo();
         private bool _dirty = true;
+        private bool _truncated;
         private Rect _laidOutRect;
 
         // World text measures in tenths of the UI text's units.
@@ -134,6 +135,16 @@ namespace TMPro
         {
             _dirty = true;
             SetVerticesDirty();
+        }
+
+        // The last layout hid lines that did not fit (Truncate or Ellipsis).
+        public bool isTextTruncated
+        {
+            get
+            {
+                LayOutIfChanged();
+                return _truncated;
+            }
         }
 
         public TMP_TextInfo textInfo
@@ -424,6 +435,7 @@ namespace TMPro
                 linkInfo = layout.Links.ToArray(),
             };
             bool cut = _overflow == TextOverflowModes.Truncate || _overflow == TextOverflowModes.Ellipsis;
+            _truncated = false;
             for (int li = 0; li < layout.Lines.Count; li++)
             {
                 Line line = layout.Lines[li];
@@ -432,6 +444,7 @@ namespace TMPro
                     : (h & 4) != 0 ? right - line.Width
                     : left;
                 bool lineShown = !cut || li == 0 || baseLine - em * DescentEm >= bottom - 0.001f;
+                _truncated |= !lineShown;
                 info.lineInfo[li] = new TMP_LineInfo
                 {
                     firstCharacterIndex = line.First,

@@ -32,7 +32,15 @@ namespace UnityEngine
         private RenderMode _renderMode;
         private float _scaleFactor = 1f;
 
-        public Canvas() { s_canvases.Add(this); }
+        private static bool s_hooked;
+
+        public Canvas()
+        {
+            s_canvases.Add(this);
+            if (s_hooked) return;
+            s_hooked = true;
+            PlayerLoopHost.PostLateUpdate += ForceUpdateCanvases;
+        }
 
         public RenderMode renderMode
         {
@@ -104,7 +112,7 @@ namespace UnityEngine
         }
 
         // The canvases' update before the frame renders: screen-space roots follow the screen,
-        // dirty graphics rebuild their meshes. The player loop calls it once a frame.
+        // dirty graphics rebuild their meshes. It runs after LateUpdate in each frame.
         public static void ForceUpdateCanvases()
         {
             s_canvases.RemoveAll(c => c == null);

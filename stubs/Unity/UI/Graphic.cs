@@ -30,9 +30,6 @@ namespace UnityEngine
     {
         internal readonly List<UIVertex> vertices = new List<UIVertex>();
         internal readonly List<int> indices = new List<int>();
-
-        public bool cull { get; set; }
-        public int vertexCount => vertices.Count;
     }
 }
 
@@ -117,6 +114,8 @@ namespace UnityEngine.UI
         public void Dispose() { Clear(); }
     }
 
+    [RequireComponent(typeof(RectTransform))]
+    [RequireComponent(typeof(CanvasRenderer))]
     public abstract class Graphic : UIBehaviour
     {
         private static readonly HashSet<Graphic> s_dirty = new HashSet<Graphic>();

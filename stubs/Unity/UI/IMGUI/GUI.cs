@@ -75,6 +75,7 @@ namespace UnityEngine
             fixedHeight = other.fixedHeight;
             stretchWidth = other.stretchWidth;
             stretchHeight = other.stretchHeight;
+            contentOffset = other.contentOffset;
             normal = Copy(other.normal);
             hover = Copy(other.hover);
             active = Copy(other.active);
@@ -104,6 +105,7 @@ namespace UnityEngine
         public float fixedHeight { get; set; }
         public bool stretchWidth { get; set; } = true;
         public bool stretchHeight { get; set; }
+        public Vector2 contentOffset { get; set; }
         public GUIStyleState normal { get; set; } = new GUIStyleState();
         public GUIStyleState hover { get; set; } = new GUIStyleState();
         public GUIStyleState active { get; set; } = new GUIStyleState();
