@@ -32,6 +32,7 @@ namespace UnityEngine.UI
         IPointerEnterHandler, IPointerExitHandler, ISelectHandler, IDeselectHandler
     {
         protected enum SelectionState { Normal, Highlighted, Pressed, Selected, Disabled }
+        public enum Transition { None, ColorTint, SpriteSwap, Animation }
 
         private static readonly List<Selectable> s_selectables = new List<Selectable>();
 
@@ -39,6 +40,7 @@ namespace UnityEngine.UI
         private bool _pointerInside, _pointerDown, _hasSelection;
 
         public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
+        public Transition transition { get; set; } = Transition.ColorTint;
         public Graphic targetGraphic { get; set; }
 
         public bool interactable
@@ -344,6 +346,7 @@ namespace UnityEngine.UI
         private float _value;
 
         public Direction direction { get; set; }
+        public RectTransform handleRect { get; set; }
         public float size { get; set; } = 0.2f;
         public ScrollEvent onValueChanged { get; set; } = new ScrollEvent();
 
@@ -358,20 +361,103 @@ namespace UnityEngine.UI
                 onValueChanged.Invoke(v);
             }
         }
+
+        public void SetValueWithoutNotify(float input) { _value = Mathf.Clamp01(input); }
     }
 
+    // Keeps its content inside the viewport (when clamped), keeps its scrollbars on the content's
+    // place and raises onValueChanged when the content moves, each LateUpdate as in Unity.
     public class ScrollRect : UIBehaviour
     {
+        public enum MovementType { Unrestricted, Elastic, Clamped }
+        public enum ScrollbarVisibility { Permanent, AutoHide, AutoHideAndExpandViewport }
+
         public class ScrollRectEvent : UnityEvent<Vector2> { }
+
+        private Scrollbar _vertical;
+        private Vector2 _lastPosition = new Vector2(float.NaN, float.NaN);
 
         public RectTransform content { get; set; }
         public RectTransform viewport { get; set; }
         public bool horizontal { get; set; } = true;
         public bool vertical { get; set; } = true;
+        public MovementType movementType { get; set; } = MovementType.Elastic;
+        public float scrollSensitivity { get; set; } = 1f;
+        public ScrollbarVisibility verticalScrollbarVisibility { get; set; }
         public Vector2 velocity { get; set; }
         public ScrollRectEvent onValueChanged { get; set; } = new ScrollRectEvent();
 
+        public Scrollbar verticalScrollbar
+        {
+            get { return _vertical; }
+            set
+            {
+                if (_vertical != null) _vertical.onValueChanged.RemoveListener(SetVerticalNormalizedPosition);
+                _vertical = value;
+                if (_vertical != null) _vertical.onValueChanged.AddListener(SetVerticalNormalizedPosition);
+            }
+        }
+
         public void StopMovement() { velocity = Vector2.zero; }
+
+        private RectTransform View => viewport != null ? viewport : transform as RectTransform;
+
+        // The content's rect in the viewport's space.
+        private Rect ContentInView()
+        {
+            var corners = new Vector3[4];
+            content.GetWorldCorners(corners);
+            Vector3 a = View.InverseTransformPoint(corners[0]);
+            Vector3 b = View.InverseTransformPoint(corners[2]);
+            return Rect.MinMaxRect(Mathf.Min(a.x, b.x), Mathf.Min(a.y, b.y), Mathf.Max(a.x, b.x), Mathf.Max(a.y, b.y));
+        }
+
+        // 0 at the bottom of the content, 1 at its top.
+        public float verticalNormalizedPosition
+        {
+            get
+            {
+                if (content == null || View == null) return 0f;
+                Rect c = ContentInView(), v = View.rect;
+                if (c.height <= v.height) return v.yMin > c.yMin ? 1f : 0f;
+                return (v.yMin - c.yMin) / (c.height - v.height);
+            }
+            set { SetVerticalNormalizedPosition(value); }
+        }
+
+        private void SetVerticalNormalizedPosition(float value)
+        {
+            if (content == null || View == null) return;
+            Rect c = ContentInView(), v = View.rect;
+            float hidden = c.height - v.height;
+            float wantMin = v.yMin - value * hidden;
+            Vector2 p = content.anchoredPosition;
+            content.anchoredPosition = new Vector2(p.x, p.y + (wantMin - c.yMin) / Mathf.Max(1e-6f, content.lossyScale.y / View.lossyScale.y));
+        }
+
+        protected virtual void LateUpdate()
+        {
+            if (content == null || View == null) return;
+            if (movementType == MovementType.Clamped && vertical)
+            {
+                Rect c = ContentInView(), v = View.rect;
+                float shift = c.height <= v.height ? v.yMax - c.yMax
+                    : c.yMin > v.yMin ? v.yMin - c.yMin
+                    : c.yMax < v.yMax ? v.yMax - c.yMax
+                    : 0f;
+                if (shift != 0f) content.anchoredPosition += new Vector2(0f, shift);
+            }
+            Vector2 now = content.anchoredPosition;
+            if (now == _lastPosition) return;
+            _lastPosition = now;
+            Rect cv = ContentInView(), vv = View.rect;
+            if (_vertical != null)
+            {
+                _vertical.size = cv.height > 0f ? Mathf.Clamp01(vv.height / cv.height) : 1f;
+                _vertical.SetValueWithoutNotify(verticalNormalizedPosition);
+            }
+            onValueChanged.Invoke(new Vector2(0f, verticalNormalizedPosition));
+        }
     }
 
     public class RectMask2D : UIBehaviour
