@@ -1,5 +1,7 @@
-// Stand-in for Unity's Input System UI module (UnityEngine.InputSystem.UI): its navigate action
-// reads the keyboard's arrow and WASD keys, the default UI bindings on a desktop.
+// Stand-in for Unity's Input System UI module (UnityEngine.InputSystem.UI): its navigate, submit
+// and cancel actions read the keyboard's default UI bindings on a desktop (arrows and WASD, Enter,
+// Escape), and each frame it sends the selected object the move, submit and cancel events they make.
+// There is no pointer raycasting.
 using System.Collections.Generic;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem.Controls;
@@ -19,6 +21,13 @@ namespace UnityEngine.InputSystem
         public void Disable() { enabled = false; }
 
         internal void AddKeys(params Key[] keys) { _keys.AddRange(keys); }
+
+        // The keys of the action held now.
+        internal bool Held(Key key)
+        {
+            Keyboard kb = Keyboard.current;
+            return kb != null && _keys.Contains(key) && kb[key].isPressed;
+        }
 
         // Pressed this frame: actuated now by one of its keys, and by none at the last update.
         public bool WasPressedThisFrame()
@@ -47,6 +56,8 @@ namespace UnityEngine.InputSystem.UI
 {
     public class InputSystemUIInputModule : BaseInputModule
     {
+        private InputAction _submit, _cancel;
+
         public InputActionReference move { get; set; }
 
         protected override void Awake()
@@ -55,18 +66,55 @@ namespace UnityEngine.InputSystem.UI
             var navigate = new InputAction("Navigate");
             navigate.AddKeys(Key.UpArrow, Key.DownArrow, Key.LeftArrow, Key.RightArrow, Key.W, Key.A, Key.S, Key.D);
             move = new InputActionReference(navigate);
+            _submit = new InputAction("Submit");
+            _submit.AddKeys(Key.Enter, Key.NumpadEnter);
+            _cancel = new InputAction("Cancel");
+            _cancel.AddKeys(Key.Escape);
         }
 
         protected override void OnEnable()
         {
             base.OnEnable();
             if (move != null && move.action != null) move.action.Enable();
+            _submit.Enable();
+            _cancel.Enable();
         }
 
         protected override void OnDisable()
         {
             if (move != null && move.action != null) move.action.Disable();
+            _submit.Disable();
+            _cancel.Disable();
             base.OnDisable();
         }
+
+        public override void Process()
+        {
+            EventSystem system = GetComponent<EventSystem>();
+            if (system == null || !system.sendNavigationEvents) return;
+            GameObject selected = system.currentSelectedGameObject;
+            if (selected == null) return;
+            InputAction navigate = move != null ? move.action : null;
+            if (navigate != null && navigate.WasPressedThisFrame())
+            {
+                float x = (Held(navigate, Key.RightArrow, Key.D) ? 1f : 0f) - (Held(navigate, Key.LeftArrow, Key.A) ? 1f : 0f);
+                float y = (Held(navigate, Key.UpArrow, Key.W) ? 1f : 0f) - (Held(navigate, Key.DownArrow, Key.S) ? 1f : 0f);
+                var axis = new AxisEventData(system) { moveVector = new Vector2(x, y) };
+                axis.moveDir = x == 0f && y == 0f ? MoveDirection.None
+                    : Mathf.Abs(x) > Mathf.Abs(y) ? (x > 0f ? MoveDirection.Right : MoveDirection.Left)
+                    : (y > 0f ? MoveDirection.Up : MoveDirection.Down);
+                if (axis.moveDir != MoveDirection.None) ExecuteEvents.Execute(selected, axis, ExecuteEvents.moveHandler);
+            }
+            if (_submit.WasPressedThisFrame())
+            {
+                ExecuteEvents.Execute(system.currentSelectedGameObject, new BaseEventData(system), ExecuteEvents.submitHandler);
+            }
+            if (_cancel.WasPressedThisFrame())
+            {
+                ExecuteEvents.Execute(system.currentSelectedGameObject, new BaseEventData(system), ExecuteEvents.cancelHandler);
+            }
+        }
+
+        private static bool Held(InputAction action, Key a, Key b) { return action.Held(a) || action.Held(b); }
     }
 }

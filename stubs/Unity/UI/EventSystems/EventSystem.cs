@@ -77,6 +77,14 @@ namespace UnityEngine.EventSystems
             s_systems.Add(this);
         }
 
+        // Each frame the current event system's input module sends its events.
+        protected virtual void Update()
+        {
+            if (current != this) return;
+            BaseInputModule module = currentInputModule;
+            if (module != null) module.Process();
+        }
+
         protected override void OnDisable()
         {
             s_systems.Remove(this);
@@ -86,6 +94,7 @@ namespace UnityEngine.EventSystems
 
     public abstract class BaseInputModule : UIBehaviour
     {
+        public abstract void Process();
     }
 
     public abstract class AbstractEventData
