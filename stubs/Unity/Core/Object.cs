@@ -24,6 +24,8 @@ namespace UnityEngine
 
         public int GetInstanceID() { return m_InstanceId; }
 
+        public EntityId GetEntityId() { return new EntityId(m_InstanceId); }
+
         public override int GetHashCode() { return m_InstanceId; }
 
         public override bool Equals(object other)
@@ -118,5 +120,22 @@ namespace UnityEngine
         {
             return new List<T>(World.Query<T>(includeInactive)).ToArray();
         }
+    }
+
+    /// <summary>The identity of an engine object; the default value names none.</summary>
+    public readonly struct EntityId : IEquatable<EntityId>
+    {
+        readonly int m_Value;
+
+        internal EntityId(int value) { m_Value = value; }
+
+        public bool IsValid() { return m_Value != 0; }
+
+        public static bool operator ==(EntityId a, EntityId b) { return a.m_Value == b.m_Value; }
+        public static bool operator !=(EntityId a, EntityId b) { return a.m_Value != b.m_Value; }
+        public bool Equals(EntityId other) { return m_Value == other.m_Value; }
+        public override bool Equals(object obj) { return obj is EntityId e && e.m_Value == m_Value; }
+        public override int GetHashCode() { return m_Value; }
+        public override string ToString() { return m_Value.ToString(); }
     }
 }
