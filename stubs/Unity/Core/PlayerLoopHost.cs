@@ -36,11 +36,14 @@ namespace UnityEngine
             Application.s_QuitRequested = false;
             Application.s_ExitCode = 0;
 
+            bool hasScene = scenes != null && scenes.Count > 0;
             List<(MethodInfo method, RuntimeInitializeLoadType when)> inits = FindInitMethods(gameAssemblies);
-            foreach (RuntimeInitializeLoadType stage in s_BeforeScene) RunInits(inits, stage);
-
-            if (scenes != null && scenes.Count > 0 && !Application.s_QuitRequested)
-                SceneManager.LoadNow(0, LoadSceneMode.Single);
+            foreach (RuntimeInitializeLoadType stage in s_BeforeScene)
+            {
+                if (stage == RuntimeInitializeLoadType.BeforeSceneLoad && hasScene) SceneManager.BeginFirstScene(0);
+                RunInits(inits, stage);
+            }
+            if (hasScene) SceneManager.EndFirstScene();
             RunInits(inits, RuntimeInitializeLoadType.AfterSceneLoad);
 
             var clock = Stopwatch.StartNew();

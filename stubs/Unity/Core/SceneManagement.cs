@@ -208,7 +208,24 @@ namespace UnityEngine.SceneManagement
             }
         }
 
-        /// <summary>Loads a scene of the build at once (the player's first scene goes this way).</summary>
+        /// <summary>The player's first scene becomes the active one before the BeforeSceneLoad
+        /// methods run, so what they create belongs to it (as in Unity).</summary>
+        internal static void BeginFirstScene(int buildIndex)
+        {
+            SceneData scene = ActiveSceneData;
+            scene.Name = s_BuildScenes[buildIndex];
+            scene.BuildIndex = buildIndex;
+        }
+
+        /// <summary>The first scene is loaded: raise activeSceneChanged and sceneLoaded for it.</summary>
+        internal static void EndFirstScene()
+        {
+            RaiseActiveChanged(null, s_Active);
+            Raise(sceneLoaded, new Scene(s_Active), LoadSceneMode.Single);
+        }
+
+        /// <summary>Loads a scene of the build: the objects of the loaded scenes go (for Single),
+        /// an empty scene of that name comes in, and sceneLoaded lets the game fill it.</summary>
         internal static void LoadNow(int buildIndex, LoadSceneMode mode)
         {
             var scene = new SceneData { Name = s_BuildScenes[buildIndex], BuildIndex = buildIndex };
