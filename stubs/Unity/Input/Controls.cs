@@ -88,7 +88,6 @@ namespace UnityEngine.InputSystem.Controls
     {
         public ButtonControl press { get; } = new ButtonControl();
         public Vector2Control position { get; } = new Vector2Control();
-        public Vector2Control delta { get; } = new Vector2Control();
         public IntegerControl touchId { get; } = new IntegerControl();
         public override Vector2 ReadValue() { return position.value; }
         internal override void BeginFrame() { press.BeginFrame(); }

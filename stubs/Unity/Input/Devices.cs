@@ -33,7 +33,6 @@ namespace UnityEngine.InputSystem
         internal virtual void ResetDeltas() { }
 
         internal virtual void MakeCurrent() { }
-        internal virtual void ClearCurrent() { }
     }
 
     public class Keyboard : InputDevice
@@ -139,7 +138,6 @@ namespace UnityEngine.InputSystem
         }
 
         internal override void MakeCurrent() { s_current = this; }
-        internal override void ClearCurrent() { if (s_current == this) s_current = null; }
     }
 
     public class Pointer : InputDevice
@@ -160,7 +158,6 @@ namespace UnityEngine.InputSystem
 
         internal override void ResetDeltas() { delta.value = Vector2.zero; }
         internal override void MakeCurrent() { s_current = this; }
-        internal override void ClearCurrent() { if (s_current == this) s_current = null; }
     }
 
     public class Mouse : Pointer
@@ -200,7 +197,6 @@ namespace UnityEngine.InputSystem
         }
 
         internal override void MakeCurrent() { base.MakeCurrent(); s_mouse = this; }
-        internal override void ClearCurrent() { base.ClearCurrent(); if (s_mouse == this) s_mouse = null; }
     }
 
     public class Touchscreen : Pointer
@@ -220,7 +216,6 @@ namespace UnityEngine.InputSystem
         public ReadOnlyArray<TouchControl> touches => new ReadOnlyArray<TouchControl>(_touches);
 
         internal override void MakeCurrent() { base.MakeCurrent(); s_touchscreen = this; }
-        internal override void ClearCurrent() { base.ClearCurrent(); if (s_touchscreen == this) s_touchscreen = null; }
     }
 
     public class Gamepad : InputDevice
@@ -228,10 +223,7 @@ namespace UnityEngine.InputSystem
         public static Gamepad current { get { InputSystem.EnsureDefaults(); return s_gamepad; } }
         private static Gamepad s_gamepad;
 
-        public ButtonControl buttonSouth { get; }
         public ButtonControl buttonEast { get; }
-        public ButtonControl buttonWest { get; }
-        public ButtonControl buttonNorth { get; }
         public ButtonControl leftShoulder { get; }
         public ButtonControl rightShoulder { get; }
         public StickControl leftStick { get; }
@@ -240,10 +232,7 @@ namespace UnityEngine.InputSystem
 
         public Gamepad()
         {
-            buttonSouth = Control<ButtonControl>("buttonSouth");
             buttonEast = Control<ButtonControl>("buttonEast");
-            buttonWest = Control<ButtonControl>("buttonWest");
-            buttonNorth = Control<ButtonControl>("buttonNorth");
             leftShoulder = Control<ButtonControl>("leftShoulder");
             rightShoulder = Control<ButtonControl>("rightShoulder");
             leftStick = Control<StickControl>("leftStick");
@@ -252,7 +241,6 @@ namespace UnityEngine.InputSystem
         }
 
         internal override void MakeCurrent() { s_gamepad = this; }
-        internal override void ClearCurrent() { if (s_gamepad == this) s_gamepad = null; }
     }
 }
 

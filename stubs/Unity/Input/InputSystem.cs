@@ -43,16 +43,6 @@ namespace UnityEngine.InputSystem
             device.MakeCurrent();
         }
 
-        public static void RemoveDevice(InputDevice device)
-        {
-            if (device == null || !device.added) return;
-            device.added = false;
-            s_devices.Remove(device);
-            device.ClearCurrent();
-            // The newest remaining device of the kind becomes current again.
-            for (int i = 0; i < s_devices.Count; i++) s_devices[i].MakeCurrent();
-        }
-
         // Queues the device's new state; it applies at the next Update, as in Unity.
         public static void QueueStateEvent<TState>(InputDevice device, TState state)
             where TState : struct, IInputStateTypeInfo

@@ -1,6 +1,6 @@
-// Stand-in for Unity's Input System UI module (UnityEngine.InputSystem.UI): its navigate, submit
-// and cancel actions read the keyboard's default UI bindings on a desktop (arrows and WASD, Enter,
-// Escape), and each frame it sends the selected object the move, submit and cancel events they make.
+// Stand-in for Unity's Input System UI module (UnityEngine.InputSystem.UI): its navigate and submit
+// actions read the keyboard's default UI bindings on a desktop (arrows and WASD, Enter), and each
+// frame it sends the selected object the move and submit events they make.
 // There is no pointer raycasting.
 using System.Collections.Generic;
 using UnityEngine.EventSystems;
@@ -56,7 +56,7 @@ namespace UnityEngine.InputSystem.UI
 {
     public class InputSystemUIInputModule : BaseInputModule
     {
-        private InputAction _submit, _cancel;
+        private InputAction _submit;
 
         public InputActionReference move { get; set; }
 
@@ -68,8 +68,6 @@ namespace UnityEngine.InputSystem.UI
             move = new InputActionReference(navigate);
             _submit = new InputAction("Submit");
             _submit.AddKeys(Key.Enter, Key.NumpadEnter);
-            _cancel = new InputAction("Cancel");
-            _cancel.AddKeys(Key.Escape);
         }
 
         protected override void OnEnable()
@@ -77,14 +75,12 @@ namespace UnityEngine.InputSystem.UI
             base.OnEnable();
             if (move != null && move.action != null) move.action.Enable();
             _submit.Enable();
-            _cancel.Enable();
         }
 
         protected override void OnDisable()
         {
             if (move != null && move.action != null) move.action.Disable();
             _submit.Disable();
-            _cancel.Disable();
             base.OnDisable();
         }
 
@@ -108,10 +104,6 @@ namespace UnityEngine.InputSystem.UI
             if (_submit.WasPressedThisFrame())
             {
                 ExecuteEvents.Execute(system.currentSelectedGameObject, new BaseEventData(system), ExecuteEvents.submitHandler);
-            }
-            if (_cancel.WasPressedThisFrame())
-            {
-                ExecuteEvents.Execute(system.currentSelectedGameObject, new BaseEventData(system), ExecuteEvents.cancelHandler);
             }
         }
 

@@ -24,13 +24,19 @@ namespace TMPro
         private string _originalText = "";
         private bool _activateNext;
         private int _characterLimit;
+        private TMP_Text _textComponent;
 
-        public TMP_Text textComponent { get; set; }
-        public Graphic placeholder { get; set; }
         public RectTransform textViewport { get; set; }
+        public Graphic placeholder { get; set; }
+
+        // The text the field shows (stars for a password); the placeholder shows while it is empty.
+        public TMP_Text textComponent
+        {
+            get { return _textComponent; }
+            set { _textComponent = value; Show(); }
+        }
         public ContentType contentType { get; set; }
         public bool onFocusSelectAll { get; set; } = true;
-        public bool readOnly { get; set; }
         public bool isFocused { get; private set; }
         public int caretPosition { get; set; }
         public int selectionAnchorPosition { get; set; }
@@ -45,27 +51,30 @@ namespace TMPro
         public int characterLimit
         {
             get { return _characterLimit; }
-            set { _characterLimit = Mathf.Max(0, value); SetText(_text, true); }
+            set { _characterLimit = Mathf.Max(0, value); SetText(_text); }
         }
 
         public string text
         {
             get { return _text; }
-            set { SetText(value, true); }
+            set { SetText(value); }
         }
 
-        public void SetTextWithoutNotify(string input) { SetText(input, false); }
-
-        private void SetText(string value, bool sendCallback)
+        private void SetText(string value)
         {
             value = value ?? "";
             if (_characterLimit > 0 && value.Length > _characterLimit) value = value.Substring(0, _characterLimit);
             if (_text == value) return;
             _text = value;
             caretPosition = selectionAnchorPosition = selectionFocusPosition = Mathf.Min(caretPosition, value.Length);
-            if (textComponent != null) textComponent.text = contentType == ContentType.Password ? new string('*', value.Length) : value;
-            if (placeholder != null) placeholder.enabled = value.Length == 0;
-            if (sendCallback) onValueChanged.Invoke(value);
+            Show();
+            onValueChanged.Invoke(value);
+        }
+
+        private void Show()
+        {
+            if (_textComponent != null) _textComponent.text = contentType == ContentType.Password ? new string('*', _text.Length) : _text;
+            if (placeholder != null) placeholder.enabled = _text.Length == 0;
         }
 
         public void ActivateInputField()
@@ -99,12 +108,12 @@ namespace TMPro
             if (kb == null) return;
             if (kb.enterKey.wasPressedThisFrame || kb.numpadEnterKey.wasPressedThisFrame)
             {
-                if (!readOnly) onSubmit.Invoke(_text);
+                onSubmit.Invoke(_text);
                 DeactivateInputField();
             }
             else if (kb.escapeKey.wasPressedThisFrame)
             {
-                SetText(_originalText, true);
+                SetText(_originalText);
                 DeactivateInputField();
             }
         }
@@ -141,6 +150,5 @@ namespace UnityEngine.UI
     // uGUI's own input field; the code only tells it apart from TMP's.
     public class InputField : Selectable
     {
-        public string text { get; set; } = "";
     }
 }

@@ -199,8 +199,9 @@ namespace TMPro
         public Vector2 GetPreferredValues(string text, float width, float height)
         {
             float size = _autoSize ? _fontSizeMax : _fontSize;
-            float innerWidth = width - _margin.x - _margin.z;
-            Layout layout = Lay(text ?? "", size, float.IsInfinity(width) ? float.PositiveInfinity : innerWidth);
+            bool wrap = _wrapping == TextWrappingModes.Normal || _wrapping == TextWrappingModes.PreserveWhitespace;
+            float innerWidth = wrap && !float.IsInfinity(width) ? width - _margin.x - _margin.z : float.PositiveInfinity;
+            Layout layout = Lay(text ?? "", size, innerWidth);
             return new Vector2(layout.Width + _margin.x + _margin.z, layout.Height + _margin.y + _margin.w);
         }
 
@@ -369,9 +370,6 @@ namespace TMPro
                             {
                                 TMP_LinkInfo l = links[openLink];
                                 l.linkTextLength = glyphs.Count - l.linkTextfirstCharacterIndex;
-                                var sb = new StringBuilder();
-                                for (int k = l.linkTextfirstCharacterIndex; k < glyphs.Count; k++) sb.Append(glyphs[k].Character);
-                                l.linkText = sb.ToString();
                                 links[openLink] = l;
                                 openLink = -1;
                             }
@@ -430,7 +428,6 @@ namespace TMPro
                 characterCount = count,
                 characterInfo = new TMP_CharacterInfo[Math.Max(8, count)],
                 lineCount = layout.Lines.Count,
-                lineInfo = new TMP_LineInfo[Math.Max(1, layout.Lines.Count)],
                 linkCount = layout.Links.Count,
                 linkInfo = layout.Links.ToArray(),
             };
@@ -445,14 +442,6 @@ namespace TMPro
                     : left;
                 bool lineShown = !cut || li == 0 || baseLine - em * DescentEm >= bottom - 0.001f;
                 _truncated |= !lineShown;
-                info.lineInfo[li] = new TMP_LineInfo
-                {
-                    firstCharacterIndex = line.First,
-                    lastCharacterIndex = line.First + line.Count - 1,
-                    characterCount = line.Count,
-                    width = line.Width,
-                    baseline = baseLine,
-                };
                 int end = Math.Min(count, line.First + line.Count + 1);
                 for (int i = line.First; i < end; i++)
                 {

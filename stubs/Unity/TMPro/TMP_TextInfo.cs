@@ -22,24 +22,13 @@ namespace TMPro
         public Vector3 bottomRight;
     }
 
-    public struct TMP_LineInfo
-    {
-        public int firstCharacterIndex;
-        public int lastCharacterIndex;
-        public int characterCount;
-        public float width;
-        public float baseline;
-    }
-
     public struct TMP_LinkInfo
     {
         internal string linkId;
-        internal string linkText;
         public int linkTextfirstCharacterIndex;
         public int linkTextLength;
 
         public string GetLinkID() { return linkId ?? ""; }
-        public string GetLinkText() { return linkText ?? ""; }
     }
 
     public class TMP_TextInfo
@@ -48,7 +37,6 @@ namespace TMPro
         public int lineCount;
         public int linkCount;
         public TMP_CharacterInfo[] characterInfo = new TMP_CharacterInfo[8];
-        public TMP_LineInfo[] lineInfo = new TMP_LineInfo[2];
         public TMP_LinkInfo[] linkInfo = new TMP_LinkInfo[0];
     }
 }

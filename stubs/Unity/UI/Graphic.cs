@@ -143,8 +143,6 @@ namespace UnityEngine.UI
             set { m_Material = value; }
         }
 
-        public virtual Texture mainTexture => null;
-
         public RectTransform rectTransform => transform as RectTransform;
 
         public Canvas canvas
@@ -236,7 +234,6 @@ namespace UnityEngine.UI
 
     public abstract class MaskableGraphic : Graphic
     {
-        public bool maskable { get; set; } = true;
     }
 
     public abstract class BaseMeshEffect : UIBehaviour, IMeshModifier

@@ -5,7 +5,6 @@ namespace UnityEngine.UI
     public class Image : MaskableGraphic
     {
         public enum Type { Simple, Sliced, Tiled, Filled }
-        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
 
         private Sprite _sprite;
         private Type _type;
@@ -28,7 +27,6 @@ namespace UnityEngine.UI
             set { _type = value; SetVerticesDirty(); }
         }
 
-        public FillMethod fillMethod { get; set; } = FillMethod.Radial360;
         public bool fillCenter { get; set; } = true;
         public bool preserveAspect { get; set; }
         public float pixelsPerUnitMultiplier { get; set; } = 1f;
@@ -38,8 +36,6 @@ namespace UnityEngine.UI
             get { return _fillAmount; }
             set { _fillAmount = Mathf.Clamp01(value); SetVerticesDirty(); }
         }
-
-        public override Texture mainTexture => _sprite != null ? _sprite.texture : null;
 
         // Sprite pixels per UI unit: the sprite's density over the canvas's reference density.
         public float pixelsPerUnit
@@ -70,7 +66,5 @@ namespace UnityEngine.UI
             get { return _uvRect; }
             set { if (_uvRect == value) return; _uvRect = value; SetVerticesDirty(); }
         }
-
-        public override Texture mainTexture => _texture;
     }
 }

@@ -13,8 +13,6 @@ namespace UnityEngine.UI
         public Color pressedColor { get; set; }
         public Color selectedColor { get; set; }
         public Color disabledColor { get; set; }
-        public float colorMultiplier { get; set; }
-        public float fadeDuration { get; set; }
 
         public static ColorBlock defaultColorBlock => new ColorBlock
         {
@@ -23,8 +21,6 @@ namespace UnityEngine.UI
             pressedColor = new Color32(200, 200, 200, 255),
             selectedColor = new Color32(245, 245, 245, 255),
             disabledColor = new Color32(200, 200, 200, 128),
-            colorMultiplier = 1f,
-            fadeDuration = 0.1f,
         };
     }
 
@@ -462,7 +458,6 @@ namespace UnityEngine.UI
 
     public class RectMask2D : UIBehaviour
     {
-        public Vector4 padding { get; set; }
     }
 
     public class AspectRatioFitter : UIBehaviour

@@ -24,15 +24,6 @@ namespace UnityEngine.EventSystems
         public static EventSystem current
         {
             get { return s_systems.Count > 0 ? s_systems[0] : null; }
-            set
-            {
-                int i = s_systems.IndexOf(value);
-                if (i > 0)
-                {
-                    s_systems.RemoveAt(i);
-                    s_systems.Insert(0, value);
-                }
-            }
         }
 
         public bool sendNavigationEvents { get; set; } = true;
@@ -97,21 +88,11 @@ namespace UnityEngine.EventSystems
         public abstract void Process();
     }
 
-    public abstract class AbstractEventData
-    {
-        protected bool m_Used;
-        public virtual bool used => m_Used;
-        public virtual void Use() { m_Used = true; }
-        public virtual void Reset() { m_Used = false; }
-    }
-
-    public class BaseEventData : AbstractEventData
+    public class BaseEventData
     {
         private readonly EventSystem _system;
 
         public BaseEventData(EventSystem eventSystem) { _system = eventSystem; }
-
-        public BaseInputModule currentInputModule => _system != null ? _system.currentInputModule : null;
 
         public GameObject selectedObject
         {
@@ -127,15 +108,7 @@ namespace UnityEngine.EventSystems
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
 
         public GameObject pointerEnter { get; set; }
-        public GameObject pointerPress { get; set; }
         public InputButton button { get; set; }
-        public Vector2 position { get; set; }
-        public Vector2 delta { get; set; }
-        public Vector2 pressPosition { get; set; }
-        public Vector2 scrollDelta { get; set; }
-        public int clickCount { get; set; }
-        public float clickTime { get; set; }
-        public bool dragging { get; set; }
     }
 
     public enum MoveDirection { Left, Up, Right, Down, None }

@@ -46,8 +46,6 @@ namespace UnityEngine
         public int right { get; set; }
         public int top { get; set; }
         public int bottom { get; set; }
-        public int horizontal => left + right;
-        public int vertical => top + bottom;
     }
 
     public class GUIStyleState
@@ -87,7 +85,6 @@ namespace UnityEngine
             margin = Copy(other.margin);
             padding = Copy(other.padding);
             border = Copy(other.border);
-            overflow = Copy(other.overflow);
         }
 
         private static GUIStyleState Copy(GUIStyleState s) => new GUIStyleState { background = s.background, textColor = s.textColor };
@@ -117,7 +114,6 @@ namespace UnityEngine
         public RectOffset margin { get; set; } = new RectOffset();
         public RectOffset padding { get; set; } = new RectOffset();
         public RectOffset border { get; set; } = new RectOffset();
-        public RectOffset overflow { get; set; } = new RectOffset();
     }
 
     public sealed class GUISkin : ScriptableObject
