@@ -8,6 +8,8 @@ using UnityEngine.InputSystem.Utilities;
 
 namespace UnityEngine.InputSystem
 {
+    public enum TouchPhase { None, Began, Moved, Ended, Canceled, Stationary }
+
     public abstract class InputDevice : InputControl
     {
         internal readonly List<InputControl> controls = new List<InputControl>();
@@ -213,6 +215,27 @@ namespace UnityEngine.InputSystem
         }
 
         public TouchControl primaryTouch => _touches[0];
+
+        // A touch event moves the touch of its id (or takes a free one); the first touch is the
+        // primary touch and the pointer's press and position.
+        internal void Apply(TouchState state)
+        {
+            bool down = state.phase == TouchPhase.Began || state.phase == TouchPhase.Moved || state.phase == TouchPhase.Stationary;
+            TouchControl slot = null;
+            for (int i = 0; i < TouchCount && slot == null; i++)
+                if (_touches[i].press.isPressed && _touches[i].touchId.value == state.touchId) slot = _touches[i];
+            for (int i = 0; i < TouchCount && slot == null && down; i++)
+                if (!_touches[i].press.isPressed) slot = _touches[i];
+            if (slot == null) return;
+            slot.touchId.value = state.touchId;
+            slot.position.value = state.position;
+            slot.press.value = down ? 1f : 0f;
+            if (slot == primaryTouch)
+            {
+                position.value = state.position;
+                press.value = slot.press.value;
+            }
+        }
         public ReadOnlyArray<TouchControl> touches => new ReadOnlyArray<TouchControl>(_touches);
 
         internal override void MakeCurrent() { base.MakeCurrent(); s_touchscreen = this; }
@@ -278,6 +301,14 @@ namespace UnityEngine.InputSystem.LowLevel
     }
 
     public enum MouseButton { Left, Right, Middle, Forward, Back }
+
+    // One finger's event.
+    public struct TouchState : IInputStateTypeInfo
+    {
+        public int touchId;
+        public Vector2 position;
+        public TouchPhase phase;
+    }
 
     // Pointer position and movement; buttons one bit each (left, right, middle, back, forward).
     public struct MouseState : IInputStateTypeInfo

@@ -53,6 +53,7 @@ namespace UnityEngine.InputSystem
                 if (!device.enabled) return;
                 if (device is Keyboard kb && state is KeyboardState ks) kb.Apply(ks);
                 else if (device is Mouse mouse && state is MouseState ms) mouse.Apply(ms);
+                else if (device is Touchscreen touch && state is TouchState ts) touch.Apply(ts);
             });
         }
 

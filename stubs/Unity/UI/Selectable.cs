@@ -197,7 +197,7 @@ namespace UnityEngine.UI
             for (int i = 0; i < s_selectables.Count; i++)
             {
                 Selectable sel = s_selectables[i];
-                if (sel == this || !sel.IsInteractable() || !sel.isActiveAndEnabled) continue;
+                if (sel == null || sel == this || !sel.IsInteractable() || !sel.isActiveAndEnabled) continue;
                 Vector3 v = Centre(sel) - from;
                 float dot = Vector3.Dot(dir, v);
                 if (dot <= 0f) continue;

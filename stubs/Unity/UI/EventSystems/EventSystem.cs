@@ -23,7 +23,11 @@ namespace UnityEngine.EventSystems
 
         public static EventSystem current
         {
-            get { return s_systems.Count > 0 ? s_systems[0] : null; }
+            get
+            {
+                s_systems.RemoveAll(e => e == null);
+                return s_systems.Count > 0 ? s_systems[0] : null;
+            }
         }
 
         public bool sendNavigationEvents { get; set; } = true;
