@@ -92,24 +92,29 @@ namespace UnityEngine
         internal bool CoversScreen => _renderMode != RenderMode.WorldSpace && isRootCanvas;
 
         // A screen-space root canvas: the screen's size over the scale factor, centred on the
-        // screen, scaled by the scale factor, so its world units are screen pixels.
+        // screen, scaled by the scale factor in the world, so its world units are screen pixels
+        // whatever its parent.
         internal void FitScreen()
         {
             RectTransform rt = transform as RectTransform;
             if (rt == null || !CoversScreen) return;
             Vector2 screen = renderingDisplaySize;
             Vector2 size = screen / _scaleFactor;
-            Vector3 scale = new Vector3(_scaleFactor, _scaleFactor, _scaleFactor);
             Vector3 centre = new Vector3(screen.x * 0.5f, screen.y * 0.5f, 0f);
+            Vector3 parentScale = rt.parent != null ? rt.parent.lossyScale : Vector3.one;
+            Vector3 scale = new Vector3(Div(_scaleFactor, parentScale.x), Div(_scaleFactor, parentScale.y), Div(_scaleFactor, parentScale.z));
             if (rt.sizeDelta == size && rt.localScale == scale && rt.anchorMin == Vector2.zero
-                && rt.anchorMax == Vector2.zero && rt.localPosition == centre) return;
+                && rt.anchorMax == Vector2.zero && rt.position == centre && rt.rotation == Quaternion.identity) return;
             rt.anchorMin = Vector2.zero;
             rt.anchorMax = Vector2.zero;
             rt.pivot = new Vector2(0.5f, 0.5f);
             rt.sizeDelta = size;
             rt.localScale = scale;
-            rt.localPosition = centre;
+            rt.rotation = Quaternion.identity;
+            rt.position = centre;
         }
+
+        private static float Div(float a, float b) { return b == 0f ? a : a / b; }
 
         // The canvases' update before the frame renders: screen-space roots follow the screen,
         // dirty graphics rebuild their meshes. It runs after LateUpdate in each frame.
