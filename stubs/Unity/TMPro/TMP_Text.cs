@@ -43,6 +43,16 @@ namespace TMPro
         // World text measures in tenths of the UI text's units.
         internal virtual float UnitScale => 1f;
 
+        // The rect a new text gets in place of a new RectTransform's, as TMP does.
+        internal abstract Vector2 DefaultSize { get; }
+
+        protected override void Awake()
+        {
+            base.Awake();
+            RectTransform rt = rectTransform;
+            if (rt != null && rt.sizeDelta == new Vector2(100f, 100f)) rt.sizeDelta = DefaultSize;
+        }
+
         public virtual string text
         {
             get { return _text; }
@@ -92,15 +102,21 @@ namespace TMPro
             {
                 if (_font == value) return;
                 _font = value;
-                _sharedMaterial = null;
+                fontSharedMaterial = null;
                 Changed();
             }
         }
 
+        // World text's renderer draws with it.
         public Material fontSharedMaterial
         {
             get { return _sharedMaterial ?? (font != null ? font.material : null); }
-            set { _sharedMaterial = value; }
+            set
+            {
+                _sharedMaterial = value;
+                MeshRenderer r = GetComponent<MeshRenderer>();
+                if (r != null) r.sharedMaterial = fontSharedMaterial;
+            }
         }
 
         public override Material material
@@ -475,11 +491,22 @@ namespace TMPro
 
     public class TextMeshProUGUI : TMP_Text
     {
+        internal override Vector2 DefaultSize => new Vector2(200f, 50f);
     }
 
-    // World-space text; TMP measures it in tenths of the UI text's units.
+    // World-space text, drawn by its MeshRenderer (with the font's material); TMP measures it in
+    // tenths of the UI text's units.
+    [RequireComponent(typeof(MeshRenderer))]
+    [RequireComponent(typeof(MeshFilter))]
     public class TextMeshPro : TMP_Text
     {
         internal override float UnitScale => 0.1f;
+        internal override Vector2 DefaultSize => new Vector2(20f, 5f);
+
+        protected override void Awake()
+        {
+            base.Awake();
+            fontSharedMaterial = fontSharedMaterial;
+        }
     }
 }
