@@ -16,23 +16,16 @@ namespace UnityEngine
         internal static int s_ExitCode;
 
         public static event LogCallback logMessageReceived;
-        public static event LogCallback logMessageReceivedThreaded;
         public static event Action<bool> focusChanged;
         public static event Action quitting;
 
         public static bool isPlaying { get { return true; } }
         public static bool isEditor { get { return false; } }
         public static bool isMobilePlatform { get { return false; } }
-        public static bool isConsolePlatform { get { return false; } }
-        public static bool isFocused { get; private set; } = true;
+        public static bool isFocused { get { return true; } }
         public static bool runInBackground { get; set; }
         public static int targetFrameRate { get; set; } = -1;
         public static string absoluteURL { get { return ""; } }
-        public static string productName { get { return "Solrivio"; } }
-        public static string companyName { get { return "Solrivio"; } }
-        public static string version { get { return "1.0"; } }
-        public static string identifier { get { return "com.Solrivio.Solrivio"; } }
-        public static string unityVersion { get { return "6000.0.0f1"; } }
 
         /// <summary>The log goes to standard output; there is no log file.</summary>
         public static string consoleLogPath { get { return ""; } }
@@ -79,17 +72,7 @@ namespace UnityEngine
             get
             {
                 string home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-                string path = Path.Combine(home, ".config", "unity3d", companyName, productName);
-                Directory.CreateDirectory(path);
-                return path.Replace('\\', '/');
-            }
-        }
-
-        public static string temporaryCachePath
-        {
-            get
-            {
-                string path = Path.Combine(Path.GetTempPath(), companyName, productName);
+                string path = Path.Combine(home, ".config", "unity3d", "Solrivio", "Solrivio");
                 Directory.CreateDirectory(path);
                 return path.Replace('\\', '/');
             }
@@ -111,11 +94,6 @@ namespace UnityEngine
             return SceneManagement.SceneManager.BuildIndexOf(levelName) >= 0;
         }
 
-        public static bool CanStreamedLevelBeLoaded(int levelIndex)
-        {
-            return levelIndex >= 0 && levelIndex < SceneManagement.SceneManager.sceneCountInBuildSettings;
-        }
-
         /// <summary>Nothing to open on a headless player.</summary>
         public static void OpenURL(string url) { }
 
@@ -133,13 +111,12 @@ namespace UnityEngine
 
         internal static void RaiseLog(string condition, string stackTrace, LogType type)
         {
-            LogCallback main = logMessageReceived, threaded = logMessageReceivedThreaded;
+            LogCallback main = logMessageReceived;
             if (s_InLogCallback) return;
             s_InLogCallback = true;
             try
             {
                 if (main != null) main(condition, stackTrace, type);
-                if (threaded != null) threaded(condition, stackTrace, type);
             }
             catch (Exception e)
             {
@@ -149,12 +126,6 @@ namespace UnityEngine
             {
                 s_InLogCallback = false;
             }
-        }
-
-        internal static void RaiseFocus(bool focus)
-        {
-            isFocused = focus;
-            focusChanged?.Invoke(focus);
         }
 
         internal static void RaiseQuitting()

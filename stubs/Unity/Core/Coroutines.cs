@@ -1,6 +1,5 @@
-// Stand-in for Unity: coroutines and the things they wait on (YieldInstruction, WaitForSeconds,
-// WaitForSecondsRealtime, WaitForEndOfFrame, WaitForFixedUpdate, WaitUntil, WaitWhile,
-// CustomYieldInstruction, AsyncOperation). The player steps them each frame.
+// Stand-in for Unity: coroutines and what they wait on (a frame, the end of the frame, another
+// coroutine, an AsyncOperation, a nested routine). The player steps them each frame.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -9,58 +8,7 @@ namespace UnityEngine
 {
     public class YieldInstruction { }
 
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal readonly float m_Seconds;
-        public WaitForSeconds(float seconds) { m_Seconds = seconds; }
-    }
-
     public sealed class WaitForEndOfFrame : YieldInstruction { }
-
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
-
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current { get { return null; } }
-        public bool MoveNext() { return keepWaiting; }
-        public virtual void Reset() { }
-    }
-
-    public class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        double m_WaitUntil = -1;
-        public float waitTime { get; set; }
-
-        public WaitForSecondsRealtime(float time) { waitTime = time; }
-
-        public override bool keepWaiting
-        {
-            get
-            {
-                if (m_WaitUntil < 0) m_WaitUntil = Time.realtimeSinceStartupAsDouble + waitTime;
-                bool wait = Time.realtimeSinceStartupAsDouble < m_WaitUntil;
-                if (!wait) m_WaitUntil = -1;
-                return wait;
-            }
-        }
-
-        public override void Reset() { m_WaitUntil = -1; }
-    }
-
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> m_Predicate;
-        public WaitUntil(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting { get { return !m_Predicate(); } }
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> m_Predicate;
-        public WaitWhile(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting { get { return m_Predicate(); } }
-    }
 
     /// <summary>Progress of work that finishes over frames (a scene load, a web request).</summary>
     public class AsyncOperation : YieldInstruction
@@ -103,21 +51,18 @@ namespace UnityEngine
     /// <summary>A running coroutine: a stack of iterators (nested routines run inside it).</summary>
     public sealed class Coroutine : YieldInstruction
     {
-        internal enum WaitKind { NextFrame, Seconds, EndOfFrame, FixedUpdate, Other }
+        internal enum WaitKind { NextFrame, EndOfFrame, Other }
 
         internal readonly MonoBehaviour m_Owner;
-        internal readonly IEnumerator m_Routine;
         readonly Stack<IEnumerator> m_Stack = new Stack<IEnumerator>();
         internal bool m_Done;
         internal WaitKind m_Wait;
-        internal double m_Until;
         internal int m_YieldFrame;
         internal object m_WaitOn;
 
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
             m_Owner = owner;
-            m_Routine = routine;
             m_Stack.Push(routine);
         }
 
@@ -136,12 +81,8 @@ namespace UnityEngine
             {
                 case WaitKind.NextFrame:
                     return phase == WaitKind.NextFrame && m_YieldFrame < Time.frameCount;
-                case WaitKind.Seconds:
-                    return phase == WaitKind.NextFrame && m_YieldFrame < Time.frameCount && Time.timeAsDouble >= m_Until;
                 case WaitKind.EndOfFrame:
                     return phase == WaitKind.EndOfFrame;
-                case WaitKind.FixedUpdate:
-                    return phase == WaitKind.FixedUpdate;
                 default:
                     if (phase != WaitKind.NextFrame) return false;
                     if (m_WaitOn is Coroutine c) return c.m_Done;
@@ -179,14 +120,7 @@ namespace UnityEngine
                 m_YieldFrame = Time.frameCount;
                 m_WaitOn = null;
                 if (y == null) { m_Wait = WaitKind.NextFrame; return; }
-                if (y is WaitForSeconds w)
-                {
-                    m_Wait = WaitKind.Seconds;
-                    m_Until = Time.timeAsDouble + w.m_Seconds;
-                    return;
-                }
                 if (y is WaitForEndOfFrame) { m_Wait = WaitKind.EndOfFrame; return; }
-                if (y is WaitForFixedUpdate) { m_Wait = WaitKind.FixedUpdate; return; }
                 if (y is Coroutine co)
                 {
                     if (co.m_Done) continue;

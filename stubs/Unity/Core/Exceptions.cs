@@ -8,9 +8,4 @@ namespace UnityEngine
         public UnityException() { }
         public UnityException(string message) : base(message) { }
     }
-
-    public class MissingReferenceException : Exception
-    {
-        public MissingReferenceException(string message) : base(message) { }
-    }
 }

@@ -33,7 +33,6 @@ namespace UnityEngine
         public GameObject gameObject { get { return this; } }
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public bool isStatic { get; set; }
 
         public Scene scene
         {
@@ -126,12 +125,6 @@ namespace UnityEngine
             return null;
         }
 
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null && !(component is Object o && !IsAlive(o));
-        }
-
         public T[] GetComponents<T>()
         {
             var list = new List<T>();
@@ -198,60 +191,6 @@ namespace UnityEngine
                 if (found != null) return found;
             }
             return default(T);
-        }
-
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var list = new List<T>();
-            for (Transform t = m_Transform; t != null; t = t.m_Parent)
-            {
-                if (!includeInactive && !t.m_GameObject.activeInHierarchy) continue;
-                foreach (Component c in t.m_GameObject.m_Components)
-                    if (c is T found && !c.m_Destroyed) list.Add(found);
-            }
-            return list.ToArray();
-        }
-
-        // ── Finding by name and tag ────────────────────────────────────────────
-
-        /// <summary>The first active object with this name, or a path "a/b" below a root.</summary>
-        public static GameObject Find(string name)
-        {
-            if (string.IsNullOrEmpty(name)) return null;
-            if (name.IndexOf('/') >= 0)
-            {
-                string path = name.TrimStart('/');
-                int slash = path.IndexOf('/');
-                string rootName = slash < 0 ? path : path.Substring(0, slash);
-                foreach (GameObject go in World.LiveObjects())
-                {
-                    if (go.m_Transform.m_Parent != null || go.name != rootName || !go.activeInHierarchy) continue;
-                    if (slash < 0) return go;
-                    Transform t = go.m_Transform.Find(path.Substring(slash + 1));
-                    if (t != null && t.gameObject.activeInHierarchy) return t.gameObject;
-                }
-                return null;
-            }
-            foreach (GameObject go in World.LiveObjects())
-                if (go.name == name && go.activeInHierarchy) return go;
-            return null;
-        }
-
-        public static GameObject FindWithTag(string tag) { return FindGameObjectWithTag(tag); }
-
-        public static GameObject FindGameObjectWithTag(string tag)
-        {
-            foreach (GameObject go in World.LiveObjects())
-                if (go.tag == tag && go.activeInHierarchy) return go;
-            return null;
-        }
-
-        public static GameObject[] FindGameObjectsWithTag(string tag)
-        {
-            var list = new List<GameObject>();
-            foreach (GameObject go in World.LiveObjects())
-                if (go.tag == tag && go.activeInHierarchy) list.Add(go);
-            return list.ToArray();
         }
 
         internal override void DestroyNow() { World.DestroyGameObject(this); }

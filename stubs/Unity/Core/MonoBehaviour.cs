@@ -17,8 +17,6 @@ namespace UnityEngine
         internal Action m_Update, m_LateUpdate, m_FixedUpdate;
         internal readonly List<Coroutine> m_Coroutines = new List<Coroutine>();
 
-        public bool useGUILayout { get; set; } = true;
-
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             if (routine == null) throw new NullReferenceException("routine is null");
@@ -34,23 +32,10 @@ namespace UnityEngine
             return co;
         }
 
-        public void StopCoroutine(Coroutine routine)
-        {
-            if (routine != null && routine.m_Owner == this) routine.Stop();
-        }
-
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (Coroutine co in m_Coroutines.ToArray())
-                if (co.m_Routine == routine) co.Stop();
-        }
-
         public void StopAllCoroutines()
         {
             foreach (Coroutine co in m_Coroutines.ToArray()) co.Stop();
         }
-
-        public static void print(object message) { Debug.Log(message); }
 
         internal override void OnEnabledChanged()
         {

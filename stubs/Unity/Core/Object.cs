@@ -22,8 +22,6 @@ namespace UnityEngine
 
         public HideFlags hideFlags { get; set; }
 
-        public int GetInstanceID() { return m_InstanceId; }
-
         public EntityId GetEntityId() { return new EntityId(m_InstanceId); }
 
         public override int GetHashCode() { return m_InstanceId; }
@@ -128,8 +126,6 @@ namespace UnityEngine
         readonly int m_Value;
 
         internal EntityId(int value) { m_Value = value; }
-
-        public bool IsValid() { return m_Value != 0; }
 
         public static bool operator ==(EntityId a, EntityId b) { return a.m_Value == b.m_Value; }
         public static bool operator !=(EntityId a, EntityId b) { return a.m_Value != b.m_Value; }

@@ -76,15 +76,8 @@ namespace UnityEngine
             World.RunStarts();
             while (Time.NextFixedStep())
             {
-                try
-                {
-                    World.RunFixedUpdate();
-                    World.StepCoroutines(Coroutine.WaitKind.FixedUpdate);
-                }
-                finally
-                {
-                    Time.EndFixedStep();
-                }
+                try { World.RunFixedUpdate(); }
+                finally { Time.EndFixedStep(); }
             }
             World.RunStarts();
             World.RunUpdate();

@@ -52,19 +52,16 @@ namespace UnityEngine
 
         public static bool HasKey(string key) { return Values.ContainsKey(key); }
 
-        public static int GetInt(string key) { return GetInt(key, 0); }
         public static int GetInt(string key, int defaultValue)
         {
             return Values.TryGetValue(key, out object v) && v is int i ? i : defaultValue;
         }
 
-        public static float GetFloat(string key) { return GetFloat(key, 0f); }
         public static float GetFloat(string key, float defaultValue)
         {
             return Values.TryGetValue(key, out object v) && v is float f ? f : defaultValue;
         }
 
-        public static string GetString(string key) { return GetString(key, ""); }
         public static string GetString(string key, string defaultValue)
         {
             return Values.TryGetValue(key, out object v) && v is string s ? s : defaultValue;
@@ -83,12 +80,6 @@ namespace UnityEngine
         public static void DeleteKey(string key)
         {
             if (Values.Remove(key)) s_Dirty = true;
-        }
-
-        public static void DeleteAll()
-        {
-            Values.Clear();
-            s_Dirty = true;
         }
 
         /// <summary>Writes the values to the file (the player also saves when it quits).</summary>
@@ -110,9 +101,6 @@ namespace UnityEngine
             File.Move(temp, path, true);
             s_Dirty = false;
         }
-
-        /// <summary>Forgets the values read, so the next read comes from the file again.</summary>
-        internal static void Reload() { s_Values = null; s_Dirty = false; }
 
         static string Escape(string s)
         {

@@ -63,7 +63,6 @@ namespace UnityEngine
                 return new Vector3(r * Mathf.Cos(angle), r * Mathf.Sin(angle), z);
             }
         }
-        public static Vector3 insideUnitSphere { get { return onUnitSphere * (float)Math.Pow(value, 1.0 / 3.0); } }
         public static Quaternion rotation
         {
             get

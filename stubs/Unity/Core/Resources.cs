@@ -9,27 +9,15 @@ namespace UnityEngine
 {
     public class TextAsset : Object
     {
-        readonly byte[] m_Bytes;
         readonly string m_Text;
-
-        public TextAsset() : this("") { }
-
-        public TextAsset(string text)
-        {
-            m_Text = text ?? "";
-            m_Bytes = System.Text.Encoding.UTF8.GetBytes(m_Text);
-        }
 
         internal TextAsset(byte[] bytes)
         {
-            m_Bytes = bytes;
             m_Text = System.Text.Encoding.UTF8.GetString(bytes);
             if (m_Text.Length > 0 && m_Text[0] == '\uFEFF') m_Text = m_Text.Substring(1);
         }
 
         public string text { get { return m_Text; } }
-        public byte[] bytes { get { return m_Bytes; } }
-        public long dataSize { get { return m_Bytes.Length; } }
         public override string ToString() { return m_Text; }
     }
 
@@ -72,11 +60,9 @@ namespace UnityEngine
     {
         static readonly string[] s_TextExtensions = { ".txt", ".json", ".bytes", ".csv", ".xml", ".html", ".htm", ".yaml", ".yml", ".md", ".fnt" };
 
-        public static Object Load(string path) { return Load(path, typeof(Object)); }
-
         public static T Load<T>(string path) where T : Object { return Load(path, typeof(T)) as T; }
 
-        public static Object Load(string path, Type systemTypeInstance)
+        static Object Load(string path, Type systemTypeInstance)
         {
             if (string.IsNullOrEmpty(path)) return null;
             if (!systemTypeInstance.IsAssignableFrom(typeof(TextAsset))) return null;
@@ -85,34 +71,6 @@ namespace UnityEngine
             var asset = new TextAsset(File.ReadAllBytes(file));
             asset.name = Path.GetFileNameWithoutExtension(file);
             return asset;
-        }
-
-        public static T[] LoadAll<T>(string path) where T : Object
-        {
-            var list = new List<T>();
-            if (!typeof(T).IsAssignableFrom(typeof(TextAsset))) return list.ToArray();
-            foreach (string folder in ResourceFolders())
-            {
-                string dir = Path.Combine(folder, path ?? "");
-                if (!Directory.Exists(dir)) continue;
-                foreach (string file in Directory.GetFiles(dir))
-                {
-                    if (Array.IndexOf(s_TextExtensions, Path.GetExtension(file).ToLowerInvariant()) < 0) continue;
-                    var asset = new TextAsset(File.ReadAllBytes(file));
-                    asset.name = Path.GetFileNameWithoutExtension(file);
-                    list.Add(asset as T);
-                }
-            }
-            return list.ToArray();
-        }
-
-        public static void UnloadAsset(Object assetToUnload) { }
-
-        public static AsyncOperation UnloadUnusedAssets()
-        {
-            var op = new AsyncOperation();
-            op.Complete();
-            return op;
         }
 
         // A resource path names a file below a Resources folder, without its extension.

@@ -55,14 +55,7 @@ namespace UnityEngine
 
         public static int width { get; private set; } = DesktopWidth;
         public static int height { get; private set; } = DesktopHeight;
-        public static float dpi { get { return 96f; } }
         public static FullScreenMode fullScreenMode { get; set; } = FullScreenMode.FullScreenWindow;
-
-        public static bool fullScreen
-        {
-            get { return fullScreenMode != FullScreenMode.Windowed; }
-            set { fullScreenMode = value ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed; }
-        }
 
         public static Rect safeArea { get { return new Rect(0f, 0f, width, height); } }
 
@@ -99,17 +92,6 @@ namespace UnityEngine
             SetResolution(width, height, fullscreenMode);
         }
 
-        public static void SetResolution(int width, int height, bool fullscreen)
-        {
-            SetResolution(width, height, fullscreen ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed);
-        }
-
-        internal static void Reset()
-        {
-            width = DesktopWidth;
-            height = DesktopHeight;
-            fullScreenMode = FullScreenMode.FullScreenWindow;
-        }
     }
 
     public class Display
@@ -122,11 +104,7 @@ namespace UnityEngine
         public int systemWidth { get { return Screen.DesktopWidth; } }
         public int systemHeight { get { return Screen.DesktopHeight; } }
         public int renderingWidth { get { return Screen.width; } }
-        public int renderingHeight { get { return Screen.height; } }
-        public bool active { get { return true; } }
-
-        public void Activate() { }
-    }
+        public int renderingHeight { get { return Screen.height; } }    }
 
     public static class Cursor
     {
@@ -136,8 +114,6 @@ namespace UnityEngine
 
     public static class SystemInfo
     {
-        public const string unsupportedIdentifier = "n/a";
-
         /// <summary>The headless player has no graphics device.</summary>
         public static UnityEngine.Rendering.GraphicsDeviceType graphicsDeviceType { get { return UnityEngine.Rendering.GraphicsDeviceType.Null; } }
         public static string graphicsDeviceName { get { return "Null Device"; } }
@@ -147,8 +123,6 @@ namespace UnityEngine
         public static float batteryLevel { get { return -1f; } }
         public static int systemMemorySize { get { return (int)(GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / (1024 * 1024)); } }
         public static int processorCount { get { return Environment.ProcessorCount; } }
-        public static string operatingSystem { get { return Environment.OSVersion.ToString(); } }
-        public static string deviceUniqueIdentifier { get { return unsupportedIdentifier; } }
     }
 }
 

@@ -1,6 +1,5 @@
 // Stand-in for Unity: UnityEngine.Time. The player advances it by a fixed step each frame
-// (1 / captureFramerate, else 1 / Application.targetFrameRate, else 1/60 s); the real-time
-// clock is the machine's.
+// (1 / Application.targetFrameRate, else 1/60 s); the real-time clock is the machine's.
 using System;
 using System.Diagnostics;
 
@@ -9,7 +8,7 @@ namespace UnityEngine
     public static class Time
     {
         static readonly Stopwatch s_Clock = Stopwatch.StartNew();
-        static double s_Time, s_UnscaledTime, s_FixedTime, s_FixedUnscaledTime;
+        static double s_Time, s_UnscaledTime, s_FixedTime;
         static float s_DeltaTime, s_UnscaledDeltaTime;
         static float s_TimeScale = 1f;
         internal static bool s_InFixedStep;
@@ -17,24 +16,10 @@ namespace UnityEngine
         public static float time { get { return (float)timeAsDouble; } }
         public static double timeAsDouble { get { return s_InFixedStep ? s_FixedTime : s_Time; } }
         public static float unscaledTime { get { return (float)s_UnscaledTime; } }
-        public static double unscaledTimeAsDouble { get { return s_UnscaledTime; } }
         public static float deltaTime { get { return s_InFixedStep ? fixedDeltaTime : s_DeltaTime; } }
         public static float unscaledDeltaTime { get { return s_UnscaledDeltaTime; } }
-        public static float smoothDeltaTime { get { return s_DeltaTime; } }
-        public static float fixedTime { get { return (float)s_FixedTime; } }
-        public static double fixedTimeAsDouble { get { return s_FixedTime; } }
-        public static float fixedUnscaledTime { get { return (float)s_FixedUnscaledTime; } }
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedUnscaledDeltaTime { get { return fixedDeltaTime; } }
-        public static float maximumDeltaTime { get; set; } = 0.3333333f;
-        public static bool inFixedTimeStep { get { return s_InFixedStep; } }
         public static int frameCount { get; private set; }
-        public static int captureFramerate { get; set; }
-        public static float captureDeltaTime
-        {
-            get { return captureFramerate > 0 ? 1f / captureFramerate : 0f; }
-            set { captureFramerate = value > 0f ? (int)Math.Round(1f / value) : 0; }
-        }
 
         public static float timeScale
         {
@@ -54,7 +39,6 @@ namespace UnityEngine
         {
             get
             {
-                if (captureFramerate > 0) return 1f / captureFramerate;
                 int fps = Application.targetFrameRate;
                 return fps > 0 ? 1f / fps : 1f / 60f;
             }
@@ -62,7 +46,7 @@ namespace UnityEngine
 
         internal static void Reset()
         {
-            s_Time = s_UnscaledTime = s_FixedTime = s_FixedUnscaledTime = 0;
+            s_Time = s_UnscaledTime = s_FixedTime = 0;
             s_DeltaTime = s_UnscaledDeltaTime = 0f;
             s_TimeScale = 1f;
             s_InFixedStep = false;
@@ -73,10 +57,9 @@ namespace UnityEngine
         internal static void BeginFrame(float step)
         {
             frameCount++;
-            float unscaled = Math.Min(step, maximumDeltaTime);
-            s_UnscaledDeltaTime = unscaled;
-            s_DeltaTime = unscaled * s_TimeScale;
-            s_UnscaledTime += unscaled;
+            s_UnscaledDeltaTime = step;
+            s_DeltaTime = step * s_TimeScale;
+            s_UnscaledTime += step;
             s_Time += s_DeltaTime;
         }
 
@@ -85,7 +68,6 @@ namespace UnityEngine
         {
             if (fixedDeltaTime <= 0f || s_FixedTime + fixedDeltaTime > s_Time + 1e-9) return false;
             s_FixedTime += fixedDeltaTime;
-            s_FixedUnscaledTime += fixedDeltaTime;
             s_InFixedStep = true;
             return true;
         }

@@ -13,7 +13,7 @@ namespace UnityEngine
         static readonly Dictionary<Type, MessageTable> s_Tables = new Dictionary<Type, MessageTable>();
 
         public MethodInfo Awake, OnEnable, Start, Update, LateUpdate, FixedUpdate, OnDisable, OnDestroy,
-            OnApplicationQuit, OnApplicationFocus, OnApplicationPause;
+            OnApplicationQuit;
         public int Order;
 
         public static MessageTable For(Type type)
@@ -32,8 +32,6 @@ namespace UnityEngine
                     OnDisable = Find(type, "OnDisable"),
                     OnDestroy = Find(type, "OnDestroy"),
                     OnApplicationQuit = Find(type, "OnApplicationQuit"),
-                    OnApplicationFocus = Find(type, "OnApplicationFocus", typeof(bool)),
-                    OnApplicationPause = Find(type, "OnApplicationPause", typeof(bool)),
                 };
                 var order = (DefaultExecutionOrder)Attribute.GetCustomAttribute(type, typeof(DefaultExecutionOrder), true);
                 table.Order = order != null ? order.order : 0;
@@ -43,12 +41,12 @@ namespace UnityEngine
         }
 
         // The most derived declaration, private ones of base classes included, as Unity finds them.
-        static MethodInfo Find(Type type, string name, params Type[] args)
+        static MethodInfo Find(Type type, string name)
         {
             const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
             for (Type t = type; t != null && t != typeof(MonoBehaviour); t = t.BaseType)
             {
-                MethodInfo m = t.GetMethod(name, flags, null, args, null);
+                MethodInfo m = t.GetMethod(name, flags, null, Type.EmptyTypes, null);
                 if (m != null && !m.IsGenericMethodDefinition) return m;
             }
             return null;
