@@ -10,6 +10,11 @@ namespace UnityEngine
 {
     public class AudioListener : Behaviour
     {
+        public AudioListener()
+        {
+            AudioSettings.Join();
+        }
+
         /// <summary>The master gain applied to the mix.</summary>
         public static float volume { get; set; } = 1f;
 
@@ -28,6 +33,15 @@ namespace UnityEngine
         static readonly object[] FilterArgs = new object[2];
 
         internal static long DspSample;
+        static bool _joined;
+
+        /// <summary>Puts the audio step into the player loop's frame (after LateUpdate) once audio is in use.</summary>
+        internal static void Join()
+        {
+            if (_joined) return;
+            _joined = true;
+            PlayerLoopHost.PostLateUpdate += () => Advance(Time.unscaledDeltaTime);
+        }
 
         public static int outputSampleRate => 48000;
 
@@ -35,7 +49,7 @@ namespace UnityEngine
         public static double dspTime => (double)DspSample / outputSampleRate;
 
         /// <summary>
-        /// The player loop's audio step, once a frame: mixes the frame's worth of output (in
+        /// The audio step, once a frame from the player loop: mixes the frame's worth of output (in
         /// blocks of up to 1024 frames), advancing every playing source and the clock.
         /// </summary>
         public static void Advance(float unscaledDeltaTime)

@@ -28,6 +28,7 @@ namespace UnityEngine
         public AudioSource()
         {
             lock (Created) Created.Add(this);
+            AudioSettings.Join();
         }
 
         public AudioClip clip { get; set; }

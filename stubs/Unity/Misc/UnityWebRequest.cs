@@ -33,6 +33,7 @@ namespace UnityEngine.Networking
 
         static readonly HttpClient Client = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
         static readonly List<UnityWebRequest> InFlight = new List<UnityWebRequest>();
+        static bool _joined;
 
         readonly Dictionary<string, string> _requestHeaders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         readonly Dictionary<string, string> _responseHeaders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -84,7 +85,15 @@ namespace UnityEngine.Networking
             _operation = new UnityWebRequestAsyncOperation();
             _cancel = timeout > 0 ? new CancellationTokenSource(TimeSpan.FromSeconds(timeout)) : new CancellationTokenSource();
             _task = Run(url, method, new Dictionary<string, string>(_requestHeaders), _cancel.Token);
-            lock (InFlight) InFlight.Add(this);
+            lock (InFlight)
+            {
+                InFlight.Add(this);
+                if (!_joined)
+                {
+                    _joined = true;
+                    PlayerLoopHost.EarlyUpdate += UpdateRequests;
+                }
+            }
             return _operation;
         }
 
@@ -137,7 +146,7 @@ namespace UnityEngine.Networking
         }
 
         /// <summary>
-        /// The player loop's web step, once a frame: finishes every request whose answer has
+        /// The web step, at the start of each frame of the player loop once a request was sent: finishes every request whose answer has
         /// arrived, on the main thread, raising its operation's completed.
         /// </summary>
         public static void UpdateRequests()
