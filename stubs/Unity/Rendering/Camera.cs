@@ -103,6 +103,13 @@ namespace UnityEngine
             return n;
         }
 
+        /// <summary>The vertical field of view (degrees) that shows a horizontal one at an aspect.</summary>
+        public static float HorizontalToVerticalFieldOfView(float horizontalFieldOfView, float aspectRatio)
+        {
+            float halfH = horizontalFieldOfView * 0.5f * Mathf.Deg2Rad;
+            return 2f * Mathf.Atan(Mathf.Tan(halfH) / aspectRatio) * Mathf.Rad2Deg;
+        }
+
         /// <summary>(0,0) bottom-left to (1,1) top-right; z is the distance in front of the camera.</summary>
         public Vector3 WorldToViewportPoint(Vector3 position)
         {

@@ -27,6 +27,9 @@ namespace UnityEngine
         public Bounds bounds { get; set; }
         public int vertexCount => _vertices.Length;
 
+        /// <summary>Meshes made at run time keep their data readable.</summary>
+        public bool isReadable => true;
+
         public Vector3[] vertices
         {
             get => (Vector3[])_vertices.Clone();

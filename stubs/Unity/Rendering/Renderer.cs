@@ -1,5 +1,6 @@
 // Stand-in for Unity's Renderer and MeshRenderer: keep their material, property block and shadow
 // settings and report world bounds from the mesh beside them; nothing is drawn.
+using System;
 using UnityEngine.Rendering;
 
 namespace UnityEngine
@@ -8,8 +9,27 @@ namespace UnityEngine
     {
         readonly MaterialPropertyBlock _block = new MaterialPropertyBlock();
 
+        Material[] _materials = Array.Empty<Material>();
+
         public bool enabled { get; set; } = true;
-        public Material sharedMaterial { get; set; }
+
+        /// <summary>The first of the renderer's materials.</summary>
+        public Material sharedMaterial
+        {
+            get => _materials.Length > 0 ? _materials[0] : null;
+            set
+            {
+                if (_materials.Length == 0) _materials = new Material[1];
+                _materials[0] = value;
+            }
+        }
+
+        /// <summary>One material per sub-mesh.</summary>
+        public Material[] sharedMaterials
+        {
+            get => (Material[])_materials.Clone();
+            set => _materials = value != null ? (Material[])value.Clone() : Array.Empty<Material>();
+        }
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
 

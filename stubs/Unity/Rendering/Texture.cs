@@ -26,6 +26,7 @@ namespace UnityEngine
     public sealed class Texture2D : Texture
     {
         Color32[] _pixels;
+        Color32[][] _levels;
         static Texture2D _white;
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
@@ -45,6 +46,8 @@ namespace UnityEngine
             mipmapCount = mipCount < 0 ? full : Math.Max(1, Math.Min(mipCount, full));
             name = "";
             _pixels = new Color32[width * height];
+            _levels = new Color32[mipmapCount][];
+            _levels[0] = _pixels;
         }
 
         public TextureFormat format { get; }
@@ -70,25 +73,28 @@ namespace UnityEngine
             if (!isReadable) throw new InvalidOperationException("Texture '" + name + "' is not readable");
         }
 
-        void CheckLength(int length)
+        /// <summary>The pixels of a mip level (each level half the size of the one above, at least 1).</summary>
+        Color32[] Level(int miplevel, int length)
         {
-            if (length != _pixels.Length)
-                throw new ArgumentException("pixel array of " + length + " does not match the texture's " + width + "x" + height);
+            CheckReadable();
+            if (miplevel < 0 || miplevel >= mipmapCount)
+                throw new ArgumentException("mip level " + miplevel + " of a texture with " + mipmapCount);
+            int w = Math.Max(1, width >> miplevel), h = Math.Max(1, height >> miplevel);
+            if (length != w * h)
+                throw new ArgumentException("pixel array of " + length + " does not match mip level " + miplevel + "'s " + w + "x" + h);
+            return _levels[miplevel] ??= new Color32[w * h];
         }
 
         /// <summary>Rows bottom to top, as Unity stores them.</summary>
-        public void SetPixels32(Color32[] colors)
+        public void SetPixels32(Color32[] colors, int miplevel = 0)
         {
-            CheckReadable();
-            CheckLength(colors.Length);
-            Array.Copy(colors, _pixels, colors.Length);
+            Array.Copy(colors, Level(miplevel, colors.Length), colors.Length);
         }
 
         public void SetPixels(Color[] colors)
         {
-            CheckReadable();
-            CheckLength(colors.Length);
-            for (int i = 0; i < colors.Length; i++) _pixels[i] = colors[i];
+            Color32[] level = Level(0, colors.Length);
+            for (int i = 0; i < colors.Length; i++) level[i] = colors[i];
         }
 
         public Color32[] GetPixels32()
