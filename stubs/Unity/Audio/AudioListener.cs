@@ -71,24 +71,33 @@ namespace UnityEngine
         {
             float[] data = frames == BlockFrames ? _block : new float[frames * OutputChannels];
             Array.Clear(data, 0, data.Length);
-            if (!AudioListener.pause)
+            List<AudioSource> sources;
+            lock (AudioSource.Created)
             {
-                List<AudioSource> sources;
-                lock (AudioSource.Created)
-                {
-                    AudioSource.Created.RemoveAll(s => s == null);
-                    sources = new List<AudioSource>(AudioSource.Created);
-                }
-                Vector3 ears = listener != null ? listener.transform.position : Vector3.zero;
-                for (int i = 0; i < sources.Count; i++)
-                {
-                    AudioSource s = sources[i];
-                    if (s.isPlaying && s.isActiveAndEnabled) MixSource(s, listener != null, ears, data, frames);
-                }
-                float master = Mathf.Max(0f, AudioListener.volume);
-                if (master != 1f)
-                    for (int i = 0; i < data.Length; i++) data[i] *= master;
+                AudioSource.Created.RemoveAll(s => s == null);
+                sources = new List<AudioSource>(AudioSource.Created);
             }
+            Vector3 ears = listener != null ? listener.transform.position : Vector3.zero;
+            for (int i = 0; i < sources.Count; i++)
+            {
+                AudioSource s = sources[i];
+                // a paused listener holds every source in place but those that ignore the pause
+                if (!s.isPlaying || !s.isActiveAndEnabled || (AudioListener.pause && !s.ignoreListenerPause)) continue;
+                float gain = Mathf.Max(0f, s.volume);
+                if (s.spatialBlend > 0f && listener != null)
+                {
+                    float d = Vector3.Distance(s.transform.position, ears);
+                    gain *= 1f + (s.Rolloff(d) - 1f) * Mathf.Clamp01(s.spatialBlend);
+                }
+                AudioLowPassFilter lowPass = s.GetComponent<AudioLowPassFilter>();
+                if (lowPass != null && !lowPass.enabled) lowPass = null;
+                if (s.Main != null && !MixVoice(s, s.Main, gain, lowPass, data, frames)) s.Main = null;
+                for (int v = s.OneShots.Count - 1; v >= 0; v--)
+                    if (!MixVoice(s, s.OneShots[v], gain, lowPass, data, frames)) s.OneShots.RemoveAt(v);
+            }
+            float master = Mathf.Max(0f, AudioListener.volume);
+            if (master != 1f)
+                for (int i = 0; i < data.Length; i++) data[i] *= master;
             DspSample += frames;
             if (listener != null) HandToFilters(listener, data);
         }
@@ -101,40 +110,32 @@ namespace UnityEngine
             return null;
         }
 
-        static void MixSource(AudioSource s, bool heard, Vector3 ears, float[] data, int frames)
+        /// <summary>Adds one voice's frames to the block; false once it has ended.</summary>
+        static bool MixVoice(AudioSource s, AudioSource.Voice voice, float gain, AudioLowPassFilter lowPass, float[] data, int frames)
         {
-            AudioClip clip = s.clip;
+            AudioClip clip = voice.Clip;
+            if (clip == null) return false;
             int clipFrames = clip.samples;
             int ch = clip.channels;
             double step = Math.Abs(s.pitch) * clip.frequency / outputSampleRate;
-            float gain = Mathf.Max(0f, s.volume);
-            if (s.spatialBlend > 0f && heard)
-            {
-                float d = Vector3.Distance(s.transform.position, ears);
-                gain *= 1f + (s.Rolloff(d) - 1f) * Mathf.Clamp01(s.spatialBlend);
-            }
-            AudioLowPassFilter lowPass = s.GetComponent<AudioLowPassFilter>();
+            gain *= voice.Scale;
             float alpha = 1f;
-            if (lowPass != null && lowPass.enabled)
+            if (lowPass != null)
             {
                 double rc = 1.0 / (2.0 * Math.PI * Math.Max(10f, lowPass.cutoffFrequency));
                 double dt = 1.0 / outputSampleRate;
                 alpha = (float)(dt / (rc + dt));
             }
+            bool loop = s.loop && !voice.OneShot;
             for (int f = 0; f < frames; f++)
             {
-                if (DspSample + f < s.StartSample) continue;
-                if (s.Position >= clipFrames)
+                if (DspSample + f < voice.StartSample) continue;
+                if (voice.Position >= clipFrames)
                 {
-                    if (!s.loop || clipFrames == 0)
-                    {
-                        s.Playing = false;
-                        s.Position = 0.0;
-                        return;
-                    }
-                    s.Position %= clipFrames;
+                    if (!loop || clipFrames == 0) return false;
+                    voice.Position %= clipFrames;
                 }
-                int at = (int)s.Position;
+                int at = (int)voice.Position;
                 float l = clip.Sample(at, 0);
                 float r = ch > 1 ? clip.Sample(at, 1) : l;
                 if (alpha < 1f)
@@ -146,8 +147,9 @@ namespace UnityEngine
                 }
                 data[f * OutputChannels] += l * gain;
                 data[f * OutputChannels + 1] += r * gain;
-                s.Position += step;
+                voice.Position += step;
             }
+            return true;
         }
 
         /// <summary>Each enabled component on the listener's GameObject with OnAudioFilterRead gets

@@ -19,11 +19,18 @@ namespace UnityEngine
     {
         internal static readonly List<AudioSource> Created = new List<AudioSource>();
 
-        // position in the clip, in clip frames
-        internal double Position;
-        // the output sample (AudioSettings' clock) at which a scheduled play starts
-        internal long StartSample;
-        internal bool Playing;
+        /// <summary>One sound being played: the source's own clip, or a one-shot beside it.</summary>
+        internal sealed class Voice
+        {
+            public AudioClip Clip;
+            public double Position;   // in clip frames
+            public long StartSample;  // on AudioSettings' clock
+            public float Scale = 1f;
+            public bool OneShot;
+        }
+
+        internal Voice Main;
+        internal readonly List<Voice> OneShots = new List<Voice>();
 
         public AudioSource()
         {
@@ -38,34 +45,40 @@ namespace UnityEngine
         public bool playOnAwake { get; set; } = true;
         public float spatialBlend { get; set; }
         public bool bypassReverbZones { get; set; }
+        public bool ignoreListenerPause { get; set; }
         public float dopplerLevel { get; set; } = 1f;
         public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;
         public AudioRolloffMode rolloffMode { get; set; } = AudioRolloffMode.Logarithmic;
 
-        /// <summary>True from Play (or PlayScheduled, before its start) until the clip ends or Stop.</summary>
-        public bool isPlaying => Playing && clip != null;
+        /// <summary>True from Play (or PlayScheduled, before its start) until the clip ends or Stop,
+        /// and while a one-shot sounds.</summary>
+        public bool isPlaying => Main != null || OneShots.Count > 0;
 
-        public void Play()
-        {
-            Position = 0.0;
-            StartSample = AudioSettings.DspSample;
-            Playing = clip != null;
-        }
+        public void Play() => PlayScheduled(0.0);
 
         /// <summary>Starts at dspTime `time` on the audio clock (at once if that has passed).</summary>
         public void PlayScheduled(double time)
         {
-            Position = 0.0;
             long at = (long)System.Math.Round(time * AudioSettings.outputSampleRate);
-            StartSample = at > AudioSettings.DspSample ? at : AudioSettings.DspSample;
-            Playing = clip != null;
+            Main = clip == null ? null : new Voice
+            {
+                Clip = clip,
+                StartSample = at > AudioSettings.DspSample ? at : AudioSettings.DspSample,
+            };
+        }
+
+        /// <summary>Plays a clip once over whatever the source plays, at volumeScale of its volume.</summary>
+        public void PlayOneShot(AudioClip clip, float volumeScale = 1f)
+        {
+            if (clip == null) return;
+            OneShots.Add(new Voice { Clip = clip, StartSample = AudioSettings.DspSample, Scale = volumeScale, OneShot = true });
         }
 
         public void Stop()
         {
-            Playing = false;
-            Position = 0.0;
+            Main = null;
+            OneShots.Clear();
         }
 
         /// <summary>The share of the source heard at a distance, by its rolloff (before spatialBlend).</summary>

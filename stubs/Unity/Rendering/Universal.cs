@@ -101,6 +101,9 @@ namespace UnityEngine.Rendering.Universal
         public bool requiresDepthTexture { get; set; }
         public bool requiresColorTexture { get; set; }
 
+        /// <summary>The overlay cameras drawn over this base camera, in order.</summary>
+        public List<Camera> cameraStack { get; } = new List<Camera>();
+
         public void SetRenderer(int index) => _rendererIndex = index;
 
         public ScriptableRenderer scriptableRenderer =>
