@@ -1,6 +1,6 @@
 // Stand-in for Unity's textures: Texture2D keeps real RGBA pixels (set, read back, encoded to PNG
 // by ImageConversion); RenderTexture keeps its settings; ScreenCapture returns a blank image the
-// size of the screen, since nothing is drawn.
+// size of the screen, since nothing is drawn; Graphics.Blit copies nothing.
 using System;
 using System.IO;
 using System.IO.Compression;
@@ -204,6 +204,9 @@ namespace UnityEngine
     {
         bool _created;
 
+        public RenderTexture(int width, int height, int depth)
+            : this(width, height, depth, RenderTextureFormat.Default) { }
+
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
         {
             this.width = width;
@@ -225,6 +228,12 @@ namespace UnityEngine
         }
 
         public void Release() => _created = false;
+    }
+
+    public static class Graphics
+    {
+        /// <summary>A copy on the graphics device; there is none, so the target is left as it is.</summary>
+        public static void Blit(Texture source, RenderTexture dest, Vector2 scale, Vector2 offset) { }
     }
 
     public static class ScreenCapture
