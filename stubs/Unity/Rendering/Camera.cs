@@ -91,8 +91,6 @@ namespace UnityEngine
             return live;
         }
 
-        public static Camera[] allCameras => Live().ToArray();
-
         public static int allCamerasCount => Live().Count;
 
         public static int GetAllCameras(Camera[] cameras)

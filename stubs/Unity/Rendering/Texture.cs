@@ -41,7 +41,6 @@ namespace UnityEngine
             if (width <= 0 || height <= 0) throw new ArgumentException("Texture2D size must be positive: " + width + "x" + height);
             this.width = width;
             this.height = height;
-            format = textureFormat;
             int full = 1 + (int)Math.Floor(Math.Log(Math.Max(width, height), 2));
             mipmapCount = mipCount < 0 ? full : Math.Max(1, Math.Min(mipCount, full));
             name = "";
@@ -50,7 +49,6 @@ namespace UnityEngine
             _levels[0] = _pixels;
         }
 
-        public TextureFormat format { get; }
         public int mipmapCount { get; }
         public bool isReadable { get; private set; } = true;
 
@@ -211,13 +209,9 @@ namespace UnityEngine
         {
             this.width = width;
             this.height = height;
-            this.depth = depth;
-            this.format = format;
             name = "";
         }
 
-        public int depth { get; }
-        public RenderTextureFormat format { get; }
         public int antiAliasing { get; set; } = 1;
         public bool useMipMap { get; set; }
 
