@@ -1,6 +1,6 @@
 // Stand-in for Unity's textures: Texture2D keeps real RGBA pixels (set, read back, encoded to PNG
 // by ImageConversion); RenderTexture keeps its settings; ScreenCapture returns a blank image the
-// size of the screen, since nothing is drawn.
+// size of the screen, since nothing is drawn; Graphics.Blit copies nothing.
 using System;
 using System.IO;
 using System.IO.Compression;
@@ -41,7 +41,6 @@ namespace UnityEngine
             if (width <= 0 || height <= 0) throw new ArgumentException("Texture2D size must be positive: " + width + "x" + height);
             this.width = width;
             this.height = height;
-            format = textureFormat;
             int full = 1 + (int)Math.Floor(Math.Log(Math.Max(width, height), 2));
             mipmapCount = mipCount < 0 ? full : Math.Max(1, Math.Min(mipCount, full));
             name = "";
@@ -50,7 +49,6 @@ namespace UnityEngine
             _levels[0] = _pixels;
         }
 
-        public TextureFormat format { get; }
         public int mipmapCount { get; }
         public bool isReadable { get; private set; } = true;
 
@@ -204,17 +202,16 @@ namespace UnityEngine
     {
         bool _created;
 
+        public RenderTexture(int width, int height, int depth)
+            : this(width, height, depth, RenderTextureFormat.Default) { }
+
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
         {
             this.width = width;
             this.height = height;
-            this.depth = depth;
-            this.format = format;
             name = "";
         }
 
-        public int depth { get; }
-        public RenderTextureFormat format { get; }
         public int antiAliasing { get; set; } = 1;
         public bool useMipMap { get; set; }
 
@@ -225,6 +222,12 @@ namespace UnityEngine
         }
 
         public void Release() => _created = false;
+    }
+
+    public static class Graphics
+    {
+        /// <summary>A copy on the graphics device; there is none, so the target is left as it is.</summary>
+        public static void Blit(Texture source, RenderTexture dest, Vector2 scale, Vector2 offset) { }
     }
 
     public static class ScreenCapture
