@@ -13,8 +13,6 @@ namespace UnityEngine
     {
         /// <summary>Start of a frame, after scene loads (input devices take their events here).</summary>
         internal static event Action EarlyUpdate;
-        /// <summary>After Update and its coroutines, before LateUpdate.</summary>
-        internal static event Action PreLateUpdate;
         /// <summary>After LateUpdate (canvases, cameras and the audio mix run here).</summary>
         internal static event Action PostLateUpdate;
 
@@ -82,7 +80,6 @@ namespace UnityEngine
             World.RunStarts();
             World.RunUpdate();
             World.StepCoroutines(Coroutine.WaitKind.NextFrame);
-            Raise(PreLateUpdate);
             World.RunLateUpdate();
             Raise(PostLateUpdate);
             World.StepCoroutines(Coroutine.WaitKind.EndOfFrame);
