@@ -118,11 +118,12 @@ namespace UnityEngine.SceneManagement
             s_Pending.Enqueue(new PendingLoad { BuildIndex = index, Mode = mode, Operation = op });
         }
 
-        /// <summary>Start of a frame: finish the loads asked for earlier, in order. An async
+        /// <summary>Start of a frame: finish the loads asked for before it, in order. An async
         /// load held back by allowSceneActivation = false waits at 90% and holds the ones behind it.</summary>
         internal static void ProcessPendingLoads()
         {
-            while (s_Pending.Count > 0)
+            // Loads asked for while these load (from sceneLoaded) wait for the next frame.
+            for (int n = s_Pending.Count; n > 0; n--)
             {
                 PendingLoad next = s_Pending.Peek();
                 if (next.Operation != null && !next.Operation.allowSceneActivation)
