@@ -1,5 +1,5 @@
 // Stand-in for Unity: UnityEngine.GameObject, a named holder of components with a Transform,
-// active state, layer and tag; it belongs to the scene of its root.
+// active state, layer and tag; it belongs to the scene of its root (the root's m_Scene).
 using System;
 using System.Collections.Generic;
 using UnityEngine.SceneManagement;
@@ -33,15 +33,6 @@ namespace UnityEngine
         public GameObject gameObject { get { return this; } }
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-
-        public Scene scene
-        {
-            get
-            {
-                GameObject root = m_Transform.root.m_GameObject;
-                return new Scene(root.m_Scene);
-            }
-        }
 
         public bool CompareTag(string tag) { return this.tag == tag; }
 
