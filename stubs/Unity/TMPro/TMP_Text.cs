@@ -66,6 +66,7 @@ namespace TMPro
         }
 
         public void SetText(string sourceText) { text = sourceText; }
+        public void SetText(StringBuilder sourceText) { text = sourceText != null ? sourceText.ToString() : ""; }
 
         // TMP's format: {N} or {N:D}, D the decimal places (none by default).
         public void SetText(string sourceText, float arg0) { SetText(sourceText, arg0, 0f, 0f); }
