@@ -805,7 +805,7 @@ namespace Solrivio.Game
             }
 
             _outcomeSaid = true;
-            UiFeedback.Emit(connected ? UiCue.Enter : UiCue.Cancel);
+            UiFeedback.Emit(connected ? UiCue.JoinConnected : UiCue.JoinFailed);
         }
 
         /// <summary>

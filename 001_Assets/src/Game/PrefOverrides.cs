@@ -401,7 +401,7 @@ namespace Solrivio.Game
 		{
 			if (def == null) return StoredAs.Int;
 			if (IsUiPrefKey(def.Key)) return StoredAs.Int;
-			return def.Kind != SettingKind.Range ? StoredAs.Int : StoredAs.Float;
+			return def.Kind != SettingKind.Slider ? StoredAs.Int : StoredAs.Float;
 		}
 
 		private static bool IsUiPrefKey(string key)
@@ -522,7 +522,7 @@ namespace Solrivio.Game
 			string trimmed = text == null ? "" : text.Trim();
 			if (trimmed.Length == 0) { reason = "no value after the '='"; return false; }
 
-			string[] choices = def.Kind == SettingKind.Range ? null : def.CurrentChoices;
+			string[] choices = def.Kind == SettingKind.Slider ? null : def.CurrentChoices;
 			if (choices != null)
 			{
 				string word = Word(trimmed);
@@ -551,7 +551,7 @@ namespace Solrivio.Game
 			// The stored value must round-trip through the row's Sanitise; a range's own Step sets the
 			// tolerance
 			float round = def.Sanitise(number);
-			float tolerance = def.Kind == SettingKind.Range && def.Step > 0f ? def.Step * 0.001f : 0.0001f;
+			float tolerance = def.Kind == SettingKind.Slider && def.Step > 0f ? def.Step * 0.001f : 0.0001f;
 			if (Math.Abs(round - number) > tolerance)
 			{
 				reason = trimmed + " is not a value the row stores (the nearest is "
@@ -673,7 +673,7 @@ namespace Solrivio.Game
 		// What the picker shows, spelled the way the flag takes it
 		public static string Accepts(SettingDef def)
 		{
-			if (def.Kind != SettingKind.Range)
+			if (def.Kind != SettingKind.Slider)
 			{
 				string[] labels = def.CurrentChoices;
 				List<string> words = new List<string>();

@@ -574,7 +574,7 @@ namespace Solrivio.Game
         {
             float h = screenHeight > 0f && !float.IsInfinity(screenHeight) ? screenHeight : 1080f;
             float scale = h / 1080f;
-            BlockKeycapLayout at = BlockKeycapLook.Layout(keyLabel, BlockKeycapSize.Keycap, scale);
+            BlockKeycapLayout at = BlockKeycapLook.Layout(keyLabel, BlockKeycapSize.Menu, scale);
 
             TuningHintLayout l = default(TuningHintLayout);
             l.FontPx = FontPx(at.LabelSize, scale);
@@ -597,7 +597,7 @@ namespace Solrivio.Game
         /// <summary>A key cap and its word at (x, y); returns the right edge of the word.</summary>
         public float DrawKeycapLine(float x, float y, string keyLabel, string word)
         {
-            BlockKeycapLayout k = BlockKeycapLook.Layout(keyLabel, BlockKeycapSize.Keycap, Scale);
+            BlockKeycapLayout k = BlockKeycapLook.Layout(keyLabel, BlockKeycapSize.Menu, Scale);
             Rect capRect = new Rect(x, y, Mathf.Round(k.Width * Scale), Mathf.Round(k.Height * Scale));
             int size = FontPx(k.LabelSize, Scale);
             DrawCap(capRect, k.Lip * Scale, k.Depth * Scale, keyLabel, size);
@@ -611,7 +611,7 @@ namespace Solrivio.Game
         /// <summary>The room a key cap and its word together take.</summary>
         public float KeycapLineWidth(string keyLabel, string word)
         {
-            BlockKeycapLayout k = BlockKeycapLook.Layout(keyLabel, BlockKeycapSize.Keycap, Scale);
+            BlockKeycapLayout k = BlockKeycapLook.Layout(keyLabel, BlockKeycapSize.Menu, Scale);
             float capW = Mathf.Round(k.Width * Scale);
             float gap = Mathf.Round((k.Depth + HintGap) * Scale);
             float wordW = Mathf.Ceil((BlockKeycapLook.MeasureLabel(word, k.LabelSize) + 2f * k.PadX) * Scale);

@@ -92,7 +92,7 @@ namespace Solrivio.Game
 
             if (Check != null) Check.enabled = false;
             Paint();
-            if (player && changed) UiFeedback.Emit(on ? UiCue.SettingOn : UiCue.SettingOff);
+            if (player && changed) UiFeedback.Emit(on ? UiCue.ToggleOn : UiCue.ToggleOff);
             if (notify && changed && OnChange != null) OnChange(on);
         }
 
@@ -479,7 +479,7 @@ namespace Solrivio.Game
         public Color FaceOf(int index)
         {
             bool lit = index < _filled;
-            if (_boostFrom >= 0 && index >= _boostFrom && Kind == QuietBarLook.Bar.Value)
+            if (_boostFrom >= 0 && index >= _boostFrom && Kind == QuietBarLook.Bar.Slider)
             {
                 if (!lit) return BoostEmpty;
                 return (index - _boostFrom) % 2 == 0 ? BoostFace : BoostFaceAlt;
@@ -955,7 +955,7 @@ namespace Solrivio.Game
                 int sign = clamped > from ? 1 : -1;
                 if (Slide != null) Slide.Play(sign);
                 float frac = Options.Length > 1 ? (float)Index / (Options.Length - 1) : 0f;
-                if (player) UiFeedback.Emit(sign > 0 ? UiCue.OptionNext : UiCue.OptionPrev, frac);
+                if (player) UiFeedback.Emit(sign > 0 ? UiCue.StepNext : UiCue.StepPrev, frac);
             }
             if (notify && changed && OnChange != null) OnChange(Index);
         }

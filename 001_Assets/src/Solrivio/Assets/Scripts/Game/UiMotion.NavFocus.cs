@@ -104,7 +104,7 @@ namespace Solrivio.Game
 
         /// <summary>
         /// The one deterministic default Selectable for a page root: the first
-        /// live <see cref="ActionStyle.Primary"/> UiButton in hierarchy order,
+        /// live <see cref="UiButtonStyle.Primary"/> UiButton in hierarchy order,
         /// else the topmost-then-leftmost live non-input Selectable. Input fields
         /// are skipped so navigation never pulls a player into text entry.
         /// </summary>
@@ -116,7 +116,7 @@ namespace Solrivio.Game
             for (int i = 0; i < ButtonBuffer.Count; i++)
             {
                 var b = ButtonBuffer[i];
-                if (b.Style == ActionStyle.Primary && IsLive(b))
+                if (b.Style == UiButtonStyle.Primary && IsLive(b))
                 {
                     ButtonBuffer.Clear();
                     return b;
