@@ -193,3 +193,110 @@ namespace Solrivio.Game
         };
     }
 }
+
+namespace Solrivio.Game
+{
+    /// <summary>
+    /// One key drawn as a block cap with its key's name on it. A cap bound to an action follows the
+    /// player's rebinds; every cap sizes itself to its label at the canvas's pixel scale and says so
+    /// through <see cref="Resized"/>.
+    /// </summary>
+    public sealed class BlockKeycap : MonoBehaviour
+    {
+        public RectTransform Rect { get; private set; }
+        public BlockPlate Plate { get; private set; }
+        public TextMeshProUGUI Text { get; private set; }
+        public BlockKeycapBinding Binding { get; private set; }
+        public BlockKeycapSize Size { get; private set; }
+        public BlockKeycapLayout Layout { get; private set; }
+
+        /// <summary>Raised after the cap's width or height changed.</summary>
+        public event System.Action<BlockKeycap> Resized;
+
+        public float Width
+        {
+            get { return Layout.Width; }
+        }
+
+        public float Height
+        {
+            get { return Layout.Height; }
+        }
+
+        string _label;
+        float _scale = -1f;
+
+        /// <summary>A cap showing whatever key the action is bound to.</summary>
+        public static BlockKeycap ForAction(RectTransform parent, string name, string actionId, BlockKeycapSize size)
+        {
+            return Create(parent, name, BlockKeycapBinding.ForAction(actionId), size);
+        }
+
+        public static BlockKeycap Create(RectTransform parent, string name, BlockKeycapBinding binding, BlockKeycapSize size)
+        {
+            var go = new GameObject(name + " Keycap", typeof(RectTransform));
+            var rt = (RectTransform)go.transform;
+            rt.SetParent(parent, false);
+            rt.anchorMin = new Vector2(0.5f, 0.5f);
+            rt.anchorMax = new Vector2(0.5f, 0.5f);
+            rt.pivot = new Vector2(0.5f, 0.5f);
+            var cap = go.AddComponent<BlockKeycap>();
+            cap.Rect = rt;
+            cap.Binding = binding;
+            cap.Size = size;
+
+            var plateGo = new GameObject("Cap", typeof(RectTransform));
+            var plateRt = (RectTransform)plateGo.transform;
+            plateRt.SetParent(rt, false);
+            plateRt.anchorMin = Vector2.zero;
+            plateRt.anchorMax = Vector2.one;
+            plateRt.offsetMin = Vector2.zero;
+            plateRt.offsetMax = Vector2.zero;
+            cap.Plate = plateGo.AddComponent<BlockPlate>();
+            cap.Plate.raycastTarget = false;
+            cap.Plate.Set(BlockKeycapLook.Swatch, BlockKeycapLook.Depth, BlockKeycapLook.Lip);
+
+            var textGo = new GameObject("Label", typeof(RectTransform));
+            var textRt = (RectTransform)textGo.transform;
+            textRt.SetParent(rt, false);
+            textRt.anchorMin = Vector2.zero;
+            textRt.anchorMax = Vector2.one;
+            textRt.offsetMin = Vector2.zero;
+            textRt.offsetMax = Vector2.zero;
+            cap.Text = textGo.AddComponent<TextMeshProUGUI>();
+            cap.Text.raycastTarget = false;
+            cap.Text.fontStyle = BlockKeycapLook.LabelStyle;
+            cap.Text.alignment = BlockKeycapLook.LabelAlignment;
+            cap.Text.color = BlockKeycapLook.LabelColour;
+            cap.Text.textWrappingMode = TextWrappingModes.NoWrap;
+
+            cap.SyncScale();
+            return cap;
+        }
+
+        /// <summary>Re-read the label and the canvas scale; re-lay the cap when either changed.</summary>
+        public bool SyncScale()
+        {
+            string label = Binding.Label ?? "";
+            Canvas canvas = Rect != null ? Rect.GetComponentInParent<Canvas>() : null;
+            float scale = canvas != null ? PixelSnap.SaneScale(canvas.rootCanvas != null ? canvas.rootCanvas.scaleFactor : canvas.scaleFactor) : 1f;
+            if (label == _label && scale == _scale) return false;
+            _label = label;
+            _scale = scale;
+            BlockKeycapLayout before = Layout;
+            Layout = BlockKeycapLook.Layout(label, Size, scale);
+            Text.SetText(label);
+            Text.fontSize = Layout.LabelSize;
+            Rect.sizeDelta = new Vector2(Layout.Width, Layout.Height);
+            Plate.Set(BlockKeycapLook.Swatch, Layout.Depth, Layout.Lip);
+            bool resized = before.Width != Layout.Width || before.Height != Layout.Height;
+            if (resized && Resized != null) Resized(this);
+            return resized;
+        }
+
+        void LateUpdate()
+        {
+            if (Rect != null) SyncScale();
+        }
+    }
+}
