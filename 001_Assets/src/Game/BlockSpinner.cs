@@ -50,7 +50,7 @@ namespace Solrivio.Game
             {
                 RectTransform cube = ui.MakeGroup(root, "Cube " + i);
                 MenuUi.At(cube, new Vector2(0f, 0.5f), new Vector2(0f, 0.5f),
-                    new Vector2(i * (CubeSize + CubeGap) + CubeSize * 0.5f, 0f), new Vector2(CubeSize, CubeSize));
+                    new Vector2(i * (CubeSize + CubeGap), 0f), new Vector2(CubeSize, CubeSize));
                 var plate = cube.gameObject.AddComponent<BlockPlate>();
                 plate.raycastTarget = false;
                 spinner._cubes[i] = plate;
