@@ -243,7 +243,7 @@ namespace Solrivio.Game
             RectTransform body = p.Panel.Body;
             p.Tabs = ui.MakeTabs(body, "Match Settings", TabLabels, i => p.ShowTab((MatchSettingsTab)i), true);
             MenuUi.Row(p.Tabs.Rect, 0f, TabsHeight);
-            for (int t = 0; t < _pagesCount; t++)
+            for (int t = 0; t < TabNames.Length; t++)
             {
                 p._pages[t] = ui.MakeGroup(body, "Tab " + TabLabels[t]);
                 p._pages[t].offsetMax = new Vector2(0f, -(TabsHeight + RowGap));
@@ -271,11 +271,6 @@ namespace Solrivio.Game
             p.LoadFromSettings();
             p.ShowTab(MatchSettingsTab.Match);
             return p;
-        }
-
-        static int _pagesCount
-        {
-            get { return TabNames.Length; }
         }
 
         MatchSettingsRow Stepper(MenuUi ui, RectTransform page, int slot, string name, string label, string[] options)
