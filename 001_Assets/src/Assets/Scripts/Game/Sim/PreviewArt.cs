@@ -924,3 +924,61 @@ namespace Solrivio.Game
         }
     }
 }
+
+namespace Solrivio.Game
+{
+    /// <summary>One preview pane in the settings help column: its caption over the framed drawing.</summary>
+    public sealed class PreviewPane
+    {
+        public RectTransform Root;
+        /// <summary>The drawing's frame; its art is placed from the frame's top-left corner.</summary>
+        public RectTransform Frame;
+        public TextMeshProUGUI Caption;
+    }
+
+    /// <summary>The shared pieces of the settings previews.</summary>
+    public static class PreviewArt
+    {
+        public const float CaptionHeight = 32f;
+        public const float CaptionGap = 8f;
+        /// <summary>Where the preview cards come from, under a Resources folder.</summary>
+        public const string CardResource = "MapCards/Shipment_0";
+
+        /// <summary>A pane at the top of its parent: the frame of the given height, its caption under it.</summary>
+        public static PreviewPane MakePane(MenuUi ui, RectTransform parent, string name, float frameHeight, string caption)
+        {
+            var pane = new PreviewPane();
+            pane.Root = ui.MakeGroup(parent, "Preview " + name);
+            MenuUi.Row(pane.Root, 0f, frameHeight + CaptionGap + CaptionHeight);
+            pane.Frame = ui.MakeGroup(pane.Root, "Frame");
+            MenuUi.Row(pane.Frame, 0f, frameHeight);
+            Image ground = ui.MakeImage(pane.Frame, "Ground", UiTheme.Bg0, false);
+            MenuUi.Stretch(ground.rectTransform);
+            pane.Caption = ui.MakeText(pane.Root, "Caption", 18f, TextAlignmentOptions.TopLeft, UiTheme.TextDim, caption ?? "");
+            pane.Caption.textWrappingMode = TextWrappingModes.Normal;
+            MenuUi.Row(pane.Caption.rectTransform, frameHeight + CaptionGap, CaptionHeight);
+            return pane;
+        }
+
+        /// <summary>A map picture filling the frame, behind whatever the preview draws over it.</summary>
+        public static RawImage MakeCard(MenuUi ui, RectTransform frame, bool raycast)
+        {
+            var go = new GameObject("Card", typeof(RectTransform));
+            var rt = (RectTransform)go.transform;
+            rt.SetParent(frame, false);
+            MenuUi.Stretch(rt);
+            var card = go.AddComponent<RawImage>();
+            card.raycastTarget = raycast;
+            Sprite sprite = Resources.Load<Sprite>(CardResource);
+            card.texture = sprite != null ? sprite.texture : null;
+            card.color = sprite != null ? Color.white : UiTheme.PanelRaised;
+            return card;
+        }
+
+        /// <summary>Place a rect by its top-left corner in its frame.</summary>
+        public static void Place(RectTransform rt, float x, float y, float width, float height)
+        {
+            MenuUi.At(rt, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(x, -y), new Vector2(width, height));
+        }
+    }
+}
