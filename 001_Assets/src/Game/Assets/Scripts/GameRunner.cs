@@ -398,7 +398,7 @@ namespace Solrivio.Game
             Flight = FlightRecorderUnity.CreateFor(
                 Sim, NetSession.Seed,
                 MapLayouts.Has(MapName) ? MapName : MapLayouts.Fallback,
-                onNetClient: NetSession.Role == NetRole.Client);
+                isClient: NetSession.Role == NetRole.Client);
 
             if (headless) HeadlessSubscribers.InvokeKept(OnRunnerCreated, this);
             else OnRunnerCreated?.Invoke(this);
@@ -859,7 +859,7 @@ namespace Solrivio.Game
             {
                 var take = TakeLocalCommand(nextTick);
                 take.ViewLag = core.ViewLag;
-                core.SubmitAndPredict(ref take);
+                core.SubmitAndPredict(in take);
                 if (OnAuthoritativeEvents != null)
                     OnAuthoritativeEvents(core.ServerEvents);
                 MergeServerEvents(core);
