@@ -327,7 +327,7 @@ namespace Solrivio.Game
                 MatchEnabled = !IsRange,
                 Match =
                 {
-                    Mode = IsRange                               ? MatchMode.FFA
+                    Mode = IsRange                               ? MatchMode.FreeForAll
                     : MatchSettings.ToMatchMode(Mode),
                 },
             };
