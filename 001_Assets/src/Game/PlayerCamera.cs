@@ -645,7 +645,7 @@ namespace Solrivio.Game
 
             // Track the fire button as the body held it this tick, so the buzz knows whether a
             // gun is still running.
-            _buzzFireHeld = s.Alive && s.LastHeld.HasFlag(UcmdButtons.Fire);
+            _buzzFireHeld = s.Alive && s.LastHeld.HasFlag(Buttons.Fire);
 
             _currYaw = s.Yaw;
             _currPitch = s.Pitch;
