@@ -183,8 +183,8 @@ namespace Solrivio.Game
         {
             switch (style)
             {
-                case CrosshairStyle.FourStroke:
-                case CrosshairStyle.ThreeStroke: return SightTuning.IronsHudDotOnStrokeStyles;
+                case CrosshairStyle.Dynamic:
+                case CrosshairStyle.Static: return SightTuning.IronsHudDotOnStrokeStyles;
                 case CrosshairStyle.Dot: return true;
             }
             return false;
