@@ -162,7 +162,7 @@ namespace Solrivio.Game
 
             var gunObject = new GameObject("Gun") { layer = layer };
             _gunRoot = gunObject.transform;
-            _gunRoot.SetParent(_joints[(int)BodyJoint.GunPivot], false);
+            _gunRoot.SetParent(_joints[(int)BodyJoint.WeaponAnchor], false);
         }
 
         /// <summary>

@@ -9,6 +9,7 @@ namespace Solrivio.Game
         public const int CubeCount = 16;
         public const int RendererCount = CubeCount;
         public const int TransformCount = 30;
+        public const int GunCount = 11;
 
         private const int HitHead = 0;
         private const int HitUpperTorso = 1;
@@ -175,17 +176,17 @@ namespace Solrivio.Game
             position[(int)BodyCube.Hips] = Vector3.zero;
             position[(int)BodyCube.Chest] = new Vector3(0f, ChestHalf.y, 0f);
             position[(int)BodyCube.Head] = new Vector3(0f, HeadLink, 0f);
-            position[(int)BodyCube.Shoulder] = new Vector3(0f, HeadLink + 0.03f, HeadHalf.z);
+            position[(int)BodyCube.Visor] = new Vector3(0f, HeadLink + 0.03f, HeadHalf.z);
 
             var upperArmCentre = new Vector3(0f, -UpperArmLength * 0.5f, 0f);
             var forearmCentre = new Vector3(0f, -ForearmLength * 0.5f, 0f);
             var handCentre = new Vector3(0f, -(ForearmLength + 0.05f), 0f);
 
             position[(int)BodyCube.UpperArmR] = upperArmCentre;
-            position[(int)BodyCube.LowerArmR] = forearmCentre;
+            position[(int)BodyCube.ForearmR] = forearmCentre;
             position[(int)BodyCube.HandR] = handCentre;
             position[(int)BodyCube.UpperArmL] = upperArmCentre;
-            position[(int)BodyCube.LowerArmL] = forearmCentre;
+            position[(int)BodyCube.ForearmL] = forearmCentre;
             position[(int)BodyCube.HandL] = handCentre;
 
             var thighCentre = new Vector3(0f, -ThighLength * 0.5f, 0f);
@@ -194,10 +195,10 @@ namespace Solrivio.Game
 
             position[(int)BodyCube.ThighR] = thighCentre;
             position[(int)BodyCube.ShinR] = shinCentre;
-            position[(int)BodyCube.BootR] = bootCentre;
+            position[(int)BodyCube.FootR] = bootCentre;
             position[(int)BodyCube.ThighL] = thighCentre;
             position[(int)BodyCube.ShinL] = shinCentre;
-            position[(int)BodyCube.BootL] = bootCentre;
+            position[(int)BodyCube.FootL] = bootCentre;
 
             return position;
         }
@@ -208,15 +209,15 @@ namespace Solrivio.Game
             size[(int)BodyCube.Hips] = HipsHalf * 2f;
             size[(int)BodyCube.Chest] = ChestHalf * 2f;
             size[(int)BodyCube.Head] = HeadHalf * 2f;
-            size[(int)BodyCube.Shoulder] = new Vector3(0.20f, 0.06f, 0.03f);
+            size[(int)BodyCube.Visor] = new Vector3(0.20f, 0.06f, 0.03f);
 
             var armSize = new Vector3(ArmHalf.x * 2f, UpperArmLength, ArmHalf.z * 2f);
             var handSize = new Vector3(0.14f, 0.10f, 0.16f);
             size[(int)BodyCube.UpperArmR] = armSize;
-            size[(int)BodyCube.LowerArmR] = armSize;
+            size[(int)BodyCube.ForearmR] = armSize;
             size[(int)BodyCube.HandR] = handSize;
             size[(int)BodyCube.UpperArmL] = armSize;
-            size[(int)BodyCube.LowerArmL] = armSize;
+            size[(int)BodyCube.ForearmL] = armSize;
             size[(int)BodyCube.HandL] = handSize;
 
             var thighSize = new Vector3(0.20f, ThighLength, 0.22f);
@@ -224,10 +225,10 @@ namespace Solrivio.Game
             var bootSize = new Vector3(0.20f, AnkleHeight, 0.30f);
             size[(int)BodyCube.ThighR] = thighSize;
             size[(int)BodyCube.ShinR] = shinSize;
-            size[(int)BodyCube.BootR] = bootSize;
+            size[(int)BodyCube.FootR] = bootSize;
             size[(int)BodyCube.ThighL] = thighSize;
             size[(int)BodyCube.ShinL] = shinSize;
-            size[(int)BodyCube.BootL] = bootSize;
+            size[(int)BodyCube.FootL] = bootSize;
 
             return size;
         }

@@ -272,12 +272,12 @@ namespace Solrivio.Game
             pose.HeadLocalPos = Quaternion.Inverse(neckWorldRot) * (headLocal - neckPos);
             pose.HeadCentreLocal = headLocal;
 
-            pose.JointPos[(int)BodyJoint.Root] = pelvisPos;
-            pose.JointRot[(int)BodyJoint.Root] = rootR;
-            pose.JointPos[(int)BodyJoint.SpineLower] = new Vector3(0f, BodyRigSpec.SpineLink * torsoS0, 0f);
-            pose.JointRot[(int)BodyJoint.SpineLower] = spineR;
-            pose.JointPos[(int)BodyJoint.SpineUpper] = new Vector3(0f, BodyRigSpec.NeckLink * torsoS0, 0f);
-            pose.JointRot[(int)BodyJoint.SpineUpper] = neckRx;
+            pose.JointPos[(int)BodyJoint.Pelvis] = pelvisPos;
+            pose.JointRot[(int)BodyJoint.Pelvis] = rootR;
+            pose.JointPos[(int)BodyJoint.Spine] = new Vector3(0f, BodyRigSpec.SpineLink * torsoS0, 0f);
+            pose.JointRot[(int)BodyJoint.Spine] = spineR;
+            pose.JointPos[(int)BodyJoint.Neck] = new Vector3(0f, BodyRigSpec.NeckLink * torsoS0, 0f);
+            pose.JointRot[(int)BodyJoint.Neck] = neckRx;
 
             // Live bodies render an upright torso; only the dead pose keeps the
             // solved chain.
@@ -292,12 +292,12 @@ namespace Solrivio.Game
                 Vector3 aliveNeckPos = new Vector3(0f, BodyRigSpec.NeckLink * h, 0f);
                 Vector3 aliveHeadPos = new Vector3(0f, BodyRigSpec.HeadLink * h, 0f);
                 pose.TorsoScale = h;
-                pose.JointPos[(int)BodyJoint.Root] = alivePelvisPos;
-                pose.JointRot[(int)BodyJoint.Root] = Quaternion.identity;
-                pose.JointPos[(int)BodyJoint.SpineLower] = aliveSpinePos;
-                pose.JointRot[(int)BodyJoint.SpineLower] = Quaternion.identity;
-                pose.JointPos[(int)BodyJoint.SpineUpper] = aliveNeckPos;
-                pose.JointRot[(int)BodyJoint.SpineUpper] = Quaternion.identity;
+                pose.JointPos[(int)BodyJoint.Pelvis] = alivePelvisPos;
+                pose.JointRot[(int)BodyJoint.Pelvis] = Quaternion.identity;
+                pose.JointPos[(int)BodyJoint.Spine] = aliveSpinePos;
+                pose.JointRot[(int)BodyJoint.Spine] = Quaternion.identity;
+                pose.JointPos[(int)BodyJoint.Neck] = aliveNeckPos;
+                pose.JointRot[(int)BodyJoint.Neck] = Quaternion.identity;
                 pose.HeadLocalPos = aliveHeadPos;
                 pose.HeadCentreLocal = new Vector3(0f, BodyRigSpec.HeadHeight * h, 0f);
                 renderedPelvisPos = alivePelvisPos;
@@ -424,8 +424,8 @@ namespace Solrivio.Game
                 ? Vector3.Lerp(spinePos + spineWorldRot * gripLocal, aimedAnchorWorld, aim)
                     + shoulderFrameWorld * hitPush
                 : spinePos + spineWorldRot * (gripLocal + hitPush);
-            pose.JointPos[(int)BodyJoint.GunRoot] = Quaternion.Inverse(renderedSpineRot) * (gripWorld - renderedSpinePos);
-            pose.JointRot[(int)BodyJoint.GunRoot] = Quaternion.Inverse(renderedSpineRot) * gunFrameWorld;
+            pose.JointPos[(int)BodyJoint.WeaponAnchor] = Quaternion.Inverse(renderedSpineRot) * (gripWorld - renderedSpinePos);
+            pose.JointRot[(int)BodyJoint.WeaponAnchor] = Quaternion.Inverse(renderedSpineRot) * gunFrameWorld;
             pose.GunLocalPos = gripGun;
             pose.GunLocalRot = Quaternion.Euler(reachAlong);
 
