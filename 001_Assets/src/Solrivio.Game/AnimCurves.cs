@@ -157,7 +157,7 @@ namespace Solrivio.Game
         // While lowering, root motion, rest and hand requests are cleared and the owed fire action is kept; any root motion then fades by RootWeight.
         public static void Settle(Solrivio.Sim.WeaponPhase phase, float ads, float motionScale, float owedAction, ref AnimOutput o)
         {
-            if (phase == Solrivio.Sim.WeaponPhase.Lowering)
+            if (phase == Solrivio.Sim.WeaponPhase.SwappingOut)
             {
                 o.RootPos = Vector3.zero;
                 o.RootEuler = Vector3.zero;
@@ -454,7 +454,7 @@ namespace Solrivio.Game
                 Amplitudes(sprintPose.Euler, peakDeg, out swingMetres, out swingEuler);
                 SwingAt(steps, swingMetres, swingEuler, stride, out extraPos, out extraEuler);
             }
-            if (f.Phase == Solrivio.Sim.WeaponPhase.Lowering)
+            if (f.Phase == Solrivio.Sim.WeaponPhase.SwappingOut)
             {
                 if (structured)
                 {

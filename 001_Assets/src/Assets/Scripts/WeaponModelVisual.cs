@@ -691,9 +691,9 @@ namespace Solrivio.Game
         {
             return kind switch
             {
-                WeaponKind.Ak47 or WeaponKind.Awp or WeaponKind.M870 => t.RaiseArcRollRifleDegrees,
-                WeaponKind.Mp5 => t.RaiseArcRollSmgDegrees,
-                WeaponKind.Usp => t.RaiseArcRollPistolDegrees,
+                WeaponKind.Rifle or WeaponKind.Sniper or WeaponKind.Shotgun => t.RaiseArcRollRifleDegrees,
+                WeaponKind.Smg => t.RaiseArcRollSmgDegrees,
+                WeaponKind.Pistol => t.RaiseArcRollPistolDegrees,
                 _ => 0f,
             };
         }

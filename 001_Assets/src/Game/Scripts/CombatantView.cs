@@ -685,11 +685,11 @@ namespace Solrivio.Game
             float duration;
             switch (s.Phase)
             {
-                case WeaponPhase.ReloadStage: duration = ReloadTimeline.Duration(s.Def(cfg, s.CurrentSlot), s); break;
-                case WeaponPhase.SwapOut: duration = s.Def(cfg, s.CurrentSlot).SwapOut; break;
-                case WeaponPhase.SwapIn: duration = s.Def(cfg, s.CurrentSlot).SwapIn; break;
+                case WeaponPhase.Reloading: duration = ReloadTimeline.Duration(s.Def(cfg, s.CurrentSlot), s); break;
+                case WeaponPhase.SwappingOut: duration = s.Def(cfg, s.CurrentSlot).SwapOut; break;
+                case WeaponPhase.SwappingIn: duration = s.Def(cfg, s.CurrentSlot).SwapIn; break;
                 case WeaponPhase.MeleeSwing: duration = s.Def(cfg, MeleeSlot).MeleeSwing; break;
-                case WeaponPhase.MeleeCooldown:
+                case WeaponPhase.MeleeRecover:
                 {
                     var stab = s.Def(cfg, MeleeSlot);
                     duration = Mathf.Max(0.01f, stab.MeleeCooldown - stab.MeleeSwing);
@@ -713,7 +713,7 @@ namespace Solrivio.Game
             if (!s.Alive) return;
             var recipe = ReloadRecipes.For((WeaponId)s.Loadout[s.CurrentSlot]);
             if (recipe == null) return;
-            if (s.Phase == WeaponPhase.ReloadStage)
+            if (s.Phase == WeaponPhase.Reloading)
             {
                 var def = s.Def(cfg, s.CurrentSlot);
                 var track = def != null ? ReloadRecipes.TrackFor(recipe, s.ReloadWasEmpty, s.ReloadStage) : null;

@@ -111,7 +111,7 @@ namespace Solrivio.Game
                 parent,
                 material,
                 layer,
-                AttachmentDefs.DefaultMask(WeaponId.M870)
+                AttachmentDefs.DefaultMask(WeaponId.Shotgun)
             );
         }
 

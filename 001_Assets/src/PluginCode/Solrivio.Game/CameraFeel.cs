@@ -194,12 +194,12 @@ namespace Solrivio.Game
         {
             switch (kind)
             {
-                case Solrivio.Sim.WeaponKind.AssaultRifle:
+                case Solrivio.Sim.WeaponKind.Rifle:
                     return KickClass.Rifle;
                 case Solrivio.Sim.WeaponKind.Smg:
                     return KickClass.Smg;
                 case Solrivio.Sim.WeaponKind.Pistol:
-                    return id == Solrivio.Sim.WeaponId.HandCannon
+                    return id == Solrivio.Sim.WeaponId.DesertEagle
                         ? KickClass.HandCannon : KickClass.Pistol;
                 case Solrivio.Sim.WeaponKind.Sniper:
                     return KickClass.Sniper;

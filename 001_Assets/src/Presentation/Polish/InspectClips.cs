@@ -57,19 +57,19 @@ namespace Solrivio.Game {
         /// stays 0 and unknown ids return 0.</summary>
         public static float SetPressCheckShare(int gunId, float share) {
             if (gunId < 0 || gunId >= _pressCheck.Length) return 0f;
-            if (gunId == (int)WeaponId.CoreIdle) return _pressCheck[gunId] = 0f;
+            if (gunId == (int)WeaponId.Knife) return _pressCheck[gunId] = 0f;
             if (!float.IsNaN(share)) _pressCheck[gunId] = Mathf.Clamp(share, 0f, PressCheckMax);
             return _pressCheck[gunId];
         }
         public static float DefaultPressCheckFor(int gunId) {
             switch ((WeaponId)gunId) {
-                case WeaponId.AssaultAk47: case WeaponId.AssaultAr15: return 0.22f;
-                case WeaponId.SmgMp5: return 0.15f;
-                case WeaponId.SmgMac10: case WeaponId.SmgMp9: return 0.25f;
-                case WeaponId.PistolGlock: case WeaponId.PistolUsp: return 0.3f;
-                case WeaponId.EliteDeagle: return PressCheckMax;
-                case WeaponId.AwpSniperAwp: return 0.35f;
-                case WeaponId.ShotgunM870: return 0.25f;
+                case WeaponId.Ak47: case WeaponId.Ar15: return 0.22f;
+                case WeaponId.Mp5: return 0.15f;
+                case WeaponId.Mac10: case WeaponId.Mp9: return 0.25f;
+                case WeaponId.Glock: case WeaponId.Usp: return 0.3f;
+                case WeaponId.DesertEagle: return PressCheckMax;
+                case WeaponId.Awp: return 0.35f;
+                case WeaponId.Shotgun: return 0.25f;
                 default: return 0f;
             }
         }
@@ -82,12 +82,12 @@ namespace Solrivio.Game {
         /// else gets the knife clip.</summary>
         public static InspectClip Build(int gunId) {
             switch ((WeaponId)gunId) {
-                case WeaponId.AssaultAk47: case WeaponId.AssaultAr15: return Rifle(gunId, 1f);
-                case WeaponId.SmgMp5: case WeaponId.SmgMac10: case WeaponId.SmgMp9: return Rifle(gunId, 0.8888889f);
-                case WeaponId.PistolGlock: case WeaponId.PistolUsp: return Pistol(gunId, 1f);
-                case WeaponId.EliteDeagle: return Pistol(gunId, DeagleStretch);
-                case WeaponId.AwpSniperAwp: return Awp(gunId);
-                case WeaponId.ShotgunM870: return M870(gunId);
+                case WeaponId.Ak47: case WeaponId.Ar15: return Rifle(gunId, 1f);
+                case WeaponId.Mp5: case WeaponId.Mac10: case WeaponId.Mp9: return Rifle(gunId, 0.8888889f);
+                case WeaponId.Glock: case WeaponId.Usp: return Pistol(gunId, 1f);
+                case WeaponId.DesertEagle: return Pistol(gunId, DeagleStretch);
+                case WeaponId.Awp: return Awp(gunId);
+                case WeaponId.Shotgun: return M870(gunId);
                 default: return Knife(gunId);
             }
         }
@@ -189,11 +189,11 @@ namespace Solrivio.Game {
         /// ReloadRustle for anything else.</summary>
         public static SoundId ActionSoundFor(int gunId) {
             switch ((WeaponId)gunId) {
-                case WeaponId.AssaultAk47: return SoundId.MechAk47Action; case WeaponId.AssaultAr15: return SoundId.MechAr15Action;
-                case WeaponId.PistolGlock: return SoundId.MechGlockAction; case WeaponId.PistolUsp: return SoundId.MechUspAction;
-                case WeaponId.EliteDeagle: return SoundId.MechDeagleAction; case WeaponId.AwpSniperAwp: return SoundId.MechAwpAction;
-                case WeaponId.ShotgunM870: return SoundId.MechM870Pump; case WeaponId.SmgMp5: return SoundId.MechMp5Action;
-                case WeaponId.SmgMac10: return SoundId.MechMac10Action; case WeaponId.SmgMp9: return SoundId.MechMp9Action;
+                case WeaponId.Ak47: return SoundId.MechAk47Action; case WeaponId.Ar15: return SoundId.MechAr15Action;
+                case WeaponId.Glock: return SoundId.MechGlockAction; case WeaponId.Usp: return SoundId.MechUspAction;
+                case WeaponId.DesertEagle: return SoundId.MechDeagleAction; case WeaponId.Awp: return SoundId.MechAwpAction;
+                case WeaponId.Shotgun: return SoundId.MechM870Pump; case WeaponId.Mp5: return SoundId.MechMp5Action;
+                case WeaponId.Mac10: return SoundId.MechMac10Action; case WeaponId.Mp9: return SoundId.MechMp9Action;
                 default: return SoundId.ReloadRustle;
             }
         }
@@ -201,11 +201,11 @@ namespace Solrivio.Game {
         /// none (shotgun and knife).</summary>
         public static SoundId MagInSoundFor(int gunId) {
             switch ((WeaponId)gunId) {
-                case WeaponId.AssaultAk47: return SoundId.MechAk47MagIn; case WeaponId.AssaultAr15: return SoundId.MechAr15MagIn;
-                case WeaponId.PistolGlock: return SoundId.MechGlockMagIn; case WeaponId.PistolUsp: return SoundId.MechUspMagIn;
-                case WeaponId.EliteDeagle: return SoundId.MechDeagleMagIn; case WeaponId.AwpSniperAwp: return SoundId.MechAwpMagIn;
-                case WeaponId.SmgMp5: return SoundId.MechMp5MagIn; case WeaponId.SmgMac10: return SoundId.MechMac10MagIn;
-                case WeaponId.SmgMp9: return SoundId.MechMp9MagIn;
+                case WeaponId.Ak47: return SoundId.MechAk47MagIn; case WeaponId.Ar15: return SoundId.MechAr15MagIn;
+                case WeaponId.Glock: return SoundId.MechGlockMagIn; case WeaponId.Usp: return SoundId.MechUspMagIn;
+                case WeaponId.DesertEagle: return SoundId.MechDeagleMagIn; case WeaponId.Awp: return SoundId.MechAwpMagIn;
+                case WeaponId.Mp5: return SoundId.MechMp5MagIn; case WeaponId.Mac10: return SoundId.MechMac10MagIn;
+                case WeaponId.Mp9: return SoundId.MechMp9MagIn;
                 default: return SoundId.ReloadRustle;
             }
         }

@@ -241,7 +241,7 @@ namespace Solrivio.Game
 
             float now = f.SimNow;
             bool cook = f.CookStart >= 0f;
-            bool throwing = f.Phase == WeaponPhase.GrenadeThrow;
+            bool throwing = f.Phase == WeaponPhase.Throwing;
             bool armed = cook || throwing;
             float duration = throwTime > 0.01f ? throwTime : 0.01f;
 

@@ -9,9 +9,9 @@ namespace Solrivio.Game
     {
         private static GunModel BuildMp9Sighted(Transform parent, Material material, int layer, int mask, SightKind sight)
         {
-            int kit = SmgKit(WeaponId.MP9, mask);
+            int kit = SmgKit(WeaponId.Mp9, mask);
             bool optic = SmgHas(kit, AttachmentBits.Optic);
-            bool holo = FittedSight(WeaponId.MP9, kit, sight) == SightKind.Holo;
+            bool holo = FittedSight(WeaponId.Mp9, kit, sight) == SightKind.Holo;
             bool silenced = SmgHas(kit, AttachmentBits.Suppressor);
             bool grip = SmgHas(kit, AttachmentBits.Vertical);
             bool laser = SmgHas(kit, AttachmentBits.Laser);
@@ -397,18 +397,18 @@ namespace Solrivio.Game
             switch (kind)
             {
                 case WeaponKind.Smg:
-                    return WeaponId.MP5;
+                    return WeaponId.Mp5;
                 case WeaponKind.Sniper:
-                    return WeaponId.AWP;
+                    return WeaponId.Awp;
                 case WeaponKind.Shotgun:
-                    return WeaponId.M870;
-                case WeaponKind.Sidearm:
+                    return WeaponId.Shotgun;
+                case WeaponKind.Pistol:
                     return WeaponId.Glock;
                 case WeaponKind.Knife:
                     return WeaponId.Knife;
             }
 
-            return WeaponId.AR15;
+            return WeaponId.Ar15;
         }
 
         public static GunModel Build(WeaponId id, Transform parent, Material material, int layer)
@@ -416,16 +416,16 @@ namespace Solrivio.Game
             GunModel gun;
             switch (id)
             {
-                case WeaponId.AK47: gun = BuildAk47(parent, material, layer); break;
-                case WeaponId.AR15: gun = BuildAr15(parent, material, layer); break;
+                case WeaponId.Ak47: gun = BuildAk47(parent, material, layer); break;
+                case WeaponId.Ar15: gun = BuildAr15(parent, material, layer); break;
                 case WeaponId.Glock: gun = BuildGlock(parent, material, layer); break;
-                case WeaponId.USP: gun = BuildUsp(parent, material, layer); break;
+                case WeaponId.Usp: gun = BuildUsp(parent, material, layer); break;
                 case WeaponId.DesertEagle: gun = BuildDesertEagle(parent, material, layer); break;
-                case WeaponId.AWP: gun = BuildAwp(parent, material, layer); break;
-                case WeaponId.M870: gun = BuildM870(parent, material, layer); break;
-                case WeaponId.MP5: gun = BuildMp5(parent, material, layer); break;
-                case WeaponId.MAC10: gun = BuildMac10(parent, material, layer); break;
-                case WeaponId.MP9: gun = BuildMp9(parent, material, layer); break;
+                case WeaponId.Awp: gun = BuildAwp(parent, material, layer); break;
+                case WeaponId.Shotgun: gun = BuildM870(parent, material, layer); break;
+                case WeaponId.Mp5: gun = BuildMp5(parent, material, layer); break;
+                case WeaponId.Mac10: gun = BuildMac10(parent, material, layer); break;
+                case WeaponId.Mp9: gun = BuildMp9(parent, material, layer); break;
                 default: gun = BuildKnife(parent, material, layer); break;
             }
             gun.Mask = AttachmentDefs.DefaultMask(id);
@@ -493,11 +493,11 @@ namespace Solrivio.Game
         private static void BuildRifleSightVariant(WeaponId id, int kit, SightKind sight,
             Transform parent, Material material, int layer, ref GunModel gun)
         {
-            if (id == WeaponId.AK47)
+            if (id == WeaponId.Ak47)
             {
                 gun = BuildAk47Sighted(parent, material, layer, kit, sight);
             }
-            else if (id == WeaponId.AR15)
+            else if (id == WeaponId.Ar15)
             {
                 gun = BuildAr15Sighted(parent, material, layer, kit, sight);
             }
@@ -506,15 +506,15 @@ namespace Solrivio.Game
         private static void BuildSmgSightVariant(WeaponId id, int kit, SightKind sight,
             Transform parent, Material material, int layer, ref GunModel gun)
         {
-            if (id == WeaponId.MP5)
+            if (id == WeaponId.Mp5)
             {
                 gun = BuildMp5Sighted(parent, material, layer, kit, sight);
             }
-            else if (id == WeaponId.MAC10)
+            else if (id == WeaponId.Mac10)
             {
                 gun = BuildMac10Sighted(parent, material, layer, kit, sight);
             }
-            else if (id == WeaponId.MP9)
+            else if (id == WeaponId.Mp9)
             {
                 gun = BuildMp9Sighted(parent, material, layer, kit, sight);
             }
@@ -528,16 +528,16 @@ namespace Solrivio.Game
             }
             switch (id)
             {
-                case WeaponId.AK47: return BuildAk47(parent, material, layer, kit);
-                case WeaponId.AR15: return BuildAr15(parent, material, layer, kit);
+                case WeaponId.Ak47: return BuildAk47(parent, material, layer, kit);
+                case WeaponId.Ar15: return BuildAr15(parent, material, layer, kit);
                 case WeaponId.Glock: return BuildGlock(parent, material, layer, kit);
-                case WeaponId.USP: return BuildUsp(parent, material, layer, kit);
+                case WeaponId.Usp: return BuildUsp(parent, material, layer, kit);
                 case WeaponId.DesertEagle: return BuildDesertEagle(parent, material, layer, kit);
-                case WeaponId.AWP: return BuildAwp(parent, material, layer, kit);
-                case WeaponId.M870: return BuildM870(parent, material, layer, kit);
-                case WeaponId.MP5: return BuildMp5(parent, material, layer, kit);
-                case WeaponId.MAC10: return BuildMac10(parent, material, layer, kit);
-                case WeaponId.MP9: return BuildMp9(parent, material, layer, kit);
+                case WeaponId.Awp: return BuildAwp(parent, material, layer, kit);
+                case WeaponId.Shotgun: return BuildM870(parent, material, layer, kit);
+                case WeaponId.Mp5: return BuildMp5(parent, material, layer, kit);
+                case WeaponId.Mac10: return BuildMac10(parent, material, layer, kit);
+                case WeaponId.Mp9: return BuildMp9(parent, material, layer, kit);
             }
             return Build(id, parent, material, layer);
         }

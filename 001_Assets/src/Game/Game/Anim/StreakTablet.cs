@@ -564,11 +564,11 @@ namespace Solrivio.Game
         private static TabletCancel Blocker(ref WeaponAnimFrame f)
         {
             // A grenade in the hand outranks the tablet.
-            if (f.CookStart >= 0f || f.Phase == WeaponPhase.ThrowWindup || f.Cook > GrenadeHandUp || f.ThrowArc > GrenadeHandUp)
+            if (f.CookStart >= 0f || f.Phase == WeaponPhase.Throwing || f.Cook > GrenadeHandUp || f.ThrowArc > GrenadeHandUp)
                 return TabletCancel.Grenade;
             if (Aimed(ref f))
                 return TabletCancel.Aim;
-            if (f.Phase != WeaponPhase.Idle)
+            if (f.Phase != WeaponPhase.Ready)
                 return TabletCancel.Phase;
             return TabletCancel.None;
         }

@@ -493,7 +493,7 @@ namespace Solrivio.Game
             float progress = PhaseProgress(s, def, now);
             _frame.Lowered = s.Phase == WeaponPhase.SwappingIn ? 1f - progress
                 : s.Phase == WeaponPhase.SwappingOut ? progress : 0f;
-            _frame.Melee01 = s.Phase == WeaponPhase.Melee ? progress : 0f;
+            _frame.Melee01 = s.Phase == WeaponPhase.MeleeSwing ? progress : 0f;
             _frame.CookStart = s.CookStart;
             _frame.Cook = s.CookStart >= 0f ? Mathf.Clamp01((now - s.CookStart) / CookRaiseSeconds) : 0f;
             _frame.ThrowArc = s.Phase == WeaponPhase.Throwing ? progress : 0f;
@@ -521,7 +521,7 @@ namespace Solrivio.Game
                 case WeaponPhase.SwappingOut: duration = def != null ? def.SwapOut : 0f; break;
                 case WeaponPhase.SwappingIn: duration = def != null ? def.SwapIn : 0f; break;
                 case WeaponPhase.Throwing: duration = _runner.Config.ThrowTime; break;
-                case WeaponPhase.Melee: duration = def != null ? def.MeleeSwing : 0f; break;
+                case WeaponPhase.MeleeSwing: duration = def != null ? def.MeleeSwing : 0f; break;
                 default: return 1f;
             }
             if (duration <= 0.0001f) return 1f;

@@ -532,8 +532,8 @@ namespace Solrivio.Game
                 _phaseEnd = f.PhaseEndTime;
                 _from = default;
                 _fromProgress = 0f;
-                _mode = f.Phase == WeaponPhase.Animate ? Mode.Raise
-                      : f.Phase == WeaponPhase.SwitchCooldown ? Mode.Holster
+                _mode = f.Phase == WeaponPhase.SwappingIn ? Mode.Raise
+                      : f.Phase == WeaponPhase.SwappingOut ? Mode.Holster
                       : Mode.Home;
             }
             else if (f.Phase != _phase || !(Mathf.Abs(f.PhaseEndTime - _phaseEnd) <= RetimeSeconds))
@@ -543,13 +543,13 @@ namespace Solrivio.Game
                 _from = new DrawPose(_lastPos, _lastEuler);
                 _fromProgress = 0f;
 
-                if (f.Phase == WeaponPhase.Animate)
+                if (f.Phase == WeaponPhase.SwappingIn)
                 {
                     _mode = Mode.Return;
                     _fromProgress = Progress(f.PhaseEndTime, f.SimNow, SwapInOf(f.Weapon));
                     _turnSeen = f.SimNow;
                 }
-                else if (f.Phase == WeaponPhase.SwitchCooldown)
+                else if (f.Phase == WeaponPhase.SwappingOut)
                 {
                     _mode = Mode.Holster;
                 }

@@ -49,7 +49,7 @@ namespace Solrivio.Game
                 case SightKind.Irons: return true;
                 case SightKind.RedDot:
                 case SightKind.Holo: return (AttachmentDefs.AllowMask(id) & 1) != 0;
-                case SightKind.Scope2_5: return id == default(WeaponId) || id == WeaponId.AssaultRifle || id == WeaponId.MP5;
+                case SightKind.Scope2_5: return id == default(WeaponId) || id == WeaponId.Ar15 || id == WeaponId.Mp5;
                 default: return false;
             }
         }

@@ -234,7 +234,7 @@ namespace Solrivio.Game
         /// <summary>The container colour the pose wants; -1 for none.</summary>
         public int WantColor = -1;
         /// <summary>The weapon the target dummy holds.</summary>
-        public WeaponId DummyGun = WeaponId.AssaultRifle;
+        public WeaponId DummyGun = WeaponId.Ar15;
         public float TargetRise = 1f;
         public bool WantSky;
         public bool TwinFrame;
@@ -294,30 +294,30 @@ namespace Solrivio.Game
         {
             var list = new List<SightPose>();
             // Pose 1 shoots a twin frame; every other pose runs single frame.
-            SightPose twin = Ship(1, "sight-ship-ar-hip-wall", WeaponId.AssaultRifle, false, true, SightTarget.Wall, RustLongX);
+            SightPose twin = Ship(1, "sight-ship-ar-hip-wall", WeaponId.Ar15, false, true, SightTarget.Wall, RustLongX);
             twin.TwinFrame = true;
             list.Add(twin);
-            list.Add(Ship(2, "sight-ship-ar-hip-enemy", WeaponId.AssaultRifle, false, true, SightTarget.Enemy, RustLongX));
-            list.Add(Ship(3, "sight-ship-ar-ads-10", WeaponId.AssaultRifle, true, true, SightTarget.Enemy, RustLongX));
-            list.Add(ShipLong(4, "sight-ship-ar-ads-far", WeaponId.AssaultRifle, true, true, SightTarget.Enemy, -1f));
-            list.Add(RustSky(5, "sight-rust-ar-ads-40", WeaponId.AssaultRifle));
-            SightPose p6 = RustYard(6, "sight-rust-ar-ads-10", WeaponId.AssaultRifle, true, true, SightTarget.Enemy, RustLongX);
+            list.Add(Ship(2, "sight-ship-ar-hip-enemy", WeaponId.Ar15, false, true, SightTarget.Enemy, RustLongX));
+            list.Add(Ship(3, "sight-ship-ar-ads-10", WeaponId.Ar15, true, true, SightTarget.Enemy, RustLongX));
+            list.Add(ShipLong(4, "sight-ship-ar-ads-far", WeaponId.Ar15, true, true, SightTarget.Enemy, -1f));
+            list.Add(RustSky(5, "sight-rust-ar-ads-40", WeaponId.Ar15));
+            SightPose p6 = RustYard(6, "sight-rust-ar-ads-10", WeaponId.Ar15, true, true, SightTarget.Enemy, RustLongX);
             p6.X = RustPadX;
             p6.Z = RustPadZ;
             p6.Yaw = RustPadYaw;
             p6.Spot = "Rust B pad";
             list.Add(p6);
 
-            WeaponId[] smgs = { WeaponId.MP5, WeaponId.MAC10, WeaponId.MP9 };
+            WeaponId[] smgs = { WeaponId.Mp5, WeaponId.Mac10, WeaponId.Mp9 };
             for (int i = 0; i < smgs.Length; i++)
                 list.Add(Ship(7 + i, "sight-ship-" + Slug(smgs[i]) + "-ads-10", smgs[i], true, true, SightTarget.Enemy, RustLongX));
             for (int i = 0; i < smgs.Length; i++)
                 list.Add(RustSky(10 + i, "sight-rust-" + Slug(smgs[i]) + "-ads-40", smgs[i]));
             // Pose 13: a shot kicking the sight mid-aim; 14-18 are the laser poses.
-            SightPose p13 = Ship(13, "sight-ship-mp5-kick", WeaponId.MP5, true, true, SightTarget.Enemy, RustLongX);
+            SightPose p13 = Ship(13, "sight-ship-mp5-kick", WeaponId.Mp5, true, true, SightTarget.Enemy, RustLongX);
             p13.Action = SightAction.Kick;
             list.Add(p13);
-            SightPose p14 = RustYard(14, "laser-rust-red-surface", WeaponId.MP9, false, true, SightTarget.Wall, 15f);
+            SightPose p14 = RustYard(14, "laser-rust-red-surface", WeaponId.Mp9, false, true, SightTarget.Wall, 15f);
             p14.X = RustRedX;
             p14.Z = RustRedZ;
             p14.Yaw = RustRedYaw;
@@ -325,40 +325,40 @@ namespace Solrivio.Game
             p14.WantColor = ContainerRed;
             list.Add(p14);
             list.Add(Ship(15, "laser-ship-glock-enemy", WeaponId.Glock, false, true, SightTarget.Enemy, 8f));
-            SightPose p16 = ShipLong(16, "laser-glint", WeaponId.Lasersight, false, false, SightTarget.Glint, 15f);
+            SightPose p16 = ShipLong(16, "laser-glint", WeaponId.Knife, false, false, SightTarget.Glint, 15f);
             p16.Knife = true;
             list.Add(p16);
-            list.Add(RustYard(17, "laser-others-beam", WeaponId.AssaultRifle, false, false, SightTarget.SideBeam, RustLongX));
-            list.Add(Ship(18, "laser-off", WeaponId.AssaultRifle, false, false, SightTarget.Wall, RustLongX));
+            list.Add(RustYard(17, "laser-others-beam", WeaponId.Ar15, false, false, SightTarget.SideBeam, RustLongX));
+            list.Add(Ship(18, "laser-off", WeaponId.Ar15, false, false, SightTarget.Wall, RustLongX));
             // 19: the optic on the body's gun, seen up close.
-            SightPose p19 = Ship(19, "optic-body-gun", WeaponId.AssaultRifle, false, false, SightTarget.BodyGunClose, 1.6f);
+            SightPose p19 = Ship(19, "optic-body-gun", WeaponId.Ar15, false, false, SightTarget.BodyGunClose, 1.6f);
             p19.HideViewmodel = true;
             p19.GunPart = BodyGunPart.Optic;
             p19.BodyFlank = 1f;
             list.Add(p19);
             // 20 and 21: a reload while aimed.
-            SightPose p20 = Ship(20, "sight-ship-mp5-ads-reload", WeaponId.MP5, true, true, SightTarget.Enemy, RustLongX);
+            SightPose p20 = Ship(20, "sight-ship-mp5-ads-reload", WeaponId.Mp5, true, true, SightTarget.Enemy, RustLongX);
             p20.Action = SightAction.Reload;
             list.Add(p20);
-            SightPose p21 = Ship(21, "sight-ship-ar-ads-reload", WeaponId.AssaultRifle, true, true, SightTarget.Enemy, RustLongX);
+            SightPose p21 = Ship(21, "sight-ship-ar-ads-reload", WeaponId.Ar15, true, true, SightTarget.Enemy, RustLongX);
             p21.Action = SightAction.Reload;
             list.Add(p21);
-            SightPose p22 = Ship(22, "laser-hardcore", WeaponId.AssaultRifle, false, true, SightTarget.Wall, RustLongX);
+            SightPose p22 = Ship(22, "laser-hardcore", WeaponId.Ar15, false, true, SightTarget.Wall, RustLongX);
             p22.Hardcore = true;
             list.Add(p22);
-            SightPose p23 = RustYard(23, "sight-rust-mp9-land", WeaponId.MP9, true, true, SightTarget.Enemy, 15f);
+            SightPose p23 = RustYard(23, "sight-rust-mp9-land", WeaponId.Mp9, true, true, SightTarget.Enemy, 15f);
             p23.X = RustLongX;
             p23.Z = RustLongZ;
             p23.Yaw = RustLongYaw;
             p23.Spot = RustLongSpot;
             p23.Action = SightAction.Land;
             list.Add(p23);
-            SightPose p24 = Ship(24, "sight-ship-ar-ads-raise", WeaponId.AssaultRifle, true, true, SightTarget.Enemy, RustLongX);
+            SightPose p24 = Ship(24, "sight-ship-ar-ads-raise", WeaponId.Ar15, true, true, SightTarget.Enemy, RustLongX);
             p24.Action = SightAction.Raise;
             list.Add(p24);
-            list.Add(ShipLong(25, "laser-ship-ar-hip-sky", WeaponId.AssaultRifle, false, true, SightTarget.Sky, -1f));
+            list.Add(ShipLong(25, "laser-ship-ar-hip-sky", WeaponId.Ar15, false, true, SightTarget.Sky, -1f));
             // 26: the laser module on the body's gun, crouched and aimed at the part.
-            SightPose p26 = Ship(26, "laser-body-gun-module", WeaponId.AssaultRifle, false, false, SightTarget.BodyGunClose, 1.2f);
+            SightPose p26 = Ship(26, "laser-body-gun-module", WeaponId.Ar15, false, false, SightTarget.BodyGunClose, 1.2f);
             p26.HideViewmodel = true;
             p26.Crouch = true;
             p26.GunPart = BodyGunPart.LaserModule;
@@ -393,10 +393,10 @@ namespace Solrivio.Game
         {
             switch (id)
             {
-                case WeaponId.MP5: return "mp5";
-                case WeaponId.MAC10: return "mac10";
-                case WeaponId.MP9: return "mp9";
-                case WeaponId.AssaultRifle: return "ar";
+                case WeaponId.Mp5: return "mp5";
+                case WeaponId.Mac10: return "mac10";
+                case WeaponId.Mp9: return "mp9";
+                case WeaponId.Ar15: return "ar";
                 case WeaponId.Glock: return "glock";
                 default: return id.ToString().ToLowerInvariant();
             }
@@ -470,7 +470,7 @@ namespace Solrivio.Game
         public const int PosesPerGun = 3;
         public const int ColourFirstNumber = 46;
         public const int LastNumber = 49;
-        public const Solrivio.Sim.WeaponId ColourGun = Solrivio.Sim.WeaponId.AssaultRifle;
+        public const Solrivio.Sim.WeaponId ColourGun = Solrivio.Sim.WeaponId.Ar15;
         /// <summary>Metres to the target in every fit pose.</summary>
         public const float TargetDistance = 10f;
 
@@ -532,7 +532,7 @@ namespace Solrivio.Game
             return p;
         }
 
-        public static readonly WeaponId[] Guns = { default(WeaponId), Solrivio.Sim.WeaponId.AssaultRifle, Solrivio.Sim.WeaponId.MP5, Solrivio.Sim.WeaponId.MAC10, Solrivio.Sim.WeaponId.MP9 };
+        public static readonly WeaponId[] Guns = { default(WeaponId), Solrivio.Sim.WeaponId.Ar15, Solrivio.Sim.WeaponId.Mp5, Solrivio.Sim.WeaponId.Mac10, Solrivio.Sim.WeaponId.Mp9 };
         public static readonly float[] HalfRaise = { 0.5f };
     }
 

@@ -148,7 +148,7 @@ namespace Solrivio.Game
             if (!WeaponAnimTuning.InspectEnabled) return InspectBlock.Disabled;
             if (!f.Self.Alive) return InspectBlock.Dead;
             if (starting && f.Paused) return InspectBlock.Paused;
-            if (f.Phase != Solrivio.Sim.WeaponPhase.Idle) return InspectBlock.NotReady;
+            if (f.Phase != Solrivio.Sim.WeaponPhase.Ready) return InspectBlock.NotReady;
             if (f.ShotsThisFrame > 0) return InspectBlock.Firing;
             if (starting && TriggerRecent(ref f)) return InspectBlock.Firing;
             if (f.Ads > AimedFrom || f.Self.AdsBlend > AimedFrom) return InspectBlock.Aimed;

@@ -33,14 +33,13 @@ namespace Solrivio.Game
         {
             switch ((WeaponId)gunId)
             {
-                case WeaponId.Pistol: return new FireStrokeSpec(1.00f, 0.022f, 0.048f);
-                case WeaponId.Magnum: return new FireStrokeSpec(1.00f, 0.018f, 0.040f);
-                case WeaponId.Uzi: return new FireStrokeSpec(1.00f, 0.018f, 0.042f);
-                case WeaponId.Vector: return new FireStrokeSpec(1.00f, 0.020f, 0.048f);
+                case WeaponId.Glock: return new FireStrokeSpec(1.00f, 0.022f, 0.048f);
+                case WeaponId.DesertEagle: return new FireStrokeSpec(1.00f, 0.018f, 0.040f);
+                case WeaponId.Mac10: return new FireStrokeSpec(1.00f, 0.018f, 0.042f);
+                case WeaponId.Mp9: return new FireStrokeSpec(1.00f, 0.020f, 0.048f);
                 case WeaponId.Shotgun: return new FireStrokeSpec(1.00f, 0.030f, 0.070f);
-                case WeaponId.Rifle: return new FireStrokeSpec(0.60f, 0.012f, 0.026f);
-                case WeaponId.Rpg: return new FireStrokeSpec(0f, 0.014f, 0.030f);
-                case WeaponId.GrenadeLauncher: return new FireStrokeSpec(0f, 0.014f, 0.030f);
+                case WeaponId.Ak47: return new FireStrokeSpec(0.60f, 0.012f, 0.026f);
+                case WeaponId.Awp: return new FireStrokeSpec(0f, 0.014f, 0.030f);
                 default: return new FireStrokeSpec(0f, 0f, 0f);
             }
         }
@@ -59,8 +58,7 @@ namespace Solrivio.Game
         /// Share is protected: no preset, dev command, or malformed value reaches it. Timing stays
         /// tunable (the revolver's hammer is a stroke by design).</summary>
         public static bool IsManualCycle(int gunId)
-            => (WeaponId)gunId == WeaponId.SniperRifle || (WeaponId)gunId == WeaponId.PumpShotgun ||
-               (WeaponId)gunId == WeaponId.Revolver;
+            => (WeaponId)gunId == WeaponId.Awp || (WeaponId)gunId == WeaponId.Shotgun;
 
         public static FireStrokeSpec SetSpec(int gunId, FireStrokeSpec spec)
         {

@@ -332,7 +332,7 @@ namespace Solrivio.Game
             {
                 switch (input.Phase)
                 {
-                    case WeaponPhase.Reload:
+                    case WeaponPhase.Reloading:
                         if (input.HasReloadPose)
                         {
                             // The recorded reload pose, scaled down for the body rig.
@@ -350,16 +350,16 @@ namespace Solrivio.Game
                         }
                         break;
 
-                    case WeaponPhase.Firing:
-                    case WeaponPhase.HitReaction:
+                    case WeaponPhase.SwappingOut:
+                    case WeaponPhase.SwappingIn:
                         {
-                            float weight = input.Phase == WeaponPhase.Firing ? gripReplacement : 1f - gripReplacement;
+                            float weight = input.Phase == WeaponPhase.SwappingOut ? gripReplacement : 1f - gripReplacement;
                             gripGun = new Vector3(0f, -0.2f * weight, -0.06f * weight);
                             reachAlong = new Vector3(45f * weight, 0f, 0f);
                             break;
                         }
 
-                    case WeaponPhase.Parrying:
+                    case WeaponPhase.MeleeSwing:
                         {
                             float wave = Mathf.Sin(gripReplacement * Mathf.PI);
                             gripLocal += new Vector3(-0.1f * wave, 0.04f * wave, AirTuck * wave);
@@ -367,14 +367,14 @@ namespace Solrivio.Game
                             break;
                         }
 
-                    case WeaponPhase.Holstering:
+                    case WeaponPhase.MeleeRecover:
                         {
                             float putAway = 1f - gripReplacement;
                             gripLocal += new Vector3(-0.04f * putAway, 0.02f * putAway, 0.1f * putAway);
                             break;
                         }
 
-                    case WeaponPhase.Deploying:
+                    case WeaponPhase.Throwing:
                         {
                             float draw = gripReplacement < 0.45f
                                 ? gripReplacement / 0.45f
@@ -386,7 +386,7 @@ namespace Solrivio.Game
                         }
                 }
 
-                if (input.Phase != WeaponPhase.Reload)
+                if (input.Phase != WeaponPhase.Reloading)
                 {
                     gripGun += input.ReloadEaseGunPos * RigReloadGestureScale;
                     reachAlong += input.ReloadEaseGunEuler * RigReloadGestureScale;

@@ -433,7 +433,7 @@ namespace Solrivio.Game
             if (_holding)
             {
                 // Outside the melee phase, a raised melee value keeps the knife at rest.
-                if (f.Phase != WeaponPhase.Melee && melee > RestMelee)
+                if (f.Phase != WeaponPhase.MeleeSwing && melee > RestMelee)
                 {
                     Draw(ref o, Vector3.zero, Vector3.zero);
                     return;
@@ -441,7 +441,7 @@ namespace Solrivio.Game
                 _holding = false;
             }
 
-            if (f.Phase == WeaponPhase.Melee)
+            if (f.Phase == WeaponPhase.MeleeSwing)
             {
                 bool carry = !IsZero(_carryPos) || !IsZero(_carryEuler);
                 if (_variant == Forehand && !carry)
@@ -590,7 +590,7 @@ namespace Solrivio.Game
             }
 
             // The end of the melee phase is the contact time.
-            if (f.Phase == WeaponPhase.Melee)
+            if (f.Phase == WeaponPhase.MeleeSwing)
             {
                 _contactTime = f.PhaseEndTime;
             }

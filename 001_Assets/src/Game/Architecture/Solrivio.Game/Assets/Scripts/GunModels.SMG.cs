@@ -11,9 +11,9 @@ namespace Solrivio.Game
     {
         static GunModel BuildMp5Sighted(Transform parent, Material material, int layer, int mask, SightKind sight)
         {
-            int m = SmgKit(WeaponId.Mp5k, mask);
+            int m = SmgKit(WeaponId.Mp5, mask);
             bool hasOptic = SmgHas(m, AttachmentBits.SmgOpticRail);
-            SightKind fitted = FittedSight(WeaponId.Mp5k, m, sight);
+            SightKind fitted = FittedSight(WeaponId.Mp5, m, sight);
             bool hasHolo = fitted == SightKind.Holo;
             bool hasScope = fitted == SightKind.Scope2_5;
             bool mounted = hasOptic && !hasScope;
@@ -24,7 +24,7 @@ namespace Solrivio.Game
             var gm = new GunModel();
             gm.Root = NewRoot("Viewmodel MP5", parent, layer);
             gm.Mask = m;
-            gm.Kind = WeaponKind.Rifle;
+            gm.Kind = WeaponKind.Smg;
             gm.CanAds = true;
             gm.RecoilScale = 1.15f;
             Transform r = gm.Root;
@@ -221,7 +221,7 @@ namespace Solrivio.Game
             var gm = new GunModel();
             gm.Root = NewRoot("Viewmodel MAC10", parent, layer);
             gm.Mask = m;
-            gm.Kind = WeaponKind.Rifle;
+            gm.Kind = WeaponKind.Smg;
             gm.CanAds = true;
             gm.RecoilScale = 1.35f;
             Transform r = gm.Root;
