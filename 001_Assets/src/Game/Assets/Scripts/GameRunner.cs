@@ -1020,7 +1020,7 @@ namespace Solrivio.Game
             for (int i = 0; i < queue.Count; i++)
             {
                 var e = queue[i];
-                if (e.Kind == SimEventKind.SlotSwap && e.Actor == _localCombatantId)
+                if (e.Kind == SimEventKind.WeaponPickedUp && e.Actor == _localCombatantId)
                     floorSwapGun = e.Strength >= Slots.Floor ? e.Slot : -1;
                 if (IsLocallyPredicted(e.Kind) && e.Actor == _localCombatantId)
                 {
@@ -1038,7 +1038,7 @@ namespace Solrivio.Game
         /// dropped to the floor.
         static bool HostOnlyFloorSwap(in SimEvent e, ref int floorSwapGun)
         {
-            if (e.Kind != SimEventKind.SlotClear || floorSwapGun < 0 || e.Weapon != floorSwapGun) return false;
+            if (e.Kind != SimEventKind.WeaponSwapped || floorSwapGun < 0 || e.Weapon != floorSwapGun) return false;
             floorSwapGun = -1;
             return true;
         }
@@ -1047,12 +1047,12 @@ namespace Solrivio.Game
         {
             switch (kind)
             {
-                case SimEventKind.Fired:
-                case SimEventKind.Reloaded:
-                case SimEventKind.ReloadCancel:
-                case SimEventKind.SlotClear:
-                case SimEventKind.AbilityUsed:
-                case SimEventKind.MeleeStart:
+                case SimEventKind.ShotFired:
+                case SimEventKind.ReloadStarted:
+                case SimEventKind.ShellInserted:
+                case SimEventKind.WeaponSwapped:
+                case SimEventKind.GrenadeThrown:
+                case SimEventKind.MeleeSwing:
                     return true;
                 default:
                     return false;
