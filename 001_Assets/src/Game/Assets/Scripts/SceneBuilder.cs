@@ -62,7 +62,7 @@ namespace Solrivio.Game
             BuildEventSystem();
 
             var root = new GameObject("Menu");
-            // The menu's controller is added to this root here.
+            root.AddComponent<MenuController>();
         }
 
         /// A map scene's runner and what it reads. The runner's GameObject
