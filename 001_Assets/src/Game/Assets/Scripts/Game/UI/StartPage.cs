@@ -1,3 +1,4 @@
+using Solrivio.Game.Net;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
