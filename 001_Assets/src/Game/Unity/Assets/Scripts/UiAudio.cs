@@ -12,7 +12,12 @@ namespace Solrivio.Game
         /// <summary>True silences every UI sound (photo runs, tests).</summary>
         public static bool Muted;
 
-        static AudioSource _source;
+        /// <summary>How many UI sounds may overlap.</summary>
+        public const int Voices = 6;
+
+        static GameObject _host;
+        static int _next;
+        static readonly List<AudioSource> _voices = new List<AudioSource>(Voices);
         static readonly List<Pending> _pending = new List<Pending>(4);
 
         struct Pending
@@ -86,22 +91,41 @@ namespace Solrivio.Game
             }
             AudioClip clip = SoundBank.Shared.Pick(id);
             if (clip == null) return;
-            AudioSource source = Host();
+            AudioSource source = Free();
+            source.clip = clip;
             source.pitch = pitch > 0f ? pitch : 1f;
-            source.PlayOneShot(clip, Mathf.Clamp01(Mathf.Pow(10f, gainDb / 20f)));
+            source.volume = Mathf.Clamp01(Mathf.Pow(10f, gainDb / 20f));
+            source.Play();
         }
 
-        static AudioSource Host()
+        /// <summary>A voice not playing now; a new one while fewer than <see cref="Voices"/> exist.</summary>
+        static AudioSource Free()
         {
-            if (_source != null) return _source;
-            var go = new GameObject("Ui Audio");
-            Object.DontDestroyOnLoad(go);
-            _source = go.AddComponent<AudioSource>();
-            _source.playOnAwake = false;
-            _source.spatialBlend = 0f;
-            _source.ignoreListenerPause = true;
-            go.AddComponent<UiAudioClock>();
-            return _source;
+            Host();
+            for (int i = 0; i < _voices.Count; i++)
+                if (_voices[i] != null && !_voices[i].isPlaying) return _voices[i];
+            if (_voices.Count < Voices) return AddVoice();
+            _next = (_next + 1) % _voices.Count;
+            return _voices[_next];
+        }
+
+        static AudioSource AddVoice()
+        {
+            AudioSource source = _host.AddComponent<AudioSource>();
+            source.playOnAwake = false;
+            source.spatialBlend = 0f;
+            _voices.Add(source);
+            return source;
+        }
+
+        static GameObject Host()
+        {
+            if (_host != null) return _host;
+            _voices.Clear();
+            _host = new GameObject("Ui Audio");
+            Object.DontDestroyOnLoad(_host);
+            _host.AddComponent<UiAudioClock>();
+            return _host;
         }
 
         /// <summary>Plays the delayed sounds whose time came.</summary>
