@@ -10,6 +10,20 @@ namespace Solrivio.Game.Net
     /// plays offline: it is not pumped, owns its sim and seeds it afresh.
     public static partial class NetSession
     {
+        /// One seat of a lobby's roster as the lobby page shows it.
+        public struct LobbySeat
+        {
+            public int Id;
+            public string Name;
+            /// -1 for none (a free-for-all), else 0 or 1.
+            public int Team;
+            public int ClassIndex;
+            public bool Ready;
+            public bool IsBot;
+            public bool IsHost;
+            public int PingMs;
+        }
+
         /// Host, client, or None for an offline match.
         public static NetRole Role { get; private set; } = NetRole.None;
 
