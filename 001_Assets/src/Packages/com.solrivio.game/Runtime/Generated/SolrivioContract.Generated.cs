@@ -212,19 +212,6 @@ namespace Solrivio.Game
     }
 
     [Flags]
-    public enum BotFeature
-    {
-        None = 0,
-        Perception = 1,
-        Targeting = 2,
-        Grenades = 4,
-        Cover = 8,
-        Roam = 16,
-        FireGate = 32,
-        Streaks = 64,
-        All = 127
-    }
-
     public enum BotMoveOwner
     {
         Idle,
