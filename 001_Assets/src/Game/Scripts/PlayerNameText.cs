@@ -11,7 +11,7 @@ namespace Solrivio.Game
     /// </summary>
     public static class PlayerNameText
     {
-        public static bool Keeps(char c) => c >= ' ' && c <= '~' && c != '<' && c != '>';
+        static bool Keeps(char c) => c >= ' ' && c <= '~' && c != '<' && c != '>';
 
         public static string Clean(string name)
         {
