@@ -238,16 +238,6 @@ namespace Solrivio.Game
         };
     }
 
-    // A HUD piece that can show a frozen frame for a pose.
-    public interface IHudPreview
-    {
-        // A key the pose table can name; unique across the HUD.
-        string PreviewKey { get; }
-
-        // Pose the piece to show its frame and hold it.
-        bool? Preview(HudPose pose);
-    }
-
     public static class HudPreviews
     {
         public static bool Holding { get; private set; }
