@@ -13,7 +13,7 @@ namespace Solrivio.Game
             bool optic = SmgHas(kit, AttachmentBits.Optic);
             bool holo = FittedSight(WeaponId.Mp9, kit, sight) == SightKind.Holo;
             bool silenced = SmgHas(kit, AttachmentBits.Suppressor);
-            bool grip = SmgHas(kit, AttachmentBits.Vertical);
+            bool grip = SmgHas(kit, AttachmentBits.Grip);
             bool laser = SmgHas(kit, AttachmentBits.Laser);
 
             var gun = new GunModel

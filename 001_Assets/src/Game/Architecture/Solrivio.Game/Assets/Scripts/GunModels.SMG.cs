@@ -12,14 +12,14 @@ namespace Solrivio.Game
         static GunModel BuildMp5Sighted(Transform parent, Material material, int layer, int mask, SightKind sight)
         {
             int m = SmgKit(WeaponId.Mp5, mask);
-            bool hasOptic = SmgHas(m, AttachmentBits.SmgOpticRail);
+            bool hasOptic = SmgHas(m, AttachmentBits.Optic);
             SightKind fitted = FittedSight(WeaponId.Mp5, m, sight);
             bool hasHolo = fitted == SightKind.Holo;
             bool hasScope = fitted == SightKind.Scope2_5;
             bool mounted = hasOptic && !hasScope;
-            bool supp = SmgHas(m, AttachmentBits.SmgMuzzleA);
-            bool grip = SmgHas(m, AttachmentBits.SmgGrip);
-            bool laser = SmgHas(m, AttachmentBits.SmgLaser);
+            bool supp = SmgHas(m, AttachmentBits.Suppressor);
+            bool grip = SmgHas(m, AttachmentBits.Grip);
+            bool laser = SmgHas(m, AttachmentBits.Laser);
 
             var gm = new GunModel();
             gm.Root = NewRoot("Viewmodel MP5", parent, layer);
@@ -213,10 +213,10 @@ namespace Solrivio.Game
         static GunModel BuildMac10Sighted(Transform parent, Material material, int layer, int mask, SightKind sight)
         {
             int m = SmgKit(WeaponId.Mac10, mask);
-            bool hasOptic = SmgHas(m, AttachmentBits.SmgOpticRail);
+            bool hasOptic = SmgHas(m, AttachmentBits.Optic);
             bool mounted = FittedSight(WeaponId.Mac10, m, sight) == SightKind.Holo;
-            bool supp = SmgHas(m, AttachmentBits.SmgMuzzleA);
-            bool laser = SmgHas(m, AttachmentBits.SmgLaser);
+            bool supp = SmgHas(m, AttachmentBits.Suppressor);
+            bool laser = SmgHas(m, AttachmentBits.Laser);
 
             var gm = new GunModel();
             gm.Root = NewRoot("Viewmodel MAC10", parent, layer);
