@@ -117,7 +117,7 @@ namespace Solrivio.Game
         {
             if (recipe == null || def == null) return null;
             int gun = (int)recipe.Id;
-            bool shell = recipe.Style == ReloadActionStyle.ShellPump
+            bool shell = recipe.Style == ReloadActionStyle.PumpRack
                          || recipe.Empty == null || recipe.Empty.Keys == null || recipe.Empty.Keys.Length == 0;
             ReloadTrack track = shell ? recipe.ShellPump : recipe.Empty;
             if (track == null || track.Keys == null || track.Keys.Length < 3) return null;
@@ -319,7 +319,7 @@ namespace Solrivio.Game
         {
             if (track.Cues == null) return float.NaN;
             for (int i = track.Cues.Length - 1; i >= 0; i--)
-                if (track.Cues[i].Cue == ReloadCue.ActionCue) return track.Cues[i].T;
+                if (track.Cues[i].Cue == ReloadCue.Action) return track.Cues[i].T;
             return float.NaN;
         }
 

@@ -180,7 +180,7 @@ namespace Solrivio.Game {
         /// empty-mag reload recipe, or zero when there is none.</summary>
         public static Vector3 LiftFromRecipe(int gunId) {
             ReloadRecipe recipe = ReloadRecipes.For((WeaponId)gunId);
-            if (recipe == null || recipe.Style != ReloadActionStyle.EmptyMag || recipe.Empty == null) return Vector3.zero;
+            if (recipe == null || recipe.Style != ReloadActionStyle.BoltAction || recipe.Empty == null) return Vector3.zero;
             Vector3 lift = Vector3.zero; ReloadKey[] keys = recipe.Empty.Keys;
             for (int i = 0; i < keys.Length; i++) { Vector3 e = new Vector3(keys[i].ActionEuler.X, keys[i].ActionEuler.Y, keys[i].ActionEuler.Z); if (e.sqrMagnitude > lift.sqrMagnitude) lift = e; }
             return lift;

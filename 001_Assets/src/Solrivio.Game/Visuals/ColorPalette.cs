@@ -56,6 +56,15 @@ public static class Palette
 
     public static Color Body(int combatantId) => BodyColors[((combatantId % BodyColors.Length) + BodyColors.Length) % BodyColors.Length];
 
+    /// <summary>Shade roots: the id whose team tint is the team's plain hue.</summary>
+    public static class Roots
+    {
+        public const int Base = 0;
+    }
+
+    /// <summary>The team's plain hue.</summary>
+    public static Color Team(int team) => Team(team, Roots.Base);
+
     /// <summary>Team tint: the team's hue, shaded by the body's id so team members stay distinct.
     /// Team&lt;0 is free-for-all: plain body color.</summary>
     public static Color Team(int team, int combatantId)

@@ -356,7 +356,7 @@ namespace Solrivio.Game
                         _frame.KnifeSwings++;
                         _frame.LastKnifeSwingTime = sim.Time;
                         break;
-                    case SimEventKind.Kill:
+                    case SimEventKind.Death:
                         if (e.Weapon == (int)WeaponId.Knife)
                         {
                             _frame.KnifeKills++;

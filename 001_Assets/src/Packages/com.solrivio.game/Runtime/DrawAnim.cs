@@ -577,8 +577,10 @@ namespace Solrivio.Game
             switch (_mode)
             {
                 case Mode.Raise:
-                    float prog = Progress(f.PhaseEndTime, f.SimNow, swapIn);
-                    RaiseOffset(c, prog, swapIn, out pos, out euler);
+                    {
+                        float prog = Progress(f.PhaseEndTime, f.SimNow, swapIn);
+                        RaiseOffset(c, prog, swapIn, out pos, out euler);
+                    }
                     break;
 
                 case Mode.Return:
