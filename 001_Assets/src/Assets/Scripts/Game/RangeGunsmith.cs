@@ -43,7 +43,7 @@ namespace Solrivio.Game
         static GameConfig _cardCfg;
         static int _cardGun = -1;
         static int _cardKit = int.MinValue;
-        static SightKind _cardSight = SightKind.None;
+        static SightKind _cardSight = SightKind.Irons;
         static int _cardEpoch = int.MinValue;
         static bool _cardTouch;
         static string _cardText;
@@ -291,12 +291,12 @@ namespace Solrivio.Game
             bool any = false;
             //the fitted sight first, then the accessories:
             //"KIT  X  SUPPRESSOR  GRIP" where X is the sight's word.
-            if (worn != SightKind.None)          { sb.Append(SightDefs.Word(worn)); any = true; }
+            if (worn != SightKind.Irons)          { sb.Append(SightDefs.Word(worn)); any = true; }
             if ((fit & 2) != 0)    { sb.Append(any ? "  " : "").Append("SUPPRESSOR"); any = true; }
             if ((fit & 4) != 0)  { sb.Append(any ? "  " : "").Append("GRIP"); any = true; }
             if ((fit & 8) != 0)    { sb.Append(any ? "  " : "").Append("LASER"); any = true; }
             if (!any) sb.Append(BareWord);
-            bool stockSight = worn == SightKind.None || worn == SightKind.RedDot;
+            bool stockSight = worn == SightKind.Irons || worn == SightKind.RedDot;
             if (fit == AttachmentDefs.DefaultMask(id) && stockSight)
                 sb.Append("  (").Append(StockWord).Append(')');
             return sb.ToString();
@@ -305,7 +305,7 @@ namespace Solrivio.Game
         static SightKind FittedSight(WeaponId id, int allowedMask, SightKind sight)
         {
             if ((allowedMask & 1) == 0) return SightKind.Irons;
-            return sight == SightKind.None
+            return sight == SightKind.Irons
                 ? SightKind.RedDot
                 : SightPrefs.Sanitise(id, (byte)sight);
         }
