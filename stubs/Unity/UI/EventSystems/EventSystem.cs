@@ -23,15 +23,10 @@ namespace UnityEngine.EventSystems
 
         public static EventSystem current
         {
-            get { return s_systems.Count > 0 ? s_systems[0] : null; }
-            set
+            get
             {
-                int i = s_systems.IndexOf(value);
-                if (i > 0)
-                {
-                    s_systems.RemoveAt(i);
-                    s_systems.Insert(0, value);
-                }
+                s_systems.RemoveAll(e => e == null);
+                return s_systems.Count > 0 ? s_systems[0] : null;
             }
         }
 
@@ -77,6 +72,14 @@ namespace UnityEngine.EventSystems
             s_systems.Add(this);
         }
 
+        // Each frame the current event system's input module sends its events.
+        protected virtual void Update()
+        {
+            if (current != this) return;
+            BaseInputModule module = currentInputModule;
+            if (module != null) module.Process();
+        }
+
         protected override void OnDisable()
         {
             s_systems.Remove(this);
@@ -86,23 +89,14 @@ namespace UnityEngine.EventSystems
 
     public abstract class BaseInputModule : UIBehaviour
     {
+        public abstract void Process();
     }
 
-    public abstract class AbstractEventData
-    {
-        protected bool m_Used;
-        public virtual bool used => m_Used;
-        public virtual void Use() { m_Used = true; }
-        public virtual void Reset() { m_Used = false; }
-    }
-
-    public class BaseEventData : AbstractEventData
+    public class BaseEventData
     {
         private readonly EventSystem _system;
 
         public BaseEventData(EventSystem eventSystem) { _system = eventSystem; }
-
-        public BaseInputModule currentInputModule => _system != null ? _system.currentInputModule : null;
 
         public GameObject selectedObject
         {
@@ -118,15 +112,7 @@ namespace UnityEngine.EventSystems
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
 
         public GameObject pointerEnter { get; set; }
-        public GameObject pointerPress { get; set; }
         public InputButton button { get; set; }
-        public Vector2 position { get; set; }
-        public Vector2 delta { get; set; }
-        public Vector2 pressPosition { get; set; }
-        public Vector2 scrollDelta { get; set; }
-        public int clickCount { get; set; }
-        public float clickTime { get; set; }
-        public bool dragging { get; set; }
     }
 
     public enum MoveDirection { Left, Up, Right, Down, None }
