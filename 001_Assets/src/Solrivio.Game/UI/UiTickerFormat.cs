@@ -58,10 +58,10 @@ namespace Solrivio.Game
         }
 
         /// <summary>The value in whole units, rounded to the nearest.</summary>
-        public int UnitsOf(float value)
+        public int UnitsOf(double value)
         {
-            if (float.IsNaN(value) || float.IsInfinity(value)) return 0;
-            return (int)Math.Round((double)value * Scale, MidpointRounding.AwayFromZero);
+            if (double.IsNaN(value) || double.IsInfinity(value)) return 0;
+            return (int)Math.Round(value * Scale, MidpointRounding.AwayFromZero);
         }
 
         public float ValueOf(int units)
