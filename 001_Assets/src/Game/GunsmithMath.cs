@@ -64,7 +64,7 @@ namespace Solrivio.Game
             if (w == null || cfg == null || shots <= 0) return 0;
             float max = cfg.MaxHealth > 0 ? cfg.MaxHealth : 1;
             int pellets = Math.Max(1, w.Pellets);
-            float chest = cfg.BodyPartMultiplier(BodyPart.Chest, w);
+            float chest = cfg.BodyPartMultiplier(BodyPart.UpperTorso, w);
             float reach = w.Range > 0 ? w.Range : 200;
             float last = 0;
             for (float x = 0; x <= reach; x += RangeStep)
@@ -101,7 +101,7 @@ namespace Solrivio.Game
             Pair(sb, "ADS TIME ", baseW.AdsTime, eff.AdsTime, "0.00", " s");
             sb.Append('\n');
 
-            int shots = WeaponStats.ShotsToKill(baseW, BodyPart.Chest, cfg);
+            int shots = WeaponStats.ShotsToKill(baseW, BodyPart.UpperTorso, cfg);
             float before = ShotRange(baseW, cfg, shots);
             float after = ShotRange(eff, cfg, shots);
             string rangeLabel = shots + "-SHOT RANGE ";
