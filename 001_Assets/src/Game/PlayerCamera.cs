@@ -383,14 +383,14 @@ namespace Solrivio.Game
                 var e = sim.Events.Items[i];
                 switch (e.Kind)
                 {
-                    case SimEventKind.Damaged:
+                    case SimEventKind.Hit:
                         // The viewed body took a real hit: jolt the view away from the attacker.
                         // Protected hits and hits that did no damage get no jolt.
                         if (view >= 0 && e.Target == view && !e.Protected && e.Damage > 0f)
                             DamageJolt(sim, e);
                         break;
 
-                    case SimEventKind.Explosion:
+                    case SimEventKind.GrenadeExploded:
                         // Distance from the blast, full until ShakeFullDistance. A frag and a
                         // flashbang share the event and differ by Slot.
                         float dist = Vector3.Distance(transform.position, SimConv.ToUnity(e.Point));
@@ -401,12 +401,12 @@ namespace Solrivio.Game
                         AddShake(strength);
                         break;
 
-                    case SimEventKind.Shot:
+                    case SimEventKind.ShotFired:
                         if (view < 0 || e.Actor != view) break;
                         NoteShot(sim, e);
                         break;
 
-                    case SimEventKind.Killed:
+                    case SimEventKind.Death:
                         var local = _runner.LocalPlayer;
                         if (local == null || e.Target != local.Id) break;
                         if (KillcamDirector.IsReplaying) break; // a replayed death must not re-arm

@@ -286,7 +286,7 @@ namespace Solrivio.Game
         /// <summary>True for a flash hit the local player landed on someone else who is not a teammate.</summary>
         public static bool IsFlashCue(in SimEvent e, int localId, List<CombatantState> all)
         {
-            if (e.Kind != SimEventKind.FlashBlind) return false;
+            if (e.Kind != SimEventKind.Flashed) return false;
             if (localId < 0 || e.Actor != localId || e.Target == localId) return false;
             if (e.Strength <= 0f) return false;
             if (all == null || e.Target < 0 || e.Target >= all.Count || localId >= all.Count) return false;

@@ -305,7 +305,7 @@ namespace Solrivio.Game
             if (body == null)
                 return _adsLatch.Step(mouse.rightButton.wasPressedThisFrame, true,
                                       keys.SprintPressed, false, keys.ReloadPressed, false, anyWeapon, -1);
-            bool swapping = body.Phase == WeaponPhase.Holster || body.Phase == WeaponPhase.Draw;
+            bool swapping = body.Phase == WeaponPhase.SwappingOut || body.Phase == WeaponPhase.SwappingIn;
             return _adsLatch.Step(mouse.rightButton.wasPressedThisFrame, body.Alive,
                                   keys.SprintPressed, body.Sprinting, false, body.Phase == WeaponPhase.Reloading,
                                   swapping, body.CurrentSlot);
@@ -334,8 +334,8 @@ namespace Solrivio.Game
             if (keys.SprintHeld) b |= Buttons.Sprint;
             if (keys.ReloadHeld) b |= Buttons.Reload;
             if (keys.InteractHeld) b |= Buttons.Interact;
-            if (keys.FragHeld) b |= Buttons.Frag;
-            if (keys.FlashHeld || (pressedSinceTick & Buttons.Flash) != 0) b |= Buttons.Flash;
+            if (keys.FragHeld) b |= Buttons.Lethal;
+            if (keys.FlashHeld || (pressedSinceTick & Buttons.Tactical) != 0) b |= Buttons.Tactical;
             return b;
         }
 
@@ -348,8 +348,8 @@ namespace Solrivio.Game
             Buttons b = Buttons.None;
             if (keys.JumpPressed) b |= Buttons.Jump;
             if (keys.ReloadPressed) b |= Buttons.Reload;
-            if (keys.FragPressed) b |= Buttons.Frag;
-            if (keys.FlashPressed) b |= Buttons.Flash;
+            if (keys.FragPressed) b |= Buttons.Lethal;
+            if (keys.FlashPressed) b |= Buttons.Tactical;
             if (keys.InteractPressed) b |= Buttons.Interact;
             return b;
         }
@@ -495,7 +495,7 @@ namespace Solrivio.Game
             // LMB is Fire as a Held bit once the release latch is clear.
             if (mouse.leftButton.isPressed && !_fireNeedsRelease) held |= Buttons.Fire;
             // ADS: RMB held, or the toggle latch when the toggle setting is on.
-            if (_adsToggle ? _adsLatch.On : mouse.rightButton.isPressed) held |= Buttons.ADS;
+            if (_adsToggle ? _adsLatch.On : mouse.rightButton.isPressed) held |= Buttons.Ads;
             held |= KeyHeldButtons(keys, CrouchToggled, _pressedSinceTick);
             held |= LaserHeldBits();
             cmd.Held = held | ForcedHeld;

@@ -93,9 +93,9 @@ namespace Solrivio.Game
             int m = mask & allow;
             bool reflex = (m & SightBit) != 0;
             SightKind shown = reflex
-                ? (sight == SightKind.Default ? SightKind.RedDot : SightPrefs.Sanitise(id, (byte)sight))
+                ? (sight == SightKind.Irons ? SightKind.RedDot : SightPrefs.Sanitise(id, (byte)sight))
                 : SightKind.Irons;
-            bool dot = shown == SightKind.Default || shown == SightKind.RedDot;
+            bool dot = shown == SightKind.Irons || shown == SightKind.RedDot;
             if (m == AttachmentDefs.DefaultMask(id) && dot) return "STOCK";
             StringBuilder sb = new StringBuilder(32);
             AppendPart(sb, reflex, SightDefs.Tag(shown));

@@ -168,13 +168,6 @@ namespace Solrivio.Game
         AirstrikeKill,
     }
 
-    public enum MedalUnit
-    {
-        Count,
-        Metres,
-        Hours,
-    }
-
     public enum MenuFooterSide : byte
     {
         Left,

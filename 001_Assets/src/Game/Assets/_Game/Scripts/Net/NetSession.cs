@@ -46,6 +46,10 @@ namespace Solrivio.Game.Net
         /// The host's core; null unless Role is Host.
         public static NetHostCore HostCore { get; private set; }
 
+        /// How far the host's last correction moved the local body; zero
+        /// offline.
+        public static UnityEngine.Vector3 CorrectionError { get; private set; }
+
         /// The combatant the host assigned this client, -1 until assigned.
         public static int LocalCombatantId { get; private set; } = -1;
 
@@ -78,6 +82,7 @@ namespace Solrivio.Game.Net
             HostCore = null;
             HostConfig = null;
             LocalCombatantId = -1;
+            CorrectionError = UnityEngine.Vector3.zero;
             Seed = NewSeed();
         }
 
