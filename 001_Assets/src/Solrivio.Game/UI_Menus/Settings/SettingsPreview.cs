@@ -691,7 +691,7 @@ namespace Solrivio.Game
         private void HoldOrBreathe(float now)
         {
             if (Crosshair == null) { return; }
-            float gap = Crosshair.Style == CrosshairStyle.Classic && !UiMotion.Still
+            float gap = Crosshair.Style == CrosshairStyle.Dynamic && !UiMotion.Still
                 ? PreviewLook.BreatheGap(Crosshair.SizeFactor, now - _breatheFrom)
                 : PreviewLook.StaticGap(Crosshair.SizeFactor);
             Crosshair.PlaceGap(gap);
