@@ -8,6 +8,8 @@ using UnityEngine.InputSystem.Utilities;
 
 namespace UnityEngine.InputSystem
 {
+    public enum TouchPhase { None, Began, Moved, Ended, Canceled, Stationary }
+
     public abstract class InputDevice : InputControl
     {
         internal readonly List<InputControl> controls = new List<InputControl>();
@@ -33,7 +35,6 @@ namespace UnityEngine.InputSystem
         internal virtual void ResetDeltas() { }
 
         internal virtual void MakeCurrent() { }
-        internal virtual void ClearCurrent() { }
     }
 
     public class Keyboard : InputDevice
@@ -139,7 +140,6 @@ namespace UnityEngine.InputSystem
         }
 
         internal override void MakeCurrent() { s_current = this; }
-        internal override void ClearCurrent() { if (s_current == this) s_current = null; }
     }
 
     public class Pointer : InputDevice
@@ -160,7 +160,6 @@ namespace UnityEngine.InputSystem
 
         internal override void ResetDeltas() { delta.value = Vector2.zero; }
         internal override void MakeCurrent() { s_current = this; }
-        internal override void ClearCurrent() { if (s_current == this) s_current = null; }
     }
 
     public class Mouse : Pointer
@@ -200,7 +199,6 @@ namespace UnityEngine.InputSystem
         }
 
         internal override void MakeCurrent() { base.MakeCurrent(); s_mouse = this; }
-        internal override void ClearCurrent() { base.ClearCurrent(); if (s_mouse == this) s_mouse = null; }
     }
 
     public class Touchscreen : Pointer
@@ -217,10 +215,30 @@ namespace UnityEngine.InputSystem
         }
 
         public TouchControl primaryTouch => _touches[0];
+
+        // A touch event moves the touch of its id (or takes a free one); the first touch is the
+        // primary touch and the pointer's press and position.
+        internal void Apply(TouchState state)
+        {
+            bool down = state.phase == TouchPhase.Began || state.phase == TouchPhase.Moved || state.phase == TouchPhase.Stationary;
+            TouchControl slot = null;
+            for (int i = 0; i < TouchCount && slot == null; i++)
+                if (_touches[i].press.isPressed && _touches[i].touchId.value == state.touchId) slot = _touches[i];
+            for (int i = 0; i < TouchCount && slot == null && down; i++)
+                if (!_touches[i].press.isPressed) slot = _touches[i];
+            if (slot == null) return;
+            slot.touchId.value = state.touchId;
+            slot.position.value = state.position;
+            slot.press.value = down ? 1f : 0f;
+            if (slot == primaryTouch)
+            {
+                position.value = state.position;
+                press.value = slot.press.value;
+            }
+        }
         public ReadOnlyArray<TouchControl> touches => new ReadOnlyArray<TouchControl>(_touches);
 
         internal override void MakeCurrent() { base.MakeCurrent(); s_touchscreen = this; }
-        internal override void ClearCurrent() { base.ClearCurrent(); if (s_touchscreen == this) s_touchscreen = null; }
     }
 
     public class Gamepad : InputDevice
@@ -228,10 +246,7 @@ namespace UnityEngine.InputSystem
         public static Gamepad current { get { InputSystem.EnsureDefaults(); return s_gamepad; } }
         private static Gamepad s_gamepad;
 
-        public ButtonControl buttonSouth { get; }
         public ButtonControl buttonEast { get; }
-        public ButtonControl buttonWest { get; }
-        public ButtonControl buttonNorth { get; }
         public ButtonControl leftShoulder { get; }
         public ButtonControl rightShoulder { get; }
         public StickControl leftStick { get; }
@@ -240,10 +255,7 @@ namespace UnityEngine.InputSystem
 
         public Gamepad()
         {
-            buttonSouth = Control<ButtonControl>("buttonSouth");
             buttonEast = Control<ButtonControl>("buttonEast");
-            buttonWest = Control<ButtonControl>("buttonWest");
-            buttonNorth = Control<ButtonControl>("buttonNorth");
             leftShoulder = Control<ButtonControl>("leftShoulder");
             rightShoulder = Control<ButtonControl>("rightShoulder");
             leftStick = Control<StickControl>("leftStick");
@@ -252,7 +264,6 @@ namespace UnityEngine.InputSystem
         }
 
         internal override void MakeCurrent() { s_gamepad = this; }
-        internal override void ClearCurrent() { if (s_gamepad == this) s_gamepad = null; }
     }
 }
 
@@ -290,6 +301,14 @@ namespace UnityEngine.InputSystem.LowLevel
     }
 
     public enum MouseButton { Left, Right, Middle, Forward, Back }
+
+    // One finger's event.
+    public struct TouchState : IInputStateTypeInfo
+    {
+        public int touchId;
+        public Vector2 position;
+        public TouchPhase phase;
+    }
 
     // Pointer position and movement; buttons one bit each (left, right, middle, back, forward).
     public struct MouseState : IInputStateTypeInfo
