@@ -1,7 +1,7 @@
 // Stand-in for Unity's Input System (com.unity.inputsystem): the device list, queued state
 // events and the per-frame update. A desktop player starts with a keyboard and a mouse; other
-// devices come through AddDevice. InputSystem.Update is the frame's input step: the player
-// loop calls it once a frame before the scripts' Update.
+// devices come through AddDevice. InputSystem.Update is the frame's input step: it runs at the
+// start of each frame of the player loop, before the scripts' Update.
 using System;
 using System.Collections.Generic;
 using UnityEngine.InputSystem.LowLevel;
@@ -20,6 +20,7 @@ namespace UnityEngine.InputSystem
         {
             if (s_defaults) return;
             s_defaults = true;
+            PlayerLoopHost.EarlyUpdate += Update;
             AddDevice(new Keyboard());
             AddDevice(new Mouse());
         }
@@ -42,16 +43,6 @@ namespace UnityEngine.InputSystem
             device.MakeCurrent();
         }
 
-        public static void RemoveDevice(InputDevice device)
-        {
-            if (device == null || !device.added) return;
-            device.added = false;
-            s_devices.Remove(device);
-            device.ClearCurrent();
-            // The newest remaining device of the kind becomes current again.
-            for (int i = 0; i < s_devices.Count; i++) s_devices[i].MakeCurrent();
-        }
-
         // Queues the device's new state; it applies at the next Update, as in Unity.
         public static void QueueStateEvent<TState>(InputDevice device, TState state)
             where TState : struct, IInputStateTypeInfo
@@ -62,6 +53,7 @@ namespace UnityEngine.InputSystem
                 if (!device.enabled) return;
                 if (device is Keyboard kb && state is KeyboardState ks) kb.Apply(ks);
                 else if (device is Mouse mouse && state is MouseState ms) mouse.Apply(ms);
+                else if (device is Touchscreen touch && state is TouchState ts) touch.Apply(ts);
             });
         }
 

@@ -91,8 +91,6 @@ namespace UnityEngine
             return live;
         }
 
-        public static Camera[] allCameras => Live().ToArray();
-
         public static int allCamerasCount => Live().Count;
 
         public static int GetAllCameras(Camera[] cameras)
@@ -101,6 +99,13 @@ namespace UnityEngine
             int n = System.Math.Min(live.Count, cameras.Length);
             for (int i = 0; i < n; i++) cameras[i] = live[i];
             return n;
+        }
+
+        /// <summary>The vertical field of view (degrees) that shows a horizontal one at an aspect.</summary>
+        public static float HorizontalToVerticalFieldOfView(float horizontalFieldOfView, float aspectRatio)
+        {
+            float halfH = horizontalFieldOfView * 0.5f * Mathf.Deg2Rad;
+            return 2f * Mathf.Atan(Mathf.Tan(halfH) / aspectRatio) * Mathf.Rad2Deg;
         }
 
         /// <summary>(0,0) bottom-left to (1,1) top-right; z is the distance in front of the camera.</summary>

@@ -37,10 +37,21 @@ namespace TMPro
 
         private TMP_TextInfo _info = new TMP_TextInfo();
         private bool _dirty = true;
+        private bool _truncated;
         private Rect _laidOutRect;
 
         // World text measures in tenths of the UI text's units.
         internal virtual float UnitScale => 1f;
+
+        // The rect a new text gets in place of a new RectTransform's, as TMP does.
+        internal abstract Vector2 DefaultSize { get; }
+
+        protected override void Awake()
+        {
+            base.Awake();
+            RectTransform rt = rectTransform;
+            if (rt != null && rt.sizeDelta == new Vector2(100f, 100f)) rt.sizeDelta = DefaultSize;
+        }
 
         public virtual string text
         {
@@ -91,15 +102,21 @@ namespace TMPro
             {
                 if (_font == value) return;
                 _font = value;
-                _sharedMaterial = null;
+                fontSharedMaterial = null;
                 Changed();
             }
         }
 
+        // World text's renderer draws with it.
         public Material fontSharedMaterial
         {
             get { return _sharedMaterial ?? (font != null ? font.material : null); }
-            set { _sharedMaterial = value; }
+            set
+            {
+                _sharedMaterial = value;
+                MeshRenderer r = GetComponent<MeshRenderer>();
+                if (r != null) r.sharedMaterial = fontSharedMaterial;
+            }
         }
 
         public override Material material
@@ -134,6 +151,16 @@ namespace TMPro
         {
             _dirty = true;
             SetVerticesDirty();
+        }
+
+        // The last layout hid lines that did not fit (Truncate or Ellipsis).
+        public bool isTextTruncated
+        {
+            get
+            {
+                LayOutIfChanged();
+                return _truncated;
+            }
         }
 
         public TMP_TextInfo textInfo
@@ -188,8 +215,9 @@ namespace TMPro
         public Vector2 GetPreferredValues(string text, float width, float height)
         {
             float size = _autoSize ? _fontSizeMax : _fontSize;
-            float innerWidth = width - _margin.x - _margin.z;
-            Layout layout = Lay(text ?? "", size, float.IsInfinity(width) ? float.PositiveInfinity : innerWidth);
+            bool wrap = _wrapping == TextWrappingModes.Normal || _wrapping == TextWrappingModes.PreserveWhitespace;
+            float innerWidth = wrap && !float.IsInfinity(width) ? width - _margin.x - _margin.z : float.PositiveInfinity;
+            Layout layout = Lay(text ?? "", size, innerWidth);
             return new Vector2(layout.Width + _margin.x + _margin.z, layout.Height + _margin.y + _margin.w);
         }
 
@@ -358,9 +386,6 @@ namespace TMPro
                             {
                                 TMP_LinkInfo l = links[openLink];
                                 l.linkTextLength = glyphs.Count - l.linkTextfirstCharacterIndex;
-                                var sb = new StringBuilder();
-                                for (int k = l.linkTextfirstCharacterIndex; k < glyphs.Count; k++) sb.Append(glyphs[k].Character);
-                                l.linkText = sb.ToString();
                                 links[openLink] = l;
                                 openLink = -1;
                             }
@@ -419,11 +444,11 @@ namespace TMPro
                 characterCount = count,
                 characterInfo = new TMP_CharacterInfo[Math.Max(8, count)],
                 lineCount = layout.Lines.Count,
-                lineInfo = new TMP_LineInfo[Math.Max(1, layout.Lines.Count)],
                 linkCount = layout.Links.Count,
                 linkInfo = layout.Links.ToArray(),
             };
             bool cut = _overflow == TextOverflowModes.Truncate || _overflow == TextOverflowModes.Ellipsis;
+            _truncated = false;
             for (int li = 0; li < layout.Lines.Count; li++)
             {
                 Line line = layout.Lines[li];
@@ -432,14 +457,7 @@ namespace TMPro
                     : (h & 4) != 0 ? right - line.Width
                     : left;
                 bool lineShown = !cut || li == 0 || baseLine - em * DescentEm >= bottom - 0.001f;
-                info.lineInfo[li] = new TMP_LineInfo
-                {
-                    firstCharacterIndex = line.First,
-                    lastCharacterIndex = line.First + line.Count - 1,
-                    characterCount = line.Count,
-                    width = line.Width,
-                    baseline = baseLine,
-                };
+                _truncated |= !lineShown;
                 int end = Math.Min(count, line.First + line.Count + 1);
                 for (int i = line.First; i < end; i++)
                 {
@@ -473,11 +491,22 @@ namespace TMPro
 
     public class TextMeshProUGUI : TMP_Text
     {
+        internal override Vector2 DefaultSize => new Vector2(200f, 50f);
     }
 
-    // World-space text; TMP measures it in tenths of the UI text's units.
+    // World-space text, drawn by its MeshRenderer (with the font's material); TMP measures it in
+    // tenths of the UI text's units.
+    [RequireComponent(typeof(MeshRenderer))]
+    [RequireComponent(typeof(MeshFilter))]
     public class TextMeshPro : TMP_Text
     {
         internal override float UnitScale => 0.1f;
+        internal override Vector2 DefaultSize => new Vector2(20f, 5f);
+
+        protected override void Awake()
+        {
+            base.Awake();
+            fontSharedMaterial = fontSharedMaterial;
+        }
     }
 }

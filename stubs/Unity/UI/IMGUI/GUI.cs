@@ -46,8 +46,6 @@ namespace UnityEngine
         public int right { get; set; }
         public int top { get; set; }
         public int bottom { get; set; }
-        public int horizontal => left + right;
-        public int vertical => top + bottom;
     }
 
     public class GUIStyleState
@@ -75,6 +73,7 @@ namespace UnityEngine
             fixedHeight = other.fixedHeight;
             stretchWidth = other.stretchWidth;
             stretchHeight = other.stretchHeight;
+            contentOffset = other.contentOffset;
             normal = Copy(other.normal);
             hover = Copy(other.hover);
             active = Copy(other.active);
@@ -86,7 +85,6 @@ namespace UnityEngine
             margin = Copy(other.margin);
             padding = Copy(other.padding);
             border = Copy(other.border);
-            overflow = Copy(other.overflow);
         }
 
         private static GUIStyleState Copy(GUIStyleState s) => new GUIStyleState { background = s.background, textColor = s.textColor };
@@ -104,6 +102,7 @@ namespace UnityEngine
         public float fixedHeight { get; set; }
         public bool stretchWidth { get; set; } = true;
         public bool stretchHeight { get; set; }
+        public Vector2 contentOffset { get; set; }
         public GUIStyleState normal { get; set; } = new GUIStyleState();
         public GUIStyleState hover { get; set; } = new GUIStyleState();
         public GUIStyleState active { get; set; } = new GUIStyleState();
@@ -115,7 +114,6 @@ namespace UnityEngine
         public RectOffset margin { get; set; } = new RectOffset();
         public RectOffset padding { get; set; } = new RectOffset();
         public RectOffset border { get; set; } = new RectOffset();
-        public RectOffset overflow { get; set; } = new RectOffset();
     }
 
     public sealed class GUISkin : ScriptableObject
