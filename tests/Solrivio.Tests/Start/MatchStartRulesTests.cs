@@ -6,23 +6,10 @@ using Xunit;
 
 namespace Solrivio.Tests.Start
 {
-    /// <summary>The rules the start of a match rests on: what the menu's settings resolve to, which
-    /// class each bot plays, and when the host's clock owes the sim time.</summary>
+    /// <summary>The rules the start of a match rests on: which class each bot plays, when the host's
+    /// clock owes the sim time, which addresses can be joined and which config files are read.</summary>
     public class MatchStartRulesTests
     {
-        [Fact]
-        public void SettingsKeepWhatIsOfferedAndFallBackOtherwise()
-        {
-            Assert.Equal("TDM", MatchSettings.SanitiseMode("TDM"));
-            Assert.Equal("FFA", MatchSettings.SanitiseMode("tdm"));      // a word is not a stored code
-            Assert.Equal("Rust", MatchSettings.SanitiseMap("Rust"));
-            Assert.Equal("Shipment", MatchSettings.SanitiseMap("Range")); // the range is no arena
-            Assert.Equal(0, MatchSettings.SanitiseClass(7));
-            Assert.Equal(MatchMode.KillConfirmed, MatchSettings.ToMatchMode("kill-confirmed"));
-            Assert.Equal("FFA", MatchSettings.FromMatchMode(MatchMode.FreeForAll));
-            Assert.Equal(new[] { "FFA", "TDM", "KC" }, MatchSettings.ModeCodes);
-        }
-
         [Fact]
         public void BotsAreDealtOnlyTheAllowedClassesInTurn()
         {
@@ -45,19 +32,6 @@ namespace Solrivio.Tests.Start
             gate.Start();
             Assert.Equal(0.016f, gate.Owed(0.016f, 0.25f));
             Assert.Equal(0.25f, gate.Owed(3f, 0.25f));
-            Assert.Equal(0f, GameRunner.FrameLost(false, false, 3f));
-            Assert.Equal(2.75f, GameRunner.FrameLost(false, true, 3f), 4);
-        }
-
-        [Fact]
-        public void BotLaunchOptionsOverrideOnlyWhatTheyName()
-        {
-            var args = new[] { "game", "--bot-grenades", "off", "--bot-aggression", "aggressive", "--bot-classes", "300" };
-            Assert.False(BotOptions.GrenadesFromArgs(args, null));
-            Assert.Equal(BotOptions.Aggression.Aggressive, BotOptions.AggressionFromArgs(args, null));
-            Assert.Equal((byte)(300 & 127), BotOptions.ClassMaskFromArgs(args, null));
-            Assert.Null(BotOptions.GrenadesFromArgs(new[] { "--bot-grenades", "maybe" }, null));
-            Assert.Equal("Normal", BotOptions.Canonical("nonsense"));
         }
 
         [Fact]

@@ -9,7 +9,7 @@ namespace Solrivio.Game
 {
     /// <summary>
     /// The crash flight recorder. It keeps the last RingSeconds of the match as a keyframe (the
-    /// whole sim, as FlightState leaves) plus every tick's commands since, so that a fault can be
+    /// sim's rollback snapshot, as FlightState leaves) plus every tick's commands since, so that a fault can be
     /// replayed from the keyframe up to the tick it happened on. A dump writes that window, the
     /// reason and the exception as one JSON file. Kept Unity-free; FlightRecorderUnity does the
     /// logging.
@@ -129,7 +129,9 @@ namespace Solrivio.Game
         {
             try
             {
-                var leaves = FlightState.Write(_sim);
+                var snap = _sim.NewSnapshot(_sim.Combatants.Count);
+                _sim.Capture(snap);
+                var leaves = FlightState.Write(snap);
                 _keyframes.Add(new Keyframe { Tick = tick, Leaves = leaves, Hash = FlightState.Hash(leaves) });
             }
             catch (Exception e)
