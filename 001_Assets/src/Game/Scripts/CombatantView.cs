@@ -385,7 +385,7 @@ namespace Solrivio.Game
             for (int i = 0; i < count; i++)
             {
                 var ev = events[i];
-                if (ev.Kind != SimEventKind.HitDealt || ev.Target != s.Id) continue;
+                if (ev.Kind != SimEventKind.Hit || ev.Target != s.Id) continue;
                 if (ev.Protected || ev.Killed) continue;
                 hit = true;
                 if (ev.Headshot) head = true;
@@ -675,7 +675,7 @@ namespace Solrivio.Game
             for (int i = 0; i < count; i++)
             {
                 var ev = events[i];
-                if (ev.Kind == SimEventKind.HitDealt && ev.Target == s.Id && ev.Killed) return ev.Headshot;
+                if (ev.Kind == SimEventKind.Hit && ev.Target == s.Id && ev.Killed) return ev.Headshot;
             }
             return false;
         }
