@@ -13,7 +13,7 @@ namespace Solrivio.Game
     /// body and unlit materials, the sun and an EventSystem. The Menu scene
     /// gets the menu's root, a camera and an EventSystem; on the first Menu
     /// load a `--map` request is forwarded to that map, which GameRunner.Awake
-    /// then serves.
+    /// then serves. Runners load their config through ConfigStore.
     public static class SceneBuilder
     {
         public const string MenuScene = "Menu";
@@ -28,6 +28,8 @@ namespace Solrivio.Game
         static void Register()
         {
             _mapRequestForwarded = false;
+            // A match plays the player's saved config when there is one.
+            GameRunner.ConfigLoader = ConfigStore.Load;
             SceneManager.sceneLoaded -= OnSceneLoaded;
             SceneManager.sceneLoaded += OnSceneLoaded;
         }
