@@ -113,7 +113,6 @@ namespace Solrivio.Game
 
         static void BuildEventSystem()
         {
-            if (EventSystem.current != null) return;
             var eventObject = new GameObject("EventSystem");
             eventObject.AddComponent<EventSystem>();
             eventObject.AddComponent<InputSystemUIInputModule>();
