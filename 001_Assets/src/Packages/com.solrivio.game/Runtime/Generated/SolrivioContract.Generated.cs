@@ -454,16 +454,6 @@ namespace Solrivio.Game
         Pump
     }
 
-    public struct GrenadeReadout
-    {
-        public bool Active;
-        public string Text;
-        public System.Numerics.Vector3 Anchor;
-        public float ShownAt;
-        public float Value;
-        public float Detail;
-    }
-
     public enum GunsmithPick
     {
         Refused,
