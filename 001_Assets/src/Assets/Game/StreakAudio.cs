@@ -59,11 +59,11 @@ namespace Solrivio.Game
                     if (!own || !IsKind(e.Slot)) return none;
                     return Make(SoundId.UiStreakEarned, 0f, EarnedPitch[e.Slot]);
 
-                case Solrivio.Sim.SimEventKind.UavPulsed:
+                case Solrivio.Sim.SimEventKind.UavSweep:
                     if (!own) return none;
                     return Make(SoundId.UavPing, 0f, 1f);
 
-                case Solrivio.Sim.SimEventKind.StrikeCalled:
+                case Solrivio.Sim.SimEventKind.StreakCalled:
                     if (!IsKind(e.Slot)) return none;
                     if (e.Slot == KindUav)
                         return own

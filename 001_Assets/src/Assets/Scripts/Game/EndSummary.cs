@@ -63,7 +63,7 @@ namespace Solrivio.Game
             s.LocalId = -1;
             s.WinnerId = -1;
             s.WinnerTeam = -1;
-            s.Mode = MatchMode.Ffa;
+            s.Mode = MatchMode.FreeForAll;
             s.Combatants = NoOne;
 
             var sim = runner != null ? runner.Sim : null;

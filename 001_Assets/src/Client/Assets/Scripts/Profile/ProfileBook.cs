@@ -58,7 +58,7 @@ namespace Solrivio.Game {
     /// <summary>True for a catalogue weapon of the melee kind.</summary>
     public static bool IsMelee(int catalogueIndex) {
       return catalogueIndex >= 0 && catalogueIndex < 11 &&
-        WeaponDefs.KindOf((WeaponId)catalogueIndex) == WeaponKind.Melee;
+        WeaponDefs.KindOf((WeaponId)catalogueIndex) == WeaponKind.Knife;
     }
 
     public static bool IsRecordable(in MatchSummary s) {

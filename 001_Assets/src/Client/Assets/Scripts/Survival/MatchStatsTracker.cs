@@ -84,7 +84,7 @@ namespace Solrivio.Game {
       int slot = ClassSlot(me ?? _body);
       for (int i = 0; i < events.Count; i++) {
         SimEvent e = events[i];
-        if (e.Kind != SimEventKind.Kill) continue;
+        if (e.Kind != SimEventKind.Death) continue;
         // A class kill is an enemy felled by the local player, never itself or a teammate.
         if (e.Actor == localId && e.Target != localId && !e.Teammate) _classKills[slot]++;
         if (e.Target == localId) _classDeaths[slot]++;

@@ -230,7 +230,7 @@ namespace Solrivio.Game
                     return "OUT OF RANGE";
                 case StreakRefusal.AirspaceFull:
                     return "AIRSPACE FULL";
-                case StreakRefusal.Busy:
+                case StreakRefusal.Throwing:
                     return "HANDS BUSY";
                 default:
                     return null;
@@ -240,7 +240,7 @@ namespace Solrivio.Game
         /// <summary>The toast for an event, if it is the local player's refused call.</summary>
         public static string ToastFor(in SimEvent e, int localId)
         {
-            if (e.Kind != SimEventKind.SupportRefused || localId < 0 || e.Actor != localId)
+            if (e.Kind != SimEventKind.StreakRefused || localId < 0 || e.Actor != localId)
             {
                 return null;
             }
