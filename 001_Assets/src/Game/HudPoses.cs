@@ -28,7 +28,7 @@ namespace Solrivio.Game
         public static HudPoseFeedRow Empty
         {
             get { return new HudPoseFeedRow { Shown = false, Killer = "", KillerTeam = -1,
-                Victim = "", VictimTeam = -1, Weapon = WeaponId.AK47, Headshot = false,
+                Victim = "", VictimTeam = -1, Weapon = WeaponId.Ak47, Headshot = false,
                 YouKilled = false, YouDied = false, AgeSeconds = 0f }; }
         }
 
@@ -62,7 +62,7 @@ namespace Solrivio.Game
         public static HudPoseDeathCard None
         {
             get { return new HudPoseDeathCard { Shown = false, Killer = "", KillerTeam = -1,
-                Weapon = WeaponId.AK47, KillerHealth = 100f, KillerMaxHealth = 100f,
+                Weapon = WeaponId.Ak47, KillerHealth = 100f, KillerMaxHealth = 100f,
                 Facts = "", RespawnSeconds = 0f }; }
         }
     }
@@ -202,7 +202,7 @@ namespace Solrivio.Game
                     Health = 100f, MaxHealth = 100f,
                     ProtectedFor = 0f, RegenOff = false, RegenActive = false, ChipFrom = Off,
                     HeartbeatPhase = 0f,
-                    Weapon = WeaponId.AK47, 
+                    Weapon = WeaponId.Ak47, 
                     Mag = 30, MagSize = 30, Reserve = 90, SightLabel = "AK-47",
                     ReloadFrac = Off, SwapFrac = Off,
                     Frags = 2, Flashes = 2, CookFrac = Off,
@@ -210,7 +210,7 @@ namespace Solrivio.Game
                     Mortar = new HudPoseStreak(StreakTileState.Locked, 0f),
                     Airstrike = new HudPoseStreak(StreakTileState.Locked, 0f),
                     StreakPips = 0, StreakPipsTotal = 7,
-                    Mode = MatchMode.FFA, LocalTeam = -1, Score = 0, LeaderScore = 0, Limit = 30,
+                    Mode = MatchMode.FreeForAll, LocalTeam = -1, Score = 0, LeaderScore = 0, Limit = 30,
                     TeamScore0 = 0, TeamScore1 = 0, ClockSeconds = 600f,
                     Placement = 1, PlacementTied = false,
                     IsRange = false, Hardcore = false, IntroStep = 0,
@@ -572,7 +572,7 @@ namespace Solrivio.Game
                 ScreenW = Screen.width, ScreenH = Screen.height,
                 TargetW = _targetW, TargetH = _targetH,
                 Touch = TouchCommandSource.WantsTouch(), Map = _runner.MapName,
-                LocalAlive = me.Alive, HasLiveWeapon = false, LiveWeapon = WeaponId.AK47,
+                LocalAlive = me.Alive, HasLiveWeapon = false, LiveWeapon = WeaponId.Ak47,
             };
             int slot = me.CurrentSlot;
             if (_runner.Config != null && slot >= 0 && slot < me.Loadout.Length)

@@ -230,7 +230,7 @@ namespace Solrivio.Game
         {
             WeaponId.Ak47  => SoundId.GunAk47Close,
             WeaponId.Usp   => SoundId.GunUspClose,
-            WeaponId.Deagle=> SoundId.GunDeagleClose,
+            WeaponId.DesertEagle=> SoundId.GunDeagleClose,
             WeaponId.Mac10 => SoundId.GunMac10Close,
             WeaponId.Mp9   => SoundId.GunMp9Close,
             _ => GunClose(WeaponDefs.KindOf(id)),
@@ -240,7 +240,7 @@ namespace Solrivio.Game
         {
             WeaponId.Ak47  => SoundId.GunAk47Far,
             WeaponId.Usp   => SoundId.GunUspFar,
-            WeaponId.Deagle=> SoundId.GunDeagleFar,
+            WeaponId.DesertEagle=> SoundId.GunDeagleFar,
             WeaponId.Mac10 => SoundId.GunMac10Far,
             WeaponId.Mp9   => SoundId.GunMp9Far,
             _ => GunFar(WeaponDefs.KindOf(id)),
@@ -274,42 +274,42 @@ namespace Solrivio.Game
                 {
                     Solrivio.Sim.ReloadCue.MagOut => SoundId.MechAk47MagOut,
                     Solrivio.Sim.ReloadCue.MagIn => SoundId.MechAk47MagIn,
-                    Solrivio.Sim.ReloadCue.Action or Solrivio.Sim.ReloadCue.BoltOpen => SoundId.MechAk47Action,
+                    Solrivio.Sim.ReloadCue.Action or Solrivio.Sim.ReloadCue.ActionOpen => SoundId.MechAk47Action,
                     _ => SoundId.ActionClack,
                 },
                 WeaponId.Ar15 => cue switch
                 {
                     Solrivio.Sim.ReloadCue.MagOut => SoundId.MechAr15MagOut,
                     Solrivio.Sim.ReloadCue.MagIn => SoundId.MechAr15MagIn,
-                    Solrivio.Sim.ReloadCue.Action or Solrivio.Sim.ReloadCue.BoltOpen => SoundId.MechAr15Action,
+                    Solrivio.Sim.ReloadCue.Action or Solrivio.Sim.ReloadCue.ActionOpen => SoundId.MechAr15Action,
                     _ => SoundId.ActionClack,
                 },
                 WeaponId.Glock => cue switch
                 {
                     Solrivio.Sim.ReloadCue.MagOut => SoundId.MechGlockMagOut,
                     Solrivio.Sim.ReloadCue.MagIn => SoundId.MechGlockMagIn,
-                    Solrivio.Sim.ReloadCue.Action or Solrivio.Sim.ReloadCue.BoltOpen => SoundId.MechGlockAction,
+                    Solrivio.Sim.ReloadCue.Action or Solrivio.Sim.ReloadCue.ActionOpen => SoundId.MechGlockAction,
                     _ => SoundId.ActionClack,
                 },
                 WeaponId.Usp => cue switch
                 {
                     Solrivio.Sim.ReloadCue.MagOut => SoundId.MechUspMagOut,
                     Solrivio.Sim.ReloadCue.MagIn => SoundId.MechUspMagIn,
-                    Solrivio.Sim.ReloadCue.Action or Solrivio.Sim.ReloadCue.BoltOpen => SoundId.MechUspAction,
+                    Solrivio.Sim.ReloadCue.Action or Solrivio.Sim.ReloadCue.ActionOpen => SoundId.MechUspAction,
                     _ => SoundId.ActionClack,
                 },
-                WeaponId.Deagle => cue switch
+                WeaponId.DesertEagle => cue switch
                 {
                     Solrivio.Sim.ReloadCue.MagOut => SoundId.MechDeagleMagOut,
                     Solrivio.Sim.ReloadCue.MagIn => SoundId.MechDeagleMagIn,
-                    Solrivio.Sim.ReloadCue.Action or Solrivio.Sim.ReloadCue.BoltOpen => SoundId.MechDeagleAction,
+                    Solrivio.Sim.ReloadCue.Action or Solrivio.Sim.ReloadCue.ActionOpen => SoundId.MechDeagleAction,
                     _ => SoundId.ActionClack,
                 },
                 WeaponId.Awp => cue switch
                 {
                     Solrivio.Sim.ReloadCue.MagOut => SoundId.MechAwpMagOut,
                     Solrivio.Sim.ReloadCue.MagIn => SoundId.MechAwpMagIn,
-                    Solrivio.Sim.ReloadCue.BoltOpen => SoundId.MechAwpBoltOpen,
+                    Solrivio.Sim.ReloadCue.ActionOpen => SoundId.MechAwpBoltOpen,
                     Solrivio.Sim.ReloadCue.Action => SoundId.MechAwpAction,
                     _ => SoundId.ActionClack,
                 },
@@ -317,7 +317,7 @@ namespace Solrivio.Game
                 {
                     Solrivio.Sim.ReloadCue.MagOut => SoundId.MechMp5MagOut,
                     Solrivio.Sim.ReloadCue.MagIn => SoundId.MechMp5MagIn,
-                    Solrivio.Sim.ReloadCue.BoltOpen => SoundId.MechMp5Lock,
+                    Solrivio.Sim.ReloadCue.ActionOpen => SoundId.MechMp5Lock,
                     Solrivio.Sim.ReloadCue.Action => SoundId.MechMp5Action,
                     _ => SoundId.ActionClack,
                 },
@@ -325,21 +325,21 @@ namespace Solrivio.Game
                 {
                     Solrivio.Sim.ReloadCue.MagOut => SoundId.MechMac10MagOut,
                     Solrivio.Sim.ReloadCue.MagIn => SoundId.MechMac10MagIn,
-                    Solrivio.Sim.ReloadCue.Action or Solrivio.Sim.ReloadCue.BoltOpen => SoundId.MechMac10Action,
+                    Solrivio.Sim.ReloadCue.Action or Solrivio.Sim.ReloadCue.ActionOpen => SoundId.MechMac10Action,
                     _ => SoundId.ActionClack,
                 },
                 WeaponId.Mp9 => cue switch
                 {
                     Solrivio.Sim.ReloadCue.MagOut => SoundId.MechMp9MagOut,
                     Solrivio.Sim.ReloadCue.MagIn => SoundId.MechMp9MagIn,
-                    Solrivio.Sim.ReloadCue.Action or Solrivio.Sim.ReloadCue.BoltOpen => SoundId.MechMp9Action,
+                    Solrivio.Sim.ReloadCue.Action or Solrivio.Sim.ReloadCue.ActionOpen => SoundId.MechMp9Action,
                     _ => SoundId.ActionClack,
                 },
-                WeaponId.M870 => cue switch
+                WeaponId.Shotgun => cue switch
                 {
                     // Per-shell insert, then the pump.
-                    Solrivio.Sim.ReloadCue.Insert => SoundId.MechM870Shell,
-                    Solrivio.Sim.ReloadCue.Action or Solrivio.Sim.ReloadCue.BoltOpen
+                    Solrivio.Sim.ReloadCue.ShellInsert => SoundId.MechM870Shell,
+                    Solrivio.Sim.ReloadCue.Action or Solrivio.Sim.ReloadCue.ActionOpen
                         => SoundId.MechM870Pump,
                     _ => SoundId.ActionClack,
                 },

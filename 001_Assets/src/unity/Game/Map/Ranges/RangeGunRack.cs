@@ -385,7 +385,7 @@ namespace Solrivio.Game
         /// </summary>
         public static float MaxDisplayScale(WeaponId id)
         {
-            return id == WeaponId.Pistol || id == WeaponId.Revolver || id == WeaponId.Deagle
+            return id == WeaponId.Glock || id == WeaponId.Usp || id == WeaponId.DesertEagle
                 ? PistolDisplayScale : 2.4f;
         }
 
