@@ -17,7 +17,7 @@ namespace Solrivio.Game
         // The slots in mask bit order: optic at bit 0, muzzle 1, underbarrel 2, laser 3.
         public readonly static AttachmentBits[] Slots =
         {
-            AttachmentBits.RedDot, AttachmentBits.Suppressor, AttachmentBits.Grip, AttachmentBits.Laser,
+            AttachmentBits.Optic, AttachmentBits.Suppressor, AttachmentBits.Grip, AttachmentBits.Laser,
         };
         // Same order as `Slots`.
         public readonly static string[] SlotLabels = { "OPTIC", "MUZZLE", "UNDERBARREL", "LASER" };
@@ -64,7 +64,7 @@ namespace Solrivio.Game
             if (w == null || cfg == null || shots <= 0) return 0;
             float max = cfg.MaxHealth > 0 ? cfg.MaxHealth : 1;
             int pellets = Math.Max(1, w.Pellets);
-            float chest = cfg.BodyPartMultiplier(BodyPart.Chest, w);
+            float chest = cfg.BodyPartMultiplier(BodyPart.UpperTorso, w);
             float reach = w.Range > 0 ? w.Range : 200;
             float last = 0;
             for (float x = 0; x <= reach; x += RangeStep)
@@ -89,7 +89,7 @@ namespace Solrivio.Game
         // The stat numbers block: old → new per row; a row whose two ends round to the same text is shown
         // as one number. "" on a melee weapon.
         public static string NumbersText(GameConfig cfg, int weaponIndex, int mask) =>
-            NumbersText(cfg, weaponIndex, mask, (mask & (byte)AttachmentBits.RedDot) != 0 ? SightKind.RedDot : SightKind.Irons, DefaultFov);
+            NumbersText(cfg, weaponIndex, mask, (mask & (byte)AttachmentBits.Optic) != 0 ? SightKind.RedDot : SightKind.Irons, DefaultFov);
 
         public static string NumbersText(GameConfig cfg, int weaponIndex, int mask, SightKind sight, float horizontalFov)
         {
@@ -101,7 +101,7 @@ namespace Solrivio.Game
             Pair(sb, "ADS TIME ", baseW.AdsTime, eff.AdsTime, "0.00", " s");
             sb.Append('\n');
 
-            int shots = WeaponStats.ShotsToKill(baseW, BodyPart.Chest, cfg);
+            int shots = WeaponStats.ShotsToKill(baseW, BodyPart.UpperTorso, cfg);
             float before = ShotRange(baseW, cfg, shots);
             float after = ShotRange(eff, cfg, shots);
             string rangeLabel = shots + "-SHOT RANGE ";
@@ -111,7 +111,7 @@ namespace Solrivio.Game
             sb.Append('\n');
 
             int stock = AttachmentDefs.DefaultMask(baseW.Id);
-            SightKind from = (stock & (byte)AttachmentBits.RedDot) != 0 ? SightKind.RedDot : SightKind.Irons;
+            SightKind from = (stock & (byte)AttachmentBits.Optic) != 0 ? SightKind.RedDot : SightKind.Irons;
             Pair(sb, "ZOOM ", TrueZoom(cfg, baseW, stock, from, horizontalFov), TrueZoom(cfg, eff, mask, sight, horizontalFov), "0.00", "X");
             sb.Append('\n');
 

@@ -330,7 +330,7 @@ namespace Solrivio.Game
 
         public static string BoardPart(Solrivio.Sim.BodyPart part) => part switch
         {
-            Solrivio.Sim.BodyPart.Head => "HEAD", Solrivio.Sim.BodyPart.Chest => "CHEST", Solrivio.Sim.BodyPart.Belly => "BELLY",
+            Solrivio.Sim.BodyPart.Head => "HEAD", Solrivio.Sim.BodyPart.UpperTorso => "CHEST", Solrivio.Sim.BodyPart.LowerTorso => "BELLY",
             Solrivio.Sim.BodyPart.Arm => "ARM", _ => "LEG",
         };
         public static string BoardHitLine(float damage, Solrivio.Sim.BodyPart part)
@@ -431,7 +431,7 @@ namespace Solrivio.Game
         {
             if (events == null) return fallback;
             for (int i = 0; i < events.Count; i++)
-                if (events[i].Kind == Solrivio.Sim.SimEventKind.Fired && events[i].Actor == shooterId) return events[i].Origin;
+                if (events[i].Kind == Solrivio.Sim.SimEventKind.ShotFired && events[i].Actor == shooterId) return events[i].Origin;
             return fallback;
         }
         bool _panelDirty = true;
@@ -454,7 +454,7 @@ namespace Solrivio.Game
             {
                 var e = events[i];
                 if (e.Actor != me.Id) continue;
-                if (e.Kind == Solrivio.Sim.SimEventKind.Fired) _panelDirty = true;
+                if (e.Kind == Solrivio.Sim.SimEventKind.ShotFired) _panelDirty = true;
                 else if (e.Kind == Solrivio.Sim.SimEventKind.Hit) { _panelDirty = true; NoteHit(e, sim.Time, shotEye); }
             }
             var def = HeldDef(cfg, me);

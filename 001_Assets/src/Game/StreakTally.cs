@@ -113,7 +113,7 @@ namespace Solrivio.Game
                     case SimEventKind.StrikeHit:
                         hitStrike = e.Projectile;
                         break;
-                    case SimEventKind.Kill:
+                    case SimEventKind.Death:
                         if (e.Actor < 0 || e.Target < 0)
                         {
                             break;

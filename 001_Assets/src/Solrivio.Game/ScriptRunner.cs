@@ -1597,9 +1597,9 @@ namespace Solrivio.Game
 
                 // A hold button that is pressed this frame is already down after it; the
                 // falling edge still arrives, a tick later.
-                if ((set & Buttons.Grenade) != 0)
+                if ((set & Buttons.Lethal) != 0)
                 {
-                    _held = (Buttons)((ushort)_held | (ushort)Buttons.Grenade);
+                    _held = (Buttons)((ushort)_held | (ushort)Buttons.Lethal);
                 }
 
                 return null;

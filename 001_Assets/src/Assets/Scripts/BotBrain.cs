@@ -345,7 +345,7 @@ namespace Solrivio.Game
                 {
                     if (ev.Actor == _id) swept = true;
                 }
-                else if (ev.Kind == SimEventKind.Kill &&
+                else if (ev.Kind == SimEventKind.Death &&
                          ev.Target >= 0 && ev.Target < all.Count)
                 {
                     bool counts = ev.Actor >= 0 &&

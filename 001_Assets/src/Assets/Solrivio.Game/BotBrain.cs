@@ -431,8 +431,8 @@ namespace Solrivio.Game
                 aimErr = Mathf.Sqrt(dyaw * dyaw + dpitch * dpitch);
             }
 
-            if (_holdLethal)     held |= Buttons.ThrowLethal;
-            if (_pressTactical)  pressed |= Buttons.ThrowTactical;
+            if (_holdLethal)     held |= Buttons.Lethal;
+            if (_pressTactical)  pressed |= Buttons.Tactical;
             if (HoldsLaser) held |= Buttons.Laser;
 
             bool fire = false;
@@ -480,7 +480,7 @@ namespace Solrivio.Game
                     else
                     {
                         held |= Buttons.Fire;
-                        if (def.Mode == FireMode.SemiAuto) pressed |= Buttons.Fire;
+                        if (def.Mode == FireMode.Semi) pressed |= Buttons.Fire;
                     }
                 }
             }
@@ -508,7 +508,7 @@ namespace Solrivio.Game
             if (_state == BotState.Engage && !_climbing && !_onLink && !_pursuing && def.CanAds && _throwKind == ThrowKind.None
                 && !visibleCombat
                 && desiredDist > ads && Mathf.Abs(moveX) < 0.7f)
-                held |= Buttons.ADS;
+                held |= Buttons.Ads;
 
             if (!_climbing && !_leavingLadder && !_onLink && _throwKind == ThrowKind.None && !blindLockout
                 && (_state == BotState.Idle || _state == BotState.Reload))
@@ -632,14 +632,14 @@ namespace Solrivio.Game
             bool hasTarget = targetId >= 0;
 
             // A shell reload in progress with rounds loaded and a target in reach: fire once to stop it.
-            if (weapon.ShellReload && self.Phase == WeaponPhase.Reload)
+            if (weapon.ShellReload && self.Phase == WeaponPhase.Reloading)
             {
                 if (!_shellStopSent && mag.Rounds > 0 && hasTarget && !_climbing && !_onLink && blind <= _tune.BlindNoFireLevel && targetDist <= EngageBand(_style) && (!cfg.FriendlyFire || self.Team < 0 || !TeammateInLane(self, sim, cfg, weapon, self.EyePosition(cfg), ChestPoint(sim.Combatants[targetId], cfg))))
                 { _shellStopSent = true; c.Pressed |= Buttons.Fire; return; }
             }
             else _shellStopSent = false;
 
-            if (self.Phase == WeaponPhase.Reload)
+            if (self.Phase == WeaponPhase.Reloading)
             {
                 // mid-reload with a target: the sidearm may be drawn instead
                 if (hasTarget) DrawSidearmMidReload(self, cfg, weapon, mag, targetDist, now, ref c);

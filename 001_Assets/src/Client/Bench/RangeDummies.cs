@@ -998,7 +998,7 @@ namespace Solrivio.Game
             for (int i = 0; i < count; i++)
             {
                 SimEvent ev = sim.Events.Items[i];
-                if (ev.Kind != SimEventKind.Kill)
+                if (ev.Kind != SimEventKind.Death)
                 {
                     continue;
                 }

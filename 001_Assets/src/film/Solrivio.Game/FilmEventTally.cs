@@ -46,7 +46,7 @@ namespace Solrivio.Game
         {
             // -1 until a subject is chosen: nothing is counted before that
             if (Subject < 0) return;
-            if (kind == SimEventKind.Kill)
+            if (kind == SimEventKind.Death)
             {
                 if (target == Subject) Deaths++;
                 else if (actor == Subject && target >= 0) Kills++;

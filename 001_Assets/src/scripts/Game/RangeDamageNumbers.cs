@@ -104,7 +104,7 @@ namespace Solrivio.Game {
 
         private static bool HasHit(IReadOnlyList<SimEvent> events, int shooterId) {
             for (int i = 0; i < events.Count; i++) {
-                if (events[i].Kind == SimEventKind.Damaged && events[i].Actor == shooterId && events[i].Target != shooterId) return true;
+                if (events[i].Kind == SimEventKind.Hit && events[i].Actor == shooterId && events[i].Target != shooterId) return true;
             }
             return false;
         }
@@ -268,7 +268,7 @@ namespace Solrivio.Game {
             int added = 0;
             for (int i = 0; i < events.Count; i++) {
                 SimEvent e = events[i];
-                if (e.Kind != SimEventKind.Damaged || e.Actor != shooterId || e.Target < 0 || e.Target == shooterId || e.Protected) continue;
+                if (e.Kind != SimEventKind.Hit || e.Actor != shooterId || e.Target < 0 || e.Target == shooterId || e.Protected) continue;
                 if (e.Damage <= 0f && !e.Killed) continue; // A zero-damage hit adds nothing unless it killed.
                 Add(e.Target, tick, now, SimConv.ToUnity(e.Point), e.Damage, e.Part == BodyPart.Head, e.Killed);
                 added++;

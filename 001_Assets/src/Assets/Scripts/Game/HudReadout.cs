@@ -392,8 +392,8 @@ namespace Solrivio.Game
 
             r.Reloading = pose.ReloadFrac >= 0f;
             r.Swapping = pose.SwapFrac >= 0f;
-            r.Phase = r.Reloading ? WeaponPhase.Reload
-                     : r.Swapping ? WeaponPhase.Swapping : WeaponPhase.Ready;
+            r.Phase = r.Reloading ? WeaponPhase.Reloading
+                     : r.Swapping ? WeaponPhase.SwappingIn : WeaponPhase.Ready;
             if (r.Reloading)
             {
                 float total = def != null
@@ -643,7 +643,7 @@ namespace Solrivio.Game
 
             r.Phase = body.Phase;
             r.PhaseEnd = body.PhaseEndTime;
-            r.Reloading = body.Phase == WeaponPhase.Reload && def != null;
+            r.Reloading = body.Phase == WeaponPhase.Reloading && def != null;
             if (r.Reloading)
             {
                 r.ReloadStage = body.ReloadStage;
@@ -659,13 +659,13 @@ namespace Solrivio.Game
                 r.ReloadFrac = HudReadout.Off;
             }
 
-            r.Swapping = body.Phase == WeaponPhase.HolsterOut || body.Phase == WeaponPhase.Swapping;
+            r.Swapping = body.Phase == WeaponPhase.SwappingOut || body.Phase == WeaponPhase.SwappingIn;
             r.SwapEnd = r.Swapping ? body.PhaseEndTime : HudReadout.Off;
             r.SwapOutFrac = HudReadout.Off;
             r.SwapFrac = HudReadout.Off;
             if (r.Swapping && def != null)
             {
-                bool outbound = body.Phase == WeaponPhase.HolsterOut;
+                bool outbound = body.Phase == WeaponPhase.SwappingOut;
                 float total = outbound ? def.SwapOut : def.SwapIn;
                 float frac = total > 0f
                     ? UnityEngine.Mathf.Clamp01(1f - (body.PhaseEndTime - t) / total)

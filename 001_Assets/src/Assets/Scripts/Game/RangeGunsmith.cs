@@ -26,7 +26,7 @@ namespace Solrivio.Game
         public static readonly float[] TtkMetres = { 10f, 30f, 50f };
 
         /// <summary>The part a TTK figure is a TTK for.</summary>
-        public const BodyPart TtkPart = BodyPart.Body;
+        public const BodyPart TtkPart = BodyPart.UpperTorso;
 
         /// <summary>Printed where one pull kills.</summary>
         public const string TtkOneShot = "1 SHOT";

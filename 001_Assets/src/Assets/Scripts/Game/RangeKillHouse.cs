@@ -494,7 +494,7 @@ namespace Solrivio.Game
         void HandleReset(Sim sim, CombatantState local)
         {
             if (!_haveReset) return;
-            if (!_runner.LastLocalCommand.WasPressed(Buttons.Use)) return;
+            if (!_runner.LastLocalCommand.WasPressed(Buttons.Interact)) return;
             if (!ResetReachable(_resetConsole[0], local.Position)) return;
 
             _run.Abort();

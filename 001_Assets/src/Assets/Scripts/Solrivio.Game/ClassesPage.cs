@@ -567,7 +567,7 @@ namespace Solrivio.Game
             if (_killLines[catalogueIndex] != null) return _killLines[catalogueIndex];
             var w = classes[catalogueIndex];
             _text.Length = 0;
-            AppendKill(w, BodyPart.Chest, "CHEST ");
+            AppendKill(w, BodyPart.UpperTorso, "CHEST ");
             _text.Append(KillSeparator);
             AppendKill(w, BodyPart.Head, "HEAD ");
             return _killLines[catalogueIndex] = _text.ToString();

@@ -130,7 +130,7 @@ namespace Solrivio.Game
             for (int i = 0; i < reported; i++)
             {
                 SimEvent ev = events[i];
-                if (ev.Kind != SimEventKind.Kill)
+                if (ev.Kind != SimEventKind.Death)
                     continue;
 
                 bool selfKill = ev.Actor == ev.Target;
@@ -188,7 +188,7 @@ namespace Solrivio.Game
             for (int i = 0; i < reported; i++)
             {
                 SimEvent ev = events[i];
-                if (ev.Kind == SimEventKind.Kill
+                if (ev.Kind == SimEventKind.Death
                     && ev.Target == me.Id
                     && ev.Actor >= 0
                     && ev.Actor != me.Id

@@ -772,7 +772,7 @@ namespace Solrivio.Game
             for (var i = 0; i < sim.Events.Count && _round.State == RangeRoundState.Live; i++)
             {
                 var evt = sim.Events.Items[i];
-                if (evt.Kind != SimEventKind.Killed)
+                if (evt.Kind != SimEventKind.Death)
                 {
                     continue;
                 }
@@ -820,7 +820,7 @@ namespace Solrivio.Game
             for (var i = 0; i < sim.Events.Count; i++)
             {
                 var evt = sim.Events.Items[i];
-                if (evt.Kind != SimEventKind.Respawned)
+                if (evt.Kind != SimEventKind.Respawn)
                 {
                     continue;
                 }
@@ -869,7 +869,7 @@ namespace Solrivio.Game
             for (var i = 0; i < sim.Events.Count; i++)
             {
                 var evt = sim.Events.Items[i];
-                if (evt.Kind != SimEventKind.Respawned || evt.Actor != player.Id)
+                if (evt.Kind != SimEventKind.Respawn || evt.Actor != player.Id)
                 {
                     continue;
                 }

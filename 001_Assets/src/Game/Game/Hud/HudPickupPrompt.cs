@@ -538,7 +538,7 @@ namespace Solrivio.Game
         /// <summary>Whether the player's hand is free to take a gun up: idle and not cooking.</summary>
         public static bool HandIsFree(CombatantState s)
         {
-            return s != null && s.Phase == WeaponPhase.Idle && s.CookStart < 0f;
+            return s != null && s.Phase == WeaponPhase.Ready && s.CookStart < 0f;
         }
 
         private int FindPrompt()

@@ -76,7 +76,7 @@ namespace Solrivio.Game
             award = default(KillCardAward);
             if (me == null) return false;
 
-            if (e.Kind != SimEventKind.Killed) return false;
+            if (e.Kind != SimEventKind.Death) return false;
             if (e.Actor != me.Id) return false;
             if (e.Target == me.Id) return false;
             if (e.Target < 0) return false;

@@ -595,7 +595,7 @@ namespace Solrivio.Game
             for (int i = 0; i < sim.Events.Count; i++)
             {
                 SimEvent e = items[i];
-                if (e.Kind == SimEventKind.Kill)
+                if (e.Kind == SimEventKind.Death)
                     AddKill(sim, in e);
                 else if (e.Kind == SimEventKind.Called)
                     AddCalled(sim, in e);

@@ -15,7 +15,7 @@ namespace Solrivio.Game
     {
         public const float CardTextSideMargin = 0.07f;
         public const float CardPaperMetres = 10f;
-        public const BodyPart CardPaperPart = BodyPart.Body;
+        public const BodyPart CardPaperPart = BodyPart.UpperTorso;
         public const string RedDotTag = "RED DOT";
         public const string BestCaseTag = "BEST CASE";
         public const string OneShotWords = "ONE SHOT";

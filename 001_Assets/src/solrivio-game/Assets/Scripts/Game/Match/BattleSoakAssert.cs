@@ -604,7 +604,7 @@ namespace Solrivio.Game
                     case SimEventKind.ShotFired:
                         NoteShot(ev.Actor, now);
                         break;
-                    case SimEventKind.Damaged:
+                    case SimEventKind.Hit:
                         if (ev.Slot == -2 || ev.Slot == -3) break;   // blast blame / frag death, never a hit
                         if (!Ours(ev.Target) || ev.Actor < 0 || ev.Actor >= combatants.Count || ev.Target >= combatants.Count) break;
                         CombatantState vh = combatants[ev.Target];
@@ -615,7 +615,7 @@ namespace Solrivio.Game
                     case SimEventKind.BlastApplied:
                         if (ev.Slot == -2) NoteBlast(ev.Projectile, ev.Point.X, ev.Point.Y, ev.Point.Z);
                         break;
-                    case SimEventKind.Killed:
+                    case SimEventKind.Death:
                     {
                         bool byFrag = ev.Slot == -2;
                         if (ev.Target >= 0 && ev.Target < combatants.Count)
