@@ -3057,7 +3057,7 @@ namespace Solrivio.Game
                 Sim.Marker m = default(Sim.Marker);
                 for (int i = 0; i < MaxArenaRespawns; i++)
                 {
-                    if (!layout.TryGetMarker("arena.respawn." + i.ToString(CultureInfo.InvariantCulture), ref m))
+                    if (!layout.TryGetMarker("arena.respawn." + i.ToString(CultureInfo.InvariantCulture), out m))
                     {
                         break;
                     }
@@ -3707,7 +3707,7 @@ namespace Solrivio.Game
             }
 
             Marker layoutMarker = default(Marker);
-            if (_runner.Layout != null && _runner.Layout.TryGetMarker(at.Text, ref layoutMarker))
+            if (_runner.Layout != null && _runner.Layout.TryGetMarker(at.Text, out layoutMarker))
             {
                 yaw = layoutMarker.YawDeg;
                 return true;
@@ -3737,7 +3737,7 @@ namespace Solrivio.Game
             }
 
             Marker layoutMarker = default(Marker);
-            if (_runner.Layout != null && _runner.Layout.TryGetMarker(name, ref layoutMarker))
+            if (_runner.Layout != null && _runner.Layout.TryGetMarker(name, out layoutMarker))
             {
                 point = layoutMarker.Position;
                 return null;

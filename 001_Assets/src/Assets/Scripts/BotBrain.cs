@@ -295,8 +295,8 @@ namespace Solrivio.Game
             float d = 0f;
             SimVec3 n = default;
             if (!sim.World.Raycast(eye, dir,
-                    cfg.StreakCallRange + 2f, ref d,
-                    ref n)) return false;
+                    cfg.StreakCallRange + 2f, out d,
+                    out n)) return false;
             if (n.Y <= 0.7f || d > cfg.StreakCallRange) return false;
             return (eye + dir * d - point).LengthSquared() <= 4f;
         }
@@ -496,7 +496,7 @@ namespace Solrivio.Game
         private static bool StrikePointUsable(Solrivio.Sim.Sim sim, GameConfig cfg, SimVec3 eye, SimVec3 point)
         {
             SimVec3 landing = default;
-            if (!StrikeSim.LandingPoint(sim, point, ref landing)) return false;
+            if (!StrikeSim.LandingPoint(sim, point, out landing)) return false;
             if (Math.Abs(landing.Y - point.Y) > 1f) return false;
             SimVec3 toPoint = point - eye;
             float dist = toPoint.Length();

@@ -189,7 +189,7 @@ namespace Solrivio.Game
                     kitSpots++;
                 }
 
-                if (layout.TryGetMarker($"lane.fire.{lane - 1}", ref fire))
+                if (layout.TryGetMarker($"lane.fire.{lane - 1}", out fire))
                     ShooterBox(SimConv.ToUnity(fire.Position), paint);
             }
             if (paint.Count > 0) Combined(root.transform, "Shooter boxes", paint, lit,

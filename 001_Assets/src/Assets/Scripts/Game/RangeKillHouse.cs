@@ -280,7 +280,7 @@ namespace Solrivio.Game
                 if (sim.PlaceAt(_targetIds[i], _homes[i], _yaws[i]) == null) continue;
                 var s = sim.Combatants[_targetIds[i]];
                 RangeRound.ReportMove(sim.Tick, s.Id, s.Position, s.Yaw);
-                if (_runner != null && s.Id < _runner.Views.Count) _runner.Views[s.Id].PopUp();
+                if (_runner != null && s.Id < _runner.Views.Count) _runner.Views[s.Id].PopUp(CombatantView.PopUpRise.Seconds);
             }
         }
 
@@ -524,7 +524,7 @@ namespace Solrivio.Game
         {
             //an idle command facing where the target already faces
             public InputCommand Take(int tick, CombatantState self, Sim sim)
-                => InputCommand.Idle(tick, self != null ? self.Yaw : 0f);
+                => InputCommand.Idle(tick, self != null ? self.Yaw : 0f, 0f);
         }
     }
 }

@@ -620,7 +620,7 @@ namespace Solrivio.Game
 
             float hitDist = 0f;
             Vector3 hitNormal = default;
-            if (sim.World.Raycast(eye, dir, cfg.StreakCallRange + 2f, ref hitDist, ref hitNormal))
+            if (sim.World.Raycast(eye, dir, cfg.StreakCallRange + 2f, out hitDist, out hitNormal))
             {
                 Vector3 hit = eye + dir * hitDist;
                 Vector3 behind = hit - new Vector3((float)Math.Sin(newYaw * 0.017453292f), 0f, (float)Math.Cos(newYaw * 0.017453292f));

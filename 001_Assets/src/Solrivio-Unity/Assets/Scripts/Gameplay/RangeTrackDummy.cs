@@ -150,7 +150,7 @@ namespace Solrivio.Game
         public InputCommand Take(int tick, CombatantState self, Sim.Sim sim)
         {
             if (Speed == RangeTrackSpeed.Off || Held)
-                return InputCommand.Idle(tick, _facingYaw);
+                return InputCommand.Idle(tick, _facingYaw, 0f);
 
             GameConfig cfg = sim != null ? sim.Config : null;
             float tickRate = cfg != null ? cfg.TickRate : 128f;
@@ -178,13 +178,13 @@ namespace Solrivio.Game
             // turns it around.
             if (Speed == RangeTrackSpeed.Sprint)
             {
-                cmd = InputCommand.Idle(tick, _dir > 0 ? 90f : 270f);
+                cmd = InputCommand.Idle(tick, _dir > 0 ? 90f : 270f, 0f);
                 cmd.MoveZ = 1f;
                 cmd.Held = Buttons.Sprint;
             }
             else
             {
-                cmd = InputCommand.Idle(tick, _facingYaw);
+                cmd = InputCommand.Idle(tick, _facingYaw, 0f);
                 cmd.MoveX = _dir * _rightX;
                 if (Speed == RangeTrackSpeed.Crouch)
                     cmd.Held = Buttons.Crouch;

@@ -498,7 +498,7 @@ namespace Solrivio.Game
         static bool ToRoom(MapLayout layout, int n, Marker gun, Vector3 at, out Vector3 toRoom)
         {
             Marker stand = default(Marker);
-            if (layout.TryGetMarker("rack.stand." + n, ref stand))
+            if (layout.TryGetMarker("rack.stand." + n, out stand))
             {
                 toRoom = RangeMarkers.Unity(stand) - at;
             }
@@ -726,7 +726,7 @@ namespace Solrivio.Game
                     ? SimConv.Yaw(panel.YawDeg) * Vector3.forward
                     : SimConv.Yaw(panel.YawDeg) * Vector3.right;
                 Marker stand = default(Marker);
-                Vector3 roomward = layout.TryGetMarker("rack.stand." + n, ref stand)
+                Vector3 roomward = layout.TryGetMarker("rack.stand." + n, out stand)
                     ? RangeMarkers.Unity(stand) - centre
                     : axis;
                 roomward.y = 0f;
