@@ -5,6 +5,7 @@ using Xunit;
 
 namespace Solrivio.Tests
 {
+    [Collection("Unity objects")]
     public class ViewmodelTests
     {
         [Fact]
