@@ -255,7 +255,7 @@ namespace Solrivio.Game
             _spinAngle[slot] = 0f;
             _resting[slot] = p.Resting;
 
-            bool flash = p.Kind == ProjectileKind.Flashbang;
+            bool flash = p.Kind == ProjectileKind.Flash;
             if (flash != _showingFlash[slot] || !_rootObjects[slot].activeSelf)
             {
                 _fragBodies[slot].SetActive(!flash);
