@@ -15,5 +15,14 @@ namespace Solrivio.Game
             string[] args = Environment.GetCommandLineArgs();
             return args != null && Array.IndexOf(args, ServerFlag) >= 0;
         }
+
+        /// When this machine booted, to the second the uptime clock allows;
+        /// null where there is no uptime to read.
+        public static DateTime? SystemBootUtc()
+        {
+            long up = Environment.TickCount64;
+            if (up <= 0) return null;
+            return DateTime.UtcNow - TimeSpan.FromMilliseconds(up);
+        }
     }
 }
