@@ -17,7 +17,7 @@ namespace Solrivio.Game
         // The slots in mask bit order: optic at bit 0, muzzle 1, underbarrel 2, laser 3.
         public readonly static AttachmentBits[] Slots =
         {
-            AttachmentBits.RedDot, AttachmentBits.Suppressor, AttachmentBits.Grip, AttachmentBits.Laser,
+            AttachmentBits.Optic, AttachmentBits.Suppressor, AttachmentBits.Grip, AttachmentBits.Laser,
         };
         // Same order as `Slots`.
         public readonly static string[] SlotLabels = { "OPTIC", "MUZZLE", "UNDERBARREL", "LASER" };
@@ -89,7 +89,7 @@ namespace Solrivio.Game
         // The stat numbers block: old → new per row; a row whose two ends round to the same text is shown
         // as one number. "" on a melee weapon.
         public static string NumbersText(GameConfig cfg, int weaponIndex, int mask) =>
-            NumbersText(cfg, weaponIndex, mask, (mask & (byte)AttachmentBits.RedDot) != 0 ? SightKind.RedDot : SightKind.Irons, DefaultFov);
+            NumbersText(cfg, weaponIndex, mask, (mask & (byte)AttachmentBits.Optic) != 0 ? SightKind.RedDot : SightKind.Irons, DefaultFov);
 
         public static string NumbersText(GameConfig cfg, int weaponIndex, int mask, SightKind sight, float horizontalFov)
         {
@@ -111,7 +111,7 @@ namespace Solrivio.Game
             sb.Append('\n');
 
             int stock = AttachmentDefs.DefaultMask(baseW.Id);
-            SightKind from = (stock & (byte)AttachmentBits.RedDot) != 0 ? SightKind.RedDot : SightKind.Irons;
+            SightKind from = (stock & (byte)AttachmentBits.Optic) != 0 ? SightKind.RedDot : SightKind.Irons;
             Pair(sb, "ZOOM ", TrueZoom(cfg, baseW, stock, from, horizontalFov), TrueZoom(cfg, eff, mask, sight, horizontalFov), "0.00", "X");
             sb.Append('\n');
 
