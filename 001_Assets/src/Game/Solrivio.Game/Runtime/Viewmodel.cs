@@ -551,7 +551,9 @@ namespace Solrivio.Game
 
             if (_output.HasRoot) { position += _output.RootPos; euler += _output.RootEuler; }
             if (_output.DrawSet) { position += _output.DrawPos; euler += _output.DrawEuler; }
+            // The knife layer draws its own swings; the forehand it leaves to the viewmodel's.
             if (_output.KnifeSet) { position += _output.KnifePos; euler += _output.KnifeEuler; }
+            else if (_frame.Melee01 > 0f) { position += _frame.TodayKnifePos; euler += _frame.TodayKnifeEuler; }
 
             if (TryReloadSample(s, cfg, out ReloadRecipe recipe, out ReloadSample sample))
             {
