@@ -49,7 +49,7 @@ namespace Solrivio.Game
                 case SightKind.Irons: return true;
                 case SightKind.RedDot:
                 case SightKind.Holo: return (AttachmentDefs.AllowMask(id) & 1) != 0;
-                case SightKind.Scope2_5: return id == default(WeaponId) || id == WeaponId.AssaultRifle || id == WeaponId.MP5;
+                case SightKind.Scope2_5: return id == default(WeaponId) || id == WeaponId.Ar15 || id == WeaponId.Mp5;
                 default: return false;
             }
         }
@@ -183,8 +183,8 @@ namespace Solrivio.Game
         {
             switch (style)
             {
-                case CrosshairStyle.FourStroke:
-                case CrosshairStyle.ThreeStroke: return SightTuning.IronsHudDotOnStrokeStyles;
+                case CrosshairStyle.Dynamic:
+                case CrosshairStyle.Static: return SightTuning.IronsHudDotOnStrokeStyles;
                 case CrosshairStyle.Dot: return true;
             }
             return false;
