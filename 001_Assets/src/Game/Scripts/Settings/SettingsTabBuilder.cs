@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 namespace Solrivio.Game
@@ -99,7 +100,18 @@ namespace Solrivio.Game
                 case SettingKind.Toggle: Toggle(ui, control, row); break;
                 default: Option(ui, control, row); break;
             }
+            // Pointing at the row or moving the selection onto one of its controls shows its help.
+            Watch(row.Rect.gameObject, row);
+            List<Selectable> selectables = row.Selectables();
+            for (int i = 0; i < selectables.Count; i++)
+                if (selectables[i] != null) Watch(selectables[i].gameObject, row);
             return row;
+        }
+
+        static void Watch(GameObject go, SettingsRowView row)
+        {
+            var focus = go.AddComponent<SettingsRowFocus>();
+            focus.Row = row;
         }
 
         static void Slider(MenuUi ui, RectTransform control, SettingsRowView row)
@@ -284,6 +296,27 @@ namespace Solrivio.Game
             rt.pivot = new Vector2(0f, 0.5f);
             rt.offsetMin = new Vector2(left, 0f);
             rt.offsetMax = new Vector2(right, 0f);
+        }
+    }
+
+    /// <summary>Tells the settings screen which row the pointer or the selection is on.</summary>
+    public sealed class SettingsRowFocus : MonoBehaviour, IPointerEnterHandler, ISelectHandler
+    {
+        [System.NonSerialized] public SettingsRowView Row;
+
+        public void OnPointerEnter(PointerEventData eventData)
+        {
+            Tell();
+        }
+
+        public void OnSelect(BaseEventData eventData)
+        {
+            Tell();
+        }
+
+        void Tell()
+        {
+            if (Row != null && Row.Host != null) Row.Host.RowFocused(Row.Def);
         }
     }
 }
