@@ -49,10 +49,13 @@ namespace Solrivio.Game
         public UiModal NamePrompt { get; private set; }
         MenuInputRow _nameInput;
 
-        /// <summary>True while the name question is still to come on this showing.</summary>
+        /// <summary>
+        /// True while the name question is still to come: a player with no saved name is asked once,
+        /// unless a tool drives the run.
+        /// </summary>
         public bool NameQuestionPending
         {
-            get { return !_asked && !MatchSettings.HasSavedName; }
+            get { return !_asked && !MatchSettings.HasSavedName && !VideoSettings.IsUnattendedRun; }
         }
 
         RectTransform _welcome;
@@ -163,7 +166,7 @@ namespace Solrivio.Game
         public void Tick(float unscaledDt)
         {
             _shownFor += unscaledDt;
-            if (!_asked && !MatchSettings.HasSavedName && _shownFor >= NameQuestionDelay && !_ui.HasOpenModal)
+            if (NameQuestionPending && _shownFor >= NameQuestionDelay && !_ui.HasOpenModal)
                 AskName();
         }
 
