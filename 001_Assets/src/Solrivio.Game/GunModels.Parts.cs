@@ -34,7 +34,7 @@ namespace Solrivio.Game
         private static readonly Color ArTubeLit = new Color(0.25f, 0.25f, 0.26f);
 
         /// <summary>Suppressor parts that get an aimed stand-in under the AR's window.</summary>
-        private static readonly string[] ArCanParts = { "SuppressorAdapter", "SuppressorBody", "SuppressorCap" };
+        private static readonly string[] ArCanParts = { "SuppressorRearMount", "SuppressorBody", "SuppressorFrontCap" };
 
         /// <summary>The tube optic's front ring walls the own-view ring replaces.</summary>
         private static readonly string[] ArTubeRingWalls = { "SightRingTop", "SightRingBottom", "SightRingLeft", "SightRingRight" };

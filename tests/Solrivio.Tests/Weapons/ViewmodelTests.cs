@@ -1,6 +1,7 @@
 using Solrivio.Game;
 using Solrivio.Sim;
 using UnityEngine;
+using UnityEngine.Rendering;
 using Xunit;
 
 namespace Solrivio.Tests
@@ -24,6 +25,19 @@ namespace Solrivio.Tests
                 Assert.NotNull(gun.Muzzle);
                 Assert.True(gun.Hip.Position.z > 0f && gun.Ads.Position.x == 0f);
             }
+        }
+
+        [Fact]
+        public void EveryKitAndSightBuildsAndWeldsIntoItsMovingParts()
+        {
+            var holder = new GameObject("Holder").transform;
+            var material = new Material(Shader.Find("Standard"));
+            foreach (SightKind sight in new[] { SightKind.RedDot, SightKind.Holo, SightKind.Scope2_5 })
+                for (int id = 0; id < BodyRigSpec.GunCount; id++)
+                {
+                    GunModel gun = GunModels.Build((WeaponId)id, 15, sight, holder, material, 10);
+                    Assert.True(GunModels.CombineParts(gun, true, ShadowCastingMode.Off, false) > 0);
+                }
         }
 
         [Fact]
