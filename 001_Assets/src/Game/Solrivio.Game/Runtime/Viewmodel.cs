@@ -135,8 +135,8 @@ namespace Solrivio.Game
         /// <summary>Share of the throw at which the grenade leaves the hand.</summary>
         public float GrenadeReleaseProgress = GrenadeHandParts.DefaultReleaseProgress;
 
-        /// <summary>The viewmodel camera's field of view before any zoom.</summary>
-        public float ViewmodelBaseFov { get; private set; } = 60f;
+        /// <summary>The viewmodel camera's field of view: the guns are laid out for it.</summary>
+        public float ViewmodelBaseFov { get; private set; } = StreakTablet.DefaultViewmodelFov;
 
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
         private static void Register()
@@ -163,7 +163,7 @@ namespace Solrivio.Game
         {
             if (_runner == null) _runner = GameRunner.Instance;
             if (_runner == null) return;
-            if (_runner.ViewmodelCamera != null) ViewmodelBaseFov = _runner.ViewmodelCamera.fieldOfView;
+            if (_runner.ViewmodelCamera != null) _runner.ViewmodelCamera.fieldOfView = ViewmodelBaseFov;
             _runner.OnTick += OnSimTick;
             _epoch = WeaponAnimator.NextEpoch();
             Build(null);
