@@ -97,6 +97,7 @@ namespace Solrivio.Game
         private int _epoch;
         private int _gunEpoch;
         private int _sightEpoch;
+        private bool _builtOwn = true;
 
         private WeaponAnimFrame _frame;
         private AnimOutput _output;
@@ -166,7 +167,7 @@ namespace Solrivio.Game
             if (_runner.ViewmodelCamera != null) _runner.ViewmodelCamera.fieldOfView = ViewmodelBaseFov;
             _runner.OnTick += OnSimTick;
             _epoch = WeaponAnimator.NextEpoch();
-            Build(null);
+            Build(null, true);
         }
 
         /// <summary>Drops every spring, blend and clip in flight: the view jumps (a respawn, a
@@ -245,8 +246,9 @@ namespace Solrivio.Game
         // ------------------------------------------------------------------ build
 
         /// <summary>Builds every gun under a fresh holder, each at the kit <paramref name="kits"/>
-        /// gives it (the default where null or -1), with the sight the player prefers.</summary>
-        private void Build(int[] kits)
+        /// gives it (the default where null or -1), with the sight it wears in that kit: the
+        /// player's preference on its own guns (<paramref name="own"/>), the kit's elsewhere.</summary>
+        private void Build(int[] kits, bool own)
         {
             if (_holder != null) Destroy(_holder.gameObject);
             int layer = _runner.ViewmodelLayer;
@@ -257,13 +259,15 @@ namespace Solrivio.Game
             Material material = _runner.BodyMaterial;
 
             _sightEpoch = SightPrefs.Epoch;
+            _builtOwn = own;
             _guns = new GunModel[BodyRigSpec.GunCount];
             _builtKits = new int[BodyRigSpec.GunCount];
             for (int i = 0; i < _guns.Length; i++)
             {
                 int kit = kits != null && i < kits.Length ? kits[i] : -1;
                 var id = (WeaponId)i;
-                GunModel gun = GunModels.Build(id, kit, SightPrefs.Get(id), _holder, material, layer);
+                SightKind sight = SightLook.ForKit(_runner.Config, id, kit, own);
+                GunModel gun = GunModels.Build(id, kit, sight, _holder, material, layer);
                 _builtKits[i] = kit;
                 _guns[i] = gun;
                 if (gun == null || gun.Root == null) continue;
@@ -400,7 +404,8 @@ namespace Solrivio.Game
             }
 
             int[] kits = KitsOf(s, cfg);
-            if (KitsDiffer(kits) || SightPrefs.Epoch != _sightEpoch) Build(kits);
+            bool own = SightLook.IsOwn(_runner, s);
+            if (KitsDiffer(kits) || SightPrefs.Epoch != _sightEpoch || own != _builtOwn) Build(kits, own);
 
             int shown = s.Alive ? GunShownFor(s) : -1;
             if (shown != _shown)
