@@ -634,7 +634,7 @@ namespace Solrivio.Game
             end.Y += CoverSweepHeight;
             float hitT = 0f;
             System.Numerics.Vector3 hitNormal = default;
-            return !sim.World.SweepPoint(start, end, CoverSweepRadius, ref hitT, ref hitNormal);
+            return !sim.World.SweepPoint(start, end, CoverSweepRadius, out hitT, out hitNormal);
         }
 
         private void DriveRetreat(CombatantState self, Solrivio.Sim.Sim sim, GameConfig cfg, float now, IBotNavigation nav,

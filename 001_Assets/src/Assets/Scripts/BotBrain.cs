@@ -56,7 +56,7 @@ namespace Solrivio.Game
             }
             if (engaged || !navReady || _hasLeash || _climbing ||
                 _leavingLadder || self.OnLadder || _onLink ||
-                _throwKind != BotThrowKind.None ||
+                _throwKind != ThrowKind.None ||
                 now < _nextPickupLook) return;
             _nextPickupLook = now + 0.5f;
             int want = ChoosePickup(
@@ -295,8 +295,8 @@ namespace Solrivio.Game
             float d = 0f;
             SimVec3 n = default;
             if (!sim.World.Raycast(eye, dir,
-                    cfg.StreakCallRange + 2f, ref d,
-                    ref n)) return false;
+                    cfg.StreakCallRange + 2f, out d,
+                    out n)) return false;
             if (n.Y <= 0.7f || d > cfg.StreakCallRange) return false;
             return (eye + dir * d - point).LengthSquared() <= 4f;
         }
@@ -341,11 +341,11 @@ namespace Solrivio.Game
             for (int i = 0; i < count; i++)
             {
                 SimEvent ev = items[i];
-                if (ev.Kind == SimEventKind.RadarSweep)
+                if (ev.Kind == SimEventKind.UavSweep)
                 {
                     if (ev.Actor == _id) swept = true;
                 }
-                else if (ev.Kind == SimEventKind.Kill &&
+                else if (ev.Kind == SimEventKind.Death &&
                          ev.Target >= 0 && ev.Target < all.Count)
                 {
                     bool counts = ev.Actor >= 0 &&
@@ -496,7 +496,7 @@ namespace Solrivio.Game
         private static bool StrikePointUsable(Solrivio.Sim.Sim sim, GameConfig cfg, SimVec3 eye, SimVec3 point)
         {
             SimVec3 landing = default;
-            if (!StrikeSim.LandingPoint(sim, point, ref landing)) return false;
+            if (!StrikeSim.LandingPoint(sim, point, out landing)) return false;
             if (Math.Abs(landing.Y - point.Y) > 1f) return false;
             SimVec3 toPoint = point - eye;
             float dist = toPoint.Length();

@@ -1,6 +1,5 @@
 using System;
 using System.Numerics;
-using Solrivio.Game.World;
 using Solrivio.Sim;
 using Unity.Netcode;
 using UnityEngine;
@@ -200,7 +199,7 @@ namespace Solrivio.Game
                 EnsurePath(nav, bodyU, goalU, now, false);
                 if (TryStepDirection(bodyU))
                 {
-                    if (CheckPathForLink(self, cfg, bodyU, now) == LinkContact.None)
+                    if (CheckPathForLink(self, cfg, bodyU, now) == LinkPath.None)
                     {
                         // a path corner above the bot: climb; below: go over the edge
                         float dy = _corners[_cornerIndex].y - bodyU.y;
@@ -287,7 +286,7 @@ namespace Solrivio.Game
                     {
                         _huntNoPathSince = float.NaN;
                         SimMath.AnglesFromDirection(_stepDir.ToSim(), out wantedYaw, out _); wantedPitch = 0f;
-                        if (CheckPathForLink(self, cfg, bodyU, now) == LinkContact.None)
+                        if (CheckPathForLink(self, cfg, bodyU, now) == LinkPath.None)
                         {
                             float dy = _corners[_cornerIndex].y - bodyU.y;
                             if (dy > 0.8f && now >= _nextClimbTime && LadderServes(_corners[_cornerIndex])) BeginClimb(_corners[_cornerIndex], now);
@@ -431,8 +430,8 @@ namespace Solrivio.Game
                 aimErr = Mathf.Sqrt(dyaw * dyaw + dpitch * dpitch);
             }
 
-            if (_holdLethal)     held |= Buttons.ThrowLethal;
-            if (_pressTactical)  pressed |= Buttons.ThrowTactical;
+            if (_holdLethal)     held |= Buttons.Lethal;
+            if (_pressTactical)  pressed |= Buttons.Tactical;
             if (HoldsLaser) held |= Buttons.Laser;
 
             bool fire = false;
@@ -480,7 +479,7 @@ namespace Solrivio.Game
                     else
                     {
                         held |= Buttons.Fire;
-                        if (def.Mode == FireMode.SemiAuto) pressed |= Buttons.Fire;
+                        if (def.Mode == FireMode.Semi) pressed |= Buttons.Fire;
                     }
                 }
             }
@@ -508,10 +507,10 @@ namespace Solrivio.Game
             if (_state == BotState.Engage && !_climbing && !_onLink && !_pursuing && def.CanAds && _throwKind == ThrowKind.None
                 && !visibleCombat
                 && desiredDist > ads && Mathf.Abs(moveX) < 0.7f)
-                held |= Buttons.ADS;
+                held |= Buttons.Ads;
 
             if (!_climbing && !_leavingLadder && !_onLink && _throwKind == ThrowKind.None && !blindLockout
-                && (_state == BotState.Idle || _state == BotState.Reload))
+                && (_state == BotState.Roam || _state == BotState.Reload))
             {
                 if (moveZ > 0.5f && (now >= _peekUntil || visibleCombat)) held |= Buttons.Sprint;
                 if (now >= _nextPeekTime) { _peekUntil = now + 0.4f; _nextPeekTime = now + 5f + (float)_rng.NextDouble() * 7f; }
@@ -632,14 +631,14 @@ namespace Solrivio.Game
             bool hasTarget = targetId >= 0;
 
             // A shell reload in progress with rounds loaded and a target in reach: fire once to stop it.
-            if (weapon.ShellReload && self.Phase == WeaponPhase.Reload)
+            if (weapon.ShellReload && self.Phase == WeaponPhase.Reloading)
             {
                 if (!_shellStopSent && mag.Rounds > 0 && hasTarget && !_climbing && !_onLink && blind <= _tune.BlindNoFireLevel && targetDist <= EngageBand(_style) && (!cfg.FriendlyFire || self.Team < 0 || !TeammateInLane(self, sim, cfg, weapon, self.EyePosition(cfg), ChestPoint(sim.Combatants[targetId], cfg))))
                 { _shellStopSent = true; c.Pressed |= Buttons.Fire; return; }
             }
             else _shellStopSent = false;
 
-            if (self.Phase == WeaponPhase.Reload)
+            if (self.Phase == WeaponPhase.Reloading)
             {
                 // mid-reload with a target: the sidearm may be drawn instead
                 if (hasTarget) DrawSidearmMidReload(self, cfg, weapon, mag, targetDist, now, ref c);
@@ -651,14 +650,14 @@ namespace Solrivio.Game
             bool mustReload = NeedsTopUp(weapon, mag);
             BotWeaponStyle equippedStyle = BotWeaponStyle.For(self.Def(cfg, 0).Kind);
             bool drawnSidearm = self.CurrentSlot == (byte)1;
-            bool idle = _state == BotState.Idle || _state == BotState.Reload;
+            bool idle = _state == BotState.Roam || _state == BotState.Reload;
 
             if (drawnSidearm)
             {
                 // no target: reload the pistol while idle, otherwise go back to the primary if it has ammo
                 if (!hasTarget)
                 {
-                    if (idle && mustReload && mag.Reserve > 0) { PressReload(now, ref c); if (_state == BotState.Idle) _state = BotState.Reload; }
+                    if (idle && mustReload && mag.Reserve > 0) { PressReload(now, ref c); if (_state == BotState.Roam) _state = BotState.Reload; }
                     else if (!PrimaryDry(self)) c.WeaponSlot = 1;
                     return;
                 }
@@ -693,7 +692,7 @@ namespace Solrivio.Game
             if (mustReload && mag.Reserve > 0)                            // nothing to shoot: load the primary
             {
                 PressReload(now, ref c);
-                if (_state == BotState.Idle) _state = BotState.Reload;
+                if (_state == BotState.Roam) _state = BotState.Reload;
                 return;
             }
             WeaponState sidearm = self.Weapons[1];

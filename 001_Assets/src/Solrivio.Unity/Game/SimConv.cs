@@ -10,12 +10,12 @@ namespace Solrivio.Game
     /// </summary>
     public static class SimConv
     {
-        public static UVec ToUnity(SimVec v)
+        public static UVec ToUnity(this SimVec v)
         {
             return new UVec(v.X, v.Y, v.Z);
         }
 
-        public static SimVec ToSim(UVec v)
+        public static SimVec ToSim(this UVec v)
         {
             return new SimVec(v.x, v.y, v.z);
         }

@@ -768,7 +768,7 @@ namespace Solrivio.Game
             if (self.PendingSlot == 2) return;   // already switching to the knife
             if (!WantsKnife(knowsWhere, targetDist, heightGap, weapon, mag, self.Phase)) return;
             c.WeaponSlot = 3;
-            c.Pressed = (Buttons)((ushort)c.Pressed & ~(ushort)Buttons.Primary);
+            c.Pressed = (Buttons)((ushort)c.Pressed & ~(ushort)Buttons.Fire);
         }
 
         /// <summary>
@@ -780,7 +780,7 @@ namespace Solrivio.Game
         {
             if (weapon.Mode != FireMode.Melee) return false;
             if (_state != BotState.Engage || _targetId < 0) return false;
-            if (_climbing || _onLink || _throwKind != GrenadeThrowKind.None) return false;
+            if (_climbing || _onLink || _throwKind != ThrowKind.None) return false;
             if (blind > _tune.BlindNoFireLevel) return false;
             if (self.Phase != WeaponPhase.Ready) return false;
             if (_visibleFor < _tune.ReactionTime) return false;

@@ -140,7 +140,7 @@ namespace Solrivio.Game
                 for (int count = sim.Events.Count, e = 0; e < count; e++)
                 {
                     SimEvent ev = events[e];
-                    if (ev.Kind != SimEventKind.Shot)
+                    if (ev.Kind != SimEventKind.ShotFired)
                         continue;
                     int actor = ev.Actor;
                     if (actor < 0 || actor == _id || actor >= all.Count)
@@ -543,7 +543,7 @@ namespace Solrivio.Game
                 DropStreakPlan();
                 return;
             }
-            if (!StreakReady(StreakKind.Airstrike, now) && !StreakReady(StreakKind.Artillery, now))
+            if (!StreakReady(StreakKind.Airstrike, now) && !StreakReady(StreakKind.Mortar, now))
             {
                 _ksWaitSince = float.NaN;
                 return;
@@ -597,8 +597,8 @@ namespace Solrivio.Game
             if (_state == BotState.Engage || IsRunningFromDanger)
                 return;
 
-            if (StreakReady(StreakKind.Radar, now) && !Killstreaks.RadarOn(sim, self)
-                && Killstreaks.CommonRefusal(sim, self, StreakKind.Radar) == StreakRefusal.None)
+            if (StreakReady(StreakKind.Uav, now) && !Killstreaks.RadarOn(sim, self)
+                && Killstreaks.CommonRefusal(sim, self, StreakKind.Uav) == StreakRefusal.None)
             {
                 if (now - _ksHeldSince[0] >= StreakCallDelay + 8f || !HasFreshContact(self, sim, cfg, now))
                 {
@@ -620,7 +620,7 @@ namespace Solrivio.Game
 
             float hitDist = 0f;
             Vector3 hitNormal = default;
-            if (sim.World.Raycast(eye, dir, cfg.StreakCallRange + 2f, ref hitDist, ref hitNormal))
+            if (sim.World.Raycast(eye, dir, cfg.StreakCallRange + 2f, out hitDist, out hitNormal))
             {
                 Vector3 hit = eye + dir * hitDist;
                 Vector3 behind = hit - new Vector3((float)Math.Sin(newYaw * 0.017453292f), 0f, (float)Math.Cos(newYaw * 0.017453292f));
