@@ -13,8 +13,6 @@ namespace UnityEngine.UI
         public Color pressedColor { get; set; }
         public Color selectedColor { get; set; }
         public Color disabledColor { get; set; }
-        public float colorMultiplier { get; set; }
-        public float fadeDuration { get; set; }
 
         public static ColorBlock defaultColorBlock => new ColorBlock
         {
@@ -23,8 +21,6 @@ namespace UnityEngine.UI
             pressedColor = new Color32(200, 200, 200, 255),
             selectedColor = new Color32(245, 245, 245, 255),
             disabledColor = new Color32(200, 200, 200, 128),
-            colorMultiplier = 1f,
-            fadeDuration = 0.1f,
         };
     }
 
@@ -201,7 +197,7 @@ namespace UnityEngine.UI
             for (int i = 0; i < s_selectables.Count; i++)
             {
                 Selectable sel = s_selectables[i];
-                if (sel == this || !sel.IsInteractable() || !sel.isActiveAndEnabled) continue;
+                if (sel == null || sel == this || !sel.IsInteractable() || !sel.isActiveAndEnabled) continue;
                 Vector3 v = Centre(sel) - from;
                 float dot = Vector3.Dot(dir, v);
                 if (dot <= 0f) continue;
@@ -462,7 +458,6 @@ namespace UnityEngine.UI
 
     public class RectMask2D : UIBehaviour
     {
-        public Vector4 padding { get; set; }
     }
 
     public class AspectRatioFitter : UIBehaviour
