@@ -1,6 +1,6 @@
-// Stand-in for Unity's navigation (UnityEngine.AI, Unity.AI.Navigation): no navmesh is baked here,
-// so the triangulation is empty; a path is the straight line between the points asked for and a
-// sampled position is the point itself.
+// Stand-in for Unity's navigation (UnityEngine.AI, Unity.AI.Navigation): no navmesh is baked here;
+// the plain mesh covers every point (its triangulation is one vertex, at the origin), a path is the
+// straight line between the points asked for and a sampled position is the point itself.
 using System;
 
 namespace UnityEngine.AI
@@ -41,10 +41,10 @@ namespace UnityEngine.AI
     {
         public const int AllAreas = -1;
 
-        /// <summary>No baked data: nothing to triangulate.</summary>
+        /// <summary>No baked data: the plain mesh's one vertex.</summary>
         public static NavMeshTriangulation CalculateTriangulation() => new NavMeshTriangulation
         {
-            vertices = Array.Empty<Vector3>(),
+            vertices = new[] { Vector3.zero },
         };
 
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
