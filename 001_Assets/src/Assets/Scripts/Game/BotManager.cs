@@ -12,7 +12,8 @@ namespace Solrivio.Game
     /// (a headless runner keeps it too) and hands each a brain with the match's
     /// difficulty, behaviour and a personality of its own. In a Mixed match each
     /// bot plays a tier of its own. It tells the brains of their shots, hits,
-    /// kills and deaths after every tick.
+    /// kills and deaths after every tick; a batch run logs each bot's kill and
+    /// the scores at the match's end.
     /// </summary>
     public sealed class BotManager : MonoBehaviour
     {
@@ -171,11 +172,26 @@ namespace Solrivio.Game
                         if (ev.Actor != ev.Target) BrainOf(ev.Actor)?.NoteHit();
                         break;
                     case SimEventKind.Death:
-                        if (ev.Actor >= 0 && ev.Actor != ev.Target) BrainOf(ev.Actor)?.NoteKill();
+                        var killer = ev.Actor >= 0 && ev.Actor != ev.Target ? BrainOf(ev.Actor) : null;
+                        killer?.NoteKill();
                         BrainOf(ev.Target)?.NoteDeath();
+                        if (killer != null && Application.isBatchMode)
+                            Debug.Log("[Solrivio] bots: " + sim.Combatants[ev.Actor].Name + " killed " + sim.Combatants[ev.Target].Name);
+                        break;
+                    case SimEventKind.MatchEnded:
+                        if (Application.isBatchMode) LogScores(sim);
                         break;
                 }
             }
+        }
+
+        /// <summary>The batch log's closing line: every seat's kills and deaths.</summary>
+        static void LogScores(Solrivio.Sim.Sim sim)
+        {
+            var line = new System.Text.StringBuilder("[Solrivio] bots: match over");
+            foreach (var s in sim.Combatants)
+                if (s.Present) line.Append(' ').Append(s.Name).Append('=').Append(s.Kills).Append('/').Append(s.Deaths);
+            Debug.Log(line.ToString());
         }
     }
 }
