@@ -104,13 +104,12 @@ namespace Solrivio.Game
 
         /// <summary>The gun's spread at its current aim-down-sights blend,
         /// degrees: the hip spread eased toward the aimed one, so a scope
-        /// that is not up yet is not trusted for a long shot.</summary>
+        /// that is not up yet is not trusted as if it were.</summary>
         private static float ScopeCorrectedCone(GameConfig cfg, CombatantState self, WeaponDef weapon)
         {
             float mult = weapon.AdsSpreadMult >= 0f ? weapon.AdsSpreadMult : cfg.AdsSpreadMult;
             float blend = Mathf.Clamp01(self.AdsBlend);
             float spread = weapon.BaseSpread * (1f + (mult - 1f) * blend);
-            if (weapon.ScopeOverlay && blend < 1f) spread = Mathf.Max(spread, weapon.BaseSpread * (1f - blend));
             return Mathf.Max(spread, 0.25f);
         }
 
@@ -224,9 +223,9 @@ namespace Solrivio.Game
         {
             if (nav == null) return;
             bool spent = _cornerIndex >= _corners.Count;
-            if (!spent && now < _nextRepathTime) return;
-            if (!spent && huntStep && _corners.Count > 0 && FlatDistance(_corners[_corners.Count - 1], goal) <= CornerReached
-                && now < _nextRepathTime + RepathInterval) return;
+            // A hunt's goal is the last seen spot: a new sighting moves it, and the path follows at once.
+            bool moved = huntStep && !spent && FlatDistance(_corners[_corners.Count - 1], goal) > GoalReached;
+            if (!spent && !moved && now < _nextRepathTime) return;
             _nextRepathTime = now + RepathInterval;
 
             Vector3 from = body;
@@ -329,7 +328,7 @@ namespace Solrivio.Game
         /// sidesteps and drops its path and goal.</summary>
         private void UpdateStuck(CombatantState self, float now, IBotNavigation nav, ref InputCommand c)
         {
-            if (!_wantedToMove || _climbing || _onLink || self.OnLadder)
+            if (!_wantedToMove || _climbing || _onLink || self.OnLadder || _state == BotState.Engage && !_pursuing)
             {
                 _trailCount = 0;
                 _nextTrailTime = now;
@@ -595,7 +594,6 @@ namespace Solrivio.Game
                     return;
                 }
                 _tagSlot = at;
-                if (Reached(self.Position.ToUnity(), _tagGoal, TagGoalReached)) _nextRepathTime = now + RepathInterval;
                 return;
             }
             if (self.LastSpawnTime != _tagLifeSpawn)
