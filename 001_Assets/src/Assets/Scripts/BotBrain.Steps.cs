@@ -216,16 +216,15 @@ namespace Solrivio.Game
 
         // ---- Paths -------------------------------------------------
 
-        /// <summary>Keeps a path to the goal: plans again when the
-        /// repath time is up or the path has run out. A body off the
-        /// mesh first walks back to the nearest mesh point.</summary>
+        /// <summary>Keeps a path to the goal: plans again each time the
+        /// repath time is up. A body off the mesh first walks back to the
+        /// nearest mesh point.</summary>
         private void EnsurePath(IBotNavigation nav, Vector3 body, Vector3 goal, float now, bool huntStep)
         {
             if (nav == null) return;
-            bool spent = _cornerIndex >= _corners.Count;
             // A hunt's goal is the last seen spot: a new sighting moves it, and the path follows at once.
-            bool moved = huntStep && !spent && FlatDistance(_corners[_corners.Count - 1], goal) > GoalReached;
-            if (!spent && !moved && now < _nextRepathTime) return;
+            bool moved = huntStep && _corners.Count > 0 && FlatDistance(_corners[_corners.Count - 1], goal) > GoalReached;
+            if (!moved && now < _nextRepathTime) return;
             _nextRepathTime = now + RepathInterval;
 
             Vector3 from = body;
