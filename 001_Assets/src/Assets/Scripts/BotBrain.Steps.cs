@@ -695,7 +695,7 @@ namespace Solrivio.Game
             }
             _holdLethal = false;
             _pinPulled = false;
-            if (!BotFeatures.Has(BotFeature.Grenades) || _behaviour.GrenadeScale <= 0f) return;
+            if (_behaviour.GrenadeScale <= 0f) return;
             if (now < _nextGrenadeTime || now < _nextGrenadeLook) return;
             if (switching || blind > _tune.BlindNoFireLevel || _climbing || _leavingLadder || _onLink || self.OnLadder) return;
             if (self.Phase != WeaponPhase.Ready || _pickupActive) return;
