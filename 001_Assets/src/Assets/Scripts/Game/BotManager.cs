@@ -62,11 +62,12 @@ namespace Solrivio.Game
             return "Bot " + (slot + 1);
         }
 
-        /// <summary>The tier a bot plays in a Mixed match, fixed for the session.</summary>
+        /// <summary>The tier a bot plays in a Mixed match: the tiers dealt in turn
+        /// over the seats from a place the session picks, so every tier plays.</summary>
         public static string MixedTierFor(int combatantId)
         {
-            var rng = new System.Random(MixSeed(MixedTierSalt + combatantId));
-            return MixedTiers[rng.Next(MixedTiers.Length)];
+            int start = MixSeed(MixedTierSalt) % MixedTiers.Length;
+            return MixedTiers[(start + Math.Max(combatantId, 0)) % MixedTiers.Length];
         }
 
         /// <summary>Takes up the runner: a brain for every bot it holds that has none.</summary>
