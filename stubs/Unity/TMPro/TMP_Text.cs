@@ -43,6 +43,16 @@ namespace TMPro
         // World text measures in tenths of the UI text's units.
         internal virtual float UnitScale => 1f;
 
+        // The rect a new text gets in place of a new RectTransform's, as TMP does.
+        internal abstract Vector2 DefaultSize { get; }
+
+        protected override void Awake()
+        {
+            base.Awake();
+            RectTransform rt = rectTransform;
+            if (rt != null && rt.sizeDelta == new Vector2(100f, 100f)) rt.sizeDelta = DefaultSize;
+        }
+
         public virtual string text
         {
             get { return _text; }
@@ -92,15 +102,21 @@ namespace TMPro
             {
                 if (_font == value) return;
                 _font = value;
-                _sharedMaterial = null;
+                fontSharedMaterial = null;
                 Changed();
             }
         }
 
+        // World text's renderer draws with it.
         public Material fontSharedMaterial
         {
             get { return _sharedMaterial ?? (font != null ? font.material : null); }
-            set { _sharedMaterial = value; }
+            set
+            {
+                _sharedMaterial = value;
+                MeshRenderer r = GetComponent<MeshRenderer>();
+                if (r != null) r.sharedMaterial = fontSharedMaterial;
+            }
         }
 
         public override Material material
@@ -199,8 +215,9 @@ namespace TMPro
         public Vector2 GetPreferredValues(string text, float width, float height)
         {
             float size = _autoSize ? _fontSizeMax : _fontSize;
-            float innerWidth = width - _margin.x - _margin.z;
-            Layout layout = Lay(text ?? "", size, float.IsInfinity(width) ? float.PositiveInfinity : innerWidth);
+            bool wrap = _wrapping == TextWrappingModes.Normal || _wrapping == TextWrappingModes.PreserveWhitespace;
+            float innerWidth = wrap && !float.IsInfinity(width) ? width - _margin.x - _margin.z : float.PositiveInfinity;
+            Layout layout = Lay(text ?? "", size, innerWidth);
             return new Vector2(layout.Width + _margin.x + _margin.z, layout.Height + _margin.y + _margin.w);
         }
 
@@ -369,9 +386,6 @@ namespace TMPro
                             {
                                 TMP_LinkInfo l = links[openLink];
                                 l.linkTextLength = glyphs.Count - l.linkTextfirstCharacterIndex;
-                                var sb = new StringBuilder();
-                                for (int k = l.linkTextfirstCharacterIndex; k < glyphs.Count; k++) sb.Append(glyphs[k].Character);
-                                l.linkText = sb.ToString();
                                 links[openLink] = l;
                                 openLink = -1;
                             }
@@ -430,7 +444,6 @@ namespace TMPro
                 characterCount = count,
                 characterInfo = new TMP_CharacterInfo[Math.Max(8, count)],
                 lineCount = layout.Lines.Count,
-                lineInfo = new TMP_LineInfo[Math.Max(1, layout.Lines.Count)],
                 linkCount = layout.Links.Count,
                 linkInfo = layout.Links.ToArray(),
             };
@@ -445,14 +458,6 @@ namespace TMPro
                     : left;
                 bool lineShown = !cut || li == 0 || baseLine - em * DescentEm >= bottom - 0.001f;
                 _truncated |= !lineShown;
-                info.lineInfo[li] = new TMP_LineInfo
-                {
-                    firstCharacterIndex = line.First,
-                    lastCharacterIndex = line.First + line.Count - 1,
-                    characterCount = line.Count,
-                    width = line.Width,
-                    baseline = baseLine,
-                };
                 int end = Math.Min(count, line.First + line.Count + 1);
                 for (int i = line.First; i < end; i++)
                 {
@@ -486,11 +491,22 @@ namespace TMPro
 
     public class TextMeshProUGUI : TMP_Text
     {
+        internal override Vector2 DefaultSize => new Vector2(200f, 50f);
     }
 
-    // World-space text; TMP measures it in tenths of the UI text's units.
+    // World-space text, drawn by its MeshRenderer (with the font's material); TMP measures it in
+    // tenths of the UI text's units.
+    [RequireComponent(typeof(MeshRenderer))]
+    [RequireComponent(typeof(MeshFilter))]
     public class TextMeshPro : TMP_Text
     {
         internal override float UnitScale => 0.1f;
+        internal override Vector2 DefaultSize => new Vector2(20f, 5f);
+
+        protected override void Awake()
+        {
+            base.Awake();
+            fontSharedMaterial = fontSharedMaterial;
+        }
     }
 }
