@@ -253,7 +253,7 @@ namespace Solrivio.Game
                 for (int i = index - 1; i >= 0; i--)
                 {
                     SimEvent e = events[i];
-                    if (e.Kind == SimEventKind.WeaponFired && e.Actor == hit.Actor
+                    if (e.Kind == SimEventKind.GrenadeExploded && e.Actor == hit.Actor
                         && e.Slot == -2)
                     {
                         point = new Vector3(e.Point.X, e.Point.Y, e.Point.Z);
@@ -269,7 +269,7 @@ namespace Solrivio.Game
                 for (int i = index - 1; i >= 0; i--)
                 {
                     SimEvent e = events[i];
-                    if (e.Kind == SimEventKind.TacticalCalled && e.Actor == hit.Actor
+                    if (e.Kind == SimEventKind.StrikeImpact && e.Actor == hit.Actor
                         && e.Slot == hit.Slot)
                     {
                         point = new Vector3(e.Point.X, e.Point.Y, e.Point.Z);

@@ -275,12 +275,12 @@ namespace Solrivio.Game
                 if (e.Kind == SimEventKind.Death)
                 {
                     // The local soldier's death takes their open wedges with them.
-                    if (e.Actor == localId)
+                    if (e.Target == localId)
                     {
                         Clear();
                     }
                 }
-                else if (e.Kind == SimEventKind.Damage && e.Target == localId && !e.Protected
+                else if (e.Kind == SimEventKind.Hit && e.Target == localId && !e.Protected
                     && DamageWedgeRules.SourcePoint(events, n, i, roster, out var p, out var owner))
                 {
                     Raise(owner, p.x, p.z, e.Damage, now, DamageWedgeRules.IsPellet(in e, weapons));
