@@ -133,7 +133,7 @@ namespace Solrivio.Game
                         YawDeg = p.Yaw,
                         Kind = BoxKind.Hitbox,
                     };
-                    if (CollisionWorld.RayBox(ref abox, origin, dir, distance, ref t, ref normal) && t < distance)
+                    if (CollisionWorld.RayBox(in abox, origin, dir, distance, out t, out normal) && t < distance)
                     {
                         distance = t;
                         target = c;

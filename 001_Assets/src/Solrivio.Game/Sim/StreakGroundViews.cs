@@ -460,8 +460,8 @@ namespace Solrivio.Game
                 float ground = strike.Target.Y;
                 if (i < impacts)
                 {
-                    System.Numerics.Vector3 landing = StrikeSim.ImpactColumn(_cfg, ref strike, i);
-                    ground = StrikeSim.LandingPoint(sim, landing, ref hit) ? hit.Y : landing.Y;
+                    System.Numerics.Vector3 landing = StrikeSim.ImpactColumn(_cfg, in strike, i);
+                    ground = StrikeSim.LandingPoint(sim, landing, out hit) ? hit.Y : landing.Y;
                 }
                 _landY[y + i] = ground;
             }
@@ -606,7 +606,7 @@ namespace Solrivio.Game
                     return;
                 }
                 // Above the impact's column, falling onto the ground found for it in Begin.
-                System.Numerics.Vector3 over = StrikeSim.ImpactColumn(_cfg, ref strike, i);
+                System.Numerics.Vector3 over = StrikeSim.ImpactColumn(_cfg, in strike, i);
                 float ground = _landY[s * MaxImpacts + i];
                 int s0 = claimed++;
 

@@ -261,7 +261,7 @@ namespace Solrivio.Game
                 float grow = Math.Min(pad, gap - Skin);
                 if (grow <= 0f) continue;
                 box.Half += new Numerics.Vector3(grow, grow, grow);
-                if (CollisionWorld.RayBox(ref box, origin, ray, nearest, ref t, ref normal))
+                if (CollisionWorld.RayBox(in box, origin, ray, nearest, out t, out normal))
                 {
                     nearest = t;
                     hit = true;

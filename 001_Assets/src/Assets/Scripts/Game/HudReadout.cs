@@ -280,7 +280,7 @@ namespace Solrivio.Game
         {
             switch (kind)
             {
-                case StreakKind.CounterUav:  return Mortar;
+                case StreakKind.Mortar:  return Mortar;
                 case StreakKind.Airstrike:   return Airstrike;
                 default:                     return Uav;
             }
@@ -291,7 +291,7 @@ namespace Solrivio.Game
         {
             switch (kind)
             {
-                case StreakKind.CounterUav:  return MortarFrac;
+                case StreakKind.Mortar:  return MortarFrac;
                 case StreakKind.Airstrike:   return AirstrikeFrac;
                 default:                     return UavFrac;
             }
@@ -464,7 +464,7 @@ namespace Solrivio.Game
 
             r.IsRange = pose.IsRange;
             r.MatchEnabled = !pose.IsRange;
-            r.MatchOver = (byte)pose.Result != (byte)MatchResult.None;
+            r.MatchOver = (byte)pose.Result != (byte)HudPoseResult.None;
             r.ClockSeconds = pose.ClockSeconds;
             r.ClockShown = HudCoreMotion.ClockShown(pose.ClockSeconds);
             r.Clock = HudCoreMotion.Clock(pose.ClockSeconds, pose.IsRange);
@@ -705,7 +705,7 @@ namespace Solrivio.Game
             r.LifeKills = body.LifeKills;
             r.StreakPipsTotal = StreakTray.PipCount(cfg);
             r.Uav = StreakTray.StateOf(sim, body, StreakKind.Uav, out r.UavFrac);
-            r.Mortar = StreakTray.StateOf(sim, body, StreakKind.CounterUav, out r.MortarFrac);
+            r.Mortar = StreakTray.StateOf(sim, body, StreakKind.Mortar, out r.MortarFrac);
             r.Airstrike = StreakTray.StateOf(sim, body, StreakKind.Airstrike, out r.AirstrikeFrac);
         }
 

@@ -336,7 +336,7 @@ namespace Solrivio.Game
                     b.Center, probe) > near * near) continue;
                 float t;
                 System.Numerics.Vector3 n;
-                if (!CollisionWorld.RayBox(ref b, so, sd,
+                if (!CollisionWorld.RayBox(in b, so, sd,
                     best, out t, out n)) continue;
                 if (found && t >= best) continue;
                 best = t;

@@ -328,7 +328,7 @@ namespace Solrivio.Game
 
         public static Color ClockColour(HudCoreMotion.ClockState state)
         {
-            return state == HudCoreMotion.ClockState.Running ? BlockStyle.Text : BlockStyle.DangerText;
+            return state == HudCoreMotion.ClockState.Normal ? BlockStyle.Text : BlockStyle.DangerText;
         }
 
         // ------------------------------------------------------------------ allocation

@@ -209,7 +209,7 @@ namespace Solrivio.Game
                 _stamped = true;
                 return;
             }
-            if (!HudLanes.BannerMayShow(this, clock))
+            if (!HudLanes.BannerMayShow(this, clock, !bannersHere))
             {
                 // No free lane: age the waiting callout in place and let the next clean frame stamp it.
                 // A fresh push in the queue re-arms its sting.
@@ -361,7 +361,7 @@ namespace Solrivio.Game
             {
                 if (_shownStep < 0) _goalAt = elapsed;
                 _shownStep = step;
-                if (GameAudio.Instance != null) GameAudio.Instance.PlayCallout(step == 3 ? SoundId.UiMatchStart : SoundId.UiTick);
+                if (GameAudio.Instance != null) GameAudio.Instance.PlayCallout(step == 3 ? SoundId.UiMatchStart : SoundId.UiCountTick);
                 UiFeedback.Emit(UiCue.Stamp);
             }
             float age = elapsed - step * 0.8f;
