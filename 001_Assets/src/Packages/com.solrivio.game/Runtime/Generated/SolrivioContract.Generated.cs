@@ -501,7 +501,8 @@ namespace Solrivio.Game
         Body,
         Head,
         Kill,
-        HeadKill
+        HeadKill,
+        None
     }
 
     public enum HitmarkerTint
