@@ -1597,9 +1597,9 @@ namespace Solrivio.Game
 
                 // A hold button that is pressed this frame is already down after it; the
                 // falling edge still arrives, a tick later.
-                if ((set & Buttons.Grenade) != 0)
+                if ((set & Buttons.Lethal) != 0)
                 {
-                    _held = (Buttons)((ushort)_held | (ushort)Buttons.Grenade);
+                    _held = (Buttons)((ushort)_held | (ushort)Buttons.Lethal);
                 }
 
                 return null;
@@ -3057,7 +3057,7 @@ namespace Solrivio.Game
                 Sim.Marker m = default(Sim.Marker);
                 for (int i = 0; i < MaxArenaRespawns; i++)
                 {
-                    if (!layout.TryGetMarker("arena.respawn." + i.ToString(CultureInfo.InvariantCulture), ref m))
+                    if (!layout.TryGetMarker("arena.respawn." + i.ToString(CultureInfo.InvariantCulture), out m))
                     {
                         break;
                     }
@@ -3707,7 +3707,7 @@ namespace Solrivio.Game
             }
 
             Marker layoutMarker = default(Marker);
-            if (_runner.Layout != null && _runner.Layout.TryGetMarker(at.Text, ref layoutMarker))
+            if (_runner.Layout != null && _runner.Layout.TryGetMarker(at.Text, out layoutMarker))
             {
                 yaw = layoutMarker.YawDeg;
                 return true;
@@ -3737,7 +3737,7 @@ namespace Solrivio.Game
             }
 
             Marker layoutMarker = default(Marker);
-            if (_runner.Layout != null && _runner.Layout.TryGetMarker(name, ref layoutMarker))
+            if (_runner.Layout != null && _runner.Layout.TryGetMarker(name, out layoutMarker))
             {
                 point = layoutMarker.Position;
                 return null;
