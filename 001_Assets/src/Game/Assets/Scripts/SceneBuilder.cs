@@ -23,20 +23,28 @@ namespace Solrivio.Game
         public const string UnlitShader = "Universal Render Pipeline/Unlit";
 
         static bool _mapRequestForwarded;
+        static bool _firstSceneLoaded;
 
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
         static void Register()
         {
             _mapRequestForwarded = false;
+            _firstSceneLoaded = false;
             // A match plays the player's saved config when there is one.
             GameRunner.ConfigLoader = ConfigStore.Load;
             SceneManager.sceneLoaded -= OnSceneLoaded;
             SceneManager.sceneLoaded += OnSceneLoaded;
         }
 
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
+        static void FirstSceneLoaded() => _firstSceneLoaded = true;
+
         static void OnSceneLoaded(Scene scene, LoadSceneMode mode)
         {
             if (scene.name == MenuScene) BuildMenu();
+            // A map that is the first scene is loaded again on the next frame, so the
+            // HUD pieces that subscribe to HudRoot.Built at AfterSceneLoad see its runner.
+            else if (Array.IndexOf(MapScenes, scene.name) >= 0 && !_firstSceneLoaded) SceneManager.LoadScene(scene.name);
             else if (Array.IndexOf(MapScenes, scene.name) >= 0) BuildMap(scene.name);
         }
 
