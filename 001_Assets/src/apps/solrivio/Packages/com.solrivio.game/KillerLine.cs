@@ -41,7 +41,7 @@ namespace Solrivio.Game
         /// True when the held health changed.</summary>
         public bool KillerFell(in SimEvent e)
         {
-            if (e.Kind != SimEventKind.Health) return false;
+            if (e.Kind != SimEventKind.Death) return false;
             if (KillerId < 0 || e.Target != KillerId || _frag || _hp <= 0) return false;
             _hp = 0;
             return true;
