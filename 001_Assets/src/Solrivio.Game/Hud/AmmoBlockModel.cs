@@ -105,7 +105,7 @@ public sealed class AmmoBlockModel
             _gun = r.WeaponIndex;
             _slot = r.Slot;
             _lastMag = r.Mag;
-            _lastSwappingOut = r.Phase == WeaponPhase.SwapOut;
+            _lastSwappingOut = r.Phase == WeaponPhase.SwappingOut;
             _lastNow = now;
             Visibility = wanted ? 1f : 0f;
             NoteReload(in r);
@@ -124,7 +124,7 @@ public sealed class AmmoBlockModel
             ? Mathf.MoveTowards(Visibility, target, dt / fadeSeconds)
             : target;
 
-        bool swapping = r.Phase == WeaponPhase.SwapOut;
+        bool swapping = r.Phase == WeaponPhase.SwappingOut;
         if (r.WeaponIndex != _gun || r.Slot != _slot)
         {
             _gun = r.WeaponIndex;
@@ -307,7 +307,7 @@ public sealed class AmmoBlockModel
             {
                 // A settling shell reload adds the one pip it still owes.
                 int magSize = r.MagSize + (r.ChambersRound && r.Mag > 0 ? 1 : 0);
-                if (r.ReloadStage == ReloadStage.Settling && r.Mag < magSize && r.Reserve > 0)
+                if (r.ReloadStage == ReloadStage.Insert && r.Mag < magSize && r.Reserve > 0)
                     targetLit = magLit + 1;
             }
             else targetLit = strip.Lit(target);

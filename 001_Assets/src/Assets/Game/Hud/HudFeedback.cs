@@ -518,17 +518,17 @@ namespace Solrivio.Game
             for (int i = 0; i < sim.Events.Count; i++)
             {
                 var e = items[i];
-                if (e.Kind == SimEventKind.DamageApplied)
+                if (e.Kind == SimEventKind.Hit)
                 {
                     if (e.Actor != _localId || e.Target == _localId || IsFriendly(sim, e.Target)) continue;
                     ShowHitmarker(e.Killed, e.Headshot, e.Protected, false);
                 }
-                else if (e.Kind == SimEventKind.ScoreTagResolved)
+                else if (e.Kind == SimEventKind.TagCollected)
                 {
                     // The tag shows as a moment for the local player's own score tags.
                     ShowTagMoment(TagPopupFor(in e, _localId));
                 }
-                else if (e.Kind == SimEventKind.ProjectileDetonated)
+                else if (e.Kind == SimEventKind.Flashed)
                 {
                     // An enemy flash cue shows the flash-cue tint, unless a kill marker is still showing.
                     if (GrenadeCues.IsFlashCue(in e, _localId, sim.Combatants) && (!_markerAlive || !HitmarkerRules.IsKill(_markerKind)))
@@ -683,7 +683,7 @@ namespace Solrivio.Game
         // The local player's own tag result: confirmed on slot 1, denied otherwise; null for anyone else's.
         private string TagPopupFor(in SimEvent e, int localId)
         {
-            if (e.Kind != SimEventKind.ScoreTagResolved || localId < 0 || e.Actor != localId) return null;
+            if (e.Kind != SimEventKind.TagCollected || localId < 0 || e.Actor != localId) return null;
             return e.Slot != 1 ? _popupDeny : _popupConfirm;
         }
 
