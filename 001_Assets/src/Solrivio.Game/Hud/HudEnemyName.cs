@@ -131,7 +131,7 @@ namespace Solrivio.Game
                         Center = SimMath.RotateY(scaled, p.Yaw) + p.Feet,
                         Half = new Vector3(lh.X + EdgeSlack, lh.Y * p.HeightScale + EdgeSlack, lh.Z + EdgeSlack),
                         YawDeg = p.Yaw,
-                        Kind = BoxKind.Hitbox,
+                        Kind = BoxKind.Solid,
                     };
                     if (CollisionWorld.RayBox(in abox, origin, dir, distance, out t, out normal) && t < distance)
                     {

@@ -401,7 +401,7 @@ namespace Solrivio.Game
                     : 2f;
                 float done = UnityEngine.Mathf.Clamp01(pose.ReloadFrac);
                 r.ReloadStage = def != null && def.ShellReload
-                    ? ReloadStage.ShellInsert : ReloadStage.None;
+                    ? ReloadStage.Insert : ReloadStage.None;
                 r.ReloadStageSeconds = total;
                 r.ReloadEnd = simTime + (1f - done) * total;
                 r.ReloadFrac = done;

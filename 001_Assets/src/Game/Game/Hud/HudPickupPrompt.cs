@@ -451,7 +451,7 @@ namespace Solrivio.Game
                 // A result with strength above 0.5 is not a pickup.
                 var e = ev[i];
                 SoundId _;
-                if (e.Kind != SimEventKind.WeaponResult || e.Actor != local.Id || e.Strength > 0.5f
+                if (e.Kind != SimEventKind.WeaponPickedUp || e.Actor != local.Id || e.Strength > 0.5f
                     || !GunshotRules.PickupCueFor(in e, sim.Drops, out _)) continue;
                 int carried = DroppedWeapons.SlotCarrying(local, e.Slot);
                 if (carried >= 0 && carried < slots) lit |= 1 << carried;

@@ -597,7 +597,7 @@ namespace Solrivio.Game
                 SimEvent e = items[i];
                 if (e.Kind == SimEventKind.Death)
                     AddKill(sim, in e);
-                else if (e.Kind == SimEventKind.Called)
+                else if (e.Kind == SimEventKind.StreakCalled)
                     AddCalled(sim, in e);
                 else if (e.Kind == SimEventKind.MatchEnded)
                     AddMatchOver();
