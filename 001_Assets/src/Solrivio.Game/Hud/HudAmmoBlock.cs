@@ -62,6 +62,7 @@ namespace Solrivio.Game
         TextMeshProUGUI _reserve;
         TextMeshProUGUI _label;
         AmmoStripGraphic _strip, _stripLive, _row, _rowLive;
+        CanvasGroup _rowGroup;
 
         int _magShown = int.MinValue;
         int _reserveShown = int.MinValue;
@@ -135,6 +136,9 @@ namespace Solrivio.Game
             _stripLive = NewRow(hud, "Mag Strip Live");
             _row = NewRow(hud, "Reload Row");
             _rowLive = NewRow(hud, "Reload Row Live");
+            _rowGroup = _row.gameObject.AddComponent<CanvasGroup>();
+            _rowGroup.interactable = false;
+            _rowGroup.blocksRaycasts = false;
 
             _group.alpha = 0f;
             _panel.gameObject.SetActive(false);
@@ -244,8 +248,7 @@ namespace Solrivio.Game
                 _model.FillReloadRow(in r, _baseBuf, out baseCount, _liveBuf, out liveCount);
             _row.SetPips(_baseBuf, baseCount);
             _rowLive.SetPips(_liveBuf, liveCount);
-            HudWrite.Alpha(_row.GetComponent<CanvasGroup>() ?? _row.gameObject.AddComponent<CanvasGroup>(),
-                r.Reloading ? 1f : _model.ReloadTailAlpha(now));
+            HudWrite.Alpha(_rowGroup, r.Reloading ? 1f : _model.ReloadTailAlpha(now));
         }
     }
 }
