@@ -225,7 +225,7 @@ namespace Solrivio.Game
             }
 
             string label = AmmoBlockRules.LabelText(in r) ?? string.Empty;
-            if (!ReferenceEquals(label, _labelShown) && label != _labelShown)
+            if (label != _labelShown)
             {
                 _labelShown = label;
                 _label.SetText(label);
