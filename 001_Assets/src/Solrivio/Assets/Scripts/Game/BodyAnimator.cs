@@ -272,12 +272,12 @@ namespace Solrivio.Game
             pose.HeadLocalPos = Quaternion.Inverse(neckWorldRot) * (headLocal - neckPos);
             pose.HeadCentreLocal = headLocal;
 
-            pose.JointPos[(int)BodyJoint.Root] = pelvisPos;
-            pose.JointRot[(int)BodyJoint.Root] = rootR;
-            pose.JointPos[(int)BodyJoint.SpineLower] = new Vector3(0f, BodyRigSpec.SpineLink * torsoS0, 0f);
-            pose.JointRot[(int)BodyJoint.SpineLower] = spineR;
-            pose.JointPos[(int)BodyJoint.SpineUpper] = new Vector3(0f, BodyRigSpec.NeckLink * torsoS0, 0f);
-            pose.JointRot[(int)BodyJoint.SpineUpper] = neckRx;
+            pose.JointPos[(int)BodyJoint.Pelvis] = pelvisPos;
+            pose.JointRot[(int)BodyJoint.Pelvis] = rootR;
+            pose.JointPos[(int)BodyJoint.Spine] = new Vector3(0f, BodyRigSpec.SpineLink * torsoS0, 0f);
+            pose.JointRot[(int)BodyJoint.Spine] = spineR;
+            pose.JointPos[(int)BodyJoint.Neck] = new Vector3(0f, BodyRigSpec.NeckLink * torsoS0, 0f);
+            pose.JointRot[(int)BodyJoint.Neck] = neckRx;
 
             // Live bodies render an upright torso; only the dead pose keeps the
             // solved chain.
@@ -292,12 +292,12 @@ namespace Solrivio.Game
                 Vector3 aliveNeckPos = new Vector3(0f, BodyRigSpec.NeckLink * h, 0f);
                 Vector3 aliveHeadPos = new Vector3(0f, BodyRigSpec.HeadLink * h, 0f);
                 pose.TorsoScale = h;
-                pose.JointPos[(int)BodyJoint.Root] = alivePelvisPos;
-                pose.JointRot[(int)BodyJoint.Root] = Quaternion.identity;
-                pose.JointPos[(int)BodyJoint.SpineLower] = aliveSpinePos;
-                pose.JointRot[(int)BodyJoint.SpineLower] = Quaternion.identity;
-                pose.JointPos[(int)BodyJoint.SpineUpper] = aliveNeckPos;
-                pose.JointRot[(int)BodyJoint.SpineUpper] = Quaternion.identity;
+                pose.JointPos[(int)BodyJoint.Pelvis] = alivePelvisPos;
+                pose.JointRot[(int)BodyJoint.Pelvis] = Quaternion.identity;
+                pose.JointPos[(int)BodyJoint.Spine] = aliveSpinePos;
+                pose.JointRot[(int)BodyJoint.Spine] = Quaternion.identity;
+                pose.JointPos[(int)BodyJoint.Neck] = aliveNeckPos;
+                pose.JointRot[(int)BodyJoint.Neck] = Quaternion.identity;
                 pose.HeadLocalPos = aliveHeadPos;
                 pose.HeadCentreLocal = new Vector3(0f, BodyRigSpec.HeadHeight * h, 0f);
                 renderedPelvisPos = alivePelvisPos;
@@ -332,7 +332,7 @@ namespace Solrivio.Game
             {
                 switch (input.Phase)
                 {
-                    case WeaponPhase.Reload:
+                    case WeaponPhase.Reloading:
                         if (input.HasReloadPose)
                         {
                             // The recorded reload pose, scaled down for the body rig.
@@ -350,16 +350,16 @@ namespace Solrivio.Game
                         }
                         break;
 
-                    case WeaponPhase.Firing:
-                    case WeaponPhase.HitReaction:
+                    case WeaponPhase.SwappingOut:
+                    case WeaponPhase.SwappingIn:
                         {
-                            float weight = input.Phase == WeaponPhase.Firing ? gripReplacement : 1f - gripReplacement;
+                            float weight = input.Phase == WeaponPhase.SwappingOut ? gripReplacement : 1f - gripReplacement;
                             gripGun = new Vector3(0f, -0.2f * weight, -0.06f * weight);
                             reachAlong = new Vector3(45f * weight, 0f, 0f);
                             break;
                         }
 
-                    case WeaponPhase.Parrying:
+                    case WeaponPhase.MeleeSwing:
                         {
                             float wave = Mathf.Sin(gripReplacement * Mathf.PI);
                             gripLocal += new Vector3(-0.1f * wave, 0.04f * wave, AirTuck * wave);
@@ -367,14 +367,14 @@ namespace Solrivio.Game
                             break;
                         }
 
-                    case WeaponPhase.Holstering:
+                    case WeaponPhase.MeleeRecover:
                         {
                             float putAway = 1f - gripReplacement;
                             gripLocal += new Vector3(-0.04f * putAway, 0.02f * putAway, 0.1f * putAway);
                             break;
                         }
 
-                    case WeaponPhase.Deploying:
+                    case WeaponPhase.Throwing:
                         {
                             float draw = gripReplacement < 0.45f
                                 ? gripReplacement / 0.45f
@@ -386,7 +386,7 @@ namespace Solrivio.Game
                         }
                 }
 
-                if (input.Phase != WeaponPhase.Reload)
+                if (input.Phase != WeaponPhase.Reloading)
                 {
                     gripGun += input.ReloadEaseGunPos * RigReloadGestureScale;
                     reachAlong += input.ReloadEaseGunEuler * RigReloadGestureScale;
@@ -424,8 +424,8 @@ namespace Solrivio.Game
                 ? Vector3.Lerp(spinePos + spineWorldRot * gripLocal, aimedAnchorWorld, aim)
                     + shoulderFrameWorld * hitPush
                 : spinePos + spineWorldRot * (gripLocal + hitPush);
-            pose.JointPos[(int)BodyJoint.GunRoot] = Quaternion.Inverse(renderedSpineRot) * (gripWorld - renderedSpinePos);
-            pose.JointRot[(int)BodyJoint.GunRoot] = Quaternion.Inverse(renderedSpineRot) * gunFrameWorld;
+            pose.JointPos[(int)BodyJoint.WeaponAnchor] = Quaternion.Inverse(renderedSpineRot) * (gripWorld - renderedSpinePos);
+            pose.JointRot[(int)BodyJoint.WeaponAnchor] = Quaternion.Inverse(renderedSpineRot) * gunFrameWorld;
             pose.GunLocalPos = gripGun;
             pose.GunLocalRot = Quaternion.Euler(reachAlong);
 
