@@ -13,6 +13,11 @@ namespace Solrivio.Tests
         sealed class Link : INetChannel
         {
             public event Action<int, byte[], int> Received;
+            public event Action<int> PeerJoined { add { } remove { } }
+            public event Action<int> PeerLeft { add { } remove { } }
+            public int LocalPeer => 1;
+            public bool IsHost => false;
+            public void Broadcast(byte[] data, int length, bool reliable) { }
             public readonly List<byte[]> Sent = new List<byte[]>();
             public void Send(int peer, byte[] data, int length, bool reliable) => Sent.Add(data.AsSpan(0, length).ToArray());
             public void Poll() { }
