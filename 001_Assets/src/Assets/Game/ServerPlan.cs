@@ -427,7 +427,7 @@ namespace Solrivio.Game
         // --- status.json: read by launchers and the panel. Hand-written JSON for a controlled key
         // order.
 
-        public static string StatusJson(in ServerStatus s)
+        public static string StatusJson(in ServerStatusReport s)
         {
             CultureInfo inv = CultureInfo.InvariantCulture;
             StringBuilder b = new StringBuilder(256);

@@ -212,7 +212,7 @@ namespace Solrivio.Game
         public int Score;
     }
 
-    public struct ServerStatus
+    public struct ServerStatusReport
     {
         public string Name;
         public bool Online;
