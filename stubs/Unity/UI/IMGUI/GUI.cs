@@ -180,6 +180,9 @@ namespace UnityEngine
                 * Matrix4x4.TRS(new Vector3(-pivotPoint.x, -pivotPoint.y, 0f), Quaternion.identity, Vector3.one);
             GUI.matrix = rotate * GUI.matrix;
         }
+
+        // The clipboard: kept in the process, as there is no desktop to share it with.
+        public static string systemCopyBuffer { get; set; } = "";
     }
 
     public static class GUILayout

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Solrivio.Game.Net;
 using Solrivio.Sim;
 using UnityEngine;
 

@@ -59,11 +59,13 @@ namespace Solrivio.Game.Net
         public static void AttachRunner(GameRunner runner)
         {
             _runner = runner;
+            AttachSession(runner);
         }
 
         public static void DetachRunner(GameRunner runner)
         {
             if (_runner == runner) _runner = null;
+            DetachSession(runner);
         }
 
         /// Moves the session's traffic for this frame; nothing without a session.
@@ -100,5 +102,7 @@ namespace Solrivio.Game.Net
 
         static partial void PumpSession();
         static partial void LeaveSession();
+        static partial void AttachSession(GameRunner runner);
+        static partial void DetachSession(GameRunner runner);
     }
 }
