@@ -57,6 +57,12 @@ namespace Solrivio.Game
             if (!_mapRequestForwarded)
             {
                 _mapRequestForwarded = true;
+                // A serving process goes from here to its first rotation map.
+                if (ServerRunner.ServerRequested())
+                {
+                    ServerRunner.BeginServing();
+                    return;
+                }
                 string map = GameRunner.IsDedicatedProcess ? null : GameRunner.RequestedMap();
                 if (map != null)
                 {
