@@ -90,7 +90,6 @@ namespace Solrivio.Game
             if (first < 0)
             {
                 UnityEngine.Debug.LogError("[Solrivio] server: no map of the rotation is playable");
-                ReleaseLock();
                 Application.Quit(1);
                 return;
             }
@@ -99,11 +98,11 @@ namespace Solrivio.Game
                     _config.humanCap, _config.joinKey, _config.name))
             {
                 UnityEngine.Debug.LogError("[Solrivio] server: " + NetSession.Status);
-                ReleaseLock();
                 Application.Quit(1);
                 return;
             }
             _serving = true;
+            WriteLock();
             Application.quitting += ReleaseLock;
             StartReadingCommands();
             UnityEngine.Debug.Log(ServerPlan.EventLine("start", "name=" + _config.name.Replace(' ', '_')
@@ -139,8 +138,14 @@ namespace Solrivio.Game
                 UnityEngine.Debug.LogError("[Solrivio] server: another server already serves from " + Application.persistentDataPath);
                 return false;
             }
-            File.WriteAllText(path, ServerPlan.LockJson(pid, Process.GetCurrentProcess().StartTime.ToUniversalTime()));
             return true;
+        }
+
+        // The lock names this process and the port it serves, so a game on this PC finds it.
+        static void WriteLock()
+        {
+            File.WriteAllText(PathOf(LockFile), OnlineJoin.LocalLockJson(Environment.ProcessId,
+                Process.GetCurrentProcess().StartTime.ToUniversalTime(), "127.0.0.1", NetBootstrap.ConfiguredPort));
         }
 
         static DateTime? LiveProcessStartUtc(int pid)
