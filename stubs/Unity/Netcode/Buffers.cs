@@ -139,9 +139,20 @@ namespace Unity.Netcode
             _manager = manager;
         }
 
+        // Messages that came before their handler was registered, handed over at registration.
+        readonly List<(string name, ulong sender, byte[] bytes)> _early = new List<(string, ulong, byte[])>();
+        const int MaxEarly = 256;
+
         public void RegisterNamedMessageHandler(string name, HandleNamedMessageDelegate callback)
         {
             _handlers[name] = callback;
+            for (int i = 0; i < _early.Count; i++)
+            {
+                if (_early[i].name != name) continue;
+                var held = _early[i];
+                _early.RemoveAt(i--);
+                callback(held.sender, new FastBufferReader(held.bytes, 0, held.bytes.Length));
+            }
         }
 
         public void UnregisterNamedMessageHandler(string name)
@@ -159,7 +170,15 @@ namespace Unity.Netcode
         internal void Deliver(string name, ulong sender, byte[] bytes, int offset, int length)
         {
             if (_handlers.TryGetValue(name, out HandleNamedMessageDelegate handler))
+            {
                 handler(sender, new FastBufferReader(bytes, offset, length));
+            }
+            else if (_early.Count < MaxEarly)
+            {
+                byte[] copy = new byte[length];
+                Buffer.BlockCopy(bytes, offset, copy, 0, length);
+                _early.Add((name, sender, copy));
+            }
         }
     }
 }
