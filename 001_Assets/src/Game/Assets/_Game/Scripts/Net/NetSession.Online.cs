@@ -262,6 +262,8 @@ namespace Solrivio.Game.Net
                 _channel.Inject(0, again, again.Length);
             }
             SetStatus("loading " + w.Map);
+            MatchSettings.Map = w.Map;
+            MatchSettings.Mode = MatchSettings.FromMatchMode((MatchMode)w.Mode);
             MatchSettings.Networked = true;
             MatchSettings.Applied = true;
             NetLoadCover.Show(w.Map);
