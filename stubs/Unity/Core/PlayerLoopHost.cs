@@ -50,7 +50,8 @@ namespace UnityEngine
             {
                 float step = Time.FrameStep;
                 RunFrame(step);
-                if (!Application.isBatchMode)
+                // Batch mode runs frames back to back, unless a network link is up: its peers keep wall time.
+                if (!Application.isBatchMode || Unity.Netcode.NetworkManager.s_Listening > 0)
                 {
                     due += step;
                     double wait = due - clock.Elapsed.TotalSeconds;

@@ -18,6 +18,9 @@ namespace Unity.Netcode
     {
         public const ulong ServerClientId = 0;
 
+        // How many managers hold a socket: while any does, the player keeps frames to wall time.
+        internal static int s_Listening;
+
         public struct ConnectionApprovalRequest
         {
             public byte[] Payload;
@@ -204,6 +207,7 @@ namespace Unity.Netcode
                     IPAddress.TryParse(transport.ConnectionData.ServerListenAddress, out listen);
                 if (!server) listen = IPAddress.Any;
                 _socket.Bind(new IPEndPoint(listen ?? IPAddress.Any, server && transport != null ? transport.ConnectionData.Port : 0));
+                s_Listening++;
                 return true;
             }
             catch (SocketException e)
@@ -459,6 +463,7 @@ namespace Unity.Netcode
 
         void Close()
         {
+            if (_socket != null) s_Listening--;
             _socket?.Dispose();
             _socket = null;
             _server = null;
