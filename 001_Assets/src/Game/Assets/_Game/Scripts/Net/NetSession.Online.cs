@@ -505,7 +505,14 @@ namespace Solrivio.Game.Net
         static partial void LeaveSession()
         {
             if (Role == NetRole.Client && ClientCore != null && _connected) ClientCore.SendLeave();
-            if (Role == NetRole.Host) StoppingReason = "the host closed the match";
+            if (Role == NetRole.Host && NetBootstrap.Manager != null)
+            {
+                // Each client hears why before the link closes.
+                StoppingReason = IsDedicated ? "the server stopped" : "the host closed the match";
+                var ids = new List<ulong>(NetBootstrap.Manager.ConnectedClientsIds);
+                for (int i = 0; i < ids.Count; i++)
+                    if (ids[i] != Unity.Netcode.NetworkManager.ServerClientId) NetBootstrap.Manager.DisconnectClient(ids[i], StoppingReason);
+            }
             if (ClientCore != null) ClientCore.Detach();
             if (HostCore != null) HostCore.Detach();
             DropChannel();
