@@ -33,6 +33,9 @@ namespace Solrivio.Game
         readonly List<InputCommand> _commands = new List<InputCommand>();
         float _elapsed;
         int _walked;
+        // Where the client's body stood on the host when its walk began.
+        System.Numerics.Vector3 _from;
+        bool _fromSet;
         bool _done;
 
         public static bool Requested()
@@ -108,6 +111,11 @@ namespace Solrivio.Game
             var walk = new InputCommand { MoveZ = 1f };
             while (_client.TryTakeTick())
             {
+                if (!_fromSet && _client.LocalId >= 0 && _client.LocalId < _hostSim.Combatants.Count)
+                {
+                    _from = _hostSim.Combatants[_client.LocalId].Position;
+                    _fromSet = true;
+                }
                 _client.SubmitAndPredict(in walk);
                 _walked++;
             }
@@ -123,7 +131,7 @@ namespace Solrivio.Game
             {
                 CombatantState body = _client.LocalId >= 0 && _client.LocalId < _hostSim.Combatants.Count
                     ? _hostSim.Combatants[_client.LocalId] : null;
-                bool moved = body != null && body.Velocity.Length() > 0.5f;
+                bool moved = body != null && _fromSet && System.Numerics.Vector3.Distance(body.Position, _from) > 1f;
                 Finish(moved && _client.MalformedPackets == 0 && _host.MalformedPackets == 0,
                     "snapshots=" + _client.SnapshotsReceived + " corrections=" + _client.PositionCorrections
                     + " rtt_ms=" + _client.RttMilliseconds.ToString("0.0") + " moved=" + (moved ? 1 : 0));
