@@ -573,7 +573,7 @@ namespace Solrivio.Game
         /// <summary>The class-page card for one catalogue index, or null when there is none.</summary>
         private static Sprite GunCard(int catalogueIndex)
         {
-            int count = Solrivio.Sim.WeaponCatalog.Count;
+            int count = Solrivio.Sim.WeaponDefs.CatalogueCount;
             if (catalogueIndex < 0 || catalogueIndex >= count) return null;
             if (_cards == null) _cards = new Sprite[count];
             if (_cards[catalogueIndex] == null)
