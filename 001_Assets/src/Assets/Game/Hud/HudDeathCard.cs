@@ -33,7 +33,7 @@ namespace Solrivio.Game
         bool _dirty;
         readonly StringBuilder _sb = new StringBuilder(96);
 
-        public string PreviewKey => "death";
+        public string PreviewKey => HudPreviewKeys.DeathCard;
         public bool Shown => _card != null && _card.gameObject.activeSelf;
         public string HeadingText => _heading != null ? _heading.text : "";
         public string LineText => _line != null ? _line.text : "";
