@@ -1021,7 +1021,7 @@ namespace Solrivio.Game
             _held = Buttons.None;
             _lookYaw = _runner.LocalPlayer.Yaw;
             _lookPitch = _runner.LocalPlayer.Pitch;
-            _khState = KillHouseState.None;
+            _khState = KillHouseState.Idle;
             _khRunningAt = _khFinishedAt = float.NaN;
 
             BindScriptedInput();
@@ -1613,11 +1613,11 @@ namespace Solrivio.Game
         {
             done = true;
             int slot = (int)Number(step, "slot", 0f);
-            if (slot < 1 || slot > Sim.Sim.SlotCount)
+            if (slot < 1 || slot > WeaponDefs.SlotCount)
             {
                 if (!PlayerCommandSource.IsCallSlot(slot))
                 {
-                    return "slot must be 1.." + Sim.Sim.SlotCount + " for a weapon, or " + (Sim.Sim.SlotCount + 1)
+                    return "slot must be 1.." + WeaponDefs.SlotCount + " for a weapon, or " + (WeaponDefs.SlotCount + 1)
                         + ".." + 6 + " to call a streak (got " + slot + ")";
                 }
             }
@@ -2469,9 +2469,9 @@ namespace Solrivio.Game
                 }
 
                 int inSlot = (int)Number(step, "in_slot", me.CurrentSlot + 1) - 1;
-                if (inSlot < 0 || inSlot >= Sim.Sim.SlotCount)
+                if (inSlot < 0 || inSlot >= WeaponDefs.SlotCount)
                 {
-                    return "in_slot must be 1.." + Sim.Sim.SlotCount;
+                    return "in_slot must be 1.." + WeaponDefs.SlotCount;
                 }
 
                 WeaponId held = me.Def(cfg, inSlot).Id;
