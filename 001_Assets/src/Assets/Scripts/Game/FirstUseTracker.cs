@@ -35,11 +35,10 @@ namespace Solrivio.Game
         public string Event(SimEventKind kind, int slot)
         {
             int index = (int)kind;
-            bool tagged = kind == SimEventKind.FireFlashGrenade
-                || kind == SimEventKind.FireFragGrenade;
+            bool tagged = kind == SimEventKind.GrenadeThrown;
             if (tagged && slot == -3)
             {
-                index = kind == SimEventKind.FireFragGrenade ? _events.Length - 2 : _events.Length - 1;
+                index = _events.Length - 2;
             }
             if (index < 0 || index >= _events.Length || _events[index])
             {

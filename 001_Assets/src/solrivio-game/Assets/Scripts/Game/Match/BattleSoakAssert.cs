@@ -612,7 +612,7 @@ namespace Solrivio.Game
                         NoteHit(ev.Target, ev.Actor, now,
                             vh.Yaw, vh.Position.X, vh.Position.Z, ah.Position.X, ah.Position.Z);
                         break;
-                    case SimEventKind.BlastApplied:
+                    case SimEventKind.GrenadeExploded:
                         if (ev.Slot == -2) NoteBlast(ev.Projectile, ev.Point.X, ev.Point.Y, ev.Point.Z);
                         break;
                     case SimEventKind.Death:
