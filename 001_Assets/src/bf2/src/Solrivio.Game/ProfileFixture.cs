@@ -44,7 +44,7 @@ namespace Solrivio.Game
         {
             var c = classes != null && cls >= 0 && cls < classes.Length ? classes[cls] : null;
             var gun = c == null ? -1 : primary ? c.PrimaryGun : c.SecondaryGun;
-            if (gun < 0 || gun >= 11) return primary ? WeaponId.Ak : WeaponId.Pistol;
+            if (gun < 0 || gun >= 11) return primary ? WeaponId.Ak47 : WeaponId.Glock;
             return (WeaponId)gun;
         }
 
@@ -56,16 +56,16 @@ namespace Solrivio.Game
         {
             switch (w)
             {
-                case WeaponId.Ak:          hitsPerKill = 4;  accuracy = 0.235f; break;
-                case WeaponId.M4:          hitsPerKill = 4;  accuracy = 0.25f;  break;
-                case WeaponId.Pistol:      hitsPerKill = 6;  accuracy = 0.20f;  break;
+                case WeaponId.Ak47:        hitsPerKill = 4;  accuracy = 0.235f; break;
+                case WeaponId.Ar15:        hitsPerKill = 4;  accuracy = 0.25f;  break;
+                case WeaponId.Glock:       hitsPerKill = 6;  accuracy = 0.20f;  break;
                 case WeaponId.Shotgun:     hitsPerKill = 4;  accuracy = 0.24f;  break;
                 case WeaponId.Awp:         hitsPerKill = 2;  accuracy = 0.30f;  break;
-                case WeaponId.Akimbo:      hitsPerKill = 1.25f; accuracy = 0.50f; break;
+                case WeaponId.DesertEagle: hitsPerKill = 1.25f; accuracy = 0.50f; break;
                 case WeaponId.Knife:       hitsPerKill = 9;  accuracy = 0.40f;  break;
                 case WeaponId.Mp5:         hitsPerKill = 5;  accuracy = 0.22f;  break;
-                case WeaponId.Mp7:         hitsPerKill = 6;  accuracy = 0.19f;  break;
-                case WeaponId.VectorSmg:   hitsPerKill = 5;  accuracy = 0.21f;  break;
+                case WeaponId.Mp9:         hitsPerKill = 6;  accuracy = 0.19f;  break;
+                case WeaponId.Mac10:       hitsPerKill = 5;  accuracy = 0.21f;  break;
                 default:                   hitsPerKill = 4;  accuracy = 0.22f;  break;
             }
         }
@@ -84,16 +84,16 @@ namespace Solrivio.Game
             float longest;
             switch (w)
             {
-                case WeaponId.Ak:
-                case WeaponId.M4:
+                case WeaponId.Ak47:
+                case WeaponId.Ar15:
                     longest = clear;
                     break;
                 case WeaponId.Mp5:
-                case WeaponId.Mp7:
-                case WeaponId.VectorSmg:
+                case WeaponId.Mp9:
+                case WeaponId.Mac10:
                     longest = smg;
                     break;
-                case WeaponId.Akimbo:
+                case WeaponId.DesertEagle:
                     longest = far;
                     break;
                 case WeaponId.Knife:
