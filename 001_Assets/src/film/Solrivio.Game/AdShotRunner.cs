@@ -6,7 +6,7 @@ namespace Solrivio.Game
     /// The storefront still capture tool started by `--adshots`: screenshots for the store page.
     /// While it captures, menus that would cover the picture stay shut.
     /// </summary>
-    public sealed class AdShotRunner : MonoBehaviour
+    public sealed partial class AdShotRunner : MonoBehaviour
     {
         /// <summary>True while shots are being captured.</summary>
         public static bool Capturing { get; private set; }
