@@ -1,17 +1,37 @@
 using System;
+using System.Collections;
+using System.Globalization;
+using System.IO;
+using System.Text;
 using Solrivio.Game.Net;
+using Solrivio.Sim;
 using UnityEngine;
 
 namespace Solrivio.Game
 {
     /// <summary>
     /// The sights-and-lasers photo harness: `--sightshots DIR` (or `?sightshots=1` on a page this
-    /// machine serves) puts the local player in each <see cref="SightPoses"/> pose and keeps a picture
-    /// of it. `--lasers-all` hands every bot a laser.
+    /// machine serves) puts the local player in each <see cref="SightPoses"/> pose of the map it runs
+    /// on - stood at the pose's spot and facing, the pose's gun and sight, laser, aim and crouch - and
+    /// keeps NN-name.png of it in DIR with sightshots.log; the player's sight prefs are put back at the
+    /// end. It quits 0 when every pose was shot, 3 when one failed, 2 for a bad argument; an address
+    /// run holds the last pose on screen instead of quitting. `--lasers-all` hands every bot a laser.
     /// </summary>
-    public sealed class SightShotRunner : MonoBehaviour
+    public sealed class SightShotRunner : MonoBehaviour, GameRunner.ILookOverride
     {
         public const string LasersAllFlag = "--lasers-all";
+        public const string LogName = "sightshots.log";
+        public const int ExitIncomplete = 3;
+        public const float WarmupSeconds = 1.5f;
+        public const float SettleSeconds = 0.6f;
+
+        private SightShotArgs _args;
+        private bool _fromPage;
+        private GameRunner _runner;
+        private float _yaw;
+        private bool _looking;
+        private readonly SightPrefHold _prefs = new SightPrefHold();
+        private readonly StringBuilder _log = new StringBuilder();
 
         /// <summary>Holds one behaviour switched off and gives it back as it was.</summary>
         public sealed class BehaviourHold
@@ -60,6 +80,104 @@ namespace Solrivio.Game
         private static void Register()
         {
             if (LasersAllAsked(Environment.GetCommandLineArgs(), Application.absoluteURL)) BotBrain.ForceLaserAll = true;
+            SightShotArgs args = SightShotArgs.Parse(Environment.GetCommandLineArgs());
+            bool fromPage = args == null;
+            if (fromPage) args = SightShotArgs.FromUrl(Application.absoluteURL);
+            if (args == null) return;
+            if (args.Error != null)
+            {
+                Debug.LogError("[Solrivio] sightshots refused: " + args.Error);
+                if (!fromPage) Application.Quit(2);
+                return;
+            }
+            GameRunner.OnRunnerCreated += r =>
+            {
+                if (r == null || r.GetComponent<SightShotRunner>() != null) return;
+                SightShotRunner s = r.gameObject.AddComponent<SightShotRunner>();
+                s._args = args;
+                s._fromPage = fromPage;
+            };
+        }
+
+        public bool TryGetLook(out float yaw, out float pitch)
+        {
+            yaw = _yaw;
+            pitch = 0f;
+            return _looking;
+        }
+
+        private void Line(string s) { _log.Append(s).Append('\n'); Debug.Log("[Solrivio] sightshots: " + s); }
+
+        private void Start()
+        {
+            _runner = GetComponent<GameRunner>();
+            if (_runner == null || _args == null) { enabled = false; return; }
+            StartCoroutine(Run());
+        }
+
+        private void OnDestroy()
+        {
+            _prefs.Restore();
+        }
+
+        private IEnumerator Run()
+        {
+            while (!_runner.ClockStarted || _runner.LocalPlayer == null) yield return null;
+            for (float waited = 0f; waited < WarmupSeconds; waited += Time.unscaledDeltaTime) yield return null;
+            SightPose[] poses = SightPoses.ForRun(_runner.MapName, _args.Poses, _args.Sight, _args.SightAsked);
+            string dir = _fromPage || string.IsNullOrEmpty(_args.Dir) ? null : Path.GetFullPath(_args.Dir);
+            if (dir != null) Directory.CreateDirectory(dir);
+            if (_args.Width > 0) Screen.SetResolution(_args.Width, _args.Height, FullScreenMode.Windowed);
+            if (_args.QualityTier >= 0) QualityTiers.Apply(_args.QualityTier);
+            if (_args.NoHud && HudRoot.Instance != null) HudRoot.Instance.SetHidden(true);
+            if (_runner.Input != null) _runner.Input.Enabled = false;
+            _runner.SetLookOverride(this);
+            Line("sightshots start map " + _runner.MapName + " poses " + poses.Length + " sight " + SightFits.Slug(_args.Sight));
+            int shot = 0, failed = 0;
+            for (int i = 0; i < poses.Length; i++)
+            {
+                SightPose p = poses[i];
+                string file = p.Number.ToString("00", CultureInfo.InvariantCulture) + "-" + p.Name + ".png";
+                string why = Stage(p);
+                if (why != null) { failed++; Line("FAILED " + file + ": " + why); continue; }
+                float hold = SettleSeconds + (_args.Hold ? _args.HoldSeconds : 0f);
+                for (float waited = 0f; waited < hold; waited += Time.unscaledDeltaTime) yield return null;
+                yield return new WaitForEndOfFrame();
+                if (dir != null) ScreenCapture.CaptureScreenshot(Path.Combine(dir, file));
+                shot++;
+                Line("SHOT " + file + " at " + p.Spot + " gun " + p.Gun + (p.Ads ? " ads" : "") + (p.Laser ? " laser" : "")
+                    + " target " + p.Target + " " + p.Distance.ToString("F1", CultureInfo.InvariantCulture) + " m");
+            }
+            Line("sightshots end shot " + shot + " failed " + failed + " prefs_restored " + _prefs.Restore());
+            if (_fromPage) yield break;
+            _looking = false;
+            _runner.SetLookOverride(null);
+            if (dir != null) File.WriteAllText(Path.Combine(dir, LogName), _log.ToString());
+            Application.Quit(failed == 0 && poses.Length > 0 ? 0 : ExitIncomplete);
+        }
+
+        // The body stood at the pose: its spot and facing, its gun, sight and reticle, laser,
+        // aim and crouch. Null when staged, or why not.
+        private string Stage(SightPose p)
+        {
+            Sim.Sim sim = _runner.Sim;
+            CombatantState me = _runner.LocalPlayer;
+            if (!me.Alive) return "the local body is dead";
+            if (p.Knife) _runner.Input.ForcedSlot = WeaponDefs.MeleeSlot + 1;
+            else if (sim.GiveWeapon(me.Id, p.Gun, true) < 0) return "the sim would not hand over the " + p.Gun;
+            _prefs.Apply(p.Gun, p.Sight, p.Reticle);
+            var feet = new System.Numerics.Vector3(p.X, me.Position.Y + 1f, p.Z);
+            sim.World.SnapToGround(ref feet, sim.Config.Radius, sim.Config.StandHeight, 5f);
+            me.Position = feet;
+            me.Velocity = System.Numerics.Vector3.Zero;
+            me.Yaw = _yaw = p.Yaw;
+            _looking = true;
+            if (_runner.Input != null) _runner.Input.Yaw = p.Yaw;
+            me.LaserOn = p.Laser;
+            Buttons held = (p.Ads ? Buttons.Ads : Buttons.None) | (p.Crouch ? Buttons.Crouch : Buttons.None);
+            if (_runner.Input != null) _runner.Input.SetScriptedInput(0f, 0f, held, Buttons.None);
+            if (_runner.ViewmodelCamera != null) _runner.ViewmodelCamera.enabled = !p.HideViewmodel;
+            return null;
         }
     }
 }
