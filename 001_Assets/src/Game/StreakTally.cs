@@ -110,7 +110,7 @@ namespace Solrivio.Game
                         }
                         Refused++;
                         break;
-                    case SimEventKind.StrikeHit:
+                    case SimEventKind.StrikeImpact:
                         hitStrike = e.Projectile;
                         break;
                     case SimEventKind.Death:

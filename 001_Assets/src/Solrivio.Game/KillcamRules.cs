@@ -108,7 +108,7 @@ namespace Solrivio.Game
             for (var i = 0; i < count; i++)
             {
                 SimEvent e = events[i];
-                if (e.Kind != SimEventKind.Attack
+                if (e.Kind != SimEventKind.Death
                     || e.Actor != lastKill.Killer
                     || e.Target != lastKill.Victim)
                 {
@@ -169,7 +169,7 @@ namespace Solrivio.Game
             for (var i = 0; i < count; i++)
             {
                 var e = events[i];
-                if (e.Kind != SimEventKind.Attack || e.Actor < 0 || e.Actor == e.Target)
+                if (e.Kind != SimEventKind.Death || e.Actor < 0 || e.Actor == e.Target)
                     continue;
                 if (e.Actor >= roster.Count || roster[e.Actor] == null)
                     continue;
@@ -216,7 +216,7 @@ namespace Solrivio.Game
             for (var i = 0; i < count; i++)
             {
                 var e = events[i];
-                if (e.Kind != SimEventKind.Pickup || e.Slot != 1)
+                if (e.Kind != SimEventKind.TagCollected || e.Slot != 1)
                     continue;
                 if (e.Actor < 0 || e.Actor >= roster.Count || roster[e.Actor] == null)
                     continue;
