@@ -56,7 +56,7 @@ namespace Solrivio.Game
             }
             if (engaged || !navReady || _hasLeash || _climbing ||
                 _leavingLadder || self.OnLadder || _onLink ||
-                _throwKind != BotThrowKind.None ||
+                _throwKind != ThrowKind.None ||
                 now < _nextPickupLook) return;
             _nextPickupLook = now + 0.5f;
             int want = ChoosePickup(
@@ -341,7 +341,7 @@ namespace Solrivio.Game
             for (int i = 0; i < count; i++)
             {
                 SimEvent ev = items[i];
-                if (ev.Kind == SimEventKind.RadarSweep)
+                if (ev.Kind == SimEventKind.UavSweep)
                 {
                     if (ev.Actor == _id) swept = true;
                 }
