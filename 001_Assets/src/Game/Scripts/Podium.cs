@@ -56,7 +56,7 @@ namespace Solrivio.Game
                 number.Cell = BlockStyle.Num;
                 number.OnWorld = false;
                 number.Alignment = TextAnchor.MiddleCenter;
-                number.SetText(EndScreen.Ordinal(place));
+                number.SetText(ScoreboardLook.Ordinal(place));
                 float height = PodiumRules.HeightOf(place);
                 float numberSize = BlockStyle.Num.GlyphHeight;
                 MenuUi.At(number.rectTransform, new Vector2(0.5f, 0f), new Vector2(0.5f, 0.5f),

@@ -76,7 +76,7 @@ namespace Solrivio.Game
             {
                 line.Word = Victory;
                 line.Tone = MatchEndTone.Win;
-                line.Sub = EndScreen.Ordinal(1) + fieldText + Dot + KillsWords(me.Kills);
+                line.Sub = ScoreboardLook.Ordinal(1) + fieldText + Dot + KillsWords(me.Kills);
                 return line;
             }
 
@@ -85,11 +85,11 @@ namespace Solrivio.Game
 
             CombatantState winner = ById(s.Combatants, s.WinnerId);
             string winnerName = winner != null ? PlayerNameText.Clean(winner.Name ?? "").ToUpperInvariant() : "";
-            line.Word = EndScreen.Ordinal(mine);
+            line.Word = ScoreboardLook.Ordinal(mine);
             line.Tone = MatchEndTone.Placement;
             line.Sub = (winnerName.Length > 0
                 ? winnerName + " WINS" + Dot
-                : "") + "YOU " + EndScreen.Ordinal(mine) + fieldText;
+                : "") + "YOU " + ScoreboardLook.Ordinal(mine) + fieldText;
             return line;
         }
 
@@ -132,14 +132,14 @@ namespace Solrivio.Game
             {
                 case HudPoseResult.Victory:
                     line.Word = Victory; line.Tone = MatchEndTone.Win;
-                    line.Sub = EndScreen.Ordinal(1) + fieldText + Dot + KillsWords(pose.Score); break;
+                    line.Sub = ScoreboardLook.Ordinal(1) + fieldText + Dot + KillsWords(pose.Score); break;
                 case HudPoseResult.Draw:
                     line.Word = Draw; line.Tone = MatchEndTone.Draw;
                     line.Sub = LevelAtTheTop; break;
                 default:
                     int mine = pose.Placement < 2 ? 2 : pose.Placement;
-                    line.Word = EndScreen.Ordinal(mine); line.Tone = MatchEndTone.Placement;
-                    line.Sub = "YOU " + EndScreen.Ordinal(mine) + fieldText; break;
+                    line.Word = ScoreboardLook.Ordinal(mine); line.Tone = MatchEndTone.Placement;
+                    line.Sub = "YOU " + ScoreboardLook.Ordinal(mine) + fieldText; break;
             }
             return line;
         }
