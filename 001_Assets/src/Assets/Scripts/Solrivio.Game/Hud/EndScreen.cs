@@ -31,6 +31,8 @@ namespace Solrivio.Game
         bool _counting;
         float _endedAt = -1f;
         float _shownAt;
+        // The records as they stood before this match was booked.
+        PersonalBests _before;
 
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
         static void ResetStatics() { Covering = false; }
@@ -52,7 +54,8 @@ namespace Solrivio.Game
         void Awake()
         {
             _runner = GetComponent<GameRunner>();
-            if (_runner == null) enabled = false;
+            if (_runner == null) { enabled = false; return; }
+            _before = PersonalBests.From(PlayerStats.Profile);
         }
 
         void OnDestroy()
@@ -140,6 +143,7 @@ namespace Solrivio.Game
                 _counting = true;
             }
             else _xp.SetText("");
+            if (recorder != null && recorder.Tracker.Started) ShowReport(root, recorder, localId);
 
             RematchButton = _ui.MakeButton(root, "Rematch", "REMATCH", Rematch, UiButtonStyle.Primary);
             MenuUi.At(RematchButton.Rect, new Vector2(0.5f, 0f), new Vector2(0.5f, 0f), new Vector2(-170f, 100f), new Vector2(300f, 60f));
@@ -154,6 +158,27 @@ namespace Solrivio.Game
             Cursor.lockState = CursorLockMode.None;
             Cursor.visible = true;
             Debug.Log("[Solrivio] end screen: " + word.text + "  " + sub.text);
+        }
+
+        /// <summary>The player's own numbers, the records they beat, accolades and medals earned.</summary>
+        void ShowReport(RectTransform root, MatchStatsRecorder recorder, int localId)
+        {
+            MatchReport report = MatchReport.From(recorder.Tracker.Stats, _before, recorder.Tracker.Field, localId,
+                recorder.Recorded ? PlayerStats.Profile : null);
+            if (!report.HasStats) return;
+            var lines = new List<string>();
+            if (report.HasShots)
+                lines.Add("ACCURACY " + Mathf.RoundToInt(report.Accuracy * 100f).ToString(CultureInfo.InvariantCulture) + "%"
+                    + (report.AccuracyBest ? "  NEW BEST" : ""));
+            lines.Add("BEST STREAK " + report.BestStreak.ToString(CultureInfo.InvariantCulture) + (report.StreakBest ? "  NEW BEST" : ""));
+            if (report.LongestKill > 0f)
+                lines.Add("LONGEST KILL " + Metres(report.LongestKill) + (report.LongestBest ? "  NEW BEST" : ""));
+            for (int i = 0; i < report.Accolades.Count; i++) lines.Add(Accolades.Title(report.Accolades[i]));
+            for (int i = 0; i < report.Earned.Count; i++) lines.Add("EARNED  " + report.Earned[i]);
+            TextMeshProUGUI text = _ui.MakeText(root, "Report", 20f, TextAlignmentOptions.TopLeft, UiTheme.Text);
+            text.SetText(string.Join("\n", lines.ToArray()));
+            MenuUi.At(text.rectTransform, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), new Vector2(-560f, -560f),
+                new Vector2(520f, 260f));
         }
 
         void Rematch()
