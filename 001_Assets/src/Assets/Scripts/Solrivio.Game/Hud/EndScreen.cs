@@ -3,6 +3,7 @@ using System.Globalization;
 using Solrivio.Sim;
 using TMPro;
 using UnityEngine;
+using UnityEngine.InputSystem;
 
 namespace Solrivio.Game
 {
@@ -28,7 +29,12 @@ namespace Solrivio.Game
         Podium _podium;
         TextMeshProUGUI _xp;
         readonly XpCountUp _count = new XpCountUp();
+        readonly EndScreenReveal _reveal = new EndScreenReveal();
         bool _counting;
+        bool _ownsNext;
+        bool _mouseSeenUp;
+        // A final killcam already followed the splash: the screen comes up as it closes.
+        bool _afterKillcam;
         float _endedAt = -1f;
         float _shownAt;
         // The records as they stood before this match was booked.
@@ -75,17 +81,23 @@ namespace Solrivio.Game
                         + f.TextLevel.ToString(CultureInfo.InvariantCulture));
                     _counting = !_count.Done;
                 }
-                if (_podium != null) _podium.Apply(FrameClock.Now - _shownAt, 1f);
+                _reveal.Tick();
+                Mouse mouse = Mouse.current;
+                if (mouse == null || !mouse.leftButton.isPressed) _mouseSeenUp = true;
+                // A click held from the match lands on nothing until the reveal settles.
+                bool live = _ownsNext && EndScreenReveal.ButtonsLive(_reveal.Age, _reveal.Settled, _mouseSeenUp);
+                RematchButton.Button.interactable = live;
+                NextMapButton.Button.interactable = live;
                 return;
             }
-            if (sim == null || !sim.MatchEnabled || !sim.Match.Ended || KillcamDirector.IsReplaying)
+            if (KillcamDirector.HoldsEndScreen || KillcamDirector.IsReplaying)
             {
-                _endedAt = -1f;
+                _afterKillcam = true;
                 return;
             }
+            if (sim == null || !sim.MatchEnabled || !sim.Match.Ended) return;
             if (_endedAt < 0f) _endedAt = FrameClock.Now;
-            if (KillcamDirector.HoldsEndScreen) return;
-            if (FrameClock.Now - _endedAt < MatchEndSequence.SplashSeconds && !UiMotion.Instant) return;
+            if (FrameClock.Now - _endedAt < MatchEndSequence.SplashSeconds && !_afterKillcam && !UiMotion.Instant) return;
             Show(sim);
         }
 
@@ -114,10 +126,13 @@ namespace Solrivio.Game
             if (!teams)
             {
                 _podium = Podium.Build(_ui, root);
-                MenuUi.At(_podium.Root, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), new Vector2(-480f, -60f), PodiumRules.Size);
+                MenuUi.At(_podium.Root, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), new Vector2(0f, -60f), PodiumRules.Size);
                 _podium.Present(sim.Combatants, localId, false);
-                _podium.SetShown(_podium.Count > 0);
+                _reveal.UsePodium(_podium);
             }
+            _reveal.Add(RevealPart.Page, root);
+            _reveal.Add(RevealPart.Title, word.rectTransform);
+            _reveal.Add(RevealPart.Header, sub.rectTransform);
 
             List<CombatantState> board = MatchRules.Scoreboard(sim.Combatants);
             int rows = board.Count < EndScreenReveal.RowCap ? board.Count : EndScreenReveal.RowCap;
@@ -132,6 +147,7 @@ namespace Solrivio.Game
                     : teams && c.Team >= 0 ? HudContrast.TeamText(c.Team) : UiTheme.Text;
                 MenuUi.At(row.rectTransform, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f),
                     new Vector2(200f, -240f - i * RowHeight), new Vector2(760f, RowHeight));
+                _reveal.Add(RevealPart.Row, row.rectTransform, i);
             }
 
             _xp = _ui.MakeText(root, "XP", 24f, TextAlignmentOptions.Center, UiTheme.Accent);
@@ -141,8 +157,10 @@ namespace Solrivio.Game
             {
                 _count.Begin(award, XpCountUp.DelaySeconds, UiMotion.Instant);
                 _counting = true;
+                _reveal.NoteXp(_count.EndsAt);
             }
             else _xp.SetText("");
+            _reveal.Add(RevealPart.Placement, _xp.rectTransform);
             if (recorder != null && recorder.Tracker.Started) ShowReport(root, recorder, localId);
 
             RematchButton = _ui.MakeButton(root, "Rematch", "REMATCH", Rematch, UiButtonStyle.Primary);
@@ -150,9 +168,11 @@ namespace Solrivio.Game
             NextMapButton = _ui.MakeButton(root, "Next Map", "NEXT MAP", NextMap, UiButtonStyle.Secondary);
             MenuUi.At(NextMapButton.Rect, new Vector2(0.5f, 0f), new Vector2(0.5f, 0f), new Vector2(170f, 100f), new Vector2(300f, 60f));
             // Neither button leads anywhere for a joiner: the host picks what comes next.
-            bool ownsNext = !_runner.IsNetClient;
-            RematchButton.Button.interactable = ownsNext;
-            NextMapButton.Button.interactable = ownsNext;
+            _ownsNext = !_runner.IsNetClient;
+            RematchButton.Button.interactable = false;
+            NextMapButton.Button.interactable = false;
+            _reveal.Begin(MatchEndSequence.ChoreographedNow,
+                _podium != null && _podium.Count >= EndScreenReveal.PodiumMinPlayers);
 
             if (_runner.Input != null) _runner.Input.Enabled = false;
             Cursor.lockState = CursorLockMode.None;
