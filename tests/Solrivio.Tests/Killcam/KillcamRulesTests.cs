@@ -14,8 +14,8 @@ namespace Solrivio.Tests.Killcam
         public void TheDipIsClearBeforeItsTimeAndBlackAtTheCut()
         {
             int ticks = KillcamTiming.DipTicks(Dt);
-            Assert.True(ticks * Dt >= KillcamTiming.DipInSeconds);
-            Assert.Equal(0f, KillcamTiming.DipAt(1000 - ticks - 1, 1000, Dt));
+            Assert.Equal(0f, KillcamTiming.DipAt(1000 - ticks, 1000, Dt));
+            Assert.True(KillcamTiming.DipAt(1000 - ticks + 1, 1000, Dt) > 0f);
             Assert.Equal(1f, KillcamTiming.DipAt(1000, 1000, Dt));
             float mid = KillcamTiming.DipAt(1000 - ticks / 2, 1000, Dt);
             Assert.InRange(mid, 0.1f, 0.9f);
@@ -25,7 +25,9 @@ namespace Solrivio.Tests.Killcam
         public void TheReplaySlowsIntoTheKillAndComesBackAfterIt()
         {
             Assert.Equal(1f, KillcamTiming.RateAtTick(0, 640, Dt));
-            Assert.Equal(KillcamTiming.SlowRate, KillcamTiming.RateAtTick(640, 640, Dt));
+            float slow = KillcamTiming.RateAtTick(640, 640, Dt);
+            Assert.InRange(slow, 0.1f, 0.9f);
+            Assert.Equal(slow, KillcamTiming.RateAtTick(640 + 16, 640, Dt));
             Assert.Equal(1f, KillcamTiming.RateAtTick(640 + 256, 640, Dt));
             // A freeze asked for stops the clock once the progress reaches it, and not before.
             Assert.Equal(0f, KillcamTiming.ClockRate(-3f, 0.5f, 0.5f));

@@ -13,9 +13,9 @@ namespace Solrivio.Game
     /// </summary>
     public sealed class KillcamOverlay
     {
-        public const string CanvasName = "Killcam Overlay";
+        const string CanvasName = "Killcam Overlay";
         /// <summary>Above the HUD, below the match-end splash.</summary>
-        public const int SortingOrder = 160;
+        const int SortingOrder = 160;
         const float CardWidth = 720f;
         const float CardHeight = 64f;
         const float ProgressHeight = 4f;

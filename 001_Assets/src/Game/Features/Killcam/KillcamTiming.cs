@@ -10,7 +10,7 @@ namespace Solrivio.Game
     public static class KillcamTiming
     {
         /// <summary>The dip into black before the replay starts.</summary>
-        public const float DipInSeconds = 0.35f;
+        const float DipInSeconds = 0.35f;
         /// <summary>The black lifting off the first replayed frames.</summary>
         public const float DipOutSeconds = 0.3f;
         /// <summary>The letterbox bars sliding in, and out at the close.</summary>
@@ -31,13 +31,13 @@ namespace Solrivio.Game
         public const float CardRise = 24f;
 
         /// <summary>The replay's slowest rate, held across the kill.</summary>
-        public const float SlowRate = 0.35f;
+        const float SlowRate = 0.35f;
         /// <summary>Seconds before the kill the slowing starts, and where it is full.</summary>
-        public const float SlowFromSeconds = -0.8f;
-        public const float SlowFullSeconds = -0.15f;
+        const float SlowFromSeconds = -0.8f;
+        const float SlowFullSeconds = -0.15f;
         /// <summary>Seconds after the kill the slow holds, and where it has eased back to 1.</summary>
-        public const float SlowHoldSeconds = 0.35f;
-        public const float SlowEndSeconds = 1f;
+        const float SlowHoldSeconds = 0.35f;
+        const float SlowEndSeconds = 1f;
 
         /// <summary>Whole ticks the dip takes at this step; at least one.</summary>
         public static int DipTicks(float dt)

@@ -15,7 +15,7 @@ namespace Solrivio.Game
     /// </summary>
     public sealed partial class EndScreen : MonoBehaviour
     {
-        public const int SortingOrder = 200;
+        const int SortingOrder = 200;
         const float RowHeight = 34f;
 
         /// <summary>True while any end screen covers the match.</summary>
