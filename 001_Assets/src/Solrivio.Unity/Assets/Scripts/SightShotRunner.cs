@@ -163,7 +163,7 @@ namespace Solrivio.Game
             Sim.Sim sim = _runner.Sim;
             CombatantState me = _runner.LocalPlayer;
             if (!me.Alive) return "the local body is dead";
-            if (p.Knife) _runner.Input.ForcedSlot = WeaponDefs.MeleeSlot + 1;
+            if (p.Knife) { if (_runner.Input != null) _runner.Input.ForcedSlot = WeaponDefs.MeleeSlot + 1; }
             else if (sim.GiveWeapon(me.Id, p.Gun, true) < 0) return "the sim would not hand over the " + p.Gun;
             _prefs.Apply(p.Gun, p.Sight, p.Reticle);
             var feet = new System.Numerics.Vector3(p.X, me.Position.Y + 1f, p.Z);

@@ -81,7 +81,7 @@ namespace Solrivio.Game
             Sim.Sim sim = _runner.Sim;
             CombatantState me = _runner.LocalPlayer;
             string tag = def.Number.ToString("00", CultureInfo.InvariantCulture) + "-" + def.Name;
-            if (def.Gun == WeaponId.Knife) _runner.Input.ForcedSlot = WeaponDefs.MeleeSlot + 1;
+            if (def.Gun == WeaponId.Knife) { if (_runner.Input != null) _runner.Input.ForcedSlot = WeaponDefs.MeleeSlot + 1; }
             else if (sim.GiveWeapon(me.Id, def.Gun, true) < 0) { Fail(tag, "the sim would not hand over the " + def.Gun); yield break; }
 
             // At rest with the pose's gun up, the layers quiet.
