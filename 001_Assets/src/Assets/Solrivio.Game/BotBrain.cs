@@ -1,6 +1,5 @@
 using System;
 using System.Numerics;
-using Solrivio.Game.World;
 using Solrivio.Sim;
 using Unity.Netcode;
 using UnityEngine;
@@ -200,7 +199,7 @@ namespace Solrivio.Game
                 EnsurePath(nav, bodyU, goalU, now, false);
                 if (TryStepDirection(bodyU))
                 {
-                    if (CheckPathForLink(self, cfg, bodyU, now) == LinkContact.None)
+                    if (CheckPathForLink(self, cfg, bodyU, now) == LinkPath.None)
                     {
                         // a path corner above the bot: climb; below: go over the edge
                         float dy = _corners[_cornerIndex].y - bodyU.y;
@@ -287,7 +286,7 @@ namespace Solrivio.Game
                     {
                         _huntNoPathSince = float.NaN;
                         SimMath.AnglesFromDirection(_stepDir.ToSim(), out wantedYaw, out _); wantedPitch = 0f;
-                        if (CheckPathForLink(self, cfg, bodyU, now) == LinkContact.None)
+                        if (CheckPathForLink(self, cfg, bodyU, now) == LinkPath.None)
                         {
                             float dy = _corners[_cornerIndex].y - bodyU.y;
                             if (dy > 0.8f && now >= _nextClimbTime && LadderServes(_corners[_cornerIndex])) BeginClimb(_corners[_cornerIndex], now);
@@ -511,7 +510,7 @@ namespace Solrivio.Game
                 held |= Buttons.Ads;
 
             if (!_climbing && !_leavingLadder && !_onLink && _throwKind == ThrowKind.None && !blindLockout
-                && (_state == BotState.Idle || _state == BotState.Reload))
+                && (_state == BotState.Roam || _state == BotState.Reload))
             {
                 if (moveZ > 0.5f && (now >= _peekUntil || visibleCombat)) held |= Buttons.Sprint;
                 if (now >= _nextPeekTime) { _peekUntil = now + 0.4f; _nextPeekTime = now + 5f + (float)_rng.NextDouble() * 7f; }
@@ -651,14 +650,14 @@ namespace Solrivio.Game
             bool mustReload = NeedsTopUp(weapon, mag);
             BotWeaponStyle equippedStyle = BotWeaponStyle.For(self.Def(cfg, 0).Kind);
             bool drawnSidearm = self.CurrentSlot == (byte)1;
-            bool idle = _state == BotState.Idle || _state == BotState.Reload;
+            bool idle = _state == BotState.Roam || _state == BotState.Reload;
 
             if (drawnSidearm)
             {
                 // no target: reload the pistol while idle, otherwise go back to the primary if it has ammo
                 if (!hasTarget)
                 {
-                    if (idle && mustReload && mag.Reserve > 0) { PressReload(now, ref c); if (_state == BotState.Idle) _state = BotState.Reload; }
+                    if (idle && mustReload && mag.Reserve > 0) { PressReload(now, ref c); if (_state == BotState.Roam) _state = BotState.Reload; }
                     else if (!PrimaryDry(self)) c.WeaponSlot = 1;
                     return;
                 }
@@ -693,7 +692,7 @@ namespace Solrivio.Game
             if (mustReload && mag.Reserve > 0)                            // nothing to shoot: load the primary
             {
                 PressReload(now, ref c);
-                if (_state == BotState.Idle) _state = BotState.Reload;
+                if (_state == BotState.Roam) _state = BotState.Reload;
                 return;
             }
             WeaponState sidearm = self.Weapons[1];
