@@ -180,17 +180,17 @@ namespace Solrivio.Game
         {
             switch (gun)
             {
-                case WeaponId.Pistol:
-                case WeaponId.BurstPistol:
+                case WeaponId.Glock:
+                case WeaponId.Usp:
                     id = SoundId.GunSuppPistol;
                     return true;
-                case WeaponId.Rifle:
-                case WeaponId.Sniper:
+                case WeaponId.Ak47:
+                case WeaponId.Awp:
                     id = SoundId.GunSuppRifle;
                     return true;
-                case WeaponId.Smg:
-                case WeaponId.Lmg:
-                case WeaponId.Car:
+                case WeaponId.Mp5:
+                case WeaponId.Mac10:
+                case WeaponId.Mp9:
                     id = SoundId.GunSuppSmg;
                     return true;
                 default:
@@ -311,7 +311,7 @@ namespace Solrivio.Game
         /// <summary>True iff a sim event declares a grenade pin pull/spoon.</summary>
         public static bool SpoonFor(in SimEvent e)
         {
-            return e.Kind == SimEventKind.GrenadeCooked && e.Slot == -2;
+            return e.Kind == SimEventKind.GrenadeThrown && e.Slot == -2;
         }
 
         /// <summary>The dry pull's pitch by the HELD weapon's kind.</summary>
@@ -353,7 +353,7 @@ namespace Solrivio.Game
         public static bool RefusalCueFor(in SimEvent e, int cueId, out SoundId id)
         {
             id = SoundId.StreakDenied;
-            return e.Kind == SimEventKind.RefusalRaised && cueId >= 0 && e.Actor == cueId;
+            return e.Kind == SimEventKind.StreakRefused && cueId >= 0 && e.Actor == cueId;
         }
 
         private static float At(float[] table, int index, float fallback)

@@ -184,7 +184,7 @@ namespace Solrivio.Game
             float hard = Mathf.Max(0.1f, Tuning.HardLandingSpeed);
             float t = Mathf.Clamp01(impact / hard);
             // A hard landing swaps the thump clip; level and pitch scale with impact.
-            SoundId landing = impact >= hard ? SoundId.LandingHeavy : SoundId.LandingThump;
+            SoundId landing = impact >= hard ? SoundId.LandHard : SoundId.LandSoft;
             sink.PlayFoley(landing, isLocal,
                 feet, Mathf.Lerp(-10f, 0f, t), Mathf.Lerp(1.08f, 0.92f, t), step: false);
             sink.PlayFoley(SoundDefs.Step(GroundUnder(world, feet)), isLocal, feet,

@@ -377,7 +377,7 @@ namespace Solrivio.Game
                             killOnEars = true;          // this tick had a shot in it, maybe a miss
                         break;
 
-                    case SimEventKind.ImpactBody:
+                    case SimEventKind.Hit:
                         // A hit only makes a noise from inside somebody else's head.
                         if (e.Actor == me && e.Target != me && !e.Protected && !IsTeammate(sim, me, e.Target))
                         {
@@ -393,16 +393,16 @@ namespace Solrivio.Game
                             NoteBodyImpact(e);
                         break;
 
-                    case SimEventKind.KilledBy:
+                    case SimEventKind.Death:
                         if (e.Actor == me && e.Target != me && !IsTeammate(sim, me, e.Target))
                             teammateImpact = true;
                         break;
 
-                    case SimEventKind.KnifeSwing:
+                    case SimEventKind.MeleeSwing:
                         PlayForActor(sim, e.Actor, SoundId.KnifeSwing, 0f, MechanicalAudibleDistance);
                         break;
 
-                    case SimEventKind.WeaponSwap:
+                    case SimEventKind.WeaponSwapped:
                         PlayForActor(sim, e.Actor, SoundId.WeaponSwap, 0f, MechanicalAudibleDistance,
                                      GunshotRules.SwapPitch(KindOf(sim, e)));
                         break;
@@ -424,13 +424,13 @@ namespace Solrivio.Game
                         OnGrenadeExploded(e);
                         break;
 
-                    case SimEventKind.GrenadeFlashed:
+                    case SimEventKind.Flashed:
                         if (!GrenadeCues.IsFlashCue(in e, me, sim.Combatants))
                             break;
                         PlayFlashCue();
                         break;
 
-                    case SimEventKind.TagConfirmed:
+                    case SimEventKind.TagCollected:
                         SoundId tagCue;
                         if (!TagCueFor(in e, me, out tagCue)) break;
                         _mixer.PlayFlat(tagCue, _bank.Pick(tagCue), 0f, 1f, 0, -1, false);
@@ -444,7 +444,7 @@ namespace Solrivio.Game
                         break;
 
                     case SimEventKind.StreakCalled:
-                    case SimEventKind.StrikeEnded:
+                    case SimEventKind.UavSweep:
                         OnStreakEvent(sim, e, me);
                         break;
 
@@ -496,17 +496,17 @@ namespace Solrivio.Game
                 var e = rs[k];
                 switch (e.Kind)
                 {
-                    case SimEventKind.WeaponPickup:
+                    case SimEventKind.WeaponPickedUp:
                         SoundId pickupCue;
                         if (!GunshotRules.PickupCueFor(in e, sim.Drops, out pickupCue)) break;
                         PlayForActor(sim, e.Actor, pickupCue, 0f, GunshotTuning.PickupAudibleMeters);
                         break;
 
-                    case SimEventKind.WeaponDropped:
+                    case SimEventKind.Death:
                         OnWeaponDropped(sim, e);
                         break;
 
-                    case SimEventKind.WeaponNoRoom:
+                    case SimEventKind.StreakRefused:
                         SoundId refusalCue;
                         if (!GunshotRules.RefusalCueFor(in e, cueId, out refusalCue)) break;
                         _mixer.PlayFlat(refusalCue, _bank.Pick(refusalCue), 0f, 1f, 0, -1, false);
@@ -605,7 +605,7 @@ namespace Solrivio.Game
                 && e.Weapon >= 0 && e.Weapon < _config.Weapons.Length)
                 ? _config.Weapons[e.Weapon] : HeldDef(sim, e.Actor);
             WeaponKind kind = def != null ? def.Kind : WeaponKind.Rifle;
-            WeaponId gun = def != null ? def.Id : WeaponId.Ak12;
+            WeaponId gun = def != null ? def.Id : WeaponId.Ak47;
 
             bool mine = e.Actor == _earsId;
             Vector3 muzzle = SimConv.ToUnity(e.Origin);
@@ -848,7 +848,7 @@ namespace Solrivio.Game
                 return;
 
             float strength = 1f - Mathf.Clamp01(miss / WhizRadius);
-            SoundId id = kind == WeaponKind.Sniper ? SoundId.WhizLarge : SoundId.WhizSmall;
+            SoundId id = kind == WeaponKind.Sniper ? SoundId.BulletWhiz : SoundId.BulletWhiz;
             _mixer.PlayAt(id, _bank.Pick(id), closest,
                           Mathf.Lerp(-12f, 0f, strength),
                           Mathf.Lerp(0.9f, 1.15f, strength), 0, 22000f, -1, false, 12f, -1f, false, false);
@@ -862,7 +862,7 @@ namespace Solrivio.Game
         {
             if (def == null || def.Mode != FireMode.Auto)
                 return;
-            if (kind != WeaponKind.Lmg && kind != WeaponKind.Sniper)
+            if (kind != WeaponKind.Shotgun && kind != WeaponKind.Sniper)
                 return;
             if (actor < 0 || actor >= sim.Combatants.Count)
                 return;
@@ -871,9 +871,9 @@ namespace Solrivio.Game
             {
                 Armed = true,
                 Due = sim.Time + CycleDelay(def) - ProceduralAudio.MechCycleLeadSeconds(
-                    kind == WeaponKind.Sniper ? SoundId.BoltCycle : SoundId.BeltCycle, _bank),
+                    kind == WeaponKind.Sniper ? SoundId.MechAwpBolt : SoundId.MechM870Pump, _bank),
                 Gun = Viewmodel.GunShownFor(sim.Combatants[actor]),
-                Id = kind == WeaponKind.Sniper ? SoundId.BoltCycle : SoundId.BeltCycle
+                Id = kind == WeaponKind.Sniper ? SoundId.MechAwpBolt : SoundId.MechM870Pump
             };
         }
 
@@ -1044,7 +1044,7 @@ namespace Solrivio.Game
                 return;
 
             bool bomb = e.Slot == -6;
-            SoundId id = bomb ? SoundId.StrikeBombImpact : SoundId.StrikeMortarImpact;
+            SoundId id = bomb ? SoundId.BombImpact : SoundId.MortarImpact;
             float bombDb = bomb ? StreakAudio.BombExtraDb(_strikeSounds.NextImpactIndex(e.Projectile)) : 0f;
             Vector3 at = SimConv.ToUnity(e.Point);
             float distance = Vector3.Distance(ListenerPosition(), at);
@@ -1143,9 +1143,9 @@ namespace Solrivio.Game
         public static bool TagCueFor(in SimEvent e, int earsId, out SoundId id)
         {
             id = SoundId.UiTagConfirm;
-            if (e.Kind != SimEventKind.TagConfirmed || earsId < 0 || e.Actor != earsId)
+            if (e.Kind != SimEventKind.TagCollected || earsId < 0 || e.Actor != earsId)
                 return false;
-            id = e.Slot == 1 ? SoundId.UiTagConfirm : SoundId.UiTagConfirmAlt;
+            id = e.Slot == 1 ? SoundId.UiTagConfirm : SoundId.UiTagDeny;
             return true;
         }
 

@@ -64,7 +64,7 @@ namespace Solrivio.Game
             WeaponKind kind = FoleyEars.HeldKind(cfg, ears);
             // The jitter stream steps once per voiced cue.
             float pitch = t.PitchFor(kind) * _jitter.Next(t.PitchJitter);
-            SoundId id = cue == AimCue.AimIn ? SoundId.FoleyAimIn : SoundId.FoleyAimOut;
+            SoundId id = cue == AimCue.AimIn ? SoundId.AimIn : SoundId.AimOut;
             float db = cue == AimCue.AimIn ? t.AimInDb : t.AimOutDb;
             Vector3 at = cfg != null ? SimConv.ToUnity(ears.EyePosition(cfg)) : SimConv.ToUnity(ears.Position);
             sink.PlayFoley(id, true, at, db, pitch, step: true);

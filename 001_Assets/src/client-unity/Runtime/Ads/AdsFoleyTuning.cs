@@ -60,7 +60,7 @@ namespace Solrivio.Game
             switch (kind)
             {
                 case WeaponKind.Rifle: return RiflePitch;
-                case WeaponKind.SMG: return SmgPitch;
+                case WeaponKind.Smg: return SmgPitch;
                 case WeaponKind.Sniper: return SniperPitch;
                 case WeaponKind.Shotgun: return ShotgunPitch;
                 case WeaponKind.Pistol: return PistolPitch;

@@ -62,9 +62,9 @@ namespace Solrivio.Game
             if (bed == null) return;
             Id = bed.Value;
             _gain = BedGainFor(mapName);
-            AudioClip clip = bank.At(bed.Value);
+            AudioClip clip = bank.At(bed.Value, 0);
             if (clip == null) return;
-            _voice = mixer.CreateLoop(bed.Value, clip, persistent: true);
+            _voice = mixer.CreateLoop(bed.Value, clip, duckable: true);
         }
 
         // --------------------------------------------------------------- the duck
