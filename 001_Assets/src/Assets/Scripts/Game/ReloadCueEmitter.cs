@@ -33,13 +33,15 @@ namespace Solrivio.Game
                 _track = null;
                 return;
             }
-            // A new stage, or the same stage run again (the next shell), starts its walk over.
-            if (track != _track || s.PhaseEndTime != _passEnd)
+            // A new stage, or the same stage run again (the next shell), starts its walk over; a
+            // small shift of the stage's end (a correction from the server) does not.
+            float duration = Mathf.Max(ReloadTimeline.MinDuration, ReloadTimeline.Duration(def, s));
+            if (track != _track || !(Mathf.Abs(s.PhaseEndTime - _passEnd) < duration * 0.5f))
             {
                 _track = track;
                 _passEnd = s.PhaseEndTime;
                 _walked = -1f;
-                _lead = LeadOf(track, def.Id) / Mathf.Max(ReloadTimeline.MinDuration, ReloadTimeline.Duration(def, s));
+                _lead = LeadOf(track, def.Id) / duration;
             }
             float to = Mathf.Min(1f, ReloadTimeline.StageProgress(def, s, simTime) + _lead);
             if (to <= _walked)
