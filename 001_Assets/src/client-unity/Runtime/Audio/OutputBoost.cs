@@ -4,8 +4,8 @@ using UnityEngine.SceneManagement;
 namespace Solrivio.Game
 {
     /// <summary>
-    /// The volume above 100 %: the finished mix on the listener is multiplied by the boost and held
-    /// inside full scale. Sits on every AudioListener, put there as each scene loads.
+    /// The volume above 100 %: the finished mix on the listener is multiplied by the boost, its peaks
+    /// bent under full scale so a boost never clips. Sits on every AudioListener, put there as each scene loads.
     /// </summary>
     public sealed class OutputBoost : MonoBehaviour
     {
@@ -46,8 +46,15 @@ namespace Solrivio.Game
             for (int i = 0; i < data.Length; i++)
             {
                 float v = data[i] * gain;
-                data[i] = v > 1f ? 1f : v < -1f ? -1f : v;
+                float a = v < 0f ? -v : v;
+                // above the knee the boosted peaks bend towards the ceiling rather than clip
+                if (a > Knee)
+                    a = Knee + (Ceiling - Knee) * (float)System.Math.Tanh((a - Knee) / (Ceiling - Knee));
+                data[i] = v < 0f ? -a : a;
             }
         }
+
+        const float Knee = 0.5f;
+        const float Ceiling = 0.95f;
     }
 }
