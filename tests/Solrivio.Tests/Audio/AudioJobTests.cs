@@ -1,0 +1,79 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+using Xunit;
+
+namespace Solrivio.Tests.Audio
+{
+    /// <summary>The audio jobs as the player runs them: --audio-demo through every sound, and
+    /// --audio-probe's report of a running match's mix.</summary>
+    public class AudioJobTests
+    {
+        static readonly object BuildLock = new object();
+        static string _root, _player;
+
+        /// <summary>Runs the player with the flags until it exits or <paramref name="until"/> shows in
+        /// its output; returns the output and the exit code (-1 when it was ended).</summary>
+        static (string output, int code) Run(string args, string until, int seconds)
+        {
+            lock (BuildLock)
+            {
+                if (_player == null)
+                {
+                    _root = AppContext.BaseDirectory;
+                    while (!File.Exists(Path.Combine(_root, "stubs", "UnityPlayer", "UnityPlayer.csproj")))
+                        _root = Path.GetDirectoryName(_root);
+                    var build = Process.Start(new ProcessStartInfo("dotnet", "build stubs/UnityPlayer -nologo -v q")
+                        { WorkingDirectory = _root, UseShellExecute = false, RedirectStandardOutput = true });
+                    build.StandardOutput.ReadToEnd();
+                    build.WaitForExit();
+                    Assert.Equal(0, build.ExitCode);
+                    _player = Directory.GetFiles(Path.Combine(_root, "stubs", "UnityPlayer", "bin"), "UnityPlayer.dll", SearchOption.AllDirectories)[0];
+                }
+            }
+            var output = new StringBuilder();
+            var start = new ProcessStartInfo("dotnet", "\"" + _player + "\" -batchmode --prefs-namespace audiotest " + args)
+                { WorkingDirectory = _root, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            using (var p = Process.Start(start))
+            {
+                p.OutputDataReceived += (_, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
+                p.BeginOutputReadLine();
+                p.BeginErrorReadLine();
+                var clock = Stopwatch.StartNew();
+                while (!p.HasExited && clock.Elapsed.TotalSeconds < seconds)
+                {
+                    lock (output) if (until != null && output.ToString().Contains(until)) break;
+                    p.WaitForExit(200);
+                }
+                int code = p.HasExited ? p.ExitCode : -1;
+                if (!p.HasExited) p.Kill(true);
+                p.WaitForExit();
+                lock (output) return (output.ToString(), code);
+            }
+        }
+
+        [Fact]
+        public void TheDemoPlaysEveryRowLogsItAndQuitsClean()
+        {
+            var run = Run("--map Shipment --bots 1 --audio-demo --gap 0.02", null, 120);
+            Assert.Equal(0, run.code);
+            string log = Path.Combine(_root, "001_Assets", "bench", "shipment", "audio-demo.log");
+            string[] lines = File.ReadAllLines(log);
+            File.Delete(log);
+            Assert.Equal(Solrivio.Game.SoundDefs.Count, lines.Count(l => l.EndsWith(" played")));
+            Assert.Contains("audio demo end ok", lines);
+        }
+
+        [Fact]
+        public void TheProbeReportsAMatchMixInsideTheGate()
+        {
+            var run = Run("--map Shipment --bots 3 --audio-probe", "[Solrivio] audio_out", 90);
+            string line = run.output.Split('\n').FirstOrDefault(l => l.Contains("[Solrivio] audio_out"));
+            Assert.NotNull(line);
+            Assert.Contains("clipped_samples 0 ", line);
+            Assert.Contains("gate ok", line);
+        }
+    }
+}
