@@ -366,8 +366,8 @@ namespace Solrivio.Game
         }
         public static string RestLine(Solrivio.Sim.WeaponDef held, Solrivio.Sim.GameConfig cfg, float distance)
         {
-            if (held == null || cfg == null || held.Mode == Solrivio.Sim.FireMode.Burst) return "";
-            return RestLine(Solrivio.Sim.RangeScore.Paper(held, cfg, distance, Solrivio.Sim.BodyPart.Chest));
+            if (held == null || cfg == null || held.Mode == Solrivio.Sim.FireMode.Melee) return "";
+            return RestLine(Solrivio.Sim.RangeScore.Paper(held, cfg, distance, Solrivio.Sim.BodyPart.UpperTorso));
         }
         public static string RestLine(Solrivio.Sim.RangePaper p)
         {
@@ -408,7 +408,7 @@ namespace Solrivio.Game
             for (int w = 0; w < cfg.Weapons.Length; w++)
             {
                 var def = cfg.Weapons[w];
-                if (def == null || def.Mode == Solrivio.Sim.FireMode.Burst) continue;
+                if (def == null || def.Mode == Solrivio.Sim.FireMode.Melee) continue;
                 for (int pcode = 0; pcode < 5; pcode++)
                 {
                     float d = Solrivio.Sim.RangeScore.DamagePerHit(def, cfg, 0f, (Solrivio.Sim.BodyPart)pcode);
@@ -472,11 +472,11 @@ namespace Solrivio.Game
             if (_dummies == null) return;
             if (e.Slot == -2 || e.Slot == -3) return;
             if (e.Weapon >= 0 && e.Weapon < 11
-                && Solrivio.Sim.WeaponDefs.KindOf((Solrivio.Sim.WeaponId)e.Weapon) == Solrivio.Sim.WeaponKind.Gadget) return;
+                && Solrivio.Sim.WeaponDefs.KindOf((Solrivio.Sim.WeaponId)e.Weapon) == Solrivio.Sim.WeaponKind.Knife) return;
             if (e.Protected || (e.Damage <= 0f && !e.Killed)) return;
             if (!_dummies.TryGetRole(e.Target, out var role, out var idx) || idx < 0) return;
             ReadoutBoard b = null;
-            if (role == RangeDummyRole.LaneSurvivor && idx < _laneBoards.Length) b = _laneBoards[idx];
+            if (role == RangeDummyRole.Lane && idx < _laneBoards.Length) b = _laneBoards[idx];
             else if (role == RangeDummyRole.Moving && idx < _trackBoards.Length) b = _trackBoards[idx];
             if (b == null) return;
             string killLine = null;
@@ -496,8 +496,8 @@ namespace Solrivio.Game
             for (int i = 0; i < boards.Length; i++)
             {
                 var b = boards[i]; if (b == null) continue;
-                bool hasWeapon = held != null && held.Mode != Solrivio.Sim.FireMode.Burst;
-                var paper = hasWeapon ? Solrivio.Sim.RangeScore.Paper(held, cfg, b.Distance, Solrivio.Sim.BodyPart.Chest) : default;
+                bool hasWeapon = held != null && held.Mode != Solrivio.Sim.FireMode.Melee;
+                var paper = hasWeapon ? Solrivio.Sim.RangeScore.Paper(held, cfg, b.Distance, Solrivio.Sim.BodyPart.UpperTorso) : default;
                 b.TooFar = hasWeapon && paper.OutOfRange;
                 int rest = hasWeapon ? RestKey(paper) : 0;
                 bool killed = b.KilledUntil >= 0 && now <= b.KilledUntil;
@@ -624,7 +624,7 @@ namespace Solrivio.Game
         }
         public static string RangeNote(Solrivio.Sim.WeaponDef held, float farthestLane)
         {
-            if (held == null || held.Mode == Solrivio.Sim.FireMode.Burst) return null;
+            if (held == null || held.Mode == Solrivio.Sim.FireMode.Melee) return null;
             if (!(held.Range < farthestLane)) return null;
             return "OUT OF RANGE PAST " + held.Range.ToString("F0", System.Globalization.CultureInfo.InvariantCulture) + " M";
         }

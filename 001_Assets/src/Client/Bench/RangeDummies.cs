@@ -151,7 +151,7 @@ namespace Solrivio.Game
                 source = new StandingDummy(home.Yaw);
             }
 
-            CombatantState state = runner.AddCombatant(home.Name, local: true, source,
+            CombatantState state = runner.AddCombatant(home.Name, isBot: true, source,
                 team: RangeTeam);
             if (state.Id >= 0 && state.Id < runner.Views.Count)
             {
@@ -650,7 +650,7 @@ namespace Solrivio.Game
                 return;
             }
 
-            if (!_runner.LastLocalCommand.WasPressed(Buttons.SwitchTeam))
+            if (!_runner.LastLocalCommand.WasPressed(Buttons.Interact))
             {
                 return;
             }
@@ -786,7 +786,7 @@ namespace Solrivio.Game
             // A marker that floats a few centimetres above its floor must not
             // start the dummy falling; nor one buried in it pop it through.
             Vector3 feet = home;
-            runner.Sim.World.SnapToGround(ref feet, config.Radius, config.StandHeight);
+            runner.Sim.World.SnapToGround(ref feet, config.Radius, config.StandHeight, 0.5f);
 
             s.Position = feet;
             s.Velocity = Vector3.Zero;
@@ -1047,7 +1047,7 @@ namespace Solrivio.Game
             }
             GameConfig config = sim.Config;
             Vector3 feet = home;
-            sim.World.SnapToGround(ref feet, config.Radius, config.StandHeight);
+            sim.World.SnapToGround(ref feet, config.Radius, config.StandHeight, 0.5f);
 
             CombatantState state = sim.PlaceAt(id, feet, yaw);
             if (state == null)

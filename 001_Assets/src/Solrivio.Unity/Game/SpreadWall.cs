@@ -406,7 +406,7 @@ namespace Solrivio.Game
             for (int i = 0; i < sim.Events.Count; i++)
             {
                 SimEvent ev = sim.Events.Items[i];
-                if (ev.Kind != SimEventKind.Bullet || ev.Actor != body.Id)
+                if (ev.Kind != SimEventKind.ShotFired || ev.Actor != body.Id)
                 {
                     continue;
                 }

@@ -1,7 +1,6 @@
 using System;
 using System.Numerics;
 using Solrivio.Sim;
-using Solrivio.UI;
 using UnityEngine;
 using Vec3 = System.Numerics.Vector3;
 

@@ -125,7 +125,7 @@ namespace Solrivio.Game
             if (slot != 0 && slot != 1) return false;
             weaponIndex = s.Loadout[slot];
             if (weaponIndex < 0 || weaponIndex >= cfg.Weapons.Length || cfg.Weapons[weaponIndex] == null) return false;
-            if (cfg.Weapons[weaponIndex].Kind == WeaponKind.RocketLauncher) return false;
+            if (cfg.Weapons[weaponIndex].Kind == WeaponKind.Knife) return false;
             return AttachmentDefs.AllowMask(cfg.Weapons[weaponIndex].Id) != 0;
         }
 

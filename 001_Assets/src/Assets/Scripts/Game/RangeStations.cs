@@ -433,7 +433,7 @@ namespace Solrivio.Game
             for (int i = 0; i < layout.Boxes.Count; i++)
             {
                 Box box = layout.Boxes[i];
-                if (box.Kind == BoxKind.Polygon || box.Hidden) continue;
+                if (box.Kind == BoxKind.Ladder || box.Hidden) continue;
                 if (box.PitchDeg != 0f || box.RollDeg != 0f) continue;
                 var local = box.ToLocal(marker.Position);
                 bool x = box.Half.X >= box.Half.Z;

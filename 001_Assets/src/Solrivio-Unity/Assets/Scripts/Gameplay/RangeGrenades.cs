@@ -123,7 +123,7 @@ namespace Solrivio.Game
                         break;
                     }
 
-                    case SimEventKind.GrenadeDetonated:
+                    case SimEventKind.GrenadeExploded:
                         _tracked.Remove(e.Projectile);
                         if (e.Slot != FragSlot) break;
                         // Damage is measured from the blast point, lifted by the config's blast lift.
@@ -131,7 +131,7 @@ namespace Solrivio.Game
                         fragPoint = new SimVector3(e.Point.X, e.Point.Y + lift, e.Point.Z);
                         break;
 
-                    case SimEventKind.FragDamaged:
+                    case SimEventKind.Hit:
                         if (e.Slot != FragSlot || !fragBurst) break;
                         {
                             int i0 = DummyAt(_bunkerDummies, Feet(roster, e.Target));
@@ -149,7 +149,7 @@ namespace Solrivio.Game
                             break;
                         }
 
-                    case SimEventKind.FlashBlinded:
+                    case SimEventKind.Flashed:
                     {
                         // The held time is the config's flash duration scaled by the strength.
                         int i1 = DummyAt(_boothDummies, Feet(roster, e.Target));
@@ -352,7 +352,7 @@ namespace Solrivio.Game
             label.textWrappingMode = TextWrappingModes.NoWrap;
             label.overflowMode = TextOverflowModes.Truncate;
             label.enableAutoSizing = true;
-            label.fontSizeMin = ReadoutTextHeight;
+            label.fontSizeMin = RangeGrenadeBook.ReadoutTextHeight;
             label.fontSizeMax = 24f;
             ((RectTransform)go.transform).sizeDelta = size;
             go.SetActive(false);

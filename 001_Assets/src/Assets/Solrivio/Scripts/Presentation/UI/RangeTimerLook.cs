@@ -187,7 +187,7 @@ namespace Solrivio.Game
                 return SubRoom(width, true, v.Result);
             }
 
-            if (!round && v.Phase == RangeTimerPhase.Idle)
+            if (!round && v.Phase == RangeTimerPhase.Armed)
             {
                 return ZoneWidth(width);
             }
@@ -563,7 +563,7 @@ namespace Solrivio.Game
                         return "RUN TO THE";
                     }
 
-                    if (v.Phase != RangeTimerPhase.Idle)
+                    if (v.Phase != RangeTimerPhase.Armed)
                     {
                         return "TARGETS";
                     }
