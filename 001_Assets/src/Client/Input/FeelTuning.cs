@@ -168,17 +168,17 @@ namespace Solrivio.Game
                     }, 0.008f, 0.12f));
             }
             b.Add(Cell(FireStrokePrefix, "DryTwitchPitchDeg",
-                () => FireStroke.DryTwitchPitchDeg, FireStroke.SetDryTwitchPitchDeg,
+                () => FireStroke.DryTwitchPitchDeg, v => FireStroke.SetDryTwitchPitchDeg(v),
                 -0.95f, 0f));
             b.Add(Cell(FireStrokePrefix, "DryTwitchPullback",
-                () => FireStroke.DryTwitchPullback, FireStroke.SetDryTwitchPullback,
+                () => FireStroke.DryTwitchPullback, v => FireStroke.SetDryTwitchPullback(v),
                 0f, 0.004f));
             b.Add(Cell(FireStrokePrefix, "DryTwitchRiseSeconds",
                 () => FireStroke.DryTwitchRiseSeconds,
-                FireStroke.SetDryTwitchRiseSeconds, 0.01f, 0.03f));
+                v => FireStroke.SetDryTwitchRiseSeconds(v), 0.01f, 0.03f));
             b.Add(Cell(FireStrokePrefix, "DryTwitchReturnSeconds",
                 () => FireStroke.DryTwitchReturnSeconds,
-                FireStroke.SetDryTwitchReturnSeconds, 0.03f, 0.06f));
+                v => FireStroke.SetDryTwitchReturnSeconds(v), 0.03f, 0.06f));
             return b.ToArray();
         }
 
@@ -187,9 +187,9 @@ namespace Solrivio.Game
             return new[]
             {
                 Cell(DrawPrefix, "PitchOvershoot", () => DrawAnim.PitchOvershoot,
-                    DrawAnim.SetPitchOvershoot, 0f, 0.9f),
+                    v => DrawAnim.SetPitchOvershoot(v), 0f, 0.9f),
                 Cell(DrawPrefix, "ChangeOfMindDipShare", () => DrawAnim.ChangeOfMindDipShare,
-                    DrawAnim.SetChangeOfMindDipShare, 0.4f, 1.5f),
+                    v => DrawAnim.SetChangeOfMindDipShare(v), 0.4f, 1.5f),
             };
         }
 
@@ -198,11 +198,11 @@ namespace Solrivio.Game
             var b = new List<FeelBinding>
             {
                 Cell(InspectPrefix, "Speed", () => InspectAnim.Speed,
-                    InspectAnim.SetSpeed, 0.75f, 1.33f),
+                    v => InspectAnim.SetSpeed(v), 0.75f, 1.33f),
                 Cell(InspectPrefix, "EarlyPressShare", () => InspectAnim.EarlyPressShare,
-                    InspectAnim.SetEarlyPressShare, 0.3f, 0.9f),
+                    v => InspectAnim.SetEarlyPressShare(v), 0.3f, 0.9f),
                 Cell(InspectPrefix, "RestartBlendSeconds", () => InspectAnim.RestartBlendSeconds,
-                    InspectAnim.SetRestartBlendSeconds, 0.1f, 0.5f),
+                    v => InspectAnim.SetRestartBlendSeconds(v), 0.1f, 0.5f),
             };
             // The per-gun press beat - every gun but the knife.
             for (var wid = 0; wid < WeaponIdCount; wid++)
@@ -236,7 +236,7 @@ namespace Solrivio.Game
                 Switch(FlourishPrefix, "Enabled", () => FirstDrawFlourish.Enabled,
                     v => FirstDrawFlourish.Enabled = v),
                 Cell(FlourishPrefix, "ActionDb", () => FirstDrawFlourish.ActionDb,
-                    FirstDrawFlourish.SetActionDb, -30f, 0f),
+                    v => FirstDrawFlourish.SetActionDb(v), -30f, 0f),
             };
         }
 

@@ -19,7 +19,7 @@ namespace Solrivio.Game
         public readonly Func<FeelBinding[]> Custom;
 
         public FeelGroup(string title, string keyPrefix, Type ownerType, string structField,
-            string tier, string[] fields)
+            string tier, params string[] fields)
         {
             Title = title; KeyPrefix = keyPrefix; OwnerType = ownerType;
             StructField = structField; Tier = tier; Fields = fields;
