@@ -280,7 +280,7 @@ namespace Solrivio.Game
         {
             switch (kind)
             {
-                case StreakKind.CounterUav:  return Mortar;
+                case StreakKind.Mortar:  return Mortar;
                 case StreakKind.Airstrike:   return Airstrike;
                 default:                     return Uav;
             }
@@ -291,7 +291,7 @@ namespace Solrivio.Game
         {
             switch (kind)
             {
-                case StreakKind.CounterUav:  return MortarFrac;
+                case StreakKind.Mortar:  return MortarFrac;
                 case StreakKind.Airstrike:   return AirstrikeFrac;
                 default:                     return UavFrac;
             }
@@ -392,8 +392,8 @@ namespace Solrivio.Game
 
             r.Reloading = pose.ReloadFrac >= 0f;
             r.Swapping = pose.SwapFrac >= 0f;
-            r.Phase = r.Reloading ? WeaponPhase.Reload
-                     : r.Swapping ? WeaponPhase.Swapping : WeaponPhase.Ready;
+            r.Phase = r.Reloading ? WeaponPhase.Reloading
+                     : r.Swapping ? WeaponPhase.SwappingIn : WeaponPhase.Ready;
             if (r.Reloading)
             {
                 float total = def != null
@@ -464,7 +464,7 @@ namespace Solrivio.Game
 
             r.IsRange = pose.IsRange;
             r.MatchEnabled = !pose.IsRange;
-            r.MatchOver = (byte)pose.Result != (byte)MatchResult.None;
+            r.MatchOver = (byte)pose.Result != (byte)HudPoseResult.None;
             r.ClockSeconds = pose.ClockSeconds;
             r.ClockShown = HudCoreMotion.ClockShown(pose.ClockSeconds);
             r.Clock = HudCoreMotion.Clock(pose.ClockSeconds, pose.IsRange);
@@ -643,7 +643,7 @@ namespace Solrivio.Game
 
             r.Phase = body.Phase;
             r.PhaseEnd = body.PhaseEndTime;
-            r.Reloading = body.Phase == WeaponPhase.Reload && def != null;
+            r.Reloading = body.Phase == WeaponPhase.Reloading && def != null;
             if (r.Reloading)
             {
                 r.ReloadStage = body.ReloadStage;
@@ -659,13 +659,13 @@ namespace Solrivio.Game
                 r.ReloadFrac = HudReadout.Off;
             }
 
-            r.Swapping = body.Phase == WeaponPhase.HolsterOut || body.Phase == WeaponPhase.Swapping;
+            r.Swapping = body.Phase == WeaponPhase.SwappingOut || body.Phase == WeaponPhase.SwappingIn;
             r.SwapEnd = r.Swapping ? body.PhaseEndTime : HudReadout.Off;
             r.SwapOutFrac = HudReadout.Off;
             r.SwapFrac = HudReadout.Off;
             if (r.Swapping && def != null)
             {
-                bool outbound = body.Phase == WeaponPhase.HolsterOut;
+                bool outbound = body.Phase == WeaponPhase.SwappingOut;
                 float total = outbound ? def.SwapOut : def.SwapIn;
                 float frac = total > 0f
                     ? UnityEngine.Mathf.Clamp01(1f - (body.PhaseEndTime - t) / total)
@@ -705,7 +705,7 @@ namespace Solrivio.Game
             r.LifeKills = body.LifeKills;
             r.StreakPipsTotal = StreakTray.PipCount(cfg);
             r.Uav = StreakTray.StateOf(sim, body, StreakKind.Uav, out r.UavFrac);
-            r.Mortar = StreakTray.StateOf(sim, body, StreakKind.CounterUav, out r.MortarFrac);
+            r.Mortar = StreakTray.StateOf(sim, body, StreakKind.Mortar, out r.MortarFrac);
             r.Airstrike = StreakTray.StateOf(sim, body, StreakKind.Airstrike, out r.AirstrikeFrac);
         }
 

@@ -13,7 +13,7 @@ namespace Solrivio.Game
     /// body and unlit materials, the sun and an EventSystem. The Menu scene
     /// gets the menu's root, a camera and an EventSystem; on the first Menu
     /// load a `--map` request is forwarded to that map, which GameRunner.Awake
-    /// then serves.
+    /// then serves. Runners load their config through ConfigStore.
     public static class SceneBuilder
     {
         public const string MenuScene = "Menu";
@@ -23,18 +23,28 @@ namespace Solrivio.Game
         public const string UnlitShader = "Universal Render Pipeline/Unlit";
 
         static bool _mapRequestForwarded;
+        static bool _firstSceneLoaded;
 
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
         static void Register()
         {
             _mapRequestForwarded = false;
+            _firstSceneLoaded = false;
+            // A match plays the player's saved config when there is one.
+            GameRunner.ConfigLoader = ConfigStore.Load;
             SceneManager.sceneLoaded -= OnSceneLoaded;
             SceneManager.sceneLoaded += OnSceneLoaded;
         }
 
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
+        static void FirstSceneLoaded() => _firstSceneLoaded = true;
+
         static void OnSceneLoaded(Scene scene, LoadSceneMode mode)
         {
             if (scene.name == MenuScene) BuildMenu();
+            // A map that is the first scene is loaded again on the next frame, so the
+            // HUD pieces that subscribe to HudRoot.Built at AfterSceneLoad see its runner.
+            else if (Array.IndexOf(MapScenes, scene.name) >= 0 && !_firstSceneLoaded) SceneManager.LoadScene(scene.name);
             else if (Array.IndexOf(MapScenes, scene.name) >= 0) BuildMap(scene.name);
         }
 
@@ -111,7 +121,6 @@ namespace Solrivio.Game
 
         static void BuildEventSystem()
         {
-            if (EventSystem.current != null) return;
             var eventObject = new GameObject("EventSystem");
             eventObject.AddComponent<EventSystem>();
             eventObject.AddComponent<InputSystemUIInputModule>();
