@@ -135,8 +135,8 @@ namespace Solrivio.Game
         /// <summary>Share of the throw at which the grenade leaves the hand.</summary>
         public float GrenadeReleaseProgress = GrenadeHandParts.DefaultReleaseProgress;
 
-        /// <summary>The viewmodel camera's field of view before any zoom.</summary>
-        public float ViewmodelBaseFov { get; private set; } = 60f;
+        /// <summary>The viewmodel camera's field of view: the guns are laid out for it.</summary>
+        public float ViewmodelBaseFov { get; private set; } = StreakTablet.DefaultViewmodelFov;
 
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
         private static void Register()
@@ -163,7 +163,7 @@ namespace Solrivio.Game
         {
             if (_runner == null) _runner = GameRunner.Instance;
             if (_runner == null) return;
-            if (_runner.ViewmodelCamera != null) ViewmodelBaseFov = _runner.ViewmodelCamera.fieldOfView;
+            if (_runner.ViewmodelCamera != null) _runner.ViewmodelCamera.fieldOfView = ViewmodelBaseFov;
             _runner.OnTick += OnSimTick;
             _epoch = WeaponAnimator.NextEpoch();
             Build(null);
@@ -551,7 +551,9 @@ namespace Solrivio.Game
 
             if (_output.HasRoot) { position += _output.RootPos; euler += _output.RootEuler; }
             if (_output.DrawSet) { position += _output.DrawPos; euler += _output.DrawEuler; }
+            // The knife layer draws its own swings; the forehand it leaves to the viewmodel's.
             if (_output.KnifeSet) { position += _output.KnifePos; euler += _output.KnifeEuler; }
+            else if (_frame.Melee01 > 0f) { position += _frame.TodayKnifePos; euler += _frame.TodayKnifeEuler; }
 
             if (TryReloadSample(s, cfg, out ReloadRecipe recipe, out ReloadSample sample))
             {
