@@ -86,7 +86,6 @@ namespace Solrivio.Sim
             m.AddMarker("hub.siteplan", 6f, 0f, HubMinZ + 2f);
             m.AddMarker("sign.tuning", -6f, SignY, HubMinZ + 1f, 180f, "TUNING DESK\nF  RESET THE READOUT");
             m.AddMarker("sign.siteplan", 6f, SignY, HubMinZ + 1f, 180f, "SITE PLAN\nF  SHOW THE WELCOME CARD");
-            m.AddMarker("sign.welcome", 0f, 3f, HubMinZ + 0.5f, 180f, "WELCOME TO THE RANGE");
             Solid(m, "hub desk tuning", -7f, 0f, HubMinZ + 0.4f, -5f, CounterTop, HubMinZ + 1f);
             Solid(m, "hub desk siteplan", 5f, 0f, HubMinZ + 0.4f, 7f, CounterTop, HubMinZ + 1f);
 
