@@ -102,6 +102,13 @@ namespace Solrivio.Tests.Settings
         }
 
         [Fact]
+        public void APrefFlagIsInForceFromTheStart()
+        {
+            string line = Start.StartJobTests.RunUntil("--pref solrivio.fov=90 --pref solrivio.nope=1", PrefOverrides.SummaryLinePrefix);
+            Assert.Contains("1 applied, 1 refused", line);
+        }
+
+        [Fact]
         public void ANamespaceKeepsItsOwnStoreAndResetClearsOnlyIt()
         {
             Assert.Equal("qa", Prefs.ParseNamespace(new[] { "game", "--prefs-namespace", "QA" }));

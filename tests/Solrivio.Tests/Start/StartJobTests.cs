@@ -15,7 +15,7 @@ namespace Solrivio.Tests.Start
 
         /// <summary>Runs the player until a line containing <paramref name="want"/> appears (returned)
         /// or the time runs out (null), then ends it.</summary>
-        static string RunUntil(string args, string want, int seconds = 90)
+        internal static string RunUntil(string args, string want, int seconds = 90)
         {
             string root = AppContext.BaseDirectory;
             while (root != null && !File.Exists(Path.Combine(root, "stubs", "UnityPlayer", "UnityPlayer.csproj")))
