@@ -48,9 +48,7 @@ namespace Solrivio.Tests.Settings
             {
                 Assert.Equal(120f, SettingsCatalog.Find("solrivio.fov").Read());          // clamped to the row's top
                 Assert.Equal(2f, SettingsCatalog.Find("solrivio.sens").Read());           // the row's default
-                Assert.Equal(SettingsCatalog.Find("solrivio.display.mode").Sanitise(9f),
-                    SettingsCatalog.Find("solrivio.display.mode").Read());
-                Assert.InRange(SettingsCatalog.Find("solrivio.display.mode").Read(), 0f, 2f);
+                Assert.Equal(2f, SettingsCatalog.Find("solrivio.display.mode").Read());   // the nearest mode kept
             }
         }
 
