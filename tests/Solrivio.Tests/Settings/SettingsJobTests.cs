@@ -184,6 +184,21 @@ namespace Solrivio.Tests.Settings
         }
 
         [Fact]
+        public void TheMenuOpensSettingsOnTheTabAskedForAndTheProfile()
+        {
+            using (Prefs.UseMemoryForTests(new MemoryPrefs()))
+            {
+                var menu = new UnityEngine.GameObject("Menu").AddComponent<MenuController>();
+                menu.Open("settings:audio");
+                var settings = Assert.IsType<SettingsPage>(menu.Stack.Top);
+                Assert.Equal(SettingsTab.Audio, settings.Screen.CurrentTab);
+                menu.Open("profile");
+                Assert.IsType<ProfilePage>(menu.Stack.Top);
+                UnityEngine.Object.DestroyImmediate(menu.gameObject);
+            }
+        }
+
+        [Fact]
         public void AFeelGroupBindsTheFieldsItListsInOrder()
         {
             FeelGroup smoothing = FeelTuning.Groups[0];
