@@ -48,9 +48,7 @@ namespace Solrivio.Tests.Settings
             {
                 Assert.Equal(120f, SettingsCatalog.Find("solrivio.fov").Read());          // clamped to the row's top
                 Assert.Equal(2f, SettingsCatalog.Find("solrivio.sens").Read());           // the row's default
-                Assert.Equal(SettingsCatalog.Find("solrivio.display.mode").Sanitise(9f),
-                    SettingsCatalog.Find("solrivio.display.mode").Read());
-                Assert.InRange(SettingsCatalog.Find("solrivio.display.mode").Read(), 0f, 2f);
+                Assert.Equal(2f, SettingsCatalog.Find("solrivio.display.mode").Read());   // the nearest mode kept
             }
         }
 
@@ -99,6 +97,13 @@ namespace Solrivio.Tests.Settings
                 Assert.Contains(lines, l => l.StartsWith(PrefOverrides.RefusedLinePrefix, StringComparison.Ordinal));
             }
             Assert.Equal(100f, disk.GetFloat("solrivio.fov", 0f));
+        }
+
+        [Fact]
+        public void APrefFlagIsInForceFromTheStart()
+        {
+            string line = Start.StartJobTests.RunUntil("--pref solrivio.fov=90 --pref solrivio.nope=1", PrefOverrides.SummaryLinePrefix);
+            Assert.Contains("1 applied, 1 refused", line);
         }
 
         [Fact]
@@ -175,6 +180,21 @@ namespace Solrivio.Tests.Settings
                 PlayerStats.LoadProfile();
                 Assert.Equal(ProfileSource.Backup, PlayerStats.LastSource);
                 Assert.Equal(9, PlayerStats.Profile.Kills);
+            }
+        }
+
+        [Fact]
+        public void TheMenuOpensSettingsOnTheTabAskedForAndTheProfile()
+        {
+            using (Prefs.UseMemoryForTests(new MemoryPrefs()))
+            {
+                var menu = new UnityEngine.GameObject("Menu").AddComponent<MenuController>();
+                menu.Open("settings:audio");
+                var settings = Assert.IsType<SettingsPage>(menu.Stack.Top);
+                Assert.Equal(SettingsTab.Audio, settings.Screen.CurrentTab);
+                menu.Open("profile");
+                Assert.IsType<ProfilePage>(menu.Stack.Top);
+                UnityEngine.Object.DestroyImmediate(menu.gameObject);
             }
         }
 
