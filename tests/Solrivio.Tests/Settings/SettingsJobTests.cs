@@ -184,7 +184,7 @@ namespace Solrivio.Tests.Settings
         }
 
         [Fact]
-        public void TheMenuOpensSettingsOnTheTabAskedForAndTheProfile()
+        public void TheMenuAndThePauseMenuOpenSettingsOnTheTabAskedFor()
         {
             using (Prefs.UseMemoryForTests(new MemoryPrefs()))
             {
@@ -195,6 +195,12 @@ namespace Solrivio.Tests.Settings
                 menu.Open("profile");
                 Assert.IsType<ProfilePage>(menu.Stack.Top);
                 UnityEngine.Object.DestroyImmediate(menu.gameObject);
+
+                var pause = new UnityEngine.GameObject("Runner").AddComponent<PauseMenu>();
+                pause.OpenForTest("settings:controls");
+                Assert.Same(pause.Settings, pause.Stack.Top);
+                Assert.Equal(SettingsTab.Controls, pause.Settings.Screen.CurrentTab);
+                UnityEngine.Object.DestroyImmediate(pause.gameObject);
             }
         }
 
