@@ -192,6 +192,12 @@ namespace Solrivio.Tests.Settings
                 menu.Open("settings:audio");
                 var settings = Assert.IsType<SettingsPage>(menu.Stack.Top);
                 Assert.Equal(SettingsTab.Audio, settings.Screen.CurrentTab);
+                foreach (SettingsTab tab in Enum.GetValues(typeof(SettingsTab)))
+                {
+                    settings.Screen.SelectTab(tab);
+                    SettingsTabView view = settings.Screen.View(tab);
+                    Assert.True(view.Rows.Count > 0 || view.Controls != null, tab + " has nothing to set");
+                }
                 menu.Open("profile");
                 Assert.IsType<ProfilePage>(menu.Stack.Top);
                 UnityEngine.Object.DestroyImmediate(menu.gameObject);
