@@ -184,7 +184,7 @@ namespace Solrivio.Tests.Settings
         }
 
         [Fact]
-        public void TheMenuOpensSettingsOnTheTabAskedForAndTheProfile()
+        public void TheMenuAndThePauseMenuOpenSettingsOnTheTabAskedFor()
         {
             using (Prefs.UseMemoryForTests(new MemoryPrefs()))
             {
@@ -192,9 +192,21 @@ namespace Solrivio.Tests.Settings
                 menu.Open("settings:audio");
                 var settings = Assert.IsType<SettingsPage>(menu.Stack.Top);
                 Assert.Equal(SettingsTab.Audio, settings.Screen.CurrentTab);
+                foreach (SettingsTab tab in Enum.GetValues(typeof(SettingsTab)))
+                {
+                    settings.Screen.SelectTab(tab);
+                    SettingsTabView view = settings.Screen.View(tab);
+                    Assert.True(view.Rows.Count > 0 || view.Controls != null, tab + " has nothing to set");
+                }
                 menu.Open("profile");
                 Assert.IsType<ProfilePage>(menu.Stack.Top);
                 UnityEngine.Object.DestroyImmediate(menu.gameObject);
+
+                var pause = new UnityEngine.GameObject("Runner").AddComponent<PauseMenu>();
+                pause.OpenForTest("settings:controls");
+                Assert.Same(pause.Settings, pause.Stack.Top);
+                Assert.Equal(SettingsTab.Controls, pause.Settings.Screen.CurrentTab);
+                UnityEngine.Object.DestroyImmediate(pause.gameObject);
             }
         }
 
