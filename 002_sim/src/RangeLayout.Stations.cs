@@ -46,7 +46,7 @@ namespace Solrivio.Sim
         public static readonly Vector3 OpticsDummy = new Vector3(PatternBoardMinX - OpticsDummyClearance, 0f, PatternBoardZ);
 
         /// <summary>The grenade stance: west of the bunker and the booth, facing east.</summary>
-        public static readonly Vector3 GrenadeStance = new Vector3(24f, 0f, -22f);
+        public static readonly Vector3 GrenadeStance = new Vector3(26.5f, 0f, -27f);
 
         /// <summary>The three dummies behind the bunker wall.</summary>
         public static readonly Vector3[] BunkerDummies =

@@ -48,10 +48,15 @@ namespace Solrivio.Tests.Range
         [InlineData("lanes")]
         [InlineData("course")]
         [InlineData("killhouse")]
+        [InlineData("stations")]
+        [InlineData("gunrack")]
+        [InlineData("grenades")]
+        [InlineData("arena")]
         public void TheStationsJobRunsFromTheRange(string script)
         {
             string output = RunScript(script);
-            Assert.Contains("script end ok name=" + script, output);
+            int fail = output.IndexOf("script fail", StringComparison.Ordinal);
+            Assert.True(output.Contains("script end ok name=" + script), fail >= 0 ? output.Substring(fail) : output);
         }
     }
 }
