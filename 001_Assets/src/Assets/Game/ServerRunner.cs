@@ -124,7 +124,7 @@ namespace Solrivio.Game
             }
             if (config == null) config = new ServerConfig();
             config.Sanitise();
-            if (config.JoinKeyNote.Length > 0) UnityEngine.Debug.LogWarning("[Solrivio] server: " + config.JoinKeyNote);
+            if (!string.IsNullOrEmpty(config.JoinKeyNote)) UnityEngine.Debug.LogWarning("[Solrivio] server: " + config.JoinKeyNote);
             return config;
         }
 
