@@ -1,9 +1,16 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
+using Solrivio.Game.Net;
+using Solrivio.Sim;
+using Solrivio.Sim.Net;
+using Unity.Netcode;
+using Unity.Netcode.Transports.UTP;
 using Xunit;
 
 namespace Solrivio.Tests
@@ -21,7 +28,10 @@ namespace Solrivio.Tests
                 return (ushort)((IPEndPoint)probe.Client.LocalEndPoint).Port;
         }
 
-        static Process Start(string args)
+        static readonly MethodInfo ManagerUpdate = typeof(NetworkManager).GetMethod("Update", BindingFlags.NonPublic | BindingFlags.Instance);
+
+        // Starts the player; its output lines gather in lines.
+        static Process Start(string args, List<string> lines)
         {
             string root = AppContext.BaseDirectory;
             while (root != null && !File.Exists(Path.Combine(root, "stubs", "UnityPlayer", "UnityPlayer.csproj")))
@@ -39,32 +49,31 @@ namespace Solrivio.Tests
                     _player = Directory.GetFiles(Path.Combine(root, "stubs", "UnityPlayer", "bin"), "UnityPlayer.dll", SearchOption.AllDirectories)[0];
                 }
             }
-            return Process.Start(new ProcessStartInfo("dotnet", "\"" + _player + "\" -batchmode --prefs-namespace servertest " + args)
+            Process p = Process.Start(new ProcessStartInfo("dotnet", "\"" + _player + "\" -batchmode --prefs-namespace servertest " + args)
                 { WorkingDirectory = root, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true });
+            p.OutputDataReceived += (_, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
+            p.BeginOutputReadLine();
+            p.BeginErrorReadLine();
+            return p;
         }
 
         // The first line containing want, or null when the time runs out.
-        static string WaitFor(Process p, string want, int seconds)
+        static string WaitFor(List<string> lines, string want, int seconds)
         {
-            string found = null;
-            var done = new ManualResetEventSlim();
-            p.OutputDataReceived += (_, e) =>
-            {
-                if (e.Data == null) { done.Set(); return; }
-                if (found == null && e.Data.Contains(want)) { found = e.Data; done.Set(); }
-            };
-            p.BeginOutputReadLine();
-            p.BeginErrorReadLine();
-            done.Wait(TimeSpan.FromSeconds(seconds));
-            return found;
+            for (DateTime end = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < end; Thread.Sleep(50))
+                lock (lines)
+                    foreach (string line in lines)
+                        if (line.Contains(want)) return line;
+            return null;
         }
 
         [Fact]
         public void TheNetSmokeCheckJoinsOverLoopbackAndPasses()
         {
-            using (Process p = Start("--map Shipment --netsmoke --port " + FreePort()))
+            var lines = new List<string>();
+            using (Process p = Start("--map Shipment --netsmoke --port " + FreePort(), lines))
             {
-                string line = WaitFor(p, "[Solrivio] netsmoke:", 90);
+                string line = WaitFor(lines, "[Solrivio] netsmoke:", 20);
                 Assert.True(p.WaitForExit(30000));
                 Assert.Contains("netsmoke: ok", line);
                 Assert.Equal(0, p.ExitCode);
@@ -72,21 +81,53 @@ namespace Solrivio.Tests
         }
 
         [Fact]
-        public void TheDedicatedServerServesItsRotationWritesItsFilesAndStopsOnCommand()
+        public void TheDedicatedServerServesAClientWritesItsFilesAndObeysKickNextAndStop()
         {
             ushort port = FreePort();
             DateTime started = DateTime.UtcNow.AddSeconds(-1);
-            using (Process p = Start("--server --port " + port))
+            var lines = new List<string>();
+            using (Process p = Start("--server --port " + port, lines))
             {
                 string dir = null;
                 try
                 {
-                    Assert.NotNull(WaitFor(p, "[Solrivio] server event map", 90));
+                    Assert.NotNull(WaitFor(lines, "[Solrivio] server event map map=Shipment", 20));
                     dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".config", "unity3d", "Solrivio", "Solrivio");
                     string status = Path.Combine(dir, "status.json");
                     for (int i = 0; i < 50 && !(File.Exists(status) && File.GetLastWriteTimeUtc(status) > started); i++) Thread.Sleep(200);
                     Assert.Contains("\"online\":true", File.ReadAllText(status));
                     Assert.Contains("\"port\":" + port, File.ReadAllText(Path.Combine(dir, "server.lock")));
+
+                    // A client joins, is welcomed to the running map, and is kicked by name.
+                    var go = new UnityEngine.GameObject("client");
+                    var manager = go.AddComponent<NetworkManager>();
+                    var transport = go.AddComponent<UnityTransport>();
+                    transport.SetConnectionData(true, "127.0.0.1", port, "127.0.0.1");
+                    var writer = new NetWriter(64);
+                    new JoinRequest { ProtocolVersion = NetHostCore.ProtocolVersion, Name = "guest", Team = -1, JoinKey = "" }.Write(writer);
+                    manager.NetworkConfig = new NetworkConfig { NetworkTransport = transport, ConnectionApproval = true, ConnectionData = writer.Buffer.AsSpan(0, writer.Length).ToArray() };
+                    var channel = new NgoChannel(manager);
+                    try
+                    {
+                        var client = new NetClientCore(new global::Solrivio.Sim.Sim(new GameConfig(), ShipmentLayout.Build(), 3), channel);
+                        channel.PeerJoined += peer => client.SendJoin("guest", 0, -1);
+                        Assert.True(manager.StartClient());
+                        for (int i = 0; i < 1000 && !(client.Welcomed && client.SnapshotsReceived > 5); i++) { ManagerUpdate.Invoke(manager, null); client.Update(0.01f); Thread.Sleep(5); }
+                        Assert.True(client.HostIsDedicated);
+                        Assert.Equal("Shipment", client.Map);
+                        Assert.True(client.SnapshotsReceived > 5);
+                        p.StandardInput.WriteLine("kick guest");
+                        for (int i = 0; i < 1000 && manager.IsListening; i++) { ManagerUpdate.Invoke(manager, null); Thread.Sleep(5); }
+                        Assert.Equal("kicked by the server", manager.DisconnectReason);
+                    }
+                    finally
+                    {
+                        manager.Shutdown();
+                        channel.Dispose();
+                    }
+
+                    p.StandardInput.WriteLine("next");
+                    Assert.NotNull(WaitFor(lines, "[Solrivio] server event map map=Rust", 20));
                     p.StandardInput.WriteLine("stop");
                     Assert.True(p.WaitForExit(30000));
                     Assert.Equal(0, p.ExitCode);
