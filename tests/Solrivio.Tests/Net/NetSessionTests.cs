@@ -60,7 +60,7 @@ namespace Solrivio.Tests
         }
 
         [Fact]
-        public void AJoinReachesTheLobbyHearsTheHostLeaveAndAWrongKeyIsRefused()
+        public void AJoinReachesTheLobbyLoadsTheStartedMapHearsTheHostLeaveAndAWrongKeyIsRefused()
         {
             NetSession.Join("bad host", 0, "me");
             Assert.StartsWith("could not join: ", NetSession.Status);
@@ -75,6 +75,14 @@ namespace Solrivio.Tests
             NetSession.SetReady(true);
             Frames(() => NetSession.LobbyAllReady);
             Assert.True(NetSession.LobbyAllReady);
+
+            // START: the host's match welcomes the seat and the client loads its map.
+            var sim = new global::Solrivio.Sim.Sim(new Solrivio.Sim.GameConfig(), Solrivio.Sim.ShipmentLayout.Build(), 3);
+            sim.AddCombatant("host", false);
+            _core.AttachSim(sim);
+            Frames(() => NetSession.LobbyStarted);
+            Assert.Equal(1, NetSession.LocalCombatantId);
+            Assert.Equal("Rust", MapLoader.LastRequested);
 
             _host.Shutdown();
             Frames(() => NetSession.HostDropped);
