@@ -5,7 +5,7 @@ using Solrivio.Sim;
 using Solrivio.Sim.Net;
 using Xunit;
 
-namespace Solrivio.Tests
+namespace Solrivio.Tests.Net
 {
     public class NetHostCoreTests
     {

@@ -10,7 +10,7 @@ using Unity.Netcode;
 using Unity.Netcode.Transports.UTP;
 using Xunit;
 
-namespace Solrivio.Tests
+namespace Solrivio.Tests.Net
 {
     // The session's client half against a host on this machine's loopback.
     public class NetSessionTests : IDisposable

@@ -3,7 +3,7 @@ using Solrivio.Sim;
 using Solrivio.Sim.Net;
 using Xunit;
 
-namespace Solrivio.Tests
+namespace Solrivio.Tests.Net
 {
     public class NetWireTests
     {

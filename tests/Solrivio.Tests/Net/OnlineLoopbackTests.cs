@@ -12,7 +12,7 @@ using Unity.Netcode;
 using Unity.Netcode.Transports.UTP;
 using Xunit;
 
-namespace Solrivio.Tests
+namespace Solrivio.Tests.Net
 {
     // A host and a client in one process, each with its own network stack, over this machine's
     // loopback: the NgoChannel on each end carries the cores' packets.

@@ -13,7 +13,7 @@ using Unity.Netcode;
 using Unity.Netcode.Transports.UTP;
 using Xunit;
 
-namespace Solrivio.Tests
+namespace Solrivio.Tests.Net
 {
     /// <summary>The serving jobs as the player process runs them: the dedicated server and the
     /// network smoke check, on a free port of this machine.</summary>
