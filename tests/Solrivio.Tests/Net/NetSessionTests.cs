@@ -13,6 +13,7 @@ using Xunit;
 namespace Solrivio.Tests.Net
 {
     // The session's client half against a host on this machine's loopback.
+    [Collection("NetSession")]
     public class NetSessionTests : IDisposable
     {
         static readonly MethodInfo ManagerUpdate = typeof(NetworkManager).GetMethod("Update", BindingFlags.NonPublic | BindingFlags.Instance);

@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
+using Solrivio.Game;
 using Solrivio.Game.Net;
 using Solrivio.Sim;
 using Solrivio.Sim.Net;
@@ -17,6 +18,7 @@ namespace Solrivio.Tests.Net
 {
     /// <summary>The serving jobs as the player process runs them: the dedicated server and the
     /// network smoke check, on a free port of this machine.</summary>
+    [Collection("NetSession")]
     public class ServerJobTests
     {
         static readonly object BuildLock = new object();
@@ -29,6 +31,13 @@ namespace Solrivio.Tests.Net
         }
 
         static readonly MethodInfo ManagerUpdate = typeof(NetworkManager).GetMethod("Update", BindingFlags.NonPublic | BindingFlags.Instance);
+
+        static void Pump()
+        {
+            ManagerUpdate.Invoke(NetBootstrap.Manager, null);
+            if (NetSession.ClientCore != null) NetSession.ClientCore.Update(0.01f);
+            Thread.Sleep(5);
+        }
 
         // Starts the player; its output lines gather in lines.
         static Process Start(string args, List<string> lines)
@@ -81,7 +90,7 @@ namespace Solrivio.Tests.Net
         }
 
         [Fact]
-        public void TheDedicatedServerServesAClientWritesItsFilesAndObeysKickNextAndStop()
+        public void TheDedicatedServerServesASessionWritesItsFilesAndObeysKickNextAndStop()
         {
             ushort port = FreePort();
             DateTime started = DateTime.UtcNow.AddSeconds(-1);
@@ -98,33 +107,15 @@ namespace Solrivio.Tests.Net
                     Assert.Contains("\"online\":true", File.ReadAllText(status));
                     Assert.Contains("\"port\":" + port, File.ReadAllText(Path.Combine(dir, "server.lock")));
 
-                    // A client joins, is welcomed to the running map, and is kicked by name.
-                    var go = new UnityEngine.GameObject("client");
-                    var manager = go.AddComponent<NetworkManager>();
-                    var transport = go.AddComponent<UnityTransport>();
-                    transport.SetConnectionData(true, "127.0.0.1", port, "127.0.0.1");
-                    var writer = new NetWriter(64);
-                    new JoinRequest { ProtocolVersion = NetHostCore.ProtocolVersion, Name = "guest", Team = -1, JoinKey = "" }.Write(writer);
-                    manager.NetworkConfig = new NetworkConfig { NetworkTransport = transport, ConnectionApproval = true, ConnectionData = writer.Buffer.AsSpan(0, writer.Length).ToArray() };
-                    var channel = new NgoChannel(manager);
-                    try
-                    {
-                        var client = new NetClientCore(new global::Solrivio.Sim.Sim(new GameConfig(), ShipmentLayout.Build(), 3), channel);
-                        channel.PeerJoined += peer => client.SendJoin("guest", 0, -1);
-                        Assert.True(manager.StartClient());
-                        for (int i = 0; i < 1000 && !(client.Welcomed && client.SnapshotsReceived > 5); i++) { ManagerUpdate.Invoke(manager, null); client.Update(0.01f); Thread.Sleep(5); }
-                        Assert.True(client.HostIsDedicated);
-                        Assert.Equal("Shipment", client.Map);
-                        Assert.True(client.SnapshotsReceived > 5);
-                        p.StandardInput.WriteLine("kick guest");
-                        for (int i = 0; i < 1000 && manager.IsListening; i++) { ManagerUpdate.Invoke(manager, null); Thread.Sleep(5); }
-                        Assert.Equal("kicked by the server", manager.DisconnectReason);
-                    }
-                    finally
-                    {
-                        manager.Shutdown();
-                        channel.Dispose();
-                    }
+                    // A session joins, is welcomed to the running map, and hears its kick by name.
+                    NetSession.Join("127.0.0.1:" + port, 0, "guest");
+                    for (int i = 0; i < 1000 && !(NetSession.LobbyStarted && NetSession.ClientCore.SnapshotsReceived > 5); i++) Pump();
+                    Assert.Equal("Shipment", MapLoader.LastRequested);
+                    Assert.True(NetSession.ClientCore.HostIsDedicated);
+                    p.StandardInput.WriteLine("kick guest");
+                    for (int i = 0; i < 1000 && !NetSession.HostDropped; i++) Pump();
+                    Assert.Equal("the host left: kicked by the server", NetSession.Status);
+                    NetSession.Leave();
 
                     p.StandardInput.WriteLine("next");
                     Assert.NotNull(WaitFor(lines, "[Solrivio] server event map map=Rust", 20));
