@@ -10,9 +10,10 @@ using Unity.Netcode;
 using Unity.Netcode.Transports.UTP;
 using Xunit;
 
-namespace Solrivio.Tests
+namespace Solrivio.Tests.Net
 {
     // The session's client half against a host on this machine's loopback.
+    [Collection("NetSession")]
     public class NetSessionTests : IDisposable
     {
         static readonly MethodInfo ManagerUpdate = typeof(NetworkManager).GetMethod("Update", BindingFlags.NonPublic | BindingFlags.Instance);
@@ -60,7 +61,7 @@ namespace Solrivio.Tests
         }
 
         [Fact]
-        public void AJoinReachesTheLobbyHearsTheHostLeaveAndAWrongKeyIsRefused()
+        public void AJoinReachesTheLobbyLoadsTheStartedMapHearsTheHostLeaveAndAWrongKeyIsRefused()
         {
             NetSession.Join("bad host", 0, "me");
             Assert.StartsWith("could not join: ", NetSession.Status);
@@ -75,6 +76,14 @@ namespace Solrivio.Tests
             NetSession.SetReady(true);
             Frames(() => NetSession.LobbyAllReady);
             Assert.True(NetSession.LobbyAllReady);
+
+            // START: the host's match welcomes the seat and the client loads its map.
+            var sim = new global::Solrivio.Sim.Sim(new Solrivio.Sim.GameConfig(), Solrivio.Sim.ShipmentLayout.Build(), 3);
+            sim.AddCombatant("host", false);
+            _core.AttachSim(sim);
+            Frames(() => NetSession.LobbyStarted);
+            Assert.Equal(1, NetSession.LocalCombatantId);
+            Assert.Equal("Rust", MapLoader.LastRequested);
 
             _host.Shutdown();
             Frames(() => NetSession.HostDropped);
