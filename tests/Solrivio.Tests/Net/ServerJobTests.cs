@@ -21,9 +21,6 @@ namespace Solrivio.Tests.Net
     [Collection("NetSession")]
     public class ServerJobTests
     {
-        static readonly object BuildLock = new object();
-        static string _player;
-
         static ushort FreePort()
         {
             using (var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
@@ -42,24 +39,8 @@ namespace Solrivio.Tests.Net
         // Starts the player; its output lines gather in lines.
         static Process Start(string args, List<string> lines)
         {
-            string root = AppContext.BaseDirectory;
-            while (root != null && !File.Exists(Path.Combine(root, "stubs", "UnityPlayer", "UnityPlayer.csproj")))
-                root = Path.GetDirectoryName(root);
-            Assert.NotNull(root);
-            lock (BuildLock)
-            {
-                if (_player == null)
-                {
-                    var build = Process.Start(new ProcessStartInfo("dotnet", "build stubs/UnityPlayer -nologo -v q")
-                        { WorkingDirectory = root, UseShellExecute = false, RedirectStandardOutput = true });
-                    build.StandardOutput.ReadToEnd();
-                    build.WaitForExit();
-                    Assert.Equal(0, build.ExitCode);
-                    _player = Directory.GetFiles(Path.Combine(root, "stubs", "UnityPlayer", "bin"), "UnityPlayer.dll", SearchOption.AllDirectories)[0];
-                }
-            }
-            Process p = Process.Start(new ProcessStartInfo("dotnet", "\"" + _player + "\" -batchmode --prefs-namespace servertest " + args)
-                { WorkingDirectory = root, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true });
+            Process p = Process.Start(new ProcessStartInfo("dotnet", "\"" + Solrivio.Tests.Start.StartJobTests.Player() + "\" -batchmode --prefs-namespace servertest " + args)
+                { WorkingDirectory = Solrivio.Tests.Start.StartJobTests.Root, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true });
             p.OutputDataReceived += (_, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
             p.BeginOutputReadLine();
             p.BeginErrorReadLine();

@@ -15,10 +15,8 @@ namespace Solrivio.Tests.Start
         static string _player;
         static string _root;
 
-        /// <summary>Runs the player until it quits, a line containing <paramref name="stopAt"/> appears
-        /// or the time runs out, ending it if it still runs. Returns what it wrote; <paramref name="code"/>
-        /// is its exit code.</summary>
-        internal static string Run(string args, string stopAt, out int code, int seconds = 30)
+        /// <summary>The player, built once; it runs from the repository root, <see cref="Root"/>.</summary>
+        internal static string Player()
         {
             lock (BuildLock)
             {
@@ -35,7 +33,17 @@ namespace Solrivio.Tests.Start
                     _player = Directory.GetFiles(Path.Combine(_root, "stubs", "UnityPlayer", "bin"), "UnityPlayer.dll", SearchOption.AllDirectories)[0];
                 }
             }
-            var start = new ProcessStartInfo("dotnet", "\"" + _player + "\" -batchmode --prefs-namespace qa-starttest " + args)
+            return _player;
+        }
+
+        internal static string Root { get { Player(); return _root; } }
+
+        /// <summary>Runs the player until it quits, a line containing <paramref name="stopAt"/> appears
+        /// or the time runs out, ending it if it still runs. Returns what it wrote; <paramref name="code"/>
+        /// is its exit code.</summary>
+        internal static string Run(string args, string stopAt, out int code, int seconds = 30)
+        {
+            var start = new ProcessStartInfo("dotnet", "\"" + Player() + "\" -batchmode --prefs-namespace qa-starttest " + args)
                 { WorkingDirectory = _root, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
             var log = new StringBuilder();
             using (var p = Process.Start(start))
