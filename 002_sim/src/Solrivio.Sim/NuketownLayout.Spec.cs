@@ -30,6 +30,11 @@ namespace Solrivio.Sim
             m.AddSolid("fence.blue", new Vector3(-9f, 0.6f, -10f), new Vector3(0.2f, 1.2f, 6f), 0f, ShipmentLayout.ColorBone);
             m.AddSolid("fence.yellow", new Vector3(9f, 0.6f, 10f), new Vector3(0.2f, 1.2f, 6f), 0f, ShipmentLayout.ColorBone);
 
+            // Live landmarks: the welcome board, the population board and the Doomsday Clock's minute hand.
+            m.AddMarker("sign.welcome", 0f, 2.5f, HalfZ - 0.1f, 180f);
+            m.AddMarker("sign.population", 0f, 2.5f, -HalfZ + 0.1f, 0f);
+            m.AddMarker("clock.minute", 9.9f, 3.5f, 0f, -90f);
+
             m.AddSpawnFacingCenter(-6f, -24f);
             m.AddSpawnFacingCenter(6f, -24f);
             m.AddSpawnFacingCenter(0f, -25f);
