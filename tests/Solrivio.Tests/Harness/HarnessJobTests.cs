@@ -1,0 +1,148 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+namespace Solrivio.Tests.Harness
+{
+    /// <summary>Each harness as the player runs it from its flag: it writes its files and log lines
+    /// and quits with its own exit code; a bad argument is refused with the code's message.</summary>
+    public class HarnessJobTests
+    {
+        static readonly object BuildLock = new object();
+        static string _player, _root;
+
+        /// <summary>Runs the player to its own Application.Quit and hands back (exit code, stdout).</summary>
+        static (int, string) Run(string args)
+        {
+            lock (BuildLock)
+            {
+                if (_player == null)
+                {
+                    string root = AppContext.BaseDirectory;
+                    while (root != null && !File.Exists(Path.Combine(root, "stubs", "UnityPlayer", "UnityPlayer.csproj")))
+                        root = Path.GetDirectoryName(root);
+                    Assert.NotNull(root);
+                    var build = Process.Start(new ProcessStartInfo("dotnet", "build stubs/UnityPlayer -nologo -v q")
+                        { WorkingDirectory = root, UseShellExecute = false, RedirectStandardOutput = true });
+                    build.StandardOutput.ReadToEnd();
+                    build.WaitForExit();
+                    Assert.Equal(0, build.ExitCode);
+                    _root = root;
+                    _player = Directory.GetFiles(Path.Combine(root, "stubs", "UnityPlayer", "bin"), "UnityPlayer.dll", SearchOption.AllDirectories)[0];
+                }
+            }
+            var start = new ProcessStartInfo("dotnet", "\"" + _player + "\" -batchmode " + args)
+                { WorkingDirectory = _root, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            using (var p = Process.Start(start))
+            {
+                p.ErrorDataReceived += (_, e) => { };
+                p.BeginErrorReadLine();
+                string output = p.StandardOutput.ReadToEnd();
+                if (!p.WaitForExit(60000)) { p.Kill(true); return (-1, output); }
+                return (p.ExitCode, output);
+            }
+        }
+
+        static string Out(string name)
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "solrivio-" + name + "-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        [Fact]
+        public void AShippedQaScriptRunsToItsEndAndWritesItsLog()
+        {
+            (int code, string output) = Run("--prefs-namespace qa-server --map Shipment --bots 3 --script server");
+            Assert.Contains("script end ok name=server", output);
+            Assert.Equal(0, code);
+            Assert.Contains("script end ok", File.ReadAllText(Path.Combine(_root, "001_Assets", "bench", "qa", "server.log")));
+        }
+
+        [Fact]
+        public void AMissingScriptIsRefused()
+        {
+            (int code, string output) = Run("--prefs-namespace qa-noscript --map Shipment --bots 1 --script no-such-script");
+            Assert.Contains("no script at no-such-script and no Resources/qa/no-such-script", output);
+            Assert.Equal(1, code);
+        }
+
+        [Fact]
+        public void AHudPoseIsWritten()
+        {
+            string dir = Out("poses");
+            (int code, string output) = Run("--prefs-namespace qa-hudpose --map Shipment --bots 1 --hudpose kill-single --hudposes-out \"" + dir + "\"");
+            Assert.Contains("shot 1 failed 0", output);
+            Assert.Equal(0, code);
+            Assert.True(File.Exists(Path.Combine(dir, "02-kill-single.png")));
+            Directory.Delete(dir, true);
+        }
+
+        [Fact]
+        public void AnAnimationShotIsWritten()
+        {
+            string dir = Out("anim");
+            (int code, string output) = Run("--prefs-namespace qa-anim --map Shipment --bots 1 --animshots ak-raise --animshots-out \"" + dir + "\"");
+            Assert.Contains("animshots end shot 1 failed 0", output);
+            Assert.Equal(0, code);
+            Assert.True(File.Exists(Path.Combine(dir, "06-ak-raise.png")));
+            Directory.Delete(dir, true);
+        }
+
+        [Fact]
+        public void ASightShotIsWrittenAndABadPoseListRefused()
+        {
+            string dir = Out("sight");
+            (int code, string output) = Run("--prefs-namespace qa-sight --sightshots \"" + dir + "\" --sight-poses laser-off");
+            Assert.Contains("sightshots refused: --sight-poses 'laser-off' is not a list like 3,7-9", output);
+            Assert.Equal(2, code);
+            (code, output) = Run("--prefs-namespace qa-sight --map Shipment --bots 1 --sightshots \"" + dir + "\" --sight-poses 18");
+            Assert.Contains("sightshots end shot 1 failed 0", output);
+            Assert.Equal(0, code);
+            Assert.True(File.Exists(Path.Combine(dir, "18-laser-off.png")));
+            Directory.Delete(dir, true);
+        }
+
+        [Fact]
+        public void TheFilmAndTheStillsAreWritten()
+        {
+            string dir = Out("film");
+            (int code, string output) = Run("--prefs-namespace qa-film --map Shipment --bots 1 --film shipment-flyover --film-out \"" + dir + "\" --fps 2");
+            Assert.Contains("film: shipment-flyover", output);
+            Assert.Equal(0, code);
+            Assert.NotEmpty(Directory.GetFiles(dir, "*.png"));
+            string stills = Path.Combine(dir, "stills");
+            (code, output) = Run("--prefs-namespace qa-ad --map Shipment --bots 1 --adshots \"" + stills + "\" --adshots-count 1");
+            Assert.Contains("adshots: 1 of 1 still(s)", output);
+            Assert.Equal(0, code);
+            Directory.Delete(dir, true);
+        }
+
+        [Fact]
+        public void TheBenchSoakWritesItsReportTheFlightRecorderDumpsAndTheShaderTraceIsSaved()
+        {
+            string dir = Out("bench");
+            (int code, string output) = Run("--prefs-namespace qa-bench --map Shipment --bench 1 --soak --bench-out \"" + dir + "\""
+                + " --trace-shaders \"" + Path.Combine(dir, "states.graphicsstate") + "\""
+                + " --flight on --flight-dir \"" + dir + "\" --flight-dump-at-tick 30");
+            Assert.Contains("report in " + Path.Combine(dir, "bench-Shipment.txt"), output);
+            Assert.Equal(0, code);
+            Assert.True(File.Exists(Path.Combine(dir, "bench-Shipment.txt")));
+            Assert.NotEmpty(Directory.GetFiles(dir, "flight-*.json"));
+            Assert.Contains("Shader warm-up: traced", output);
+            Assert.True(File.Exists(Path.Combine(dir, "states.graphicsstate")));
+            Directory.Delete(dir, true);
+        }
+
+        [Fact]
+        public void TheFirstLaunchCheckRefusesThePlayersOwnSettings()
+        {
+            string dir = Out("firstlaunch");
+            (int code, string output) = Run("--prefs-namespace hh-firstlaunch --first-launch \"" + dir + "\" --first-launch-fixture tools/qa/fixtures/firstlaunch/old-install.json");
+            Assert.Contains("Launch with --prefs-namespace qa-firstlaunch.", output);
+            Assert.Equal(2, code);
+            Directory.Delete(dir, true);
+        }
+    }
+}
