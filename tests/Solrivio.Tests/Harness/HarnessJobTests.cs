@@ -120,15 +120,15 @@ namespace Solrivio.Tests.Harness
         }
 
         [Fact]
-        public void TheBenchSoakWritesItsReportTheFlightRecorderDumpsAndTheShaderTraceIsSaved()
+        public void ThePhotoBenchSoakWritesItsReportTheFlightRecorderDumpsAndTheShaderTraceIsSaved()
         {
             string dir = Out("bench");
-            (int code, string output) = Run("--prefs-namespace qa-bench --map Shipment --bench 1 --soak --bench-out \"" + dir + "\""
+            (int code, string output) = Run("--prefs-namespace qa-bench --map Shipment --bench 1 --soak --photo --bench-out \"" + dir + "\""
                 + " --trace-shaders \"" + Path.Combine(dir, "states.graphicsstate") + "\""
                 + " --flight on --flight-dir \"" + dir + "\" --flight-dump-at-tick 30");
             Assert.Contains("report in " + Path.Combine(dir, "bench-Shipment.txt"), output);
             Assert.Equal(0, code);
-            Assert.True(File.Exists(Path.Combine(dir, "bench-Shipment.txt")));
+            Assert.StartsWith("bench map Shipment mode FFA seconds 1.0 photo 1", File.ReadAllText(Path.Combine(dir, "bench-Shipment.txt")));
             Assert.NotEmpty(Directory.GetFiles(dir, "flight-*.json"));
             Assert.Contains("Shader warm-up: traced", output);
             Assert.True(File.Exists(Path.Combine(dir, "states.graphicsstate")));
@@ -136,12 +136,17 @@ namespace Solrivio.Tests.Harness
         }
 
         [Fact]
-        public void TheFirstLaunchCheckRefusesThePlayersOwnSettings()
+        public void TheFirstLaunchCheckSeedsAQaStoreAndRefusesAnyOther()
         {
             string dir = Out("firstlaunch");
             (int code, string output) = Run("--prefs-namespace hh-firstlaunch --first-launch \"" + dir + "\" --first-launch-fixture tools/qa/fixtures/firstlaunch/old-install.json");
             Assert.Contains("Launch with --prefs-namespace qa-firstlaunch.", output);
             Assert.Equal(2, code);
+            (code, output) = Run("--prefs-namespace qa-firstlaunch --prefs-reset --first-launch \"" + dir + "\" --first-launch-fixture tools/qa/fixtures/firstlaunch/old-install.json");
+            Assert.Equal(0, code);
+            string report = File.ReadAllText(Path.Combine(dir, "firstlaunch.json"));
+            Assert.Contains("\"scenario\":\"old-install\"", report);
+            Assert.Contains("\"refused\":\"\"", report);
             Directory.Delete(dir, true);
         }
     }
