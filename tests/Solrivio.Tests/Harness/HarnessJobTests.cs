@@ -136,6 +136,20 @@ namespace Solrivio.Tests.Harness
         }
 
         [Fact]
+        public void TheUiTestPassesItsAuditsAndTheFlowShotsRideItsMatch()
+        {
+            string dir = Out("uitest");
+            string flows = Path.Combine(dir, "flow");
+            (int code, string output) = Run("--prefs-namespace qa-uitest --prefs-reset --uitest \"" + dir + "\" --flowshots \"" + flows + "\"");
+            Assert.Contains("uitest: ok, report in " + dir, output);
+            Assert.Equal(0, code);
+            Assert.Contains("\"ok\": true", File.ReadAllText(Path.Combine(dir, "uitest.json")));
+            Assert.Contains("\"matchEnded\": true", File.ReadAllText(Path.Combine(flows, "flow.json")));
+            Assert.True(File.Exists(Path.Combine(flows, "flow-deploy.png")));
+            Directory.Delete(dir, true);
+        }
+
+        [Fact]
         public void TheFirstLaunchCheckSeedsAQaStoreAndRefusesAnyOther()
         {
             string dir = Out("firstlaunch");
