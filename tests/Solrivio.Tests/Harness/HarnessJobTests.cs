@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using Xunit;
 
@@ -9,39 +8,11 @@ namespace Solrivio.Tests.Harness
     /// and quits with its own exit code; a bad argument is refused with the code's message.</summary>
     public class HarnessJobTests
     {
-        static readonly object BuildLock = new object();
-        static string _player, _root;
-
         /// <summary>Runs the player to its own Application.Quit and hands back (exit code, stdout).</summary>
         static (int, string) Run(string args)
         {
-            lock (BuildLock)
-            {
-                if (_player == null)
-                {
-                    string root = AppContext.BaseDirectory;
-                    while (root != null && !File.Exists(Path.Combine(root, "stubs", "UnityPlayer", "UnityPlayer.csproj")))
-                        root = Path.GetDirectoryName(root);
-                    Assert.NotNull(root);
-                    var build = Process.Start(new ProcessStartInfo("dotnet", "build stubs/UnityPlayer -nologo -v q")
-                        { WorkingDirectory = root, UseShellExecute = false, RedirectStandardOutput = true });
-                    build.StandardOutput.ReadToEnd();
-                    build.WaitForExit();
-                    Assert.Equal(0, build.ExitCode);
-                    _root = root;
-                    _player = Directory.GetFiles(Path.Combine(root, "stubs", "UnityPlayer", "bin"), "UnityPlayer.dll", SearchOption.AllDirectories)[0];
-                }
-            }
-            var start = new ProcessStartInfo("dotnet", "\"" + _player + "\" -batchmode " + args)
-                { WorkingDirectory = _root, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-            using (var p = Process.Start(start))
-            {
-                p.ErrorDataReceived += (_, e) => { };
-                p.BeginErrorReadLine();
-                string output = p.StandardOutput.ReadToEnd();
-                if (!p.WaitForExit(60000)) { p.Kill(true); return (-1, output); }
-                return (p.ExitCode, output);
-            }
+            string output = Start.StartJobTests.Run(args, null, out int code, 60);
+            return (code, output);
         }
 
         static string Out(string name)
@@ -57,7 +28,7 @@ namespace Solrivio.Tests.Harness
             (int code, string output) = Run("--prefs-namespace qa-server --map Shipment --bots 3 --script server");
             Assert.Contains("script end ok name=server", output);
             Assert.Equal(0, code);
-            Assert.Contains("script end ok", File.ReadAllText(Path.Combine(_root, "001_Assets", "bench", "qa", "server.log")));
+            Assert.Contains("script end ok", File.ReadAllText(Path.Combine(Start.StartJobTests.Root, "001_Assets", "bench", "qa", "server.log")));
         }
 
         [Fact]

@@ -43,7 +43,7 @@ namespace Solrivio.Tests.Start
         /// is its exit code.</summary>
         internal static string Run(string args, string stopAt, out int code, int seconds = 30)
         {
-            var start = new ProcessStartInfo("dotnet", "\"" + Player() + "\" -batchmode --prefs-namespace qa-starttest " + args)
+            var start = new ProcessStartInfo("dotnet", "\"" + Player() + "\" -batchmode " + (args.Contains("--prefs-namespace") ? "" : "--prefs-namespace qa-starttest ") + args)
                 { WorkingDirectory = _root, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
             var log = new StringBuilder();
             using (var p = Process.Start(start))
