@@ -98,7 +98,15 @@ namespace Solrivio.Game
             }
             if (Application.isBatchMode && _brains.Count > 0)
                 Debug.Log("[Solrivio] bots: " + _brains.Count + " brains difficulty=" + runner.Difficulty
-                          + " aggression=" + runner.BotAggression + " grenades=" + (runner.BotGrenades ? "on" : "off"));
+                          + " aggression=" + runner.BotAggression + " grenades=" + (runner.BotGrenades ? "on" : "off") + " tiers=" + Tiers());
+        }
+
+        /// <summary>The tier each brain plays, in seat order, for the batch log.</summary>
+        string Tiers()
+        {
+            var words = new string[_brains.Count];
+            for (int i = 0; i < words.Length; i++) words[i] = _brains[i].TierWord;
+            return string.Join(",", words);
         }
 
         void OnDestroy()
