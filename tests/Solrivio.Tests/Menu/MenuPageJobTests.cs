@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 using Solrivio.Game;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.LowLevel;
@@ -72,6 +73,33 @@ namespace Solrivio.Tests.Menu
                 Assert.Same(profile, menu.Stack.Top);
                 PressEscape(menu);
                 Assert.Same(start, menu.Stack.Top);
+                UnityEngine.Object.DestroyImmediate(menu.gameObject);
+            }
+        }
+        [Fact]
+        public void StartMatchLoadsTheChosenMapAndQuitEndsThePlayer()
+        {
+            using (Prefs.UseMemoryForTests(new MemoryPrefs()))
+            {
+                var menu = new UnityEngine.GameObject("Menu").AddComponent<MenuController>();
+                var start = (StartPage)menu.Stack.Top;
+                Click(start.Play);
+                var play = (PlayPage)menu.Stack.Top;
+                string before = MatchSettings.Map;
+                Click(play.Settings.MapRow.Next);
+                Assert.NotEqual(before, MatchSettings.Map);
+                Click(play.StartButton);
+                Assert.Equal(MatchSettings.Map, MapLoader.LastRequested);
+                Assert.False(MatchSettings.Networked);
+
+                // The stand-in's player loop ends at the end of a frame once Quit was asked for.
+                FieldInfo quit = typeof(UnityEngine.Application).GetField("s_QuitRequested", BindingFlags.NonPublic | BindingFlags.Static);
+                menu.Stack.Pop();
+                Click(start.Quit);
+                Assert.True((bool)quit.GetValue(null));
+                quit.SetValue(null, false);
+                MatchSettings.Map = before;
+                MatchSettings.Applied = false;
                 UnityEngine.Object.DestroyImmediate(menu.gameObject);
             }
         }
