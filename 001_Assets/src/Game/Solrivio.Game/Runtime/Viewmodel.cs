@@ -511,7 +511,8 @@ namespace Solrivio.Game
             _frame.TodayDrawEuler = _output.DrawEuler;
             MeleeSwingOffset(_frame.Melee01, KnifeSwings.ForehandThrust, KnifeSwings.ForehandSweepDeg,
                 out _frame.TodayKnifePos, out _frame.TodayKnifeEuler);
-            _frame.TodayResting = _output.RestingSet ? _output.Resting : 0f;
+            // An action that locks open on empty stays parked open while the gun is empty.
+            _frame.TodayResting = _frame.Recipe != null && _frame.Recipe.ActionOpenOnEmpty && _frame.LastRound ? 1f : 0f;
             _frame.MotionScale = PlayerUiPrefs.WeaponMotionScale;
             _frame.Epoch = _epoch;
             _frame.GunEpoch = _gunEpoch;
@@ -648,7 +649,7 @@ namespace Solrivio.Game
             else
             {
                 GunModels.ResetReloadParts(gun);
-                float action = Mathf.Max(_output.Action, _output.RestingSet ? _output.Resting : 0f);
+                float action = Mathf.Max(_output.Action, _output.RestingSet ? _output.Resting : _frame.TodayResting);
                 if (gun.CyclePart != null)
                 {
                     gun.CyclePart.localPosition = gun.CyclePartHome + Vector3.back * (gun.CycleTravel * action);
