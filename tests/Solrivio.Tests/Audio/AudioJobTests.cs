@@ -14,9 +14,9 @@ namespace Solrivio.Tests.Audio
         static readonly object BuildLock = new object();
         static string _root, _player;
 
-        /// <summary>Runs the player with the flags until it exits or <paramref name="until"/> shows in
-        /// its output; returns the output and the exit code (-1 when it was ended).</summary>
-        static (string output, int code) Run(string args, string until, int seconds)
+        /// <summary>Runs the player with the flags until it quits; returns the output and the exit
+        /// code (-1 when it was ended after <paramref name="seconds"/>).</summary>
+        static (string output, int code) Run(string args, int seconds)
         {
             lock (BuildLock)
             {
@@ -41,12 +41,7 @@ namespace Solrivio.Tests.Audio
                 p.OutputDataReceived += (_, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
                 p.BeginOutputReadLine();
                 p.BeginErrorReadLine();
-                var clock = Stopwatch.StartNew();
-                while (!p.HasExited && clock.Elapsed.TotalSeconds < seconds)
-                {
-                    lock (output) if (until != null && output.ToString().Contains(until)) break;
-                    p.WaitForExit(200);
-                }
+                p.WaitForExit(seconds * 1000);
                 int code = p.HasExited ? p.ExitCode : -1;
                 if (!p.HasExited) p.Kill(true);
                 p.WaitForExit();
@@ -57,7 +52,7 @@ namespace Solrivio.Tests.Audio
         [Fact]
         public void TheDemoPlaysEveryRowLogsItAndQuitsClean()
         {
-            var run = Run("--map Shipment --bots 1 --audio-demo --gap 0.02", null, 120);
+            var run = Run("--map Shipment --bots 1 --audio-demo --gap 0.02", 40);
             Assert.Equal(0, run.code);
             string log = Path.Combine(_root, "001_Assets", "bench", "shipment", "audio-demo.log");
             string[] lines = File.ReadAllLines(log);
@@ -69,7 +64,10 @@ namespace Solrivio.Tests.Audio
         [Fact]
         public void TheProbeReportsAMatchMixInsideTheGate()
         {
-            var run = Run("--map Shipment --bots 3 --audio-probe", "[Solrivio] audio_out", 90);
+            string dir = Path.Combine(Path.GetTempPath(), "solrivio-audio-probe");
+            var run = Run("--map Shipment --bots 3 --audio-probe --bench 11 --bench-out " + dir, 40);
+            Assert.Equal(0, run.code);
+            Directory.Delete(dir, true);
             string line = run.output.Split('\n').FirstOrDefault(l => l.Contains("[Solrivio] audio_out"));
             Assert.NotNull(line);
             Assert.Contains("clipped_samples 0 ", line);

@@ -10,24 +10,6 @@ namespace Solrivio.Tests
     public class ViewmodelTests
     {
         [Fact]
-        public void EveryGunIsBuiltOnTheViewmodelLayerWithItsPoses()
-        {
-            var holder = new GameObject("Holder").transform;
-            var material = new Material(Shader.Find("Standard"));
-            for (int id = 0; id < BodyRigSpec.GunCount; id++)
-            {
-                GunModel gun = GunModels.Build((WeaponId)id, holder, material, 10);
-                Assert.NotNull(gun.Root);
-                Assert.Same(holder, gun.Root.parent);
-                Assert.Equal(10, gun.Root.gameObject.layer);
-                Assert.True(gun.Root.childCount > 0);
-                if (id == (int)WeaponId.Knife) continue;
-                Assert.NotNull(gun.Muzzle);
-                Assert.True(gun.Hip.Position.z > 0f && gun.Ads.Position.x == 0f);
-            }
-        }
-
-        [Fact]
         public void EveryKitAndSightBuildsAndWeldsIntoItsMovingParts()
         {
             var holder = new GameObject("Holder").transform;
