@@ -6,7 +6,8 @@ using Xunit;
 namespace Solrivio.Tests
 {
     /// <summary>The first-person gun in a match as the player runs it: the viewmodel joins the
-    /// runner, and --animshots drives its animation layers through every pose.</summary>
+    /// runner, --animshots drives its animation layers through every pose, and --sightshots
+    /// brings each sight and laser to the eye.</summary>
     public class WeaponJobTests
     {
         [Fact]
@@ -16,6 +17,16 @@ namespace Solrivio.Tests
             string line = StartJobTests.RunUntil("--map Shipment --bots 0 --animshots all --animshots-out " + dir, "animshots end", 40);
             if (Directory.Exists(dir)) Directory.Delete(dir, true);
             Assert.EndsWith("animshots end shot " + AnimShotPoses.All.Length + " failed 0", line);
+        }
+
+        [Fact]
+        public void EverySightPoseOfTheMapIsAimedAndShot()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "solrivio-sightshots");
+            string line = StartJobTests.RunUntil("--map Shipment --bots 1 --sightshots " + dir, "sightshots end", 40);
+            if (Directory.Exists(dir)) Directory.Delete(dir, true);
+            Assert.Contains(" failed 0 ", line);
+            Assert.DoesNotContain(" shot 0 ", line);
         }
     }
 }
