@@ -5,6 +5,7 @@ using Xunit;
 namespace Solrivio.Tests.Audio
 {
     /// <summary>--audio-probe's gate, read from the mix the listener hands its probe.</summary>
+    [Collection("Unity objects")]
     public class AudioProbeTests
     {
         [Fact]

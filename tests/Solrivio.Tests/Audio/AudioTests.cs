@@ -7,6 +7,7 @@ namespace Solrivio.Tests.Audio
 {
     /// <summary>The sound bank's synthesised takes, a mechanical clip's lead, and the own-hit rules
     /// the hit ticks, callouts and damage cue are played by.</summary>
+    [Collection("Unity objects")]
     public class AudioTests
     {
         static readonly SoundBank Bank = new SoundBank();
