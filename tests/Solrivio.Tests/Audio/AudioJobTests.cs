@@ -8,7 +8,7 @@ using Xunit;
 namespace Solrivio.Tests.Audio
 {
     /// <summary>The audio jobs as the player runs them: --audio-demo through every sound, and
-    /// --audio-probe's report of a running match's mix.</summary>
+    /// --audio-probe's report of a running match's mix at the master volume the settings hold.</summary>
     public class AudioJobTests
     {
         static readonly object BuildLock = new object();
@@ -62,15 +62,16 @@ namespace Solrivio.Tests.Audio
         }
 
         [Fact]
-        public void TheProbeReportsAMatchMixInsideTheGate()
+        public void TheProbeReportsAMatchMixAtTheSetVolumeInsideTheGate()
         {
             string dir = Path.Combine(Path.GetTempPath(), "solrivio-audio-probe");
-            var run = Run("--map Shipment --bots 3 --audio-probe --bench 11 --bench-out " + dir, 40);
+            var run = Run("--map Shipment --bots 3 --audio-probe --pref solrivio.volume=0.6 --bench 11 --bench-out " + dir, 40);
             Assert.Equal(0, run.code);
             Directory.Delete(dir, true);
             string line = run.output.Split('\n').FirstOrDefault(l => l.Contains("[Solrivio] audio_out"));
             Assert.NotNull(line);
             Assert.Contains("clipped_samples 0 ", line);
+            Assert.Contains(" master 0.60 ", line);
             Assert.Contains("gate ok", line);
         }
     }
