@@ -10,7 +10,7 @@ namespace Solrivio.Tests.Range
         static string RunScript(string script)
         {
             // The player runs from the repository root.
-            return Start.StartJobTests.Run("--map Range --script tests/Solrivio.Tests/Range/qa/" + script + ".json", "script end", out _, 120);
+            return Start.StartJobTests.Run("--prefs-namespace rangetest-" + script + " --map Range --script tests/Solrivio.Tests/Range/qa/" + script + ".json", "script end", out _, 120);
         }
 
         [Theory]
