@@ -1,5 +1,9 @@
 using System;
 using System.IO;
+using Solrivio.Game;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.LowLevel;
 using Xunit;
 
 namespace Solrivio.Tests.Harness
@@ -133,6 +137,65 @@ namespace Solrivio.Tests.Harness
             Assert.Contains("\"scenario\":\"old-install\"", report);
             Assert.Contains("\"refused\":\"\"", report);
             Directory.Delete(dir, true);
+        }
+
+        [Theory]
+        [InlineData("--map Shipment --bots 1 --hudpose nosuch --hudposes-out {0}", "hudposes refused: unknown pose 'nosuch'")]
+        [InlineData("--map Shipment --bots 1 --animshots nosuch --animshots-out {0}", "animshots refused: unknown pose 'nosuch'")]
+        [InlineData("--map Shipment --bots 1 --film no-such-shot", "film refused: no shot at no-such-shot")]
+        [InlineData("--map Shipment --bots 1 --adshots {0} --adshots-count 0", "adshots refused: --adshots-count needs a whole number of stills, 1 or more")]
+        [InlineData("--map Shipment --bots 1 --bench soon", "bench refused: --bench 'soon' is not a number of seconds above 0")]
+        [InlineData("--prefs-namespace qa-badfixture --first-launch {0} --first-launch-fixture tools/qa/fixtures/firstlaunch/no-such.json", "could not read the fixture tools/qa/fixtures/firstlaunch/no-such.json")]
+        public void ABadArgumentIsRefusedWithTheHarnesssOwnMessageAndCode2(string args, string message)
+        {
+            string dir = Out("refused");
+            (int code, string output) = Run(string.Format(args, "\"" + dir + "\""));
+            Assert.Contains(message, output);
+            Assert.Equal(2, code);
+            Directory.Delete(dir, true);
+        }
+
+        [Fact]
+        public void TheMenuShotSwitchMarksTheMenuRunUnattended()
+        {
+            // An unattended run picks no quality tier for the player on a fresh store.
+            string output = Start.StartJobTests.Run("--prefs-namespace qa-menushot --prefs-reset --menu-shot", null, out _, 8);
+            Assert.Contains("build commit=", output);
+            Assert.DoesNotContain("first launch: quality", output);
+        }
+    }
+
+    /// <summary>The F1 tuning panel on a match the player loop runs in this process.</summary>
+    [Collection("Player")]
+    public class TuningPanelJobTests
+    {
+        [Fact]
+        public void F1OpensTheTuningPanelOverARunningMatchAndF1ClosesIt()
+        {
+            TuningPanel panel = null;
+            int stage = 0, at = 0;
+            bool inputOffWhileOpen = false, inputBack = false;
+            CursorLockMode cursor = CursorLockMode.Locked;
+            Hud.HudJobTests.Play("FFA", (r, n) =>
+            {
+                if (n < 20) return false;
+                if (stage == 0) { panel = r.GetComponent<TuningPanel>(); InputSystem.QueueStateEvent(Keyboard.current, new KeyboardState(Key.F1)); stage = 1; }
+                else if (stage == 1 && panel.IsOpen)
+                {
+                    inputOffWhileOpen = !r.Input.Enabled;
+                    cursor = Cursor.lockState;
+                    InputSystem.QueueStateEvent(Keyboard.current, new KeyboardState());
+                    stage = 2; at = Time.frameCount;
+                }
+                else if (stage == 2 && Time.frameCount > at + 2) { InputSystem.QueueStateEvent(Keyboard.current, new KeyboardState(Key.F1)); stage = 3; }
+                else if (stage == 3 && !panel.IsOpen) { inputBack = r.Input.Enabled; InputSystem.QueueStateEvent(Keyboard.current, new KeyboardState()); return true; }
+                return false;
+            }, 1500);
+            Assert.NotNull(panel);
+            Assert.True(stage == 3 && inputBack, "stage " + stage + " input back " + inputBack);
+            Assert.True(inputOffWhileOpen);
+            Assert.Equal(CursorLockMode.None, cursor);
+            Assert.Contains("Game config", panel.SectionTitles());
         }
     }
 }

@@ -9,7 +9,7 @@ namespace Solrivio.Tests.Harness
 {
     /// <summary>The QA and capture harnesses: the pose table, the QA scripts, the first-launch
     /// fixtures, the demo profile, the film's shot and cursor, the sight-shot switches, the bench's
-    /// first uses and the UI test's seam.</summary>
+    /// first uses, the tuning panel's save and the UI test's seam.</summary>
     public class HarnessTests
     {
         static string Root()
@@ -144,6 +144,17 @@ namespace Solrivio.Tests.Harness
             Assert.Equal("first GrenadeThrown frag", firsts.Event(SimEventKind.GrenadeThrown, WeaponDefs.LethalTag));
             Assert.Equal("first GrenadeThrown flash", firsts.Event(SimEventKind.GrenadeThrown, WeaponDefs.TacticalTag));
             Assert.Null(firsts.Event(SimEventKind.GrenadeThrown, WeaponDefs.TacticalTag));
+        }
+
+        [Fact]
+        public void TheTuningPanelsSaveKeepsTheSavedFilesLobbyOptionsAndTheLiveRest()
+        {
+            GameConfig live = ConfigStore.Shipped(), saved = ConfigStore.Shipped(), written = new GameConfig();
+            live.TimeLimit = 99f;
+            live.Gravity = 5f;
+            Assert.True(TuningPanel.WriteWithoutLobbyOptions(live, saved, c => { UnityEngine.JsonUtility.FromJsonOverwrite(UnityEngine.JsonUtility.ToJson(c), written); return true; }));
+            Assert.Equal((saved.TimeLimit, 5f), (written.TimeLimit, written.Gravity));
+            Assert.Equal(99f, live.TimeLimit);
         }
 
         [Fact]
