@@ -295,7 +295,7 @@ namespace Solrivio.Sim
         public int LowestFreeId()
         {
             for (int i = 0; i < Combatants.Count; i++)
-                if (!Combatants[i].Present) return i;
+                if (!Combatants[i].Present && string.IsNullOrEmpty(Combatants[i].Name)) return i;
             return Combatants.Count;
         }
 
