@@ -2,7 +2,7 @@ using Solrivio.Game;
 using Solrivio.Sim;
 using Xunit;
 
-namespace Solrivio.Tests
+namespace Solrivio.Tests.Weapons
 {
     public class SightsTests
     {

@@ -4,7 +4,7 @@ using UnityEngine;
 using UnityEngine.Rendering;
 using Xunit;
 
-namespace Solrivio.Tests
+namespace Solrivio.Tests.Weapons
 {
     [Collection("Unity objects")]
     public class ViewmodelTests

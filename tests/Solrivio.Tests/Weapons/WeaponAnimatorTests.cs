@@ -3,7 +3,7 @@ using Solrivio.Sim;
 using UnityEngine;
 using Xunit;
 
-namespace Solrivio.Tests
+namespace Solrivio.Tests.Weapons
 {
     public class WeaponAnimatorTests
     {

@@ -3,7 +3,7 @@ using Solrivio.Game;
 using Solrivio.Tests.Start;
 using Xunit;
 
-namespace Solrivio.Tests
+namespace Solrivio.Tests.Weapons
 {
     /// <summary>The first-person gun in a match as the player runs it: the viewmodel joins the
     /// runner, --animshots drives its animation layers through every pose, and --sightshots
