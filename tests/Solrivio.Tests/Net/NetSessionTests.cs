@@ -100,6 +100,33 @@ namespace Solrivio.Tests.Net
             Assert.Equal("refused: " + JoinRequest.WrongKeyReason, NetSession.Status);
         }
 
+        [Fact]
+        public void TheHostsPublicAddressIsAskedOfTheServerOnlineJsonNames()
+        {
+            ushort port;
+            using (var probe = new TcpListener(IPAddress.Loopback, 0)) { probe.Start(); port = (ushort)((IPEndPoint)probe.LocalEndpoint).Port; }
+            using (var official = new HttpListener())
+            {
+                official.Prefixes.Add("http://127.0.0.1:" + port + "/");
+                official.Start();
+                official.BeginGetContext(ar =>
+                {
+                    HttpListenerContext c = official.EndGetContext(ar);
+                    byte[] body = System.Text.Encoding.ASCII.GetBytes("203.0.113.7");
+                    c.Response.OutputStream.Write(body, 0, body.Length);
+                    c.Response.Close();
+                }, null);
+                OnlineConfig.LoadFrom("{\"server\":\"ws://127.0.0.1:" + port + "\"}");
+                string seen = null;
+                UnityEngine.Events.UnityAction<UnityEngine.SceneManagement.Scene, UnityEngine.SceneManagement.LoadSceneMode> loaded = (scene, mode) =>
+                    NetBootstrap.EnsureCreated().FetchPublicAddress(a => { seen = a; UnityEngine.Application.Quit(0); });
+                UnityEngine.SceneManagement.SceneManager.sceneLoaded += loaded;
+                try { UnityEngine.PlayerLoopHost.Run(new Assembly[0], new[] { "Menu" }); }
+                finally { UnityEngine.SceneManagement.SceneManager.sceneLoaded -= loaded; OnlineConfig.Reload(); }
+                Assert.Equal("203.0.113.7", seen);
+            }
+        }
+
         public void Dispose()
         {
             NetSession.Leave();

@@ -260,7 +260,10 @@ namespace Solrivio.Game.Net
 
         static IEnumerator FetchPublicAddressRoutine(Action<string> onDone)
         {
-            using (var request = UnityWebRequest.Get("https://api.ipify.org"))
+            // The official server this build names (Resources/online.json) is asked: over http(s) it answers with the caller's address.
+            string official = OnlineConfig.OfficialAddress;
+            if (official.Length == 0) { onDone("(offline)"); yield break; }
+            using (var request = UnityWebRequest.Get("http" + official.Substring(2)))
             {
                 request.timeout = PublicAddressTimeoutSeconds;
                 yield return request.SendWebRequest();
@@ -276,7 +279,7 @@ namespace Solrivio.Game.Net
 
         /// The address another device on this network would reach this one at.
         ///
-        /// A UDP socket "connected" to a public address sends nothing, but it makes the OS pick the interface it would route through, and that interface's address is the one the LAN can reach. Returns `""` on WebGL.
+        /// A UDP socket "connected" to the official server's address (Resources/online.json) sends nothing, but it makes the OS pick the interface it would route through, and that interface's address is the one the LAN can reach. Returns `""` on WebGL.
         public static string LanAddress()
         {
             if (_lanIp != null) return _lanIp;
@@ -286,7 +289,8 @@ namespace Solrivio.Game.Net
                 using (var socket = new System.Net.Sockets.Socket(System.Net.Sockets.AddressFamily.InterNetwork,
                            System.Net.Sockets.SocketType.Dgram, System.Net.Sockets.ProtocolType.Udp))
                 {
-                    socket.Connect("8.8.8.8", 65530);
+                    JoinAddress.TryParse(OnlineConfig.OfficialAddress, out var official, out _);
+                    socket.Connect(official.Host ?? "", 65530);
                     if (socket.LocalEndPoint is System.Net.IPEndPoint end && end.Address != null
                         && !System.Net.IPAddress.IsLoopback(end.Address))
                         return _lanIp = end.Address.ToString();
