@@ -58,15 +58,109 @@ namespace Solrivio.Tests.Net
         }
 
         [Fact]
-        public void TheNetSmokeCheckJoinsOverLoopbackAndPasses()
+        public void TheNetSmokeCheckJoinsOverALoopbackTheImpairmentFlagsSlowAndPasses()
         {
             var lines = new List<string>();
-            using (Process p = Start("--map Shipment --netsmoke --port " + FreePort(), lines))
+            using (Process p = Start("--map Shipment --netsmoke --port " + FreePort() + " --lag 40 --loss 10 --netseed 7", lines))
             {
                 string line = WaitFor(lines, "[Solrivio] netsmoke:", 20);
                 Assert.True(p.WaitForExit(30000));
                 Assert.Contains("netsmoke: ok", line);
                 Assert.Equal(0, p.ExitCode);
+                Assert.NotNull(WaitFor(lines, "LINK IMPAIRMENT ARMED - 40 ms one-way latency on every send, 10 % of unreliable datagrams dropped, seed 7.", 1));
+                // Both ends hold each send 40 ms: the round trip is at least their sum.
+                string rtt = line.Substring(line.IndexOf("rtt_ms=") + 7).Split(' ')[0];
+                Assert.True(float.Parse(rtt, System.Globalization.CultureInfo.InvariantCulture) >= 80f, line);
+            }
+        }
+
+        // The client player's menu, stepped once a frame: MULTIPLAYER, JOIN, the server's address, JOIN;
+        // once it plays, a second join finds the room full.
+        sealed class JoinThroughMenu : UnityEngine.MonoBehaviour
+        {
+            public ushort Port;
+            public int Step;
+            public string FullReason;
+            public float EndedAt;
+            public readonly List<string> Maps = new List<string>();
+            readonly float _until = UnityEngine.Time.realtimeSinceStartup + 120f;
+            GameRunner _runner;
+            NetworkManager _second;
+
+            void Update()
+            {
+                if (UnityEngine.Time.realtimeSinceStartup > _until) { UnityEngine.Application.Quit(1); return; }
+                GameRunner runner = FindObjectOfType<GameRunner>();
+                if (runner != null && runner != _runner && runner.IsNetClient && NetSession.ClientCore.SnapshotsReceived > 0) { if ((object)_runner != null) EndedAt = _runner.Sim.Match.Elapsed; _runner = runner; Maps.Add(runner.MapName); }
+                MenuController menu = FindObjectOfType<MenuController>();
+                if (Step == 0 && menu != null) ((StartPage)menu.Stack.Top).Multiplayer.Button.onClick.Invoke();
+                else if (Step == 1) ((MultiplayerPage)menu.Stack.Top).JoinButton.Button.onClick.Invoke();
+                else if (Step == 2)
+                {
+                    JoinDialog.Current.Address.Set("127.0.0.1:" + Port);
+                    JoinDialog.Current.JoinButton.Button.onClick.Invoke();
+                }
+                else if (Step == 3 && Maps.Count == 1)
+                {
+                    var writer = new NetWriter(64);
+                    new JoinRequest { ProtocolVersion = NetHostCore.ProtocolVersion, Name = "late", Team = -1 }.Write(writer);
+                    _second = new UnityEngine.GameObject("late").AddComponent<NetworkManager>();
+                    var transport = _second.gameObject.AddComponent<UnityTransport>();
+                    transport.SetConnectionData(true, "127.0.0.1", Port, "127.0.0.1");
+                    _second.NetworkConfig = new NetworkConfig { NetworkTransport = transport, ConnectionApproval = true, ConnectionData = writer.Buffer.AsSpan(0, writer.Length).ToArray() };
+                    DontDestroyOnLoad(_second.gameObject);
+                    _second.StartClient();
+                }
+                else if (Step == 4 && !_second.IsListening) FullReason = _second.DisconnectReason;
+                else if (Step == 5 && Maps.Count == 2) UnityEngine.Application.Quit(0);
+                else return;
+                Step++;
+            }
+        }
+
+        [Fact]
+        public void AClientPlayerJoinsTheServerFromItsMenuAndFollowsTheRotationAtTheTimeLimit()
+        {
+            // This run's persistent data (the server's config, the client's prefs) lives in a home of its own.
+            string home = Path.Combine(Path.GetTempPath(), "solrivio-net-" + Guid.NewGuid().ToString("N")), realHome = Environment.GetEnvironmentVariable("HOME");
+            string data = Directory.CreateDirectory(Path.Combine(home, ".config", "unity3d", "Solrivio", "Solrivio")).FullName;
+            File.WriteAllText(Path.Combine(data, ServerRunner.ConfigFile), "{\"humanCap\":1,\"intermissionSeconds\":0,\"timeLimitSeconds\":30,"
+                + "\"rotation\":[{\"map\":\"shipment\",\"mode\":\"ffa\"},{\"map\":\"rust\",\"mode\":\"tdm\"}]}");
+            Environment.SetEnvironmentVariable("HOME", home);
+            ushort port = FreePort();
+            var lines = new List<string>();
+            JoinThroughMenu driver = null;
+            UnityEngine.Events.UnityAction<UnityEngine.SceneManagement.Scene, UnityEngine.SceneManagement.LoadSceneMode> loaded = (scene, mode) =>
+            {
+                if (driver != null) return;
+                driver = new UnityEngine.GameObject("join").AddComponent<JoinThroughMenu>();
+                driver.Port = port;
+                UnityEngine.Object.DontDestroyOnLoad(driver.gameObject);
+            };
+            Process p = Start("--server --port " + port, lines);
+            try
+            {
+                Assert.NotNull(WaitFor(lines, "[Solrivio] server event map map=Shipment", 20));
+                typeof(UnityEngine.Application).GetField("s_BatchMode", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, true);
+                UnityEngine.SceneManagement.SceneManager.sceneLoaded += loaded;
+                int code = UnityEngine.PlayerLoopHost.Run(new[] { typeof(GameRunner).Assembly }, new[] { "Menu", "Shipment", "Rust", "Nuketown", "Range" });
+                Assert.True(code == 0, "stopped at step " + driver.Step + ", maps " + string.Join(",", driver.Maps) + ", status " + NetSession.Status);
+                Assert.Equal(new[] { "Shipment", "Rust" }, driver.Maps);   // each loaded on a Welcome, with snapshots coming
+                Assert.Equal("playing on 127.0.0.1:" + port, NetSession.Status);
+                Assert.InRange(driver.EndedAt, 30f, 31f);   // the first map's match ran to the config's time limit
+                Assert.Equal(NetHostCore.FullReason(1), driver.FullReason);
+                Assert.NotNull(WaitFor(lines, "[Solrivio] server event join id=", 1));
+                Assert.NotNull(WaitFor(lines, "[Solrivio] server event map map=Rust", 1));
+            }
+            finally
+            {
+                UnityEngine.SceneManagement.SceneManager.sceneLoaded -= loaded;
+                NetSession.Leave();
+                MatchSettings.Networked = MatchSettings.Applied = false;
+                p.Kill(true);
+                p.WaitForExit();
+                Environment.SetEnvironmentVariable("HOME", realHome);
+                Directory.Delete(home, true);
             }
         }
 
