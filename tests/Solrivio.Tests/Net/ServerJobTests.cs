@@ -83,6 +83,7 @@ namespace Solrivio.Tests.Net
             public string FullReason;
             public float EndedAt;
             public readonly List<string> Maps = new List<string>();
+            public readonly List<float> Limits = new List<float>();
             readonly float _until = UnityEngine.Time.realtimeSinceStartup + 120f;
             GameRunner _runner;
             NetworkManager _second;
@@ -91,7 +92,7 @@ namespace Solrivio.Tests.Net
             {
                 if (UnityEngine.Time.realtimeSinceStartup > _until) { UnityEngine.Application.Quit(1); return; }
                 GameRunner runner = FindObjectOfType<GameRunner>();
-                if (runner != null && runner != _runner && runner.IsNetClient && NetSession.ClientCore.SnapshotsReceived > 0) { if ((object)_runner != null) EndedAt = _runner.Sim.Match.Elapsed; _runner = runner; Maps.Add(runner.MapName); }
+                if (runner != null && runner != _runner && runner.IsNetClient && NetSession.ClientCore.SnapshotsReceived > 0) { if ((object)_runner != null) EndedAt = _runner.Sim.Match.Elapsed; _runner = runner; Maps.Add(runner.MapName); Limits.Add(runner.Config.TimeLimit); }
                 MenuController menu = FindObjectOfType<MenuController>();
                 if (Step == 0 && menu != null) ((StartPage)menu.Stack.Top).Multiplayer.Button.onClick.Invoke();
                 else if (Step == 1) ((MultiplayerPage)menu.Stack.Top).JoinButton.Button.onClick.Invoke();
@@ -148,6 +149,7 @@ namespace Solrivio.Tests.Net
                 Assert.Equal(new[] { "Shipment", "Rust" }, driver.Maps);   // each loaded on a Welcome, with snapshots coming
                 Assert.Equal("playing on 127.0.0.1:" + port, NetSession.Status);
                 Assert.InRange(driver.EndedAt, 30f, 31f);   // the first map's match ran to the config's time limit
+                Assert.Equal(new[] { 30f, 30f }, driver.Limits);   // which the Welcome told the client
                 Assert.Equal(NetHostCore.FullReason(1), driver.FullReason);
                 Assert.NotNull(WaitFor(lines, "[Solrivio] server event join id=", 1));
                 Assert.NotNull(WaitFor(lines, "[Solrivio] server event map map=Rust", 1));

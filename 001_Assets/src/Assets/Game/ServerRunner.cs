@@ -203,6 +203,7 @@ namespace Solrivio.Game
             MatchSettings.Difficulty = _config.botDifficulty;
             MatchSettings.Applied = true;
             MatchSettings.Networked = true;
+            MatchOptions.TimeLimitSeconds = ServerPlan.TimeLimitFor(entry, _config);
             NetSession.UpdateHostSettings(scene, mode, MatchSettings.BotCount, 0);
             int next = ServerPlan.NextIndex(_config.rotation, index, Application.CanStreamedLevelBeLoaded);
             if (NetSession.HostCore != null && next >= 0)
