@@ -76,32 +76,127 @@ namespace Solrivio.Tests.Menu
                 UnityEngine.Object.DestroyImmediate(menu.gameObject);
             }
         }
-        [Fact]
-        public void StartMatchLoadsTheChosenMapAndQuitEndsThePlayer()
+
+        /// <summary>Tries the step it is on once a frame, in the player loop; a stuck run quits after 4000 frames.</summary>
+        sealed class Steps : UnityEngine.MonoBehaviour
         {
+            public Func<bool>[] List;
+            public int Done;
+
+            void Update()
+            {
+                if (UnityEngine.Time.frameCount > 4000) UnityEngine.Application.Quit(1);
+                if (Done < List.Length && List[Done]()) Done++;
+            }
+        }
+
+        static void Keys(params Key[] down)
+        {
+            InputSystem.QueueStateEvent(Keyboard.current, new KeyboardState(down));
+        }
+
+        [Fact]
+        public void StartMatchPlaysTheChosenMapAndThePauseMenuLeadsBackToTheMenu()
+        {
+            MenuController menu = null;
+            GameRunner runner = null;
+            PauseMenu pause = null;
+            string chosen = null, played = null;
+            bool loading = false, paused = false, resumed = false, onClasses = false, onSettings = false, backAtStart = false;
+            int bots = 0, tick = 0, chosenClass = -1;
+            Func<bool>[] steps =
+            {
+                () =>
+                {
+                    menu = UnityEngine.Object.FindObjectOfType<MenuController>();
+                    if (menu == null) return false;
+                    Click(((StartPage)menu.Stack.Top).Play);
+                    var play = (PlayPage)menu.Stack.Top;
+                    Click(play.Settings.MapRow.Next);
+                    chosen = MatchSettings.Map;
+                    Click(play.StartButton);
+                    loading = MapLoader.Busy && UnityEngine.Object.FindObjectOfType<MapLoader>().Page != null;
+                    return true;
+                },
+                () =>
+                {
+                    runner = GameRunner.Instance;
+                    if (runner == null || MapLoader.Busy || runner.Sim.Tick < 60) return false;
+                    played = runner.MapName;
+                    foreach (Solrivio.Sim.CombatantState c in runner.Sim.Combatants) if (c.IsBot) bots++;
+                    pause = runner.GetComponent<PauseMenu>();
+                    Keys(Key.Escape);
+                    return true;
+                },
+                () =>
+                {
+                    if (!pause.IsOpen) return false;
+                    Keys();
+                    paused = runner.Paused && pause.Stack.Top == pause.Main;
+                    Click(pause.Main.ResumeButton);
+                    resumed = !pause.IsOpen && !runner.Paused;
+                    tick = runner.Sim.Tick;
+                    return true;
+                },
+                () => { if (runner.Sim.Tick < tick + 10) return false; Keys(Key.Escape); return true; },
+                () =>
+                {
+                    if (!pause.IsOpen) return false;
+                    Keys();
+                    Click(pause.Main.ClassButton);
+                    onClasses = pause.Stack.Top == pause.Classes;
+                    Click(pause.Classes.Cards[2]);
+                    chosenClass = pause.IsOpen ? -1 : MatchSettings.ClassIndex;
+                    return true;
+                },
+                () => { Keys(Key.Escape); return true; },
+                () =>
+                {
+                    if (!pause.IsOpen) return false;
+                    Keys();
+                    Click(pause.Main.SettingsButton);
+                    onSettings = pause.Stack.Top == pause.Settings;
+                    pause.Stack.Pop();
+                    Click(pause.Main.LeaveButton);
+                    return true;
+                },
+                () =>
+                {
+                    menu = UnityEngine.Object.FindObjectOfType<MenuController>();
+                    if (menu == null || GameRunner.Instance != null) return false;
+                    backAtStart = menu.Stack.Top is StartPage;
+                    Click(((StartPage)menu.Stack.Top).Quit);
+                    return true;
+                },
+            };
+            Steps driver = null;
+            UnityEngine.Events.UnityAction<UnityEngine.SceneManagement.Scene, UnityEngine.SceneManagement.LoadSceneMode> join = (s, m) =>
+            {
+                if (driver != null) return;
+                driver = new UnityEngine.GameObject("Steps").AddComponent<Steps>();
+                driver.List = steps;
+                UnityEngine.Object.DontDestroyOnLoad(driver.gameObject);
+            };
+            int code;
+            string before = MatchSettings.Map;
+            int classBefore = MatchSettings.ClassIndex;
             using (Prefs.UseMemoryForTests(new MemoryPrefs()))
             {
-                var menu = new UnityEngine.GameObject("Menu").AddComponent<MenuController>();
-                var start = (StartPage)menu.Stack.Top;
-                Click(start.Play);
-                var play = (PlayPage)menu.Stack.Top;
-                string before = MatchSettings.Map;
-                Click(play.Settings.MapRow.Next);
-                Assert.NotEqual(before, MatchSettings.Map);
-                Click(play.StartButton);
-                Assert.Equal(MatchSettings.Map, MapLoader.LastRequested);
-                Assert.False(MatchSettings.Networked);
-
-                // The stand-in's player loop ends at the end of a frame once Quit was asked for.
-                FieldInfo quit = typeof(UnityEngine.Application).GetField("s_QuitRequested", BindingFlags.NonPublic | BindingFlags.Static);
-                menu.Stack.Pop();
-                Click(start.Quit);
-                Assert.True((bool)quit.GetValue(null));
-                quit.SetValue(null, false);
-                MatchSettings.Map = before;
-                MatchSettings.Applied = false;
-                UnityEngine.Object.DestroyImmediate(menu.gameObject);
+                typeof(UnityEngine.Application).GetField("s_BatchMode", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, true);
+                UnityEngine.SceneManagement.SceneManager.sceneLoaded += join;
+                try { code = UnityEngine.PlayerLoopHost.Run(new[] { typeof(GameRunner).Assembly }, new[] { "Menu", "Shipment", "Rust", "Nuketown", "Range" }); }
+                finally { UnityEngine.SceneManagement.SceneManager.sceneLoaded -= join; MatchSettings.Map = before; MatchSettings.ClassIndex = classBefore; MatchSettings.Applied = false; }
             }
+            Assert.Equal(steps.Length, driver.Done);
+            Assert.NotEqual(before, chosen);
+            Assert.True(loading, "loading page");
+            Assert.Equal(chosen, played);
+            Assert.Equal(MatchSettings.BotCount, bots);
+            Assert.True(paused && resumed, "paused " + paused + " resumed " + resumed);
+            Assert.True(onClasses && onSettings, "classes " + onClasses + " settings " + onSettings);
+            Assert.Equal(2, chosenClass);
+            Assert.True(backAtStart, "start page after MAIN MENU");
+            Assert.Equal(0, code);
         }
     }
 }
