@@ -8,7 +8,8 @@ using Xunit;
 namespace Solrivio.Tests.Menu
 {
     /// <summary>The menu's jobs through MenuController as the Menu scene builds it: the start page's
-    /// buttons pressed through their own handlers, Esc read by the page stack from the keyboard.</summary>
+    /// buttons pressed through their own handlers, keys read by the page stack from the keyboard, and a
+    /// match started from PLAY in the player loop and left through the pause menu.</summary>
     [Collection("Prefs")]
     public class MenuPageJobTests
     {
@@ -17,10 +18,10 @@ namespace Solrivio.Tests.Menu
             b.Button.onClick.Invoke();
         }
 
-        static void PressEscape(MenuController menu)
+        static void Press(MenuController menu, Key key = Key.Escape)
         {
             Keyboard kb = Keyboard.current;
-            InputSystem.QueueStateEvent(kb, new KeyboardState(Key.Escape));
+            InputSystem.QueueStateEvent(kb, new KeyboardState(key));
             InputSystem.Update();
             menu.Stack.Tick(0.016f);
             InputSystem.QueueStateEvent(kb, new KeyboardState());
@@ -41,14 +42,42 @@ namespace Solrivio.Tests.Menu
                 Click(start.Play);
                 var play = Assert.IsType<PlayPage>(menu.Stack.Top);
                 Assert.Equal("START MATCH", play.StartButton.Label.text);
-                PressEscape(menu);
+                int tab = play.Settings.Tabs.Index;
+                Press(menu, Key.E);
+                Assert.Equal(tab + 1, play.Settings.Tabs.Index);
+                Press(menu, Key.Q);
+                Assert.Equal(tab, play.Settings.Tabs.Index);
+                Press(menu);
+                Assert.Same(start, menu.Stack.Top);
+
+                Click(start.Multiplayer);
+                Assert.IsType<MultiplayerPage>(menu.Stack.Top);
+                Press(menu);
+                Click(start.Credits);
+                Assert.Contains(CreditsModal.Current.Texts, t => t.text.Contains("Liberation Sans"));
+                Press(menu);
+                Assert.Null(CreditsModal.Current);
                 Assert.Same(start, menu.Stack.Top);
 
                 Click(start.Classes);
                 var classes = Assert.IsType<ClassesPage>(menu.Stack.Top);
                 Assert.Equal(7, classes.ClassRows.Length);
                 Assert.All(classes.ClassRows, r => Assert.False(string.IsNullOrEmpty(r.Label.text)));
-                Click(classes.Back);
+                string gun = classes.Primary.Name.text;
+                Click(classes.ClassRows[3]);
+                Assert.NotEqual(gun, classes.Primary.Name.text);
+                Assert.Contains(classes.Primary.StockBars, v => v > 0);
+                Click(classes.Primary.Gunsmith);
+                Assert.True(classes.OpenGunsmith.Modal.IsOpen);
+                Press(menu);
+                Assert.Null(classes.OpenGunsmith);
+                int classBefore = MatchSettings.ClassIndex;
+                Click(classes.Equip);
+                menu.Stack.Tick(0.016f);
+                Assert.Equal(3, MatchSettings.ClassIndex);
+                MatchSettings.ClassIndex = classBefore;
+                Assert.Same(play, menu.Stack.Top);
+                Click(play.Back);
                 Assert.Same(start, menu.Stack.Top);
                 Assert.Equal(1, menu.Stack.Depth);
                 UnityEngine.Object.DestroyImmediate(menu.gameObject);
@@ -67,11 +96,11 @@ namespace Solrivio.Tests.Menu
                 Click(profile.ResetButton);
                 Assert.True(menu.Ui.HasOpenModal);
                 Assert.Equal("RESET", profile.ResetConfirm.ConfirmButton.Label.text);
-                PressEscape(menu);
+                Press(menu);
                 Assert.False(menu.Ui.HasOpenModal);
                 Assert.Null(profile.ResetConfirm);
                 Assert.Same(profile, menu.Stack.Top);
-                PressEscape(menu);
+                Press(menu);
                 Assert.Same(start, menu.Stack.Top);
                 UnityEngine.Object.DestroyImmediate(menu.gameObject);
             }
