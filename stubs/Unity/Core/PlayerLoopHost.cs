@@ -1,6 +1,6 @@
 // Stand-in for Unity: the player loop of the headless player. It runs the game's
 // [RuntimeInitializeOnLoadMethod] methods in Unity's order, loads the first scene of the build,
-// then runs frames until Application.Quit, and returns Quit's exit code.
+// then runs frames (OnGUI after LateUpdate) until Application.Quit, and returns Quit's exit code.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -83,6 +83,7 @@ namespace UnityEngine
             World.StepCoroutines(Coroutine.WaitKind.NextFrame);
             World.RunLateUpdate();
             Raise(PostLateUpdate);
+            World.RunOnGUI(GUI.FrameEvent());
             World.StepCoroutines(Coroutine.WaitKind.EndOfFrame);
             World.FlushDestroys();
         }

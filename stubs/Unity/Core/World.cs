@@ -13,7 +13,7 @@ namespace UnityEngine
         static readonly Dictionary<Type, MessageTable> s_Tables = new Dictionary<Type, MessageTable>();
 
         public MethodInfo Awake, OnEnable, Start, Update, LateUpdate, FixedUpdate, OnDisable, OnDestroy,
-            OnApplicationQuit;
+            OnApplicationQuit, OnGUI;
         public int Order;
 
         public static MessageTable For(Type type)
@@ -32,6 +32,7 @@ namespace UnityEngine
                     OnDisable = Find(type, "OnDisable"),
                     OnDestroy = Find(type, "OnDestroy"),
                     OnApplicationQuit = Find(type, "OnApplicationQuit"),
+                    OnGUI = Find(type, "OnGUI"),
                 };
                 var order = (DefaultExecutionOrder)Attribute.GetCustomAttribute(type, typeof(DefaultExecutionOrder), true);
                 table.Order = order != null ? order.order : 0;
@@ -234,6 +235,19 @@ namespace UnityEngine
             MonoBehaviour[] all = s_Behaviours.ToArray();
             foreach (MonoBehaviour mb in all)
                 if (mb.m_LateUpdate != null && Runs(mb)) Call(mb.m_LateUpdate, mb);
+        }
+
+        // The frame's GUI event to every running OnGUI; Event.current is set only meanwhile.
+        internal static void RunOnGUI(Event e)
+        {
+            foreach (MonoBehaviour mb in s_Behaviours.ToArray())
+            {
+                if (mb.m_Messages.OnGUI == null || !Runs(mb)) continue;
+                GUI.BeginOnGUI();
+                Event.current = e;
+                Send(mb, mb.m_Messages.OnGUI);
+            }
+            Event.current = null;
         }
 
         internal static void SendToAll(Func<MessageTable, MethodInfo> pick, params object[] args)

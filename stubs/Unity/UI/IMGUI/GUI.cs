@@ -1,7 +1,11 @@
 // Stand-in for Unity's immediate-mode GUI (UnityEngine): styles and skins keep their settings;
-// the GUI calls draw nothing and return the control's value unchanged (a button is not pressed,
-// a slider keeps its value, a window keeps its rect).
+// the GUI calls draw nothing. The player loop sends each frame's event to every OnGUI; GUILayout
+// stacks its controls in a plain layout (character-count widths, a fixed line height) and keeps
+// this frame's controls in GUI.laidOut. A button is pressed by a mouse release inside its rect, a
+// slider moves to a mouse press inside its rect; a window keeps its rect.
 using System;
+using System.Collections.Generic;
+using UnityEngine.InputSystem;
 
 namespace UnityEngine
 {
@@ -18,9 +22,11 @@ namespace UnityEngine
 
     public class Event
     {
-        // Set only while the GUI handles an event; there is none headless.
+        // Set only while the GUI handles an event (an OnGUI call).
         public static Event current { get; set; }
         public EventType type { get; set; }
+        // In GUI space: y runs down from the top of the screen.
+        internal Vector2 mousePosition;
     }
 
     public class Font : Object
@@ -165,8 +171,46 @@ namespace UnityEngine
         public static Color color { get; set; } = Color.white;
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
 
-        public static void Label(Rect position, string text) { }
-        public static void Label(Rect position, string text, GUIStyle style) { }
+        /// <summary>The controls laid out this frame, in order: their text ("" for a slider) and screen rect.</summary>
+        public static readonly List<(string text, Rect rect)> laidOut = new List<(string, Rect)>();
+
+        internal const float LineHeight = 24f;
+        // The window being drawn (the whole screen outside one): GUI rects are relative to it and clicks land only inside it.
+        internal static Rect s_window;
+
+        // The frame's event: a press or release of the mouse's left button this frame at its position, else a repaint.
+        internal static Event FrameEvent()
+        {
+            laidOut.Clear();
+            Mouse mouse = Mouse.current;
+            Vector2 at = mouse.position.ReadValue();
+            EventType type = mouse.leftButton.wasPressedThisFrame ? EventType.MouseDown
+                : mouse.leftButton.wasReleasedThisFrame ? EventType.MouseUp : EventType.Repaint;
+            return new Event { type = type, mousePosition = new Vector2(at.x, Screen.height - at.y) };
+        }
+
+        // Before each OnGUI call: layout starts at the screen's top left.
+        internal static void BeginOnGUI()
+        {
+            s_window = new Rect(0f, 0f, Screen.width, Screen.height);
+            GUILayout.Begin(s_window, new RectOffset());
+        }
+
+        internal static Rect Place(string text, Rect local)
+        {
+            var r = new Rect(s_window.x + local.x, s_window.y + local.y, local.width, local.height);
+            laidOut.Add((text, r));
+            return r;
+        }
+
+        internal static bool Hit(Rect r, EventType type)
+        {
+            Event e = Event.current;
+            return e != null && e.type == type && r.Contains(e.mousePosition) && s_window.Contains(e.mousePosition);
+        }
+
+        public static void Label(Rect position, string text) { Place(text, position); }
+        public static void Label(Rect position, string text, GUIStyle style) { Place(text, position); }
         public static void DrawTexture(Rect position, Texture image) { }
         public static void DragWindow(Rect position) { }
     }
@@ -187,18 +231,67 @@ namespace UnityEngine
 
     public static class GUILayout
     {
+        const float SliderWidth = 160f;
+        // The layout cursor in screen space: the column's left edge and width, the next line's top, the row's next x.
+        static float s_left, s_width, s_y, s_x;
+        static bool s_row;
+
+        internal static void Begin(Rect area, RectOffset padding)
+        {
+            s_left = area.x + padding.left;
+            s_width = area.width - padding.left - padding.right;
+            s_y = area.y + padding.top;
+            s_row = false;
+        }
+
+        // The next control's screen rect: its Width option, else its natural width in a row or the column's width.
+        static Rect Next(string text, float natural, GUILayoutOption[] options)
+        {
+            float w = s_row ? natural : s_width;
+            foreach (GUILayoutOption o in options) if (o.Kind == "width") w = o.Value;
+            var r = new Rect(s_row ? s_x : s_left, s_y, w, GUI.LineHeight);
+            if (s_row) s_x += w; else s_y += GUI.LineHeight;
+            GUI.laidOut.Add((text, r));
+            return r;
+        }
+
+        static float TextWidth(string text, GUIStyle style)
+        {
+            if (style.fixedWidth > 0f) return style.fixedWidth;
+            return (text ?? "").Length * (style.fontSize > 0 ? style.fontSize : 13) * 0.6f + style.padding.left + style.padding.right;
+        }
+
         public static GUILayoutOption Width(float width) { return new GUILayoutOption("width", width); }
-        public static void Label(string text, params GUILayoutOption[] options) { }
-        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) { }
-        public static bool Button(string text, params GUILayoutOption[] options) { return false; }
-        public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) { return false; }
-        public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options) { return value; }
-        public static void Space(float pixels) { }
+        public static void Label(string text, params GUILayoutOption[] options) { Label(text, GUI.skin.label, options); }
+        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) { Next(text, TextWidth(text, style), options); }
+        public static bool Button(string text, params GUILayoutOption[] options) { return Button(text, GUI.skin.button, options); }
+        public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options)
+        {
+            return GUI.Hit(Next(text, TextWidth(text, style), options), EventType.MouseUp);
+        }
+        public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options)
+        {
+            Rect r = Next("", SliderWidth, options);
+            if (!GUI.Hit(r, EventType.MouseDown)) return value;
+            return Mathf.Lerp(leftValue, rightValue, (Event.current.mousePosition.x - r.x) / r.width);
+        }
+        public static void Space(float pixels) { if (s_row) s_x += pixels; else s_y += pixels; }
         public static void FlexibleSpace() { }
-        public static void BeginHorizontal(params GUILayoutOption[] options) { }
-        public static void EndHorizontal() { }
+        public static void BeginHorizontal(params GUILayoutOption[] options) { s_row = true; s_x = s_left; }
+        public static void EndHorizontal() { s_row = false; s_y += GUI.LineHeight; }
         public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) { return scrollPosition; }
         public static void EndScrollView() { }
-        public static Rect Window(int id, Rect screenRect, GUI.WindowFunction func, string text, params GUILayoutOption[] options) { return screenRect; }
+
+        // Runs the window's function with the layout inside its rect, below the window style's top padding.
+        public static Rect Window(int id, Rect screenRect, GUI.WindowFunction func, string text, params GUILayoutOption[] options)
+        {
+            Rect outer = GUI.s_window;
+            GUI.laidOut.Add((text, screenRect));
+            GUI.s_window = screenRect;
+            Begin(screenRect, GUI.skin.window.padding);
+            try { func(id); }
+            finally { GUI.s_window = outer; }
+            return screenRect;
+        }
     }
 }
