@@ -197,5 +197,55 @@ namespace Solrivio.Tests.Harness
             Assert.Equal(CursorLockMode.None, cursor);
             Assert.Contains("Game config", panel.SectionTitles());
         }
+
+        [Fact]
+        public void TheTuningPanelsFeelTabShowsTheFeelPageAndSaveWritesTheConfig()
+        {
+            // SAVE writes under the persistent data path: this run's lives in a home of its own.
+            string home = Path.Combine(Path.GetTempPath(), "solrivio-tuning-" + Guid.NewGuid().ToString("N")), realHome = Environment.GetEnvironmentVariable("HOME");
+            string feelCaption = FeelTuning.Groups[0].Title.ToUpperInvariant();
+            int stage = 0, at = 0;
+            bool gameFirst = false, feelShown = false;
+            Vector2 point = default;
+            // Presses the left button over the control laid out with this text (IMGUI's y runs down from the top).
+            bool Press(string text)
+            {
+                int i = GUI.laidOut.FindIndex(c => c.text == text);
+                if (i < 0) return false;
+                point = new Vector2(GUI.laidOut[i].rect.center.x, Screen.height - GUI.laidOut[i].rect.center.y);
+                InputSystem.QueueStateEvent(Mouse.current, new MouseState { position = point, buttons = 1 });
+                at = Time.frameCount;
+                return true;
+            }
+            Environment.SetEnvironmentVariable("HOME", Directory.CreateDirectory(home).FullName);
+            try
+            {
+                Hud.HudJobTests.Play("FFA", (r, n) =>
+                {
+                    if (n < 20) return false;
+                    bool later = Time.frameCount > at + 1;
+                    if (stage == 0) { InputSystem.QueueStateEvent(Keyboard.current, new KeyboardState(Key.F1)); stage = 1; }
+                    else if (stage == 1 && r.GetComponent<TuningPanel>().IsOpen && Press("FEEL"))
+                    {
+                        InputSystem.QueueStateEvent(Keyboard.current, new KeyboardState());
+                        gameFirst = GUI.laidOut.Exists(c => c.text == "GAME CONFIG");
+                        stage = 2;
+                    }
+                    else if ((stage == 2 || stage == 4) && later) { InputSystem.QueueStateEvent(Mouse.current, new MouseState { position = point }); at = Time.frameCount; stage++; }
+                    else if (stage == 3 && later && Press("SAVE")) { feelShown = GUI.laidOut.Exists(c => c.text == feelCaption); stage = 4; }
+                    else if (stage == 5 && later) return true;
+                    return false;
+                }, 1500);
+                Assert.True(stage == 5, "stage " + stage);
+                Assert.True(gameFirst && feelShown, "game page first " + gameFirst + ", feel page " + feelShown);
+                Assert.Contains(GUI.laidOut, c => c.text == "Saved to " + ConfigStore.SavePath);
+                Assert.True(File.Exists(Path.Combine(home, ".config", "unity3d", "Solrivio", "Solrivio", ConfigStore.FileName)));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("HOME", realHome);
+                if (Directory.Exists(home)) Directory.Delete(home, true);
+            }
+        }
     }
 }
