@@ -72,8 +72,9 @@ namespace Solrivio.Tests.Harness
             (int code, string output) = Run("--prefs-namespace qa-sight --sightshots \"" + dir + "\" --sight-poses laser-off");
             Assert.Contains("sightshots refused: --sight-poses 'laser-off' is not a list like 3,7-9", output);
             Assert.Equal(2, code);
-            (code, output) = Run("--prefs-namespace qa-sight --map Shipment --bots 1 --sightshots \"" + dir + "\" --sight-poses 18");
-            Assert.Contains("sightshots end shot 1 failed 0", output);
+            (code, output) = Run("--prefs-namespace qa-sight --map Shipment --bots 2 --sightshots \"" + dir + "\" --sight-poses 2,18");
+            Assert.Contains("SHOT 02-sight-ship-ar-hip-enemy.png at Shipment north lane gun Ar15 laser target Enemy 10.0 m dummy 1 at 10.0 m", output);
+            Assert.Contains("sightshots end shot 2 failed 0", output);
             Assert.Equal(0, code);
             Assert.True(File.Exists(Path.Combine(dir, "18-laser-off.png")));
             Directory.Delete(dir, true);
