@@ -7,7 +7,7 @@ public static partial class RustLayout
 {
     public const string SceneName = "Rust";
 
-    public const float HalfSize = 25f;
+    public const float HalfSize = 30f;
     public const float TowerTop = 4f;
 
     public static void AddSpecObjects(MapLayout m)
