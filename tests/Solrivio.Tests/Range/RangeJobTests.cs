@@ -81,6 +81,18 @@ namespace Solrivio.Tests.Range
         static Func<GameRunner, bool> Press(Buttons b) => r => { r.Input.SetScriptedInput(0f, 0f, Buttons.None, b); return true; };
         static Func<GameRunner, bool> Hold(Buttons b) => r => { r.Input.SetScriptedInput(0f, 0f, b, Buttons.None); return true; };
         static Func<GameRunner, bool> Wait(int ticks) { int n = 0; return r => ++n >= ticks; }
+        // Single shots at a point, each aimed afresh once the kick has settled, until done.
+        static Func<GameRunner, bool> Tap(Vec at, Func<GameRunner, bool> done)
+        {
+            int n = 0;
+            return r =>
+            {
+                if (done(r)) { Hold(Buttons.None)(r); return true; }
+                if (n++ % 20 == 0) { Aim(at)(r); Press(Buttons.Fire)(r); }
+                else Hold(Buttons.None)(r);
+                return false;
+            };
+        }
 
         static Transform Hud(string name) => Tests.Hud.HudJobTests.Find(HudRoot.Instance.Canvas.transform, name);
         static bool On(string name) { Transform t = Hud(name); return t != null && t.gameObject.activeInHierarchy; }
@@ -131,9 +143,9 @@ namespace Solrivio.Tests.Range
         {
             string number = null, panel = null;
             Vec target = RangeLayout.LaneTargetPositions()[0] + new Vec(0f, 1.3f, 0f);
-            Play(new MemoryPrefs(), To("lane.fire.0"), Aim(target), Wait(64), Hold(Buttons.Fire),
-                r => (number = RangeDamageNumbers.Instance?.Labels.FirstOrDefault(l => l != null && l.enabled)?.text) != null,
-                r => r.GetComponent<RangeReadout>().Book.HasKill, Hold(Buttons.None), Wait(10),
+            Play(new MemoryPrefs(), To("lane.fire.0"), Aim(target), Wait(64),
+                Tap(target, r => (number = RangeDamageNumbers.Instance?.Labels.FirstOrDefault(l => l != null && l.enabled)?.text) != null),
+                Tap(target, r => r.GetComponent<RangeReadout>().Book.HasKill), Wait(10),
                 r => (panel = On("Range Readout") ? Tests.Hud.HudJobTests.Find(Hud("Range Readout"), "Readout").GetComponent<TMP_Text>().text : null) != null);
             Assert.Matches("^\\d+", number);
             Assert.Contains("LAST KILL  ", panel);
