@@ -10,10 +10,10 @@ namespace Solrivio.Tests.Bots
     {
         static string Run(string args)
         {
-            return Start.StartJobTests.Run("--prefs-namespace bottest --map Shipment --bots 4 " + args, null, out _, 28);
+            return Start.StartJobTests.Run("--prefs-namespace bottest --map Shipment --bots 4 " + args, null, out _, 45);
         }
 
-        /// <summary>The match script: kill limit 2 and a 16 s clock, waited out to the match's end, with shots fired.</summary>
+        /// <summary>The match script: kill limit 2 and a 30 s clock, waited out to the match's end, with shots fired.</summary>
         static string Match(string args)
         {
             return Run(args + " --script tests/Solrivio.Tests/Bots/qa/bots-match.json");
