@@ -96,6 +96,27 @@ namespace Solrivio.Tests.Harness
         }
 
         [Fact]
+        public void AShotSetsUpItsMatchAndAnEndScreenTakeAndAMenuTakeWriteTheirFrames()
+        {
+            string shots = Path.Combine(Start.StartJobTests.Root, "tests", "Solrivio.Tests", "Harness", "film");
+            string dir = Out("takes");
+            (int code, string output) = Run("--prefs-namespace qa-film-end --film \"" + Path.Combine(shots, "rust-endscreen.json") + "\" --film-out \"" + dir + "\" --fps 20");
+            Assert.Contains("bots: 2 brains difficulty=Hard", output);
+            Assert.Contains("runner: match scene live map=Rust mode=FFA bodies=3 ", output);
+            Assert.Contains("film: rust-endscreen 20 frame(s)", output);
+            Assert.Equal(0, code);
+            Assert.Equal("5", File.ReadAllLines(Path.Combine(dir, "events.csv"))[1].Split(',')[6]);   // recon's rifle holds 5, assault's 30
+            string menu = Path.Combine(dir, "menu");
+            (code, output) = Run("--prefs-namespace qa-film-menu --film \"" + Path.Combine(shots, "menu-hover.json") + "\" --film-out \"" + menu + "\" --fps 20");
+            Assert.Contains("film: menu-hover 60 frame(s)", output);
+            Assert.Equal(0, code);
+            string log = File.ReadAllText(Path.Combine(menu, FilmRunner.LogName));
+            Assert.Contains("loaded_map Menu", log);
+            Assert.Matches("cursor over .*play.*settings\n", log);
+            Directory.Delete(dir, true);
+        }
+
+        [Fact]
         public void ThePhotoBenchSoakWritesItsReportTheFlightRecorderDumpsAndTheShaderTraceIsSaved()
         {
             string dir = Out("bench");

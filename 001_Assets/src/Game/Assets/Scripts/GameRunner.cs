@@ -677,7 +677,7 @@ namespace Solrivio.Game
         }
 
         /// Class word to class index (0–6); unknown names stay null.
-        static int? NormalizeClass(string s)
+        public static int? NormalizeClass(string s)
         {
             if (string.IsNullOrEmpty(s)) return null;
             s = s.Trim().ToLowerInvariant();
