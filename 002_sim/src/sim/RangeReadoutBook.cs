@@ -66,7 +66,7 @@ namespace Solrivio.Sim
             Accuracy = new RangeAccuracy();
             HasKill = false;
             LastKill = default;
-            foreach (var log in _logs.Values) { log.Clear(); log.HasKill = false; log.LastKill = default; }
+            foreach (var log in _logs.Values) { log.Clear(); log.StartedFull = false; log.HasKill = false; log.LastKill = default; }
             _pullHit = false;
         }
 

@@ -1582,7 +1582,7 @@ namespace Solrivio.Game
             for (int i = 0; i < count; i++)
             {
                 SimEvent e = sim.Events.Items[i];
-                if (e.Kind == SimEventKind.Death && e.Actor == local.Id)
+                if (e.Kind == SimEventKind.Death && e.Target == local.Id)
                 {
                     PutBackAtLastStation(sim, local);
                     return;
