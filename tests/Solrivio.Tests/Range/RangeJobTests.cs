@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using Solrivio.Game;
@@ -136,6 +137,33 @@ namespace Solrivio.Tests.Range
             Assert.True(wall.GroupSampleCount >= 2, board);
             Assert.Matches("^GROUP \\d+ CM  \\d+ MOA\n\\d+ SHOTS AT \\d+\\.\\d M$", board);
             Assert.Equal(Mathf.RoundToInt(wall.GroupMinutes), int.Parse(board.Split("  ")[1].Split(' ')[0]));
+        }
+
+        [Fact]
+        public void TheKillHousePlayedByShootingReachesTheFinishPadWithItsTimeBooked()
+        {
+            var prefs = new MemoryPrefs();
+            RangeKillHouse house = null;
+            MapLayout map = RangeLayout.Build();
+            // Each room's targets from where the room shows them: the start pad, the middle room, the west room.
+            Vec pad = new Vec(-23.2f, 3f, -25f), middle = new Vec(-28f, 3f, -28.5f), north = new Vec(-28f, 3f, -22f), west = new Vec(-33.5f, 3f, -22f);
+            var plan = new[] { (7, pad), (11, pad), (3, pad), (2, pad), (6, middle), (10, north), (8, west), (9, west), (4, west), (5, west), (0, west), (1, west) };
+            // The body first stands at the kill house's station, so a death would put it back there.
+            var steps = new List<Func<GameRunner, bool>>
+            {
+                To("station.kh"), Wait(5), To(RangeKillHouse.StartMarker), r => (house = RangeKillHouse.Instance).Run.State == KillHouseState.Running
+            };
+            foreach (var (t, from) in plan)
+            {
+                map.TryGetMarker(RangeKillHouse.TargetMarker(t), out Marker m);
+                steps.Add(To(from));
+                steps.Add(Tap(m.Position + new Vec(0f, 1.3f, 0f), r => !r.Sim.Combatants.First(c => c.Name == "Target " + t.ToString("00")).Present));
+            }
+            steps.Add(To(RangeKillHouse.FinishMarker));
+            steps.Add(r => house.Run.State != KillHouseState.Running);
+            Play(prefs, steps.ToArray());
+            Assert.Equal(KillHouseState.Finished, house.Run.State);
+            Assert.Equal(house.Run.FinalSeconds, prefs.GetFloat(PlayerStats.RangeBestKey, 0f));
         }
 
         [Fact]
