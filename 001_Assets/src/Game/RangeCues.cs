@@ -24,7 +24,8 @@ namespace Solrivio.Game
 
     /// <summary>
     /// The range's audio cues for the local player: the kill house's start beep and finish, the course's
-    /// checkpoint pip, a steel ting for each hit on a dummy, NEW BEST, and the sparring round's result.
+    /// checkpoint pip, a steel ting for each hit on a dummy, NEW BEST, the sparring round's result, and the
+    /// gunsmith's fit click (the panel leaves it to the range while these cues listen).
     /// </summary>
     public sealed class RangeCues : MonoBehaviour
     {
@@ -41,6 +42,7 @@ namespace Solrivio.Game
         bool _checkpoint;
         RangeRoundState _round;
         bool _silencedByArgs;
+        int _gun0 = -1, _gun1 = -1, _kit0, _kit1;
 
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
         static void Register()
@@ -97,7 +99,10 @@ namespace Solrivio.Game
                     if (e.Kind == SimEventKind.Hit && e.Actor == me.Id && _dummies != null && _dummies.IsDummy(e.Target))
                         UiAudio.Play(SoundId.ImpactMetal, e.Part == BodyPart.Head ? 1.2f : 1f, -6f, 0f);
                 }
+                if ((me.Loadout[0] == _gun0 && me.Attach[0] != _kit0) || (me.Loadout[1] == _gun1 && me.Attach[1] != _kit1))
+                    UiAudio.Play(SoundId.AttachClick, GunsmithPanel.AttachClickPitch, GunsmithPanel.AttachClickGainDb, 0f);
             }
+            if (me != null) { _gun0 = me.Loadout[0]; _gun1 = me.Loadout[1]; _kit0 = me.Attach[0]; _kit1 = me.Attach[1]; }
             _house = houseNow;
             _course = courseNow;
             _checkpoint = checkpoint;
