@@ -90,11 +90,13 @@ namespace Solrivio.Game
                 Debug.LogWarning("[Solrivio] " + BotFeatures.FlagName + ": unknown groups " + string.Join(",", unknown));
 
             var all = runner.Sim.Combatants;
-            for (int i = 0; i < all.Count; i++)
+            for (int i = 0, bot = 0; i < all.Count; i++)
             {
                 var s = all[i];
-                if (s == null || !s.IsBot || !s.Present || s == runner.LocalPlayer || BrainOf(s.Id) != null) continue;
-                Seat(s.Id, runner.Difficulty);
+                if (s == null || !s.IsBot) continue;
+                string soakTier = BotSoak.TierFor(bot++);   // the bench soak hands each bot its tier
+                if (!s.Present || s == runner.LocalPlayer || BrainOf(s.Id) != null) continue;
+                Seat(s.Id, soakTier ?? runner.Difficulty);
             }
             if (Application.isBatchMode && _brains.Count > 0)
                 Debug.Log("[Solrivio] bots: " + _brains.Count + " brains difficulty=" + runner.Difficulty

@@ -31,13 +31,24 @@ namespace Solrivio.Game
         private int _windows, _moved, _stuckWindows, _coverHolds, _fragsThrown;
         private Func<string> _line;
 
+        private static string[] _dealt;
+
+        /// <summary>The tier word the soak hands the <paramref name="bot"/>-th bot (in seat
+        /// order), or null when no soak runs.</summary>
+        public static string TierFor(int bot)
+        {
+            return _dealt == null ? null : _dealt[bot % _dealt.Length].Trim();
+        }
+
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
         private static void Register()
         {
+            _dealt = null;
             string[] args = Environment.GetCommandLineArgs();
             if (Array.IndexOf(args, Flag) < 0 || Array.IndexOf(args, BenchRunner.BenchFlag) < 0) return;
             int t = Array.IndexOf(args, TiersFlag);
             string[] tiers = t >= 0 && t + 1 < args.Length ? args[t + 1].Split(',') : new[] { "Normal" };
+            _dealt = tiers;
             GameRunner.OnRunnerCreated += r =>
             {
                 if (r == null || r.GetComponent<BotSoak>() != null) return;
