@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -8,6 +9,9 @@ namespace Solrivio.Game
     // screen? True when an enabled graphic under the piece shows with some
     // alpha through its canvas groups; false when the piece is inactive or
     // every graphic of it is hidden; null (unknown) when it owns none.
+    // A piece's graphics are those under the nodes it holds (its panel or
+    // root, its images and texts): the pieces are components on the runner's
+    // object, so the piece's own object would hold the whole HUD.
     public static class HudPoseDrawProbe
     {
         public static readonly Func<IHudPreview, bool?> Draws = Probe;
@@ -17,14 +21,21 @@ namespace Solrivio.Game
             Component c = piece as Component;
             if (c == null) return null;
             if (!c.gameObject.activeInHierarchy) return false;
-            Graphic[] graphics = c.GetComponentsInChildren<Graphic>(false);
-            if (graphics.Length == 0) return null;
-            for (int i = 0; i < graphics.Length; i++)
+            bool owns = false;
+            foreach (FieldInfo f in c.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
             {
-                Graphic g = graphics[i];
-                if (g.enabled && g.color.a > 0f && GroupAlpha(g.transform) > 0f) return true;
+                if (!typeof(RectTransform).IsAssignableFrom(f.FieldType) && !typeof(Graphic).IsAssignableFrom(f.FieldType)) continue;
+                Component node = f.GetValue(c) as Component;
+                if (node == null) continue;
+                Graphic[] graphics = node.GetComponentsInChildren<Graphic>(true);
+                owns |= graphics.Length > 0;
+                for (int i = 0; i < graphics.Length; i++)
+                {
+                    Graphic g = graphics[i];
+                    if (g.gameObject.activeInHierarchy && g.enabled && g.color.a > 0f && GroupAlpha(g.transform) > 0f) return true;
+                }
             }
-            return false;
+            return owns ? false : (bool?)null;
         }
 
         private static float GroupAlpha(Transform t)
