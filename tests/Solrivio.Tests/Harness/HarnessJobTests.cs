@@ -55,6 +55,22 @@ namespace Solrivio.Tests.Harness
         }
 
         [Fact]
+        public void AHudPoseWhoseNeededPieceIsHiddenIsRefusedNotShot()
+        {
+            string dir = Out("poses-hidden");
+            string table = Path.Combine(dir, "hudposes.json");
+            File.WriteAllText(table, "{ \"version\": 1, \"poses\": [\n"
+                + "{ \"n\": 1, \"name\": \"card-alive\", \"needs\": [\"deathcard\"], \"set\": {} },\n"
+                + "{ \"n\": 2, \"name\": \"card-dead\", \"needs\": [\"deathcard\"], \"t\": 1, \"set\": { \"health\": 0, \"deathCard\": { \"shown\": true, \"killer\": \"VIPER\", \"killerTeam\": -1, \"weapon\": \"Mp5\", \"killerHealth\": 40, \"killerMaxHealth\": 100, \"facts\": \"12 M\", \"respawnSeconds\": 3 } } } ] }");
+            (int code, string output) = Run("--prefs-namespace qa-hudpose --map Shipment --bots 1 --hudpose all --hudposes-file \"" + table + "\" --hudposes-out \"" + dir + "\"");
+            Assert.Contains("FAILED 01 card-alive needed piece 'deathcard' drew nothing", output);
+            Assert.Contains("SHOT 02 card-dead file 02-card-dead.png", output);
+            Assert.Contains("shot 1 failed 1", output);
+            Assert.Equal(3, code);
+            Directory.Delete(dir, true);
+        }
+
+        [Fact]
         public void AnAnimationShotIsWritten()
         {
             string dir = Out("anim");
@@ -99,10 +115,11 @@ namespace Solrivio.Tests.Harness
         public void ThePhotoBenchSoakWritesItsReportTheFlightRecorderDumpsAndTheShaderTraceIsSaved()
         {
             string dir = Out("bench");
-            (int code, string output) = Run("--prefs-namespace qa-bench --map Shipment --bench 1 --soak --photo --bench-out \"" + dir + "\""
+            (int code, string output) = Run("--prefs-namespace qa-bench --map Shipment --bench 1 --soak --tiers Easy,Hard --photo --bench-out \"" + dir + "\""
                 + " --trace-shaders \"" + Path.Combine(dir, "states.graphicsstate") + "\""
                 + " --flight on --flight-dir \"" + dir + "\" --flight-dump-at-tick 30");
             Assert.Contains("report in " + Path.Combine(dir, "bench-Shipment.txt"), output);
+            Assert.Contains("tiers=Easy,Hard,Easy,Hard", output);
             Assert.Equal(0, code);
             Assert.StartsWith("bench map Shipment mode FFA seconds 1.0 photo 1", File.ReadAllText(Path.Combine(dir, "bench-Shipment.txt")));
             Assert.NotEmpty(Directory.GetFiles(dir, "flight-*.json"));
