@@ -96,7 +96,8 @@ namespace UnityEngine
                 sb.Append(type).Append('\t').Append(Escape(kv.Key)).Append('\t').Append(Escape(raw)).Append('\n');
             }
             string path = FilePath;
-            string temp = path + ".tmp";
+            // A temp file of this process's own: two players saving at once each replace the file whole.
+            string temp = path + "." + Environment.ProcessId + ".tmp";
             File.WriteAllText(temp, sb.ToString());
             File.Move(temp, path, true);
             s_Dirty = false;
