@@ -68,7 +68,8 @@ namespace TMPro
         public void SetText(string sourceText) { text = sourceText; }
         public void SetText(StringBuilder sourceText) { text = sourceText != null ? sourceText.ToString() : ""; }
 
-        // TMP's format: {N} or {N:D}, D the decimal places (none by default).
+        // TMP's format: {N} or {N:D}, D the decimal places (none by default); {N:00} pads the whole
+        // part to as many digits as it has zeros, and {N:0.00} adds that many decimals.
         public void SetText(string sourceText, float arg0) { SetText(sourceText, arg0, 0f, 0f); }
         public void SetText(string sourceText, float arg0, float arg1) { SetText(sourceText, arg0, arg1, 0f); }
 
@@ -86,8 +87,9 @@ namespace TMPro
                     int arg = sourceText[i + 1] - '0';
                     int decimals = 0;
                     string spec = sourceText.Substring(i + 2, close - i - 2);
-                    if (spec.StartsWith(":")) int.TryParse(spec.Substring(1), out decimals);
-                    sb.Append(args[arg].ToString("F" + decimals, CultureInfo.InvariantCulture));
+                    string zeros = spec.StartsWith(":0") ? spec.Substring(1) : null;
+                    if (zeros == null && spec.StartsWith(":")) int.TryParse(spec.Substring(1), out decimals);
+                    sb.Append(args[arg].ToString(zeros ?? "F" + decimals, CultureInfo.InvariantCulture));
                     i = close;
                     continue;
                 }
