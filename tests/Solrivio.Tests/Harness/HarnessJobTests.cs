@@ -240,7 +240,7 @@ namespace Solrivio.Tests.Harness
                 Assert.True(stage == 5, "stage " + stage);
                 Assert.True(gameFirst && feelShown, "game page first " + gameFirst + ", feel page " + feelShown);
                 Assert.Contains(GUI.laidOut, c => c.text == "Saved to " + ConfigStore.SavePath);
-                Assert.True(File.Exists(Path.Combine(home, ".config", "unity3d", "Solrivio", "Solrivio", ConfigStore.FileName)));
+                Assert.True(File.Exists(Path.Combine(home, ".config", "unity3d", "Solrivio", "Solrivio", ConfigStore.Folder, ConfigStore.FileName)));
             }
             finally
             {

@@ -5,13 +5,16 @@ using UnityEngine;
 
 namespace Solrivio.Game
 {
-    /// Where the game config comes from: the player's saved config.json under
-    /// persistentDataPath when it reads, else the shipped one (a `config`
-    /// TextAsset under Resources, else the code's defaults). The file holds the
-    /// GameConfig's fields and a "Presentation" block of feel tunables.
+    /// Where the game config comes from: the player's saved config.json in the
+    /// "tuning" folder under persistentDataPath when it reads, else the shipped
+    /// one (a `config` TextAsset under Resources, else the code's defaults). The
+    /// file holds the GameConfig's fields and a "Presentation" block of feel
+    /// tunables. The config.json straight under persistentDataPath is the
+    /// dedicated server's (ServerRunner), beside its status.json and server.lock.
     public static class ConfigStore
     {
         public const string FileName = "config.json";
+        public const string Folder = "tuning";
         public const string ShippedResource = "config";
 
         [Serializable]
@@ -20,7 +23,7 @@ namespace Solrivio.Game
             public PresentationTuning Presentation;
         }
 
-        public static string SavePath => Path.Combine(Application.persistentDataPath, FileName);
+        public static string SavePath => Path.Combine(Application.persistentDataPath, Folder, FileName);
 
         /// The presentation block that came with the last Load.
         public static PresentationTuning LoadedPresentation { get; private set; } = new PresentationTuning();
