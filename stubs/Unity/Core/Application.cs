@@ -1,6 +1,7 @@
 // Stand-in for Unity: UnityEngine.Application for the headless player. isBatchMode comes from
 // "-batchmode" on the command line; Quit(code) ends the player loop with that exit code;
-// dataPath is <repo>/001_Assets/src/Assets and persistentDataPath ~/.config/unity3d/Solrivio/Solrivio.
+// dataPath is <repo>/001_Assets/src/Assets and persistentDataPath ~/.config/unity3d/Solrivio/Solrivio;
+// absoluteURL is the web page's address, "-page-url URL" on the command line (else none).
 using System;
 using System.IO;
 
@@ -12,6 +13,7 @@ namespace UnityEngine
 
         static string s_DataPath;
         static bool? s_BatchMode;
+        static string s_AbsoluteUrl;
         internal static bool s_QuitRequested;
         internal static int s_ExitCode;
 
@@ -25,7 +27,19 @@ namespace UnityEngine
         public static bool isFocused { get { return true; } }
         public static bool runInBackground { get; set; }
         public static int targetFrameRate { get; set; } = -1;
-        public static string absoluteURL { get { return ""; } }
+        public static string absoluteURL
+        {
+            get
+            {
+                if (s_AbsoluteUrl == null)
+                {
+                    string[] args = Environment.GetCommandLineArgs();
+                    int at = Array.IndexOf(args, "-page-url");
+                    s_AbsoluteUrl = at >= 0 && at + 1 < args.Length ? args[at + 1] : "";
+                }
+                return s_AbsoluteUrl;
+            }
+        }
 
         /// <summary>The log goes to standard output; there is no log file.</summary>
         public static string consoleLogPath { get { return ""; } }

@@ -116,7 +116,8 @@ namespace Solrivio.Game
             return Open(ui, host, () => Join(ui, stack), Decline);
         }
 
-        static void Join(MenuUi ui, UiPageStack stack)
+        // Also the join a link asks for from this machine, which needs no asking.
+        public static void Join(MenuUi ui, UiPageStack stack)
         {
             // The match settings are switched on for the join and restored if it is refused.
             var networkedWas = MatchSettings.Networked;

@@ -1,3 +1,4 @@
+using Solrivio.Game.Net;
 using UnityEngine;
 
 namespace Solrivio.Game
@@ -38,6 +39,12 @@ namespace Solrivio.Game
             _stack.Reset(MenuPages.Start);
             string back = MenuReturn.Consume();
             if (!string.IsNullOrEmpty(back)) Open(back);
+            // The page's launch link: joined on the join screen, held for the player's yes, or its
+            // problem named there.
+            LaunchJoinAction launch = NetSession.TakeLaunchJoin();
+            if (launch == LaunchJoinAction.JoinNow) JoinConfirmDialog.Join(Ui, _stack);
+            else if (launch == LaunchJoinAction.Confirm) JoinConfirmDialog.ShowPending(Ui, _stack);
+            else if (launch != LaunchJoinAction.None) Open(MenuPages.Join);
         }
 
         /// <summary>

@@ -82,6 +82,32 @@ namespace Solrivio.Game.Net
             JoinDialog.KeyApplier = key => _joinKey = key ?? "";
         }
 
+        static LaunchJoinAction _launchJoin;
+
+        /// The page's launch query, read once at start-up: its join is held for the
+        /// first menu (to join, or to ask first), or its problem is the status line.
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
+        static void ReadLaunchQuery()
+        {
+            LaunchQuery q = LaunchQuery.Parse(Application.absoluteURL);
+            _launchJoin = LaunchQuery.Decide(q);
+            if (_launchJoin == LaunchJoinAction.None) return;
+            Debug.Log("[Solrivio] net: " + LaunchQuery.LogLine(q));
+            _pendingJoinAddress = q.Join;
+            _joinKey = q.Key;
+            if (_launchJoin == LaunchJoinAction.Confirm) PendingJoinConfirm = q.JoinHost;
+            else if (_launchJoin == LaunchJoinAction.NotConfigured) SetStatus("could not join: online play is not set up yet");
+            else if (_launchJoin == LaunchJoinAction.Invalid) SetStatus("could not join: " + q.JoinProblem);
+        }
+
+        /// What the launch link asked for, once: the first menu acts on it.
+        public static LaunchJoinAction TakeLaunchJoin()
+        {
+            LaunchJoinAction action = _launchJoin;
+            _launchJoin = LaunchJoinAction.None;
+            return action;
+        }
+
         /// The port a host listens on: `--port N`, else the default.
         public static ushort PortFromArgs(string[] args)
         {
