@@ -167,6 +167,53 @@ namespace Solrivio.Tests.Net
         }
 
         [Fact]
+        public void APlayerStartedFromAPageAskingToJoinTheServerOnThisMachineJoinsIt()
+        {
+            ushort port = FreePort();
+            List<string> served = new List<string>(), played = new List<string>();
+            Process server = Start("--server --port " + port, served), player = null;
+            try
+            {
+                Assert.NotNull(WaitFor(served, "[Solrivio] server event map map=Shipment", 20));
+                player = Start("-page-url http://127.0.0.1:8080/play/?join=127.0.0.1:" + port, played);
+                Assert.NotNull(WaitFor(played, "[Solrivio] net: the page asks to join another host (127.0.0.1): joining", 20));
+                Assert.NotNull(WaitFor(served, "[Solrivio] server event join id=", 20));
+            }
+            finally
+            {
+                if (player != null) player.Kill(true);
+                server.Kill(true);
+            }
+        }
+
+        [Fact]
+        public void TheOperatorsConfigAndASavedTuningConfigLiveSideBySide()
+        {
+            string home = Path.Combine(Path.GetTempPath(), "solrivio-net-" + Guid.NewGuid().ToString("N")), realHome = Environment.GetEnvironmentVariable("HOME");
+            string data = Directory.CreateDirectory(Path.Combine(home, ".config", "unity3d", "Solrivio", "Solrivio")).FullName;
+            File.WriteAllText(Path.Combine(data, ServerRunner.ConfigFile), "{\"name\":\"Side By Side\",\"humanCap\":2}");
+            Environment.SetEnvironmentVariable("HOME", home);
+            var lines = new List<string>();
+            Process p = null;
+            try
+            {
+                // The tuning panel's SAVE, which a match then plays.
+                GameConfig tuned = ConfigStore.Shipped();
+                tuned.KillLimit = 7;
+                Assert.True(ConfigStore.Save(tuned, null));
+                Assert.Equal(7, ConfigStore.Load().KillLimit);
+                p = Start("--server --port " + FreePort(), lines);
+                Assert.NotNull(WaitFor(lines, "[Solrivio] server event start name=Side_By_Side cap=2", 20));
+            }
+            finally
+            {
+                if (p != null) { p.Kill(true); p.WaitForExit(); }
+                Environment.SetEnvironmentVariable("HOME", realHome);
+                Directory.Delete(home, true);
+            }
+        }
+
+        [Fact]
         public void TheDedicatedServerServesASessionWritesItsFilesAndObeysKickNextAndStop()
         {
             ushort port = FreePort();
