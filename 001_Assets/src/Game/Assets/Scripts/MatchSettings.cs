@@ -23,7 +23,9 @@ namespace Solrivio.Game
         /// Canonical mode code (ModeRules.Code).
         public static string Mode = SanitiseMode(Prefs.GetString(ModeKey, ""));
         public static int ClassIndex = SanitiseClass(Prefs.GetInt(ClassKey, 0));
-        public static string PlayerName = Prefs.GetString(NameKey, "Player");
+        /// A player who never picked a name goes by this install's callsign; an unattended run on the
+        /// real settings does not keep its seed.
+        public static string PlayerName = Prefs.GetString(NameKey, Callsigns.ForInstall(!(VideoSettings.IsUnattendedRun && Prefs.IsDefaultNamespace)));
         public static string Difficulty = "Normal";
         public static int BotCount = 8;
         /// The team the local body asks for in a team match: 0 or 1.
