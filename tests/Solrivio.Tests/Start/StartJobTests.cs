@@ -101,6 +101,19 @@ namespace Solrivio.Tests.Start
         }
 
         [Fact]
+        public void TwoPlayersWhoNeverPickedANameGoByTheirOwnCallsigns()
+        {
+            // Each a first launch of its own install; the bot's kill line names the local body.
+            string a = RunUntil("--prefs-namespace qa-callsign-a --prefs-reset --map Shipment --bots 1 --difficulty veteran", "Bot 1 killed ", 45);
+            string b = RunUntil("--prefs-namespace qa-callsign-b --prefs-reset --map Shipment --bots 1 --difficulty veteran", "Bot 1 killed ", 45);
+            Assert.NotNull(a);
+            Assert.NotNull(b);
+            string nameA = a.Substring(a.IndexOf("killed ", StringComparison.Ordinal) + 7), nameB = b.Substring(b.IndexOf("killed ", StringComparison.Ordinal) + 7);
+            Assert.NotEqual("Player", nameA);
+            Assert.NotEqual(nameA, nameB);
+        }
+
+        [Fact]
         public void AnUnknownMapFallsBackToTheFirstArena()
         {
             string dir = TempDir();
