@@ -120,7 +120,7 @@ namespace Solrivio.Tests.Hud
             Assert.Equal("TDM · FIRST TO 75", modeTag);
             Assert.Matches("^\\d+:\\d\\d$", clock);
             Assert.True(marker && medal, "hitmarker " + marker + " medal " + medal);
-            Assert.Contains("Player", feed);
+            Assert.Contains(MatchSettings.PlayerName, feed);
             Assert.Contains("Bot 1", feed);
             Assert.Equal(teamKills, score);
             Assert.Equal("NEXT 1/7", streak);
@@ -225,7 +225,7 @@ namespace Solrivio.Tests.Hud
             Assert.Contains("HARDCORE", goal);
             Assert.False(shown, "a hardcore-hidden piece showed");
             Assert.True(score, "score block");
-            Assert.Contains("Player", feed);
+            Assert.Contains(MatchSettings.PlayerName, feed);
         }
 
         [Fact]

@@ -134,8 +134,8 @@ namespace Solrivio.Tests.Killcam
             Assert.True(rewound, "the replay starts before the kill");
             Assert.Equal(KillcamFinish.Completed, result);
             Assert.Equal("VICTORY", splash);
-            Assert.StartsWith("1ST   Player   1 / 0", row);
-            Assert.Equal("Player", podium);
+            Assert.StartsWith("1ST   " + MatchSettings.PlayerName + "   1 / 0", row);
+            Assert.Equal(MatchSettings.PlayerName, podium);
             Assert.True(podiumHeight > 0f, "the podium rises");
             Assert.True(gained > 0, "xp " + gained);
             Assert.NotEqual(xpFirst, xpLast);
