@@ -125,6 +125,48 @@ namespace Solrivio.Tests.Menu
         }
 
         [Fact]
+        public void ThePauseMenuAnswersDownDownAndEnter()
+        {
+            PauseMenu pause = null;
+            UnityEngine.GameObject focused = null;
+            Func<bool>[] steps =
+            {
+                () =>
+                {
+                    GameRunner runner = GameRunner.Instance;
+                    if (runner == null || runner.Sim.Tick < 30) return false;
+                    pause = runner.GetComponent<PauseMenu>();
+                    Keys(Key.Escape);
+                    return true;
+                },
+                () => { Keys(); return pause.IsOpen; },
+                () => { Keys(Key.DownArrow); return true; },
+                () => { Keys(); return true; },
+                () => { Keys(Key.DownArrow); return true; },
+                () => { Keys(); return true; },
+                () => { focused = UnityEngine.EventSystems.EventSystem.current.currentSelectedGameObject; Keys(Key.Enter); return true; },
+                () => { Keys(); return true; },
+                () => { UnityEngine.Application.Quit(0); return true; },
+            };
+            Steps driver = null;
+            Action<GameRunner> join = r =>
+            {
+                driver = r.gameObject.AddComponent<Steps>();
+                driver.List = steps;
+            };
+            using (Prefs.UseMemoryForTests(new MemoryPrefs()))
+            {
+                typeof(UnityEngine.Application).GetField("s_BatchMode", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, true);
+                GameRunner.OnRunnerCreated += join;
+                try { UnityEngine.PlayerLoopHost.Run(new[] { typeof(GameRunner).Assembly }, new[] { "Shipment", "Menu" }); }
+                finally { GameRunner.OnRunnerCreated -= join; }
+            }
+            Assert.Equal(steps.Length, driver.Done);
+            Assert.Same(pause.Main.ClassButton.Button.gameObject, focused);
+            Assert.Same(pause.Classes, pause.Stack.Top);
+        }
+
+        [Fact]
         public void StartMatchPlaysTheChosenMapAndThePauseMenuLeadsBackToTheMenu()
         {
             MenuController menu = null;
