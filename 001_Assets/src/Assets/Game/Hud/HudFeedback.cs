@@ -954,7 +954,7 @@ namespace Solrivio.Game
                 gun = local.Loadout[slot];
                 reserve = ws.Reserve > 0;
                 // The level's rule, one place, HudPreviews drives the same thing.
-                level = LowAmmoRules.LevelFor(ws.Rounds, def.MagSize, ws.Reserve, def.Mode == FireMode.Semi,
+                level = LowAmmoRules.LevelFor(ws.Rounds, def.MagSize, ws.Reserve, def.Mode == FireMode.Melee,
                     local.Phase == WeaponPhase.Reloading, local.Alive);
             }
             // A different body or gun resets the state rather than cueing.
