@@ -23,7 +23,6 @@ namespace Solrivio.Game
         public const float WindowSeconds = 10f;
 
         private GameRunner _runner;
-        private string[] _tierWords;
         private SoakTally _tally;
         private StuckWindowTally _stuck;
         private int[] _botIds;
@@ -47,12 +46,11 @@ namespace Solrivio.Game
             string[] args = Environment.GetCommandLineArgs();
             if (Array.IndexOf(args, Flag) < 0 || Array.IndexOf(args, BenchRunner.BenchFlag) < 0) return;
             int t = Array.IndexOf(args, TiersFlag);
-            string[] tiers = t >= 0 && t + 1 < args.Length ? args[t + 1].Split(',') : new[] { "Normal" };
-            _dealt = tiers;
+            _dealt = t >= 0 && t + 1 < args.Length ? args[t + 1].Split(',') : new[] { "Normal" };
             GameRunner.OnRunnerCreated += r =>
             {
                 if (r == null || r.GetComponent<BotSoak>() != null) return;
-                r.gameObject.AddComponent<BotSoak>()._tierWords = tiers;
+                r.gameObject.AddComponent<BotSoak>();
             };
         }
 
@@ -80,7 +78,7 @@ namespace Solrivio.Game
             {
                 tierOf[i] = -1;
                 if (!all[i].IsBot) continue;
-                tierOf[i] = SoakTally.TierIndex(_tierWords[bots.Count % _tierWords.Length].Trim());
+                tierOf[i] = SoakTally.TierIndex(TierFor(bots.Count));
                 bots.Add(i);
             }
             _botIds = bots.ToArray();
