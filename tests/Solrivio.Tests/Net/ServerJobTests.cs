@@ -166,6 +166,50 @@ namespace Solrivio.Tests.Net
             }
         }
 
+        // A client player in this process joins a server whose sends drop loss %: its HUD's CONNECTION
+        // row shows while snapshots are late and hides as they arrive; over a clean link it never shows.
+        [Theory]
+        [InlineData(90)]
+        [InlineData(0)]
+        public void AClientShowsTheConnectionWarningOnlyWhileALossyLinksSnapshotsAreLate(int loss)
+        {
+            ushort port = FreePort();
+            var lines = new List<string>();
+            int ticks = 0, shows = 0, hides = 0;
+            bool built = false;
+            UnityEngine.Events.UnityAction<UnityEngine.SceneManagement.Scene, UnityEngine.SceneManagement.LoadSceneMode> loaded = (scene, mode) =>
+            {
+                if (scene.name == "Menu") NetSession.Join("127.0.0.1:" + port, 0, "guest");
+            };
+            Action<GameRunner> attach = r => r.OnTick += s =>
+            {
+                UnityEngine.Transform row = HudRoot.Instance == null ? null : Solrivio.Tests.Hud.HudJobTests.Find(HudRoot.Instance.Canvas.transform, "Connection Row");
+                built |= row != null;
+                if (row != null && row.gameObject.activeSelf) shows += shows == hides ? 1 : 0;
+                else hides += shows > hides ? 1 : 0;
+                if (++ticks >= 1800 || (loss > 0 ? hides > 0 : ticks >= 600)) UnityEngine.Application.Quit(0);
+            };
+            Process p = Start("--server --port " + port + " --loss " + loss, lines);
+            try
+            {
+                Assert.NotNull(WaitFor(lines, "[Solrivio] server event map map=Shipment", 20));
+                typeof(UnityEngine.Application).GetField("s_BatchMode", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, true);
+                UnityEngine.SceneManagement.SceneManager.sceneLoaded += loaded;
+                GameRunner.OnRunnerCreated += attach;
+                using (new Timer(_ => UnityEngine.Application.Quit(1), null, 120000, Timeout.Infinite))
+                    UnityEngine.PlayerLoopHost.Run(new[] { typeof(GameRunner).Assembly }, new[] { "Menu", "Shipment", "Rust", "Nuketown", "Range" });
+                Assert.True(built && (loss > 0 ? hides > 0 : ticks >= 600 && shows == 0), "ticks " + ticks + ", shown " + shows + ", hidden " + hides);
+            }
+            finally
+            {
+                GameRunner.OnRunnerCreated -= attach;
+                UnityEngine.SceneManagement.SceneManager.sceneLoaded -= loaded;
+                NetSession.Leave();
+                MatchSettings.Networked = MatchSettings.Applied = false;
+                p.Kill(true);
+            }
+        }
+
         [Fact]
         public void APlayerStartedFromAPageAskingToJoinTheServerOnThisMachineJoinsIt()
         {
