@@ -201,6 +201,24 @@ namespace Solrivio.Tests.Hud
         }
 
         [Fact]
+        public void AKillShowsTheKillCardAndASecondInsideTheWindowAddsToItsTotal()
+        {
+            string first = null, second = null;
+            int points = 0;
+            string Card() => On("Kill Card") ? Text("Kill Victim") + " " + Text("Kill Total") : null;
+            Play("FFA", (r, n) =>
+            {
+                points = ScoreSheet.PointsForKill(r.Sim.Config, false, false);
+                if (n == 100) r.Sim.KillForTest(1, 0);
+                if (n == 130) { first = Card(); r.Sim.KillForTest(2, 0); }
+                if (n == 160) second = Card();
+                return n >= 160;
+            }, 300);
+            Assert.Equal("Bot 1 +" + points, first);
+            Assert.Equal("Bot 2 +" + 2 * points, second);
+        }
+
+        [Fact]
         public void HardcoreRulesHideHealthAmmoCrosshairAndNamesButKeepTheScoreAndFeed()
         {
             string goal = null, feed = null;
