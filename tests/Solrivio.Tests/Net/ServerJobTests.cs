@@ -207,6 +207,7 @@ namespace Solrivio.Tests.Net
                 NetSession.Leave();
                 MatchSettings.Networked = MatchSettings.Applied = false;
                 p.Kill(true);
+                p.WaitForExit();
             }
         }
 
