@@ -62,6 +62,15 @@ namespace Solrivio.Tests.Harness
         }
 
         [Fact]
+        public void APoseKeptToAMapTakesTheGamesMapName()
+        {
+            HudPoseTable t = HudPoseTable.Parse("{\"version\":1,\"poses\":[{\"n\":1,\"name\":\"a\",\"needs\":[\"ammo\"],\"maps\":[\"Shipment\"],\"set\":{}}]}", out string error);
+            Assert.Null(error);
+            Assert.True(t.Poses[0].OnMap("Shipment"));
+            Assert.False(t.Poses[0].OnMap("Rust"));
+        }
+
+        [Fact]
         public void EveryShippedQaScriptPassesTheRunnersOwnChecks()
         {
             string[] files = Directory.GetFiles(Path.Combine(DataPath(), "Resources", "qa"), "*.json");

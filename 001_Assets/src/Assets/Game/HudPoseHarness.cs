@@ -300,7 +300,7 @@ namespace Solrivio.Game
                 for (int i = 0; i < ms.Count; i++)
                 {
                     string s = ms[i] as string;
-                    if (!IsKeyWord(s)) { error = at + ": map \"" + ms[i] + "\" must be one lower-case word (tools/maps.py's name)"; return null; }
+                    if (!IsMapName(s)) { error = at + ": map \"" + ms[i] + "\" must be one word of letters, digits or _ (tools/maps.py's name)"; return null; }
                     p.Maps[i] = s;
                 }
             }
@@ -456,6 +456,17 @@ namespace Solrivio.Game
         {
             if (string.IsNullOrEmpty(s) || s.Length > 24) return false;
             for (int i = 0; i < s.Length; i++) if (s[i] < 'a' || s[i] > 'z') return false;
+            return true;
+        }
+
+        private static bool IsMapName(string s)
+        {
+            if (string.IsNullOrEmpty(s)) return false;
+            for (int i = 0; i < s.Length; i++)
+            {
+                char c = s[i];
+                if (!((c >= 'a' && c <= 'z') || (c >= 'A' && c <= 'Z') || (c >= '0' && c <= '9') || c == '_')) return false;
+            }
             return true;
         }
 
