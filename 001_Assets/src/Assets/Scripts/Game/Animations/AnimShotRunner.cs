@@ -120,7 +120,9 @@ namespace Solrivio.Game
             string problem = AnimShotRules.Problem(def, ref frame, ref output, WeaponAnimator.ForcesTaken > taken);
             if (problem != null) { Fail(tag, problem + " (" + AnimShotRules.Describe(ref frame, ref output) + ")"); yield break; }
             string file = tag + ".png";
-            ScreenCapture.CaptureScreenshot(Path.Combine(_plan.Args.Dir, file));
+            Texture2D image = ScreenCapture.CaptureScreenshotAsTexture();
+            File.WriteAllBytes(Path.Combine(_plan.Args.Dir, file), image.EncodeToPNG());
+            Destroy(image);
             _shot++;
             Line("SHOT " + file + " layer " + def.Layer + " t " + t.ToString("F3", CultureInfo.InvariantCulture) + " (" + source + ")");
         }
