@@ -113,6 +113,24 @@ namespace Solrivio.Tests.Weapons
             Assert.True(eyeDrop > 0.3f && deathCamKiller == 1, "eye drop " + eyeDrop + " killer " + deathCamKiller);
         }
 
+        /// <summary>A bolt gun's shot is followed by its bolt cycle cue.</summary>
+        [Fact]
+        public void TheAwpsShotIsFollowedByItsBoltCue()
+        {
+            var bolt = Enumerable.Range(0, SoundBank.Shared.VariationCount(SoundId.MechAwpBolt)).Select(i => SoundBank.Shared.At(SoundId.MechAwpBolt, i)).ToList();
+            bool heard = false;
+            HudJobTests.Play("FFA", (r, n) =>
+            {
+                if (n == 1) for (int i = 1; i < 4; i++) r.SetCommandSource(i, null);
+                if (n == 100) r.Sim.GiveWeapon(r.LocalPlayer.Id, WeaponId.Awp, true);
+                r.LocalPlayer.Health = 100f;
+                r.Input.SetScriptedInput(0f, 0f, Buttons.None, n > 250 && n % 64 == 0 ? Buttons.Fire : Buttons.None);
+                heard |= Object.FindObjectsByType<AudioSource>().Any(a => a.isPlaying && bolt.Contains(a.clip));
+                return heard;
+            }, 700);
+            Assert.True(heard, "no bolt cue after the AWP's shots");
+        }
+
         [Fact]
         public void EveryAnimationPoseIsDrawnOnTheMatchsViewmodel()
         {

@@ -855,12 +855,12 @@ namespace Solrivio.Game
         }
 
         /// <summary>
-        /// After an automatic LMG or sniper shot, arm one cycle cue for that actor, due just before
+        /// After a non-automatic shotgun or sniper shot, arm one cycle cue for that actor, due just before
         /// the gun is ready again.
         /// </summary>
         private void CycleAfterShot(Sim.Sim sim, int actor, WeaponDef def, WeaponKind kind)
         {
-            if (def == null || def.Mode != FireMode.Auto)
+            if (def == null || def.Mode == FireMode.Auto)
                 return;
             if (kind != WeaponKind.Shotgun && kind != WeaponKind.Sniper)
                 return;
