@@ -204,6 +204,19 @@ namespace Solrivio.Tests.Range
         }
 
         [Fact]
+        public void TheAmmoCansStandOnTheLaneCounterTop()
+        {
+            MapLayout map = RangeLayout.Build();
+            Transform root = RangeDressing.Build(null, map, null);
+            try
+            {
+                float top = map.Boxes.First(b => b.Name == "lanes counter L1").Top;
+                Assert.Equal(top + RangeDressing.CanSize.y / 2, root.Find("Ammo can 1.0").position.y, 3);
+            }
+            finally { UnityEngine.Object.DestroyImmediate(root.gameObject); }
+        }
+
+        [Fact]
         public void TheArenaConsolesSetTheBotsAndTheTierAndTheRoundIsFirstToTen()
         {
             RangeBots bots = null;

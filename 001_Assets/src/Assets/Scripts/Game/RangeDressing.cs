@@ -158,7 +158,7 @@ namespace Solrivio.Game
                     {
                         Vector4 p = CanPlaces[i];
                         float yaw = side * p.z;
-                        float y = FloorTop + p.w * (CanSize.y + 0.024f);
+                        float y = topY + p.w * (CanSize.y + 0.024f);
                         Vector3 centre = new Vector3(front.x + side * p.x, y, front.z + p.y);
                         string key = lane + "." + i;
                         Quaternion rot = Quaternion.Euler(0f, yaw, 0f);
