@@ -92,7 +92,7 @@ namespace Solrivio.Game
             }
             if (KillcamDirector.HoldsEndScreen || KillcamDirector.IsReplaying)
             {
-                _afterKillcam = true;
+                if (sim != null && sim.MatchEnabled && sim.Match.Ended) _afterKillcam = true;
                 return;
             }
             if (sim == null || !sim.MatchEnabled || !sim.Match.Ended) return;
