@@ -155,7 +155,7 @@ namespace Solrivio.Game
 
                 _wanderPhase += dt * 1.7f;
                 float slowX = Mathf.Sin(_wanderPhase) * cone * 0.25f;
-                float slowY = Mathf.Cos(_wanderPhase * 0.73f) * cone * FlashLookAwayMargin;
+                float slowY = Mathf.Cos(_wanderPhase * 0.73f) * cone * 0.15f;
 
                 wantedYaw = desiredYaw + _aimErrYaw * cone + slowX;
                 wantedPitch = desiredPitch + _aimErrPitch * cone + slowY;
