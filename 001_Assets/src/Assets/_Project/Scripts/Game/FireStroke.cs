@@ -65,7 +65,7 @@ namespace Solrivio.Game
             if (gunId < 0 || gunId >= _spec.Length) return default(FireStrokeSpec);
             var keep = _spec[gunId];
             keep.Share = IsManualCycle(gunId)
-                ? 0f
+                ? keep.Share
                 : Clamp(spec.Share, ShareMin, ShareMax, keep.Share);
             keep.BackSeconds = Clamp(spec.BackSeconds, BackSecondsMin, BackSecondsMax, keep.BackSeconds);
             keep.ForwardSeconds = Clamp(spec.ForwardSeconds, ForwardSecondsMin, ForwardSecondsMax, keep.ForwardSeconds);
