@@ -51,6 +51,20 @@ namespace Solrivio.Tests.Hud
         }
 
         [Fact]
+        public void TheFeedGunIsCutFromItsOwnSpriteNotTheWholeSheet()
+        {
+            // A 4x2 sheet of two square glyphs; the sprite is the right-hand one.
+            var sheet = new UnityEngine.Texture2D(4, 2, UnityEngine.TextureFormat.RGBA32, false);
+            var px = new UnityEngine.Color32[8];
+            for (int i = 0; i < px.Length; i++) px[i] = new UnityEngine.Color32(255, 255, 255, 255);
+            sheet.SetPixels32(px);
+            sheet.Apply();
+            var glyph = UnityEngine.Sprite.Create(sheet, new UnityEngine.Rect(2f, 0f, 2f, 2f), new UnityEngine.Vector2(0.5f, 0.5f));
+            UnityEngine.Sprite icon = FeedSilhouettes.For(glyph, 8, 8);
+            Assert.Equal((8f, 8f), (icon.rect.width, icon.rect.height));
+        }
+
+        [Fact]
         public void HardcoreHidesTeammateNamesAndKillTagPips()
         {
             Assert.True(TeammateMarkerRules.NameTarget(5f, true, false, false) > 0f);

@@ -160,11 +160,12 @@ namespace Solrivio.Game
                 return null;
             }
 
-            int ow, oh;
+            int ow, oh, rw, rh;
+            Color32[] region = RegionPixels(tex, source.textureRect, out rw, out rh);
             Color32[] px = Downsample(
-                tex.GetPixels32(),
-                tex.width,
-                tex.height,
+                region,
+                rw,
+                rh,
                 maxWidth,
                 maxHeight,
                 KillFeedLook.SilhouetteThreshold,
@@ -195,6 +196,22 @@ namespace Solrivio.Game
             _built[key] = cached;
             _sourceOf[cached] = source;
             return cached;
+        }
+
+        //The pixels of `r` within `tex`, row by row, bottom row first.
+        static Color32[] RegionPixels(Texture2D tex, Rect r, out int w, out int h)
+        {
+            int x = Mathf.RoundToInt(r.x);
+            int y = Mathf.RoundToInt(r.y);
+            w = Mathf.Min(Mathf.RoundToInt(r.width), tex.width - x);
+            h = Mathf.Min(Mathf.RoundToInt(r.height), tex.height - y);
+            Color32[] all = tex.GetPixels32();
+            Color32[] px = new Color32[Mathf.Max(w, 0) * Mathf.Max(h, 0)];
+            for (int j = 0; j < h; j++)
+            {
+                Array.Copy(all, (y + j) * tex.width + x, px, j * w, w);
+            }
+            return px;
         }
 
         //Bounding box of coloured pixels, then scaled to fit the box area-weighted.
