@@ -286,6 +286,7 @@ namespace Solrivio.Game.Net
                 Array.Copy(writer.Buffer, again, again.Length);
                 _loadedEpoch = -1;
                 _channel.Inject(0, again, again.Length);
+                return;
             }
             SetStatus("loading " + w.Map);
             MatchSettings.Map = w.Map;
