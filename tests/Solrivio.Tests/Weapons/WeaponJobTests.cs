@@ -131,6 +131,23 @@ namespace Solrivio.Tests.Weapons
             Assert.True(heard, "no bolt cue after the AWP's shots");
         }
 
+        /// <summary>Dying mid-spray puts out the muzzle flash with the gun.</summary>
+        [Fact]
+        public void TheMuzzleFlashGoesOutWhenTheGunIsNoLongerShown()
+        {
+            int died = 0;
+            bool lit = true;
+            HudJobTests.Play("FFA", (r, n) =>
+            {
+                if (n == 1) for (int i = 1; i < 4; i++) r.SetCommandSource(i, null);
+                r.Input.SetScriptedInput(0f, 0f, died == 0 && n > 130 ? Buttons.Fire : Buttons.None, Buttons.None);
+                if (died == 0 && Named("MuzzleFlash").gameObject.activeSelf) { died = n; r.Sim.KillForTest(0, 1); }
+                if (died > 0 && n == died + 40) lit = Named("MuzzleFlash").gameObject.activeSelf;
+                return died > 0 && n >= died + 40;
+            }, 600);
+            Assert.True(died > 0 && !lit, "died " + died + ", flash still lit " + lit);
+        }
+
         [Fact]
         public void EveryAnimationPoseIsDrawnOnTheMatchsViewmodel()
         {

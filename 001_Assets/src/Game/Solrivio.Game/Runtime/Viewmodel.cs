@@ -427,6 +427,8 @@ namespace Solrivio.Game
             if (gun == null || gun.Root == null)
             {
                 _offHand.gameObject.SetActive(false);
+                _flashUntil = float.NegativeInfinity;
+                if (_flash.gameObject.activeSelf) _flash.gameObject.SetActive(false);
                 _hands.Follow(-1, null, s.Team, false);
                 return;
             }
