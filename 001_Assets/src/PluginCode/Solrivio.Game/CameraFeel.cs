@@ -423,7 +423,10 @@ namespace Solrivio.Game
             Age += dt;
             if (Age >= Math.Max(0f, rise) + Math.Max(0f, fall))
             {
+                float keepRise = Rise, keepFall = Fall;
                 Reset();
+                Rise = keepRise;
+                Fall = keepFall;
                 return;
             }
             Pitch = Value(StartPitch, TargetPitch, rise, fall);
