@@ -52,7 +52,9 @@ namespace Solrivio.Game
                 }
 
                 var list = new List<FieldInfo>();
-                foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+                for (var bt = t; bt != null; bt = bt.BaseType)
+                foreach (var f in bt.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic
+                    | BindingFlags.DeclaredOnly))
                 {
                     if ((f.Attributes & (FieldAttributes)NotSerializedBit) != 0 || f.IsLiteral
                         || typeof(Delegate).IsAssignableFrom(f.FieldType))
@@ -256,7 +258,7 @@ namespace Solrivio.Game
 
         static object ValueOf(Leaf l, Type t)
         {
-            if (l.Kind == "z")
+            if (l.Kind == "z" || l.Kind == "0")
             {
                 return null;
             }
@@ -308,11 +310,12 @@ namespace Solrivio.Game
         static object ApplyValue(object current, Type declared, string path, Dictionary<string, Leaf> byPath,
             List<string> missing, int depth)
         {
-            if (IsLeaf(declared))
+            var leafType = Nullable.GetUnderlyingType(declared) ?? declared;
+            if (IsLeaf(leafType))
             {
                 if (byPath.TryGetValue(path, out var l))
                 {
-                    return ValueOf(l, declared);
+                    return ValueOf(l, leafType);
                 }
 
                 missing.Add(path);
@@ -361,8 +364,8 @@ namespace Solrivio.Game
                 return arr;
             }
 
-            var obj = current ?? Activator.CreateInstance(declared, true);
-            ApplyObject(obj, declared, path, byPath, missing, depth + 1);
+            var obj = current ?? Activator.CreateInstance(leafType, true);
+            ApplyObject(obj, obj.GetType(), path, byPath, missing, depth + 1);
             return obj;
         }
 
