@@ -93,7 +93,9 @@ namespace Solrivio.Game
                 string file = "adshot-" + bot.ToString("00", CultureInfo.InvariantCulture) + ".png";
                 try
                 {
-                    ScreenCapture.CaptureScreenshot(Path.Combine(_dir, file));
+                    Texture2D tex = ScreenCapture.CaptureScreenshotAsTexture();
+                    try { File.WriteAllBytes(Path.Combine(_dir, file), tex.EncodeToPNG()); }
+                    finally { UnityEngine.Object.Destroy(tex); }
                     kept++;
                     _log.Append("SHOT ").Append(file).Append(" facing ").Append(all[i].Name)
                         .Append(" yaw ").Append(_yaw.ToString("F1", CultureInfo.InvariantCulture)).Append('\n');
