@@ -38,9 +38,9 @@ public static partial class RustLayout
         m.AddSpawnFacingCenter(0f, 21f);
 
         m.AddPoi(PoiKind.Cover, 0f, TowerTop, 0f);
-        m.AddPoi(PoiKind.Cover, 12f, 0f, 0f);
-        m.AddPoi(PoiKind.Cover, -12f, 0f, 0f);
+        m.AddPoi(PoiKind.Cover, 13.5f, 0f, 0f);
+        m.AddPoi(PoiKind.Cover, -13.5f, 0f, 0f);
         m.AddNavLink("tower.climb", NavLinkKind.Jump, new Vector3(0f, 0f, -2.8f), new Vector3(0f, TowerTop, -1.2f));
-        m.AddNavLink("tower.drop", NavLinkKind.Drop, new Vector3(0f, TowerTop, 1.2f), new Vector3(0f, 0f, 3f));
+        m.AddNavLink("tower.drop", NavLinkKind.Drop, new Vector3(1.2f, TowerTop, 0f), new Vector3(3f, 0f, 0f));
     }
 }

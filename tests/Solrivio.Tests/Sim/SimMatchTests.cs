@@ -39,6 +39,20 @@ namespace Solrivio.Tests
         }
 
         [Fact]
+        public void TheRustTowerDropReachesTheGroundAndItsCoverIsClear()
+        {
+            var r = new SimRunner(map: RustLayout.Build());
+            var drop = r.Sim.Map.NavLinks.Find(l => l.Name == "tower.drop");
+            var d = drop.End - drop.Start;
+            float yaw = System.MathF.Atan2(d.X, d.Z) * 180f / System.MathF.PI;
+            var a = r.Add("a", drop.Start, yaw);
+            r.Run(r.Seconds(2f), s => new InputCommand { Yaw = yaw, MoveZ = 1f }, () => a.Grounded && a.Position.Y < 0.01f);
+            Assert.InRange(a.Position.Y, -0.01f, 0.01f);
+            foreach (var p in r.Sim.Map.Pois)
+                Assert.False(r.Sim.World.OverlapsAny(p.Position, r.Sim.Config.Radius, r.Sim.Config.StandHeight), p.Position.ToString());
+        }
+
+        [Fact]
         public void GunfireKillsAndTheVictimRespawnsAfterTheDelay()
         {
             var r = new SimRunner();
