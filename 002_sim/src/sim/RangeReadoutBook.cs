@@ -135,7 +135,7 @@ namespace Solrivio.Sim
             var log = LogFor(target);
             if (health >= _maxHealth)
             {
-                if (log.Parts.Count > 0) log.Clear();
+                if (log.Parts.Count > 0 || log.Foreign) log.Clear();
                 log.StartedFull = true;
             }
             else if (log.Parts.Count == 0)

@@ -97,6 +97,19 @@ namespace Solrivio.Tests
         }
 
         [Fact]
+        public void AKillFromFullHealthAfterSomeoneElsesHitHealedReadsClean()
+        {
+            var book = new RangeReadoutBook(0, 100f);
+            Func<int, bool> dummy = id => id == 5;
+            book.Observe(5, 100f);
+            book.Book(new[] { Hit(3, 5, 20f, false) }, 1f, Vector3.Zero, dummy);
+            book.Observe(5, 80f);
+            book.Observe(5, 100f);                      // healed: the next measure starts fresh
+            book.Book(new[] { SimEvent.Shot(0, Vector3.Zero, Vector3.Zero, false), Hit(0, 5, 100f, true) }, 2f, Vector3.Zero, dummy);
+            Assert.True(book.LastKill.Clean);
+        }
+
+        [Fact]
         public void PaperCountsHitsPullsAndRangeAndFlagsAMixedKill()
         {
             var cfg = new GameConfig();
