@@ -169,7 +169,12 @@ namespace Solrivio.Game
                     _runner.Paused = true;
                 }
                 yield return new WaitForEndOfFrame();
-                if (dir != null) ScreenCapture.CaptureScreenshot(Path.Combine(dir, file));
+                if (dir != null)
+                {
+                    Texture2D image = ScreenCapture.CaptureScreenshotAsTexture();
+                    File.WriteAllBytes(Path.Combine(dir, file), image.EncodeToPNG());
+                    Destroy(image);
+                }
                 _runner.Paused = false;
                 shot++;
                 CombatantState d = _target;
