@@ -262,6 +262,7 @@ namespace Solrivio.Game
             }
             else m.problems.Add("no end screen " + WaitSeconds + " s after the clock ran out");
             if (pause != null) pause.enabled = true;
+            yield return null;
             Finish();
         }
 
