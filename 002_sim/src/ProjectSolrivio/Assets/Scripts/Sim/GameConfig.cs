@@ -123,11 +123,11 @@ namespace Solrivio.Sim
         public float AttachGripAdsTimeAdd = 0.02f;
         public float AttachGripAdsMoveMult = 0.92f;
 
-        // Killstreak toggles (Sim-09)
+        // Killstreak toggles
         public bool KillstreaksEnabled = true;
         public bool StreaksSurviveDeath = true;
 
-        // Streak knobs (Sim-09)
+        // Streak knobs
         public int UavKills = 3;
         public int MortarKills = 5;
         public int AirstrikeKills = 7;
@@ -145,23 +145,23 @@ namespace Solrivio.Sim
         public float AirstrikeRadius = 6f;
         public float StreakCallRange = 90f;
 
-        // Score ledger values (Sim-09)
+        // Score ledger values
         public int ScoreKill = 100;
         public int ScoreHeadshot = 25;
         public int ScoreAssist = 50;
         public float AssistWindow = 5f;
         public float SpawnProtection = 1f;
 
-        // Pickups (Sim-10)
+        // Pickups
         public float PickupRadius = 0.8f;
         public float PickupHeight = 1.2f;
         public float DropAmmoCap = 2f;
 
-        // Objective scoring (Sim-10)
+        // Objective scoring
         public int ScoreConfirm = 100;
         public int ScoreDeny = 100;
 
-        // Kill tags (Sim-10)
+        // Kill tags
         public float KillTagLifetime = 30f;
         public float KillTagPickupRadius = 1f;
 
