@@ -95,7 +95,7 @@ namespace Solrivio.Sim
             get
             {
                 ulong t = 0;
-                for (int i = 0; i < 11 && i < TableSlots; i++) t = WithNibble(t, i, DefaultMask((WeaponId)i));
+                for (int i = 0; i < WeaponDefs.CatalogueCount && i < TableSlots; i++) t = WithNibble(t, i, DefaultMask((WeaponId)i));
                 return t;
             }
         }
@@ -104,7 +104,7 @@ namespace Solrivio.Sim
         public static ulong DefaultTable(GameConfig cfg)
         {
             ulong t = 0;
-            int count = (cfg != null && cfg.Weapons != null) ? cfg.Weapons.Length : 11;
+            int count = (cfg != null && cfg.Weapons != null) ? cfg.Weapons.Length : WeaponDefs.CatalogueCount;
             for (int i = 0; i < count && i < TableSlots; i++)
                 t = WithNibble(t, i, DefaultMask(IdAt(cfg, i)));
             return t;

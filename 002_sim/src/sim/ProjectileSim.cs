@@ -524,7 +524,7 @@ public static class ProjectileSim
     }
 
     /// <summary>The weapon slot tag a grenade's events carry: -2 for a frag, -3 for a flash.</summary>
-    private static int TagOf(ProjectileKind kind) => kind == ProjectileKind.Frag ? -2 : -3;
+    private static int TagOf(ProjectileKind kind) => kind == ProjectileKind.Frag ? WeaponDefs.LethalTag : WeaponDefs.TacticalTag;
 
     /// <summary>A free slot; failing that, the oldest round at rest; failing that,
     /// the oldest round of all.</summary>

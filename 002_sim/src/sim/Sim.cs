@@ -97,7 +97,7 @@ namespace Solrivio.Sim
 
         /// <summary>Live projectiles (fixed pool). Walked each tick after the per-player
         /// update, in slot order.</summary>
-        public readonly Projectile[] Projectiles = new Projectile[16];
+        public readonly Projectile[] Projectiles = new Projectile[ProjectileSim.Capacity];
         public int NextProjectileId = 1;
 
         /// <summary>Loose weapons (fixed pool), walked each tick in slot order.</summary>
@@ -106,7 +106,7 @@ namespace Solrivio.Sim
 
         /// <summary>Kill-tag pool, walked each tick in slot order and captured in every
         /// snapshot.</summary>
-        public readonly KillTag[] Tags = new KillTag[12];
+        public readonly KillTag[] Tags = new KillTag[KillTags.Capacity];
         public int NextTagId = 1;
 
         /// <summary>Match rules are in force: an ended match is final and a class change
@@ -118,7 +118,7 @@ namespace Solrivio.Sim
         public int PredictOnlyId = -1;
 
         /// <summary>The match's barrage strikes (2 fixed slots).</summary>
-        public readonly Strike[] Strikes = new Strike[2];
+        public readonly Strike[] Strikes = new Strike[Killstreaks.Capacity];
 
         /// <summary>Monotonic barrage-strike ids; first = 1. Snapshotted together with the
         /// slot table.</summary>
@@ -283,7 +283,7 @@ namespace Solrivio.Sim
                 var c = Combatants[i];
                 if (c == null || c.Id == id) continue;
                 if (c.LastAttackerId == id) c.LastAttackerId = -1;
-                for (int k = 0; k < 4; k++)
+                for (int k = 0; k < CombatantState.RecentAttackerSlots; k++)
                     if (c.RecentAttackerId[k] == id) { c.RecentAttackerId[k] = -1; c.RecentAttackerTick[k] = -1; }
             }
         }
@@ -362,7 +362,7 @@ namespace Solrivio.Sim
             if (!victim.Present || !victim.Alive || !killer.Present) return;
             var result = Damage.Apply(Config, killer, victim, victim.Health + victim.Armor + 1f, Time);
             if (!result.Killed) return;
-            int slot = (killer.CurrentSlot >= 0 && killer.CurrentSlot < 3) ? killer.CurrentSlot : 0;
+            int slot = (killer.CurrentSlot >= 0 && killer.CurrentSlot < CombatantState.SlotCount) ? killer.CurrentSlot : 0;
             Vector3 eye = killer.EyePosition(Config);
             Vector3 aim = victim.EyePosition(Config);
             Hitscan.EmitDamageEvents(this, killer, victim, BodyPart.UpperTorso, result, aim, 0, slot, eye,

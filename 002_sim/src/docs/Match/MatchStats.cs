@@ -68,7 +68,7 @@ namespace Solrivio.Sim
         private bool _seeded;
         private int _currentStreak;
         private int _bestStreak;
-        private readonly WeaponTally[] _byWeapon = new WeaponTally[11];
+        private readonly WeaponTally[] _byWeapon = new WeaponTally[WeaponDefs.CatalogueCount];
 
         public MatchStatsCollector(int localId)
         {
@@ -152,11 +152,11 @@ namespace Solrivio.Sim
                             break;
                         }
 
-                        if (e.Slot == -2)
+                        if (e.Slot == WeaponDefs.LethalTag)
                         {
                             _fragsThrown++;
                         }
-                        else if (e.Slot == -3)
+                        else if (e.Slot == WeaponDefs.TacticalTag)
                         {
                             _flashesThrown++;
                         }

@@ -95,8 +95,8 @@ namespace Solrivio.Sim
             };
         }
 
-        public static int TagOf(StrikeKind kind) => kind == StrikeKind.Mortar ? -5 : -6;
-        public static bool IsStrikeTag(int slot) => slot == -5 || slot == -6;
+        public static int TagOf(StrikeKind kind) => kind == StrikeKind.Mortar ? WeaponDefs.MortarTag : WeaponDefs.AirstrikeTag;
+        public static bool IsStrikeTag(int slot) => slot == WeaponDefs.MortarTag || slot == WeaponDefs.AirstrikeTag;
 
         public static StreakRefusal FindTarget(Sim sim, CombatantState caller, out Vector3 target)
         {

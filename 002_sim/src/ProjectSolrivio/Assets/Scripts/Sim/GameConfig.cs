@@ -206,9 +206,9 @@ namespace Solrivio.Sim
             int mask = kit & AttachmentDefs.AllowMask(w.Id);
             if (mask == defaults)
                 return w;
-            if (_effective == null || _effectiveFor != Weapons || _effective.Length != Weapons.Length * 16)
+            if (_effective == null || _effectiveFor != Weapons || _effective.Length != Weapons.Length * AttachmentDefs.MaskCount)
             {
-                _effective = new WeaponDef[Weapons.Length * 16];
+                _effective = new WeaponDef[Weapons.Length * AttachmentDefs.MaskCount];
                 _effectiveBase = new WeaponDef[_effective.Length];
                 _effectiveFor = Weapons;
                 _effectiveTuning = null;
@@ -220,7 +220,7 @@ namespace Solrivio.Sim
                 Array.Clear(_effectiveBase, 0, _effectiveBase.Length);
                 RememberTuning();
             }
-            int slot = weaponIndex * 16 + mask;
+            int slot = weaponIndex * AttachmentDefs.MaskCount + mask;
             WeaponDef fx = _effective[slot];
             if (fx != null && _effectiveBase[slot] == w)
                 return fx;
