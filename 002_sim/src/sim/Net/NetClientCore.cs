@@ -66,7 +66,7 @@ namespace Solrivio.Sim.Net
 
         public readonly List<SimEvent> ServerEvents = new List<SimEvent>();
 
-        public bool HostIsDedicated { get { return (ServerFlags & 1) != 0; } }
+        public bool HostIsDedicated { get { return (ServerFlags & Welcome.ServerDedicated) != 0; } }
 
         public event System.Action<Welcome> WelcomeReceived;
         public event System.Action<LobbyState> LobbyReceived;
@@ -260,7 +260,7 @@ namespace Solrivio.Sim.Net
                 return;
             JoinRequest join = new JoinRequest
             {
-                ProtocolVersion = 8,
+                ProtocolVersion = NetHostCore.ProtocolVersion,
                 ClassIndex = Clamp255(classIndex),
                 Team = (sbyte)(team < -128 || team > 127 ? -1 : team),
                 Flags = JoinFlags,
@@ -316,7 +316,7 @@ namespace Solrivio.Sim.Net
             if (Channel == null)
                 return;
             _reliableWriter.Reset();
-            _reliableWriter.WriteByte(5);
+            _reliableWriter.WriteByte((byte)MessageKind.Leave);
             Channel.Send(0, _reliableWriter.Buffer, _reliableWriter.Length, true);
         }
 
@@ -469,7 +469,7 @@ namespace Solrivio.Sim.Net
             for (int i = 0; i < missing; i++)
             {
                 InputCommand c;
-                if (_hasSubmitted && _hostTookACommand && Sim.Tick + 1 - _lastSubmitted.Tick <= 64)
+                if (_hasSubmitted && _hostTookACommand && Sim.Tick + 1 - _lastSubmitted.Tick <= NetHostCore.CarryTicks)
                 {
                     c = _lastSubmitted;
                     c.Tick = Sim.Tick + 1;
@@ -600,7 +600,7 @@ namespace Solrivio.Sim.Net
         {
             LobbyEntry[] entries = lobby.Entries;
             byte yourId = lobby.YourId;
-            if (entries == null || yourId == 255)
+            if (entries == null || yourId == LobbyState.UnknownSeat)
                 return -1;
             for (int i = 0; i < entries.Length; i++)
                 if (entries[i].Id == yourId) return i;

@@ -37,33 +37,33 @@ namespace Solrivio.Sim.Net
 
         public bool FriendlyFire
         {
-            get => (Flags & 1) != 0;
-            set => Flags = (byte)(value ? Flags | 1 : Flags & ~1);
+            get => (Flags & FlagFriendlyFire) != 0;
+            set => Flags = (byte)(value ? Flags | FlagFriendlyFire : Flags & ~FlagFriendlyFire);
         }
         public bool RegenOff
         {
-            get => (Flags & 2) != 0;
-            set => Flags = (byte)(value ? Flags | 2 : Flags & ~2);
+            get => (Flags & FlagRegenOff) != 0;
+            set => Flags = (byte)(value ? Flags | FlagRegenOff : Flags & ~FlagRegenOff);
         }
         public bool HardcoreHud
         {
-            get => (Flags & 4) != 0;
-            set => Flags = (byte)(value ? Flags | 4 : Flags & ~4);
+            get => (Flags & FlagHardcoreHud) != 0;
+            set => Flags = (byte)(value ? Flags | FlagHardcoreHud : Flags & ~FlagHardcoreHud);
         }
         public bool BotGrenadesOff
         {
-            get => (Flags & 8) != 0;
-            set => Flags = (byte)(value ? Flags | 8 : Flags & ~8);
+            get => (Flags & FlagBotGrenadesOff) != 0;
+            set => Flags = (byte)(value ? Flags | FlagBotGrenadesOff : Flags & ~FlagBotGrenadesOff);
         }
         public bool AttachmentsLocked
         {
-            get => (Flags & 16) != 0;
-            set => Flags = (byte)(value ? Flags | 16 : Flags & ~16);
+            get => (Flags & FlagAttachmentsLocked) != 0;
+            set => Flags = (byte)(value ? Flags | FlagAttachmentsLocked : Flags & ~FlagAttachmentsLocked);
         }
         public bool StreaksOff
         {
-            get => (Flags & 32) != 0;
-            set => Flags = (byte)(value ? Flags | 32 : Flags & ~32);
+            get => (Flags & FlagStreaksOff) != 0;
+            set => Flags = (byte)(value ? Flags | FlagStreaksOff : Flags & ~FlagStreaksOff);
         }
 
         // Seeded from the running config, so its values are the defaults every fresh lobby offers.

@@ -70,10 +70,10 @@ namespace Solrivio.Sim.Net
 
         public static int SizeOf(int combatants, int projectiles, int drops, int tags, int strikes,
             int events)
-            => HeaderBytes + combatants * 36 + 1
-            + projectiles * 12 + 1 + drops * 11 + 1
-            + tags * 9 + 1 + events * 26
-            + StreakSectionBytes + strikes * 9;
+            => HeaderBytes + combatants * CombatantBlock.Bytes + 1
+            + projectiles * ProjectileBlock.Bytes + 1 + drops * DroppedWeaponBlock.Bytes + 1
+            + tags * TagBlock.Bytes + 1 + events * EventBlock.Bytes
+            + StreakSectionBytes + strikes * StrikeBlock.Bytes;
 
         public void Write(NetWriter w)
         {

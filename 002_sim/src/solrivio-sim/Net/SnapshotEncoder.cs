@@ -103,9 +103,9 @@ namespace Solrivio.Sim.Net
             {
                 CombatantBlock block = CombatantBlock.Of(sim.Combatants[i], sim.Time, sim.Dt, sim.Config);
                 if (Damage.HasSpawnProtection(sim.Config, sim.Combatants[i], sim.Time))
-                    block.Flags |= 64;
+                    block.Flags |= CombatantBlock.FlagProtected;
                 if (LaserRule.Visible(sim.Config, sim.Combatants[i]))
-                    block.Flags |= 128;
+                    block.Flags |= CombatantBlock.FlagLaser;
                 snap.Combatants[i] = block;
             }
             snap.CombatantCount = (byte)cCount;
@@ -143,7 +143,7 @@ namespace Solrivio.Sim.Net
 
             // 1350 bytes minus what the sections above take.
             int room = (1350
-                - Snapshot.SizeOf(cCount, pCount, dCount, tCount, sCount, 0)) / 26;
+                - Snapshot.SizeOf(cCount, pCount, dCount, tCount, sCount, 0)) / EventBlock.Bytes;
             if (room < 0) room = 0;
             if (room > byte.MaxValue) room = byte.MaxValue;
             int held = _heldCount < room ? _heldCount : room;

@@ -44,7 +44,7 @@ namespace Solrivio.Sim.Net
         private readonly bool _chaosOn;
         private readonly Chaos _chaos;
         private readonly DeterministicRng _chaosRng;
-        private int[] _free = new int[512];
+        private int[] _free = new int[QueueCapacity];
         private int _freeCount;
         private long _nextSequence;
         private bool _burstBad;
@@ -98,15 +98,15 @@ namespace Solrivio.Sim.Net
         {
             return _chaosOn && nowSeconds >= _stallStart && nowSeconds < _stallUntil;
         }
-        private Held[] _queue = new Held[512];
-        private byte[][] _buffers = new byte[512][];
-        private long[] _sequence = new long[512];
-        private int[] _order = new int[512];
+        private Held[] _queue = new Held[QueueCapacity];
+        private byte[][] _buffers = new byte[QueueCapacity][];
+        private long[] _sequence = new long[QueueCapacity];
+        private int[] _order = new int[QueueCapacity];
 
         public LinkImpairment(int lagMilliseconds, float lossPercent, uint seed)
         {
             if (lagMilliseconds < 0) lagMilliseconds = 0;
-            if (lagMilliseconds > 2000) lagMilliseconds = 2000;
+            if (lagMilliseconds > MaxLagMilliseconds) lagMilliseconds = MaxLagMilliseconds;
             if (lossPercent < 0) lossPercent = 0;
             if (lossPercent > 100) lossPercent = 100;
             LagMilliseconds = lagMilliseconds;
@@ -435,7 +435,7 @@ namespace Solrivio.Sim.Net
                     int lag;
                     if (int.TryParse(value, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out lag) && lag > 0)
                     {
-                        options.LagMilliseconds = lag > 2000 ? 2000 : lag;
+                        options.LagMilliseconds = lag > MaxLagMilliseconds ? MaxLagMilliseconds : lag;
                     }
                     continue;
                 }

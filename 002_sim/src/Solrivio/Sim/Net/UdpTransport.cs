@@ -46,7 +46,7 @@ namespace Solrivio.Sim.Net
         {
             JoinRequest request = new JoinRequest();
             request.ProtocolVersion = r.ReadByte();
-            if (request.ProtocolVersion != 8) return request;
+            if (request.ProtocolVersion != NetHostCore.ProtocolVersion) return request;
             request.ClassIndex = r.ReadByte();
             request.Team = r.ReadSByte();
             request.Flags = r.ReadByte();
@@ -76,7 +76,7 @@ namespace Solrivio.Sim.Net
         public static int StoredKit(GameConfig cfg, int weaponIndex, int mask)
         {
             WeaponId kind = AttachmentDefs.IdAt(cfg, weaponIndex);
-            int clamped = mask & 0x0F;
+            int clamped = mask & AttachmentDefs.AllBits;
             return clamped == AttachmentDefs.DefaultMask(kind) ? -1 : clamped;
         }
     }

@@ -17,8 +17,8 @@ public struct DroppedWeaponBlock
 
     /// <summary>Low nibble: weapon index; high nibble: attachment kit bits
     /// (`AttachmentDefs.cs`) — same codes as the loadout bytes.</summary>
-    public int WeaponOf() => WeaponIndex & 0x0F;
-    public int AttachOf() => WeaponIndex >> 4;
+    public int WeaponOf() => WeaponIndex & CombatantBlock.WeaponNibble;
+    public int AttachOf() => WeaponIndex >> CombatantBlock.KitShift;
 
     public const int Bytes = 11;
 

@@ -111,7 +111,7 @@ public struct EventBlock
             // rather than wrapping; every other kind goes through Quantize.Unit.
             Strength = e.Kind == SimEventKind.GrenadeBounced ? BounceSpeed(e.Strength) : Quantize.Unit(e.Strength),
             Projectile = (byte)(e.Projectile & 0xFF),
-            Weapon = (byte)(e.Weapon is >= 0 and < 255 ? e.Weapon : 255),
+            Weapon = (byte)(e.Weapon is >= 0 and < NoWeapon ? e.Weapon : NoWeapon),
         };
 
         return block;
@@ -136,7 +136,7 @@ public struct EventBlock
         Pellets = Pellets,
         Strength = Kind == (byte)SimEventKind.GrenadeBounced ? Strength / BounceSpeedScale : Quantize.Unit(Strength),
         Projectile = Projectile,
-        Weapon = Weapon == 255 ? -1 : Weapon,
+        Weapon = Weapon == NoWeapon ? -1 : Weapon,
     };
 
     /// <summary>For a `WeaponPickedUp` event with no `Strength`, the reserve
