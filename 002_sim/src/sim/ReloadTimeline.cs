@@ -35,7 +35,7 @@ public static class ReloadTimeline
     {
         if (w == null || s == null)
             return MinDuration;
-        float configured = w.ShellReload && (byte)s.ReloadStage != 0
+        float configured = w.ShellReload && s.ReloadStage != ReloadStage.None
         ? StageSeconds(w, s.ReloadStage)
         : s.ReloadWasEmpty ? w.ReloadEmpty : w.ReloadTactical;
         return configured > MinDuration ? configured : MinDuration;
@@ -62,7 +62,7 @@ public static class ReloadTimeline
     {
         if (w == null || s == null || s.Phase != WeaponPhase.Reloading)
             return 0f;
-        if (!w.ShellReload || (byte)s.ReloadStage == 0)
+        if (!w.ShellReload || s.ReloadStage == ReloadStage.None)
             return 1f - StageProgress(w, s, now);
         float cap = w.Capacity(!s.ReloadWasEmpty);
         if (cap < 1f) cap = 1f;

@@ -1421,7 +1421,7 @@ namespace Solrivio.Sim.Net
 
         static byte Round(float v)
         {
-            int r = (int)System.Math.Round((double)v);
+            int r = (int)System.Math.Round(v);
             if (r < 0) r = 0;
             if (r > 255) r = 255;
             return (byte)r;

@@ -84,7 +84,7 @@ namespace Solrivio.Sim.Net
             snap.Epoch = epoch;
             snap.Tick = sim.Tick;
             snap.Time = sim.Time;
-            byte flags = (byte)0;
+            byte flags = 0;
             if (sim.Match.Ended) flags |= Snapshot.FlagMatchEnded;
             if (sim.MatchEnabled) flags |= Snapshot.FlagMatchEnabled;
             snap.MatchFlags = flags;
