@@ -165,12 +165,11 @@ namespace Solrivio.Sim
             // Throwing a lethal or tactical is committed. Through a pin prep
             // the slot change is remembered rather than acted on, and taken
             // up once the throw is out of the way.
-            GameConfig cfg0 = sim.Config;
             bool committed = s.Phase == WeaponPhase.MeleeSwing || s.Phase == WeaponPhase.Throwing
                 || s.CookStart >= 0f
                 || ProjectileSim.PinComesOut(s, in cmd);
             bool clickWaits = s.FireQueued
-                && ClickWaitsForKnife(cfg0, s);
+                && ClickWaitsForKnife(sim.Config, s);
             bool fromLateClick = false;
             // A slot key 1/2/3, or a scroll step counted from the slot any
             // swap already under way is headed to.
