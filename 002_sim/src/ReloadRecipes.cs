@@ -291,7 +291,7 @@ namespace Solrivio.Sim
                 Rest(0f),
                 Key(0.18f, V(0f, 0.011f, 0f), V(2f, -6f, -19f), 0f, 0f, 0f, 0f),
                 M870(Key(0.28f, V(0f, 0.018f, 0f), V(3f, -9f, -30f), 0f, 0f, 0f, 0f), M870Hand.OffForend),
-                M870(Key(0.60f, V(0f, AwpMagDrop, 0f), V(5f, -18f, -61f), 0f, 0f, 0f, 0f), M870Hand.Midway),
+                M870(Key(0.60f, V(0f, 0.036f, 0f), V(5f, -18f, -61f), 0f, 0f, 0f, 0f), M870Hand.Midway),
                 M870Carry(1f)
             }, Cue(0.28f, ReloadCue.ActionOpen));
 
