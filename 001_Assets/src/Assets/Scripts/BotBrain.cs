@@ -18,11 +18,11 @@ namespace Solrivio.Game
         /// <summary>Walk to a dropped gun while idle with a dry
         /// primary. Stands down when engaged, leashed, climbing, on a
         /// link, or after 6 s without reaching it.</summary>
-        private void UpdatePickup(CombatantState self, Solrivio.Sim.Sim nav_sim, float now, IBotNavigation nav, bool navReady)
+        private void UpdatePickup(CombatantState self, Solrivio.Sim.Sim sim, float now, IBotNavigation nav, bool navReady)
         {
             _pickupPressNow = false;
             bool engaged = _state == BotState.Engage || _pursuing;
-            DroppedWeapon[] drops = nav_sim.Drops;
+            DroppedWeapon[] drops = sim.Drops;
             if (_pickupActive)
             {
                 int idx = FindDrop(drops, _pickupDropId);
@@ -37,8 +37,8 @@ namespace Solrivio.Game
                     return;
                 }
                 if (DroppedWeapons.SlotCarrying(self, drops[idx].WeaponIndex) >= 0) return;
-                if (!DroppedWeapons.InRange(nav_sim.Config, self, ref drops[idx])) return;
-                if (SwapWouldTake(nav_sim.Config, self, drops) == idx)
+                if (!DroppedWeapons.InRange(sim.Config, self, ref drops[idx])) return;
+                if (SwapWouldTake(sim.Config, self, drops) == idx)
                 {
                     _pickupPressNow = self.Phase == WeaponPhase.Ready;
                     return;
@@ -60,7 +60,7 @@ namespace Solrivio.Game
                 now < _nextPickupLook) return;
             _nextPickupLook = now + 0.5f;
             int want = ChoosePickup(
-                nav_sim.Config, self, drops, false, _pickupRefusedId);
+                sim.Config, self, drops, false, _pickupRefusedId);
             if (want < 0) return;
             var from = SimConv.ToUnity(self.Position);
             var at = SimConv.ToUnity(drops[want].Position);
