@@ -26,7 +26,7 @@ namespace Solrivio.Game
             if (_pickupActive)
             {
                 int idx = FindDrop(drops, _pickupDropId);
-                bool timedOut = now - _pickupSince > 6f;
+                bool timedOut = now - _pickupSince > PickupTimeout;
                 bool stand = engaged || idx < 0 || !PrimaryDry(self) ||
                              !navReady || _hasLeash || _climbing ||
                              _onLink;
@@ -58,7 +58,7 @@ namespace Solrivio.Game
                 _leavingLadder || self.OnLadder || _onLink ||
                 _throwKind != ThrowKind.None ||
                 now < _nextPickupLook) return;
-            _nextPickupLook = now + 0.5f;
+            _nextPickupLook = now + PickupLookInterval;
             int want = ChoosePickup(
                 sim.Config, self, drops, false, _pickupRefusedId);
             if (want < 0) return;
@@ -66,7 +66,7 @@ namespace Solrivio.Game
             var at = SimConv.ToUnity(drops[want].Position);
             if (!nav.TryPath(from, at, _scratchCorners)) return;
             if (PathLength(from, _scratchCorners) >
-                12f) return;
+                PickupPathMax) return;
             _pickupActive = true;
             _pickupDropId = drops[want].Id;
             _pickupGoal = at;
@@ -76,7 +76,7 @@ namespace Solrivio.Game
             for (int c = 0; c < _scratchCorners.Count; c++)
                 _corners.Add(_scratchCorners[c]);
             _cornerIndex = 0;
-            _nextRepathTime = now + 0.5f;
+            _nextRepathTime = now + RepathInterval;
         }
 
         /// <summary>
@@ -152,7 +152,7 @@ namespace Solrivio.Game
 
         private bool TryTakePoi(IBotNavigation nav, Vector3 from, float now, RoamKnowledge k, int i, int team)
         {
-            if (!nav.TrySample(SimConv.ToUnity(k.Position(i)), 1.5f, out Vector3 spot) ||
+            if (!nav.TrySample(SimConv.ToUnity(k.Position(i)), PoiSnap, out Vector3 spot) ||
                 !TryTakeGoal(nav, from, now, spot))
             {
                 k.NoteFailed(i);
@@ -168,7 +168,7 @@ namespace Solrivio.Game
             if (!nav.TryPath(from, goal, _scratchCorners)) return false;
             RoamPicks++;
             _roamPickedTime = now;
-            _nextRoamPickTime = now + 0.25f;
+            _nextRoamPickTime = now + RoamPickInterval;
             _goalIsTower = false;
             _roamGoal = goal;
             _hasRoamGoal = true;
@@ -176,7 +176,7 @@ namespace Solrivio.Game
             for (int c = 0; c < _scratchCorners.Count; c++)
                 _corners.Add(_scratchCorners[c]);
             _cornerIndex = 0;
-            _nextRepathTime = now + 0.5f;
+            _nextRepathTime = now + RepathInterval;
             return true;
         }
 
@@ -192,7 +192,7 @@ namespace Solrivio.Game
                 if (i == _id) continue;
                 CombatantState o = sim.Combatants[i];
                 if (o == null || !o.Present || o.Team == team || o.Team < 0) continue;
-                if (now - _seenTime[i] > 20f) continue;
+                if (now - _seenTime[i] > EnemyMemorySeconds) continue;
                 centroid += _seenPos[i];
                 count++;
             }
@@ -235,7 +235,7 @@ namespace Solrivio.Game
         /// act on it: 25 m at tier 0, unlimited otherwise.</summary>
         public float RadarContactRange =>
             StreakTierOf(_tune.StrikeReaction) == 0
-                ? 25f : float.MaxValue;
+                ? EasyRadarRange : float.MaxValue;
 
         /// <summary>Does the strike's footprint cover p, judged at full
         /// health?</summary>
@@ -366,7 +366,7 @@ namespace Solrivio.Game
         /// target of its own the bot takes the nearest one.</summary>
         private void NoteRadarSweep(CombatantState self, Solrivio.Sim.Sim sim, GameConfig cfg, float now, int nearest)
         {
-            float age = HuntSecondsNow - 2.5f;
+            float age = HuntSecondsNow - RadarLeadSeconds;
             if (age < cfg.TickDt * 0.5f) age = cfg.TickDt * 0.5f;
             float stamp = now - age;
             float range = RadarContactRange;
@@ -457,7 +457,7 @@ namespace Solrivio.Game
                 return;
             }
             if (!_ksHaveDeathSpot || float.IsNaN(_ksWaitSince) ||
-                now - _ksWaitSince < 20f) return;
+                now - _ksWaitSince < StreakFallbackSeconds) return;
             if (SimMath.FlatLength(_ksDeathSpot - self.Position) > StreakTargetRange) return;
             if (!StrikePointUsable(sim, cfg, eye, _ksDeathSpot)) return;
             kind = mortarOk ? StreakKind.Mortar : StreakKind.Airstrike;
@@ -487,7 +487,7 @@ namespace Solrivio.Game
             if (o == null || o.Id == _id || !o.Present || !o.Alive) return false;
             if (self.Team >= 0 && o.Team == self.Team) return false;
             if (Damage.HasSpawnProtection(cfg, o, now)) return false;
-            return now - _seenTime[o.Id] <= Math.Max(3f, HuntSecondsNow);
+            return now - _seenTime[o.Id] <= Math.Max(StreakContactSeconds, HuntSecondsNow);
         }
 
         /// <summary>Can the bot aim a call at this point: it lands on
@@ -497,7 +497,7 @@ namespace Solrivio.Game
         {
             SimVec3 landing = default;
             if (!StrikeSim.LandingPoint(sim, point, out landing)) return false;
-            if (Math.Abs(landing.Y - point.Y) > 1f) return false;
+            if (Math.Abs(landing.Y - point.Y) > StreakRoofTolerance) return false;
             SimVec3 toPoint = point - eye;
             float dist = toPoint.Length();
             if (dist < 0.5f) return false;
@@ -517,7 +517,7 @@ namespace Solrivio.Game
                 float miss = kind == StreakKind.Mortar
                     ? SimMath.FlatLength(at - p)
                     : AirstrikeLineDistance(cfg, self.Position, p, at);
-                float reach = kind == StreakKind.Mortar ? 6f : 4f;
+                float reach = kind == StreakKind.Mortar ? MortarClusterRadius : AirstrikeClusterHalfWidth;
                 if (miss <= reach) count++;
             }
             return count;
@@ -562,7 +562,7 @@ namespace Solrivio.Game
         {
             weaponSlot = slot;
             StreakPresses++;
-            _ksRetryAt = now + 0.5f;
+            _ksRetryAt = now + StreakRetrySeconds;
         }
 
         // ---- Threat choice ----------------------------------------
@@ -575,10 +575,10 @@ namespace Solrivio.Game
         {
             float d = distance < 0.5f ? 0.5f : distance;
             float score = 1f / d;
-            if (hurtMeRecently) score += 2f;
-            if (aimingAtMe) score += 1.5f;
-            if (lowHealth) score += 0.5f;
-            if (screened) score -= 1f;
+            if (hurtMeRecently) score += ThreatWeightHurtMe;
+            if (aimingAtMe) score += ThreatWeightAimingAtMe;
+            if (lowHealth) score += ThreatWeightLowHealth;
+            if (screened) score -= ThreatWeightScreened;
             return score;
         }
 
@@ -586,7 +586,7 @@ namespace Solrivio.Game
         /// above the current target.</summary>
         public static bool ThreatBeatsCurrent(float rivalScore, float currentScore)
         {
-            return rivalScore > currentScore + 0.29999995f * Math.Abs(currentScore);
+            return rivalScore > currentScore + (ThreatStickiness - 1f) * Math.Abs(currentScore);
         }
 
         /// <summary>Does another member of the enemy's team stand in
@@ -609,7 +609,7 @@ namespace Solrivio.Game
                 float mz = mate.Position.Z - self.Position.Z;
                 float along = mx * ux + mz * uz;
                 if (along > 0f && along < dist &&
-                    Math.Abs(mx * uz - mz * ux) < 0.8f) return true;
+                    Math.Abs(mx * uz - mz * ux) < ThreatScreenWidth) return true;
             }
             return false;
         }
@@ -687,8 +687,8 @@ namespace Solrivio.Game
         private float _lastSpawnSeen = float.NegativeInfinity;
         private float _lastHurtSeen = float.NegativeInfinity;
         private float _hurtLookUntil = float.NegativeInfinity;
-        private readonly SimVec3[] _trackPoints = new SimVec3[64];
-        private readonly int[] _trackTicks = new int[64];
+        private readonly SimVec3[] _trackPoints = new SimVec3[TrackHistoryTicks];
+        private readonly int[] _trackTicks = new int[TrackHistoryTicks];
         private int _trackTargetId = -1;
         private readonly List<Vector3> _corners = new List<Vector3>(24);
         private readonly List<Vector3> _scratchCorners = new List<Vector3>(24);
@@ -696,15 +696,15 @@ namespace Solrivio.Game
         private float _quietSince = float.PositiveInfinity;
         private float _ladderSide = -1f;
         private float _strafeRate = 1f;
-        private readonly SimVec3[] _trail = new SimVec3[8];
+        private readonly SimVec3[] _trail = new SimVec3[StuckSamples];
         private float _huntNoPathSince = float.NaN;
         private int _huntBlockedId = -1;
         private float _huntBlockedUntil = float.NegativeInfinity;
         private int _fragNoticedId = -1;
         private float _fragNoticedAt = float.NegativeInfinity;
         private int _strikeFleeId = -1;
-        private readonly float[] _recoilYawHist = new float[64];
-        private readonly float[] _recoilPitchHist = new float[64];
+        private readonly float[] _recoilYawHist = new float[RecoilHistoryTicks];
+        private readonly float[] _recoilPitchHist = new float[RecoilHistoryTicks];
         private readonly int[] _recoilTickHist = NewTickHistory();
 
         public BotBrain(GameRunner runner, int combatantId, BotDifficulty tuning)

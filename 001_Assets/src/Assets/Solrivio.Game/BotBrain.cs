@@ -49,7 +49,7 @@ namespace Solrivio.Game
             }
 
             if (_targetSeenNow && targetId >= 0 && targetId != _targetId
-                && _targetDistNow <= nearestDist * 1.3f + 2f)
+                && _targetDistNow <= nearestDist * TargetSwapMargin + 2f)
             {
                 targetId = _targetId;
                 nearestDist = _targetDistNow;   // the lock wins near-ties
@@ -98,7 +98,7 @@ namespace Solrivio.Game
             // Once nothing has been seen for a while on low ground, start heading for high ground.
             if (targetId >= 0) _quietSince = float.PositiveInfinity;
             else if (float.IsPositiveInfinity(_quietSince)) _quietSince = now;
-            if (!_towerWanted && HighGroundAllowed && self.Position.Y < 1f
+            if (!_towerWanted && HighGroundAllowed && self.Position.Y < GroundY
                 && now - _quietSince >= TowerBiasIdleNow)
             {
                 _towerWanted = true;
@@ -124,20 +124,20 @@ namespace Solrivio.Game
                 CombatantState enemy = sim.Combatants[_targetId];
                 Vector3 myEye = self.EyePosition(cfg);
                 Vector3 point = enemy.Position;
-                point.Y += (_aimHead ? 1.62f : ChestLocalY) * enemy.HeightScale(cfg);
+                point.Y += (_aimHead ? HeadLocalY : ChestLocalY) * enemy.HeightScale(cfg);
                 // Aim where the enemy was a moment ago, so target motion is always found late.
                 if (_trackTargetId != _targetId)
                 {
                     _trackTargetId = _targetId;
-                    for (int i = 0; i < 64; i++) _trackTicks[i] = -1;
+                    for (int i = 0; i < TrackHistoryTicks; i++) _trackTicks[i] = -1;
                 }
-                int slot = tick % 64;
+                int slot = tick % TrackHistoryTicks;
                 _trackPoints[slot] = point;
                 _trackTicks[slot] = tick;
                 int lag = Mathf.Clamp(
                     Mathf.RoundToInt(_tune.TrackingLag * cfg.TickRate), 0, 63);
                 int lagTick = tick - lag;
-                int lagSlot = ((lagTick % 64) + 64) % 64;
+                int lagSlot = ((lagTick % TrackHistoryTicks) + TrackHistoryTicks) % TrackHistoryTicks;
                 if (lag > 0 && _trackTicks[lagSlot] == lagTick) point = _trackPoints[lagSlot];
                 trackPoint = point;
 
@@ -146,7 +146,7 @@ namespace Solrivio.Game
                 SimMath.AnglesFromDirection(to, out desiredYaw, out desiredPitch);
                 haveDesired = true;
 
-                if (now >= _nextAimRoll) { _aimErrYaw = NextSigned(); _aimErrPitch = NextSigned(); _nextAimRoll = now + 0.4f; }
+                if (now >= _nextAimRoll) { _aimErrYaw = NextSigned(); _aimErrPitch = NextSigned(); _nextAimRoll = now + AimRerollInterval; }
                 float sharpen = _visibleFor / Mathf.Max(_tune.AimSharpenTime, 0.01f);
                 float cone = SimMath.Lerp(_tune.AimErrorStart, _tune.AimErrorFloor, sharpen);
                 float floorDeg = Mathf.Atan(_tune.AimErrorFloorMetres / Mathf.Max(desiredDist, 1f)) * Mathf.Rad2Deg;
@@ -174,8 +174,8 @@ namespace Solrivio.Game
             if (!self.OnLadder || _climbing)
             {
                 // Stepped off at the top while already facing the step-off direction: keep walking on briefly.
-                if (_leavingLadder && _leavingAtLip && !self.OnLadder && Mathf.Abs(SimMath.WrapAngle(self.Yaw - _stepOnYaw)) <= 20f)
-                    _stepOnUntil = now + 0.25f;
+                if (_leavingLadder && _leavingAtLip && !self.OnLadder && Mathf.Abs(SimMath.WrapAngle(self.Yaw - _stepOnYaw)) <= LadderLipFacing)
+                    _stepOnUntil = now + LadderStepOnSeconds;
                 _leavingLadder = false; _leavingAtLip = false; _ladderSideUntil = 0f;
             }
             IBotNavigation nav = _runner != null ? _runner.Navigation : null;
@@ -203,11 +203,11 @@ namespace Solrivio.Game
                     {
                         // a path corner above the bot: climb; below: go over the edge
                         float dy = _corners[_cornerIndex].y - bodyU.y;
-                        if (dy > 0.8f && now >= _nextClimbTime && LadderServes(_corners[_cornerIndex])) BeginClimb(_corners[_cornerIndex], now);
-                        else if (dy < -1.5f) _dropping = true;       // the step-off skips the landing jump
+                        if (dy > ClimbCornerRise && now >= _nextClimbTime && LadderServes(_corners[_cornerIndex])) BeginClimb(_corners[_cornerIndex], now);
+                        else if (dy < -ClimbCornerFall) _dropping = true;       // the step-off skips the landing jump
                     }
                 }
-                else { _pursuing = false; _nextPursueTime = now + 1.5f; }
+                else { _pursuing = false; _nextPursueTime = now + PursueRetryDelay; }
             }
             else if (_state == BotState.Engage)
             {
@@ -226,7 +226,7 @@ namespace Solrivio.Game
                 // Back up inside the band, advance beyond it, bob within it.
                 float backUp = BackUpInsideNow(_style);
                 float advance = AdvanceBeyondNow(_style, _styleSpeed);
-                if (Pushing(now)) { backUp = 0f; advance = 2f; }
+                if (Pushing(now)) { backUp = 0f; advance = FlashPushAdvance; }
                 if (desiredDist < backUp) moveZ = -1f;
                 else if (desiredDist > advance) moveZ = 1f;
                 else moveZ = Mathf.Sin(_bobPhase) * 0.35f;
@@ -270,8 +270,8 @@ namespace Solrivio.Game
                 if (!haveGoal)
                 {
                     // re-pick a roam goal when there is none, the trip took too long, or it was reached
-                    float tripGiveUp = _goalIsTower ? 30f : 8f;
-                    if ((!_hasRoamGoal || now - _roamPickedTime > tripGiveUp || Reached(bodyU, _roamGoal, 1f)) && now >= _nextRoamPickTime)
+                    float tripGiveUp = _goalIsTower ? TowerGoalTimeout : RoamTimeout;
+                    if ((!_hasRoamGoal || now - _roamPickedTime > tripGiveUp || Reached(bodyU, _roamGoal, GoalReached)) && now >= _nextRoamPickTime)
                     {
                         PickRoamGoal(nav, bodyU, now);
                     }
@@ -289,8 +289,8 @@ namespace Solrivio.Game
                         if (CheckPathForLink(self, cfg, bodyU, now) == LinkPath.None)
                         {
                             float dy = _corners[_cornerIndex].y - bodyU.y;
-                            if (dy > 0.8f && now >= _nextClimbTime && LadderServes(_corners[_cornerIndex])) BeginClimb(_corners[_cornerIndex], now);
-                            else if (dy < -1.5f) _dropping = true;
+                            if (dy > ClimbCornerRise && now >= _nextClimbTime && LadderServes(_corners[_cornerIndex])) BeginClimb(_corners[_cornerIndex], now);
+                            else if (dy < -ClimbCornerFall) _dropping = true;
                         }
                     }
                     else if (TagFinalStep(bodyU))
@@ -304,9 +304,9 @@ namespace Solrivio.Game
                         if (huntStep && !self.OnLadder && !_hasLeash)
                         {
                             if (float.IsNaN(_huntNoPathSince)) _huntNoPathSince = now;
-                            else if (now - _huntNoPathSince >= 1f)
+                            else if (now - _huntNoPathSince >= HuntNoPathSeconds)
                             {
-                                HuntGiveUps++; _huntBlockedId = _targetId; _huntBlockedUntil = now + 4f;
+                                HuntGiveUps++; _huntBlockedId = _targetId; _huntBlockedUntil = now + HuntBlockSeconds;
                                 _huntNoPathSince = float.NaN; _targetId = -1; _state = BotState.Roam;
                             }
                         }
@@ -464,7 +464,7 @@ namespace Solrivio.Game
                         int min = Mathf.Max(1, Mathf.RoundToInt(burstMin));
                         int max = Mathf.Max(min, Mathf.RoundToInt(burstMax));
                         _burstTarget = _rng.Next(min, max + 1);
-                        _burstCrouch = desiredDist > CrouchBeyond && _rng.NextDouble() < 0.3f;
+                        _burstCrouch = desiredDist > CrouchBeyond && _rng.NextDouble() < CrouchBurstChance;
                         pressed |= Buttons.Fire;
                         held |= Buttons.Fire;
                     }
@@ -513,7 +513,7 @@ namespace Solrivio.Game
                 && (_state == BotState.Roam || _state == BotState.Reload))
             {
                 if (moveZ > 0.5f && (now >= _peekUntil || visibleCombat)) held |= Buttons.Sprint;
-                if (now >= _nextPeekTime) { _peekUntil = now + 0.4f; _nextPeekTime = now + 5f + (float)_rng.NextDouble() * 7f; }
+                if (now >= _nextPeekTime) { _peekUntil = now + CrouchPeekSeconds; _nextPeekTime = now + 5f + (float)_rng.NextDouble() * 7f; }
                 if (now < _peekUntil && !visibleCombat) held |= Buttons.Crouch;
                 if (now >= _nextJumpTime && !_dropping) { pressed |= Buttons.Jump; _nextJumpTime = now + 6f + (float)_rng.NextDouble() * 6f; }
             }
@@ -562,7 +562,7 @@ namespace Solrivio.Game
                 float dist = SimMath.FlatLength(delta);
                 if (dist > SightRange) continue;
                 bool spot = true;
-                if (dist > 0.001f) spot = (delta.X * look.X + delta.Z * look.Z) / dist >= 0.5f;
+                if (dist > 0.001f) spot = (delta.X * look.X + delta.Z * look.Z) / dist >= SightConeCos;
                 Vector3 chest = other.Position; chest.Y += ChestLocalY * other.HeightScale(cfg);
 
                 // Seeing needs both facing the target and a clear line of sight.
@@ -606,7 +606,7 @@ namespace Solrivio.Game
             _seenPos[attacker] = a.Position;
             _seenTime[attacker] = now;
             _targetId = attacker;                                            // the loop arms the hunt next tick
-            _hurtLookUntil = now + 1f;
+            _hurtLookUntil = now + HurtLookSeconds;
         }
 
         /// <summary>
@@ -662,7 +662,7 @@ namespace Solrivio.Game
                     return;
                 }
                 // primary loaded and the pistol dry or out of its range: back to the primary
-                if (self.Weapons[0].Rounds > 0 && (mag.Rounds == 0 || !SidearmSuits(equippedStyle, targetDist, 2f)))
+                if (self.Weapons[0].Rounds > 0 && (mag.Rounds == 0 || !SidearmSuits(equippedStyle, targetDist, SidearmHysteresis)))
                 { c.WeaponSlot = 1; return; }
                 // the pistol is dry: reload it
                 if (mag.Rounds == 0 && mag.Reserve > 0) PressReload(now, ref c);

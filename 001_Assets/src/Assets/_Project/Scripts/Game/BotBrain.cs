@@ -23,7 +23,7 @@ namespace Solrivio.Game
             if (!_tagActive) return false;
             float dx = _tagGoal.x - myPos.x, dz = _tagGoal.z - myPos.z;
             float dist = Mathf.Sqrt(dx * dx + dz * dz);
-            if (dist <= 0.4f || dist > 0.85f) return false;
+            if (dist <= TagGoalReached || dist > 0.85f) return false;
             if (Mathf.Abs(_tagGoal.y - myPos.y) >= 1.5f) return false;
             _stepDir = new UnityEngine.Vector3(dx / dist, 0f, dz / dist);
             _hasStepDir = true;
@@ -41,7 +41,7 @@ namespace Solrivio.Game
             _corners.Clear();
             for (int i = 0; i < corners.Count; i++) _corners.Add(corners[i]);
             _cornerIndex = 0;
-            _nextRepathTime = now + 0.5f;
+            _nextRepathTime = now + RepathInterval;
         }
 
         void EndTagTrip()
@@ -195,7 +195,7 @@ namespace Solrivio.Game
                 float yaw, pitch;
                 SimMath.AnglesFromDirection(new Vector3(dx, 0f, dz), out yaw, out pitch);
                 desiredYaw = yaw;
-                facing = Mathf.Abs(SimMath.WrapAngle(yaw - self.Yaw)) <= 30f;
+                facing = Mathf.Abs(SimMath.WrapAngle(yaw - self.Yaw)) <= LinkFacing;
             }
             desiredPitch = 0f;
             moveX = 0f;
@@ -207,16 +207,16 @@ namespace Solrivio.Game
                 {
                     _linkJumpNow = true;
                     _linkStepFresh = false;
-                    _linkNextRetry = now + 0.5f;
+                    _linkNextRetry = now + LinkJumpRetrySeconds;
                 }
                 else if (now >= _linkNextRetry)
                 {
-                    _linkNextRetry = now + 0.5f;
-                    if (self.Position.Y <= _linkStepStartY + 0.05f) _linkJumpNow = true;   // still at the start height: jump again
+                    _linkNextRetry = now + LinkJumpRetrySeconds;
+                    if (self.Position.Y <= _linkStepStartY + LinkRisenBy) _linkJumpNow = true;   // still at the start height: jump again
                 }
             }
             if (link.Kind == NavLinkKind.Jump && _linkStepCrouches)
-                _linkCrouchNow = _linkJumpNow || !self.Grounded || self.Position.Y > _linkStepStartY + 0.05f;
+                _linkCrouchNow = _linkJumpNow || !self.Grounded || self.Position.Y > _linkStepStartY + LinkRisenBy;
             else if (link.Kind == NavLinkKind.Drop)
                 _dropping = true;
             return true;
@@ -268,7 +268,7 @@ namespace Solrivio.Game
         {
             _linkStepFresh = true;
             _linkStepStartY = self.Position.Y;
-            _linkNextRetry = now + 0.5f;
+            _linkNextRetry = now + LinkJumpRetrySeconds;
             _linkStepCrouches = StepCrouches(_linkIndex, _linkStep);
         }
 
@@ -303,12 +303,12 @@ namespace Solrivio.Game
             float low = Mathf.Max(a.Y, b.Y) + LinkCrouchSkin;
             float high = Mathf.Max(low, a.Y + cfg.JumpHeight + cfg.StepOffset);
             float dx = b.X - a.X, dz = b.Z - a.Z;
-            int steps = Mathf.Max(1, Mathf.CeilToInt(Mathf.Sqrt(dx * dx + dz * dz) / 0.1f));
+            int steps = Mathf.Max(1, Mathf.CeilToInt(Mathf.Sqrt(dx * dx + dz * dz) / LinkCrouchSampleFlat));
             for (int i = 0; i <= steps; i++)
             {
                 float t = (float)i / steps;
                 float x = a.X + dx * t, z = a.Z + dz * t;
-                for (float y = low; y <= high; y += 0.05f)
+                for (float y = low; y <= high; y += LinkCrouchSampleRise)
                 {
                     Vector3 p = new Vector3(x, y, z);
                     if (world.OverlapsAny(p, radius, cfg.CrouchHeight)) continue;
@@ -334,11 +334,11 @@ namespace Solrivio.Game
                 length += Vector3.Distance(prev, next);
                 prev = next;
             }
-            float speed = Mathf.Max(runSpeed, 1f);
-            float timeout = 1f + 2f * length / speed;
+            float speed = Mathf.Max(runSpeed, LinkTimeoutMinSpeed);
+            float timeout = LinkTimeoutTurn + LinkTimeoutPace * length / speed;
             if (l.Kind == NavLinkKind.Jump)
             {
-                timeout += 1f * legs;
+                timeout += LinkTimeoutPerJump * legs;
             }
             else
             {
@@ -358,7 +358,7 @@ namespace Solrivio.Game
             if (mustLand && !self.Grounded) return false;
             float dx = self.Position.X - target.X, dz = self.Position.Z - target.Z;
             if (dx * dx + dz * dz > 0.36f) return false;
-            return Mathf.Abs(self.Position.Y - target.Y) <= 0.75f;
+            return Mathf.Abs(self.Position.Y - target.Y) <= LinkStepVertical;
         }
 
         void FinishLink(NavLinkDef l)
@@ -384,7 +384,7 @@ namespace Solrivio.Game
             _linkJumpNow = false;
             LinkFails++;
             StuckEvents++;
-            _linkSkipUntil[_linkIndex] = now + 20f;
+            _linkSkipUntil[_linkIndex] = now + LinkSkipSeconds;
             RefuseLinkPath(now);
         }
 
@@ -396,8 +396,8 @@ namespace Solrivio.Game
             _hasStepDir = false;
             _hasRoamGoal = false;
             _goalIsTower = false;
-            if (_nextRoamPickTime < now + 1f) _nextRoamPickTime = now + 1f;
-            _nextRepathTime = now + 0.5f;
+            if (_nextRoamPickTime < now + LinkRefuseRepick) _nextRoamPickTime = now + LinkRefuseRepick;
+            _nextRepathTime = now + RepathInterval;
             if (_tagActive) EndTagTrip();
             if (_pickupActive)
             {
@@ -413,7 +413,7 @@ namespace Solrivio.Game
             if (_pursuing)
             {
                 _pursuing = false;
-                _nextPursueTime = now + 1.5f;
+                _nextPursueTime = now + PursueRetryDelay;
             }
         }
 
@@ -430,8 +430,8 @@ namespace Solrivio.Game
         /// <summary>Whether a path corner lies on a link end, within half its width plus a margin.</summary>
         public static bool LinkCornerMatches(UnityEngine.Vector3 corner, Vector3 point, float width)
         {
-            if (Mathf.Abs(corner.y - point.Y) > 0.6f) return false;
-            float reach = Mathf.Max(width, 0f) * 0.5f + 0.3f;
+            if (Mathf.Abs(corner.y - point.Y) > LinkCornerHeight) return false;
+            float reach = Mathf.Max(width, 0f) * 0.5f + LinkCornerFlatSlack;
             float dx = corner.x - point.X, dz = corner.z - point.Z;
             return dx * dx + dz * dz <= reach * reach;
         }
@@ -465,8 +465,8 @@ namespace Solrivio.Game
         public static float PeripheralDelay(float reactionTime, float offAxisDeg)
         {
             if (reactionTime <= 0f || offAxisDeg <= 0f) return 0f;
-            float behind = offAxisDeg >= 60f ? 1f : offAxisDeg / 60f;
-            return reactionTime * 0.6f * behind;
+            float behind = offAxisDeg >= PeripheralConeDegrees ? 1f : offAxisDeg / PeripheralConeDegrees;
+            return reactionTime * PeripheralReactionScale * behind;
         }
 
         bool IsSeenThisTick(int id, int tick)
@@ -496,11 +496,11 @@ namespace Solrivio.Game
         {
             int id = who.Id;
             if (id < 0 || id >= _seenTime.Length) return false;
-            float screen = HuntSecondsNow - 1.5f;
+            float screen = HuntSecondsNow - HeardHuntSeconds;
             if (screen < 0f) screen = 0f;
             float since = now - screen;
             if (_seenTime[id] >= since) return false;                       // a settled sighting outranks it
-            int bucket = (int)Math.Floor(now / 0.5f);
+            int bucket = (int)Math.Floor(now / NoiseBucketSeconds);
             _seenPos[id] = who.Position + FlatError(errorMetres, _id, id, bucket, salt);
             _seenTime[id] = since;
             NoteHeardSpot(_seenPos[id], now);
@@ -523,20 +523,20 @@ namespace Solrivio.Game
 
             float heightScale = who.HeightScale(cfg);
             // In sight, the bot knows exactly where the attacker is.
-            bool seen = SightTo(sim, eye, who, 1.62f * heightScale)
+            bool seen = SightTo(sim, eye, who, SightHeadLocalY * heightScale)
                      || SightTo(sim, eye, who, ChestLocalY * heightScale)
-                     || SightTo(sim, eye, who, 0.3f * heightScale);
+                     || SightTo(sim, eye, who, SightFeetLocalY * heightScale);
             Vector3 spot = who.Position;
             if (!seen)
             {
-                int bucket = (int)Math.Floor(now / 0.5f);
-                spot = spot + FlatError(3f, _id, id, bucket, 3);
+                int bucket = (int)Math.Floor(now / NoiseBucketSeconds);
+                spot = spot + FlatError(HurtRevealErrorMetres, _id, id, bucket, 3);
             }
 
             _seenPos[id] = spot;
             _seenTime[id] = now;                 // goes older on its own, the way any other sighting does
             _targetId = id;
-            _hurtLookUntil = now + 1f;
+            _hurtLookUntil = now + HurtLookSeconds;
         }
 
         /// <summary>
@@ -592,13 +592,13 @@ namespace Solrivio.Game
             return IsKnifeStyle(style) ? style.BackUpInside : _personality.ScaleRange(style.BackUpInside);
         }
 
-        float HuntMemorySeconds { get { return 3f * _personality.Aggression; } }
+        float HuntMemorySeconds { get { return MemorySeconds * _personality.Aggression; } }
 
-        float HighRoamChanceNow { get { return Mathf.Clamp01(0.4f * _personality.Camping); } }
+        float HighRoamChanceNow { get { return Mathf.Clamp01(HighRoamChance * _personality.Camping); } }
 
         float TowerOnSpawnChanceNow { get { return Mathf.Clamp01(_tune.TowerOnSpawnChance * _personality.Camping); } }
 
-        float TowerBiasIdleNow { get { return 6f / _personality.Camping; } }
+        float TowerBiasIdleNow { get { return TowerBiasIdleSeconds / _personality.Camping; } }
 
         /// <summary>Whether it carries the laser sight: always when <c>ForceLaserAll</c> is set, otherwise by its personality.</summary>
         public bool HoldsLaser { get { return ForceLaserAll || _personality.Laser; } }
@@ -632,8 +632,8 @@ namespace Solrivio.Game
             Vector3 toBot = botEye - origin;
             float along = toBot.X * dir.X + toBot.Y * dir.Y + toBot.Z * dir.Z;
             if (along <= 0f) return false;                                   // pointing away
-            float end = along < 20f ? along : 20f;
-            end = BeamEntersBody(origin, dir, botEye.X, botEye.Z, botFeet.Y, botEye.Y + 0.1f, end);
+            float end = along < LaserGlimpseMaxLength ? along : LaserGlimpseMaxLength;
+            end = BeamEntersBody(origin, dir, botEye.X, botEye.Z, botFeet.Y, botEye.Y + LaserGlimpseCrown, end);
             Vector3 dot = origin + dir * end - botEye;
             if (dot.LengthSquared() > 4f) return false;
             float flat = SimMath.FlatLength(dot);
@@ -657,7 +657,7 @@ namespace Solrivio.Game
         {
             float dx = axisX - origin.X, dz = axisZ - origin.Z;
             float a = dir.X * dir.X + dir.Z * dir.Z;
-            float cc = dx * dx + dz * dz - 0.35f * 0.35f;
+            float cc = dx * dx + dz * dz - LaserGlimpseBodyRadius * LaserGlimpseBodyRadius;
             float t0, t1;
             if (a < 1e-6f) // the beam runs straight down or up the column: inside it the whole way or none of it
             {
@@ -699,7 +699,7 @@ namespace Solrivio.Game
             if (glimpsed < 0) return;
             if (_targetId >= 0 && _targetId < _seenTime.Length && now - _seenTime[_targetId] <= HuntSecondsNow) return;
             _targetId = glimpsed;
-            _hurtLookUntil = now + 1f;
+            _hurtLookUntil = now + HurtLookSeconds;
         }
 
         // =====================================================================
@@ -714,7 +714,7 @@ namespace Solrivio.Game
         {
             if (!targetVisible || held == null || mag == null) return false;
             if (held.Mode == FireMode.Melee) return false;
-            if (flatDist > 2f || Math.Abs(heightGap) > 1f) return false;
+            if (flatDist > KnifeDrawRange || Math.Abs(heightGap) > KnifeHeightGap) return false;
             if (mag.Rounds <= 0) return true;
             return phase == WeaponPhase.Reloading && !held.ShellReload;
         }
@@ -727,8 +727,8 @@ namespace Solrivio.Game
         {
             if (knife == null || knife.Mode != FireMode.Melee) return false;
             // A target on another floor is out of reach however close it is on the plane.
-            if (System.Math.Abs(heightGap) > 1f) return false;
-            return flatDist <= knife.MeleeRange && System.Math.Abs(yawError) <= knife.MeleeAngle * 0.4f;
+            if (System.Math.Abs(heightGap) > KnifeHeightGap) return false;
+            return flatDist <= knife.MeleeRange && System.Math.Abs(yawError) <= knife.MeleeAngle * KnifeConeShare;
         }
 
         /// <summary>
@@ -760,7 +760,7 @@ namespace Solrivio.Game
             {
                 if (self.Phase != WeaponPhase.Ready) return;
                 // Keep the knife while the target is still close, so the grip does not flicker.
-                if (knowsWhere && targetDist <= 3f && System.Math.Abs(heightGap) <= 1f) return;
+                if (knowsWhere && targetDist <= KnifeKeepRange && System.Math.Abs(heightGap) <= KnifeHeightGap) return;
                 int back = KnifePutAwaySlot(self);
                 if (back >= 0) c.WeaponSlot = (byte)(back + 1);
                 return;
@@ -816,7 +816,7 @@ namespace Solrivio.Game
                 if (wp.Kind == WeaponKind.Knife || !WeaponDefs.IsPrimaryKind(wp.Kind)) continue;
                 if (drops[k].Rounds + drops[k].Reserve <= 0) continue;           // nothing in it
                 Vector3 dp = drops[k].Position - self.Position;
-                if (Math.Abs(dp.Y) > 1.5f) continue;                             // not up or down
+                if (Math.Abs(dp.Y) > PickupSeekRise) continue;                   // not up or down
                 float d2 = dp.X * dp.X + dp.Z * dp.Z;
                 if (d2 > bestD) continue;
                 bestD = d2; best = k;
