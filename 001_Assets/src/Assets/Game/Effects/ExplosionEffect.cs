@@ -171,11 +171,11 @@ namespace Solrivio.Game
                 // Lifted by half its size so the ball does not start inside the floor.
                 float clear = Mathf.Max(0.15f, size * 0.5f);
                 t.SetPositionAndRotation(
-                    point + Vector3.up * clear + dir * (radius * Random.Range(0.35f, 0.9f)),
+                    point + Vector3.up * clear + dir * (radius * Random.Range(FireSpreadMin, FireSpreadMax)),
                     Random.rotation);
 
                 // Starts at 3/5 and grows to full.
-                float scale = size * 0.6f;
+                float scale = size * FireStartScale;
                 t.localScale = new Vector3(scale, scale, scale);
 
                 // Drift so the burst rides up and off.
@@ -477,7 +477,7 @@ namespace Solrivio.Game
         // Nothing closer than 0.6 is drawn, fully drawn from 3 on, smoothstep between.
         public static float SmokeNearFade(float distance)
         {
-            float t = Mathf.Clamp01((distance - 0.6f) / 2.400f);
+            float t = Mathf.Clamp01((distance - SmokeNearHidden) / (SmokeNearClear - SmokeNearHidden));
             return t * t * (3f - 2f * t);
         }
 
@@ -490,7 +490,7 @@ namespace Solrivio.Game
         // lift, smoothstep between; the near fade applies on top.
         public static float FireNearGlow(float distance, float lift, float nearLift)
         {
-            float t = Mathf.Clamp01((distance - 2f) / (4f - 2f));
+            float t = Mathf.Clamp01((distance - FireLiftHidden) / (FireLiftClear - FireLiftHidden));
             float towardNear = lift < nearLift ? lift : nearLift;
             return FireNearFade(distance) * Mathf.Lerp(towardNear, lift, t * t * (3f - 2f * t));
         }
