@@ -113,13 +113,13 @@ namespace Solrivio.Game
         public bool AdsToggledOn => _adsToggle && _adsLatch.On;
 
         /// <summary>The look-jump guard: per-axis count cap base, unscaled by Sensitivity.</summary>
-        public float MaxCountsPerSecond = 60000f;
+        public float MaxCountsPerSecond = DefaultMaxCountsPerSecond;
 
         /// <summary>The look-jump guard: per-axis absolute floor of the count cap; not scaled by Sensitivity.</summary>
-        public float MinCountsPerFrame = 400f;
+        public float MinCountsPerFrame = DefaultMinCountsPerFrame;
 
         /// <summary>The look-jump guard: longest frame interval counted at the cap's base rate.</summary>
-        public float MaxClampFrameSeconds = 0.05f;
+        public float MaxClampFrameSeconds = DefaultMaxClampFrameSeconds;
 
         /// <summary>
         /// The look-jump guard: pure per-axis count limit for a

@@ -46,28 +46,28 @@ namespace Solrivio.Game
                  "2026-10-05: a short 78 Hz knock that weighs a third of a report in the limiter, " +
                  "not a 56 Hz boom at -4 that weighed 0.63 and vanished on laptop speakers " +
                  "(sound-design.md SD-1/SD-2). Range -18..0.")]
-        [Range(-18f, 0f)] public float OwnThumpDb = -10f;
+        [Range(-18f, 0f)] public float OwnThumpDb = DefaultOwnThumpDb;
 
         [Header("Low-health heartbeat")]
         [Tooltip("Below this much health the heartbeat and breath play; at or above it they stop. " +
                  "30 is the same line the old red pulse used. Range 10..60.")]
-        [Range(10f, 60f)] public float HeartbeatBelowHealth = 30f;
+        [Range(10f, 60f)] public float HeartbeatBelowHealth = DefaultHeartbeatBelowHealth;
 
         [Tooltip("Level (0..1 of the loop's full gain) just under the threshold; it rises to 1 at " +
                  "0 HP. Starting well above 0 makes the moment you cross the line audible. Range 0..1.")]
-        [Range(0f, 1f)] public float HeartbeatMinLevel = 0.45f;
+        [Range(0f, 1f)] public float HeartbeatMinLevel = DefaultHeartbeatMinLevel;
 
         [Tooltip("Overall heartbeat volume, linear, on top of its row (-8 dB Ui bus + -10 dB trim " +
                  "= -18 dB at full, under the -10 dB hit tick). The design says quiet. Range 0..1.")]
-        [Range(0f, 1f)] public float HeartbeatVolume = 1.0f;
+        [Range(0f, 1f)] public float HeartbeatVolume = DefaultHeartbeatVolume;
 
         [Tooltip("Playback rate at 0 HP (1 = 75 bpm at the threshold): the heart quickens as health " +
                  "falls. Range 1..1.6.")]
-        [Range(1f, 1.6f)] public float HeartbeatPitchAtZero = 1.3f;
+        [Range(1f, 1.6f)] public float HeartbeatPitchAtZero = DefaultHeartbeatPitchAtZero;
 
         [Tooltip("Seconds to fade in, and to fade out once health climbs back over the line. Death " +
                  "cuts it at once. Range 0.05..1.")]
-        [Range(0.05f, 1f)] public float HeartbeatFadeSeconds = 0.3f;
+        [Range(0.05f, 1f)] public float HeartbeatFadeSeconds = DefaultHeartbeatFadeSeconds;
 
         private const float SpeedOfSound = 343f;
         private const int HitPriorityBody = 1;
@@ -93,7 +93,7 @@ namespace Solrivio.Game
         /// <summary>How close a shot has to pass for the crack of it to register.</summary>
         [Tooltip("How close a shot has to pass for the crack of it to register. 2.5 m since " +
                  "2026-10-05 (sound-design.md SD-2; was 2).")]
-        public float WhizRadius = 2.5f;
+        public float WhizRadius = DefaultWhizRadius;
 
         /// <summary>Inside this a frag is played flat, like the one in your own hand.</summary>
         [Tooltip("Metres inside which a frag is played flat, in your chest, instead of out in the " +

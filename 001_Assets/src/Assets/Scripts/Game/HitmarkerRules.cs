@@ -10,14 +10,14 @@ namespace Solrivio.Game
         public static float KillHoldSeconds = 0.12f;
         public static float KillFadeSeconds = 0.2f;
         /// <summary>The outline's opacity.</summary>
-        public static float OutlineAlpha = 0.85f;
+        public static float OutlineAlpha = HitmarkerRules.DefaultOutlineAlpha;
 
         public static void Reset()
         {
             SameKindRestartScale = 1.08f;
             KillHoldSeconds = 0.12f;
             KillFadeSeconds = 0.2f;
-            OutlineAlpha = 0.85f;
+            OutlineAlpha = HitmarkerRules.DefaultOutlineAlpha;
         }
     }
 
