@@ -168,7 +168,7 @@ namespace Solrivio.Game
         /// </summary>
         public static bool CrackLayerDb(WeaponId gun, out float db)
         {
-            db = At(GunshotTuning.CrackLayerDbByGun, (int)gun, -999f);
+            db = At(GunshotTuning.CrackLayerDbByGun, (int)gun, GunshotTuning.CrackOff);
             return db > -998f;
         }
 

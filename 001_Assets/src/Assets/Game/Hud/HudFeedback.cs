@@ -577,7 +577,7 @@ namespace Solrivio.Game
             float d = style.Offset;
             var strokeSize = new Vector2(HitmarkerRules.StrokeWidthFor(style.Thickness, pixelsPerUnit), style.Length);
             // The dot's side scales with the strokes.
-            float dot = HitmarkerRules.StrokeWidthFor(4f, pixelsPerUnit);
+            float dot = HitmarkerRules.StrokeWidthFor(HitmarkerRules.DotSize, pixelsPerUnit);
             float outline = HitmarkerRules.OutlineFor(pixelsPerUnit);
             var ink = HitmarkerRules.OutlineColour;
             _markerStrokes[0].rectTransform.anchoredPosition = new Vector2(d, d);

@@ -374,7 +374,7 @@ namespace Solrivio.Game
                     for (int pi = _cellStart[cell]; pi < _cellStart[cell + 1]; pi++)
                     {
                         int i = _cellItems[pi];
-                        if (i == exclude || Math.Abs(_y[i] - from.Y) > 1f) continue;
+                        if (i == exclude || Math.Abs(_y[i] - from.Y) > MaxRise) continue;
                         float dx = _x[i] - from.X, dz = _z[i] - from.Z;
                         float d2 = dx * dx + dz * dz;
                         if (d2 > maxD2) continue;

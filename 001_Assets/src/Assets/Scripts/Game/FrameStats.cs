@@ -95,7 +95,7 @@ namespace Solrivio.Game {
             var ms = dt * 1000f;
             if (playElapsed < 0f) {
                 if (ms > LoadWorstMs) LoadWorstMs = ms;
-            } else if (playElapsed <= 2f && ms > FirstWindowWorstMs) {
+            } else if (playElapsed <= FirstWindowSeconds && ms > FirstWindowWorstMs) {
                 FirstWindowWorstMs = ms;
             }
             if (elapsed > _lastElapsed) _lastElapsed = elapsed;

@@ -158,7 +158,7 @@ namespace Solrivio.Game
 
         /// <summary>The shared low sun shadow: 25 m.</summary>
         public static readonly ShadowSpec LowShadows = new ShadowSpec
-            { On = true, Distance = 25f, Resolution = 1024, Cascades = 1, Soft = false };
+            { On = true, Distance = LowShadowDistance, Resolution = 1024, Cascades = 1, Soft = false };
 
         public static readonly ShadowSpec NoShadows = new ShadowSpec
             { On = false, Distance = 25f, Resolution = 1024, Cascades = 1, Soft = false };
