@@ -3,7 +3,7 @@ namespace Solrivio.Game
     using UnityEngine;
 
     /// <summary>
-    /// The inspect-weapon clips (plan §9) and the runner that plays them.
+    /// The inspect-weapon clips and the runner that plays them.
     /// </summary>
     public static class InspectAnim
     {
@@ -52,7 +52,7 @@ namespace Solrivio.Game
         public static System.Action<SoundId, float> CueSinkForTests;
 
         /// <summary>
-        /// Fraction of a clip played before re-pressing it restarts it (plan §7):
+        /// Fraction of a clip played before re-pressing it restarts it:
         /// before that point R finishes; at or after, it restarts. A design choice,
         /// tuned in playtests, not research-derived.
         /// </summary>
@@ -64,7 +64,7 @@ namespace Solrivio.Game
         /// </summary>
         public static float RestartBlendSeconds = RestartBlendSecondsDefault;
 
-        /// <summary>Speed multiplier applied to clips at start (plan §9.2's tweak). NaN is ignored.</summary>
+        /// <summary>Speed multiplier applied to clips at start. NaN is ignored.</summary>
         public static float Speed = SpeedDefault;
 
         private static float _holdOffUntil = float.NegativeInfinity;
@@ -135,7 +135,7 @@ namespace Solrivio.Game
 
         /// <summary>
         /// <see cref="InspectBlock.None"/> when the inspect button may act, else
-        /// the reason it can't (the first in the plan §2.2 list that applies) —
+        /// the reason it can't (the first that applies) —
         /// <c>starting = false</c> is the while-playing test, where pausing and a
         /// recent trigger pull do not block.
         /// </summary>
@@ -206,7 +206,7 @@ namespace Solrivio.Game
         }
 
         /// <summary>
-        /// The cosmetic gates of plan §2.2: an active hold-off, or a streak call
+        /// The cosmetic gates: an active hold-off, or a streak call
         /// younger than <see cref="TabletHoldSeconds"/>.
         /// </summary>
         private static bool CosmeticBusy(ref WeaponAnimFrame f)
@@ -275,7 +275,7 @@ namespace Solrivio.Game
 
         /// <summary>
         /// Run as a late pass after the weapon poses, reading the simulation only
-        /// (plan §2.1) and adding onto the frame it was handed.
+        /// and adding onto the frame it was handed.
         /// </summary>
         /// <param name="f">Everything the gesture needs to know about this gun this frame.</param>
         /// <param name="o">Accumulates the overlay's pose.</param>
@@ -299,7 +299,7 @@ namespace Solrivio.Game
                 _seenDryFires = f.DryFires;
                 _seenSwings = f.KnifeSwings;
             }
-            // The pushed counters (§2.3): how many of each happened since last frame.
+            // The pushed counters: how many of each happened since last frame.
             int shots = f.Shots - _seenShots;
             _seenShots = f.Shots;
             int streaks = f.StreakCalls - _seenStreaks;
@@ -346,7 +346,7 @@ namespace Solrivio.Game
             else if (pressed && !fired && CanStart(ref f))
             {
                 // A press before the early-press share of a playing clip is ignored;
-                // at or after it (or while cancelling) the clip restarts (plan §7).
+                // at or after it (or while cancelling) the clip restarts.
                 if (!(_active && !_cancelling && (now - _start) * _speed < EarlyPressShare * _clip.Duration))
                 {
                     Start(ref f, 0f, false);
@@ -448,7 +448,7 @@ namespace Solrivio.Game
             return residual * (1f - u);
         }
 
-        /// <summary>This frame's contribution, added onto the frame's pose (plan §2.1).</summary>
+        /// <summary>This frame's contribution, added onto the frame's pose.</summary>
         private static void Draw(ref WeaponAnimFrame f, ref AnimOutput o)
         {
             float now = f.SimNow;
@@ -485,7 +485,7 @@ namespace Solrivio.Game
             action *= InspectClips.PressCheckShareFor(_gun);
             float lift = clip.Lift(sampleTime);
 
-            // The restart transition (plan §2.3): the carried pose decays to nothing
+            // The restart transition: the carried pose decays to nothing
             // over the restart blend — action and lift included, each taking the
             // larger of the carried and the clip's own value.
             float carry = 0f;
@@ -645,7 +645,7 @@ namespace Solrivio.Game
         public readonly float FlipTo;
         /// <summary>The extreme of the gesture: zero when the clause was empty.</summary>
         public readonly float FlipDegrees;
-        /// <summary>Holster's lift leg (design §2.2): lift rides from UpFrom to UpTo,
+        /// <summary>Holster's lift leg: lift rides from UpFrom to UpTo,
         /// holds, and eases back to nothing from DownFrom to DownTo.</summary>
         public readonly float LiftUpFrom;
         public readonly float LiftUpTo;
@@ -674,10 +674,10 @@ namespace Solrivio.Game
 
         /// <summary>True for clips that carry a flip.</summary>
         public bool HasFlip => FlipDegrees != 0f && FlipTo > FlipFrom;
-        /// <summary>True for clips that carry the holster's lift leg (design §2.2).</summary>
+        /// <summary>True for clips that carry the holster's lift leg.</summary>
         public bool HasLift => LiftUpTo > LiftUpFrom && LiftEuler != Vector3.zero;
 
-        /// <summary>The clip's pose at <paramref name="t"/> (plan §9.2), sampled by <see cref="AnimCurves"/>.</summary>
+        /// <summary>The clip's pose at <paramref name="t"/>, sampled by <see cref="AnimCurves"/>.</summary>
         public void Sample(float t, out PoseSample s)
         {
             AnimCurves.Sample(Keys, t, out s);
@@ -694,7 +694,7 @@ namespace Solrivio.Game
         }
 
         /// <summary>
-        /// The holster lift's share at <paramref name="t"/> (design §2.2): eases to
+        /// The holster lift's share at <paramref name="t"/>: eases to
         /// 1 by LiftUpTo, holds until LiftDownFrom, eases to 0 by LiftDownTo.
         /// </summary>
         public float Lift(float t)
