@@ -4,7 +4,7 @@ using UnityEngine;
 namespace Solrivio.Game
 {
     /// <summary>
-    /// SD-2 policy numbers, tunable like GameAudio.Footsteps (the inspector
+    /// Policy numbers, tunable like GameAudio.Footsteps (the inspector
     /// wins and the SimMedia preset can revert). Code initializers are
     /// DEFAULTS only.
     /// </summary>
@@ -103,15 +103,15 @@ namespace Solrivio.Game
         // a suppressed shot's extra tail quieting
         public static float SuppressedTailDb = -8f;
 
-        // SD-2 sniper/shotgun tail reshape, by slot
+        // sniper/shotgun tail reshape, by slot
         public static readonly float[] TailKindDb = { 0f, -1f, +3f, +2f, -2f, 0f };
         public static readonly float[] TailKindPitch = { 1f, 1.06f, 0.86f, 0.9f, 1.1f, 1f };
 
-        // own second tail (FS-4): delay ticks + sanity
+        // own second tail: delay ticks + sanity
         public static float OwnTailDelaySeconds = 0.012f;
         public static float OwnTailMinGapSeconds = 0.09f;
 
-        // remote second tail (FS-3)
+        // remote second tail
         public static float RemoteTailDelaySeconds = 0.020f;
         public static float RemoteTailMinGapSeconds = 0.12f;
         public static float RemoteTailMinDistance = 6f;
@@ -138,11 +138,11 @@ namespace Solrivio.Game
         // seeded per-emitter micro-pitch width around 1.0
         public static float BlastJitter = 0.03f;
 
-        // FS-2 cook tick
+        // cook tick
         public static float CookTickDb = 0f;
         public static float CookTickTopPitch = 1.35f;
 
-        // FS-2 pickups
+        // pickups
         public static float SpoonDelaySeconds = 0.05f;
         public static float SpoonAudibleMeters = 12f;
         public static float PickupAudibleMeters = 10f;
@@ -152,7 +152,7 @@ namespace Solrivio.Game
     }
 
     /// <summary>
-    /// SD-2 gun-character policy over SoundGuard's clip set. Pure: no Unity
+    /// Gun-character policy over SoundGuard's clip set. Pure: no Unity
     /// API beyond Mathf, and no recipe bytes.
     /// </summary>
     public static class GunshotRules
@@ -205,7 +205,7 @@ namespace Solrivio.Game
             return At(GunshotTuning.SuppressedPitchByGun, (int)gun, 1f);
         }
 
-        /// <summary>The per-map tail (FS-4): map overrides, range the default.</summary>
+        /// <summary>The per-map tail: map overrides, range the default.</summary>
         public static SoundId TailFor(string mapName, bool isRange)
         {
             if (isRange) return SoundId.TailRange;
@@ -214,7 +214,7 @@ namespace Solrivio.Game
             return SoundId.TailYard;
         }
 
-        /// <summary>The map/web/desktop tail dB (SD-2 gains: the tail sets distance).</summary>
+        /// <summary>The map/web/desktop tail dB (the tail sets distance).</summary>
         public static float TailDb(string mapName, bool isRange, bool web)
         {
             if (isRange) return GunshotTuning.RangeTailDb;
@@ -224,7 +224,7 @@ namespace Solrivio.Game
         }
 
         /// <summary>
-        /// SD-2 sniper/shotgun tail reshape, by kind, plus a suppressed
+        /// Sniper/shotgun tail reshape, by kind, plus a suppressed
         /// shot's extra quieting.
         /// </summary>
         public static float TailKindDb(WeaponKind kind, bool suppressed)
@@ -256,7 +256,7 @@ namespace Solrivio.Game
         }
 
         /// <summary>
-        /// FS-3 remote tail: a ranged shot over the web, between the minimum
+        /// Remote tail: a ranged shot over the web, between the minimum
         /// distance and the audible range.
         /// </summary>
         public static bool RemoteTailPlays(bool web, float distance, float audible)
@@ -300,13 +300,13 @@ namespace Solrivio.Game
             return edge;
         }
 
-        /// <summary>FS-2: the cook tick's pitch rides the countdown, hard-capped at the top.</summary>
+        /// <summary>The cook tick's pitch rides the countdown, hard-capped at the top.</summary>
         public static float CookTickPitch(float urgency)
         {
             return Mathf.Lerp(1f, GunshotTuning.CookTickTopPitch, Mathf.Clamp01(urgency));
         }
 
-        // FS-2 pickups rules: pure functions of event + stored data.
+        // pickups rules: pure functions of event + stored data.
 
         /// <summary>True iff a sim event declares a grenade pin pull/spoon.</summary>
         public static bool SpoonFor(in SimEvent e)

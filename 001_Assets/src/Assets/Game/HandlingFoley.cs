@@ -4,7 +4,7 @@ using UnityEngine;
 namespace Solrivio.Game
 {
     /// <summary>
-    /// SD-1's human cues: the laser's plastic click and the sprint's gear
+    /// The human cues: the laser's plastic click and the sprint's gear
     /// jostle, on the observed body. They are inferred from state edges—the
     /// laser toggle flip and Sprinting turning on. No ally rule, no
     /// visibility gate; the listener-to-body distance attenuation shapes the
@@ -186,7 +186,7 @@ namespace Solrivio.Game
     }
 
     /// <summary>
-    /// SD-1's presentation knobs: dB trims, per-cue pitch with seeded
+    /// The presentation knobs: dB trims, per-cue pitch with seeded
     /// jitter, the sprint debounce, and the settle that keeps spawns and
     /// body swaps from reading as presses.
     /// </summary>

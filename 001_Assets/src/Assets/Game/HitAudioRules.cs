@@ -4,7 +4,7 @@ using UnityEngine;
 namespace Solrivio.Game
 {
     /// <summary>
-    /// SD-1's own-hit rules as pure functions: which hit feedback a tick plays and how loud, when
+    /// The own-hit rules as pure functions: which hit feedback a tick plays and how loud, when
     /// the tick and a callout start on the audio clock, and the damage cue's gate and level. The
     /// numbers live in HitAudioTuning.
     /// </summary>

@@ -3,7 +3,7 @@ using Solrivio.Sim;
 namespace Solrivio.Game
 {
     /// <summary>
-    /// SD-1's own-hit dress: the kill-head layer, the multi-hit spray's
+    /// The own-hit dress: the kill-head layer, the multi-hit spray's
     /// steps, and the damage cue's own gates. Registry style
     /// (MovementTuning): channels read here, Reset() restores defaults for
     /// the SimMedia preset.
@@ -14,11 +14,11 @@ namespace Solrivio.Game
         // under the body
         public const float DefaultKillHeadLayerDb = -4f;
 
-        // SD-1 spray distinctions
+        // spray distinctions
         public const float DefaultSprayWindowSeconds = 0.2f;
         public const float DefaultSprayStepDb = 1f;
         public const float DefaultSprayFloorDb = -4f;
-        // SD-4: inside ±0.025 of the authored 1.0 (the footstep microvariation)
+        // inside ±0.025 of the authored 1.0 (the footstep microvariation)
         public const float DefaultTickJitter = 0.025f;
         // the impact render delay
         public const float DefaultHitTickDelaySeconds = 0.025f;
