@@ -217,7 +217,7 @@ namespace Solrivio.Game
         /// leading digits that are not needed stay empty.</summary>
         public static void ClockSlots(int hundredths, string[] into)
         {
-            if (into == null || into.Length < 6)
+            if (into == null || into.Length < SlotCount)
             {
                 return;
             }
@@ -235,7 +235,7 @@ namespace Solrivio.Game
         /// capped at 99.</summary>
         public static void RoundClockSlots(int wholeSeconds, string[] into)
         {
-            if (into == null || into.Length < 6)
+            if (into == null || into.Length < SlotCount)
             {
                 return;
             }
