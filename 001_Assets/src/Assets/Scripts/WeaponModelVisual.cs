@@ -3,14 +3,14 @@ using UnityEngine;
 
 namespace Solrivio.Game
 {
-    /// MV3 viewmodel motion tuning: the strafe and move inertia, the jump, crouch and mantle kicks, the
-    /// crouch pose and the airborne pose, plus the ADS-VM2 raise arc, settle and breath. Every field is a
+    /// Viewmodel motion tuning: the strafe and move inertia, the jump, crouch and mantle kicks, the
+    /// crouch pose and the airborne pose, plus the ADS raise arc, settle and breath. Every field is a
     /// plain number tunable live, and every field defaults to the shipped value. A distance in metres,
     /// an angle in degrees, a speed in metres per second, a spring in its own rate units.
     [System.Serializable]
     public struct ViewmodelMotionTuning
     {
-        // ---- MV3: strafe and move inertia ------------------------------------------------------
+        // ---- Strafe and move inertia -----------------------------------------------------------
 
         [Header("Strafe and move inertia (MV3)")]
         [Tooltip("Degrees the gun rolls toward a full-speed strafe (the top leans the way you move). 3 per the design. Range 0..8.")]
@@ -34,7 +34,7 @@ namespace Solrivio.Game
         [Tooltip("Share of the inertia, the jump, crouch and mantle kicks and the airborne pose left fully aimed, times k x steadiness on a reflex optic. 0.10 per the design. Range 0..1.")]
         public float InertiaAdsScale;
 
-        // ---- MV3: jump, crouch and mantle kicks ------------------------------------------------
+        // ---- Jump, crouch and mantle kicks -----------------------------------------------------
 
         [Header("Jump, crouch and mantle (MV3)")]
         [Tooltip("Metres (signed, + up) the take-off kicks the gun: negative, it lags the lift. -0.018 per the design. Range -0.05..0.")]
@@ -64,7 +64,7 @@ namespace Solrivio.Game
         [Tooltip("Spring damping of the kicks: the landing spring's 20 (zeta 0.79, one small rebound). Range 5..60.")]
         public float KickDamping;
 
-        // ---- ADS-VM2: raise arc, settle and breath ----------------------------------------------
+        // ---- ADS raise arc, settle and breath ---------------------------------------------------
 
         [Header("Raise arc, settle and breath (ADS-VM2)")]
         [Tooltip("Degrees of roll at the middle of a raise on a rifle, the AWP and the M870 (Unity Z: negative leans the top right). -5 per the design. Range -10..10.")]
@@ -348,7 +348,7 @@ namespace Solrivio.Game
         }
     }
 
-    /// The MV3 and ADS-VM2 controller's state: the inertia springs, the jump/crouch/mantle kicks and
+    /// The viewmodel motion controller's state: the inertia springs, the jump/crouch/mantle kicks and
     /// the airborne pose, the raise arc, the arrival settle and the breath phase, rebuilt every render
     /// frame by Step.
     public struct ViewmodelMotionState
@@ -358,18 +358,18 @@ namespace Solrivio.Game
         /// Added local euler, degrees: the sum of the sets below.
         public Vector3 Euler;
 
-        /// MV3 inertia set, the scaled values.
+        /// The inertia set, the scaled values.
         public Vector3 InertiaPosition;
         public Vector3 InertiaEuler;
-        /// MV3 jump/crouch/mantle/airborne set, the scaled values.
+        /// The jump/crouch/mantle/airborne set, the scaled values.
         public Vector3 StancePosition;
         public Vector3 StanceEuler;
-        /// ADS-VM2 raise-arc set, the scaled values.
+        /// The raise-arc set, the scaled values.
         public Vector3 ArcPosition;
         public Vector3 ArcEuler;
-        /// ADS-VM2 arrival settle set (position only).
+        /// The arrival settle set (position only).
         public Vector3 SettlePosition;
-        /// ADS-VM2 breath set, the damped values.
+        /// The breath set, the damped values.
         public Vector3 BreathPosition;
         public Vector3 BreathEuler;
 
@@ -458,7 +458,7 @@ namespace Solrivio.Game
             // grounding: at most one of each per tick, across every render frame at it.
             JudgeTickEdges(in input, in t);
 
-            // A. Strafe and move inertia (MV3).
+            // A. Strafe and move inertia.
             float maxRatio = Mathf.Max(0f, t.InertiaMaxRatio);
             float reference = Mathf.Max(0.1f, t.InertiaReferenceSpeed);
             float rightTarget = Mathf.Clamp(input.RightSpeed / reference, -maxRatio, maxRatio);
@@ -484,7 +484,7 @@ namespace Solrivio.Game
             StancePosition = new Vector3(0f, (_kick.Value + t.AirborneY * air) * stanceShare + t.CrouchPoseY * crouch, 0f);
             StanceEuler = new Vector3(t.AirborneMuzzleDownDegrees * air * stanceShare, 0f, t.CrouchRollDegrees * crouch);
 
-            // C. The raise arc and the arrival settle (ADS-VM2).
+            // C. The raise arc and the arrival settle.
             if (!_haveAds)
             {
                 _haveAds = true;
@@ -622,7 +622,7 @@ namespace Solrivio.Game
         }
     }
 
-    /// The MV3 and ADS-VM2 motion shapes: the inertia lean, the jump/crouch/mantle/airborne stance, and
+    /// The viewmodel motion shapes: the inertia lean, the jump/crouch/mantle/airborne stance, and
     /// the raise arc, settle and breath, all in Unity-local units (a distance in metres, an angle in
     /// degrees, a speed in metres per second, a spring in its own rate units), pure functions so they
     /// can be checked without a Unity frame loop.
@@ -657,7 +657,7 @@ namespace Solrivio.Game
             return 1f - SmoothStep01(sinceEnd / sprintOut);
         }
 
-        /// What the aim fade does to the MV3 sets: a SmoothStep on the aim blend, from full at the hip
+        /// What the aim fade does to the motion sets: a SmoothStep on the aim blend, from full at the hip
         /// to the aimed share times the optic's share fully aimed.
         public static float AimedShare(float aimedScale, float opticShare, float ads)
         {
