@@ -234,7 +234,6 @@ namespace Solrivio.Game
                 // No scale until it has had its delay.
                 t.localScale = Vector3.zero;
                 _smokeVelocity[puff] = outward * 0.5f + new Vector3(vent.x, Random.Range(0.7f, 1.3f), vent.y);
-                float delay = stagger;
 
                 float size = Random.Range(SmokeSizeMin, SmokeSizeMax);
                 float spin = Random.Range(-40f, 40f);
@@ -246,7 +245,7 @@ namespace Solrivio.Game
                     : Random.Range(SmokeGreyMax - span * 0.4f, SmokeGreyMax);
                 var colour = new Color(grey, grey, grey * 0.97f, 0f);
 
-                _smokeDelay[puff] = delay;
+                _smokeDelay[puff] = stagger;
                 _smokeSize[puff] = size;
                 _smokeSpin[puff] = spin;
                 _smokeColor[puff] = colour;

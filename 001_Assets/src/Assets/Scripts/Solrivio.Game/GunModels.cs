@@ -38,8 +38,7 @@ namespace Solrivio.Game
             {
                 HideInOwnViewWhileAimed(gun, frontRail);
             }
-            int slotCount = Mp9RailSlotCount;
-            for (int i = 0; i < slotCount; i++)
+            for (int i = 0; i < Mp9RailSlotCount; i++)
             {
                 float z = Mp9RailSlotFirstZ + i * Mp9RailSlotPitch;
                 BoxColor(root, "RailSlot", new Vector3(0f, Mp9OpticRailTopY, z),
