@@ -257,7 +257,7 @@ namespace Solrivio.Game
                                    MenuUi.IndicatorWidth(Segments[Index].Label), !notify);
             if (player && changed)
                 UiFeedback.Emit(UiCue.TabSwitch, Options.Length > 1
-                    ? (float)Index / (float)(Options.Length - 1) : 0f);
+                    ? (float)Index / (Options.Length - 1) : 0f);
             if (notify && changed && OnChange != null) OnChange(Index);
         }
     }
