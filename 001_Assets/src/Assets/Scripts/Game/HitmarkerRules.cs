@@ -191,13 +191,13 @@ namespace Solrivio.Game
         /// with a dot, the kill with the longer, thicker X and a held, fading pop.</summary>
         public static HitmarkerStyle StyleOf(HitmarkerKind kind)
         {
-            var s = new HitmarkerStyle { Offset = 11f, Length = BodyLength, Thickness = BodyThickness, Dot = false, StartScale = 1.25f, HoldSeconds = 0.06f, FadeSeconds = HitmarkerRules.KillHoldSeconds, Tint = HitmarkerTint.Text };
+            var s = new HitmarkerStyle { Offset = HudFeedback.MarkerOffsetBody, Length = BodyLength, Thickness = BodyThickness, Dot = false, StartScale = HudFeedback.MarkerStartScale, HoldSeconds = HudFeedback.MarkerHoldSeconds, FadeSeconds = HudFeedback.MarkerFadeSeconds, Tint = HitmarkerTint.Text };
             switch (kind)
             {
                 case HitmarkerKind.Shield: s.Tint = HitmarkerTint.Shield; break;
                 case HitmarkerKind.Flash: s.Tint = HitmarkerTint.FlashCue; break;
                 case HitmarkerKind.Head:
-                    s.Offset = 16f;
+                    s.Offset = HudFeedback.MarkerOffsetHead;
                     s.Dot = true;
                     s.Tint = HitmarkerTint.Accent;
                     break;
@@ -210,7 +210,7 @@ namespace Solrivio.Game
                     s.Tint = HitmarkerTint.Danger;
                     break;
                 case HitmarkerKind.HeadKill:
-                    s.Offset = 16f;
+                    s.Offset = HudFeedback.MarkerOffsetHead;
                     s.Thickness = KillThickness;
                     s.Dot = true;
                     s.HoldSeconds = KillHold;
