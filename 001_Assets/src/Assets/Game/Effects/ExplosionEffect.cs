@@ -228,7 +228,7 @@ namespace Solrivio.Game
                 float tiltA = Random.Range(SmokeTiltMin, SmokeTiltMax) * (Random.value < 0.5f ? -1f : 1f);
                 float tiltB = Random.Range(SmokeTiltMin, SmokeTiltMax) * (Random.value < 0.5f ? -1f : 1f);
                 t.SetPositionAndRotation(
-                    point + outward * 0.6f + Vector3.up * Random.Range(FirePeak, ScorchOpacity),
+                    point + outward * 0.6f + Vector3.up * Random.Range(0.2f, 0.8f),
                     Quaternion.Euler(tiltA, Random.Range(0f, 90f), tiltB));
 
                 // No scale until it has had its delay.
