@@ -649,7 +649,7 @@ namespace Solrivio.Game
 
             bool mustReload = NeedsTopUp(weapon, mag);
             BotWeaponStyle equippedStyle = BotWeaponStyle.For(self.Def(cfg, 0).Kind);
-            bool drawnSidearm = self.CurrentSlot == (byte)1;
+            bool drawnSidearm = self.CurrentSlot == 1;
             bool idle = _state == BotState.Roam || _state == BotState.Reload;
 
             if (drawnSidearm)
