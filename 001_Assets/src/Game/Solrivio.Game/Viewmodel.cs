@@ -98,7 +98,7 @@ namespace Solrivio.Game
             model.Hip = new GunPose(new Vector3(0.145f, -0.15f, 0.36f), new Vector3(2, -4, -6));
             model.Ads = new GunPose(new Vector3(0, -sightH, 0.27f), Vector3.zero);
             // The sprint sweep, not just a tilt.
-            model.Sprint = new GunPose(new Vector3(0.185f, -0.11f, Mp9IronsAdsZ), new Vector3(-18, 28, -22));
+            model.Sprint = new GunPose(new Vector3(0.185f, -0.11f, 0.3f), new Vector3(-18, 28, -22));
             return model;
         }
 
@@ -132,7 +132,7 @@ namespace Solrivio.Game
 
             // The barrel, the magazine tube under it with its cap, and the bead
             // ramp on top so the bead reads as attached to the steel.
-            BoxColor(r, "Barrel", new Vector3(0f, RifleGripHandForward, 0.41091f), new Vector3(0.020250f, 0.020250f, 0.337500f), M870Parkerized, material, layer);
+            BoxColor(r, "Barrel", new Vector3(0f, 0.012f, 0.41091f), new Vector3(0.020250f, 0.020250f, 0.337500f), M870Parkerized, material, layer);
             BoxColor(r, "TubeMagazine", new Vector3(0f, -0.01838f, 0.37294f), new Vector3(0.02109f, 0.02109f, 0.25313f), M870Parkerized, material, layer);
             BoxColor(r, "MagazineCap", new Vector3(0f, -0.01838f, 0.50794f), new Vector3(0.02447f, 0.02447f, 0.02194f), M870Parkerized, material, layer);
             BuildLaserModuleIfFitted(r, model, mask, new Vector3(-0.018125001f, 0.0039999997f, 0.5360f), false, material, layer);
@@ -174,13 +174,13 @@ namespace Solrivio.Game
             model.RightHand = NewAnchor(r, "RightHand", model.RightHandHome, layer);
             BoxRot(model.RightHand, "GripHand", Vector3.zero, new Vector3(0.056f, 0.07594f, 0.07594f), new Vector3(12, 0, 0), 8, material, layer);
 
-            model.Muzzle = NewAnchor(r, "Muzzle", new Vector3(0f, RifleGripHandForward, 0.57966f), layer);
+            model.Muzzle = NewAnchor(r, "Muzzle", new Vector3(0f, 0.012f, 0.57966f), layer);
             model.MuzzleTip = NewAnchor(r, "MuzzleTip", new Vector3(0f, sightH, 0.57966f), layer);
             model.Ejection = NewAnchor(r, "EjectionPort", new Vector3(0.02363f, 0.0044f, 0.19997f), layer);
 
             model.Hip = new GunPose(new Vector3(0.14f, -0.14f, 0.37f), new Vector3(1.5f, -3f, -5f));
             model.Ads = new GunPose(new Vector3(0, -sightH, 0.25f), Vector3.zero);
-            model.Sprint = new GunPose(new Vector3(0.175f, -0.10f, Mp9IronsAdsZ), new Vector3(-16, 26, -24));
+            model.Sprint = new GunPose(new Vector3(0.175f, -0.10f, 0.3f), new Vector3(-16, 26, -24));
             return model;
         }
         // --- Glock ----------------------------------------------------------- //
@@ -241,7 +241,7 @@ namespace Solrivio.Game
             Box(slide, "RearSightShelf", new Vector3(0, 0.01139f, -0.01772f), new Vector3(0.0135f, 0.00422f, 0.00928f), 9, material, layer);
             // One dot forward, on a riser.
             Box(slide, "FrontSightRiser", new Vector3(0, 0.01477f, 0.12319f), new Vector3(0.00422f, 0.00169f, 0.00506f), 9, material, layer);
-            BoxColor(slide, "FrontSightDot", new Vector3(0, 0.01214f, 0.11999f), new Vector3(0.00422f, 0.00337f, ArOwnViewRingWall), PistolSightDotColor, material, layer);
+            BoxColor(slide, "FrontSightDot", new Vector3(0, 0.01214f, 0.11999f), new Vector3(0.00422f, 0.00337f, 0.0006f), PistolSightDotColor, material, layer);
 
             // Magazine hangs from its own anchor, so a reload can withdraw it.
             model.MagazineHome = new Vector3(0f, -0.06075f, -0.00675f);
@@ -281,11 +281,11 @@ namespace Solrivio.Game
             model.MuzzleTip = NewAnchor(r, "MuzzleTip", new Vector3(0, model.SightHeight, tipZ), layer);
             model.Ejection = NewAnchor(r, "EjectionPort", new Vector3(0.01097f, 0.00169f, 0.08859f), layer);
 
-            model.Hip = new GunPose(new Vector3(0.115f, -0.12f, Mp5IronsAdsZ), new Vector3(2, -4, -4));
+            model.Hip = new GunPose(new Vector3(0.115f, -0.12f, 0.34f), new Vector3(2, -4, -4));
             model.Ads = new GunPose(new Vector3(0, -model.SightHeight, 0.39f), Vector3.zero);
             // SideArm sprint: carry LOW and TUCKED, muzzle up — the two hands ride WITH
             // it, so the gun never floats off a running player's arm.
-            model.Sprint = new GunPose(new Vector3(SuppressorLength, -0.09f, 0.28f), new Vector3(-18, 28, -22));
+            model.Sprint = new GunPose(new Vector3(0.15f, -0.09f, 0.28f), new Vector3(-18, 28, -22));
             return model;
         }
         // --- USP ------------------------------------------------------------- //

@@ -30,30 +30,30 @@ namespace Solrivio.Game
             Transform r = gm.Root;
 
             BoxColor(r, "Receiver", new Vector3(0f, 0.0229f, 0.0591f), new Vector3(0.0338f, 0.0388f, 0.232f), Mp5Steel, material, layer);
-            BoxColor(r, "ReceiverTopBevelLeft", new Vector3(-0.01635f, 0.04215f, 0.0591f), new Vector3(0.001f, ArOwnViewRingWall, 0.2319f), Mp5EdgeLight, material, layer);
-            BoxColor(r, "ReceiverTopBevelRight", new Vector3(0.01635f, 0.04215f, 0.0591f), new Vector3(0.001f, ArOwnViewRingWall, 0.2319f), Mp5EdgeLight, material, layer);
+            BoxColor(r, "ReceiverTopBevelLeft", new Vector3(-0.01635f, 0.04215f, 0.0591f), new Vector3(0.001f, 0.0006f, 0.2319f), Mp5EdgeLight, material, layer);
+            BoxColor(r, "ReceiverTopBevelRight", new Vector3(0.01635f, 0.04215f, 0.0591f), new Vector3(0.001f, 0.0006f, 0.2319f), Mp5EdgeLight, material, layer);
             BoxColor(r, "ReceiverTopGrooveRear", new Vector3(0f, 0.0422f, 0.001f),
-                new Vector3(SuppressorWidth, ArOwnViewRingBehindLens, 0.0015f), Mp5GrooveShadow, material, layer);
+                new Vector3(0.03f, 0.0005f, 0.0015f), Mp5GrooveShadow, material, layer);
             BoxColor(r, "ReceiverTopGrooveRearLip", new Vector3(0f, 0.0422f, -0.00025f),
-                new Vector3(SuppressorWidth, ArOwnViewRingBehindLens, 0.001f), Mp5EdgeLight, material, layer);
+                new Vector3(0.03f, 0.0005f, 0.001f), Mp5EdgeLight, material, layer);
             BoxColor(r, "ReceiverTopGrooveMid", new Vector3(0f, 0.0422f, 0.018f),
-                new Vector3(SuppressorWidth, ArOwnViewRingBehindLens, ArAimedStandInEyeRise), Mp5GrooveShadow, material, layer);
+                new Vector3(0.03f, 0.0005f, 0.003f), Mp5GrooveShadow, material, layer);
             BoxColor(r, "ReceiverTopGrooveMidLip", new Vector3(0f, 0.0422f, 0.016f),
-                new Vector3(SuppressorWidth, ArOwnViewRingBehindLens, 0.001f), Mp5EdgeLight, material, layer);
+                new Vector3(0.03f, 0.0005f, 0.001f), Mp5EdgeLight, material, layer);
             BoxColor(r, "ReceiverTopGrooveFront", new Vector3(0f, 0.0422f, 0.041f),
-                new Vector3(SuppressorWidth, ArOwnViewRingBehindLens, 0.005f), Mp5GrooveShadow, material, layer);
+                new Vector3(0.03f, 0.0005f, 0.005f), Mp5GrooveShadow, material, layer);
             BoxColor(r, "ReceiverTopGrooveFrontLip", new Vector3(0f, 0.0422f, 0.038f),
-                new Vector3(SuppressorWidth, ArOwnViewRingBehindLens, 0.001f), Mp5EdgeLight, material, layer);
+                new Vector3(0.03f, 0.0005f, 0.001f), Mp5EdgeLight, material, layer);
             BoxColor(r, "CockingTube", new Vector3(-0.0118f, 0.0347f, 0.2003f),
-                new Vector3(SmgGripSide, SmgGripSide, 0.1727f), Mp5Steel, material, layer);
+                new Vector3(0.0186f, 0.0186f, 0.1727f), Mp5Steel, material, layer);
             gm.CyclePartHome = new Vector3(-0.0118f, 0.0347f, 0.2658f);
             gm.CycleTravel = 0.0759f;
             gm.CyclePart = NewAnchor(r, "CockingLever", gm.CyclePartHome, layer);
             BoxRot(gm.CyclePart, "CockingHandle", new Vector3(-0.01845f, 0.01065f, 0f),
-                new Vector3(0.0118f, AkDotRailTopY, 0.0203f), new Vector3(0f, 0f, 60f), 30, material, layer);
+                new Vector3(0.0118f, 0.032f, 0.0203f), new Vector3(0f, 0f, 60f), 30, material, layer);
             if (mounted) HideInOwnViewWhileAimed(gm, gm.CyclePart);
             BoxColor(r, "Handguard", new Vector3(0f, 0.0077f, 0.2253f), new Vector3(0.0388f, 0.0422f, 0.1021f), Mp5Polymer, material, layer);
-            BoxColor(r, "Barrel", new Vector3(0f, 0.006f, 0.2568f), new Vector3(SmgGripSide, SmgGripSide, 0.1656f), Mp5Steel, material, layer);
+            BoxColor(r, "Barrel", new Vector3(0f, 0.006f, 0.2568f), new Vector3(0.0186f, 0.0186f, 0.1656f), Mp5Steel, material, layer);
             // Fixed-rear elevation drum: left and right prongs at the receiver's rear notch.
             Transform mp5DrumLeft = BoxColor(r, "RearDrumSightLeft",
                 new Vector3(-0.0126f, 0.0472f, 0.0228f), new Vector3(0.0052f, 0.0287f, 0.0245f),
@@ -86,14 +86,14 @@ namespace Solrivio.Game
                 gm.SightHeight = Mp5IronsSightHeight;
             }
             // With an optic the front sight hood and post drop below the optic's line.
-            float hoodDrop = hasOptic ? ArScopeZ - SmgLowerThirdY(in mp5Holo, Mp5OpticRailTopY, SmgOpticAdsZ(in mp5Holo, Mp5ScopeZ), Mp5ScopeZ,
+            float hoodDrop = hasOptic ? 0.07f - SmgLowerThirdY(in mp5Holo, Mp5OpticRailTopY, SmgOpticAdsZ(in mp5Holo, Mp5ScopeZ), Mp5ScopeZ,
                 0.30795f) : 0f;
             Transform mp5HoodLeft = BoxColor(r, "FrontSightHoodLeft",
                 new Vector3(-0.0107f, 0.055f - hoodDrop, 0.297f),
-                new Vector3(0.0044f, SuppressorWidth, 0.0219f), Mp5Steel, material, layer);
+                new Vector3(0.0044f, 0.03f, 0.0219f), Mp5Steel, material, layer);
             Transform mp5HoodRight = BoxColor(r, "FrontSightHoodRight",
                 new Vector3(0.0107f, 0.055f - hoodDrop, 0.297f),
-                new Vector3(0.0044f, SuppressorWidth, 0.0219f), Mp5Steel, material, layer);
+                new Vector3(0.0044f, 0.03f, 0.0219f), Mp5Steel, material, layer);
             Transform mp5HoodTop = BoxColor(r, "FrontSightHoodTop",
                 new Vector3(0f, 0.0678f - hoodDrop, 0.297f),
                 new Vector3(0.0258f, 0.0044f, 0.0219f), Mp5Steel, material, layer);
@@ -118,12 +118,12 @@ namespace Solrivio.Game
             {
                 BuildReflexOptic(r, gm, in mp5Holo, Mp5OpticRailTopY, Mp5ScopeZ, material, layer);
                 float mp5SkirtLength = mp5Holo.BaseWidth - 0.0034f;
-                float mp5SkirtDepth = mp5Holo.FrameDepth - ArOwnViewRibProud;
+                float mp5SkirtDepth = mp5Holo.FrameDepth - 0.0004f;
                 BoxColor(r, "SightSkirt", new Vector3(0f, Mp5OpticRailTopY + mp5Holo.MountHeight * 0.5f,
                         Mp5ScopeZ), new Vector3(mp5SkirtLength, mp5Holo.MountHeight, mp5SkirtDepth),
                     Mp5SkirtShade, material, layer);
                 BoxColor(r, "SightSkirtTopLight",
-                    new Vector3(0f, Mp5OpticRailTopY + mp5Holo.MountHeight - ArOwnViewRingBehindLens,
+                    new Vector3(0f, Mp5OpticRailTopY + mp5Holo.MountHeight - 0.0005f,
                         Mp5ScopeZ - mp5SkirtDepth * 0.5f - 0.0001f),
                     new Vector3(mp5SkirtLength, 0.001f, 0.0002f),
                     Mp5EdgeLight, material, layer);
@@ -141,21 +141,21 @@ namespace Solrivio.Game
             BoxColor(r, "TriggerGroup", new Vector3(0f, -0.02267f, 0.03839f),
                 new Vector3(0.0304f, 0.05234f, 0.17466f), Mp5Polymer, material, layer);
             BoxColor(r, "TriggerGuardRear", new Vector3(0f, -0.0632f, 0.0182f),
-                new Vector3(0.0219f, 0.03206f, ArOwnViewRailRibPitch), Mp5Polymer, material, layer);
+                new Vector3(0.0219f, 0.03206f, 0.0084f), Mp5Polymer, material, layer);
             BoxColor(r, "TriggerGuardFront", new Vector3(0f, -0.0632f, 0.0704f),
-                new Vector3(0.0219f, 0.03206f, ArOwnViewRailRibPitch), Mp5Polymer, material, layer);
+                new Vector3(0.0219f, 0.03206f, 0.0084f), Mp5Polymer, material, layer);
             BoxColor(r, "TriggerGuardBow", new Vector3(0f, -0.075f, 0.0443f),
-                new Vector3(0.0219f, ArOwnViewRailRibPitch, 0.0606f), Mp5Polymer, material, layer);
+                new Vector3(0.0219f, 0.0084f, 0.0606f), Mp5Polymer, material, layer);
             BoxColor(r, "Trigger", new Vector3(0f, -0.0565f, 0.035f), new Vector3(0.011f, 0.019f, 0.00675f), Mp5Steel, material, layer);
             SmgBoxColorRot(r, "PistolGrip", new Vector3(0f, -0.0868f, 0.0042f),
                 new Vector3(0.0287f, 0.0844f, 0.0354f), new Vector3(30f, 0f, 0f), Mp5Polymer, material, layer);
-            BoxColor(r, "MagazinePaddleRelease", new Vector3(Mp9RailSlotPitch, -0.0404f, 0.097f),
-                new Vector3(0.0068f, SmgSuppressorSide, 0.0211f), Mp5Steel, material, layer);
+            BoxColor(r, "MagazinePaddleRelease", new Vector3(0.0169f, -0.0404f, 0.097f),
+                new Vector3(0.0068f, 0.0253f, 0.0211f), Mp5Steel, material, layer);
             BoxColor(r, "MagazinePaddleReleaseLeft", new Vector3(-0.0169f, -0.0404f, 0.097f),
-                new Vector3(0.0068f, SmgSuppressorSide, 0.0211f), Mp5Steel, material, layer);
+                new Vector3(0.0068f, 0.0253f, 0.0211f), Mp5Steel, material, layer);
             BoxColor(r, "Selector", new Vector3(-0.0169f, -0.0345f, 0.0338f),
                 new Vector3(0.0068f, 0.0135f, 0.027f), Mp5Polymer, material, layer);
-            BoxColor(r, "SelectorRight", new Vector3(Mp9RailSlotPitch, -0.0345f, 0.0338f),
+            BoxColor(r, "SelectorRight", new Vector3(0.0169f, -0.0345f, 0.0338f),
                 new Vector3(0.0068f, 0.0135f, 0.027f), Mp5Polymer, material, layer);
             // Selector markings on both sides.
             BoxColor(r, "SelectorMarkingLeft", new Vector3(-0.0173f, -0.025f, 0.025f),
@@ -172,7 +172,7 @@ namespace Solrivio.Game
             SmgBoxColorRot(gm.Magazine, "MagazineLower", new Vector3(0f, -0.0608f, 0.0152f),
                 new Vector3(0.0270f, 0.0633f, 0.0321f), new Vector3(-22f, 0f, 0f), Mp5MagSteel, material, layer);
             SmgBoxColorRot(gm.Magazine, "MagazineFloorplate", new Vector3(0f, -0.0915f, 0.0276f),
-                new Vector3(SuppressorWidth, 0.005f, 0.036f), new Vector3(-22f, 0f, 0f), SmgMagFloorplate, material, layer);
+                new Vector3(0.03f, 0.005f, 0.036f), new Vector3(-22f, 0f, 0f), SmgMagFloorplate, material, layer);
             BoxColor(r, "StockRail", new Vector3(0f, 0.0102f, -0.14f),
                 new Vector3(0.0287f, 0.0236f, 0.169f), Mp5Steel, material, layer);
             BoxColor(r, "ButtPlate", new Vector3(0f, -0.0193f, -0.2278f),
@@ -180,7 +180,7 @@ namespace Solrivio.Game
             if (laser) BuildLaserModule(r, gm, new Vector3(-0.0269f, 0.014f, 0.2489f), false, material, layer);
             float muzzleMp5 = 0.3392f;
             if (supp) muzzleMp5 = SmgBuildSuppressor(r, gm, 0.3392f, material, layer);
-            Vector3 mp5LeftHand = new Vector3(0f, Mp9RailSlotFirstZ, 0.2253f);
+            Vector3 mp5LeftHand = new Vector3(0f, -0.04f, 0.2253f);
             Vector3 mp5LeftBlock = new Vector3(0.052f, 0.075f, 0.065f);
             if (grip)
             {
@@ -198,8 +198,8 @@ namespace Solrivio.Game
                 mp5LeftBlock, new Vector3(-10f, 0f, 0f), 8, material, layer);
             gm.Muzzle = NewAnchor(r, "Muzzle", new Vector3(0f, 0.006f, muzzleMp5), layer);
             gm.MuzzleTip = NewAnchor(r, "MuzzleTip", new Vector3(0f, gm.SightHeight, muzzleMp5), layer);
-            gm.Ejection = NewAnchor(r, "EjectionPort", new Vector3(0.02f, 0.02f, Mp5ScopeZ), layer);
-            gm.Hip = new GunPose(new Vector3(AkHoloZ, -0.13f, 0.36f), new Vector3(1.5f, -3f, -5f));
+            gm.Ejection = NewAnchor(r, "EjectionPort", new Vector3(0.02f, 0.02f, 0.085f), layer);
+            gm.Hip = new GunPose(new Vector3(0.125f, -0.13f, 0.36f), new Vector3(1.5f, -3f, -5f));
             gm.Ads = new GunPose(new Vector3(0f, -gm.SightHeight, mp5AdsZ), Vector3.zero);
             gm.Sprint = new GunPose(new Vector3(0.165f, -0.1f, 0.29f), new Vector3(-16f, 26f, -24f));
             if (hasHolo) Mp5HoloStandIns(r, gm, material, layer);
@@ -244,29 +244,29 @@ namespace Solrivio.Game
                 HideInOwnViewWhileAimed(gm, mac10CockingSlot);
                 HideInOwnViewWhileAimed(gm, mac10EjectionEdge);
             }
-            BoxColor(r, "ReceiverTopBevelLeft", new Vector3(-0.0155f, 0.0379f, 0.0034f), new Vector3(0.001f, ArOwnViewRingWall, 0.194f), Mac10EdgeLight, material, layer);
-            BoxColor(r, "ReceiverTopBevelRight", new Vector3(0.0155f, 0.0379f, 0.0034f), new Vector3(0.001f, ArOwnViewRingWall, 0.194f), Mac10EdgeLight, material, layer);
+            BoxColor(r, "ReceiverTopBevelLeft", new Vector3(-0.0155f, 0.0379f, 0.0034f), new Vector3(0.001f, 0.0006f, 0.194f), Mac10EdgeLight, material, layer);
+            BoxColor(r, "ReceiverTopBevelRight", new Vector3(0.0155f, 0.0379f, 0.0034f), new Vector3(0.001f, 0.0006f, 0.194f), Mac10EdgeLight, material, layer);
             BoxColor(r, "ReceiverTopGrooveRear", new Vector3(0f, 0.03795f, -0.03f),
-                new Vector3(0.029f, ArOwnViewRingBehindLens, 0.0015f), Mac10GrooveShadow, material, layer);
+                new Vector3(0.029f, 0.0005f, 0.0015f), Mac10GrooveShadow, material, layer);
             BoxColor(r, "ReceiverTopGrooveRearLip", new Vector3(0f, 0.03795f, -0.03125f),
-                new Vector3(0.029f, ArOwnViewRingBehindLens, 0.001f), Mac10EdgeLight, material, layer);
+                new Vector3(0.029f, 0.0005f, 0.001f), Mac10EdgeLight, material, layer);
             BoxColor(r, "ReceiverTopGrooveMid", new Vector3(0f, 0.03795f, -0.019f),
-                new Vector3(0.029f, ArOwnViewRingBehindLens, ArAimedStandInEyeRise), Mac10GrooveShadow, material, layer);
+                new Vector3(0.029f, 0.0005f, 0.003f), Mac10GrooveShadow, material, layer);
             BoxColor(r, "ReceiverTopGrooveMidLip", new Vector3(0f, 0.03795f, -0.021f),
-                new Vector3(0.029f, ArOwnViewRingBehindLens, 0.001f), Mac10EdgeLight, material, layer);
+                new Vector3(0.029f, 0.0005f, 0.001f), Mac10EdgeLight, material, layer);
             BoxColor(r, "ReceiverTopGrooveFront", new Vector3(0f, 0.03795f, 0.01f),
-                new Vector3(0.029f, ArOwnViewRingBehindLens, 0.005f), Mac10GrooveShadow, material, layer);
+                new Vector3(0.029f, 0.0005f, 0.005f), Mac10GrooveShadow, material, layer);
             BoxColor(r, "ReceiverTopGrooveFrontLip", new Vector3(0f, 0.03795f, 0.007f),
-                new Vector3(0.029f, ArOwnViewRingBehindLens, 0.001f), Mac10EdgeLight, material, layer);
-            BoxColor(r, "EjectionPortPanel", new Vector3(0.0165f, 0.0245f, 0.0034f), new Vector3(0.004f, SmgGripSide, 0.0413f), Mac10Polymer, material, layer);
+                new Vector3(0.029f, 0.0005f, 0.001f), Mac10EdgeLight, material, layer);
+            BoxColor(r, "EjectionPortPanel", new Vector3(0.0165f, 0.0245f, 0.0034f), new Vector3(0.004f, 0.0186f, 0.0413f), Mac10Polymer, material, layer);
             BoxColor(r, "SelectorDisc", new Vector3(-0.0165f, 0.014f, -0.011f), new Vector3(0.0034f, 0.0102f, 0.0102f), Mac10Polymer, material, layer);
-            BoxColor(r, "Barrel", new Vector3(0f, 0.006f, 0.1143f), new Vector3(Mp9RailSlotPitch, Mp9RailSlotPitch, 0.038f), Mac10Steel, material, layer);
+            BoxColor(r, "Barrel", new Vector3(0f, 0.006f, 0.1143f), new Vector3(0.0169f, 0.0169f, 0.038f), Mac10Steel, material, layer);
             Transform mac10FrontSight = BoxColor(r, "FrontSightBase", new Vector3(0f, 0.0407f, 0.093f),
-                new Vector3(Mp9RailSlotPitch, 0.0085f, 0.015f), Mac10Steel, material, layer);
+                new Vector3(0.0169f, 0.0085f, 0.015f), Mac10Steel, material, layer);
             if (hasOptic) HideInOwnViewWhileAimed(gm, mac10FrontSight);
             // The front strap loop under the barrel.
             BoxColor(r, "FrontStrapLoop", new Vector3(0f, -0.0167f, 0.1173f),
-                new Vector3(0.0203f, Mac10HoloRearZ, 0.0084f), Mac10Polymer, material, layer);
+                new Vector3(0.0203f, 0.0305f, 0.0084f), Mac10Polymer, material, layer);
             float mac10AdsZ = Mac10IronsAdsZ;
             if (hasOptic)
             {
@@ -305,7 +305,7 @@ namespace Solrivio.Game
             BoxColor(r, "TriggerGuardBow", new Vector3(0f, -0.048f, 0.0304f), new Vector3(0.0219f, 0.0068f, 0.0532f), Mac10Polymer, material, layer);
             BoxColor(r, "Trigger", new Vector3(0f, -0.03275f, 0.027f), new Vector3(0.011f, 0.0165f, 0.0068f), Mac10Steel, material, layer);
             BoxColor(r, "StockRailTop", new Vector3(0f, 0.0271f, -0.1004f), new Vector3(0.0371f, 0.0102f, 0.0203f), Mac10Steel, material, layer);
-            BoxColor(r, "StockLug", new Vector3(0f, -0.0177f, -0.09805f), new Vector3(0.0371f, Mp9RailSlotPitch, 0.025f), Mac10Steel, material, layer);
+            BoxColor(r, "StockLug", new Vector3(0f, -0.0177f, -0.09805f), new Vector3(0.0371f, 0.0169f, 0.025f), Mac10Steel, material, layer);
             Transform leftWire = BoxColor(r, "WireStrutLeft", new Vector3(-0.0175f, 0.0407f, -0.0599f),
                 new Vector3(0.0068f, 0.0068f, 0.0675f), Mac10WireSteel, material, layer);
             Transform rightWire = BoxColor(r, "WireStrutRight", new Vector3(0.0175f, 0.0407f, -0.0599f),
