@@ -42,7 +42,7 @@ namespace Solrivio.Game
 
         public const float DefaultLimiterReleaseSeconds = 0.3f;
 
-        public static float LimiterReleaseSeconds = 0.3f;
+        public static float LimiterReleaseSeconds = DefaultLimiterReleaseSeconds;
 
         private const float VolumeWriteStep = 0.005f;
 
@@ -66,14 +66,14 @@ namespace Solrivio.Game
             {
                 if (_masterLevel < 0f)
                 {
-                    _masterLevel = Mathf.Clamp(Prefs.GetFloat("solrivio.volume", 0.8f), 0f, MasterMax);
+                    _masterLevel = Mathf.Clamp(Prefs.GetFloat(VolumePref, 0.8f), 0f, MasterMax);
                 }
                 return _masterLevel;
             }
             set
             {
                 _masterLevel = Mathf.Clamp(value, 0f, MasterMax);
-                Prefs.SetFloat("solrivio.volume", _masterLevel);
+                Prefs.SetFloat(VolumePref, _masterLevel);
             }
         }
 
@@ -123,7 +123,7 @@ namespace Solrivio.Game
                 return false;
             }
             string key = BusVolumePrefKey(SoundBus.Ambience);
-            float defaultLevel = BusDefault[5];
+            float defaultLevel = BusDefault[(int)SoundBus.Ambience];
             if (Prefs.HasKey(key))
             {
                 float stored = Prefs.GetFloat(key, defaultLevel);
@@ -236,11 +236,11 @@ namespace Solrivio.Game
 
         private float _appliedAttenuation = 1f;
 
-        private float _muffle = 22000f;
+        private float _muffle = OpenCutoff;
 
-        private float _appliedMuffle = 22000f;
+        private float _appliedMuffle = OpenCutoff;
 
-        public const float NoEngineRolloff = 3.4028235E+38f;
+        public const float NoEngineRolloff = float.MaxValue;
 
         public int Steals { get; private set; }
 
@@ -272,8 +272,8 @@ namespace Solrivio.Game
         {
             _parent = parent;
             bool isWeb = Application.platform == RuntimePlatform.WebGLPlayer;
-            _flatCount = (isWeb ? 6 : 12);
-            _spatialCount = (isWeb ? 8 : 20);
+            _flatCount = (isWeb ? FlatVoicesWeb : FlatVoicesDesktop);
+            _spatialCount = (isWeb ? SpatialVoicesWeb : SpatialVoicesDesktop);
             int voiceCount = _flatCount + _spatialCount;
             _src = new AudioSource[voiceCount];
             _lowPass = new AudioLowPassFilter[voiceCount];
@@ -302,20 +302,20 @@ namespace Solrivio.Game
                 if (spatial)
                 {
                     audioSource.rolloffMode = AudioRolloffMode.Logarithmic;
-                    audioSource.minDistance = 4f;
-                    audioSource.maxDistance = 60f;
+                    audioSource.minDistance = DefaultMinDistance;
+                    audioSource.maxDistance = DefaultMaxDistance;
                 }
                 if (!isWeb)
                 {
                     AudioLowPassFilter audioLowPassFilter = gameObject.AddComponent<AudioLowPassFilter>();
-                    audioLowPassFilter.cutoffFrequency = 22000f;
+                    audioLowPassFilter.cutoffFrequency = OpenCutoff;
                     _lowPass[i] = audioLowPassFilter;
                 }
                 _src[i] = audioSource;
                 _actor[i] = -1;
-                _maxDistance[i] = 60f;
-                _minDistance[i] = 4f;
-                _cutoff[i] = 22000f;
+                _maxDistance[i] = DefaultMaxDistance;
+                _minDistance[i] = DefaultMinDistance;
+                _cutoff[i] = OpenCutoff;
                 _pitch[i] = 1f;
             }
         }
@@ -356,10 +356,10 @@ namespace Solrivio.Game
 
         public void PlayFlat(SoundId id, AudioClip clip, float extraDb = 0f, float pitch = 1f, double when = 0.0, int actor = -1, bool isGun = false, bool yields = false)
         {
-            Play(id, clip, false, Vector3.zero, extraDb, pitch, when, 22000f, actor, isGun, 60f, -1f, yields);
+            Play(id, clip, false, Vector3.zero, extraDb, pitch, when, OpenCutoff, actor, isGun, DefaultMaxDistance, -1f, yields);
         }
 
-        public void PlayAt(SoundId id, AudioClip clip, Vector3 position, float extraDb = 0f, float pitch = 1f, double when = 0.0, float cutoffHz = 22000f, int actor = -1, bool isGun = false, float maxDistance = 60f, float minDistance = -1f, bool yields = false, bool theirs = false)
+        public void PlayAt(SoundId id, AudioClip clip, Vector3 position, float extraDb = 0f, float pitch = 1f, double when = 0.0, float cutoffHz = OpenCutoff, int actor = -1, bool isGun = false, float maxDistance = DefaultMaxDistance, float minDistance = -1f, bool yields = false, bool theirs = false)
         {
             Play(id, clip, true, position, extraDb, pitch, when, cutoffHz, actor, isGun, maxDistance, minDistance, yields, theirs);
         }
@@ -367,7 +367,7 @@ namespace Solrivio.Game
         public static SoundBus BusFor(SoundId id, bool theirs)
         {
             SoundBus soundBus = SoundDefs.BusOf(id);
-            if (!theirs || soundBus != 0)
+            if (!theirs || soundBus != SoundBus.OwnGun)
             {
                 return soundBus;
             }
@@ -384,7 +384,7 @@ namespace Solrivio.Game
         {
             if (minDistance < 0f)
             {
-                minDistance = 4f;
+                minDistance = DefaultMinDistance;
             }
             return Mathf.Min(minDistance, maxDistance * 0.999f);
         }
@@ -510,7 +510,7 @@ namespace Solrivio.Game
         private int QuietestIn(int from, int to, bool spatial, bool sweetenersOnly)
         {
             int result = -1;
-            float lowest = 3.4028235E+38f;
+            float lowest = float.MaxValue;
             for (int i = from; i < to; i++)
             {
                 if (!sweetenersOnly || _yields[i])
@@ -624,7 +624,7 @@ namespace Solrivio.Game
                 }
             }
             bool kneeReleased = _knee >= 1f && _appliedKnee < 1f;
-            bool writeVolume = Mathf.Abs(_attenuation - _appliedAttenuation) >= 0.005f || kneeReleased;
+            bool writeVolume = Mathf.Abs(_attenuation - _appliedAttenuation) >= VolumeWriteStep || kneeReleased;
             bool writeMuffle = Mathf.Abs(_muffle - _appliedMuffle) >= 20f;
             if (!writeVolume && !writeMuffle)
             {
@@ -693,12 +693,12 @@ namespace Solrivio.Game
 
         private static float Pullback(float sum)
         {
-            if (sum <= 0.5f)
+            if (sum <= KneeStart)
             {
                 return 1f;
             }
             float range = KneeLimit - KneeStart;
-            float limited = 0.5f + range * (1f - Mathf.Exp(-(sum - 0.5f) / range));
+            float limited = KneeStart + range * (1f - Mathf.Exp(-(sum - KneeStart) / range));
             return limited / sum;
         }
 
