@@ -414,7 +414,7 @@ namespace Solrivio.Game
                 h = Mix(h, t.Active);
                 if (!t.Active) continue;
                 h = Mix(h, t.Id);
-                h = Mix(h, (int)t.VictimTeam);
+                h = Mix(h, t.VictimTeam);
                 h = Mix(h, t.Killer);
                 h = Mix(h, t.Position);
                 h = Mix(h, t.DropTick);
@@ -448,7 +448,7 @@ namespace Solrivio.Game
             h = Mix(h, c.Present);
             h = Mix(h, c.NoAutoRespawn);
             h = Mix(h, c.NoDrop);
-            h = Mix(h, (int)c.ViewLag);
+            h = Mix(h, c.ViewLag);
             h = Mix(h, c.Alive);
             h = Mix(h, c.Health);
             h = Mix(h, c.Armor);
@@ -533,7 +533,7 @@ namespace Solrivio.Game
             }
             h = Mix(h, c.HasPendingAttach);
             h = Mix(h, c.LifeKills);
-            h = Mix(h, (int)c.StreaksHeld);
+            h = Mix(h, c.StreaksHeld);
             h = Mix(h, c.RadarUntilTick);
             h = Mix(h, c.Rng != null ? (int)c.Rng.State : 0);
             return h;

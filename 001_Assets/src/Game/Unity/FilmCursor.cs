@@ -188,7 +188,7 @@ namespace Solrivio.Game
             var max = new Vector2(float.MinValue, float.MinValue);
             for (int i = 0; i < 4; i++)
             {
-                var p = root != null ? (Vector3)root.InverseTransformPoint(c[i]) : c[i];
+                var p = root != null ? root.InverseTransformPoint(c[i]) : c[i];
                 min = Vector2.Min(min, p);
                 max = Vector2.Max(max, p);
             }

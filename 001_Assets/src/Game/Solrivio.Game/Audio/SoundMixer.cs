@@ -398,7 +398,7 @@ namespace Solrivio.Game
                 {
                     double dspTime = AudioSettings.dspTime;
                     double startAt = ((when > 0.0) ? when : dspTime);
-                    double duration = (double)clip.length / (double)Mathf.Max(0.05f, Mathf.Abs(pitch));
+                    double duration = (double)clip.length / Mathf.Max(0.05f, Mathf.Abs(pitch));
                     float resolvedMinDistance = ResolveMinDistance(minDistance, maxDistance);
                     int voice = Acquire(spatial, position, gain, maxDistance, resolvedMinDistance, actor, isGun, yields, dspTime);
                     if (voice < 0)
@@ -661,7 +661,7 @@ namespace Solrivio.Game
             {
                 return gain;
             }
-            return gain * envelope.At(elapsedSeconds * (double)Mathf.Max(0.05f, Mathf.Abs(pitch)));
+            return gain * envelope.At(elapsedSeconds * Mathf.Max(0.05f, Mathf.Abs(pitch)));
         }
 
         private static float LoopPeak(LoopVoice loop)

@@ -52,8 +52,8 @@ namespace Solrivio.Game
             child.anchorMin = new Vector2((float)col / _cols, 1f);
             child.anchorMax = new Vector2((float)(col + 1) / _cols, 1f);
             child.pivot = new Vector2(0.5f, 1f);
-            child.offsetMin = new Vector2((float)_gapX * col / _cols, -((float)row * (_cellH + _gapY) + _cellH));
-            child.offsetMax = new Vector2((float)_gapX * (col + 1 - _cols) / _cols, -((float)row * (_cellH + _gapY)));
+            child.offsetMin = new Vector2(_gapX * col / _cols, -((float)row * (_cellH + _gapY) + _cellH));
+            child.offsetMax = new Vector2(_gapX * (col + 1 - _cols) / _cols, -((float)row * (_cellH + _gapY)));
             return child;
         }
     }
