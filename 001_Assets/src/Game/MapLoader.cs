@@ -70,7 +70,7 @@ namespace Solrivio.Game
             _showPage = showPage;
             if (_showPage)
             {
-                var ui = MenuUi.Create("Loading UI", 390, UiScaleRule.Expand);
+                var ui = MenuUi.Create("Loading UI", LoadingPage.SortingOrder, UiScaleRule.Expand);
                 DontDestroyOnLoad(ui.gameObject);
                 ShowPage(scene, ui);
                 // No clicks reach the scene being left while the page is up.

@@ -377,7 +377,7 @@ namespace Solrivio.Game
             if (n == 1) return "ONE SHOT";
             string num = n.ToString(System.Globalization.CultureInfo.InvariantCulture);
             if (p.BestCase) return num + " PULLS";
-            if (n > 9) return num + " HITS";
+            if (n > MaxToKillCount) return num + " HITS";
             return num + ToKillWords;
         }
         public const string KilledWord = "KILLED", TooFarWord = "TOO FAR", PartialWord = "PARTIAL";

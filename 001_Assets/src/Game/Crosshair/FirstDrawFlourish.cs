@@ -531,8 +531,8 @@ namespace Solrivio.Game
                 var block = Blocker(ref f);
                 float since = now - _start;
                 bool gunChange = CancelSecondsFor(block) == 0f || f.GunId != _gun;
-                if (gunChange || clockDipped || float.IsNaN(since) || since < -0.05f
-                    || _cancelling && now < _cancelFrom - 0.05f)
+                if (gunChange || clockDipped || float.IsNaN(since) || since < -ClockSlackSeconds
+                    || _cancelling && now < _cancelFrom - ClockSlackSeconds)
                 {
                     Stop();
                 }

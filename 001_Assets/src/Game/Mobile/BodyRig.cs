@@ -144,7 +144,7 @@ namespace Solrivio.Game
             {
                 var cube_ = (BodyCube)i;
                 var tint = BodyRigSpec.CubeTint(cube_);
-                var color = tint == BodyTint.Skin ? Palette.Colors[8]
+                var color = tint == BodyTint.Skin ? Palette.Colors[ViewmodelHands.SkinPaletteIndex]
                     : tint == BodyTint.Dark ? Palette.Colors[9]
                     : tint == BodyTint.Gunmetal ? Palette.Colors[14]
                     : teamColor;

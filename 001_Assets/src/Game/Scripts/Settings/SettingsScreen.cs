@@ -1263,7 +1263,7 @@ namespace Solrivio.Game
         public static bool GetFullscreen()
         {
             VideoSettings.EnsureMigrated();
-            return DisplaySettings.StoredMode() != 2;
+            return DisplaySettings.StoredMode() != DisplaySettings.Windowed;
         }
 
         /// <summary>
@@ -1272,7 +1272,7 @@ namespace Solrivio.Game
         public static void ApplyFullscreen(bool on)
         {
             if (Application.platform == RuntimePlatform.WebGLPlayer) return;
-            DisplaySettings.ApplyMode(on ? 0 : 2);
+            DisplaySettings.ApplyMode(on ? DisplaySettings.Borderless : DisplaySettings.Windowed);
         }
 
         /// <summary>The stored graphics tier, 0..3.</summary>

@@ -15,7 +15,7 @@ namespace Solrivio.Game
         public bool IsStress { get; private set; }
         public bool IsHost { get; private set; }
 
-        readonly List<NetSession.LobbySeat> _seats = new List<NetSession.LobbySeat>(12);
+        readonly List<NetSession.LobbySeat> _seats = new List<NetSession.LobbySeat>(StressSeatCount);
         public IReadOnlyList<NetSession.LobbySeat> Seats { get { return _seats; } }
 
         public int LocalSeatId { get; private set; }
