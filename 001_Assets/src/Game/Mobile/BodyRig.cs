@@ -123,7 +123,7 @@ namespace Solrivio.Game
 
         public BodyRig(Transform parent, Material baseMaterial, Color teamColor, int layer)
         {
-            var cube = CubeMesh();
+            var cubeMesh = CubeMesh();
             _layer = layer;
             var rigObject = new GameObject("Rig") { layer = layer };
             _root = rigObject.transform;
@@ -142,16 +142,16 @@ namespace Solrivio.Game
             }
             for (int i = 0; i < BodyRigSpec.CubeCount; i++)
             {
-                var cube_ = (BodyCube)i;
-                var tint = BodyRigSpec.CubeTint(cube_);
+                var cube = (BodyCube)i;
+                var tint = BodyRigSpec.CubeTint(cube);
                 var color = tint == BodyTint.Skin ? Palette.Colors[ViewmodelHands.SkinPaletteIndex]
                     : tint == BodyTint.Dark ? Palette.Colors[9]
                     : tint == BodyTint.Gunmetal ? Palette.Colors[14]
                     : teamColor;
                 var material = MaterialFor(baseMaterial, color);
-                _cubes[i] = MakeCube(_joints[(int)BodyRigSpec.CubeParent(cube_)], cube_.ToString(),
-                    cube, material, layer, BodyRigSpec.CubePosition(cube_), BodyRigSpec.CubeSize(cube_),
-                    BodyRigSpec.CubeCastsShadows(cube_));
+                _cubes[i] = MakeCube(_joints[(int)BodyRigSpec.CubeParent(cube)], cube.ToString(),
+                    cubeMesh, material, layer, BodyRigSpec.CubePosition(cube), BodyRigSpec.CubeSize(cube),
+                    BodyRigSpec.CubeCastsShadows(cube));
                 _renderers[i] = _cubes[i].GetComponent<MeshRenderer>();
                 _restMaterials[i] = material;
                 _cubeRestPos[i] = _cubes[i].localPosition;
