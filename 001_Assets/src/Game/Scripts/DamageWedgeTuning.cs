@@ -178,7 +178,7 @@ namespace Solrivio.Game
         public static float RelativeDegrees(float sourceX, float sourceZ,
             float playerX, float playerZ, float yaw)
         {
-            float bearing = Mathf.Atan2(sourceX - playerX, sourceZ - playerZ) * 57.29578f;
+            float bearing = Mathf.Atan2(sourceX - playerX, sourceZ - playerZ) * Mathf.Rad2Deg;
             return Mathf.DeltaAngle(yaw, bearing);
         }
 

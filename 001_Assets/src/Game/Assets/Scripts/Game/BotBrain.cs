@@ -623,7 +623,7 @@ namespace Solrivio.Game
             if (sim.World.Raycast(eye, dir, cfg.StreakCallRange + 2f, out hitDist, out hitNormal))
             {
                 Vector3 hit = eye + dir * hitDist;
-                Vector3 behind = hit - new Vector3((float)Math.Sin(newYaw * 0.017453292f), 0f, (float)Math.Cos(newYaw * 0.017453292f));
+                Vector3 behind = hit - new Vector3((float)Math.Sin(newYaw * Mathf.Deg2Rad), 0f, (float)Math.Cos(newYaw * Mathf.Deg2Rad));
                 if (TeammateInFootprint(self, sim, cfg, kind, hit, behind))
                     return;
             }
