@@ -112,9 +112,9 @@ namespace Solrivio.Game
         /// sequence's full scrim alpha, scaled to <see cref="ScrimDepth"/>.</summary>
         public static float ScrimFor(float frameScrim)
         {
-            float frame = MatchEndSequence.ScrimAlpha;
-            return frame > 0f && frameScrim > 0f
-                ? Mathf.Clamp01(frameScrim / frame) * ScrimDepth : 0f;
+            float full = MatchEndSequence.ScrimAlpha;
+            return full > 0f && frameScrim > 0f
+                ? Mathf.Clamp01(frameScrim / full) * ScrimDepth : 0f;
         }
 
         /// <summary>Splits the sub line at its spaced dots into up to <see cref="MaxStats"/>

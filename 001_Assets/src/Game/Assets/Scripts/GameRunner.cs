@@ -202,9 +202,9 @@ namespace Solrivio.Game
                 case PlatformQualityPath.Web:
                     if (PlayerCamera != null && PlayerCamera.Cam != null)
                     {
-                        var colour = PlayerCamera.Cam.GetUniversalAdditionalCameraData();
-                        colour.renderShadows = false;
-                        colour.renderPostProcessing = false;
+                        var cameraData = PlayerCamera.Cam.GetUniversalAdditionalCameraData();
+                        cameraData.renderShadows = false;
+                        cameraData.renderPostProcessing = false;
                     }
                     VideoSettings.ApplyBrowserLook();
                     break;
@@ -377,9 +377,9 @@ namespace Solrivio.Game
                 SeedLook(LocalPlayer.Yaw, 0f);
                 for (int i = 0; i < BotCount; i++)
                 {
-                    var kind = BotRoster.ClassFor(i, BotClassMask, classCount < 7 ? classCount : 7);
+                    var cls = BotRoster.ClassFor(i, BotClassMask, classCount < 7 ? classCount : 7);
                     AddCombatant($"Bot {i + 1}", isBot: true, source: null,
-                        team: BotTeamFor(i, teams, hasLocalBody: true, localTeam: localTeam), classIndex: kind);
+                        team: BotTeamFor(i, teams, hasLocalBody: true, localTeam: localTeam), classIndex: cls);
                 }
             }
             // Publish-on-attach before any Update tick.
