@@ -72,35 +72,35 @@ namespace Solrivio.Game
                 if (dist > 0.001f)
                 {
                     float cos = (to.X * facing.X + to.Z * facing.Z) / dist;
-                    inView = cos >= 0.5f;
+                    inView = cos >= SightConeCos;
                     offAxis = (float)(Math.Acos(Math.Max(-1.0, Math.Min(1.0, (double)cos))) * (180.0 / Math.PI));
                 }
 
-                int how = 0;
+                int how = SeenNone;
                 if (inView)
                 {
                     float height = other.HeightScale(cfg);
                     if (_seenTime[id] == now && !PerceiveMayHaveOnlyGlimpsed(cfg, other, self.Position, eye, facing))
-                        how = 1;
+                        how = SeenFull;
                     else if (_seenTime[id] == now && SightTo(sim, eye, other, ChestLocalY * height))
-                        how = 1;
-                    else if (SightTo(sim, eye, other, 1.62f * height))
-                        how = 2;
-                    else if (SightTo(sim, eye, other, 0.3f * height))
-                        how = 3;
+                        how = SeenFull;
+                    else if (SightTo(sim, eye, other, SightHeadLocalY * height))
+                        how = SeenHead;
+                    else if (SightTo(sim, eye, other, SightFeetLocalY * height))
+                        how = SeenFeet;
                 }
 
                 _seenHow[id] = how;
                 _seenHowTick[id] = tick;
-                if (how != 0)
+                if (how != SeenNone)
                     _offAxisDeg[id] = offAxis;
-                if (how == 2 || how == 3)
+                if (how == SeenHead || how == SeenFeet)
                 {
                     _seenPos[id] = other.Position;
                     _seenTime[id] = now;
                 }
 
-                if (how == 2)
+                if (how == SeenHead)
                 {
                     if (id == _targetId)
                     {
@@ -113,7 +113,7 @@ namespace Solrivio.Game
                         nearest = id;
                     }
                 }
-                else if (how == 3)
+                else if (how == SeenFeet)
                 {
                     if (!glimpsed || dist < heardDist)
                     {
@@ -122,11 +122,11 @@ namespace Solrivio.Game
                         glimpsed = true;
                     }
                 }
-                else if (how != 1 && hearSteps > 0f && other.Sprinting && other.Grounded
-                    && SimMath.FlatLength(other.Velocity) >= 1f)
+                else if (how != SeenFull && hearSteps > 0f && other.Sprinting && other.Grounded
+                    && SimMath.FlatLength(other.Velocity) >= StepsMinSpeed)
                 {
                     if ((other.Position - self.Position).Length() <= hearSteps
-                        && NoteNoise(other, 2f, 1, now) && !glimpsed && dist < heardDist)
+                        && NoteNoise(other, HeardStepsErrorMetres, 1, now) && !glimpsed && dist < heardDist)
                     {
                         heard = id;
                         heardDist = dist;
@@ -159,13 +159,13 @@ namespace Solrivio.Game
                         continue;
                     if (Damage.HasSpawnProtection(cfg, shooter, now))
                         continue;
-                    if (_seenHowTick[actor] == tick && _seenHow[actor] != 0)
+                    if (_seenHowTick[actor] == tick && _seenHow[actor] != SeenNone)
                         continue;
                     if (_seenTime[actor] == now)
                         continue;
 
                     float dist = SimMath.FlatLength(shooter.Position - self.Position);
-                    if (NoteNoise(shooter, 3f, 2, now) && !glimpsed && dist < heardDist)
+                    if (NoteNoise(shooter, HeardGunfireErrorMetres, 2, now) && !glimpsed && dist < heardDist)
                     {
                         heard = actor;
                         heardDist = dist;
@@ -195,7 +195,7 @@ namespace Solrivio.Game
 
             if (_targetId >= 0 && IsSeenThisTick(_targetId, tick))
             {
-                if (_seenHow[_targetId] == 2)
+                if (_seenHow[_targetId] == SeenHead)
                 {
                     if (!_headForced)
                     {
@@ -272,7 +272,7 @@ namespace Solrivio.Game
 
                 if (id != nearest)
                 {
-                    if (dist > SightRange || dist > 0.001f && (to.X * facing.X + to.Z * facing.Z) / dist < 0.5f)
+                    if (dist > SightRange || dist > 0.001f && (to.X * facing.X + to.Z * facing.Z) / dist < SightConeCos)
                         continue;
                     Vector3 chest = other.Position;
                     chest.Y += ChestLocalY * other.HeightScale(cfg);
@@ -280,12 +280,12 @@ namespace Solrivio.Game
                         continue;
                 }
 
-                bool hurtMe = self.LastAttackerId == id && now - self.LastDamageTime >= 0f && now - self.LastDamageTime <= 2f;
+                bool hurtMe = self.LastAttackerId == id && now - self.LastDamageTime >= 0f && now - self.LastDamageTime <= ThreatHurtWindowSeconds;
                 Vector3 aim = SimMath.DirectionFromAngles(other.AimYaw, other.AimPitch(cfg));
                 Vector3 toMe = myChest - other.EyePosition(cfg);
                 float toMeLen = toMe.Length();
                 bool aimingAtMe = toMeLen > 0.001f && Vector3.Dot(aim, toMe / toMeLen) >= ThreatAimConeCos;
-                bool weak = other.Health < 0.5f * cfg.MaxHealth;
+                bool weak = other.Health < ThreatLowHealthFraction * cfg.MaxHealth;
                 bool screened = self.Team >= 0 && IsScreenedByTeammate(sim, self, other, id);
                 float score = ThreatScore(dist, hurtMe, aimingAtMe, weak, screened);
 
@@ -391,7 +391,7 @@ namespace Solrivio.Game
             if (moveOverridden || LadderSteers(now) || self.OnLadder)
             {
                 if (_cvMode != CoverMode.None)
-                    EndCover(now, 1f);
+                    EndCover(now, CoverRetryDelay);
                 return;
             }
 
@@ -449,7 +449,7 @@ namespace Solrivio.Game
             int team = ModeRules.For(sim.Match.Mode).HasTeams ? me.Team : -1;
             knowledge.Release(_id);
 
-            if (rollRoam >= 0.6f)
+            if (rollRoam >= PoiGoalChance)
                 return;
 
             Vector3 here = SimConv.ToSim(from);
@@ -458,10 +458,10 @@ namespace Solrivio.Game
             if (!haveEnemies)
                 enemies = here;
 
-            if (haveEnemies && rollFlank < 0.3f)
+            if (haveEnemies && rollFlank < FlankChance)
             {
                 Vector3 flank = RoamKnowledge.FlankPoint(here, enemies, rollSide < 0.5);
-                int poi = knowledge.NearestCandidate(flank, 10f, here, _id, team, now);
+                int poi = knowledge.NearestCandidate(flank, FlankSnap, here, _id, team, now);
                 if (poi >= 0 && TryTakePoi(nav, from, now, knowledge, poi, team))
                 {
                     PoiGoals++;
@@ -479,7 +479,7 @@ namespace Solrivio.Game
             }
 
             int skip = -1;
-            for (int attempt = 0; attempt < 2; attempt++)
+            for (int attempt = 0; attempt < PoiPickTries; attempt++)
             {
                 int poi = knowledge.Choose(here, _id, team, now, rollPick, haveEnemies, enemies, skip);
                 if (poi < 0)
@@ -553,7 +553,7 @@ namespace Solrivio.Game
             if (_ksPlanKind >= 0 || now < _ksNextLook || IsRunningFromDanger)
                 return;
 
-            _ksNextLook = now + 0.25f;
+            _ksNextLook = now + StreakLookInterval;
             ChooseStrikePlan(self, sim, cfg, now);
         }
 
@@ -567,7 +567,7 @@ namespace Solrivio.Game
                 DropStreakPlan();
                 return;
             }
-            if (now - _ksPlanSince > 2.5f)
+            if (now - _ksPlanSince > StreakAimGiveUpSeconds)
             {
                 StrikeAimGiveUps++;
                 DropStreakPlan();
@@ -600,7 +600,7 @@ namespace Solrivio.Game
             if (StreakReady(StreakKind.Uav, now) && !Killstreaks.RadarOn(sim, self)
                 && Killstreaks.CommonRefusal(sim, self, StreakKind.Uav) == StreakRefusal.None)
             {
-                if (now - _ksHeldSince[0] >= StreakCallDelay + 8f || !HasFreshContact(self, sim, cfg, now))
+                if (now - _ksHeldSince[0] >= StreakCallDelay + UavMaxHoldSeconds || !HasFreshContact(self, sim, cfg, now))
                 {
                     Press(4, now, ref weaponSlot);
                     return;
