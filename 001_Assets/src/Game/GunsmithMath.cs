@@ -132,7 +132,7 @@ namespace Solrivio.Game
         public static float TrueZoom(GameConfig cfg, WeaponDef effective, int mask, SightKind sight, float horizontalFov) =>
             SightDefs.TrueMagnification(SightDefs.AdsFovScale(effective, mask, sight, horizontalFov, cfg), horizontalFov);
 
-        public static float PlayerFov() => Mathf.Clamp(Prefs.GetFloat("solrivio.fov", DefaultFov), 80, 120);
+        public static float PlayerFov() => Mathf.Clamp(Prefs.GetFloat(PlayerCamera.FovPref, DefaultFov), PlayerCamera.MinFov, PlayerCamera.MaxFov);
 
         public static int WithSight(WeaponId id, int mask, SightKind sight) =>
             WithSlot(id, mask, 0, sight != SightKind.Irons);

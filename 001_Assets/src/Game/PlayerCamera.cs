@@ -179,7 +179,7 @@ namespace Solrivio.Game
         // turn, as a multiple of the 16:9 half-height (CameraFeel.AdsSensitivityScale).
         [Header("ADS sensitivity and scope feel (polish ADS-CAM)")]
         [Tooltip("ADS sensitivity's monitor-distance coefficient (ads.md 3.3, E-B): where on the screen an aimed turn matches the hip turn, as a multiple of the 16:9 picture's half-height. 0 or below = the screen centre, the tan ratio of the two vertical FOVs (every build until 2026-10-05, bit for bit); 1 = the top edge; 1.33 = the 4:3 side edge, Call of Duty's MW2019 default (INFERRED) and ours; 1.78 = the 16:9 side edge. Higher makes aimed turns faster: at 110 degrees a red-dot rifle 0.614 -> 0.709 of the hip, the AWP scoped 0.154 -> 0.199. A PLAYER SETTING (the ADS SENS MATCH row, package SET, written through VideoSettings), not an F1 feel number.")]
-        public float AdsSensCoefficient = 1.33f;
+        public float AdsSensCoefficient = CameraFeel.DefaultAdsSensCoefficient;
 
         // Scope feel: under a scope the damage jolt, the landing tilt and the grenade shake are
         // attenuated by this dial (CameraFeel.AimedSteadiness), in place of the reflex optic's two.

@@ -132,7 +132,7 @@ namespace Solrivio.Game
             rules.MaxHealth = 100;
             rules.SpawnProtectionTenths = 10;
             rules.BotAggression = 0;
-            rules.BotClassMask = 127;
+            rules.BotClassMask = BotOptions.AllClasses;
             rules.Preset = 0;
             Rules = rules;
             Status = asHost ? "hosting on 192.0.2.10:7777" : "waiting for the host to start";

@@ -1442,7 +1442,7 @@ namespace Solrivio.Game
                 WeaponsTable.SetCell(r, 4, melee || grenade ? "—" : Count(row.Shots));
                 WeaponsTable.SetCell(r, 5,
                     row.LongestKill > 0f ? Metres(row.LongestKill) : "—");
-                WeaponsTable.SetCell(r, 6, Mastery.Badge(row));
+                WeaponsTable.SetCell(r, WeaponMasteryColumn, Mastery.Badge(row));
                 WeaponsTable.Cells[r][WeaponMasteryColumn].color =
                     Mastery.TierFor(row.Kills) > 0 && Mastery.HasMastery(row.Name)
                         ? UiTheme.Text : UiTheme.TextDim;
