@@ -26,14 +26,14 @@ namespace Solrivio.Game
     /// panel per page, rebuilding it on every open is what the rest of the menu paid to
     /// avoid, and a page built lazily has a first frame nobody thought about. Registered
     /// pages stay hidden: positioning and visibility are the stack's job,
-    /// <see cref="UiPageTransition"/> slides them. Datum 9.
+    /// <see cref="UiPageTransition"/> slides them.
     /// </para>
     /// <para>
     /// The stack holds one entry per page (Settings below Modes below Main), so back
     /// retraces and depth is bounded: pushing a page already on the stack moves it to
-    /// the top instead of stacking a second copy (datum 3). <see cref="Pop"/> and
+    /// the top instead of stacking a second copy. <see cref="Pop"/> and
     /// <see cref="HandleBack"/> refuse to pop the last entry, so the stack can never
-    /// be emptied. Datum 1: the page what-when-duration.
+    /// be emptied.
     /// </para>
     /// </summary>
     public sealed class UiPageStack
@@ -68,26 +68,25 @@ namespace Solrivio.Game
         /// <summary>What just became the top page (Push/Replace/Reset/PopTo/Pop).</summary>
         public event Action<IUiPage> Changed;
 
-        /// <summary>Fires after every back press the stack receives, with what it did
-        /// (datum 6).</summary>
+        /// <summary>Fires after every back press the stack receives, with what it did.</summary>
         public event Action<UiBackResult> Backed;
 
-        /// <summary>The motion the stack performs on page changes (datum 7).</summary>
+        /// <summary>The motion the stack performs on page changes.</summary>
         public UiPageTransition Transition { get { return _transition; } }
 
-        /// <summary>The ring focus's arming and disarm-on-change state (datum 2).</summary>
+        /// <summary>The ring focus's arming and disarm-on-change state.</summary>
         public UiNavFocus Focus { get { return _focus; } }
 
-        /// <summary>Datum 14: back read what was selected when the frame began; a
+        /// <summary>Back read what was selected when the frame began; a
         /// page content's own step reads the same instant, not the cleared one.</summary>
         public bool FieldFocusedLastFrame { get { return _fieldFocusedLastTick; } set { _fieldFocusedLastTick = value; } }
 
         /// <summary>
         /// Registers a page and builds it (hidden) under the stage, in the order
         /// callers register - that is also the sibling order pages stack in, with
-        /// Main first (datum 9). A name may be registered once: a second page under
+        /// Main first. A name may be registered once: a second page under
         /// the same name would make Push and Reset ambiguous, so the first wins and
-        /// the mistake is logged (datum 7).
+        /// the mistake is logged.
         /// </summary>
         public void Register(IUiPage page)
         {
@@ -119,7 +118,7 @@ namespace Solrivio.Game
         /// <summary>
         /// Lays a page over the current one with a forward slide. Pushing a page
         /// already on the stack moves it (and whatever opened above it) to the top
-        /// instead of stacking a second copy - datum 3: a panel is one entry per
+        /// instead of stacking a second copy: a panel is one entry per
         /// <see cref="Register"/>ed path, not per visit, and the page fires its
         /// <c>OnShow</c> again.
         /// </summary>
@@ -139,7 +138,7 @@ namespace Solrivio.Game
         /// <summary>
         /// Swaps the top page for this one - the same depth afterwards, so back from
         /// the result returns to where the click happened rather than to the page the
-        /// click left. Move-to-top, like <see cref="Push"/> (datum 3): a name already
+        /// click left. Move-to-top, like <see cref="Push"/>: a name already
         /// on the stack takes the top slot rather than putting two entries down.
         /// </summary>
         public void Replace(string name, object arg = null)
@@ -150,10 +149,10 @@ namespace Solrivio.Game
         }
 
         /// <summary>
-        /// The same swap, slid the way back-travel slides (datum 1): the result
+        /// The same swap, slid the way back-travel slides: the result
         /// screens replace the panel they came from, and a replacement that slides
         /// the travel direction is the one shape nothing on a page could author -
-        /// the slide was the stack's, not the panel's (datum 8).
+        /// the slide was the stack's, not the panel's.
         /// </summary>
         public void ReplaceBack(string name, object arg = null)
         {
@@ -190,7 +189,7 @@ namespace Solrivio.Game
 
         /// <summary>
         /// Collapses the stack to one page, no transition - going home rather than
-        /// travelling. The logout guarantee (datum 10): whatever the player was
+        /// travelling. The logout guarantee: whatever the player was
         /// looking at, a signed-out account lands on the main menu.
         /// </summary>
         public void Reset(string name)
@@ -236,7 +235,7 @@ namespace Solrivio.Game
         /// <summary>
         /// The loop's focus half over <see cref="UiNavFocus"/>. Disarms when a modal
         /// stands on this stage: a ring left on an underlying page's button draws
-        /// over the popup that covers the play area (datum 11). Returns what the
+        /// over the popup that covers the play area. Returns what the
         /// step selected so a caller with its own highlight system can bind it.
         /// </summary>
         public Selectable StepFocus(bool movePressed, EventSystem system)
@@ -250,16 +249,15 @@ namespace Solrivio.Game
         /// <summary>
         /// The page loop's back, factored out of <see cref="Tick"/> so a headless run
         /// proves the answer by saying "back" rather than by inventing a keypress nobody
-        /// rebound last week (datum 6). Returns what the press did - which is what the
-        /// click sound is allowed to depend on, datum 15. Back out of a text field is
-        /// handled by <see cref="HandleBack"/> (datum 14).
+        /// rebound last week. Returns what the press did - which is what the
+        /// click sound is allowed to depend on. Back out of a text field is
+        /// handled by <see cref="HandleBack"/>.
         /// </summary>
         public UiBackResult PressBack(bool escape, bool padBack, bool mouseBack)
         {
             if (!escape && !padBack && !mouseBack) return UiBackResult.None;
             UiBackResult outcome = HandleBack();
-            // Backing out of a text field proved nothing the player did
-            // (datum 14's transition).
+            // Backing out of a text field proved nothing the player did.
             if (outcome == UiBackResult.Popped || outcome == UiBackResult.Page ||
                 outcome == UiBackResult.Modal)
                 UiFeedback.Emit(UiCue.Back);
@@ -269,7 +267,7 @@ namespace Solrivio.Game
 
         /// <summary>
         /// Closes the topmost modal if one is open, otherwise backs out of a focused
-        /// text field (datum 14), otherwise asks the top page, otherwise pops - with
+        /// text field, otherwise asks the top page, otherwise pops - with
         /// nothing to go back to, nothing happens.
         /// </summary>
         public UiBackResult HandleBack()
@@ -282,14 +280,14 @@ namespace Solrivio.Game
                 MenuUi.ClearSelection();
                 // Deselect has done the work of this press; the flag is consumed
                 // here, or the field would deselect and swallow every later back
-                // press too (datum 14).
+                // press too.
                 _fieldFocusedLastTick = false;
                 return UiBackResult.InputField;
             }
             IUiPage page = Top;
             // The page answers one way: "<page> handles back itself" until now and
             // `Pop` after was two questions the caller had to keep in order - and a
-            // page that handled back consumed the key without ever saying so (datum 6).
+            // page that handled back consumed the key without ever saying so.
             if (page != null && page.OnBack()) return UiBackResult.Page;
             if (_stack.Count > 1)
             {
@@ -309,7 +307,7 @@ namespace Solrivio.Game
 
         /// <summary>
         /// Puts a registered page on top in place of whatever is there, through the
-        /// same move-to-top rule as <see cref="Push"/> (datum 3): the current page is
+        /// same move-to-top rule as <see cref="Push"/>: the current page is
         /// hidden and its entry dropped, then a name already deeper loses its old
         /// entry and what lay above it. Returns false when the name is unregistered.
         /// </summary>
@@ -335,7 +333,7 @@ namespace Solrivio.Game
 
         private void HideTop()
         {
-            // Any running motion settles before the page is told it hid (datum 3):
+            // Any running motion settles before the page is told it hid:
             // a page whose hide code reads its own rect must see its resting place,
             // not whatever offset the slide had reached.
             _transition.FinishAll();
@@ -364,10 +362,10 @@ namespace Solrivio.Game
                 root.anchoredPosition = home;
                 root.gameObject.SetActive(true);
             }
-            // Fresh setup per page entry (datum 2), and a new page is a change in what
+            // Fresh setup per page entry, and a new page is a change in what
             // the screen offers: arming follows the loop into the page, so whatever a
             // previous page left selected is cleared here, before OnShow builds over
-            // it (datum 12).
+            // it.
             _focus.Disarm();
             MenuUi.ClearSelection();
             entry.Page.OnShow(entry.Arg);
@@ -377,7 +375,7 @@ namespace Solrivio.Game
         }
 
         /// <summary>
-        /// The input field the SELECTION holds (datum 14): the selection, not the
+        /// The input field the SELECTION holds: the selection, not the
         /// field's own flag, decides whose text is being edited. Null when nothing
         /// is selected or what is selected is no field.
         /// </summary>

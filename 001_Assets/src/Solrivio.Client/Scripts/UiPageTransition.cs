@@ -5,7 +5,7 @@ namespace Solrivio.Game
 {
     /// <summary>
     /// The page stack's transition: a forward-or-backward slide with a fade,
-    /// staggered over the page's named panels (datum 7). The leaving page fades
+    /// staggered over the page's named panels. The leaving page fades
     /// out in place while the entering page slides and fades in.
     ///
     /// Pure math over an injectable panel list - no canvas, no assets - so motion
@@ -18,14 +18,14 @@ namespace Solrivio.Game
         /// <summary>Direction the pages move in when popped (back, return to Main).</summary>
         public const int Backward = -1;
 
-        /// <summary>The page's hide leg (datum 9): a short fade in place.
+        /// <summary>The page's hide leg: a short fade in place.
         /// <see cref="ExitSeconds"/> is tunable; <see cref="ResetTuning"/> restores
         /// this shipped value.</summary>
         public const float ShippedExitSeconds = 0.10f;
 
         public static float ExitSeconds = ShippedExitSeconds;
 
-        /// <summary>Restores the shipped default (datum 8).</summary>
+        /// <summary>Restores the shipped default.</summary>
         public static void ResetTuning()
         {
             ExitSeconds = ShippedExitSeconds;
@@ -39,8 +39,7 @@ namespace Solrivio.Game
 
         /// <summary>
         /// The whole page slides in the travel direction, unless the page stages
-        /// its own panels - then the root stays put and the panels slide
-        /// (datum 7).
+        /// its own panels - then the root stays put and the panels slide.
         /// </summary>
         public static Vector2 RootOffsetAt(int direction, float age, bool hasPanels)
         {
@@ -55,7 +54,7 @@ namespace Solrivio.Game
             return UiMotion.AlphaAt(UiMotion.PageSlide, age);
         }
 
-        /// <summary>Datum 9 Settings-9: a panel's entry start - its stagger delay
+        /// <summary>A panel's entry start - its stagger delay
         /// past the page's own slide.</summary>
         public static float PanelDelay(int order)
         {
@@ -64,7 +63,7 @@ namespace Solrivio.Game
 
         /// <summary>A panel's offset at <paramref name="age"/> of navigation: the
         /// direction's slide, started late by the panel's stagger delay, plus the
-        /// drop (datum 7's stagger).</summary>
+        /// drop.</summary>
         public static Vector2 PanelOffsetAt(int direction, int order, float age)
         {
             float local = age - PanelDelay(order);
@@ -155,7 +154,7 @@ namespace Solrivio.Game
         /// Starts the exit motion: the fade's named leg, in place - the root
         /// only fades and loses interactivity; it is deactivated when the
         /// window passes, or at once when a new Enter cancels it. Instant
-        /// motion (datum 5) and an inactive root leave at once.
+        /// motion and an inactive root leave at once.
         /// </summary>
         public void Exit(RectTransform root)
         {
@@ -237,7 +236,7 @@ namespace Solrivio.Game
         }
 
         /// <summary>
-        /// Re-reads every home the live position has moved off (datum 3):
+        /// Re-reads every home the live position has moved off:
         /// the owner's write that lands during an enter window becomes the rest
         /// pose the settle restores, so a slide runs to that target instead of
         /// over it. Compensate-on-move, so the owner keeps the one writer.

@@ -82,7 +82,7 @@ namespace Solrivio.Game
             return welcomeServerTime >= LateJoinSeconds && matchElapsed >= LateJoinSeconds;
         }
 
-        /// "0:30" for a match reminder, minutes and seconds, never an hour readout (MATCH.MENU.15).
+        /// "0:30" for a match reminder, minutes and seconds, never an hour readout.
         public static string Clock(float secondsLeft)
         {
             int t = secondsLeft > 0f ? Mathf.CeilToInt(secondsLeft) : 0;
@@ -93,7 +93,7 @@ namespace Solrivio.Game
         /// The whole plate in one string: the mode and its score cap if the rule has one, the
         /// clock and its time left if the match has a limit. If a combatant server runs neither rule,
         /// the panel teaches neither clock nor score cap; it still names the mode and
-        /// reminds them they joined late (MATCH.MENU.15: a client derives both readouts from
+        /// reminds them they joined late (a client derives both readouts from
         /// the rule flags, never from the team count). `ScoreUnit(rules)` decides whether a
         /// "FIRST TO N" line carries a unit word: a tag score has one, a kill count does not.
         ///
@@ -114,7 +114,7 @@ namespace Solrivio.Game
             return s;
         }
 
-        /// The join banner's `FIRST TO N <token>` unit (TR.54): a mode whose score rule uses
+        /// The join banner's `FIRST TO N <token>` unit: a mode whose score rule uses
         /// tags and names its team score label; a plain kill count has none. No rules object
         /// (harness): nothing to read.
         public static string ScoreUnit(ModeRules rules)
@@ -128,7 +128,7 @@ namespace Solrivio.Game
             if (sim == null) return "";
             var rules = ModeRules.For(sim.Match.Mode);
             int team = TeamOf(sim, localId);
-            // QA.29: the clock exists only when the match carries one; a timeless match
+            // The clock exists only when the match carries one; a timeless match
             // teaches no clock.
             bool timed = sim.Config != null && sim.Config.TimeLimit > 0f;
             return Text(rules.Title, rules.ScoreLimit(sim.Config), timed, timed ? MatchRules.TimeRemaining(sim) : 0f,
@@ -148,7 +148,7 @@ namespace Solrivio.Game
         public static string Headline(bool hasTeams, int team)
             => IsSide(hasTeams, team) ? JoinedWords + Dot + SideWords(hasTeams, team) : JoinedWords;
 
-        /// The rich-text headline (QA.46). The caller hands the side colour in; we pass it
+        /// The rich-text headline. The caller hands the side colour in; we pass it
         /// through `ColorUtility.ToHtmlStringRGB` and build the `<color=#XXXXXX>` wrapper around
         /// the side words. On a non-team mode, returns the plain headline verbatim so the FFA
         /// case stays clean of angle brackets.
@@ -161,7 +161,7 @@ namespace Solrivio.Game
 
         /// The detail line alone: mode and qualifiers, no join. The headline carries the late-join
         /// message now, so the detail says only what the round is.
-        /// `scoreUnit` passes through to `Text` (QA.52): the detail line on a tag-score mode
+        /// `scoreUnit` passes through to `Text`: the detail line on a tag-score mode
         /// names the tag, the same way the join line does.
         public static string Detail(string modeTitle, int scoreLimit, bool timed, float secondsLeft,
                                     string scoreUnit = null)
@@ -171,7 +171,7 @@ namespace Solrivio.Game
         {
             if (sim == null) return "";
             var rules = ModeRules.For(sim.Match.Mode);
-            // QA.29: time and score are independent qualifiers; the detail line carries whichever exist.
+            // Time and score are independent qualifiers; the detail line carries whichever exist.
             bool timed = sim.Config != null && sim.Config.TimeLimit > 0f;
             return Detail(rules.Title, rules.ScoreLimit(sim.Config), timed, timed ? MatchRules.TimeRemaining(sim) : 0f,
                           ScoreUnit(rules));
@@ -189,7 +189,7 @@ namespace Solrivio.Game
         /// floor is meaningless and treated as nil.
         public static float PlateWidth(float widestText, float laneWidth)
         {
-            // LM.21: the pad is the banner's tuning value.
+            // The pad is the banner's tuning value.
             float pad = Mathf.Max(0f, JoinBannerTuning.PadX);
             float wanted = Mathf.Max(0f, widestText) + 2f * pad;
             if (!(laneWidth > 0f)) return Mathf.Max(MinPlateWidth, wanted);
@@ -342,7 +342,7 @@ namespace Solrivio.Game
             // When the entry has settled, let the plate make the shadow: a drawn drop shadow
             // under a transform that is still easing shimmers once per pixel it travels, so the
             // drop goes only in the frame the offset is exactly zero, and from then on the one
-            // Shapes layer (UC.37.B.5) carries the whole depth of the mark.
+            // Shapes layer carries the whole depth of the mark.
             if (!_resnapped && offsetY == 0f && _plate != null) { _plate.Resnap(); _resnapped = true; }
         }
 
@@ -364,7 +364,7 @@ namespace Solrivio.Game
         {
             if (_root == null) return;
 
-            // Sizes as authored (QA.45), never below the floor.
+            // Sizes as authored, never below the floor.
             float headSize = Mathf.Max(HeadlineSize, floor);
             float detailSize = Mathf.Max(DetailSize, floor);
             _headline.fontSize = headSize;
@@ -397,7 +397,7 @@ namespace Solrivio.Game
             _group.interactable = false;
             _group.blocksRaycasts = false;
 
-            // The seamed plate (part 5): one neutral BLOCK sheet, sized to the panel by
+            // The seamed plate: one neutral BLOCK sheet, sized to the panel by
             // LayOut's Resnap. No border: the seams are the mark.
             var platebg = new GameObject("Join Banner Plate", typeof(RectTransform));
             platebg.transform.SetParent(_root, false);
@@ -421,7 +421,7 @@ namespace Solrivio.Game
             _root.gameObject.SetActive(false);
         }
 
-        /// LM.21: the pad is the banner's tuning value.
+        /// The pad is the banner's tuning value.
         static void Line(TextMeshProUGUI t, float top, float height, float tracking)
         {
             float pad = Mathf.Max(0f, JoinBannerTuning.PadX);
@@ -432,14 +432,14 @@ namespace Solrivio.Game
             t.raycastTarget = false;
         }
 
-        /// TUNE.1: one synthesized frame.
+        /// One synthesized frame.
         public void Preview(in HudPose pose, float tSeconds)
         {
             if (pose.JoinedLate) Stage(in pose, tSeconds);
             else if (_root != null) HudWrite.Active(_root.gameObject, false);
         }
 
-        /// The banner's own body (HC.74): the headline and detail this mode and scoring would
+        /// The banner's own body: the headline and detail this mode and scoring would
         /// read, showing through the ShowSeconds window.
         public void Stage(in HudPose pose, float tSeconds)
         {
