@@ -49,7 +49,7 @@ public static class Mastery
         new MedalDef("TEAM PLAYER", "100 ASSISTS", 100, MedalUnit.Count, p => p.Assists),
         new MedalDef("FRAG MASTER", "50 GRENADE KILLS", 50, MedalUnit.Count, p => p.GrenadeKills),
         new MedalDef("CUTTHROAT", "25 KNIFE KILLS", 25, MedalUnit.Count, p => p.MeleeKills),
-        new MedalDef("STEADY AIM", "LAND 10,000 HITS", 10000, MedalUnit.Count, p => Math.Floor((double)p.Hits)),
+        new MedalDef("STEADY AIM", "LAND 10,000 HITS", 10000, MedalUnit.Count, p => Math.Floor(p.Hits)),
         new MedalDef("ARSENAL", "A KILL WITH EVERY WEAPON", ProfileBook.WeaponKeys.Length, MedalUnit.Count,
             GunsWithAKill),
         new MedalDef("MASTER GUNNER", "GOLD MASTERY ON ANY GUN", TierKills[2], MedalUnit.Count,

@@ -2247,7 +2247,7 @@ namespace Solrivio.Game
                 // The Input System disables the keyboard device of every player window but the focused
                 // one, and its key updates skip a disabled device, so a press queued here would simply
                 // never arrive: the key step must own the keyboard, which a background window cannot do.
-                if (!((InputDevice)keyboard).enabled)
+                if (!keyboard.enabled)
                 {
                     return "the keyboard is disabled, which is what the Input System does to a player window without focus; run with the window in front";
                 }

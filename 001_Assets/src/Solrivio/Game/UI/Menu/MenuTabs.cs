@@ -60,7 +60,7 @@ namespace Solrivio.Game
             // Player picks only — SetTab rebuilds must stay silent.
             if (player && changed)
             {
-                UiFeedback.Emit(UiCue.TabSwitch, Labels.Length > 1 ? (float)Index / (float)(Labels.Length - 1) : 0f);
+                UiFeedback.Emit(UiCue.TabSwitch, Labels.Length > 1 ? (float)Index / (Labels.Length - 1) : 0f);
             }
 
             if (notify && changed && OnChange != null)
