@@ -55,21 +55,21 @@ namespace Solrivio.Game
         public void Refresh()
         {
             _refreshing = true;
-            var now = Def.IsEnabled;
+            var enabled = Def.IsEnabled;
             var v = Def.Read();
             if (Slider != null)
             {
                 Slider.Slider.SetValueWithoutNotify(v);
                 Slider.PaintBlocks();
-                Slider.Slider.interactable = now;
-                if (Readout != null) { Readout.text = ReadoutText(Def, v); Readout.color = now ? UiTheme.Text : UiTheme.TextMute; }
+                Slider.Slider.interactable = enabled;
+                if (Readout != null) { Readout.text = ReadoutText(Def, v); Readout.color = enabled ? UiTheme.Text : UiTheme.TextMute; }
             }
             if (Option != null)
             {
                 // Derived choices (window sizes) change with display state: repopulate so the
                 // current reality is always selectable.
                 Option.Options = Def.CurrentChoices;
-                Option.Enabled = now;
+                Option.Enabled = enabled;
                 var idx = Def.ChoicesSource != null
                     ? UnityEngine.Mathf.RoundToInt(v)
                     : Def.ChoiceIndexOf(v);
@@ -77,9 +77,9 @@ namespace Solrivio.Game
                 // The preset word for a QUALITY row.
                 if (Def.Key == "solrivio.quality" && Option.Value != null) Option.Value.text = QualityTiers.PresetLabel();
                 // A disabled row says why in place of its value.
-                var why = now ? null : DisabledValue(Def);
+                var why = enabled ? null : DisabledValue(Def);
                 if (why != null && Option.Value != null) Option.Value.text = why;
-                if (Swatch != null) Swatch.Paint(idx, now);
+                if (Swatch != null) Swatch.Paint(idx, enabled);
             }
             if (Segmented != null)
             {
@@ -87,14 +87,14 @@ namespace Solrivio.Game
                 if (Segmented.Segments != null)
                     for (int i = 0; i < Segmented.Segments.Length; i++)
                         if (Segmented.Segments[i] != null && Segmented.Segments[i].Button != null)
-                            Segmented.Segments[i].Button.interactable = now;
+                            Segmented.Segments[i].Button.interactable = enabled;
             }
             if (Toggle != null)
             {
                 Toggle.Set(v >= 0.5f, false);
-                if (Toggle.Switch != null) Toggle.Switch.Button.interactable = now;
+                if (Toggle.Switch != null) Toggle.Switch.Button.interactable = enabled;
             }
-            if (Label != null) Label.alpha = now ? 1f : 0.45f;
+            if (Label != null) Label.alpha = enabled ? 1f : 0.45f;
             _refreshing = false;
         }
 

@@ -144,16 +144,16 @@ namespace Solrivio.Game
                 return false;
 
             count = Math.Min(count, events.Count);
-            bool endedByTags = false;
+            bool endedInEvents = false;
             for (var i = 0; i < count; i++)
             {
                 if (events[i].Kind == SimEventKind.MatchEnded)
                 {
-                    endedByTags = true;
+                    endedInEvents = true;
                     break;
                 }
             }
-            if (!endedByTags)
+            if (!endedInEvents)
                 return false;
 
             var ruleset = ModeRules.For(match.Mode);

@@ -636,8 +636,8 @@ namespace Solrivio.Game
             Node eventNode = step.Field("event");
             if (eventNode != null)
             {
-                SimEventKind kind2;
-                if (!eventNode.IsString || !TryParseEnum(eventNode.Text, out kind2))
+                SimEventKind eventKind;
+                if (!eventNode.IsString || !TryParseEnum(eventNode.Text, out eventKind))
                 {
                     return "no sim event called " + Show(eventNode);
                 }

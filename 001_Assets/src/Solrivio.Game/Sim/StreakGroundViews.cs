@@ -528,8 +528,8 @@ namespace Solrivio.Game
             float end = ColumnEndSeconds(_cfg, strike.Kind);
             Vector3 centre = SimConv.ToUnity(strike.Target);
             // Without a viewer there is no near fade.
-            bool authorized = Viewer != null;
-            Vector3 viewer = authorized ? Viewer.position : Vector3.zero;
+            bool hasViewer = Viewer != null;
+            Vector3 viewer = hasViewer ? Viewer.position : Vector3.zero;
             for (int i = 0; i < ColumnCubesPerSlot; i++)
             {
                 if (!ColumnCube(seconds, end, i, out float age, out int cycle))
@@ -565,7 +565,7 @@ namespace Solrivio.Game
                 float spin = Unit(h, 4) * 90f + age * ColumnSpin;
 
                 // Cubes close to the viewer fade out (ExplosionEffect.SmokeNearFade).
-                if (authorized)
+                if (hasViewer)
                 {
                     alpha *= ExplosionEffect.SmokeNearFade((at - viewer).magnitude - size * 0.5f);
                 }

@@ -165,8 +165,8 @@ namespace Solrivio.Game
             float lift = _view != null ? _view.Lift : DefaultPlateLift;
             float bob = _view != null ? _view.BobAmplitude : DefaultPlateBob;
 
-            var team = ViewTarget.Resolve(runner);
-            int viewed = team != null && (team.Team == 0 || team.Team == 1) ? team.Team : -1;
+            var subject = ViewTarget.Resolve(runner);
+            int viewed = subject != null && (subject.Team == 0 || subject.Team == 1) ? subject.Team : -1;
             float rate = cfg != null && cfg.TickRate > 1f ? cfg.TickRate : 128f;
             float life = cfg != null ? cfg.KillTagLifetime : 0f;
 
@@ -244,28 +244,28 @@ namespace Solrivio.Game
                 bool within = KillTagHudRules.PipInPicture(x, y, screen.z, canvas.x, canvas.y);
                 _tracker.Place(slot, dist, within, x, y);
 
-                var relay = _pips[slot];
+                var pip = _pips[slot];
                 // Behind the camera: nothing to place.
-                if (!(screen.z > 0f)) { _presence[slot] = 0f; ShowPip(relay, false); continue; }
+                if (!(screen.z > 0f)) { _presence[slot] = 0f; ShowPip(pip, false); continue; }
 
                 // Inside the picture AND inside range.
                 float target = KillTagHudRules.InRange(dist) & within ? 1f : 0f;
 
                 _presence[slot] = placeInstantly ? target
                     : KillTagHudRules.Approach(_presence[slot], target, dt);
-                if (!(_presence[slot] > 0f)) { ShowPip(relay, false); continue; }
+                if (!(_presence[slot] > 0f)) { ShowPip(pip, false); continue; }
 
-                ShowPip(relay, true);
+                ShowPip(pip, true);
                 shown++;
 
                 var at = new Vector2(x, y);
-                if (at != relay.At) { relay.At = at; relay.Root.anchoredPosition = at; }
+                if (at != pip.At) { pip.At = at; pip.Root.anchoredPosition = at; }
 
                 float alpha = KillTagHudRules.DistanceAlpha(dist) * _presence[slot];
                 if (!still)
                     // Blink out near the end of the tag's lifetime.
                     alpha *= KillTagHudRules.BlinkAlpha(_tracker.AgeSeconds(slot, tick, tickRate), lifetime);
-                SetAlpha(relay, alpha);
+                SetAlpha(pip, alpha);
             }
 
             if (on) RunBursts(dt);

@@ -70,8 +70,8 @@ namespace Solrivio.Game
             // A button counts as focus only when the keyboard selected it.
             var owner = selected.GetComponent<UiButton>();
             if (owner != null && !owner.SelectedByKeyboard) return null;
-            var tag2 = selected.GetComponentInParent<UiHelpTag>();
-            return tag2 != null ? tag2.Help : null;
+            var focusedTag = selected.GetComponentInParent<UiHelpTag>();
+            return focusedTag != null ? focusedTag.Help : null;
         }
 
         /// <summary>

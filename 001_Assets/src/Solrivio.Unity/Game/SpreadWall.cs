@@ -319,10 +319,10 @@ namespace Solrivio.Game
 
             face.layer = WorldLayer;
             face.transform.SetParent(parent, false);
-            float BoardTextX = -12.6f;
-            float BoardTextY = IdleTextY;
+            float faceX = -12.6f;
+            float faceY = IdleTextY;
             face.transform.position = new Vector3(
-                BoardTextX, BoardTextY, 12.996f);
+                faceX, faceY, 12.996f);
             face.transform.rotation = Quaternion.identity;
             face.transform.localScale = new Vector3(4f, 2.4f, BoardFaceThickness);
 
@@ -646,25 +646,25 @@ namespace Solrivio.Game
             Fill(new Rect(box.x + 6f, bottom, box.width - 12f, 1f),
                 new Color(1f, 1f, 1f, 0.18f));
 
-            Vector2 hold = Vector2.zero;
-            bool havePriorHold = false;
+            Vector2 previous = Vector2.zero;
+            bool havePrevious = false;
             for (int i = 0; i < _traceCount; i++)
             {
                 int index = _traceCount < MaxTrace ? i : (_traceNext + i) % MaxTrace;
                 Vector2 kick = _trace[index];
-                Vector2 held = new Vector2(
+                Vector2 current = new Vector2(
                     cx + kick.x * scale,
                     bottom - kick.y * scale);
 
-                if (havePriorHold)
+                if (havePrevious)
                 {
-                    Line(hold, held, new Color(1f, 0.75f, 0.2f, 0.9f), 1.5f);
+                    Line(previous, current, new Color(1f, 0.75f, 0.2f, 0.9f), 1.5f);
                 }
 
-                Fill(new Rect(held.x - 1.5f, held.y - 1.5f, 3f, 3f),
+                Fill(new Rect(current.x - 1.5f, current.y - 1.5f, 3f, 3f),
                     Color.white);
-                hold = held;
-                havePriorHold = true;
+                previous = current;
+                havePrevious = true;
             }
 
             DrawReturnPath(box.x, bottom, cx, scale);

@@ -79,9 +79,9 @@ namespace Solrivio.Game
             get { return _cell; }
             set
             {
-                bool size = value.Cell == _cell.Cell && value.Depth == _cell.Depth && value.Lip == _cell.Lip;
+                bool sameSize = value.Cell == _cell.Cell && value.Depth == _cell.Depth && value.Lip == _cell.Lip;
                 _cell = value;
-                if (size)
+                if (sameSize)
                 {
                     return;
                 }
