@@ -268,7 +268,7 @@ namespace Solrivio.Game
                 // A touch inside the diamond so the denied tag is still recognisable as THIS
                 // tag at a glance — the same marker, answered.
                 _squarePlate[i] = Part(square.transform, "Plate", Vector3.zero, Vector3.zero,
-                    new Vector3(s * 0.86f, s * 0.86f, PlateThickness), material);
+                    new Vector3(s * KillTagHudRules.DenyPlateShare, s * KillTagHudRules.DenyPlateShare, PlateThickness), material);
                 _squareBar[i] = Part(square.transform, "Bar", Vector3.zero, Vector3.zero,
                     new Vector3(s * 1.35f, s * 0.22f, 0.07f), material);
                 Backing(_squarePlate[i].transform, material);

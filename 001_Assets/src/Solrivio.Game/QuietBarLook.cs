@@ -13,14 +13,14 @@ namespace Solrivio.Game
         public const float RestAlpha = 0.85f;
         public const float BoostAlpha = 0.5f;
 
-        public static readonly Color Rest = new Color(UiTheme.Text.r, UiTheme.Text.g, UiTheme.Text.b, 0.85f);
+        public static readonly Color Rest = new Color(UiTheme.Text.r, UiTheme.Text.g, UiTheme.Text.b, RestAlpha);
         public static readonly Color Focused = UiTheme.Accent;
         public static readonly Color Track = UiTheme.StrokeStrong;
         public static readonly Color EmptyBlock = BlockStyle.EmptyBlock;
         public static readonly Color HandleEdgeRest = UiTheme.Bg0;
         public static readonly Color Handle = Color.white;
         // The unclaimed leftover of a bar drawn over a derived cap: the accent at half alpha.
-        public static readonly Color Boost = new Color(UiTheme.Accent.r, UiTheme.Accent.g, UiTheme.Accent.b, 0.5f);
+        public static readonly Color Boost = new Color(UiTheme.Accent.r, UiTheme.Accent.g, UiTheme.Accent.b, BoostAlpha);
 
         // The geometry the slider and every stat cell share — one spelling so the two bars cannot drift apart.
         public const float TrackHeight = 4f;

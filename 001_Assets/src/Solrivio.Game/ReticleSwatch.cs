@@ -22,10 +22,10 @@ namespace Solrivio.Game
         // texture would overflow the square. One definition, so the size and the painted texture agree.
         public static float HoloScaleFor(float side)
         {
-            float scale = Mathf.Max(1f, HoloScale);
-            while (scale > 1f && ReflexSight.HoloShapeFor(1080f * scale).TextureSize > side + 0.001f)
+            float scale = Mathf.Max(HoloMinScale, HoloScale);
+            while (scale > HoloMinScale && ReflexSight.HoloShapeFor(1080f * scale).TextureSize > side + 0.001f)
             {
-                scale = Mathf.Max(1f, scale - HoloScaleStep);
+                scale = Mathf.Max(HoloMinScale, scale - HoloScaleStep);
             }
             return scale;
         }
@@ -43,7 +43,7 @@ namespace Solrivio.Game
             }
             else
             {
-                s = ReflexSight.DotCorePixels(1080f) * Mathf.Max(0.1f, DotScale) * 2.2857144f;
+                s = ReflexSight.DotCorePixels(1080f) * Mathf.Max(0.1f, DotScale) * ReflexSight.DotImageScale;
             }
             if (s > side) s = side;
             return new Vector2(s, s);

@@ -121,7 +121,7 @@ namespace Solrivio.Game
                 var p = Hitboxes.PoseOf(c, cfg, tick);
                 var centre = p.Feet + new Vector3(0f, 0.9f * p.HeightScale, 0f);
                 if (!NearRay(origin, dir, centre, 1.4f, distance)) continue;
-                for (int ob = 0; ob < 7; ob++)
+                for (int ob = 0; ob < Hitboxes.Count; ob++)
                 {
                     var lc = Hitboxes.LocalCenter(ob);
                     var lh = Hitboxes.LocalHalf(ob);

@@ -103,9 +103,9 @@ namespace Solrivio.Game
             return Mathf.Max(Mathf.Max(0f, reserveWidth), Mathf.Max(0f, clockTextWidth));
         }
 
-        static readonly MatchMode[] _tagMode = new MatchMode[6];
-        static readonly int[] _tagLimit = new int[6];
-        static readonly string[] _tag = new string[6];
+        static readonly MatchMode[] _tagMode = new MatchMode[TagSlots];
+        static readonly int[] _tagLimit = new int[TagSlots];
+        static readonly string[] _tag = new string[TagSlots];
         const int TagSlots = 6;
         static int _tagNext;
 

@@ -194,9 +194,9 @@ namespace Solrivio.Game
 
             // The headroom differs by shape, so it is named once here.
             float liftD = KillTagHudRules.PlateTop(KillTagPipShape.Diamond, plateLift, plateBob,
-                0.42f, 0.035f);
+                KillTagView.PlateSize, KillTagView.BackingRim);
             float liftS = KillTagHudRules.PlateTop(KillTagPipShape.Square, plateLift, plateBob,
-                0.42f, 0.035f);
+                KillTagView.PlateSize, KillTagView.BackingRim);
 
             bool still = UiMotion.Still;
             bool placeInstantly = UiMotion.Instant;
@@ -413,7 +413,7 @@ namespace Solrivio.Game
             _built = true;
         }
 
-        private static readonly KillTagPipPart[] PartScratch = new KillTagPipPart[21];
+        private static readonly KillTagPipPart[] PartScratch = new KillTagPipPart[KillTagHudRules.MaxParts];
 
         private static Pip MakePip(HudRoot hud, RectTransform parent, string name)
         {

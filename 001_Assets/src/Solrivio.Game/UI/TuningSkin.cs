@@ -125,7 +125,7 @@ namespace Solrivio.Game
 
         public static int FontPx(float refPx, float scale)
         {
-            return Mathf.Max(Mathf.CeilToInt(12f), Mathf.RoundToInt(refPx * PixelSnap.SaneScale(scale)));
+            return Mathf.Max(Mathf.CeilToInt(UiTextFloor.FloorPixels), Mathf.RoundToInt(refPx * PixelSnap.SaneScale(scale)));
         }
 
         public static int Px(float refPx, float scale)

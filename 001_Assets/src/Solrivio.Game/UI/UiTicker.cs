@@ -233,7 +233,7 @@ namespace Solrivio.Game
             if (elapsed >= _delay + _seconds) { Land(); return; }
             if (elapsed < _delay) return;
 
-            var progress = UiMotion.Ease(UiEase.OutQuart, (elapsed - _delay) / _seconds, 1.70158f);
+            var progress = UiMotion.Ease(UiMotion.TickerEase, (elapsed - _delay) / _seconds, UiMotion.BackOvershoot);
             long span = (long)_toUnits - _fromUnits;
             long magnitude = (long)Math.Truncate((double)span * progress);
             // the final unit is left to Land

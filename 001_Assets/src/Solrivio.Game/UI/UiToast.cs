@@ -174,7 +174,7 @@ namespace Solrivio.Game
             _pill.anchorMin = new Vector2(0.5f, 0f);
             _pill.anchorMax = new Vector2(0.5f, 0f);
             _pill.pivot = new Vector2(0.5f, 0f);
-            _pill.anchoredPosition = new Vector2(0f, 128f);
+            _pill.anchoredPosition = new Vector2(0f, BottomOffset);
             _pill.sizeDelta = new Vector2(220f, Height);
 
             _group = go.AddComponent<CanvasGroup>();

@@ -506,11 +506,11 @@ namespace Solrivio.Game
             }
             // The close key's keycap line, right-aligned and centred in the title band.
             float band = skin.TitleBandPx;
-            float keyW = skin.KeycapLineWidth(HintKeyLabel, "CLOSE");
+            float keyW = skin.KeycapLineWidth(HintKeyLabel, TuningSkin.CloseWord);
             var keycap = BlockKeycapLook.Layout(HintKeyLabel, BlockKeycapSize.Hud, skin.Scale);
             float keyH = Mathf.Round(keycap.Height * skin.Scale);
             skin.DrawKeycapLine(_window.width - skin.Skin.window.padding.right - keyW,
-                Mathf.Round((band - keyH) * 0.5f), HintKeyLabel, "CLOSE");
+                Mathf.Round((band - keyH) * 0.5f), HintKeyLabel, TuningSkin.CloseWord);
             DrawTopControls(runner, skin);
             GUILayout.Space(4f * skin.Scale);
 

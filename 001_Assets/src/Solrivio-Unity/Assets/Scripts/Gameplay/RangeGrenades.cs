@@ -142,7 +142,7 @@ namespace Solrivio.Game
                             {
                                 Active = true,
                                 Text = BunkerText(e.Damage, metres),
-                                Anchor = new SimVector3(d.X, d.Y + 2.25f, d.Z),
+                                Anchor = new SimVector3(d.X, d.Y + BunkerReadoutY, d.Z),
                                 ShownAt = time,
                                 Value = e.Damage, Detail = metres,
                             };
@@ -160,7 +160,7 @@ namespace Solrivio.Game
                         {
                             Active = true,
                             Text = FlashText(e.Strength, seconds),
-                            Anchor = new SimVector3(d.X, d.Y + 1.95f, d.Z),
+                            Anchor = new SimVector3(d.X, d.Y + BoothReadoutY, d.Z),
                             ShownAt = time,
                             Value = e.Strength, Detail = seconds,
                         };

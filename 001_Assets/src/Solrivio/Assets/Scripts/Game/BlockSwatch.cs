@@ -83,7 +83,7 @@ namespace Solrivio.Game
         /// <summary>The height of a seven-row glyph in this cell.</summary>
         public float GlyphHeight
         {
-            get { return 7f * Cell; }
+            get { return BlockGlyphs.Rows * Cell; }
         }
 
         /// <summary>Cells large enough to show the seam between them.</summary>

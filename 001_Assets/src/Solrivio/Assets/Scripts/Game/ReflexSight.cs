@@ -798,7 +798,7 @@ public sealed class ReflexSight : MonoBehaviour
     public static Texture2D BuildDotTexture()
     {
         const int size = DotTextureSize;
-        Texture2D tex = new Texture2D(size, size, TextureFormat.RGBA32, 2, false);
+        Texture2D tex = new Texture2D(size, size, TextureFormat.RGBA32, DotMipLevels, false);
         tex.name = "Reflex Dot";
         tex.wrapMode = TextureWrapMode.Clamp;
         tex.filterMode = FilterMode.Trilinear;

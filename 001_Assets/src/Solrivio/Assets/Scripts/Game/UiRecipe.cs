@@ -14,7 +14,7 @@ namespace Solrivio.Game
         public float Seconds;
         public UiEase Ease = UiEase.Linear;
         /// <summary>Overshoot of the OutBack ease.</summary>
-        public float BackS = 1.70158f;
+        public float BackS = UiMotion.BackOvershoot;
         /// <summary>Seconds held before the motion starts.</summary>
         public float Hold;
         /// <summary>The ceiling a scaled length may reach (0 = none).</summary>
