@@ -201,7 +201,7 @@ namespace Solrivio.Game
         public static WeaponAnimClass ClassOf(int gunId)
         {
             // An unknown slot falls back to the rifle rates.
-            if (gunId < 0 || gunId >= 11) return WeaponAnimClass.Rifle;
+            if (gunId < 0 || gunId >= Solrivio.Sim.WeaponDefs.CatalogueCount) return WeaponAnimClass.Rifle;
             switch (Solrivio.Sim.WeaponDefs.KindOf((Solrivio.Sim.WeaponId)gunId))
             {
                 case Solrivio.Sim.WeaponKind.Smg: return WeaponAnimClass.Smg;

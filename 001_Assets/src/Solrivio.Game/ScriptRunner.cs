@@ -1875,8 +1875,8 @@ namespace Solrivio.Game
         {
             float dx = feet.X - target.X;
             float dz = feet.Z - target.Z;
-            return dx * dx + dz * dz <= 0.36f
-                && Math.Abs(feet.Y - target.Y) <= 1.0f;
+            return dx * dx + dz * dz <= RouteReachFlat * RouteReachFlat
+                && Math.Abs(feet.Y - target.Y) <= RouteReachVertical;
         }
 
         private static float YawTo(Vector3 from, Vector3 to)

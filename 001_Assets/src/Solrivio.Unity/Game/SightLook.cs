@@ -70,7 +70,7 @@ namespace Solrivio.Game
         public static SightKind ForKit(WeaponId id, int kit, bool own)
         {
             int mask = kit < 0 ? AttachmentDefs.DefaultMask(id) : kit & AttachmentDefs.AllowMask(id);
-            if ((mask & 1) == 0)
+            if ((mask & (byte)AttachmentBits.Optic) == 0)
             {
                 // The kit carries no optic, so the weapon keeps its irons.
                 return SightKind.Irons;

@@ -104,7 +104,7 @@ namespace Solrivio.Game
         /// </summary>
         public static void ResetAll()
         {
-            for (int i = 0; i < 11; i++)
+            for (int i = 0; i < WeaponDefs.CatalogueCount; i++)
             {
                 Prefs.DeleteKey(KeyFor((WeaponId)i));
             }
@@ -132,12 +132,12 @@ namespace Solrivio.Game
             get
             {
                 int stored = Prefs.GetInt(ReticleKey, 0);
-                return stored >= 0 && stored < 4 ? stored : 0;
+                return stored >= 0 && stored < SightDefs.ReticleColourCount ? stored : 0;
             }
 
             set
             {
-                int clamped = value >= 0 && value < 4 ? value : 0;
+                int clamped = value >= 0 && value < SightDefs.ReticleColourCount ? value : 0;
                 if (clamped == 0)
                 {
                     Prefs.DeleteKey(ReticleKey);

@@ -29,7 +29,7 @@ namespace Solrivio.Game
         public float BlindNoMoveLevel = 0.6f;
         public float BlindMoveScale = 0.35f;
         public float BlindAimErrorScale = 5f;
-        public float TowerOnSpawnChance = 0.4f;
+        public float TowerOnSpawnChance = DefaultTowerOnSpawnChance;
         public float StrikeReaction = 0.5f;
         public float FragDodgeDelay;
         public float HearingScale = 1f;

@@ -233,7 +233,7 @@ namespace Solrivio.Game
         /// <summary>Classify a kill from its sim inputs. <c>slot = -2</c> is the grenade marker, a streak tag is a killstreak, and otherwise the headshot flag decides.</summary>
         public static KillCardReason ReasonOf(int slot, bool headshot)
         {
-            if (slot == -2) return KillCardReason.Grenade;
+            if (slot == WeaponDefs.LethalTag) return KillCardReason.Grenade;
             if (Killstreaks.IsStreakTag(slot)) return KillCardReason.Streak;
             return headshot ? KillCardReason.Headshot : KillCardReason.Kill;
         }

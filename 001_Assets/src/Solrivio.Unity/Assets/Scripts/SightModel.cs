@@ -48,8 +48,8 @@ namespace Solrivio.Game
             {
                 case SightKind.Irons: return true;
                 case SightKind.RedDot:
-                case SightKind.Holo: return (AttachmentDefs.AllowMask(id) & 1) != 0;
-                case SightKind.Scope2_5: return id == default(WeaponId) || id == WeaponId.Ar15 || id == WeaponId.Mp5;
+                case SightKind.Holo: return (AttachmentDefs.AllowMask(id) & (byte)AttachmentBits.Optic) != 0;
+                case SightKind.Scope2_5: return id == WeaponId.Ak47 || id == WeaponId.Ar15 || id == WeaponId.Mp5;
                 default: return false;
             }
         }
@@ -123,7 +123,7 @@ namespace Solrivio.Game
             // A gun with its own scope overlay keeps its own scale.
             if (held.ScopeOverlay) return gun;
             int mask = kit < 0 ? AttachmentDefs.DefaultMask(held.Id) : kit & AttachmentDefs.AllowMask(held.Id);
-            if ((mask & 1) == 0) return gun;
+            if ((mask & (byte)AttachmentBits.Optic) == 0) return gun;
             switch (sight)
             {
                 case SightKind.Holo:

@@ -490,7 +490,7 @@ namespace Solrivio.Game
         /// <summary>The full attachment mask a pose of <paramref name="id"/> mounts: its default mount plus the optic bit, within what the gun allows.</summary>
         public static int KitFor(WeaponId id)
         {
-            return (AttachmentDefs.DefaultMask(id) | 1) & AttachmentDefs.AllowMask(id);
+            return (AttachmentDefs.DefaultMask(id) | (byte)AttachmentBits.Optic) & AttachmentDefs.AllowMask(id);
         }
 
         public static SightPose[] For(SightKind sight)
@@ -511,7 +511,7 @@ namespace Solrivio.Game
                 list.Add(way);
                 list.Add(Row(number + 2, baseName + "-ads", gun, sight, true));
             }
-            for (int ri = 0; ri < 4; ri++)
+            for (int ri = 0; ri < SightDefs.ReticleColourCount; ri++)
             {
                 SightPose colour = Row(ColourFirstNumber + ri, "reticle-ship-" + SightPoses.Slug(ColourGun) + "-" + kind + "-" + SightDefs.ReticleColourWords[ri].ToLowerInvariant(), ColourGun, sight, true);
                 colour.Reticle = ri;
@@ -526,13 +526,13 @@ namespace Solrivio.Game
         private static SightPose Row(int n, string name, WeaponId gun, SightKind sight, bool ads)
         {
             SightPose p = new SightPose
-            { Number = n, Name = name, Map = "Shipment", Spot = "Shipment north lane", Gun = gun, Ads = ads, Laser = false,
-              Target = SightTarget.Enemy, Distance = TargetDistance, X = -9f, Z = 15.5f, Yaw = 90f,
+            { Number = n, Name = name, Map = SightPoses.Shipment, Spot = "Shipment north lane", Gun = gun, Ads = ads, Laser = false,
+              Target = SightTarget.Enemy, Distance = TargetDistance, X = SightPoses.ShipNorthX, Z = SightPoses.ShipNorthZ, Yaw = SightPoses.ShipNorthYaw,
               Sight = sight, Kit = KitFor(gun), SightRound = true };
             return p;
         }
 
-        public static readonly WeaponId[] Guns = { default(WeaponId), Solrivio.Sim.WeaponId.Ar15, Solrivio.Sim.WeaponId.Mp5, Solrivio.Sim.WeaponId.Mac10, Solrivio.Sim.WeaponId.Mp9 };
+        public static readonly WeaponId[] Guns = { Solrivio.Sim.WeaponId.Ak47, Solrivio.Sim.WeaponId.Ar15, Solrivio.Sim.WeaponId.Mp5, Solrivio.Sim.WeaponId.Mac10, Solrivio.Sim.WeaponId.Mp9 };
         public static readonly float[] HalfRaise = { 0.5f };
     }
 
@@ -561,9 +561,9 @@ namespace Solrivio.Game
                     SightPrefs.Set(id, n);
                 }
             }
-            if (reticle >= 0 && reticle < 4 && SightPrefs.ReticleIndex != reticle)
+            if (reticle >= 0 && reticle < SightDefs.ReticleColourCount && SightPrefs.ReticleIndex != reticle)
             {
-                Remember("solrivio.reticle.v1");
+                Remember(SightPrefs.ReticleKey);
                 SightPrefs.ReticleIndex = reticle;
             }
             return SightPrefs.Get(id);

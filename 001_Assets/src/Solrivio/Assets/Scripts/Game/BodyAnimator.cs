@@ -80,7 +80,7 @@ namespace Solrivio.Game
             pose.GunVisible = true;
             pose.VisorPitch = 0f;
             pose.Bursting = false;
-            for (int i = 0; i < 16; i++)
+            for (int i = 0; i < BodyRigSpec.CubeCount; i++)
             {
                 pose.CubeBurstOffset[i] = Vector3.zero;
                 pose.CubeBurstRotation[i] = Quaternion.identity;
@@ -522,7 +522,7 @@ namespace Solrivio.Game
             float burstAge = burstT * BurstTime;
             Vector3 up = Vector3.up;
             Vector3 side = Vector3.Cross(up, fall);
-            for (int i = 0; i < 16; i++)
+            for (int i = 0; i < BodyRigSpec.CubeCount; i++)
             {
                 bool isHead = input.Headshot && i == 2;
 

@@ -223,7 +223,7 @@ namespace Solrivio.Game.Net
                 // 1 is the join request's message tag; 8 the protocol version this host speaks.
                 if (reader.ReadByte() != 1) { Refuse(request, response, "the connection payload was not a join request"); return; }
                 var join = JoinRequest.Read(reader);
-                if (join.ProtocolVersion != 8) { Refuse(request, response, $"protocol {join.ProtocolVersion} but this host speaks {8} - both sides need the same build"); return; }
+                if (join.ProtocolVersion != NetHostCore.ProtocolVersion) { Refuse(request, response, $"protocol {join.ProtocolVersion} but this host speaks {NetHostCore.ProtocolVersion} - both sides need the same build"); return; }
                 if (!NetHostCore.KeyMatches(NetSession.EffectiveJoinKey, join.JoinKey)) { Refuse(request, response, "wrong key: this server needs the right join key"); return; }
             }
             catch (Exception ex)
