@@ -60,7 +60,7 @@ namespace Solrivio.Game
             gun.CycleTravel = 0.0759f;
             gun.CyclePart = NewAnchor(root, "BoltCarrierGroup", gun.CyclePartHome, layer);
             Box(gun.CyclePart, "BoltFace", new Vector3(0f, 0f, -0.00759f),
-                new Vector3(0.0022f, 0.018f, 0.01519f), 30, material, layer);
+                new Vector3(0.0022f, 0.018f, 0.01519f), RifleActionSteel, material, layer);
             BoxColor(gun.CyclePart, "BoltCarrier", new Vector3(0f, 0f, -0.05527f),
                 new Vector3(0.0022f, 0.018f, 0.08016f), ArPhosphate, material, layer);
 
@@ -258,7 +258,7 @@ namespace Solrivio.Game
             gun.SupportHandBoxHome = gun.SupportHandBox.localPosition;
             if (aimedThroughGlass)
             {
-                gun.SupportHandAimedTuck = new Vector3(0f, -0.015f, 0f);
+                gun.SupportHandAimedTuck = new Vector3(0f, -ArSupportHandAimedDrop, 0f);
             }
 
             if (gripped)
@@ -370,7 +370,7 @@ namespace Solrivio.Game
             Transform parent, GunModel gun, float muzzleZ, Material material, int layer)
         {
             gun.Suppressed = true;
-            float bodyBack = muzzleZ - 0.004f;
+            float bodyBack = muzzleZ - SmgSuppressorOverlap;
             float bodyFront = muzzleZ + SmgSuppressorLength;
             float bodyIn = bodyBack + 0.015f - 0.001f;
             float bodyOut = bodyFront - 0.015f + 0.001f;

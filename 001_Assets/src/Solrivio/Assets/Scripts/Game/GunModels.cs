@@ -79,7 +79,7 @@ namespace Solrivio.Game
 
             BoxColor(t, "SlideStopLever", new Vector3(-0.01266f, -0.01181f, 0.01941f), new Vector3(0.00253f, 0.00338f, 0.02869f), PistolTriggerColor, material, layer);
 
-            Box(t, "BarrelTube", new Vector3(0f, 0f, 0.07214f), new Vector3(0.01266f, 0.01266f, 0.09366f), 30, material, layer);
+            Box(t, "BarrelTube", new Vector3(0f, 0f, 0.07214f), new Vector3(0.01266f, 0.01266f, 0.09366f), PistolBareSteel, material, layer);
             float tip = 0.11981f;
             if (Has(mask, AttachmentBits.Suppressor)) tip = BuildSuppressor(t, gun, new Vector3(0f, 0f, tip), true, material, layer);
             gun.Muzzle = NewAnchor(t, "Muzzle", new Vector3(0f, 0f, tip), layer);
