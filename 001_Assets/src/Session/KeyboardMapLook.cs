@@ -94,11 +94,11 @@ namespace Solrivio.Game
         /// last cap.
         public static float RowUnits(int row)
         {
-            float height = 0f;
+            float units = 0f;
             for (int i = 0; i < Board.Length; i++)
                 if (Board[i].Row == row)
-                    height = Mathf.Max(height, Board[i].Column + Board[i].Units);
-            return height;
+                    units = Mathf.Max(units, Board[i].Column + Board[i].Units);
+            return units;
         }
 
         /// Adds one-unit caps for `keys` side by side from `start`.
@@ -231,9 +231,9 @@ namespace Solrivio.Game
                     return new Rect(r.x + middle, r.y + MouseWheelTop,
                         MouseWheelWidth, MouseWheelHeight);
                 default:
-                    float boardTop = MouseButtonHeight + MouseSplit;
-                    return new Rect(r.x, r.y + boardTop,
-                        MouseWidth, MouseHeight - boardTop);
+                    float bodyTop = MouseButtonHeight + MouseSplit;
+                    return new Rect(r.x, r.y + bodyTop,
+                        MouseWidth, MouseHeight - bodyTop);
             }
         }
 

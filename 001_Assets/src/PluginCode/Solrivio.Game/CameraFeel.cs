@@ -35,8 +35,8 @@ namespace Solrivio.Game
         /// <summary>Part of a step rise not covered by upward velocity over this sample.</summary>
         public static float StepExcess(float rise, float lastVy, float currVy, float dt)
         {
-            float missed = Math.Max(0f, Math.Max(lastVy, currVy));
-            return rise - missed * dt;
+            float upward = Math.Max(0f, Math.Max(lastVy, currVy));
+            return rise - upward * dt;
         }
 
         public static float StepOffset(float height, float age, float seconds)
@@ -324,10 +324,10 @@ namespace Solrivio.Game
         public void Sample(float degrees, float hz, out float pitchUp, out float yawRight)
         {
             if (Envelope <= 0f || degrees == 0f || hz <= 0f) { pitchUp = yawRight = 0f; return; }
-            double twoPi = Phase * hz * 2.0 * System.Math.PI;
+            double angle = Phase * hz * 2.0 * System.Math.PI;
             float amp = degrees * Envelope;
-            pitchUp = (float)Math.Cos(twoPi) * amp;
-            yawRight = (float)Math.Sin(twoPi * 1.37 + 1.1) * amp * 0.6f;
+            pitchUp = (float)Math.Cos(angle) * amp;
+            yawRight = (float)Math.Sin(angle * 1.37 + 1.1) * amp * 0.6f;
         }
     }
 

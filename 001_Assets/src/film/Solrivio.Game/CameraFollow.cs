@@ -153,9 +153,9 @@ namespace Solrivio.Game
 
             float wantPivot = 0f;
             float wantSide = 1f;
-            float footFar = -1f;
-            float footPivot = 0f;
-            float footSide = 1f;
+            float bestFar = -1f;
+            float bestPivot = 0f;
+            float bestSide = 1f;
             bool kept = false;
             if (world != null)
             {
@@ -175,18 +175,18 @@ namespace Solrivio.Game
                             wantSide = SideSteps[k];
                             kept = true;
                         }
-                        else if (far > footFar + 0.0001f)
+                        else if (far > bestFar + 0.0001f)
                         {
-                            footFar = far;
-                            footPivot = PivotSteps[i];
-                            footSide = SideSteps[k];
+                            bestFar = far;
+                            bestPivot = PivotSteps[i];
+                            bestSide = SideSteps[k];
                         }
                     }
                 }
                 if (!kept)
                 {
-                    wantPivot = footPivot;
-                    wantSide = footSide;
+                    wantPivot = bestPivot;
+                    wantSide = bestSide;
                 }
             }
 

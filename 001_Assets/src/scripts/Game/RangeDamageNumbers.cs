@@ -195,8 +195,8 @@ namespace Solrivio.Game {
             for (int i = 0; i < DamageNumberPool.Capacity; i++) {
                 var label = _labels[i];
                 DamageNumber n = _pool[i];
-                Vector3 feet = Vector3.zero;
-                if (!n.Active || !Project(cam, n.World, out feet)) {
+                Vector3 screen = Vector3.zero;
+                if (!n.Active || !Project(cam, n.World, out screen)) {
                     if (_shown[i]) { label.enabled = false; _shown[i] = false; }
                     continue;
                 }
@@ -205,7 +205,7 @@ namespace Solrivio.Game {
                     label.fontSize = SizeFor(n.Killed);
                     _pool.MarkDrawn(i);
                 }
-                if (!RectTransformUtility.ScreenPointToLocalPointInRectangle(_group, feet, null, out Vector2 local)) {
+                if (!RectTransformUtility.ScreenPointToLocalPointInRectangle(_group, screen, null, out Vector2 local)) {
                     if (_shown[i]) { label.enabled = false; _shown[i] = false; }
                     continue;
                 }

@@ -592,12 +592,12 @@ namespace Solrivio.Game.Net
                 return;
             }
 
-            var pooled = sender != NetworkManager.ServerClientId;
+            var remote = sender != NetworkManager.ServerClientId;
 
             // A remote client's reliable packets are capped by its share of the queue. An
             // unreliable one is not: snapshots and inputs are best effort and self limiting,
             // since the newer one simply wins.
-            if (pooled)
+            if (remote)
             {
                 // A muted peer is refused outright until it is disconnected.
                 if (_muted.Contains(peer))
@@ -624,7 +624,7 @@ namespace Solrivio.Game.Net
                 // outlive this callback, which Netcode only guarantees for its duration. A remote
                 // peer's unreliable packet at an empty pool may take a slot from the sender
                 // holding the most.
-                if (_freeCount > 0 || (unreliable && pooled && TakeFromHog(peer)))
+                if (_freeCount > 0 || (unreliable && remote && TakeFromHog(peer)))
                 {
                     slot = _free[--_freeCount];
                     buffer = _pool[slot];
@@ -652,7 +652,7 @@ namespace Solrivio.Game.Net
 
             payload.ReadBytesSafe(ref buffer, remaining);
 
-            if (!Enqueue(peer, buffer, slot, remaining, pooled && !unreliable) && slot >= 0)
+            if (!Enqueue(peer, buffer, slot, remaining, remote && !unreliable) && slot >= 0)
                 _free[_freeCount++] = slot;
         }
 
@@ -864,31 +864,31 @@ namespace Solrivio.Game.Net
             if (steal < 0)
                 return false;
 
-            ref var slot = ref _queue[steal];
-            var buffer = SlotOf(slot.Buffer);
+            ref var entry = ref _queue[steal];
+            var slot = SlotOf(entry.Buffer);
 
-            if (buffer < 0)
+            if (slot < 0)
                 return false;
 
-            if (IsUnreliableKind(slot.Buffer[0]))
+            if (IsUnreliableKind(entry.Buffer[0]))
             {
                 // An unreliable packet is dropped in place: a lost position snapshot costs less
                 // than a lost event.
-                slot = new Entry { Kind = EntryKind.Shed, Peer = slot.Peer };
+                entry = new Entry { Kind = EntryKind.Shed, Peer = entry.Peer };
                 Dropped++;
             }
             else
             {
                 // A packet left claiming a slot the pool no longer counts for would let Poll hand
                 // a second one out and make SlotOf ambiguous for every returning packet.
-                var kept = new byte[slot.Length];
-                Array.Copy(slot.Buffer, 0, kept, 0, slot.Length);
+                var kept = new byte[entry.Length];
+                Array.Copy(entry.Buffer, 0, kept, 0, entry.Length);
 
-                slot.Buffer = kept;
-                slot.Pooled = false;
+                entry.Buffer = kept;
+                entry.Pooled = false;
             }
 
-            _free[_freeCount++] = buffer;
+            _free[_freeCount++] = slot;
             return true;
         }
 

@@ -157,12 +157,12 @@ namespace Solrivio.Game
         {
             var group = NewGroup(parent, "Frag");
             float size = FragSize;
-            Color cream = Palette.Get(Green) * 0.55f;
-            cream.a = 1f;
-            Color base_ = Palette.Get(Green) * 0.95f;
-            base_.a = 1f;
-            Box(group.transform, "Body", Vector3.zero, new Vector3(size, size, size), cream, material);
-            Box(group.transform, "Band", Vector3.zero, new Vector3(size * 1.06f, size * 0.3f, size * 1.06f), base_, material);
+            Color darkGreen = Palette.Get(Green) * 0.55f;
+            darkGreen.a = 1f;
+            Color lightGreen = Palette.Get(Green) * 0.95f;
+            lightGreen.a = 1f;
+            Box(group.transform, "Body", Vector3.zero, new Vector3(size, size, size), darkGreen, material);
+            Box(group.transform, "Band", Vector3.zero, new Vector3(size * 1.06f, size * 0.3f, size * 1.06f), lightGreen, material);
             Box(group.transform, "Lever", new Vector3(size * 0.55f, size * 0.1f, 0f),
                 new Vector3(size * 0.16f, size * 0.72f, size * 0.22f), Palette.Get(Gunmetal), material);
             return group;

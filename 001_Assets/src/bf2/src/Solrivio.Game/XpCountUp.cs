@@ -118,8 +118,8 @@ namespace Solrivio.Game
             }
             else
             {
-                var dt = seconds > 0f && TextHz > 0f ? seconds * TextHz : 0f;
-                var quantised = dt >= 1f ? (float)Math.Floor(u * dt) / dt : u;
+                var steps = seconds > 0f && TextHz > 0f ? seconds * TextHz : 0f;
+                var quantised = steps >= 1f ? (float)Math.Floor(u * steps) / steps : u;
                 gainedShown = (int)Math.Floor((double)gained * Ease(quantised));
             }
 
@@ -256,16 +256,16 @@ namespace Solrivio.Game
             // Only the crossings nobody heard: a level already announced is not replayed.
             if (settled.Level > from)
             {
-                var covered = false;
+                var promoted = false;
                 for (var level = from + 1; level <= settled.Level; level++)
                 {
                     if (LevelCurve.RankIndex(level) > LevelCurve.RankIndex(level - 1))
-                        covered = true;
+                        promoted = true;
                 }
                 _levelSounded = settled.Level;
                 Stings++;
                 // One sting per skip, however many levels it passed.
-                UiFeedback.Emit(covered ? UiCue.RankUp : UiCue.LevelUp, settled.Level / 55f);
+                UiFeedback.Emit(promoted ? UiCue.RankUp : UiCue.LevelUp, settled.Level / 55f);
                 LevelCrossed?.Invoke(settled.Level);
             }
             else UiFeedback.Emit(UiCue.TickerLand, 1f);
@@ -303,8 +303,8 @@ namespace Solrivio.Game
             _blockMark = mark;
             if (stung) return; // the level cue owns this frame
 
-            var extra = MaxTicksPerSecond > 0 ? 1f / MaxTicksPerSecond : 0f;
-            if (age - _lastTick < extra) return;
+            var gap = MaxTicksPerSecond > 0 ? 1f / MaxTicksPerSecond : 0f;
+            if (age - _lastTick < gap) return;
             _lastTick = age;
             Ticks++;
             // The tick rides the bar: Progress is the count's eased 0..1, so each tick

@@ -47,8 +47,8 @@ namespace Solrivio.Game
             }
 
             float x = pointer.x / screen.x * 2f - 1f;
-            float ySince = pointer.y / screen.y * 2f - 1f;
-            return new Vector2(Mathf.Clamp(x, -1f, 1f), Mathf.Clamp(ySince, -1f, 1f));
+            float y = pointer.y / screen.y * 2f - 1f;
+            return new Vector2(Mathf.Clamp(x, -1f, 1f), Mathf.Clamp(y, -1f, 1f));
         }
 
         public static Vector2 TargetFor(Vector2 normalised)

@@ -85,9 +85,9 @@ namespace Solrivio.Game {
     public static string FormatTime(float seconds) {
       if (seconds < 0f) seconds = 0f;
       int total = (int)(seconds / 60f);
-      int minutes = total / 60;
+      int hours = total / 60;
       int remainder = total % 60;
-      return minutes.ToString(CultureInfo.InvariantCulture) + ":" +
+      return hours.ToString(CultureInfo.InvariantCulture) + ":" +
              remainder.ToString("00", CultureInfo.InvariantCulture);
     }
 

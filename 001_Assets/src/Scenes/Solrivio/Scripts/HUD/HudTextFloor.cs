@@ -337,9 +337,9 @@ namespace Solrivio.Game
             if (IsNoWrap(t))
             {
                 Vector2 unit = string.IsNullOrEmpty(text) ? Vector2.zero : t.GetPreferredValues(text);
-                float widthUnit = liftedSize > 0.01f ? baseSize / liftedSize : 1f;
-                float needsW = unit.x * widthUnit;
-                float needsH = unit.y * widthUnit;
+                float toBase = liftedSize > 0.01f ? baseSize / liftedSize : 1f;
+                float needsW = unit.x * toBase;
+                float needsH = unit.y * toBase;
                 if (needsW > width + FitSlack)
                 {
                     if (needsH <= 0.01f) return baseSize;
@@ -356,10 +356,10 @@ namespace Solrivio.Game
 
             if (string.IsNullOrEmpty(text) || width <= 1f) return baseSize;
             bool contain = mode == TextOverflowModes.Overflow;
-            float base_ = WrappedHeight(t, text, baseSize, width);
-            float target = contain ? Mathf.Max(height, base_) : height;
+            float baseHeight = WrappedHeight(t, text, baseSize, width);
+            float target = contain ? Mathf.Max(height, baseHeight) : height;
             float result = baseSize;
-            if (base_ <= target + FitSlack)
+            if (baseHeight <= target + FitSlack)
             {
                 if (WrappedHeight(t, text, floor, width) <= target + FitSlack)
                 {

@@ -58,12 +58,12 @@ namespace Solrivio.Game
                     bool ring = false;
                     for (int dy = -pad; dy <= pad && !ring; dy++)
                     {
-                        int bx = y + dy - pad;   // body row under this ring row
-                        if (bx < 0 || bx >= h) continue;
+                        int bodyY = y + dy - pad;   // body row under this ring row
+                        if (bodyY < 0 || bodyY >= h) continue;
                         for (int dx = -pad; dx <= pad; dx++)
                         {
-                            int bxn = x + dx - pad;
-                            if (bxn < 0 || bxn >= w || body[bx * w + bxn].a == 0) continue;
+                            int bodyX = x + dx - pad;
+                            if (bodyX < 0 || bodyX >= w || body[bodyY * w + bodyX].a == 0) continue;
                             ring = true;
                             break;
                         }
@@ -92,9 +92,9 @@ namespace Solrivio.Game
             if ((int)r.x != 0 || (int)r.y != 0 || (int)r.width != tex.width || (int)r.height != tex.height)
                 return source;   // packed or offset sprite rects stay as they are
             int innerH = box.y & ~1;   // even height
-            Color32[] dsm = FeedSilhouettes.Downsample(tex.GetPixels32(), tex.width, tex.height, box.x - 2 * OutlinePixels, innerH - 2 * OutlinePixels, Threshold, out int w, out int h);
+            Color32[] downsampled = FeedSilhouettes.Downsample(tex.GetPixels32(), tex.width, tex.height, box.x - 2 * OutlinePixels, innerH - 2 * OutlinePixels, Threshold, out int w, out int h);
             if (w <= 0 || h <= 0) return source;
-            Color32[] px = Outlined(dsm, w, h, OutlineColour, out int outW, out int outH);
+            Color32[] px = Outlined(downsampled, w, h, OutlineColour, out int outW, out int outH);
             if (cached.Sprite != null) Release(cached.Sprite);
             var dst = new Texture2D(outW, outH, TextureFormat.RGBA32, false) { name = "Card Icon " + source.name };
             dst.wrapMode = TextureWrapMode.Clamp;

@@ -83,15 +83,15 @@ namespace Solrivio.Game
         /// </summary>
         public bool TrackLife(bool alive)
         {
-            var death = _lifeKnown && alive && !_alive;
-            if (death)
+            var respawned = _lifeKnown && alive && !_alive;
+            if (respawned)
             {
                 Clear();
             }
 
             _lifeKnown = true;
             _alive = alive;
-            return death;
+            return respawned;
         }
 
         public void ForgetLife() => _lifeKnown = false;

@@ -209,13 +209,13 @@ namespace Solrivio.Game
                 return;
             }
 
-            var me = _runner;
-            if (me == null)
+            var runner = _runner;
+            if (runner == null)
             {
                 return;
             }
 
-            _set.TakeLocal(sim, me.LocalPlayer, HudAnim.Now);
+            _set.TakeLocal(sim, runner.LocalPlayer, HudAnim.Now);
         }
 
         private void Update()
