@@ -34,7 +34,7 @@ namespace Solrivio.Game
 
         [Header("Near the lens")]
         [Tooltip("Metres. The grenade of the body whose eyes the camera is in is not drawn while " +
-                 "it is nearer the camera than this (1.1 round 3): released at arm's length, the " +
+                 "it is nearer the camera than this: released at arm's length, the " +
                  "12 cm frag drew as a big dark box over the muzzle for its first frames. Anyone " +
                  "else's grenade is always drawn: one landing at your feet is news.")]
         public float OwnNearHideDistance = 1.2f;
