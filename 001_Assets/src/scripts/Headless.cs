@@ -644,9 +644,9 @@ namespace Solrivio.Game
                 MakeArm(hud, arrow, "Arm L", -arm, -armAngle, hud.ColorDanger, armSize);
                 MakeArm(hud, arrow, "Arm R", arm, armAngle, hud.ColorDanger, armSize);
 
-                var fade = ((UnityEngine.Component)group).gameObject.AddComponent<UnityEngine.CanvasGroup>();
+                var fade = group.gameObject.AddComponent<UnityEngine.CanvasGroup>();
                 fade.alpha = 0f; fade.interactable = false; fade.blocksRaycasts = false;
-                ((UnityEngine.Component)group).gameObject.SetActive(false);
+                group.gameObject.SetActive(false);
 
                 _groups[k] = group; _fades[k] = fade; _badges[k] = badge; _arrows[k] = arrow; _scales[k] = 1f;
             }
@@ -679,7 +679,7 @@ namespace Solrivio.Game
         {
             var c = new UnityEngine.Vector2(0.5f, 0.5f);
             var p = hud.CreateImage(arrow, name, colour);
-            var pr = ((UnityEngine.Component)p).GetComponent<UnityEngine.RectTransform>();
+            var pr = p.GetComponent<UnityEngine.RectTransform>();
             HudRoot.Anchor(pr, c, c, new UnityEngine.Vector2(x, 0f), size);
             pr.localEulerAngles = new UnityEngine.Vector3(0f, 0f, zDegrees);
             return pr;

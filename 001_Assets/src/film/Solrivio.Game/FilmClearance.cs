@@ -70,7 +70,7 @@ namespace Solrivio.Game
         /// </summary>
         public static float DistanceToBox(in Box b, Numerics.Vector3 p)
         {
-            Numerics.Vector3 l = ((Box)b).ToLocal(p);
+            Numerics.Vector3 l = b.ToLocal(p);
             float dx = Math.Max(Math.Abs(l.X) - b.Half.X, 0f);
             float dy = Math.Max(Math.Abs(l.Y) - b.Half.Y, 0f);
             float dz = Math.Max(Math.Abs(l.Z) - b.Half.Z, 0f);

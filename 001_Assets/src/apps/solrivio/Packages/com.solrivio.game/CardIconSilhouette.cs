@@ -13,7 +13,7 @@ namespace Solrivio.Game
         public const float Threshold = 0.5f;
         /// <summary>Width of the ink ring around every lit texel.</summary>
         public const int OutlinePixels = 1;
-        public static Color32 OutlineColour { get { Color c = BlockStyle.Ink; c.a = 1f; return (Color32)c; } }
+        public static Color32 OutlineColour { get { Color c = BlockStyle.Ink; c.a = 1f; return c; } }
 
         /// <summary>The theme's text colour, fully opaque.</summary>
         public static Color Colour { get { Color c = BlockStyle.Text; c.a = 1f; return c; } }
