@@ -135,8 +135,7 @@ namespace Solrivio.Game {
                 new PoseKey(1.06f, left, new Vector3(10f, 1f, -54f), 1f, 0f), new PoseKey(1.20f, left, new Vector3(10f, 2f, -53f), 0f, 0f),
                 new PoseKey(1.7f, new Vector3(-0.030f, 0.03f, -0.040f), new Vector3(9f, 3f, -52f), 0f, 0f) }, M870Seconds);
             InspectCue[] cues = new InspectCue[] { new InspectCue(0.0f, SoundId.ReloadRustle, InspectCueKind.Rustle), new InspectCue(0.75f, InspectClips.ActionSoundFor(gunId), InspectCueKind.Action), new InspectCue(1.7f, SoundId.ReloadRustle, InspectCueKind.Rustle) };
-            InspectClip c = new InspectClip(gunId, keys, cues, 0f, 0f, 0f, 0f, 0f, 0f, 0f, Vector3.zero);
-            return c; // flip/lift windows are zeroed
+            return new InspectClip(gunId, keys, cues, 0f, 0f, 0f, 0f, 0f, 0f, 0f, Vector3.zero); // flip/lift windows are zeroed
         }
         static InspectClip Knife(int gunId) {
             PoseKey[] keys = Landing(new PoseKey[] {
