@@ -243,7 +243,7 @@ namespace Solrivio.Game
                 Yaw = opticsYaw,
             });
 
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < BunkerCount; i++)
             {
                 if (!TryMarkerFeet(map, "grenade.bunker.dummy." + i, out Vector3 feet, out float yaw))
                 {
@@ -260,7 +260,7 @@ namespace Solrivio.Game
                 });
             }
 
-            for (int i = 0; i < 2; i++)
+            for (int i = 0; i < BoothCount; i++)
             {
                 if (!TryMarkerFeet(map, "grenade.booth.dummy." + i, out Vector3 feet, out float yaw))
                 {

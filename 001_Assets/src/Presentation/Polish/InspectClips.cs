@@ -32,11 +32,11 @@ namespace Solrivio.Game {
         public const float CueDbMax = 0f;
 
         // Current per-cue volumes in dB, tunable at runtime.
-        public static float RustleDb = -14f;
-        public static float ActionDb = -10f;
-        public static float TapDb = -12f;
-        public static float SwingDb = -14f;
-        public static float CatchDb = -16f;
+        public static float RustleDb = RustleDbDefault;
+        public static float ActionDb = ActionDbDefault;
+        public static float TapDb = TapDbDefault;
+        public static float SwingDb = SwingDbDefault;
+        public static float CatchDb = CatchDbDefault;
 
         // Per-gun press-check share, capped at PressCheckMax.
         static readonly float[] _pressCheck = BuildPressChecks();
@@ -145,7 +145,7 @@ namespace Solrivio.Game {
                 new PoseKey(0.565f, new Vector3(-0.0012f, -0.008f, -0.0012f), new Vector3(-5.6f, 5.2f, 0f), 0f, 0f),
                 new PoseKey(0.60f, new Vector3(-0.004f, 0.00f, -0.004f), new Vector3(-7f, 8f, 0f), 0f, 0f),
                 new PoseKey(0.95f, new Vector3(-0.03f, 0.02f, -0.02f), new Vector3(-25f, 50f, 0f), 0f, 0f),
-                new PoseKey(1.3f, new Vector3(-0.03f, 0.021f, -0.020f), new Vector3(-24f, 49f, 1f), 0f, 0f) }, 2.0f);
+                new PoseKey(1.3f, new Vector3(-0.03f, 0.021f, -0.020f), new Vector3(-24f, 49f, 1f), 0f, 0f) }, KnifeSeconds);
             InspectCue[] cues = new InspectCue[] { new InspectCue(0.2f, SoundId.KnifeSwing, InspectCueKind.Swing), new InspectCue(0.55f, SoundId.AttachClick, InspectCueKind.Catch) };
             return new InspectClip(gunId, keys, cues, 0.15f, 0.55f, 360f, 0f, 0f, 0f, 0f, Vector3.zero);
         }

@@ -39,16 +39,16 @@ namespace Solrivio.Game {
         public const int DefaultStackLevels = 3;
         public const float DefaultStartLiftPixels = 28f;
 
-        public static float BodyFontSize = 24f;
-        public static float KillFontSize = 30f;
-        public static float RisePixels = 48f;
-        public static float LifeSeconds = 0.7f;
-        public static float FadeFromSeconds = 0.4f;
-        public static float JitterPixels = 12f;
-        public static float StackStepPixels = 22f;
-        public static float StackWindowSeconds = 0.25f;
-        public static int StackLevels = 3;
-        public static float StartLiftPixels = 28f;
+        public static float BodyFontSize = DefaultBodyFontSize;
+        public static float KillFontSize = DefaultKillFontSize;
+        public static float RisePixels = DefaultRisePixels;
+        public static float LifeSeconds = DefaultLifeSeconds;
+        public static float FadeFromSeconds = DefaultFadeFromSeconds;
+        public static float JitterPixels = DefaultJitterPixels;
+        public static float StackStepPixels = DefaultStackStepPixels;
+        public static float StackWindowSeconds = DefaultStackWindowSeconds;
+        public static int StackLevels = DefaultStackLevels;
+        public static float StartLiftPixels = DefaultStartLiftPixels;
         public const string KillWord = "KILL";
         private const float LabelWidth = 200f;
         private const float LabelHeight = 40f;

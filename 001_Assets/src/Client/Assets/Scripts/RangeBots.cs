@@ -18,7 +18,7 @@ namespace Solrivio.Game
 
         public static readonly string[] SignMarkers = { "sign.arena.bots", "sign.arena.difficulty", "sign.arena.round" };
 
-        public static int StartBotCount = 2;
+        public static int StartBotCount = DefaultStartBotCount;
 
         public static readonly Vector3 ArenaSightMin = new Vector3(-48f, 0f, 2f);
         public static readonly Vector3 ArenaSightMax = new Vector3(-23f, 0f, 34f);
@@ -64,7 +64,7 @@ namespace Solrivio.Game
         private int _settleRespawn = -1;
         private readonly List<System.Numerics.Vector3> _liveBotFeet = new List<System.Numerics.Vector3>(4);
         private readonly List<Sparring> _bots = new List<Sparring>();
-        private int _difficultyIndex = 1;
+        private int _difficultyIndex = StartDifficultyIndex;
 
         /// <summary>
         /// The prompt shown near a console: 0 = bot count, 1 = difficulty, otherwise the round console.
@@ -697,7 +697,7 @@ namespace Solrivio.Game
         /// <param name="leashMax">The spec leash marker arena.leash.max.</param>
         private bool Seat(int slot, System.Numerics.Vector3 home, float yaw, Vector3 leashMin, Vector3 leashMax)
         {
-            var profile = slot % 7; // one spread across every profile
+            var profile = slot % ClassDefs.Count; // one spread across every profile
             var brain = _manager.AddBot(BotManager.DisplayName(slot), 1, profile, Difficulty);
             if (brain == null)
             {

@@ -211,8 +211,8 @@ namespace Solrivio.Game {
     /// <summary>The v1 formula for one match: 100 per kill, 25 per headshot, 50 per assist,
     /// capped at int.MaxValue.</summary>
     public static int V1Score(int kills, int headshots, int assists) {
-      long score = Math.Max(0, kills) * 100L + Math.Max(0, headshots) * 25L +
-                   Math.Max(0, assists) * 50L;
+      long score = Math.Max(0, kills) * (long)V1ScoreKill + Math.Max(0, headshots) * (long)V1ScoreHeadshot +
+                   Math.Max(0, assists) * (long)V1ScoreAssist;
       return score <= int.MaxValue ? (int)score : int.MaxValue;
     }
 

@@ -35,7 +35,7 @@ namespace Solrivio.Game {
     List<PlayerMatch> _field;
     CombatantState _body;
 
-    public MatchStatsTracker() : this(7) {
+    public MatchStatsTracker() : this(ClassDefs.Count) {
     }
 
     public MatchStatsTracker(int classCount) {
