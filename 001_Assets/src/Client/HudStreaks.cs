@@ -186,7 +186,7 @@ namespace Solrivio.Game
             plateHost.transform.SetParent(Status, false);
             LabelPlate = plateHost.AddComponent<BlockPlate>();
             LabelPlate.raycastTarget = false;
-            LabelPlate.Set(BlockStyle.Slate, 3f, 2f);
+            LabelPlate.Set(BlockStyle.Slate, 3f, StripLip);
             HudRoot.Anchor(LabelPlate.rectTransform, Vector2.zero, Vector2.zero, Vector2.zero, Vector2.zero);
 
             var stripHost = hud.CreateGroup(Status, PipsName);

@@ -224,9 +224,9 @@ namespace Solrivio.Game
         {
             var applied = SafeScale(scale);
             var room = BannerBesideFullFeed(FrameWidth(canvasWidth, applied));
-            if (room < BannerMinWidth - .01f) return FirstFeedRowBesideBanner;
+            if (room < BannerMinWidth - Slack) return FirstFeedRowBesideBanner;
             if (applied <= 1f) return FeedMaxRows;
-            if (room * applied < BannerWidth(canvasWidth, 1f) - .01f) return FirstFeedRowBesideBanner;
+            if (room * applied < BannerWidth(canvasWidth, 1f) - Slack) return FirstFeedRowBesideBanner;
             return FeedMaxRows;
         }
 
@@ -351,20 +351,20 @@ namespace Solrivio.Game
             var inset = SafeInset(canvas, sideInset);
             var frameWidth = canvas.x - inset * 2f;
             var band = BannerWidth(frameWidth, applied);
-            if (band < BannerMinWidth - .01f) return "banner lane " + band.ToString("0.#") + " units is under its " + BannerMinWidth + " floor";
+            if (band < BannerMinWidth - Slack) return "banner lane " + band.ToString("0.#") + " units is under its " + BannerMinWidth + " floor";
             var rows = FeedRows(frameWidth, applied);
             for (int row = 0; row < rows; row++)
             {
                 var width = FeedRowWidth(row, frameWidth, applied);
-                if (width < FeedMinRowWidth - .01f) return "kill feed row " + row + " " + width.ToString("0.#") + " units is under its " + FeedMinRowWidth + " floor";
+                if (width < FeedMinRowWidth - Slack) return "kill feed row " + row + " " + width.ToString("0.#") + " units is under its " + FeedMinRowWidth + " floor";
             }
-            if (applied > 1f && BannerOnScreen(frameWidth, applied) < BannerOnScreen(frameWidth, 1f) - .01f) return "banner lane " + BannerOnScreen(frameWidth, applied).ToString("0.#") + " px on screen at " + applied + " is narrower than its " + BannerOnScreen(frameWidth, 1f).ToString("0.#") + " at 100 %";
+            if (applied > 1f && BannerOnScreen(frameWidth, applied) < BannerOnScreen(frameWidth, 1f) - Slack) return "banner lane " + BannerOnScreen(frameWidth, applied).ToString("0.#") + " px on screen at " + applied + " is narrower than its " + BannerOnScreen(frameWidth, 1f).ToString("0.#") + " at 100 %";
             Layout(canvas, applied, _scratch, inset);
             var carrier = new Rect(0f, 0f, canvas.x, canvas.y);
             for (int i = 0; i < _scratch.Count; i++)
             {
                 var rect = _scratch[i].Rect;
-                if (rect.xMin < carrier.xMin - .01f || rect.yMin < carrier.yMin - .01f || rect.xMax > carrier.xMax + .01f || rect.yMax > carrier.yMax + .01f) return _scratch[i].Name + " " + rect + " leaves the canvas " + carrier;
+                if (rect.xMin < carrier.xMin - Slack || rect.yMin < carrier.yMin - Slack || rect.xMax > carrier.xMax + Slack || rect.yMax > carrier.yMax + Slack) return _scratch[i].Name + " " + rect + " leaves the canvas " + carrier;
             }
             for (int i = 0; i < _scratch.Count; i++)
             {
@@ -390,7 +390,7 @@ namespace Solrivio.Game
         {
             var along = Mathf.Max(a.xMin - b.xMax, b.xMin - a.xMax);
             var across = Mathf.Max(a.yMin - b.yMax, b.yMin - a.yMax);
-            return along >= gap - .01f || across >= gap - .01f;
+            return along >= gap - Slack || across >= gap - Slack;
         }
 
         /// <summary>The HUD scale every element should apply: the request

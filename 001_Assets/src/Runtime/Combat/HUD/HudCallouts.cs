@@ -338,7 +338,7 @@ namespace Solrivio.Game
                 return;
             }
             float age = _queue.Age;
-            float remain = 1.8f - age;
+            float remain = CalloutQueue.ShowSeconds - age;
             HudLanes.Claim(HudLanes.Lane.Banner, this, clock + (remain > 0.05f ? remain : 0.05f), clock);
             _holdingLane = true;
 
@@ -364,7 +364,7 @@ namespace Solrivio.Game
                 if (GameAudio.Instance != null) GameAudio.Instance.PlayCallout(step == 3 ? SoundId.UiMatchStart : SoundId.UiCountTick);
                 UiFeedback.Emit(UiCue.Stamp);
             }
-            float age = elapsed - step * 0.8f;
+            float age = elapsed - step * MatchIntro.StepSeconds;
             _blockWords.ShowIntro(step, age, _goalRich, elapsed: elapsed - _goalAt);
         }
 
@@ -394,7 +394,7 @@ namespace Solrivio.Game
 
             int introStep = PoseIntroStep(pose.IntroStep);
             if (introStep >= 0) _blockWords.ShowIntro(introStep, t,
-                    MatchIntroGoal.LineRich(rules, pose.Limit, PoseTimeLimit(pose.ClockSeconds), pose.Hardcore), introStep * 0.8f + t);
+                    MatchIntroGoal.LineRich(rules, pose.Limit, PoseTimeLimit(pose.ClockSeconds), pose.Hardcore), introStep * MatchIntro.StepSeconds + t);
         }
 
         void IHudPreview.Preview(in HudPose pose, float tSeconds) => Preview(in pose, tSeconds);

@@ -43,7 +43,7 @@ namespace Solrivio.Game
             string action, bool withCount, bool touch, RectTransform countLayer)
         {
             var view = new BlockTileView();
-            const float size = 48f;
+            const float size = TileLayout.TileSize;
 
             view.Root = hud.CreateGroup(parent, name);
             HudRoot.Anchor(view.Root, Vector2.zero, new Vector2(0.5f, 0.5f),
@@ -116,7 +116,7 @@ namespace Solrivio.Game
                 backingRect.gameObject.SetActive(false);
 
                 RectTransform countRect = hud.CreateGroup(view.CountRoot, "Count");
-                HudRoot.Anchor(countRect, new Vector2(1f, 0f), new Vector2(1f, 0f), new Vector2(-4f, 4f),
+                HudRoot.Anchor(countRect, new Vector2(1f, 0f), new Vector2(1f, 0f), new Vector2(-TileLayout.CountInset, TileLayout.CountInset),
                     new Vector2(33f, BlockStyle.Micro.GlyphHeight));
                 view.Count = countRect.gameObject.AddComponent<BlockText>();
                 view.Count.Cell = BlockStyle.Micro;
@@ -132,7 +132,7 @@ namespace Solrivio.Game
             return cap != null ? TileLayout.KeycapGrowth(cap.Height, cap.Layout.Lift) : 0f;
         }
 
-        public void PlaceKeycap(float left) => PlaceKeycap(left, 3f);
+        public void PlaceKeycap(float left) => PlaceKeycap(left, TileLayout.KeycapInset);
 
         /// <summary>Seats the keycap by its top-left corner in tile space.</summary>
         public void PlaceKeycap(float left, float top)

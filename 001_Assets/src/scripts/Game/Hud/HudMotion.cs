@@ -287,7 +287,7 @@ namespace Solrivio.Game
         // Shared-oscillator clocks: one anchor per kind, so two elements reading the same kind in
         // one frame phase-lock instead of re-anchoring at sample time. A kind that hasn't been
         // sampled in the last frame re-anchors on its next sample.
-        private static readonly float[] _anchor = new float[4];
+        private static readonly float[] _anchor = new float[KindCount];
         private static readonly int[] _lastFrame = NewFrames();
 
         public static float Shared(HudBlinkKind kind) => Shared(kind, HudAnim.Now, UnityEngine.Time.frameCount);
@@ -298,7 +298,7 @@ namespace Solrivio.Game
         public static float Shared(HudBlinkKind kind, float now, int frame)
         {
             int i = (int)kind;
-            if (i <= (int)HudBlinkKind.Steady || i >= 4) return 1f;
+            if (i <= (int)HudBlinkKind.Steady || i >= KindCount) return 1f;
             int last = _lastFrame[i];
             if (last == int.MinValue || frame < last || frame - last > 1 || float.IsNaN(_anchor[i]) || now < _anchor[i])
             {
@@ -317,7 +317,7 @@ namespace Solrivio.Game
         public static float SharedAge(HudBlinkKind kind, float now, int frame)
         {
             int i = (int)kind;
-            if (i <= (int)HudBlinkKind.Steady || i >= 4) return -1f;
+            if (i <= (int)HudBlinkKind.Steady || i >= KindCount) return -1f;
             int last = _lastFrame[i];
             if (last == int.MinValue || frame < last || frame - last > 1) return -1f;
             return now - _anchor[i];
@@ -326,13 +326,13 @@ namespace Solrivio.Game
         /// <summary>Reset the shared clocks.</summary>
         public static void ResetClock()
         {
-            for (int i = 0; i < 4; i++) { _anchor[i] = 0f; _lastFrame[i] = int.MinValue; }
+            for (int i = 0; i < KindCount; i++) { _anchor[i] = 0f; _lastFrame[i] = int.MinValue; }
         }
 
         private static int[] NewFrames()
         {
-            var a = new int[4];
-            for (int i = 0; i < 4; i++) a[i] = int.MinValue;
+            var a = new int[KindCount];
+            for (int i = 0; i < KindCount; i++) a[i] = int.MinValue;
             return a;
         }
 
