@@ -286,7 +286,7 @@ namespace Solrivio.Game
             BarBack = ui.MakeImage(Root, "Bar", Color.clear);
             BarBack.enabled = false;
             MenuUi.At(BarBack.rectTransform, left, left, new Vector2(0, BarLift), new Vector2(1792f, BarBlockHeight));
-            int blocks = 20;
+            int blocks = LoadingPageMotion.Blocks;
             BarBlocks = new Image[blocks];
             BarBlockFills = new Image[blocks];
             var width = (1792f - (blocks - 1) * BarBlockGap) / blocks;

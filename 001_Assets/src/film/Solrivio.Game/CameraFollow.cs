@@ -168,8 +168,8 @@ namespace Solrivio.Game
                         Vector3 d = Arm(arm, right, SideSteps[k]);
                         float len = d.magnitude;
                         if (len < 0.0001f) continue;
-                        float far = Reach(world, head, PivotDir(d / len, PivotSteps[i]), len, 0.6f);
-                        if (far >= Mathf.Min(1f, len) - 0.0001f)
+                        float far = Reach(world, head, PivotDir(d / len, PivotSteps[i]), len, SettleClearance);
+                        if (far >= Mathf.Min(MinLength, len) - 0.0001f)
                         {
                             wantPivot = PivotSteps[i];
                             wantSide = SideSteps[k];
@@ -197,7 +197,7 @@ namespace Solrivio.Game
                 float returned = 1f - Mathf.Exp(-span / ReturnSeconds);
                 if (wantPivot > _pivot) _pivot = Mathf.Min(wantPivot, _pivot + PivotSpeed * span);
                 else _pivot += (wantPivot - _pivot) * returned;
-                if (wantSide < _side) _side = Mathf.Max(wantSide, _side - 2f * span);
+                if (wantSide < _side) _side = Mathf.Max(wantSide, _side - SideSpeed * span);
                 else _side += (wantSide - _side) * returned;
             }
             Vector3 swung = canSide ? Arm(arm, right, _side) : arm;
@@ -209,7 +209,7 @@ namespace Solrivio.Game
             }
             Vector3 pivoted = PivotDir(swung / swungFull, _pivot);
 
-            float full = world != null ? Reach(world, head, pivoted, swungFull, 0.6f) : swungFull;
+            float full = world != null ? Reach(world, head, pivoted, swungFull, SettleClearance) : swungFull;
             float neat = world != null ? Reach(world, head, pivoted, swungFull, HardClearance) : swungFull;
 
             if (!_placed)

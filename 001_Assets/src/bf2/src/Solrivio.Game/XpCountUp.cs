@@ -265,7 +265,7 @@ namespace Solrivio.Game
                 _levelSounded = settled.Level;
                 Stings++;
                 // One sting per skip, however many levels it passed.
-                UiFeedback.Emit(promoted ? UiCue.RankUp : UiCue.LevelUp, settled.Level / 55f);
+                UiFeedback.Emit(promoted ? UiCue.RankUp : UiCue.LevelUp, settled.Level / (float)LevelCurve.MaxLevel);
                 LevelCrossed?.Invoke(settled.Level);
             }
             else UiFeedback.Emit(UiCue.TickerLand, 1f);
@@ -294,7 +294,7 @@ namespace Solrivio.Game
                 Stings++;
                 stung = true;
                 // Pitch climbs with the level.
-                UiFeedback.Emit(promoted ? UiCue.RankUp : UiCue.LevelUp, _levelSounded / 55f);
+                UiFeedback.Emit(promoted ? UiCue.RankUp : UiCue.LevelUp, _levelSounded / (float)LevelCurve.MaxLevel);
                 LevelCrossed?.Invoke(_levelSounded);
             }
 

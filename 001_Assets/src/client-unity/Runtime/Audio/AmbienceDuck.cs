@@ -55,7 +55,7 @@ namespace Solrivio.Game
 
     public struct AmbienceDuckInputs
     {
-        public static AmbienceDuckInputs Quiet => new AmbienceDuckInputs(1e6f, 0f, 1e6f, 0f);
+        public static AmbienceDuckInputs Quiet => new AmbienceDuckInputs(AmbienceDuck.Never, 0f, AmbienceDuck.Never, 0f);
 
         /// <summary>Seconds since the local body fired, or AmbienceDuck.Never.</summary>
         public float SecondsSinceOwnShot;

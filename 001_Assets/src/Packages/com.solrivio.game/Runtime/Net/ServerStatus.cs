@@ -4,6 +4,7 @@ using System.Text;
 using UnityEngine;
 using UnityEngine.Networking;
 using Solrivio.Sim;
+using Solrivio.Sim.Net;
 
 namespace Solrivio.Game.Net
 {
@@ -335,7 +336,7 @@ namespace Solrivio.Game.Net
         // judged - there is nothing to compare against.
         public static bool ProtocolMismatch(in ServerStatusInfo s)
         {
-            return s.Online && s.Protocol > 0 && s.Protocol != 8;
+            return s.Online && s.Protocol > 0 && s.Protocol != NetHostCore.ProtocolVersion;
         }
 
         static int Clamp(int v, int lo, int hi) { return v < lo ? lo : (v > hi ? hi : v); }

@@ -77,7 +77,7 @@ namespace Solrivio.Game
 		{
 			if (image == null) return;
 			image.sprite = sprite;
-			image.pixelsPerUnitMultiplier = 4f;
+			image.pixelsPerUnitMultiplier = Scale;
 			image.fillCenter = true;
 			image.type = sprite != null && sprite.border.sqrMagnitude > 0
 				? Image.Type.Sliced
@@ -88,7 +88,7 @@ namespace Solrivio.Game
 		{
 			if (image == null) return;
 			image.sprite = sprite;
-			image.pixelsPerUnitMultiplier = 4f;
+			image.pixelsPerUnitMultiplier = Scale;
 			image.fillCenter = true;
 			image.type = sprite != null ? Image.Type.Tiled : Image.Type.Simple;
 		}

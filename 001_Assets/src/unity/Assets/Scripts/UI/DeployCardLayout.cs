@@ -39,7 +39,7 @@ namespace Solrivio.Game
         public static float MeasureWord(string word, float size)
         {
             if (string.IsNullOrEmpty(word) || !(size > 0f)) return 0f;
-            return BlockKeycapLook.MeasureLabel(word, size) - 0.07f * size * word.Length;
+            return BlockKeycapLook.MeasureLabel(word, size) - BlockKeycapLook.BoldSpacingEm * size * word.Length;
         }
 
         /// <summary>One strip item's width: its key caps with

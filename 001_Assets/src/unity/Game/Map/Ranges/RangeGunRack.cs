@@ -441,7 +441,7 @@ namespace Solrivio.Game
         public static float FitScale(Vector3 modelSize, float maxScale)
         {
             float scale = maxScale;
-            float reserved = 0.6400001f;
+            float reserved = DisplayBandTop - DisplayBandBottom;
             if (modelSize.y > 0.0001f)
             {
                 scale = Mathf.Min(scale, reserved / modelSize.y);
@@ -844,7 +844,7 @@ namespace Solrivio.Game
         public static HudSlot HudCardSlot(float height)
         {
             return new HudSlot(new Vector2(0.5f, 0.5f), new Vector2(0.5f, 1f),
-                new Vector2(0f, -(HudLanes.PickupBand.Bottom + 6f)),
+                new Vector2(0f, -(HudLanes.PickupBand.Bottom + HudCardGap)),
                 new Vector2(HudCardWidth, height), false);
         }
 
