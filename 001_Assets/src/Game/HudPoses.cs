@@ -302,8 +302,8 @@ namespace Solrivio.Game
             int c = string.Compare(a.PreviewKey, b.PreviewKey, StringComparison.OrdinalIgnoreCase);
             if (c != 0) return c;
             Component ca = a as Component, cb = b as Component;
-            string na = ca != null && ca != null ? ca.gameObject.name : "";
-            string nb = cb != null && cb != null ? cb.gameObject.name : "";
+            string na = ca != null ? ca.gameObject.name : "";
+            string nb = cb != null ? cb.gameObject.name : "";
             return string.CompareOrdinal(na, nb);
         }
 
