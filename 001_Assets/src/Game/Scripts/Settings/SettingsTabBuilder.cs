@@ -150,7 +150,7 @@ namespace Solrivio.Game
                 blocks.Kind = QuietBarLook.Bar.Slider;
                 s.Blocks = blocks;
                 handle.color = new Color(1f, 1f, 1f, 0f);
-                s.Thumb = handle.gameObject.AddComponent<BlockPlate>();
+                s.Thumb = ui.MakeGroup(handle.rectTransform, "Block").gameObject.AddComponent<BlockPlate>();
                 s.Thumb.raycastTarget = false;
                 s.Thumb.Set(MenuUi.ThumbSwatch(false), 3f, 2f);
             }
