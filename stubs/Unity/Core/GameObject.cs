@@ -71,7 +71,11 @@ namespace UnityEngine
                 if (componentType.IsInstanceOfType(m_Transform)) return m_Transform;
                 return ReplaceTransform(componentType);
             }
-            if (componentType.IsDefined(typeof(DisallowMultipleComponent), true) && GetComponent(componentType) != null)
+            // Unity refuses a second component under the class that carries the attribute (one Graphic per object).
+            Type single = null;
+            for (Type t = componentType; t != null; t = t.BaseType)
+                if (t.IsDefined(typeof(DisallowMultipleComponent), false)) single = t;
+            if (single != null && GetComponent(single) != null)
             {
                 Debug.LogWarning("The component " + componentType.Name + " can't be added because " + name + " already contains the same component.");
                 return null;

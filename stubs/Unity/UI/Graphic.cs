@@ -114,6 +114,7 @@ namespace UnityEngine.UI
         public void Dispose() { Clear(); }
     }
 
+    [DisallowMultipleComponent]
     [RequireComponent(typeof(RectTransform))]
     [RequireComponent(typeof(CanvasRenderer))]
     public abstract class Graphic : UIBehaviour

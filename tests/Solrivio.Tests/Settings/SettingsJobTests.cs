@@ -197,9 +197,10 @@ namespace Solrivio.Tests.Settings
                     settings.Screen.SelectTab(tab);
                     SettingsTabView view = settings.Screen.View(tab);
                     Assert.True(view.Rows.Count > 0 || view.Controls != null, tab + " has nothing to set");
+                    Assert.All(view.Rows, r => Assert.True(r.Slider == null || r.Slider.Thumb != null, r.Def.Key + " has no block thumb"));
                 }
                 menu.Open("profile");
-                Assert.IsType<ProfilePage>(menu.Stack.Top);
+                Assert.All(Assert.IsType<ProfilePage>(menu.Stack.Top).Tiles, t => Assert.NotNull(t.Block));
                 UnityEngine.Object.DestroyImmediate(menu.gameObject);
 
                 var pause = new UnityEngine.GameObject("Runner").AddComponent<PauseMenu>();
