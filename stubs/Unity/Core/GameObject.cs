@@ -77,7 +77,7 @@ namespace UnityEngine
                 if (t.IsDefined(typeof(DisallowMultipleComponent), false)) single = t;
             if (single != null && GetComponent(single) != null)
             {
-                Debug.LogWarning("The component " + componentType.Name + " can't be added because " + name + " already contains the same component.");
+                Debug.LogWarning("The component " + componentType.Name + " can't be added because " + name + " already contains a " + single.Name + ".");
                 return null;
             }
             foreach (RequireComponent req in componentType.GetCustomAttributes(typeof(RequireComponent), true))
